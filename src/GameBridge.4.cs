@@ -1,0 +1,768 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace VelleLix;
+
+public static partial class GameBridge
+{
+    // A fire at a spot. With the maximum already burning, the existing fires
+    // flare up instead of a new one starting.
+    static void spawnFire(Vec3 at, float strength)
+    {
+        // Each flare adds 0.3 and is capped at 1. For example, 0.45 goes to 0.75, then to 1.
+        if (g_fires.Count >= 3)
+        {
+            foreach (var old in g_fires)
+                old.intensity = Math.Min(1f, old.intensity + 0.3f);
+            return;
+        }
+        // The id joins a running serial with the low 20 bits of the tick count in hex. The serial
+        // alone keeps ids unique within a run, and the id needs no JSON escaping.
+        var f = new FireSpot { id = $"{++g_fireSerial}-{Environment.TickCount & 0xFFFFF:x}", pos = at, intensity = strength,
+            born = now(), nextBurn = now() + 4.0 };
+        g_fires.Add(f);
+        ld_log($"fire {f.id} at ({fixed2(at.x)}, {fixed2(at.y)}, {fixed2(at.z)})");
+        startFireTick();
+    }
+    static bool fireAction()
+    {
+        // Effects-only mode: nothing is lit.
+        if (g_fxOnly) return true;
+        originView(out var eye, out var fw);
+        // A NaN eye means there is no view, and false reports that nothing was lit.
+        if (float.IsNaN(eye.x)) return false;
+        // Most starts try a free floor spot first; the rest go next to a
+        // product display.
+        if (Random.Shared.NextDouble() < 0.6)
+        {
+            bool viewKnown = storeFrame(out var vf);
+            var viewFloor = viewKnown ? framePoint(vf, 4f, 0f, 0f) : eye;
+            var viewBase = objectsOf("Checkout");
+            // A Checkout object, when there is one, replaces the view base for the sight test
+            // below.
+            if (viewBase.Count > 0) viewFloor = posOf(viewBase[0]);
+            g_failed = false;
+            float fireFloorY = viewKnown ? vf.floorY : floorUnder(eye, eye.y);
+            // After 60 failed tries, the fire falls through to the display placement below.
+            for (int tries = 0; tries < 60; tries++)
+            {
+                float ang = (float)(Random.Shared.NextDouble() * Math.PI * 2);
+                float dist = 2f + (float)Random.Shared.NextDouble() * kToastGap;
+                // Without the store frame, the candidates lie on a ring around the eye, from 2 m
+                // to 2 + kToastGap m out.
+                var cand = viewKnown ? framePoint(vf, 0.8f + (float)Random.Shared.NextDouble() * 15f, ((float)Random.Shared.NextDouble() - 0.5f) * 20f, 1.6f)
+                    : MakeVec(eye.x + MathF.Cos(ang) * dist, eye.y, eye.z + MathF.Sin(ang) * dist);
+                // The ray goes 3 m down from the candidate, and a miss rejects the spot.
+                if (!rayHit(cand, MakeVec(0, -1, 0), 3f, out var ground)) continue;
+                // The floor found must be within 0.3 m of the reference floor, so spots on another
+                // level are skipped.
+                if (MathF.Abs(ground.y - fireFloorY) > 0.3f) continue;
+                // Only floors with a ceiling within 5 m: inside the building.
+                if (!rayHit(MakeVec(ground.x, ground.y + 0.2f, ground.z), MakeVec(0f, 1f, 0f), 5f, out _)) continue;
+                if (FlatDistance(ground, eye) < 2f) continue; // standing on it
+                // Nothing blocking between the view base and the floor spot.
+                if (lineBlocked(MakeVec(viewFloor.x, ground.y + 2.4f, viewFloor.z), MakeVec(ground.x, ground.y + 2.4f, ground.z))) continue;
+                // The box centred 1 m above the spot must overlap nothing.
+                if (overlapCount(MakeVec(ground.x, ground.y + 1, ground.z), MakeVec(0.6f, 0.6f, 0.6f), new Quat(0, 0, 0, 1)) != 0) continue;
+                {
+                    // No fire boxed in where the blaze itself would stand.
+                    var fc = MakeVec(ground.x, ground.y + 0.5f, ground.z);
+                    if (overlapCount(fc, MakeVec(0.45f, 0.4f, 0.45f), new Quat(0, 0, 0, 1)) != 0) continue;
+                    float toPlayer = FlatDistance(ground, eye);
+                    // The spot must have no existing fire within kToastPx on the flat.
+                    if (!g_fires.Any(f => FlatDistance(f.pos, ground) < kToastPx))
+                    {
+                        g_failed = false;
+                        spawnFire(MakeVec(ground.x, ground.y + 0.02f, ground.z), 0.45f);
+                        ld_log($"fire: on the floor ({toPlayer:0.0} m from the player)");
+                        return true;
+                    }
+                }
+            }
+            g_failed = false;
+        }
+        // Next to a product display near the player, away from other fires.
+        var spots = displays().Select(x => x.p).Where(p => FlatDistance(p, eye) < 14f && MathF.Abs(p.y - eye.y) < 3f
+            && !g_fires.Any(f => FlatDistance(f.pos, p) < kToastPx)).ToList();
+        if (spots.Count > 0)
+        {
+            // In front of the player when anything is ahead, otherwise any.
+            var ahead = spots.Where(p => (p.x - eye.x) * fw.x + (p.z - eye.z) * fw.z > 0.5f).ToList();
+            var at = (ahead.Count > 0 ? ahead : spots)[rnd(ahead.Count > 0 ? ahead.Count : spots.Count)];
+            var foot = MakeVec(at.x, floorUnder(MakeVec(at.x, eye.y, at.z), eye.y) + 0.02f, at.z);
+            spawnFire(foot, 0.45f);
+        }
+        else
+        {
+            // With no display in range, the fire goes 2.5 m ahead of the player on the floor
+            // below.
+            var foot = MakeVec(eye.x + fw.x * 2.5f, floorUnder(MakeVec(eye.x + fw.x * 2.5f, eye.y, eye.z + fw.z * 2.5f), eye.y) + 0.02f,
+                eye.z + fw.z * 2.5f);
+            spawnFire(foot, 0.45f);
+        }
+        return true;
+    }
+    static void fireOut(FireSpot f, bool quiet)
+    {
+        // The visual is always removed. Quiet only skips the smoke.
+        removeFireVisual(f);
+        // A put-out fire leaves smoke rising from where it burned.
+        if (quiet) return;
+        var s = new Random();
+        for (int j = 0; j < 10; j++)
+        {
+            // The 10 puffs start at random delays of up to 4 seconds, within ±0.4 m of the fire.
+            double d = s.NextDouble() * 4;
+            var at = MakeVec(f.pos.x + (float)(s.NextDouble() - .5) * .8f, f.pos.y + .1f,
+                f.pos.z + (float)(s.NextDouble() - .5) * .8f);
+            float sz = .35f + (float)s.NextDouble() * .45f;
+            s.NextDouble();
+            float life = 2.6f + (float)s.NextDouble() * kToastPx;
+            // Each puff restarts the tick, so the smoke animates even if the tick stopped
+            // meanwhile.
+            after(d, () => { fxSmoke(at, false, sz, life); startFireTick(); });
+        }
+        startFireTick();
+    }
+    // Every product display with its position; the scan is reused for 20
+    // seconds.
+    static List<(long obj, Vec3 p)> displays()
+    {
+        // Positions can be up to 20 seconds old between rescans.
+        if (now() - g_displaysAt < 20) return g_displays;
+        g_displaysAt = now();
+        g_displays = objectsOf("Display").Select(d => (obj: (long)instanceId(d), p: posOf(d))).ToList();
+        g_failed = false;
+        return g_displays;
+    }
+    // A point put down on the floor below it when there is one close under it.
+    static Vec3 groundAt(Vec3 p)
+    {
+        // Near the player, the point is kept as it is.
+        if (FlatDistance(p, g_playerAt) < 0.6f) return p; // the player stands on the walking plane right here
+        // The ray starts 0.7 m above and reaches 0.9 m below. A hit is used only within 0.6 m of
+        // the point's height, and is then lifted 3.5 cm.
+        if (rayHit(MakeVec(p.x, p.y + 0.7f, p.z), MakeVec(0, -1, 0), 1.6f, out var g) && MathF.Abs(g.y - p.y) < 0.6f)
+            return MakeVec(p.x, g.y + 0.035f, p.z);
+        return p;
+    }
+    static Vec3 lifted(Vec3 p) => MakeVec(p.x, p.y + 0.3f, p.z);
+    static Vec3 lerp(Vec3 a, Vec3 b, float k) => MakeVec(a.x + (b.x - a.x) * k, a.y + (b.y - a.y) * k, a.z + (b.z - a.z) * k);
+    static Vec3 cross(Vec3 a, Vec3 b) => MakeVec(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+    static float dot(Vec3 a, Vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+    // The hose's length along its points and on to the end.
+    static float hoseLength(HoseState h, Vec3 end)
+    {
+        float L = 0;
+        for (int i = 1; i < h.pts.Count; i++) L += VecLength(SubtractVec(h.pts[i], h.pts[i - 1]));
+        // With no points, the length is 0 and end is ignored.
+        if (h.pts.Count > 0) L += VecLength(SubtractVec(end, h.pts[^1]));
+        return L;
+    }
+    // The hose keeps to the floor: outlet first; a point is dropped when the
+    // one before it sees the player's feet, and the player's previous feet
+    // become a corner when the last point no longer sees them.
+    static void hoseFollow(Vec3 feet)
+    {
+        var h = g_hose;
+        // The first call seeds the hose at the outlet, and the current feet become the previous
+        // feet.
+        if (h.pts.Count == 0) { h.pts.Add(g_hydrantOutlet); g_prevFeet = feet; }
+        // Two seen points end the straight: the middle one cannot be a corner.
+        while (h.pts.Count >= 2 && sees(h.pts[^2], feet)) h.pts.RemoveAt(h.pts.Count - 1);
+        if (!sees(h.pts[^1], feet))
+        {
+            // A corner only ever goes where the player stood.
+            if (FlatDistance(g_prevFeet, h.pts[^1]) > 0.05f && h.pts.Count < 60) h.pts.Add(g_prevFeet);
+        }
+        g_prevFeet = feet;
+    }
+    // Sight is checked at carrying height and just above the floor, from the
+    // point to halfway towards the feet.
+    static bool sees(Vec3 from, Vec3 feet)
+    {
+        var dir = MakeVec(from.x - feet.x, 0, from.z - feet.z);
+        float d = VecLength(dir);
+        // Within 0.6 m on the flat, the point always counts as seen and no ray is cast.
+        if (d < 0.6f) return true;
+        // mid lies 0.5 m from the feet towards the point, at the feet's height, because dir is
+        // scaled to length 0.5. For example, a point 4 m away is checked up to a spot 3.5 m from
+        // it.
+        var mid = AddVec(feet, ScaleVec(dir, 0.5f / d));
+        // Both sight lines must be clear: one 0.3 m above the floor, one 5 cm above it.
+        if (lineBlocked(lifted(from), lifted(mid))) return false;
+        return !lineBlocked(MakeVec(from.x, from.y + .05f, from.z), MakeVec(mid.x, mid.y + .05f, mid.z));
+    }
+    // The water from the nozzle with gravity, up to where it hits something.
+    static List<Vec3> jetArc(Vec3 from, Vec3 dir, out Vec3 hit, out bool ok)
+    {
+        var pts = new List<Vec3> { from };
+        // The aim is tipped up by 0.08 before normalizing, and the launch speed is 12.
+        var v = ScaleVec(NormalizeVec(AddVec(dir, MakeVec(0f, 0.08f, 0f))), 12f);
+        var p = from;
+        hit = from; ok = false;
+        for (int s = 0; s < 18; s++)
+        {
+            var q = AddVec(p, ScaleVec(v, kSillLift));
+            // Each step lowers the vertical speed by 9.8 × 0.06 = 0.588.
+            v = AddVec(v, MakeVec(0f, -9.8f * 0.06f, 0f));
+            // The extra 2 cm lets a surface right at the end of a step still count as a hit.
+            if (rayHit(p, NormalizeVec(SubtractVec(q, p)), VecLength(SubtractVec(q, p)) + 0.02f, out var hp))
+            {
+                // The hit point takes the place of the step's end, so the arc ends on the surface.
+                pts.Add(hp); hit = hp; ok = true;
+                return pts;
+            }
+            pts.Add(q); p = q;
+        }
+        // After 18 steps with no hit, ok stays false and hit is the last point of the arc.
+        hit = p;
+        return pts;
+    }
+    // Each fire the jet covers quiets down, and a product in front of it
+    // soaks up: past the fill it breaks.
+    static void applyWater(HoseState h, double dt)
+    {
+        if (!h.spray) return;
+        // The arc starts 0.3 m out along the aim from the hand.
+        var jet = jetArc(AddVec(h.hand, ScaleVec(NormalizeVec(h.dir), 0.3f)), h.dir, out var hit, out var ok);
+        foreach (var f in g_fires)
+        {
+            // The reach grows with the fire. At intensity 0.45, r = 0.7 + 0.405 = 1.105 m.
+            float r = 0.7f + 0.9f * f.intensity;
+            // A landing counts when it is within r on the flat and less than 2.8 m above the fire.
+            bool direct = ok && FlatDistance(hit, f.pos) < r && hit.y - f.pos.y < 2.8f;
+            if (!direct)
+                foreach (var p in jet)
+                    if (FlatDistance(p, f.pos) < r * 0.8f && p.y - f.pos.y < kDeskX && p.y >= f.pos.y - 0.2f) { direct = true; break; }
+            if (!direct) continue;
+            // Intensity is clamped at 0 and never goes negative.
+            f.intensity = Math.Max(0, f.intensity - kPutOutRate * (float)dt);
+            f.sprayed = true;
+            f.fullSince = -1;
+        }
+        // The display nearest to where the jet lands takes on water; a full
+        // soak breaks a product there.
+        if (ok)
+        {
+            // Only displays within 1.6 m on the flat and 3 m in height qualify. The nearest one
+            // wins, and 0 means none did.
+            long wetObj = 0; float wetD = 1.6f;
+            var wetPos = default(Vec3);
+            foreach (var (obj, p) in displays())
+            {
+                float dd = FlatDistance(p, hit);
+                if (dd < wetD && MathF.Abs(p.y - hit.y) < 3f) { wetD = dd; wetObj = obj; wetPos = p; }
+            }
+            if (wetObj != 0)
+            {
+                // A display not yet in the map starts from 0 litres.
+                g_wet.TryGetValue(wetObj, out float litres);
+                // Water goes in at 9 litres a second of spray.
+                litres += 9f * (float)dt;
+                // The litres keep building when no product breaks, until the cap below.
+                if (litres >= kWetLitresPerItem && breakProductNear(wetPos, 1.2f))
+                {
+                    // Only one item's worth is used up per break, so any excess carries over.
+                    litres -= kWetLitresPerItem;
+                    ld_log("water: a soaked product broke");
+                }
+                g_wet[wetObj] = Math.Min(litres, kHoseMax);
+            }
+        }
+        // The charge builds up for every second of spray, whether or not the jet hits anything.
+        g_chargeAcc += 9.0 * dt; // roughly what the game charges per second
+    }
+    // ---- fires: shared through the room's custom properties -------------
+    // The host's fire list stands in the room, so the other player sees it
+    // and putting it out puts it out for both.
+    const string kLdFire = "ldfire"; // the host's fire list, one entry per fire, JSON
+    // ---- hose: the same kind of channel (property "ldhose") ------------
+    static string FormatTwoDecimals(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+    /// <summary>
+    /// Invariant culture keeps the decimal point a '.', so the numbers stay valid JSON.
+    /// </summary>
+    static string vjson(Vec3 p) => $"[{FormatTwoDecimals(p.x)},{FormatTwoDecimals(p.y)},{FormatTwoDecimals(p.z)}]";
+    /// <summary>
+    /// Anything other than a three-element array reads as the default vector.
+    /// </summary>
+    static Vec3 vread(JsonElement a) => a.ValueKind == JsonValueKind.Array && a.GetArrayLength() == 3
+        ? MakeVec(a[0].GetSingle(), a[1].GetSingle(), a[2].GetSingle()) : default;
+    static void publishFires()
+    {
+        var sb = new System.Text.StringBuilder("[");
+        foreach (var f in g_fires)
+            sb.Append(sb.Length > 1 ? "," : "")
+              .Append($"{{\"id\":\"{f.id}\",\"p\":{vjson(f.pos)},\"i\":{FormatTwoDecimals(f.intensity)}}}");
+        sb.Append(']');
+        var json = sb.ToString();
+        // An unchanged list is not sent again.
+        if (json == g_firePubJson) return;
+        g_firePubJson = json;
+        coopSetJson(true, kLdFire, json);
+        g_failed = false;
+    }
+    static void readFires()
+    {
+        var room = photonCall(photonK(), IntPtr.Zero, "get_CurrentRoom", 0, null, Array.Empty<IntPtr>());
+        var json = coopGetString(room, kLdFire);
+        g_failed = false;
+        // With no property in the room, the local fires stay as they are.
+        if (json == null) return;
+        var seen = new HashSet<string>();
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            foreach (var el in doc.RootElement.EnumerateArray())
+            {
+                string id = JsonString(el, "id");
+                // An entry without an id is skipped and not marked as seen, so a local fire with
+                // that id would be removed.
+                if (id == null) continue;
+                seen.Add(id);
+                // An entry's own intensity travels with it; entries without
+                // the field count as put out.
+                float igS = el.TryGetProperty("i", out var igE) ? igE.GetSingle() : 0f;
+                var f = g_fires.Find(x => x.id == id);
+                // An entry with no "p" throws, and the catch ends the whole read.
+                if (f == null) { f = new FireSpot { id = id, pos = vread(el.GetProperty("p")), intensity = igS, born = now() };
+                    g_fires.Add(f); startFireTick(); }
+                else f.intensity = igS; // the fresh entry wins - the fire was changed elsewhere
+            }
+        }
+        catch { return; }
+        // The loop runs backwards so RemoveAt does not skip the next fire. A fire missing from the
+        // host's list goes out with smoke.
+        for (int i = g_fires.Count - 1; i >= 0; i--)
+            if (!seen.Contains(g_fires[i].id)) { fireOut(g_fires[i], false); g_fires.RemoveAt(i); }
+    }
+    static void publishHose()
+    {
+        var h = g_hose;
+        string json = h.attached
+            ? $"{{\"a\":true,\"s\":{(h.spray ? "true" : "false")},\"l\":{(h.dropped ? "true" : "false")},\"h\":{vjson(h.hand)},\"d\":{vjson(h.dir)},\"f\":{vjson(h.feet)},\"p\":[{string.Join(",", h.pts.Select(vjson))}]}}"
+            : "{\"a\":false}";
+        if (json == g_hosePubJson) return;
+        g_hosePubJson = json;
+        coopSetJson(false, "ldhose", json);
+        g_failed = false;
+    }
+    // ---- the charge -------------------------------------------------
+    // MoneyManager.MoneyTransition(-amount, NONE, true) charges the player
+    // like a purchase. Money is checked before and after; when the game
+    // stopped short, the money is set to the expected amount.
+    static void waterCharge(double amount)
+    {
+        var before = moneyNow(out var had);
+        // The amount goes in as a negative invariant-culture string, such as "-1.50".
+        gameCall("MoneyManager", "MoneyTransition", "-" + amount.ToString("0.00", CultureInfo.InvariantCulture), "NONE", "true");
+        g_failed = false;
+        var after = moneyNow(out var has);
+        // For example, if before is 100.00 and amount is 1.50, want is 98.50. If the game stopped
+        // at 99.00, the money is set to 98.50.
+        float want = before - (float)amount;
+        // The fix-up only runs when the first read succeeded, and it allows a tolerance of 2
+        // cents.
+        if (had && MathF.Abs(after - want) > 0.02f)
+        {
+            gameCall("MoneyManager", "set_Money", want.ToString("0.00", CultureInfo.InvariantCulture));
+            g_failed = false;
+            ld_log($"water: the game stopped at {after:0.00}, money set to {want:0.00} (water debts)");
+        }
+    }
+    static string money2(double v) => moneyText(v, true);
+    // One timer: fireTickOn is true while a tick is scheduled.
+    static void startFireTick()
+    {
+        if (g_fireTickOn) return;
+        g_fireTickOn = true;
+        after(0, fireTick);
+    }
+    // Runs the tick body and logs its average and worst time every five
+    // seconds while anything fire-related is active.
+    public static void fireTick()
+    {
+        long t0 = Stopwatch.GetTimestamp();
+        fireTickBody();
+        double ms = (Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency;
+        // Timing is only gathered while something fire-related is active.
+        if (g_fires.Count > 0 || g_hose.attached || g_fxAN > 0 || g_fxSN > 0)
+        {
+            s_tickSum += ms; s_tickWorst = Math.Max(s_tickWorst, ms); s_tickN++;
+            if (now() - s_tickSince > 5)
+            {
+                // Math.Max keeps the average defined when no tick was counted.
+                ld_log($"fire tick: {s_tickSum / Math.Max(1, s_tickN):0.00} ms on average, {s_tickWorst:0.00} ms at most ({s_tickN} ticks; {g_fxAN} flame, {g_fxSN} smoke/water particles)");
+                s_tickSum = s_tickWorst = 0; s_tickN = 0; s_tickSince = now();
+            }
+        }
+    }
+    // HUD text changes at most four times a second.
+    static void hudThrottled(double t, string text)
+    {
+        if (text == g_hudText) return;
+        // The first text always goes through at once, because g_hudText is still null.
+        if (t < g_hudNext && g_hudText != null) return;
+        g_hudNext = t + 0.25;
+        hud(text);
+    }
+    static void sfxSafe(string name) { }
+    // ---- fire visuals -------------------------------------------------
+    // Clears every fire, particle, hose and HUD state.
+    static void fireReset()
+    {
+        // When there is nothing to clear, the reset does nothing.
+        if (g_fires.Count == 0 && g_parts.Count == 0 && g_fxAN == 0 && g_fxSN == 0 && !g_hose.attached
+            && g_hoseViews.Count == 0 && g_hudText == null) return;
+        foreach (var f in g_fires) removeFireVisual(f);
+        g_fires.Clear(); partsReset(); fireFxReset();
+        g_groundCells.Clear();
+        g_doorCells.Clear();
+        // The keys are copied first, so the loop still works if dropHoseView removes entries.
+        foreach (var k in g_hoseViews.Keys.ToList()) dropHoseView(k);
+        g_remoteHoses.Clear();
+        g_hose.attached = g_hose.spray = g_hose.dropped = false; // held state from the last run
+        g_hose.pts.Clear();
+        stopGameInput(false);
+        hud(null); g_hudText = null;
+        g_wet.Clear();
+    }
+    // ---- the fire, drawn -----------------------------------------------
+    // Integer hash onto [0, 1].
+    static float fxHash(int x, int y, int s)
+    {
+        unchecked
+        {
+            // Overflow wraps by design inside unchecked.
+            int hv = x * 374761393 + y * 668265263 + s * 982451653;
+            hv = (hv ^ (hv >>> HashShift)) * 1274126177;
+            // The low 24 bits divided by 2^24 − 1 give a value from 0 to 1, both ends included.
+            return (uint)((hv ^ (hv >>> 16)) & 0xFFFFFF) / 16777215f;
+        }
+    }
+    // Smooth noise over a 2-D position; a position that is not a number
+    // gives 0.5.
+    static float fxNoise(float x, float y, int s)
+    {
+        if (!float.IsFinite(x) || !float.IsFinite(y)) return .5f;
+        // The wrap keeps the fraction precise at large coordinates. A negative value stays
+        // negative, and the Floor below handles it.
+        x %= 4096f; y %= 4096f;
+        int x0 = (int)MathF.Floor(x), y0 = (int)MathF.Floor(y);
+        float fx = x - x0, fy = y - y0;
+        // These are smoothstep weights, 3t² − 2t³. At t = 0.5 the weight is 0.5.
+        float w = fx * fx * (3 - 2 * fx), v = fy * fy * (3 - 2 * fy);
+        float a = fxHash(x0, y0, s), b = fxHash(x0 + 1, y0, s), c = fxHash(x0, y0 + 1, s), d = fxHash(x0 + 1, y0 + 1, s);
+        return a + (b - a) * w + (c - a) * v + (a - b - c + d) * w * v;
+    }
+    static float fxFbm(float x, float y, int s)
+    {
+        float sum = 0, amp = .5f;
+        // Four octaves with amplitudes 0.5, 0.25, 0.125 and 0.0625 give a sum of at most 0.9375.
+        for (int o = 0; o < 4; o++)
+        {
+            sum += amp * fxNoise(x, y, s + o * T_VALUETYPE);
+            x *= 2.03f; y *= 2.03f; amp *= .5f;
+        }
+        return sum;
+    }
+    static int fxNew(int kind)
+    {
+        // Kinds 0–2 use the additive pool and all others use the smoke pool. A full pool returns
+        // -1 and the particle is dropped.
+        bool add = kind <= 2; // flame, spark, ember
+        if (add ? g_fxAN >= kFxAddMax : g_fxSN >= kFxSmokeMax) return -1;
+        int i = add ? g_fxAN++ : g_fxSN++;
+        // A fresh struct clears every field left over from the slot's last use.
+        var p = new FxParticle { kind = kind, seed = (float)s_fx.NextDouble() };
+        if (add) g_fxA[i] = p; else g_fxS[i] = p;
+        return i;
+    }
+    static float frnd(float a, float b) => a + (float)s_fx.NextDouble() * (b - a);
+    // A puff of smoke or steam that grows and drifts up.
+    static void fxSmoke(Vec3 p, bool steam, float size, float life)
+    {
+        int i = fxNew(steam ? 4 : 3);
+        if (i < 0) return;
+        ref var fx = ref g_fxS[i];
+        fx.p = p; fx.v = MakeVec(frnd(-.12f, .12f), frnd(.35f, .7f), frnd(-.12f, .12f));
+        // A puff grows from half its size towards kDeskX times its size.
+        fx.life = life; fx.s0 = size * .5f; fx.s1 = size * kDeskX;
+        fx.rot = frnd(0, 6.28f); fx.spin = frnd(kCellSouth, .4f);
+    }
+    // A water drop.
+    static void fxDrop(Vec3 p, Vec3 v, float size, float life)
+    {
+        int i = fxNew(5);
+        if (i < 0) return;
+        ref var fx = ref g_fxS[i];
+        fx.p = p; fx.v = v; fx.life = life; fx.s0 = fx.s1 = size;
+    }
+    // A pale mist puff with its own alpha.
+    static void fxMist(Vec3 p, Vec3 v, float size, float life, float alpha)
+    {
+        int i = fxNew(6);
+        if (i < 0) return;
+        ref var fx = ref g_fxS[i];
+        fx.p = p; fx.v = v; fx.life = life; fx.s0 = size * 0.6f; fx.s1 = size * 2f;
+        fx.alpha = alpha; fx.rot = frnd(0, 6.28f); fx.spin = frnd(-0.8f, 0.8f);
+    }
+    static void fireParticles(FireSpot f, double dt)
+    {
+        float s = f.intensity; // 0..1, how much is left of the fire
+        float r = 0.2f + 0.45f * s;
+        // Flames and sparks stop at 0.12 and below, while embers continue until 0.
+        if (s > 0.12f)
+        {
+            // For example, at s = 0.45 about 75 flames are made per second. The fraction carries
+            // over to the next tick.
+            f.flameAcc += dt * (30 + 100 * s);
+            while (f.flameAcc >= 1)
+            {
+                f.flameAcc -= 1;
+                int i = fxNew(0);
+                // With the pool full, the rest of the accumulator waits for the next tick.
+                if (i < 0) break;
+                ref var fx = ref g_fxA[i];
+                // The square root spreads the flames evenly over the disc's area.
+                float ang = frnd(0, 6.28f), rad = r * MathF.Sqrt(frnd(0, 1));
+                fx.p = MakeVec(f.pos.x + MathF.Cos(ang) * rad, f.pos.y + 0.02f, f.pos.z + MathF.Sin(ang) * rad);
+                fx.v = MakeVec(frnd(-.12f, .12f), frnd(.6f, kAxleToMid) * (.6f + .5f * s), frnd(-.12f, .12f));
+                fx.life = frnd(.5f, 1.1f) * (.7f + .4f * s);
+                float sz = frnd(.2f, .5f) * (.7f + .7f * s);
+                // A flame is 1.25× its size at the centre and 0.65× at the edge.
+                fx.s0 = sz * (1.25f - .6f * rad / Math.Max(.01f, r)); // smaller towards the edge
+                fx.s1 = fx.s0 * 0.35f; fx.rot = frnd(-.25f, kStair0); fx.spin = frnd(-.6f, .6f);
+            }
+            f.sparkAcc += dt * (2.5 + 6 * s);
+            while (f.sparkAcc >= 1)
+            {
+                f.sparkAcc -= 1;
+                int i = fxNew(1);
+                if (i < 0) break;
+                ref var fx = ref g_fxA[i];
+                fx.p = MakeVec(f.pos.x + frnd(-.15f, kPricePerLitre), f.pos.y + .12f + kPricePerLitre * s, f.pos.z + frnd(-.15f, kPricePerLitre));
+                fx.life = frnd(.5f, .8f); fx.s0 = .7f + 1.1f * s; fx.s1 = fx.s0 * kDoor0;
+            }
+        }
+        f.emberAcc += dt * (3 + 16 * s);
+        while (f.emberAcc >= 1)
+        {
+            f.emberAcc -= 1;
+            int i = fxNew(2);
+            if (i < 0) break;
+            ref var fx = ref g_fxA[i];
+            // At s = 0.45, about 68% of embers glow.
+            bool glow = s_fx.NextDouble() < .5 + .4 * s; // an ember that lights, or a char spot on the ground
+            fx.p = MakeVec(f.pos.x + frnd(-r, r), f.pos.y + (glow ? frnd(.1f, .5f) * (.4f + s) : .02f), f.pos.z + frnd(-r, r));
+            fx.v = glow ? MakeVec(frnd(-.5f, .5f), frnd(.8f, kDeskX) * (.5f + s), frnd(-.5f, .5f)) : MakeVec(0, 0, 0);
+            fx.life = glow ? frnd(.8f, 1.8f) : frnd(1.2f, 2.5f);
+            fx.s0 = fx.s1 = glow ? frnd(.018f, .035f) : frnd(kGrowRate, kSillLift); fx.spin = glow ? 1 : 0;
+        }
+        // For example, at s = 0.45 an unsprayed fire puffs every 0.37 s and a sprayed one every
+        // 0.06 s.
+        double gap = f.sprayed ? .06 : .55 - .4 * s; // a sprayed fire steams more often
+        if (now() >= f.nextSmoke)
+        {
+            f.nextSmoke = now() + gap;
+            fxSmoke(MakeVec(f.pos.x + frnd(-.3f, .3f), f.pos.y + (f.sprayed ? .2f : .5f + .8f * s), f.pos.z + frnd(-.3f, .3f)),
+                f.sprayed, f.sprayed ? .45f + .3f * s : .35f + .5f * s, f.sprayed ? frnd(1.2f, 2f) : frnd(2f, 4f));
+        }
+    }
+    static void fireFxReset()
+    {
+        knocksReset();
+        g_fxAN = g_fxSN = 0;
+        dropHandle(ref g_fxAGo); dropHandle(ref g_fxAMesh);
+        dropHandle(ref g_fxSGo); dropHandle(ref g_fxSMesh);
+        dropHandle(ref g_fxBGo); dropHandle(ref g_fxBMesh);
+    }
+    // One text drawn into an overlay that fits its own rectangle: a PNG of
+    // the rect's size with the wrapped lines centred.
+    static void textPicture(IntPtr tmp, string text, uint rgba, float sizeK)
+    {
+        if (tmp == IntPtr.Zero) return;
+        var t = call(ClassHandles.Component, tmp, "get_transform", 0, null, Array.Empty<IntPtr>());
+        g_failed = false;
+        LayoutRect rect = rtRect(t);
+        // A rect that is too small returns before hiding, so the game's own graphic stays visible.
+        if (rect.w < 2 || rect.h < 2) return;
+        hideGraphic(tmp);
+        // The scale is at most 4 and keeps the width at or under 1024 px. For example, a 300-wide
+        // rect gets S ≈ 3.41 and W = 1024.
+        float S = Math.Min(4f, 1024f / Math.Max(1f, rect.w));
+        float size = tmpSize(tmp) * sizeK;
+        int W = (int)Math.Round(rect.w * S), H = (int)Math.Round(rect.h * S);
+        var png = drawPNG(W, H, o =>
+        {
+            using var cg = new CanvasGraphics(o, H);
+            double szp = size * S;
+            var lines = ldWrap(text, true, szp, W);
+            // Starting (n − 1) × 0.6 sizes from the middle, with 1.2 sizes between lines, centres
+            // the block of lines.
+            double y = H / 2.0 + (lines.Count - 1) * szp * 0.6 - szp * 0.36;
+            foreach (var ln in lines)
+            {
+                ldText(cg, ln, true, szp, rgba, W / 2.0, y, 1, W);
+                y -= szp * 1.2;
+            }
+        });
+        overlaySet(overlayOn(t, "ld-txt", new Vec2(rect.w, rect.h)), png);
+    }
+    // ---- the HUD over the game's own ----------------------------------
+    // The wheel's center label, redrawn as our own text when it changes.
+    static void wheelCenterTick()
+    {
+        var lbl = live(g_wheelCenter);
+        if (lbl == IntPtr.Zero) return;
+        var go = call(ClassHandles.Component, lbl, "get_gameObject", 0, null, Array.Empty<IntPtr>()); g_failed = false;
+        if (!goActive(go)) return;
+        string s = tmpText(lbl);
+        // The label is redrawn only when its text changes.
+        if (s == g_wheelCenterText) return;
+        g_wheelCenterText = s;
+        ourText(lbl, s, uint.MaxValue, 1f);
+    }
+    static void hideDirtPanel()
+    {
+        foreach (var p in new[] { "Ingame Canvas/Ditiness BG", "Ingame Canvas/Dirtiness Indicator" })
+        {
+            var r = uiFind(p);
+            // A missing panel is skipped.
+            if (r == IntPtr.Zero) continue;
+            foreach (var g in componentsBelow(r, graphicClass())) hideGraphic(g);
+        }
+    }
+    // ---- glTF binary models ---------------------------------------------
+    // Every mesh primitive of the default scene with its node transforms
+    // applied, converted to Unity's left-handed space.
+    static List<GlbPart> readGlb(string path)
+    {
+        try
+        {
+            byte[] bin = File.ReadAllBytes(path);
+            // This checks the glTF binary magic. The 12-byte header is followed by the first
+            // chunk's own 8-byte header.
+            if (bin.Length < 20 || BitConverter.ToUInt32(bin, 0) != 0x46546C67) return null;
+            int jl = BitConverter.ToInt32(bin, 12);
+            if (BitConverter.ToUInt32(bin, 16) != 0x4E4F534A) return null; // "JSON"
+            using var doc = System.Text.Json.JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(bin, 20, jl));
+            // The BIN chunk's data starts after the JSON chunk and the BIN chunk's 8-byte header.
+            int binStart = 20 + jl + 8;
+            var j = doc.RootElement;
+            var acc = j.GetProperty("accessors"); var views = j.GetProperty("bufferViews");
+            var parts = new List<GlbPart>();
+            var meshes = j.GetProperty("meshes");
+            var nodes = j.GetProperty("nodes");
+            // Without "scene", scene 0 is used.
+            int scene = j.TryGetProperty("scene", out var se) ? se.GetInt32() : 0;
+            var roots = j.GetProperty("scenes")[scene].GetProperty("nodes");
+            // The identity matrix, in glTF's column-major order.
+            var id = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+            foreach (var n in roots.EnumerateArray()) Walk(n.GetInt32(), id);
+            foreach (var pt in parts)
+            {
+                // Right-handed glTF -> left-handed Unity: mirror Z, flip winding.
+                for (int i = 2; i < pt.pos.Length; i += 3) pt.pos[i] = -pt.pos[i];
+                if (pt.nrm != null) for (int i = 2; i < pt.nrm.Length; i += 3) pt.nrm[i] = -pt.nrm[i];
+                for (int t = 0; t + 2 < pt.idx.Length; t += 3) { (pt.idx[t + 1], pt.idx[t + 2]) = (pt.idx[t + 2], pt.idx[t + 1]); }
+            }
+            return parts;
+            void Walk(int n, double[] pm)
+            {
+                var nd = nodes[n];
+                double[] m = pm;
+                // A node's matrix, when given, is used in place of its rotation, scale and
+                // translation.
+                if (nd.TryGetProperty("matrix", out var mx))
+                    m = Mul16(pm, mx.EnumerateArray().Select(v => v.GetDouble()).ToArray());
+                else
+                {
+                    if (nd.TryGetProperty("rotation", out var r)) { var q = r.EnumerateArray().Select(v => v.GetDouble()).ToArray(); m = Mul16(m, Quat(q[0], q[1], q[2], q[3])); }
+                    if (nd.TryGetProperty("scale", out var s)) { var q = s.EnumerateArray().Select(v => v.GetDouble()).ToArray(); m = Mul16(m, Scale(q[0], q[1], q[2])); }
+                    if (nd.TryGetProperty("translation", out var t)) { var q = t.EnumerateArray().Select(v => v.GetDouble()).ToArray(); m = Mul16(m, new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, q[0], q[1], q[2], 1 }); }
+                }
+                if (nd.TryGetProperty("mesh", out var mi))
+                    foreach (var pe in meshes[mi.GetInt32()].GetProperty("primitives").EnumerateArray())
+                    {
+                        if (!pe.TryGetProperty("attributes", out var at) || !at.TryGetProperty("POSITION", out var pa)) continue;
+                        var texc = at.TryGetProperty("TEXCOORD_0", out var ta) ? ta.GetInt32() : -1;
+                        float[] dummy;
+                        var entry = new GlbPart
+                        {
+                            pos = Read(pa.GetInt32(), 3, m),
+                            nrm = at.TryGetProperty("NORMAL", out var na) ? Read(na.GetInt32(), 3, m) : null,
+                            idx = pe.TryGetProperty("indices", out var ii) ? ReadIdx(ii.GetInt32()) : Seq(pa.GetInt32()),
+                            uv = texc >= 0 ? ReadOut(texc, 2, Ident(), out dummy) : null,
+                            // Material name from the file's own materials list.
+                            type = pe.TryGetProperty("material", out var mi2) && j.TryGetProperty("materials", out var ms)
+                                && ms[mi2.GetInt32()].TryGetProperty("name", out var mn) ? (mn.GetString() ?? "").ToLowerInvariant() : ""
+                        };
+                        parts.Add(entry);
+                    }
+                if (nd.TryGetProperty("children", out var ch))
+                    foreach (var c in ch.EnumerateArray()) Walk(c.GetInt32(), m);
+            }
+            double[] Mul16(double[] a, double[] b)
+            {
+                // This is the column-major 4×4 product a · b.
+                var r = new double[16];
+                for (int c = 0; c < 4; c++)
+                    for (int rr = 0; rr < 4; rr++)
+                        r[c * 4 + rr] = a[rr] * b[c * 4] + a[4 + rr] * b[c * 4 + 1] + a[8 + rr] * b[c * 4 + 2] + a[12 + rr] * b[c * 4 + 3];
+                return r;
+            }
+            double[] Quat(double x, double y, double z, double w) => new double[] { 1 - 2 * y * y - 2 * z * z, 2 * x * y + 2 * z * w, 2 * x * z - 2 * y * w, 0, 2 * x * y - 2 * z * w, 1 - 2 * x * x - 2 * z * z, 2 * y * z + 2 * x * w, 0, 2 * x * z + 2 * y * w, 2 * y * z - 2 * x * w, 1 - 2 * x * x - 2 * y * y, 0, 0, 0, 0, 1 };
+            double[] Scale(double x, double y, double z) => new double[] { x, 0, 0, 0, 0, y, 0, 0, 0, 0, z, 0, 0, 0, 0, 1 };
+            double[] Ident() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+            float[] Read(int a, int comp, double[] m) { return ReadOut(a, comp, m, out _); }
+            float[] ReadOut(int a, int comp, double[] m, out float[] o)
+            {
+                var av = acc[a]; var bv = views[av.GetProperty("bufferView").GetInt32()];
+                // Without a byteStride, the floats are tightly packed.
+                int n = av.GetProperty("count").GetInt32(), stride = bv.TryGetProperty("byteStride", out var sv) ? sv.GetInt32() : comp * 4;
+                // The offset is the BIN start plus the view's offset plus the accessor's offset.
+                int off = binStart + (bv.TryGetProperty("byteOffset", out var bo) ? bo.GetInt32() : 0) + (av.TryGetProperty("byteOffset", out var ao) ? ao.GetInt32() : 0);
+                float[] pos_ = new float[n * comp]; float[] nrm_ = comp == 3 ? new float[n * 3] : new float[0];
+                for (int i = 0; i < n; i++)
+                {
+                    double x = BitConverter.ToSingle(bin, off + i * stride), y = BitConverter.ToSingle(bin, off + i * stride + 4), z = BitConverter.ToSingle(bin, off + i * stride + 8);
+                    if (comp == 3)
+                    {
+                        pos_[i * 3] = (float)(m[0] * x + m[4] * y + m[8] * z + m[12]);
+                        pos_[i * 3 + 1] = (float)(m[1] * x + m[5] * y + m[9] * z + m[13]);
+                        pos_[i * 3 + 2] = (float)(m[2] * x + m[6] * y + m[10] * z + m[14]);
+                        var nx = (float)(m[0] * x + m[4] * y + m[8] * z); var ny = (float)(m[1] * x + m[5] * y + m[9] * z); var nz = (float)(m[2] * x + m[6] * y + m[10] * z);
+                        float nl = MathF.Sqrt(nx * nx + ny * ny + nz * nz); nrm_[i * 3] = nx / nl; nrm_[i * 3 + 1] = ny / nl; nrm_[i * 3 + 2] = nz / nl;
+                    }
+                    else { pos_[i * 2] = (float)x; pos_[i * 2 + 1] = (float)y; }
+                }
+                o = comp == 2 ? pos_ : nrm_;
+                return comp == 3 ? pos_ : pos_;
+            }
+            int[] Seq(int a) { int n = acc[a].GetProperty("count").GetInt32(); var r = new int[n]; for (int i = 0; i < n; i++) r[i] = i; return r; }
+            int[] ReadIdx(int a)
+            {
+                var av = acc[a]; var bv = views[av.GetProperty("bufferView").GetInt32()];
+                int n = av.GetProperty("count").GetInt32(), ct = av.GetProperty("componentType").GetInt32();
+                int off = binStart + (bv.TryGetProperty("byteOffset", out var bo) ? bo.GetInt32() : 0) + (av.TryGetProperty("byteOffset", out var ao) ? ao.GetInt32() : 0);
+                // Type 5122 reads 2-byte signed values; every other type is read as a single byte.
+                int sz = ct == 5122 ? 2 : 1, stride = bv.TryGetProperty("byteStride", out var sv) ? sv.GetInt32() : sz;
+                var r = new int[n]; for (int i = 0; i < n; i++) r[i] = ct == 5122 ? BitConverter.ToInt16(bin, off + i * stride) : bin[off + i * stride];
+                return r;
+            }
+        }
+        catch (Exception e) { ld_log($"glb {Path.GetFileName(path)}: {e.GetType().Name}: {e.Message}"); return null; }
+    }
+}

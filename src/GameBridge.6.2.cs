@@ -1,0 +1,989 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+
+namespace VelleLix;
+
+public static partial class GameBridge
+{
+    private sealed partial class CanvasContext : IDisposable
+    {
+        public SolidBrush FillBrush
+        {
+            get { return fill; }
+        }
+
+        public Color StrokeColor
+        {
+            get { return stroke.Color; }
+        }
+
+        public void FillRect(double x, double y, double w, double h)
+        {
+            Graphics.FillRectangle(fill, (float)x, (float)y, (float)w, (float)h);
+        }
+
+        public void FillEllipse(double x, double y, double w, double h)
+        {
+            Graphics.FillEllipse(fill, (float)x, (float)y, (float)w, (float)h);
+        }
+
+        public void StrokeEllipse(double x, double y, double w, double h)
+        {
+            Graphics.DrawEllipse(stroke, (float)x, (float)y, (float)w, (float)h);
+        }
+
+        public void StrokeLine(double x0, double y0, double x1, double y1)
+        {
+            Graphics.DrawLine(stroke, (float)x0, (float)y0, (float)x1, (float)y1);
+        }
+
+        public void FillPolygon(PointF[] pts)
+        {
+            Graphics.FillPolygon(fill, pts);
+        }
+
+        /// <summary>
+        /// Both brush and pen are owned by this context and freed together.
+        /// </summary>
+        public void Dispose()
+        {
+            fill.Dispose();
+            stroke.Dispose();
+        }
+    }
+
+    private sealed class Toast
+    {
+        public nint Root;
+        public nint AvatarObject;
+        public nint TextObject;
+        public nint AvatarTexture;
+        public nint TextTexture;
+        public float PosY;
+        public float VelocityY;
+        public float scale;
+        public float VelocityScale;
+        public double born;
+        public double life;
+        public int slot;
+        public bool leaving;
+        public double leftAt;
+        public float PosX;
+        public string url = "";
+        public string name = "";
+    }
+
+    private struct FRect
+    {
+        public float U0;
+        public float U1;
+        public float V0;
+        public float V1;
+
+        public FRect(float u0, float u1, float v0, float v1)
+        {
+            U0 = u0;
+            U1 = u1;
+            V0 = v0;
+            V1 = v1;
+        }
+    }
+
+    [Serializable]
+    private sealed class Callbacks
+    {
+        public static Func<JsonProperty, string> NameSelector;
+        public static Func<JsonProperty, JsonElement> ValueSelector;
+        public static Func<JsonElement, JsonElement> CloneSelector;
+        public static Action<double> SetAmount;
+        public static Action OnStartup;
+        public static Action OnShutdown;
+        public static Action<object> Draw1;
+        public static Action<object> Draw2;
+        public static Action<object> Draw3;
+        public static Action<object> Draw4;
+        public static Action<object> Draw5;
+        public static Func<string, string> StringMap;
+        public static Action<object> Draw6;
+        public static Action<object> Draw7;
+        public static Action<object> Draw8;
+        public static Action<object> Draw9;
+        public static Action Action1;
+        public static Predicate<string> StringFilter1;
+        public static Predicate<string> StringFilter2;
+        public static Action Action2;
+        public static Action Action3;
+        public static Action<object> Draw10;
+        public static Action<object> Draw11;
+        public static Action Action4;
+        public static ThreadStart WorkerStart;
+        public static Action Action5;
+        public static Action<object> Draw12;
+        public static Func<KeyValuePair<string, JsonNode>, string> NodeKeySelector1;
+        public static Action Action6;
+        public static Action<object> Draw13;
+        public static Func<ValueTuple<string, double, string>, string> EntryNameSelector;
+        public static Func<KeyValuePair<string, JsonNode>, string> NodeKeySelector2;
+        public static Action Action7;
+        public static Action<object> Draw14;
+        public static Action<double> TickHandler2;
+        public static Action Action8;
+        public static Action Action9;
+        public static Action Action10;
+        public static Func<JsonElement, string> KeySelector;
+        public static readonly Callbacks Instance = new Callbacks();
+
+        internal JsonElement CloneElement(JsonElement e)
+        {
+            return e.Clone();
+        }
+
+        internal void DestroyFireSign()
+        {
+            destroyNamed("evronia-fire");
+        }
+
+        internal void DestroyTornadoSign()
+        {
+            destroyNamed("evronia-tornado");
+        }
+
+        internal string Identity(string d)
+        {
+            return d;
+        }
+
+        internal void ClearBankrupting()
+        {
+            g_bankrupting = false;
+        }
+
+        internal void RestockRounds()
+        {
+            restockInRounds();
+        }
+
+        internal void ViewerTagsTickIfReady()
+        {
+            if (g_ready)
+            {
+                viewerTagsTick();
+            }
+        }
+
+        internal void RoofTickIfReady()
+        {
+            if (g_ready)
+            {
+                roofTick();
+                return;
+            }
+            // When not ready, the roof tick flag is cleared instead of ticking, so the tick has to
+            // be started again later.
+            g_roofTick = false;
+        }
+
+        internal void DrawOpenSign(object o)
+        {
+            using (CanvasContext canvas = new CanvasContext(o, 128f))
+            {
+                canvas.SetFill(0.07, 0.08, 0.09, 1d);
+                canvas.FillRect(0d, 0d, 512d, 128d);
+                canvas.SetFill(0.2, 0.85, 0.45, 1d);
+                canvas.FillRect(0d, 0d, 512d, 8d);
+                // The text is centered at x=256 on the 512-wide sign and limited to 460 px.
+                cgText(canvas, "1. OG  ↑", 70d, 1d, 1d, 1d, 256d, 36d, 460d, 1);
+            }
+        }
+
+        internal void OpenMessagesAndPlaceDisplays()
+        {
+            restockInRounds();
+            closeMessagesFor(10d);
+            // Displays are placed at 3, 6, 9 and 12 s, and each attempt is skipped if the bridge
+            // is not ready at that moment.
+            for (double delay = 3d; delay <= 12d; delay += 3d)
+            {
+                after(delay, () =>
+                {
+                    if (g_ready)
+                    {
+                        placeUpstairsDisplays();
+                    }
+                });
+            }
+        }
+
+        internal void FurnishUpstairsIfReady()
+        {
+            if (g_ready)
+            {
+                furnishUpstairs();
+            }
+        }
+
+        internal string ReadKey(JsonElement f)
+        {
+            return jstr(f, "key");
+        }
+    }
+
+    private sealed class TempEntry
+    {
+        public string key;
+
+        internal void RestoreIfExpired()
+        {
+            // Restores the entry if its expiry is within 0.5 s. This covers a timer that fires
+            // slightly early. A key with no entry is left alone.
+            if (g_tempUntil.TryGetValue(key, out double until) && until - now() <= 0.5)
+            {
+                restoreTemp(key);
+            }
+        }
+    }
+
+    private sealed class IntervalJob
+    {
+        public double start;
+        public double duration;
+        public Action done;
+        public Action<double> tick;
+        public double interval;
+
+        /// <summary>
+        /// Each step reschedules itself after `interval` until `duration` has elapsed. `done` then
+        /// runs once, and no tick is made after that point.
+        /// </summary>
+        internal void Step()
+        {
+            double elapsed = now() - start;
+            if (elapsed >= duration)
+            {
+                done?.Invoke();
+                return;
+            }
+            tick(elapsed);
+            after(interval, Step);
+        }
+    }
+
+    private sealed class CollisionProxy
+    {
+        public Vec3 Center;
+        public nint physK;
+        public bool HasEffect;
+        public nint colK;
+    }
+
+    private sealed class LooseProductSpawner
+    {
+        public nint RigidbodyHandle;
+        public Vec3 Position;
+        public nint physK;
+        public nint colK;
+        public HashSet<nint> seen;
+        public List<BhThing> pulled;
+        public double tNow;
+        public double lastScan;
+        public List<nint> slots;
+        public nint slotK;
+        public bool fx;
+        public Queue<ValueTuple<int, Vec3>> looseQueue;
+        public double lastTick;
+        public nint rootH;
+        public double closeAt;
+        public bool dropped;
+        public nint[] imgT;
+        public nint[] imgRaw;
+        public int taken;
+        public double lastTake;
+        public int eaten;
+        public List<nint> texH;
+
+        /// <summary>
+        /// Spawns at most `most` queued products per call, so a large queue is spread over several
+        /// calls. One failed spawn is logged and does not stop the batch.
+        /// </summary>
+        internal void SpawnLooseBatch(int most)
+        {
+            for (int n = 0; n < most && looseQueue.Count > 0; n++)
+            {
+                (int index, Vec3 spot) = looseQueue.Dequeue();
+                try
+                {
+                    blackHoleSpawnLoose(index, spot);
+                }
+                catch (Exception e)
+                {
+                    ld_log("black hole: loose product: " + e.Message);
+                }
+                g_failed = false;
+            }
+        }
+    }
+
+    private sealed class BankruptShow
+    {
+        public nint rootH;
+        public BkPiece[] gStep;
+        public BkPiece VignettePiece;
+        public BkPiece gStamp;
+        public BkPiece gLiquid;
+        public BkPiece gSolid;
+        public BkPiece gCard;
+        public BkPiece gTitle;
+        public BkPiece gTrack;
+        public BkPiece gFill;
+        public List<nint> texs;
+        public bool resetDone;
+        public Action reset;
+        public double start;
+        public double total;
+        public double resetAt;
+        public double gone;
+        public Func<bool> ready;
+        public double lastLook;
+        public double welcome;
+        public bool unpaused;
+        public bool cleared;
+        public int nSteps;
+        public int frames;
+
+        internal void Finish()
+        {
+            freeHandle(ref rootH, true);
+            // The pieces are chained into one sequence so the null check covers every optional
+            // piece.
+            IEnumerable<BkPiece> pieces = gStep.Append(VignettePiece).Append(gStamp).Append(gLiquid).Append(gSolid)
+                .Append(gCard).Append(gTitle).Append(gTrack).Append(gFill);
+            foreach (BkPiece piece in pieces)
+            {
+                if (piece != null)
+                {
+                    Il2CppNative.il2cpp_gchandle_free(piece.Transform2);
+                    Il2CppNative.il2cpp_gchandle_free(piece.raw);
+                }
+            }
+            for (int i = 0; i < texs.Count; i++)
+            {
+                nint tex = texs[i];
+                freeHandle(ref tex, true);
+            }
+            texs.Clear();
+            g_failed = false;
+            // The reset runs at most once, whether it comes from Animate or from an early Finish.
+            if (!resetDone)
+            {
+                resetDone = true;
+                bankruptRunReset(reset);
+            }
+            ld_log("bankrupt show over");
+        }
+
+        internal void Animate()
+        {
+            g_failed = false;
+            double t = now() - start;
+            nint root = Il2CppNative.il2cpp_gchandle_get_target(rootH);
+            // The show also ends if its root object is gone or destroyed, or if `total` is
+            // exceeded. Finish then still runs the reset if it has not happened yet.
+            if (t >= total || root == IntPtr.Zero || !unityAlive(root))
+            {
+                Finish();
+                return;
+            }
+            // Only after the reset has run and 1.5 s have passed is the game polled for readiness.
+            // `gone` stays negative until then, and it marks the show time at which the store came
+            // back.
+            if (resetDone && t > resetAt + 1.5 && gone < 0d)
+            {
+                if (ready != null ? ready() : inStore())
+                {
+                    gone = t;
+                }
+            }
+            // For 10 s after `gone`, windows are checked at most every 0.25 s. `welcome` records
+            // the last time one was closed, so the fade waits for it.
+            if (gone >= 0d && t - lastLook > 0.25 && t < gone + 10d)
+            {
+                lastLook = t;
+                if (bankruptCloseWindows())
+                {
+                    welcome = t;
+                }
+            }
+            // The fade starts 2.5 s after `gone`, or 1.5 s after the last closed window if that is
+            // later. For example, gone=5 and welcome=7 give max(7.5, 8.5) = 8.5. Until `gone` is
+            // set, 1e9 keeps the fade from ever starting.
+            double fadeAt = gone < 0d ? 1e+09 : Math.Max(gone + 2.5, (welcome >= 0d ? welcome : gone) + 1.5);
+            if (gone >= 0d && t >= fadeAt && !unpaused)
+            {
+                unpaused = true;
+                bankruptUnpause();
+            }
+            // The show ends only once the fade is finished (0.9 s past fadeAt) and the 10 s
+            // window-watch period is over.
+            if (gone >= 0d && t > fadeAt + 0.9 && t >= gone + 10d)
+            {
+                Finish();
+                return;
+            }
+            // The next frame is scheduled before the early return below. After the fade, frames
+            // keep running only to reach the finish checks, without posing anything.
+            after(0.016, Animate);
+            if (t > fadeAt + 0.9)
+            {
+                return;
+            }
+
+            // The fade goes linearly from 1 at fadeAt to 0 at fadeAt+0.8.
+            float fade = (float)Math.Max(0d, 1d - (t - fadeAt) / 0.8);
+            // The vignette fades in over the first 0.35 s and is hidden once the screen has been
+            // flooded.
+            bkPose(VignettePiece, new Vec2(0f, 0f), 1f, 0f, Math.Min(1f, (float)t / 0.35f) * (cleared ? 0f : fade));
+
+            // The stamp starts at t=0.15 and its scale animates over 0.32 s. Its opacity reaches 1
+            // halfway through that time.
+            float stampT = (float)(t - 0.15) / 0.32f;
+            // The shake amplitude is 26 at t=0.4 and drops linearly to 0 at t=0.85.
+            float shake = t > 0.4 && t < 0.85 ? (float)(1d - (t - 0.4) / 0.45) * 26f : 0f;
+            Vec2 stampPos = new Vec2(shake > 0f ? frand(-shake, shake) : 0f, 120f + (shake > 0f ? frand(-shake, shake) : 0f));
+            bkPose(gStamp, stampPos, stampT <= 0f ? 0f : 3.2f - 2.2f * easeBack(stampT), -8f,
+                stampT <= 0f || cleared ? 0f : Math.Min(1f, stampT * 2f));
+
+            // The flood runs from t=2.4 to t=3.4. With the 1.7 power curve the liquid rises slowly
+            // at first: y=1700 at flood 0 and y=-400 at flood 1.
+            double flood = Math.Min(1d, Math.Max(0d, (t - 2.4) / 1d));
+            float liquidY = (float)(1700d - 2100d * Math.Pow(flood, 1.7));
+            bkPose(gLiquid, new Vec2(0f, liquidY), 1f, 0f, (t >= 2.4 ? 1 : 0) * fade);
+            // The solid layer fades in only over the last 20% of the flood.
+            bkPose(gSolid, new Vec2(0f, 0f), 1f, 0f, (float)Math.Min(1d, Math.Max(0d, (flood - 0.8) / 0.2)) * fade);
+
+            // Once the flood fully covers the screen, every toast is freed, once only, so none
+            // survive behind the reset.
+            if (flood >= 1d && !cleared)
+            {
+                cleared = true;
+                foreach (Toast toast in g_toasts)
+                {
+                    toastFree(toast);
+                }
+                g_toasts.Clear();
+            }
+
+            // The card, title and track fade in over 0.4 s starting at t=3.6.
+            float card = (float)Math.Min(1d, Math.Max(0d, (t - 3.6) / 0.4)) * fade;
+            bkPose(gCard, new Vec2(0f, 0f), 1f, 0f, card);
+            bkPose(gTitle, new Vec2(0f, 36f), 1f, 0f, card);
+            bkPose(gTrack, new Vec2(0f, -4f), 1f, 0f, card);
+
+            // Before the store returns, the bar eases toward 92% by resetAt. After `gone` it fills
+            // the last 8% over 1.4 s.
+            double progressT = Math.Min(1d, Math.Max(0d, (t - 3.6) / (resetAt - 3.6)));
+            double progress = 0.92 * (1d - Math.Pow(1d - progressT, 1.6));
+            if (gone >= 0d)
+            {
+                progress = 0.92 + 0.08 * Math.Min(1d, (t - gone) / 1.4);
+            }
+            float fillWidth = (float)(440d * progress);
+            bkSize(gFill, new Vec2(-220f + fillWidth / 2f, -4f), new Vec2(fillWidth, 8f), card);
+
+            // The steps split the time from 3.6 to resetAt evenly, and the last step is held back
+            // until the reset has run. For example, nSteps=5 and resetAt=11.6 give one step per 2
+            // s, capped at index 3.
+            int step = resetDone
+                ? nSteps - 1
+                : Math.Min(nSteps - 2, (int)Math.Max(0d, (t - 3.6) / ((resetAt - 3.6) / (nSteps - 1))));
+            for (int i = 0; i < nSteps; i++)
+            {
+                bkPose(gStep[i], new Vec2(0f, -42f), 1f, 0f, i == step ? card : 0f);
+            }
+
+            // The reset waits until the flood and card are complete. It runs on the second frame
+            // that meets these conditions; `frames` is never reset.
+            if (!resetDone && t >= resetAt && card >= 1f && flood >= 1d)
+            {
+                frames++;
+                if (frames >= 2)
+                {
+                    resetDone = true;
+                    bankruptRunReset(reset);
+                }
+            }
+        }
+    }
+
+    private sealed class JailReleaser
+    {
+        public int serial;
+
+        internal void ReleaseIfCurrent()
+        {
+            // A release scheduled for an earlier jail is ignored once the serial has moved on.
+            if (serial == g_jailSerial)
+            {
+                releaseJail();
+            }
+        }
+    }
+
+    private sealed class JailCopyCheck
+    {
+        public int actor;
+        public int serial;
+
+        internal void RemoveIfCurrent()
+        {
+            // Removes the copy only if no newer jail copy has been made for this actor since then.
+            if (g_jailCopySerial.TryGetValue(actor, out int current) && current == serial)
+            {
+                jailCopyRemove(actor);
+            }
+        }
+    }
+
+    private sealed class CustomBoxLoader
+    {
+        public string avatar;
+        public string labelName;
+        public float LidWidth;
+        public float LidDepth;
+        public float top;
+
+        internal void LoadPictureOntoBox()
+        {
+            byte[] data = null;
+            int status = 0;
+            try
+            {
+                data = downloadPicture(avatar, out status);
+            }
+            catch
+            {
+                data = null;
+            }
+            // Empty pictures and pictures larger than kMaxPicture are rejected, and the HTTP
+            // status is logged. The box is changed only on the posted callback, and only while
+            // ready.
+            if (data == null || data.Length == 0 || data.Length > kMaxPicture)
+            {
+                ld_log($"custom box: picture download failed ({status})");
+                return;
+            }
+            post(() =>
+            {
+                if (g_ready)
+                {
+                    putPictureOnBox(labelName, data, LidWidth, LidDepth, top);
+                }
+            });
+        }
+    }
+
+    private sealed class NetworkBoxLabel
+    {
+        public int view;
+        public string name;
+        public string avatar;
+        public int tries;
+
+        internal void RetryLabel()
+        {
+            // Each retry passes one try fewer.
+            labelNetworkBox(view, name, avatar, tries - 1);
+        }
+    }
+
+    private sealed class PendingHandles
+    {
+        public int round;
+        public List<ValueTuple<nint, Vec3, Quat>> pending;
+        public Action done;
+
+        internal void FreeAndFinish()
+        {
+            // Every pending handle is freed before `done` runs.
+            foreach (ValueTuple<nint, Vec3, Quat> entry in pending)
+            {
+                Il2CppNative.il2cpp_gchandle_free(entry.Item1);
+            }
+            done?.Invoke();
+        }
+    }
+
+    private sealed class SiteBeacon
+    {
+        public int serial;
+
+        internal void FlashSite(double t)
+        {
+            if (serial == g_siteSerial)
+            {
+                // Beacons toggle every 0.5 s: on for t in [0, 0.5), off for [0.5, 1), and so on.
+                // Stale serials do nothing.
+                flashBeacons("evronia-site", "beacon", (int)(t / 0.5) % 2 == 0);
+            }
+        }
+
+        internal void DestroySite()
+        {
+            // Only the current site is destroyed, so an old timer cannot remove a newer site.
+            if (serial == g_siteSerial)
+            {
+                destroyNamed("evronia-site");
+            }
+        }
+    }
+
+    private sealed class StorageBeacon
+    {
+        public int serial;
+
+        internal void FlashStorage(double t)
+        {
+            if (serial == g_storageSerial)
+            {
+                flashBeacons("evronia-storage-closed", "beacon", (int)(t / 0.5) % 2 == 0);
+            }
+        }
+
+        internal void DestroyStorage()
+        {
+            if (serial == g_storageSerial)
+            {
+                destroyNamed("evronia-storage-closed");
+            }
+        }
+    }
+
+    private sealed class ViewerTagLoader
+    {
+        public string AvatarUrl;
+        public string ViewerName;
+        public nint custH;
+
+        internal void LoadAndPostTag()
+        {
+            ViewerTagState state = new ViewerTagState();
+            state.Loader = this;
+            byte[] picture = null;
+            // An empty URL skips the download. The tag is then drawn without a picture rather than
+            // failing.
+            if (AvatarUrl.Length > 0)
+            {
+                try
+                {
+                    picture = downloadPicture(AvatarUrl, out int _);
+                }
+                catch (Exception e)
+                {
+                    ld_log("picture failed: " + e.GetType().Name);
+                    picture = null;
+                }
+            }
+            // The PNG is built on this thread, and the result is handed to the main loop through
+            // post.
+            state.png = viewerTagPNG(ViewerName, picture);
+            post(state.jr);
+        }
+    }
+
+    private sealed partial class ViewerTagState
+    {
+        public byte[] png;
+        public ViewerTagLoader Loader;
+    }
+
+    private sealed class ViewerSpawner
+    {
+        public string ViewerName;
+        public string AvatarUrl;
+        public Action OnSpawned;
+
+        internal void SpawnCustomer()
+        {
+            spawnViewerCustomer(ViewerName, AvatarUrl);
+        }
+    }
+
+    private sealed class WalkLogger
+    {
+        public nint CharacterHandle;
+        public float VelocityY;
+        public Vec3 Velocity;
+        public nint ControllerHandle;
+        public Vec3 start;
+
+        internal void LogWalk()
+        {
+            Vec3 end = playerPos();
+            ld_log(FormattableString.Invariant(
+                $"walk: ({start.x:F2}, {start.y:F2}, {start.z:F2}) -> ({end.x:F2}, {end.y:F2}, {end.z:F2})"));
+            // The character handle is freed after logging, so this must run only once.
+            Il2CppNative.il2cpp_gchandle_free(CharacterHandle);
+        }
+    }
+
+    private sealed class BoardRefresh
+    {
+        public List<ValueTuple<string, double, string>> help;
+        public List<ValueTuple<string, double, string>> nerv;
+        public Dictionary<string, byte[]> pics;
+
+        internal void RefreshBoard()
+        {
+            // The board image is built off the main thread. A null result is dropped on the main
+            // side.
+            byte[] png = boardPNGFrom(help, nerv, pics);
+            post(() =>
+            {
+                if (g_ready && png != null)
+                {
+                    boardRefreshDrawn(png);
+                }
+            });
+        }
+    }
+
+    private sealed class ToastAvatarLoader
+    {
+        public byte[] Picture;
+        public string ViewerName;
+        public Toast toast;
+
+        internal void LoadAndPostAvatar()
+        {
+            ToastAvatarState state = new ToastAvatarState();
+            state.Loader = this;
+            state.png = toastAvatarPNG(Picture, ViewerName);
+            post(state.kj);
+        }
+    }
+
+    private sealed partial class ToastAvatarState
+    {
+        public byte[] png;
+        public ToastAvatarLoader Loader;
+    }
+
+    private sealed class NetSession
+    {
+        public bool ready;
+        public nint StateMachineHandle;
+        public string path;
+        public List<int> others;
+        public string code;
+        public nint PlayerHandle;
+        public string token;
+        public nint NameHandle;
+        public nint RoomHandle;
+
+        internal bool IsSessionReady()
+        {
+            return ready;
+        }
+    }
+
+    private sealed partial class SyncTracker
+    {
+        public bool finished;
+        public nint NameHandle;
+        public HashSet<int> owned;
+        public HashSet<int> gone;
+        public bool timedOut;
+        public double tNew;
+        public bool synced;
+        public double tSettled;
+        public Dictionary<int, int> replays;
+        public double lastReplay;
+        public NetSession Session;
+
+        internal bool IsUnclaimed(int actor)
+        {
+            // An actor counts as unclaimed only if it is neither owned nor gone.
+            return !owned.Contains(actor) && !gone.Contains(actor);
+        }
+
+        internal void TimeOut()
+        {
+            // A session that has already finished is not marked as timed out.
+            if (finished)
+            {
+                return;
+            }
+            timedOut = true;
+            kv();
+        }
+    }
+
+    private sealed class JoinWaiter
+    {
+        public bool ready;
+        public nint NameHandle;
+        public string token;
+        public string code;
+
+        internal bool IsWaiterReady()
+        {
+            return ready;
+        }
+
+        internal void StartWaiting()
+        {
+            JoinWaitState state = new JoinWaitState();
+            state.Waiter = this;
+            state.tNew = -1d;
+            state.tStage = 0d;
+            state.loadedHere = false;
+            state.queueFixed = false;
+            state.acked = false;
+            state.finished = false;
+            state.rejoin = 0;
+            state.tries = 0;
+            // Polls every 0.25 s for up to 160 s, which is about 640 checks. OnTimeout reports
+            // only if the wait did not finish.
+            every(0.25, 160d, state.ld, state.OnTimeout);
+        }
+    }
+
+    private sealed partial class JoinWaitState
+    {
+        public bool finished;
+        public int rejoin;
+        public double tNew;
+        public bool loadedHere;
+        public bool queueFixed;
+        public bool acked;
+        public double tStage;
+        public int tries;
+        public JoinWaiter Waiter;
+
+        internal void OnTimeout()
+        {
+            if (!finished)
+            {
+                lc("timed out");
+            }
+        }
+    }
+
+    private sealed partial class CatalogAction
+    {
+        public JsonElement Definition;
+        public double amount;
+        public int count;
+        public string name;
+        public Func<JsonElement, string> NameSelector;
+
+        internal string ReadName(JsonElement p)
+        {
+            return lg(jtext(p));
+        }
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct RawBlock
+    {
+        public ulong Value;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct TitledName
+    {
+        public string name;
+        public string title;
+    }
+
+    public static class ClassHandles
+    {
+        public static nint Object;
+        public static nint GameObject;
+        public static nint Component;
+        public static nint Transform;
+        public static nint RectTransform;
+        public static nint Camera;
+        public static nint Rigidbody;
+        public static nint Renderer;
+        public static nint Material;
+        public static nint Canvas;
+        public static nint CanvasScaler;
+        public static nint Image;
+        public static nint TMPText;
+        public static nint TmpUguiHandle;
+    }
+
+    /// <summary>
+    /// All fields share offset 0 in a 16-byte slot, so only the field last written holds a
+    /// meaningful value.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 16)]
+    private struct Slot
+    {
+        [FieldOffset(0)]
+        public byte Byte;
+        [FieldOffset(0)]
+        public int Int;
+        [FieldOffset(0)]
+        public long Long;
+        [FieldOffset(0)]
+        public float Float;
+        [FieldOffset(0)]
+        public double Double;
+        [FieldOffset(0)]
+        public Vec3 Vector;
+        [FieldOffset(0)]
+        public Quat Rotation;
+    }
+
+    private struct StoreFrame
+    {
+        public Vec3 Up;
+        public Vec3 Forward;
+        public Vec3 Right;
+        public float floorY;
+        public Quat Rotation;
+    }
+
+    /// <summary>
+    /// These GDI objects are per-thread because System.Drawing objects are not safe to share
+    /// between threads.
+    /// </summary>
+    private static class ToastGdi
+    {
+        [ThreadStatic]
+        public static FontFamily family;
+        [ThreadStatic]
+        public static FontStyle style;
+        [ThreadStatic]
+        public static Bitmap measureBmp;
+        [ThreadStatic]
+        public static Graphics measure;
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void UpdateFn(nint self, nint method);
+
+    private struct WallFrame
+    {
+        public float face;
+        public int CountU;
+        public int CountV;
+        public int TileU;
+        public int TileV;
+    }
+}

@@ -1,0 +1,721 @@
+using System;
+using System.Collections.Generic;
+namespace VelleLix;
+
+public static partial class GameBridge
+{
+    // Fades the screen out, runs the given step while it is black, then fades back in.
+    static void blackout(Action mid)
+    {
+        // Fades out over 0.35 s, holds black for 0.35 s, then fades in over 0.45 s, so the whole
+        // transition takes about 1.15 s.
+        every(0.02, 0.35, t => fade((float)(t / 0.35)), () =>
+        {
+            // Forces full black, because the last stepped fade value can land just under 1.
+            fade(1f);
+            // A throwing step is only logged, so the fade-in is still scheduled and the screen
+            // never stays black.
+            try
+            {
+                mid();
+            }
+            catch (Exception ex)
+            {
+                ld_log("police: " + ex.Message);
+            }
+            after(0.35, () =>
+                every(0.02, 0.45, t => fade(1f - (float)(t / 0.45)), () => fade(0f)));
+        });
+    }
+
+    /// <summary>
+    /// Sizes the card from its text: the wider of the two lines plus 96 px of padding, at least 480
+    /// px wide and a fixed 169 px tall after rounding up.
+    /// </summary>
+    static byte[] policeHintPNG(string title, string line, out int W, out int H)
+    {
+        double w = Math.Max(ldWidth(line, true, 42d), ldWidth(title, true, 26d)) + 96d;
+        w = Math.Max(w, 480d);
+        double h = 168.6;
+        int iw = (int)Math.Ceiling(w);
+        int ih = (int)Math.Ceiling(h);
+        W = iw;
+        H = ih;
+        return drawPNG(iw, ih, o =>
+        {
+            using (CanvasGraphics g = new CanvasGraphics(o, ih))
+            {
+                ldRound(g, 0d, 0d, iw, ih, 28d, 0x0A0A0AFFu, 0x1D3A8AFFu, 4d);
+                double y = ih - 36d - 26d;
+                ldText(g, title, true, 26d, 0x93B4FFFFu, iw / 2d, y, 1, 0d);
+                y -= 64.1;
+                // The line is limited to the card width minus the same 96 px padding.
+                ldText(g, line, true, 42d, 0xFFFFFFFFu, iw / 2d, y, 1, iw - 96d);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Returns true when the arrest is handled, whether by the cruiser, by the cage fallback, or by
+    /// adding time to an arrest already running.
+    /// </summary>
+    static bool police(double cellSeconds)
+    {
+        // An arrest in any phase other than none or WalkBack gets extra time instead of a second
+        // cruiser.
+        if (g_arrest != default(Arrest) && g_arrest != Arrest.WalkBack)
+        {
+            // Cell already runs on a deadline, so the time is added to it, capped at 600 s from
+            // now; earlier phases still hold a duration, capped at 600 s.
+            if (g_arrest == Arrest.Cell)
+                g_cellUntil = Math.Min(g_cellUntil + cellSeconds, now() + 600d);
+            else
+                g_cellSecs = Math.Min(g_cellSecs + cellSeconds, 600d);
+            ld_log("police: already on it, +" + fixed0(cellSeconds) + " s");
+            return true;
+        }
+        Plan plan = makePlan();
+        // Without a plan or a station, the cage gets 15 s extra, capped at 600 s; for example, 30
+        // s becomes 45 s and 590 s becomes 600 s.
+        if (plan == null || stationRoot() == IntPtr.Zero)
+        {
+            ld_log("police: the cage stands in");
+            return SpawnJail(Math.Min(cellSeconds + 15d, 600d));
+        }
+        PoliceCar car = spawnCar(plan.approach, "evronia-police-car");
+        if (car == null)
+            return SpawnJail(Math.Min(cellSeconds + 15d, 600d));
+        policeHint("");
+        g_plan = plan;
+        g_car = car;
+        // at holds cumulative distances along the path, so the last entry is the full path length
+        // and the car halts at the end of the approach.
+        g_car.stopAt = car.at[car.at.Length - 1];
+        g_cellSecs = cellSeconds;
+        g_arrest = Arrest.Approach;
+        g_phaseAt = now();
+        // The serial is shared with remote arrests, and each new arrest takes the next number.
+        g_arrestSerial++;
+        if (g_coopExtra != null)
+            g_coopExtra["ps"] = cellSeconds;
+        policeHint(Localize("Die Polizei kommt!"));
+        policeTickStart();
+        ld_log($"police: on the way ({fixed0(car.at[car.at.Length - 1])} m), cell {fixed0(cellSeconds)} s");
+        return true;
+    }
+
+    /// <summary>
+    /// What bail does depends on the phase. During Approach the car is simply released; once the
+    /// player is in the car they are set down beside it; in Drop or Cell only the release time
+    /// changes.
+    /// </summary>
+    static void policeBail()
+    {
+        switch (g_arrest)
+        {
+            case Arrest.Approach:
+                if (g_car != null)
+                    g_car.stopAt = -1f;
+                endArrest(false);
+                return;
+            case Arrest.Pickup:
+            case Arrest.Ride:
+                blackout(() =>
+                {
+                    PoliceCar car = g_car;
+                    if (car != null)
+                    {
+                        // The drop spot is offset (2, 0, 1.2) in the car's yaw frame. A ray cast
+                        // from 3 m above it over 8 m puts the feet 0.05 m above the ground, and
+                        // with no hit the spot keeps the car's height.
+                        eulerRotation(MakeVec(0f, car.yaw, 0f), out Quat rot);
+                        Vec3 spot = AddVec(car.lastP, qrot(rot, MakeVec(2f, 0f, 1.2f)));
+                        if (rayHit(MakeVec(spot.x, spot.y + 3f, spot.z), MakeVec(0f, -1f, 0f), 8f, out Vec3 ground))
+                            spot = MakeVec(spot.x, ground.y + 0.05f, spot.z);
+                        putPlayer(spot, car.yaw);
+                        car.stopAt = -1f;
+                        // Speed is capped at 2 before the car is released.
+                        car.v = Math.Min(car.v, 2f);
+                    }
+                    playerControls(true);
+                    startWalkBack();
+                });
+                // The phase is set now, before the fade finishes, so a second bail during the fade
+                // reaches the default case and does nothing.
+                g_arrest = Arrest.WalkBack;
+                return;
+            case Arrest.Drop:
+            case Arrest.Cell:
+                // Moving the release time to now ends the cell stay without touching the other
+                // arrest state.
+                g_cellUntil = now();
+                return;
+            default:
+                return;
+        }
+    }
+
+    static void startWalkBack()
+    {
+        g_arrest = Arrest.WalkBack;
+        // The car is handed to g_leaving and g_car is cleared, so the arrest no longer owns it.
+        g_walkUntil = now() + kFireMaxLife;
+        if (g_car != null)
+        {
+            g_car.stopAt = -1f;
+            g_leaving.Add(g_car);
+            g_car = null;
+        }
+    }
+
+    static void policeTickStart()
+    {
+        // Only one tick loop runs; the flag is cleared only when the loop stops.
+        if (g_policeTick)
+            return;
+        g_policeTick = true;
+        after(0d, policeTick);
+    }
+
+    /// <summary>
+    /// Reschedules itself for the next step while policeStep reports more work and g_ready holds.
+    /// </summary>
+    static void policeTick()
+    {
+        double t = now();
+        bool more = false;
+        try
+        {
+            more = policeStep(t);
+        }
+        catch (Exception ex)
+        {
+            ld_log("police tick: " + ex.Message);
+            // A throwing step resets the police state, and since more stays false, the loop ends.
+            policeReset();
+        }
+        if (more && g_ready)
+        {
+            after(0d, policeTick);
+            return;
+        }
+        g_policeTick = false;
+    }
+
+    static void remoteArrest(int actor, double cellSeconds)
+    {
+        Plan plan = makePlan();
+        if (plan == null || stationRoot() == IntPtr.Zero)
+        {
+            // The fallback jail copy goes at the actor's avatar, or at the local player when no
+            // avatar position is found. Its time gets +15 s with no cap.
+            jailCopy(actor, avatarPos(actor, out Vec3 at) ? at : playerPos(), cellSeconds + 15d);
+            return;
+        }
+        PoliceCar car = spawnCar(plan.approach, $"evronia-police-car-{actor}");
+        if (car == null)
+            return;
+        car.stopAt = car.at[car.at.Length - 1];
+        // Any car still held for the same actor is dropped before it is replaced.
+        if (g_remoteArrests.TryGetValue(actor, out var previous))
+        {
+            PoliceCar old = previous.Item1;
+            dropCar(ref old);
+        }
+        int serial = ++g_arrestSerial;
+        // The arrest tuple is (car, wait-until time, serial); -1 means no wait yet.
+        g_remoteArrests[actor] = (car, -1d, serial);
+        // The plan tuple is (plan, cell seconds, stage), and the stage starts at 0.
+        g_remotePlans[actor] = (plan, cellSeconds, 0);
+        policeTickStart();
+        ld_log($"coop: police for player {actor}");
+    }
+
+    /// <summary>
+    /// Stages: 0 approach, 1 pause at the pickup, 2 ride, 3 in the cell, 4 done. Each stage moves
+    /// forward at most once per call.
+    /// </summary>
+    static void remoteArrestStep(int actor, double t)
+    {
+        if (!g_remoteArrests.TryGetValue(actor, out var arrest) || !g_remotePlans.TryGetValue(actor, out var plan))
+            return;
+        PoliceCar car = arrest.Item1;
+        // When driveCar reports false, the car and both entries for the actor are removed.
+        if (!driveCar(car, t))
+        {
+            dropCar(ref car);
+            g_remoteArrests.Remove(actor);
+            g_remotePlans.Remove(actor);
+            return;
+        }
+        // Counts as arrived when nearly stopped (under 0.05) and within 0.1 of stopAt. A 1.6 s
+        // pause then follows.
+        if (plan.Item3 == 0 && car.v < 0.05f && car.s >= car.stopAt - 0.1f)
+        {
+            g_remotePlans[actor] = (plan.Item1, plan.Item2, 1);
+            g_remoteArrests[actor] = (car, t + 1.6, arrest.Item3);
+            return;
+        }
+        if (plan.Item3 == 1 && t >= arrest.Item2)
+        {
+            car.path = plan.Item1.ride;
+            // A new float array starts zero-filled, so at[0] is 0; for example, flat gaps of 3 and
+            // 4 between points give {0, 3, 7}.
+            car.at = new float[car.path.Count];
+            for (int i = 1; i < car.path.Count; i++)
+                car.at[i] = car.at[i - 1] + FlatDistance(car.path[i], car.path[i - 1]);
+            car.s = 0f;
+            car.v = 0f;
+            car.stopAt = plan.Item1.rideStop;
+            g_remotePlans[actor] = (plan.Item1, plan.Item2, 2);
+            return;
+        }
+        if (plan.Item3 == 2 && car.v < 0.05f && car.s >= car.stopAt - 0.1f)
+        {
+            cellDoor(false, false);
+            g_remotePlans[actor] = (plan.Item1, plan.Item2, 3);
+            // The wait runs until 0.8 s plus the cell seconds after arrival. The car is released
+            // at the same time.
+            g_remoteArrests[actor] = (car, t + 0.8 + plan.Item2, arrest.Item3);
+            car.stopAt = -1f;
+            return;
+        }
+        if (plan.Item3 == 3 && t >= arrest.Item2)
+        {
+            cellDoor(true, true);
+            g_remotePlans[actor] = (plan.Item1, plan.Item2, 4);
+        }
+    }
+
+    static void remoteBail(int actor)
+    {
+        // Runs first, so a cage-only arrest with no car is cleared too.
+        jailCopyRemove(actor);
+        if (!g_remoteArrests.TryGetValue(actor, out var arrest) || !g_remotePlans.TryGetValue(actor, out var plan))
+            return;
+        arrest.Item1.stopAt = -1f;
+        if (plan.Item3 == 3)
+        {
+            cellDoor(true, true);
+            g_remotePlans[actor] = (plan.Item1, plan.Item2, 4);
+            return;
+        }
+        // An actor not yet in the ride is marked 4, which no stage handles, so the car only keeps
+        // driving until driveCar fails. Stage 2 is left as it is.
+        if (plan.Item3 < 2)
+            g_remotePlans[actor] = (plan.Item1, plan.Item2, 4);
+    }
+
+    // Picks an adult street person near the player whose model can be copied as an officer.
+    static nint driverTemplate()
+    {
+        Vec3 me = playerPos();
+        nint best = IntPtr.Zero;
+        float bestScore = 1e9f;
+        // The lowest score wins: distance in metres, minus 1000 for a "Business Man" name, minus
+        // 100 per metre of height. For example, someone 10 m away and 1.8 m tall scores -170.
+        foreach (nint person in customersNow())
+        {
+            // Objects whose class is exactly Customer are skipped.
+            if (className(Il2CppApi.il2cpp_object_get_class(person)) == "Customer")
+                continue;
+            nint go = call(ClassHandles.Component, person, "get_gameObject", 0, null, Array.Empty<nint>());
+            // The failure flag is cleared after each call; a zero result is handled right here.
+            g_failed = false;
+            if (go == IntPtr.Zero)
+                continue;
+            List<nint> animators = compsDeep(go, animatorK());
+            // Only models with exactly one animator are used.
+            nint[] bones = animators.Count == 1 ? findBones(animators[0]) : null;
+            if (bones == null)
+                continue;
+            float height = tpos(bones[2]).y - MathF.Min(tpos(bones[HourWrap]).y, tpos(bones[T_STRING]).y);
+            string name = il2str(call(ClassHandles.Object, go, "get_name", 0, null, Array.Empty<nint>()));
+            g_failed = false;
+            // Each name is logged only once.
+            if (s_driverLogged.Add("h:" + name))
+                ld_log($"police: street person '{name}' head {fixed2(height)} m over the feet");
+            if (height < 1.3f || height > 2.1f)
+                continue;
+            string lower = name.ToLowerInvariant();
+            if (lower.Contains("kid") || lower.Contains("child") || lower.Contains("girl") || lower.Contains("boy"))
+                continue;
+            float score = FlatDistance(posOf(person), me) - (name.Contains("Business Man") ? 1000 : 0) - height * 100f;
+            if (score < bestScore)
+            {
+                bestScore = score;
+                best = go;
+            }
+        }
+        // Returns the gameObject, not the person, or zero when nobody fits.
+        return best;
+    }
+
+    static void addDeskOfficer(nint parent, Vec3 seat, float yaw)
+    {
+        nint seatHolder = holder(parent, "desk-officer", seat, yaw);
+        if (seatHolder == IntPtr.Zero)
+            return;
+        if (driverTemplate() == IntPtr.Zero)
+        {
+            // With no template yet, the seat is kept so deskOfficerLater can fill it.
+            g_deskSeat = keep(seatHolder);
+            return;
+        }
+        addDriver(seatHolder, MakeVec(0f, 0f, 0f));
+    }
+
+    static void deskOfficerLater()
+    {
+        // Tries at most once every 5 s.
+        if (g_deskSeat == IntPtr.Zero || now() - g_deskTry < 5d)
+            return;
+        g_deskTry = now();
+        nint seatHolder = live(g_deskSeat);
+        if (seatHolder == IntPtr.Zero)
+        {
+            g_deskSeat = IntPtr.Zero;
+            return;
+        }
+        if (driverTemplate() == IntPtr.Zero)
+        {
+            // Logs on the 1st, 7th, 13th and later misses, so waiting does not flood the log.
+            if (++g_deskMiss % 6 == 1)
+                ld_log($"police: desk officer waits ({customersNow().Count} people around)");
+            return;
+        }
+        g_deskSeat = IntPtr.Zero;
+        addDriver(seatHolder, MakeVec(0f, 0f, 0f));
+    }
+
+    /// <summary>
+    /// The rotation turns +Z onto f and +Y onto u with its part along f removed. u must not be
+    /// parallel to f.
+    /// </summary>
+    static Quat frameRot(Vec3 f, Vec3 u)
+    {
+        f = NormalizeVec(f);
+        Quat toForward = qFromTo(MakeVec(0f, 0f, 1f), f);
+        Vec3 up = qrot(toForward, MakeVec(0f, 1f, 0f));
+        Vec3 wantUp = NormalizeVec(SubtractVec(u, ScaleVec(f, dot(u, f))));
+        return QuatMultiply(qFromTo(up, wantUp), toForward);
+    }
+
+    /// <summary>
+    /// Station-local to world: x along the station's right, z along StationForward, and y straight
+    /// up, unrotated.
+    /// </summary>
+    static Vec3 stPoint(float x, float y, float z)
+    {
+        return AddVec(AddVec(StationOrigin, ScaleVec(rightOf(StationForward), x)),
+                      AddVec(ScaleVec(StationForward, z), MakeVec(0f, y, 0f)));
+    }
+
+    static float ShellYaw(float localYaw)
+    {
+        // atan2(x, z) makes +Z 0° and +X 90°, matching a yaw about the up axis.
+        return MathF.Atan2(StationForward.x, StationForward.z) * 180f / MathF.PI + localYaw;
+    }
+
+    static Vec3 stCellSpot()
+    {
+        return stPoint(-7.85f, -3.2f, -1.7f);
+    }
+
+    static unsafe bool boundsOf(nint klass, nint comp, out Vec3 c, out Vec3 e)
+    {
+        c = default;
+        e = default;
+        nint boxed = call(klass, comp, "get_bounds", 0, null, Array.Empty<nint>());
+        g_failed = false;
+        if (boxed == IntPtr.Zero)
+            return false;
+        // A boxed Unity Bounds holds its centre and then its extents as six floats.
+        float* f = (float*)Il2CppApi.il2cpp_object_unbox(boxed);
+        c = MakeVec(f[0], f[1], f[2]);
+        e = MakeVec(f[3], f[4], f[5]);
+        return true;
+    }
+
+    static uint colKey(Color c)
+    {
+        // Packs 8-bit RGBA with red in the high byte; for example, (1, 0.5, 0, 1) becomes
+        // 0xFF7F00FF.
+        return (uint)(c.r * 255f) << 24 | (uint)(c.g * 255f) << 16 | (uint)(c.b * 255f) << 8 | (uint)(c.a * 255f);
+    }
+
+    static Surf MakeSurface(string key, byte[] raw, Color tint, float metal, float gloss, float size)
+    {
+        return new Surf
+        {
+            tex = raw != null ? keep(textureFromPNG(raw)) : IntPtr.Zero,
+            tint = tint,
+            metal = metal,
+            gloss = gloss,
+            size = size,
+            key = key,
+        };
+    }
+
+    // Box whose texture is tiled by its two largest extents.
+    static nint SurfacedBox(nint parent, float x0, float y0, float z0, float x1, float y1, float z1, Surf s, bool solid)
+    {
+        // The smallest extent is dropped. A 4 × 0.2 × 3 box with size 2 tiles 2 by 1.5.
+        float[] ext = { MathF.Abs(x1 - x0), MathF.Abs(y1 - y0), MathF.Abs(z1 - z0) };
+        Array.Sort(ext);
+        return PrimitiveBox(parent, x0, y0, z0, x1, y1, z1, surfMat(s, ext[2] / s.size, ext[1] / s.size), solid);
+    }
+
+    static nint PrimitiveBox(nint parent, float x0, float y0, float z0, float x1, float y1, float z1, nint mat, bool solid)
+    {
+        // Corners may be given in either order, because the centre and the absolute sizes come out
+        // the same.
+        return primitive(3, parent, MakeVec((x0 + x1) / 2f, (y0 + y1) / 2f, (z0 + z1) / 2f),
+                         MakeVec(MathF.Abs(x1 - x0), MathF.Abs(y1 - y0), MathF.Abs(z1 - z0)), mat, solid);
+    }
+
+    static void solidAir(nint parent, float x0, float y0, float z0, float x1, float y1, float z1)
+    {
+        invisibleWall(parent, MakeVec((x0 + x1) / 2f, (y0 + y1) / 2f, (z0 + z1) / 2f),
+                      MakeVec(MathF.Abs(x1 - x0), MathF.Abs(y1 - y0), MathF.Abs(z1 - z0)));
+    }
+
+    static void PlaceSign(nint parent, Vec3 lp, float yaw, float w, float h, string text, nint plate, Color ink, float maxSize)
+    {
+        nint it = holder(parent, "sign", lp, yaw);
+        if (it == IntPtr.Zero)
+            return;
+        primitive(3, it, MakeVec(0f, 0f, 0.02f), MakeVec(w, h, 0.04f), plate, false);
+        boardText(it, MakeVec(0f, 0f, -0.005f), new Vec2(w * 0.88f, h * 0.78f), text, ink, maxSize);
+    }
+
+    // Tileable value noise with smoothstep interpolation.
+    static float ValueNoise(float x, float y, int period, int seed)
+    {
+        // Wraps negatives too: with period 4, -1 becomes 3, so tiles repeat seamlessly.
+        int wrap(int v) => (v % period + period) % period;
+        int ix = (int)MathF.Floor(x);
+        int iy = (int)MathF.Floor(y);
+        float fx = x - ix;
+        float fy = y - iy;
+        // The smoothstep 3t² − 2t³ gives a zero slope at cell edges.
+        fx = fx * fx * (3f - 2f * fx);
+        fy = fy * fy * (3f - 2f * fy);
+        float h00 = hash(wrap(ix), wrap(iy), seed);
+        float h10 = hash(wrap(ix + 1), wrap(iy), seed);
+        float h01 = hash(wrap(ix), wrap(iy + 1), seed);
+        float h11 = hash(wrap(ix + 1), wrap(iy + 1), seed);
+        return h00 + (h10 - h00) * fx + (h01 - h00) * fy + (h00 - h10 - h01 + h11) * fx * fy;
+    }
+
+    static float FractalNoise(int x, int y, int n, int cells, int seed, int octaves = 4)
+    {
+        float sum = 0f;
+        float amp = 0.5f;
+        float norm = 0f;
+        for (int o = 0; o < octaves; o++)
+        {
+            // Octave o uses cells << o cells across n pixels and half the previous amplitude;
+            // dividing by the summed amplitudes (0.9375 for 4 octaves) keeps the result in the
+            // hash's range.
+            int c = cells << o;
+            sum += amp * ValueNoise((float)x * c / n, (float)y * c / n, c, seed + o * 31);
+            norm += amp;
+            amp *= 0.5f;
+        }
+        return sum / norm;
+    }
+
+    static (float, float, float, float) ClampedRgba(float r, float g, float b)
+    {
+        return (Math.Clamp(r, 0f, 1f), Math.Clamp(g, 0f, 1f), Math.Clamp(b, 0f, 1f), 1f);
+    }
+
+    /// <summary>
+    /// Each inner face is 0.14 inside the outer footprint.
+    /// </summary>
+    static float InnerLeftX => g_stL + 0.14f;
+    static float InnerRightX => g_stR - 0.14f;
+    static float InnerFrontZ => g_stD - 0.14f;
+    static float RoomBackZ => 2.42f;
+
+    static void buildShell(nint rt)
+    {
+        float x0 = g_stL, x1 = g_stR, z1 = g_stD;
+        // An invisible collider fills the whole footprint above kFloorH.
+        solidAir(rt, x0, kFloorH, -0.12f, x1, 12.6f, z1);
+        SurfacedBox(rt, x0, 0f, 0.12f, InnerLeftX, kFloorH, z1, g_sPaint, true);
+        SurfacedBox(rt, InnerRightX, 0f, 0.12f, x1, kFloorH, z1, g_sPaint, true);
+        SurfacedBox(rt, InnerLeftX, 0f, InnerFrontZ, InnerRightX, kFloorH, z1, g_sPaint, true);
+        SurfacedBox(rt, InnerLeftX, -0.2f, -0.14f, InnerRightX, 0.02f, RoomBackZ, g_sTerrazzo, true);
+        SurfacedBox(rt, kStair0, -0.2f, RoomBackZ, InnerRightX, 0.02f, InnerFrontZ, g_sTerrazzo, true);
+        SurfacedBox(rt, InnerLeftX, 2.97f, SignTrimTint, InnerRightX, kFloorH, InnerFrontZ, g_sCeiling, false);
+        // Ceiling light panels.
+        foreach ((float cx, float cz) in new[] { (-2.4f, 1.2f), (0f, 1.2f), (2.6f, 1.2f),
+                                                 (-1.6f, 3.1f), (kDeskX, 3.1f) })
+        {
+            PrimitiveBox(rt, cx - 0.30f, 2.95f, cz - 0.30f, cx + 0.30f, 2.97f, cz + 0.30f,
+                Glow(1f, 0.98f, 0.93f), false);
+        }
+        pointLight(rt, MakeVec(-2.0f, 2.7f, 1.2f), new Color(1f, kFrontRow, 0.87f, 1f), 1.3f, 7f);
+        pointLight(rt, MakeVec(2.4f,  2.7f, 1.2f), new Color(1f, kFrontRow, 0.87f, 1f), 1.3f, 7f);
+        pointLight(rt, MakeVec(1.6f,  2.7f, 3.1f), new Color(kFrontRow, 0.97f, 1f, 1f), 1.0f, 6f);
+        // Partition between the lobby and the corridor, with its doorway.
+        SurfacedBox(rt, InnerLeftX, 0f, kPartZ, kDoor0, kFloorH, RoomBackZ, g_sPaint, true);
+        SurfacedBox(rt, kDoor1, 0f, kPartZ, InnerRightX, kFloorH, RoomBackZ, g_sPaint, true);
+        SurfacedBox(rt, kDoor0, kDeskX, kPartZ, kDoor1, kFloorH, RoomBackZ, g_sPaint, true);
+        nint bark = M(0.12f, 0.12f, 0.13f);
+        PrimitiveBox(rt, 1.10f, 0f, 2.27f, kDoor0, 2.25f, RoomBackZ + kGrowRate, bark, false);
+        PrimitiveBox(rt, kDoor1, 0f, 2.27f, 2.10f, 2.25f, RoomBackZ + kGrowRate, bark, false);
+        PrimitiveBox(rt, 1.10f, kDeskX, 2.27f, 2.10f, 2.25f, RoomBackZ + kGrowRate, bark, false);
+        SurfacedBox(rt, 2.10f, 0.02f, RoomBackZ, 2.98f, 2.18f, RoomBackZ + 0.05f, g_sLocker, false);
+        PlaceSign(rt, MakeVec(1.60f, 2.5f, 2.27f), 0f, 0.90f, 0.22f, "CELLS", g_matStNavy(),
+             new Color(1f, 1f, 1f, 1f), 1.2f);
+        SurfacedBox(rt, InnerLeftX, 0.02f, SignTrimTint, InnerLeftX + 0.02f, 1.0f, kPartZ, g_sNavy, false);
+        SurfacedBox(rt, InnerLeftX, 0.02f, 2.28f, 1.1f, 1.0f, kPartZ, g_sNavy, false);
+        PrimitiveBox(rt, InnerLeftX, 1.0f, SignTrimTint, InnerLeftX + kGrowRate, 1.05f, kPartZ, M(0.72f, 0.70f, 0.62f), false);
+        PrimitiveBox(rt, InnerLeftX, 1.0f, 2.27f, 1.1f, 1.05f, kPartZ, M(0.72f, 0.70f, 0.62f), false);
+        PrimitiveBox(rt, InnerLeftX, 0.02f, RoomBackZ, InnerLeftX + 0.02f, 0.12f, InnerFrontZ, M(0.20f, 0.20f, 0.22f), false);
+    }
+
+    // The navy used on police signage.
+    static nint g_matStNavy() { return M(kSillLift, 0.12f, 0.32f); }
+
+    static void buildLobby(nint rt)
+    {
+        nint bark = M(0.12f, 0.12f, 0.13f);
+        float zn = kPartZ;
+
+        // Front desk with its granite top.
+        SurfacedBox(rt, kDeskX, 0f, 0.51f, 2.65f, 1.05f, zn, g_sWood, true);
+        SurfacedBox(rt, 2.12f, 1.05f, 0.46f, 2.7f, 1.1f, zn, g_sGranite, false);
+        SurfacedBox(rt, 2.65f, 0f, 0.51f, InnerRightX, 0.08f, 0.56f, g_sWood, false);
+        // Glass screen on steel posts above the desk.
+        for (int i = 0; i < 3; i++)
+        {
+            // Three posts spread evenly from z 0.56.
+            float mz = 0.56f + i * (zn - SignTrimTint - 0.5f) / 2f;
+            SurfacedBox(rt, 2.4f, 1.1f, mz - 0.02f, 2.44f, 1.85f, mz + 0.02f, g_sSteel, false);
+        }
+        PrimitiveBox(rt, 2.41f, 1.12f, 0.56f, 2.43f, 1.83f, zn - 0.1f, glassMat(), false);
+        SurfacedBox(rt, 2.4f, 1.81f, 0.56f, 2.44f, 1.85f, zn - 0.1f, g_sSteel, false);
+        // Back desk with a monitor.
+        SurfacedBox(rt, 2.7f, 0.72f, 0.66f, kCarAccel, 0.76f, zn - 0.1f, g_sWood, false);
+        float mcz = (SignTrimTint + zn) / 2f;
+        PrimitiveBox(rt, 2.75f, 0.76f, mcz - kPricePerLitre, kRoomH, 0.78f, mcz + kPricePerLitre, bark, false);
+        PrimitiveBox(rt, 2.78f, 0.78f, mcz - kGrowRate, 2.82f, 0.98f, mcz + kGrowRate, bark, false);
+        PrimitiveBox(rt, 2.72f, 0.96f, mcz - 0.3f, 2.78f, 1.28f, mcz + 0.3f, bark, false);
+        PrimitiveBox(rt, 2.78f, 0.98f, mcz - 0.28f, 2.785f, 1.26f, mcz + 0.28f, Glow(0.35f, 0.55f, 0.80f), false);
+        PrimitiveBox(rt, 2.86f, 0.76f, mcz - kStair0, 3f, 0.78f, mcz + 0.2f, M(0.20f, 0.20f, 0.22f), false);
+        PrimitiveBox(rt, 2.9f, 0.76f, zn - 0.45f, 3.1f, 0.84f, zn - kStair0, bark, false);
+        PrimitiveBox(rt, 2.14f, 1.1f, 0.76f, 2.4f, 1.11f, 1.11f, M(0.97f, 0.97f, kFrontRow), false);
+        primitive(2, rt, MakeVec(2.25f, 1.13f, zn - 0.35f), MakeVec(0.09f, kGrowRate, 0.09f),
+                  M(0.85f, 0.68f, 0.20f), false);
+        // Officer's chair.
+        primitive(2, rt, MakeVec(3.55f, 0.22f, mcz), MakeVec(kSillLift, 0.22f, kSillLift), bark, false);
+        PrimitiveBox(rt, 3.33f, 0.44f, mcz - 0.22f, 3.77f, kSeatHipY, mcz + 0.22f, M(kPricePerLitre, kPricePerLitre, 0.17f), false);
+        PrimitiveBox(rt, 3.73f, kSeatHipY, mcz - 0.22f, 3.8f, 1.05f, mcz + 0.22f, M(kPricePerLitre, kPricePerLitre, 0.17f), false);
+        PlaceSign(rt, MakeVec(2.15f, 2.45f, (SignTrimTint + zn) / 2f), kHoseMax, kToastPx, 0.30f,
+             "FRONT DESK", g_matStNavy(), new Color(1f, 1f, 1f, 1f), kToastPx);
+
+        // Waiting bench.
+        float bx = InnerLeftX + 0.3f;
+        SurfacedBox(rt, bx - 0.22f, 0.42f, 0.7f, bx + 0.22f, 0.47f, 2f, g_sWood, true);
+        SurfacedBox(rt, InnerLeftX + kGrowRate, 0.5f, 0.7f, InnerLeftX + 0.08f, kFrontRow, 2f, g_sWood, false);
+        foreach (float lz in new[] { 0.8f, 1.35f, 1.9f })
+            SurfacedBox(rt, bx - 0.18f, 0f, lz - kGrowRate, bx + 0.18f, 0.42f, lz + kGrowRate, g_sSteelDesk, false);
+        // Potted plant.
+        primitive(2, rt, MakeVec(InnerLeftX + 0.3f, 0.22f, 0.46f), MakeVec(0.38f, 0.22f, 0.38f),
+                  M(kStair0, kStair0, 0.27f), true);
+        foreach ((float dx, float y, float dz, float s) in new[] { (0f, kSlope, 0f, 0.55f), (0.12f, 1f, 0.05f, 0.4f),
+                                                                   (-0.08f, kDoor0, -0.06f, 0.35f) })
+            primitive(0, rt, MakeVec(InnerLeftX + 0.3f + dx, y, 0.46f + dz), MakeVec(s, s * 1.2f, s),
+                      M(SignTrimTint, 0.42f, 0.18f), false);
+
+        // Cork board with posters.
+        PrimitiveBox(rt, -3f, kDoor0, zn - 0.04f, -1.3f, kDoor1, zn,
+            litMaterial(new Color(1f, 1f, 1f, 1f), live(g_stCorkTex), 3f), false);
+        PrimitiveBox(rt, -3.03f, 1.12f, zn - 0.05f, -1.27f, 2.08f, zn - 0.035f, M(0.4f, 0.28f, 0.17f), false);
+        nint poster = litMaterial(new Color(1f, 1f, 1f, 1f), live(g_stPosterTex), 1f);
+        foreach (float px in new[] { -2.7f, -2.15f, -1.6f })
+            primitive(5, rt, MakeVec(px, 1.6f, zn - 0.065f), MakeVec(0.34f, 0.47f, 1f), poster, false);
+
+        // Water cooler.
+        SurfacedBox(rt, -0.95f, 0f, zn - 0.38f, -0.63f, kFrontRow, zn - kSillLift, g_sPaint, true);
+        primitive(2, rt, MakeVec(-0.79f, kDoor0, zn - 0.22f), MakeVec(0.24f, 0.2f, 0.24f),
+                  M(0.35f, 0.60f, 0.90f), false);
+        // Wall clock.
+        turn(primitive(2, rt, MakeVec(0f, 2.75f, 0.2f), MakeVec(0.34f, 0.015f, 0.34f),
+                       M(0.97f, 0.97f, kFrontRow), false), kHoseMax, 0f, 0f);
+        PrimitiveBox(rt, -0.01f, 2.75f, 0.22f, 0.01f, 2.87f, 0.23f, bark, false);
+        PrimitiveBox(rt, 0f, 2.74f, 0.22f, 0.09f, 2.76f, 0.23f, bark, false);
+        // Bin.
+        primitive(2, rt, MakeVec(-0.45f, 0.2f, zn - kStair0), MakeVec(0.3f, 0.2f, 0.3f),
+                  M(0.3f, 0.32f, 0.35f), false);
+        addDeskOfficer(rt, MakeVec(3.45f, 0.5f, mcz), -90f);
+    }
+
+    static void buildCorridor(nint rt)
+    {
+        nint bark = M(0.12f, 0.12f, 0.13f);
+        // Row of lockers along the corridor wall.
+        for (int i = 0; i < 6; i++)
+        {
+            float lx = kDeskX + i * 0.5f;
+            // Stops before a locker would pass the inner right wall, so fewer than 6 may be
+            // placed.
+            if (lx + 0.48f > InnerRightX)
+                break;
+            SurfacedBox(rt, lx, 0.02f, InnerFrontZ - 0.45f, lx + 0.48f, 1.9f, InnerFrontZ, g_sLocker, true);
+            PrimitiveBox(rt, lx + 0.47f, 0.02f, InnerFrontZ - 0.45f, lx + 0.49f, 1.9f, InnerFrontZ, bark, false);
+            SurfacedBox(rt, lx + 0.38f, 0.9f, InnerFrontZ - 0.47f, lx + 0.41f, 1.05f, InnerFrontZ - 0.45f, g_sSteel, false);
+        }
+        float midZ = (RoomBackZ + InnerFrontZ) / 2f;
+        primitive(2, rt, MakeVec(InnerRightX - 0.12f, kSlope, midZ), MakeVec(kPricePerLitre, kStair0, kPricePerLitre),
+                  M(kSlope, 0.08f, kSillLift), false);
+        PrimitiveBox(rt, InnerRightX - 0.05f, 0.9f, midZ - 0.05f, InnerRightX, 1.1f, midZ + 0.05f, bark, false);
+        PlaceSign(rt, MakeVec(1.6f, 2.45f, RoomBackZ + kGrowRate), 180f, 1.2f, 0.2f, "STAFF ONLY",
+             M(kSlope, 0.1f, 0.08f), new Color(1f, 1f, 1f, 1f), 1f);
+        PlaceSign(rt, MakeVec(-0.35f, kPartZ, InnerFrontZ - kGrowRate), 180f, 0.9f, 0.22f, "B1  CELLS",
+             g_matStNavy(), new Color(1f, 1f, 1f, 1f), 1.2f);
+    }
+
+    // Bunk, toilet, basin and shelf for one cell; dir is the direction away from its back wall.
+    static void cellFurniture(nint bt, float xa, float xb, float back, float dir)
+    {
+        // lo and hi make the order of xa and xb irrelevant. dir of +1 or -1 mirrors the furniture
+        // along z.
+        float lo = Math.Min(xa, xb);
+        float hi = Math.Max(xa, xb);
+        float bunkZ = back - dir * 0.42f;
+        float bunk0 = hi - 1.85f;
+        float bunk1 = hi - kPricePerLitre;
+        SurfacedBox(bt, bunk0, 0.4f, bunkZ - 0.38f, bunk1, 0.44f, bunkZ + 0.38f, g_sSteelDesk, true);
+        PrimitiveBox(bt, bunk0, 0.36f, bunkZ - dir * 0.37f - 0.02f, bunk1, 0.44f, bunkZ - dir * 0.37f + 0.02f,
+            live(g_matBars), false);
+        foreach (float lx in new[] { bunk0 + 0.2f, bunk1 - 0.2f })
+        {
+            SurfacedBox(bt, lx - 0.02f, 0.08f, back - dir * kGrowRate - 0.02f, lx + 0.02f, 0.4f,
+                 back - dir * kGrowRate + 0.02f, g_sSteelDesk, false);
+            SurfacedBox(bt, lx - 0.02f, 0.38f, MathF.Min(back, bunkZ), lx + 0.02f, 0.4f, MathF.Max(back, bunkZ),
+                 g_sSteelDesk, false);
+        }
+        SurfacedBox(bt, bunk0 + kGrowRate, 0.44f, bunkZ - 0.35f, bunk1 - kGrowRate, kSeatHipY, bunkZ + 0.35f, g_sVinyl, false);
+        primitive(1, bt, MakeVec(hi - 0.42f, 0.58f, bunkZ), MakeVec(0.24f, 0.28f, kSeatHipY), surfMat(g_sWool, 1f, 1f), false);
+        turn(primitive(1, bt, MakeVec(hi - 0.42f, 0.565f, bunkZ), MakeVec(0.14f, 0.24f, 0.5f),
+                       M(0.88f, 0.88f, 0.86f), false), 0f, 0f, kHoseMax);
+        SurfacedBox(bt, bunk0 + 0.12f, kSeatHipY, bunkZ - 0.3f, bunk0 + 0.55f, 0.6f, bunkZ + 0.3f, g_sWool, false);
+
+        float tx = lo + 0.35f;
+        float tz = back - dir * 0.3f;
+        SurfacedBox(bt, tx - kStair0, 0f, back - dir * 0.02f - 0.2f * (dir > 0f ? 1 : 0), tx + kStair0, 1.05f,
+             back - dir * 0.22f, g_sSteel, true);
+        primitive(2, bt, MakeVec(tx, 0.38f, tz - dir * 0.18f), MakeVec(0.4f, kGrowRate, 0.42f), surfMat(g_sSteel, 1f, 1f), false);
+        primitive(2, bt, MakeVec(tx, 0.19f, tz - dir * 0.18f), MakeVec(0.3f, 0.19f, 0.32f), surfMat(g_sSteel, 1f, 1f), true);
+        primitive(2, bt, MakeVec(tx, 0.4f, tz - dir * 0.18f), MakeVec(0.3f, 0.005f, 0.32f), M(0.1f, 0.1f, 0.1f), false);
+        primitive(2, bt, MakeVec(tx, 0.9f, tz - dir * 0.02f), MakeVec(0.3f, 0.04f, 0.22f), surfMat(g_sSteel, 1f, 1f), false);
+        primitive(2, bt, MakeVec(tx, 0.92f, tz - dir * 0.02f), MakeVec(0.22f, 0.005f, kPricePerLitre),
+                  M(0.12f, 0.12f, 0.13f), false);
+        SurfacedBox(bt, bunk0, 1.45f, back - dir * 0.02f, bunk0 + 0.5f, 1.48f, back - dir * 0.27f, g_sSteelDesk, false);
+    }
+}

@@ -1,0 +1,1010 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+namespace VelleLix;
+public static partial class GameBridge
+{
+    public static void sendSupportLog()
+    {
+        // Only one upload runs at a time. A second call while one is in flight returns at once and
+        // is not queued. The flag is cleared in finally, so a failed send can be retried.
+        if (Interlocked.Exchange(ref g_logSending, 1) == 1)
+        {
+            return;
+        }
+        ld_log("support: sending the log");
+        new Thread(delegate
+        {
+            try
+            {
+                StringBuilder stringBuilder = new StringBuilder();
+                stringBuilder.Append($"evronia supermarket bridge {Version} (windows) · {Environment.OSVersion} · {DateTime.Now:yyyy-MM-ddTHH:mm:sszzz}\n");
+                stringBuilder.Append("===== supermarket-bridge.log =====\n");
+                stringBuilder.Append(fileTail(g_logPath, 1400000));
+                string bepinexLog = null;
+                try
+                {
+                    if (g_dir != null)
+                    {
+                        // LogOutput.log is looked for two folders above g_dir. If the path cannot
+                        // be built, the BepInEx section is left out of the upload.
+                        bepinexLog = Path.GetFullPath(Path.Combine(g_dir, "..", "..", "LogOutput.log"));
+                    }
+                }
+                catch
+                {
+                }
+                if (bepinexLog != null && File.Exists(bepinexLog))
+                {
+                    stringBuilder.Append("\n===== BepInEx LogOutput.log =====\n");
+                    stringBuilder.Append(fileTail(bepinexLog, 400000));
+                }
+                using HttpClient httpClient = new HttpClient();
+                httpClient.Timeout = TimeSpan.FromSeconds(30.0);
+                HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, g_url + "/api/games/external/log?game=" + Uri.EscapeDataString(g_slug ?? "steamsupermarket"))
+                {
+                    Content = new StringContent(stringBuilder.ToString(), Encoding.UTF8, "text/plain")
+                };
+                httpRequestMessage.Headers.TryAddWithoutValidation("Authorization", "Bearer " + g_key);
+                httpRequestMessage.Headers.TryAddWithoutValidation("User-Agent", "evronia-supermarket-bridge/0.2.0 (windows)");
+                // Send does not throw on non-success codes, so the status is logged whatever it
+                // is. Only the exception type name is logged on failure.
+                using (HttpResponseMessage httpResponseMessage = httpClient.Send(httpRequestMessage))
+                {
+                    ld_log($"support: log sent (HTTP {(int)httpResponseMessage.StatusCode})");
+                }
+            }
+            catch (Exception ex)
+            {
+                ld_log("support: log not sent (" + ex.GetType().Name + ")");
+            }
+            finally
+            {
+                Interlocked.Exchange(ref g_logSending, 0);
+            }
+        })
+        {
+            // As a background thread, it does not keep the game process alive on exit.
+            IsBackground = true,
+            Name = "evronia-log"
+        }.Start();
+    }
+
+    /// <summary>
+    /// Reads entry i of a COM object's vtable. The object's first pointer-sized field points to a
+    /// table of function pointers.
+    /// </summary>
+    private unsafe static void* VSlot(nint obj, int i)
+    {
+        return *(void**)((byte*)(*(void**)(void*)obj) + (nint)i * (nint)sizeof(void*));
+    }
+
+    private static bool dwReady()
+    {
+        if (GameBridge.DirectWriteState.tried)
+        {
+            return GameBridge.DirectWriteState.ok;
+        }
+        // This is set before any attempt, so a failure is cached too and initialisation is never
+        // retried. A negative HRESULT from any factory ends the attempt with ok still false.
+        GameBridge.DirectWriteState.tried = true;
+        try
+        {
+            // The result is ignored. CoCreateInstance below needs COM initialised on this thread
+            // (0 is COINIT_MULTITHREADED), and a thread that is already initialised is fine.
+            CoInitializeEx(IntPtr.Zero, 0u);
+            if (DWriteCreateFactory(0, ref IID_IDWriteFactory, out GameBridge.DirectWriteState.dwrite) < 0)
+            {
+                return false;
+            }
+            if (D2D1CreateFactory(0, ref IID_ID2D1Factory, IntPtr.Zero, out GameBridge.DirectWriteState.d2d) < 0)
+            {
+                return false;
+            }
+            if (CoCreateInstance(ref CLSID_WICImagingFactory, IntPtr.Zero, 1u, ref IID_IWICImagingFactory, out GameBridge.DirectWriteState.wic) < 0)
+            {
+                return false;
+            }
+            GameBridge.DirectWriteState.ok = true;
+        }
+        catch (Exception ex)
+        {
+            ld_log($"text: DirectWrite unavailable ({ex.GetType().Name}: {ex.Message}), GDI+ letters");
+        }
+        if (!GameBridge.DirectWriteState.ok)
+        {
+            ld_log("text: DirectWrite unavailable, GDI+ letters (fancy names may show squares)");
+        }
+        return GameBridge.DirectWriteState.ok;
+    }
+
+    private static double gdiTextWidth(string s, string family, bool bold, double sizePx)
+    {
+        System.Drawing.FontFamily fontFamily = gdiFamily(family, bold, out System.Drawing.FontStyle st);
+        try
+        {
+            using System.Drawing.Font font = new System.Drawing.Font(fontFamily, (float)sizePx, st, System.Drawing.GraphicsUnit.Pixel);
+            using System.Drawing.StringFormat stringFormat = (System.Drawing.StringFormat)System.Drawing.StringFormat.GenericTypographic.Clone();
+            stringFormat.FormatFlags |= System.Drawing.StringFormatFlags.LineLimit | System.Drawing.StringFormatFlags.NoClip;
+            using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(1, 1);
+            using System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
+            return graphics.MeasureString(s, font, System.Drawing.PointF.Empty, stringFormat).Width;
+        }
+        finally
+        {
+            fontFamily?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The caller owns the returned family and disposes it. Bold is used only when requested and
+    /// available. If the family is not installed, kFont is used, always in bold.
+    /// </summary>
+    private static System.Drawing.FontFamily gdiFamily(string family, bool bold, out System.Drawing.FontStyle st)
+    {
+        try
+        {
+            System.Drawing.FontFamily fontFamily = new System.Drawing.FontFamily(family);
+            st = ((!bold || !fontFamily.IsStyleAvailable(System.Drawing.FontStyle.Bold)) ? System.Drawing.FontStyle.Regular : System.Drawing.FontStyle.Bold);
+            return fontFamily;
+        }
+        catch (ArgumentException)
+        {
+            st = System.Drawing.FontStyle.Bold;
+            return new System.Drawing.FontFamily(kFont);
+        }
+    }
+
+    private static TextImg textImg(string s, string family, bool bold, double sizePx, int pad)
+    {
+        if (string.IsNullOrEmpty(s) || sizePx < 1.0)
+        {
+            return null;
+        }
+        if (dwReady())
+        {
+            try
+            {
+                TextImg textImg = dwTextImg(s, family, bold, (float)sizePx, pad);
+                if (textImg != null)
+                {
+                    return textImg;
+                }
+            }
+            catch (Exception ex)
+            {
+                ld_log("text: " + ex.GetType().Name + ": " + ex.Message);
+            }
+        }
+        return gdiTextImg(s, family, bold, sizePx, pad);
+    }
+
+    private unsafe static TextImg gdiTextImg(string s, string family, bool bold, double sizePx, int pad)
+    {
+        System.Drawing.FontFamily ff = gdiFamily(family, bold, out System.Drawing.FontStyle st);
+        try
+        {
+            double textW = gdiTextWidth(s, family, bold, sizePx);
+            // Cell ascent and descent are in font design units and are scaled to pixels. For
+            // example, an ascent of 1800 on a 2048 em at 80 px is about 70.3 px.
+            float ascent = (float)(sizePx * (double)ff.GetCellAscent(st) / (double)ff.GetEmHeight(st));
+            float descent = (float)(sizePx * (double)ff.GetCellDescent(st) / (double)ff.GetEmHeight(st));
+            // Each side gets pad + 2 px of margin. A width of 100.3 with pad 24 gives 101 + 52 =
+            // 153 px.
+            int imgW = (int)Math.Ceiling(textW) + 2 * (pad + 2);
+            int imgH = (int)Math.Ceiling(ascent + descent) + 2 * (pad + 2);
+            using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(imgW, imgH, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                using (System.Drawing.Drawing2D.GraphicsPath graphicsPath = new System.Drawing.Drawing2D.GraphicsPath())
+                {
+                    using (System.Drawing.StringFormat stringFormat = (System.Drawing.StringFormat)System.Drawing.StringFormat.GenericTypographic.Clone())
+                    {
+                        stringFormat.FormatFlags = stringFormat.FormatFlags | System.Drawing.StringFormatFlags.LineLimit | System.Drawing.StringFormatFlags.NoClip;
+                        graphics.Clear(System.Drawing.Color.Transparent);
+                        graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                        graphicsPath.AddString(s, ff, (int)st, (float)sizePx, new System.Drawing.PointF(pad + 2, pad + 2), stringFormat);
+                        graphics.FillPath(System.Drawing.Brushes.White, graphicsPath);
+                    }
+                }
+            }
+            TextImg textImg = new TextImg
+            {
+                width = imgW,
+                height = imgH,
+                pad = pad + 2,
+                baseline = (float)(pad + 2) + ascent,
+                advance = (float)textW,
+                mask = new byte[imgW * imgH]
+            };
+            System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, imgW, imgH), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            try
+            {
+                for (int i = 0; i < imgH; i++)
+                {
+                    // Rows are addressed through Stride, which can be wider than imgW * 4.
+                    byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                    for (int j = 0; j < imgW; j++)
+                    {
+                        // Only the alpha byte of each 32-bit pixel is kept. The fill is white, so
+                        // colour carries nothing.
+                        textImg.mask[i * imgW + j] = ptr[j * 4 + 3];
+                    }
+                }
+            }
+            finally
+            {
+                bitmap.UnlockBits(bitmapData);
+            }
+            return textImg;
+        }
+        finally
+        {
+            ff?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Grows the mask by a round disc: an offset (x, y) counts when x*x + y*y &lt;= r*r + r, which
+    /// is a little fuller than the strict circle. With r = 2, rows dy = 0 and ±1 reach 2 columns
+    /// and rows ±2 reach 1, so only reaches {2, 1} need a pass. Pixels outside the image count as
+    /// 0. With r = 0 the result is a copy of src.
+    /// </summary>
+    private static byte[] dilate(byte[] src, int W, int H, int r)
+    {
+        List<(int ox, int oy)> offsets = new List<(int, int)>();
+        for (int i = -r; i <= r; i++)
+        {
+            for (int j = -r; j <= r; j++)
+            {
+                if (j * j + i * i <= r * r + r)
+                {
+                    offsets.Add((ox: j, oy: i));
+                }
+            }
+        }
+        // The widest horizontal reach per row offset lets each pass be a horizontal running max
+        // followed by a vertical max over rows. This avoids testing every disc offset at every
+        // pixel.
+        int[] rowReach = new int[2 * r + 1];
+        foreach (var (ox, oy) in offsets)
+        {
+            rowReach[oy + r] = Math.Max(rowReach[oy + r], Math.Abs(ox));
+        }
+        HashSet<int> reaches = new HashSet<int>(rowReach);
+        Dictionary<int, byte[]> rowMax = new Dictionary<int, byte[]>();
+        foreach (int reach in reaches)
+        {
+            byte[] rowBuf = new byte[src.Length];
+            for (int k = 0; k < H; k++)
+            {
+                int rowStart = k * W;
+                for (int l = 0; l < W; l++)
+                {
+                    int lo = Math.Max(0, l - reach);
+                    int hi = Math.Min(W - 1, l + reach);
+                    byte best = 0;
+                    for (int m = lo; m <= hi; m++)
+                    {
+                        if (src[rowStart + m] > best)
+                        {
+                            best = src[rowStart + m];
+                        }
+                    }
+                    rowBuf[rowStart + l] = best;
+                }
+            }
+            rowMax[reach] = rowBuf;
+        }
+        byte[] result = new byte[src.Length];
+        for (int n = 0; n < H; n++)
+        {
+            for (int dy = -r; dy <= r; dy++)
+            {
+                int srcRow = n + dy;
+                if (srcRow >= 0 && srcRow < H)
+                {
+                    byte[] source = rowMax[rowReach[dy + r]];
+                    int dstStart = n * W;
+                    int srcStart = srcRow * W;
+                    for (int x = 0; x < W; x++)
+                    {
+                        if (source[srcStart + x] > result[dstStart + x])
+                        {
+                            result[dstStart + x] = source[srcStart + x];
+                        }
+                    }
+                }
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Three box-blur passes with radius r give a Gaussian-like falloff. Edges repeat the border
+    /// pixel because indices are clamped. With r &lt;= 0 the same array is returned, not a copy, so
+    /// callers must not write into it.
+    /// </summary>
+    private static byte[] blur(byte[] src, int W, int H, int r)
+    {
+        if (r <= 0)
+        {
+            return src;
+        }
+        byte[] cur = (byte[])src.Clone();
+        byte[] tmp = new byte[src.Length];
+        for (int i = 0; i < 3; i++)
+        {
+            for (int j = 0; j < H; j++)
+            {
+                int rowStart = j * W;
+                int sum = 0;
+                for (int k = -r; k <= r; k++)
+                {
+                    sum += cur[rowStart + Math.Clamp(k, 0, W - 1)];
+                }
+                for (int l = 0; l < W; l++)
+                {
+                    // The integer division truncates. For r = 1 and a row [0, 255, 0], the centre
+                    // becomes 255 / 3 = 85 after the first horizontal pass.
+                    tmp[rowStart + l] = (byte)(sum / (2 * r + 1));
+                    // The window slides by adding the pixel entering on the right and removing the
+                    // one leaving on the left. The tmp array is fully rewritten on every pass, so
+                    // reusing it is fine.
+                    sum += cur[rowStart + Math.Min(W - 1, l + r + 1)] - cur[rowStart + Math.Max(0, l - r)];
+                }
+            }
+            for (int m = 0; m < W; m++)
+            {
+                int sum = 0;
+                for (int n = -r; n <= r; n++)
+                {
+                    sum += tmp[Math.Clamp(n, 0, H - 1) * W + m];
+                }
+                for (int y = 0; y < H; y++)
+                {
+                    cur[y * W + m] = (byte)(sum / (2 * r + 1));
+                    sum += tmp[Math.Min(H - 1, y + r + 1) * W + m] - tmp[Math.Max(0, y - r) * W + m];
+                }
+            }
+        }
+        return cur;
+    }
+
+    /// <summary>
+    /// The bitmap is premultiplied ARGB, so scaling all four channels by coverage gives correct
+    /// edges; with plain ARGB only alpha would be scaled. The caller owns and disposes the returned
+    /// bitmap.
+    /// </summary>
+    private unsafe static System.Drawing.Bitmap tinted(byte[] cover, int W, int H, System.Drawing.Brush brush, double left)
+    {
+        System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(W, H, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
+        {
+            // Shifting by -left and filling from left means the brush is sampled in canvas x
+            // rather than bitmap x. A gradient then lines up across separately drawn pieces of
+            // text.
+            graphics.TranslateTransform((float)(0.0 - left), 0f);
+            graphics.FillRectangle(brush, (float)left, 0f, W, H);
+        }
+        System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, W, H), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        try
+        {
+            for (int i = 0; i < H; i++)
+            {
+                byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                for (int j = 0; j < W; j++)
+                {
+                    int cov = cover[i * W + j];
+                    byte* px = (byte*)((nint)ptr + j * 4);
+                    *px = (byte)(*px * cov / 255);
+                    px[1] = (byte)(px[1] * cov / 255);
+                    px[2] = (byte)(px[2] * cov / 255);
+                    px[3] = (byte)(px[3] * cov / 255);
+                }
+            }
+        }
+        finally
+        {
+            bitmap.UnlockBits(bitmapData);
+        }
+        return bitmap;
+    }
+
+    /// <summary>
+    /// With Y scaled by -1, the bitmap's baseline row lands on y and the text's origin lands on x.
+    /// This matches a canvas whose Y axis points up. The optional dx and dy offsets are used for
+    /// shadows.
+    /// </summary>
+    private static void placeUp(System.Drawing.Graphics g, System.Drawing.Image bm, TextImg t, double x, double y, double dx = 0.0, double dy = 0.0)
+    {
+        System.Drawing.Drawing2D.GraphicsState gstate = g.Save();
+        g.TranslateTransform((float)(x - (double)t.pad + dx), (float)(y + (double)t.baseline + dy));
+        g.ScaleTransform(1f, -1f);
+        g.DrawImage(bm, 0, 0, t.width, t.height);
+        g.Restore(gstate);
+    }
+
+    private static void placeDown(System.Drawing.Graphics g, System.Drawing.Image bm, TextImg t, double x, double y)
+    {
+        g.DrawImage(bm, (float)(x - (double)t.pad), (float)(y - (double)t.baseline), t.width, t.height);
+    }
+
+    private static void paintText(System.Drawing.Graphics g, TextShape s, System.Drawing.Brush b, double bold)
+    {
+        if (s != null && !s.Empty)
+        {
+            TextImg img = s.img;
+            using System.Drawing.Bitmap bitmap = tinted(img.Grown((int)Math.Round(bold / 2.0)), img.width, img.height, b, s.posX - (double)img.pad);
+            placeUp(g, bitmap, img, s.posX, s.posY);
+            // The emoji layer is drawn untinted over the tinted glyphs.
+            if (img.emoji != null)
+            {
+                using System.Drawing.Bitmap image = emojiBitmap(img);
+                placeUp(g, image, img, s.posX, s.posY);
+            }
+        }
+    }
+
+    private static void softShadow(System.Drawing.Graphics g, TextShape s, double bold, double dx, double dy, double blurR, double alpha)
+    {
+        if (s != null && !s.Empty)
+        {
+            TextImg img = s.img;
+            byte[] cover = img.Coverage();
+            // With bold 7 and blurR 9, grow = Math.Round(3.5 + 3.6) = 7, and the blur radius is
+            // Math.Round(4.5) = 4 because of round-half-to-even.
+            int grow = (int)Math.Round(bold / 2.0 + blurR * 0.4);
+            if (grow > 0)
+            {
+                cover = dilate(cover, img.width, img.height, grow);
+            }
+            cover = blur(cover, img.width, img.height, Math.Max(1, (int)Math.Round(blurR * 0.5)));
+            using System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(0.0, 0.0, 0.0, alpha)));
+            using System.Drawing.Bitmap bm = tinted(cover, img.width, img.height, brush, 0.0);
+            placeUp(g, bm, img, s.posX, s.posY, dx, dy);
+        }
+    }
+
+    private static void rainbowFill(System.Drawing.Graphics g, TextShape s, double bold, double x0, double x1, double period, double phase)
+    {
+        // One gradient period is tiled across the text. The start is moved left by period * phase;
+        // with period 480 and phase 0.3 it starts 144 px before x0.
+        float start = (float)(x0 - period * phase);
+        using System.Drawing.Drawing2D.LinearGradientBrush linearGradientBrush = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.PointF(start, 0f), new System.Drawing.PointF(start + (float)period, 0f), System.Drawing.Color.Red, System.Drawing.Color.Red);
+        System.Drawing.Drawing2D.ColorBlend colorBlend = new System.Drawing.Drawing2D.ColorBlend(7);
+        for (int i = 0; i < 7; i++)
+        {
+            colorBlend.Colors[i] = rainbow((double)i / 6.0);
+            colorBlend.Positions[i] = (float)i / 6f;
+        }
+        linearGradientBrush.InterpolationColors = colorBlend;
+        linearGradientBrush.WrapMode = System.Drawing.Drawing2D.WrapMode.Tile;
+        paintText(g, s, linearGradientBrush, bold);
+    }
+
+    private static TextShape textShape(string s, string family, bool bold, double sizePx, double x, double y, double maxW, int pad = 24)
+    {
+        // An empty string gives an empty TextShape rather than null.
+        if (string.IsNullOrEmpty(s))
+        {
+            return new TextShape();
+        }
+        double width = textWidth(s, family, bold, sizePx);
+        // The font shrinks to fit maxW and never grows. A width of 600 with maxW 440 gives a scale
+        // of 0.733, so 80 px becomes about 58.7 px.
+        double scale = Math.Min(1.0, maxW / Math.Max(width, 1.0));
+        return new TextShape
+        {
+            img = textImg(s, family, bold, sizePx * scale, pad),
+            posX = x,
+            posY = y
+        };
+    }
+
+    /// <summary>
+    /// Returns true as soon as any char falls outside U+0000–U+024F, U+0370–U+04FF or
+    /// U+2010–U+2027. Surrogate halves, as in emoji, always count.
+    /// </summary>
+    internal static bool fancyName(string s)
+    {
+        if (string.IsNullOrEmpty(s))
+        {
+            return false;
+        }
+        string text = s;
+        for (int i = 0; i < text.Length; i++)
+        {
+            char c = text[i];
+            if (c < '\u0250' || (c >= 'Ͱ' && c <= 'ӿ') || (c >= '‐' && c <= '‧'))
+            {
+                continue;
+            }
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Only leading signature bytes are compared. Data of 8 bytes or fewer is never readable.
+    /// </summary>
+    private static bool gdiReadable(byte[] d)
+    {
+        if (d != null && d.Length > 8)
+        {
+            if (d[0] != 137 || d[1] != SCAN_NU || d[2] != 78 || d[3] != 71)
+            {
+                if (d[0] != byte.MaxValue || d[1] != 216)
+                {
+                    if (d[0] != 71 || d[1] != 73 || d[2] != 70)
+                    {
+                        return d[0] == 66 && d[1] == 77;
+                    }
+                    return true;
+                }
+                return true;
+            }
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Null is returned as is. Data GDI+ cannot load is converted to PNG through WIC when it is
+    /// available. On any failure the original bytes come back.
+    /// </summary>
+    internal static byte[] readablePicture(byte[] data)
+    {
+        if (data == null || gdiReadable(data))
+        {
+            return data;
+        }
+        try
+        {
+            if (!dwReady())
+            {
+                return data;
+            }
+            return wicToPng(data) ?? data;
+        }
+        catch (Exception ex)
+        {
+            ld_log("picture convert: " + ex.GetType().Name + ": " + ex.Message);
+        }
+        return data;
+    }
+
+    private static bool themeCanvasName(string n)
+    {
+        // The first two names match as suffixes and the rest must match exactly. A null name
+        // throws.
+        if (!n.EndsWith("Warning Canvas"))
+        {
+            if (!n.EndsWith("WarningScreen") && n != "Grid System Canvas" && n != "ObjectiveDisplay" && n != "Dynamic Prices Canvas" && n != "Saving Canvas" && n != "Save Error Canvas" && n != "Escape Menu" && n != "NewSettings Menu")
+            {
+                return n == "XboxSettingMenu";
+            }
+            return true;
+        }
+        return true;
+    }
+
+    private static byte[] viewerTagPNG(string name, byte[] pic)
+    {
+        // The sheet holds 10 frames of 600x150 stacked vertically. Each frame shifts the rainbow
+        // phase by a tenth of a period, so the frames loop.
+        return drawPNG(600, 1500, delegate(object context)
+        {
+            using CanvasGraphics cG = new CanvasGraphics(context, 1500f);
+            double nameW = Math.Min(440.0, toastMeasure(name, 80.0) + 7.0);
+            double gap = 18.0;
+            // The avatar, gap and name are centred as one group. With a measured name of 300,
+            // nameW = 307, avatarX = (600 - 445) / 2 = 77.5 and textX = 215.5. The 440 cap matches
+            // the toastPath width limit.
+            double avatarX = (600.0 - (120.0 + gap + nameW)) / 2.0;
+            double textX = avatarX + 120.0 + gap;
+            double y = 51.00000000000001;
+            using TextShape textShape = toastPath(name, 80.0, textX, y, 440.0);
+            using System.Drawing.Drawing2D.GraphicsPath graphicsPath = new System.Drawing.Drawing2D.GraphicsPath();
+            graphicsPath.AddEllipse((float)avatarX, 15f, 120f, 120f);
+            using System.Drawing.SolidBrush solidBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(0.03, 0.03, 0.04, 0.95)));
+            for (int i = 0; i < 10; i++)
+            {
+                System.Drawing.Drawing2D.GraphicsState gstate = cG.g.Save();
+                cG.g.TranslateTransform(0f, (float)(i * 150));
+                // Clipping to the frame keeps blurred shadows from bleeding into the next frame.
+                cG.g.SetClip(new System.Drawing.RectangleF(0f, 0f, 600f, 150f), System.Drawing.Drawing2D.CombineMode.Intersect);
+                // The draw order matters because later draws cover earlier ones: shadows first,
+                // then the dark fill, then the avatar, then the rainbow text.
+                softShadow(cG.g, textShape, 7.0, 0.0, -3.0, 9.0, 0.85);
+                softShadow(cG.g, graphicsPath, 0.0, 0.0, -3.0, 9.0, 0.85);
+                paintText(cG.g, textShape, solidBrush, 7.0);
+                cG.g.FillPath(solidBrush, graphicsPath);
+                cgAvatar(cG, pic, name, avatarX, 15.0, 120.0, 120.0);
+                rainbowFill(cG.g, textShape, 7.0, 0.0, 600.0, 480.0, (double)i / 10.0);
+                cG.g.Restore(gstate);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Jobs run one at a time, in order, on a single thread that is started on first use. The lock
+    /// only guards creating that thread. A job that throws is logged and the thread keeps
+    /// consuming.
+    /// </summary>
+    private static void onDrawThread(Action job)
+    {
+        lock (s_drawLock)
+        {
+            if (s_drawThread == null)
+            {
+                s_drawThread = new Thread(delegate
+                {
+                    foreach (Action item in s_drawJobs.GetConsumingEnumerable())
+                    {
+                        try
+                        {
+                            item();
+                        }
+                        catch (Exception ex)
+                        {
+                            ld_log("draw: " + ex.Message);
+                        }
+                    }
+                })
+                {
+                    IsBackground = true,
+                    Name = "evronia-draw"
+                };
+                s_drawThread.Start();
+            }
+        }
+        s_drawJobs.Add(job);
+    }
+
+    private static void attachViewerTag(nint customer, string name, string avatar)
+    {
+        ViewerTagLoader loader = new ViewerTagLoader();
+        if (!(customer == IntPtr.Zero))
+        {
+            // A strong GC handle keeps the customer alive until the draw thread reaches the job;
+            // the raw pointer alone would not. A zero customer schedules nothing.
+            loader.custH = Il2CppApi.il2cpp_gchandle_new(customer, false);
+            loader.DisplayName = name ?? "";
+            loader.AvatarUrl = avatar ?? "";
+            onDrawThread(loader.LoadViewerTag);
+        }
+    }
+
+    private static int viewerCustomers(int n, string name, string avatar)
+    {
+        nint managerClass = gameClass("CustomerManager");
+        if (managerClass == IntPtr.Zero || instanceOf(managerClass) == IntPtr.Zero || n <= 0)
+        {
+            return 0;
+        }
+        double t0 = now();
+        // Pulling the queue up to now means idle time does not bank extra spawns. A batch is
+        // refused whole once the queue is more than 90 s ahead, but an accepted batch may extend
+        // past that.
+        g_nextSpawn = Math.Max(g_nextSpawn, t0);
+        if (g_nextSpawn - t0 > 90.0)
+        {
+            return 0;
+        }
+        string nm = name ?? "";
+        string av = avatar ?? "";
+        for (int i = 0; i < n; i++)
+        {
+            double delay = g_nextSpawn - t0;
+            // Each customer is kSpawnGap after the previous one. Only a customer with no backlog,
+            // under 10 ms, spawns immediately.
+            g_nextSpawn += kSpawnGap;
+            if (delay < 0.01)
+            {
+                spawnViewerCustomer(nm, av);
+                continue;
+            }
+            after(delay, delegate
+            {
+                spawnViewerCustomer(nm, av);
+            });
+        }
+        ld_log($"viewer customers: {n} for {((!string.IsNullOrEmpty(name)) ? name : "-")}");
+        return n;
+    }
+
+    private static int viewerRush(int n)
+    {
+        // Only the first customer carries the viewer's name and avatar. An n of 0 or less still
+        // gives one named customer, since the second call then returns 0.
+        return viewerCustomers(1, g_actionName, g_actionAvatar) + viewerCustomers(n - 1, "", "");
+    }
+
+    private static nint wheelK(string name)
+    {
+        return gameClass("ShellanderGames.WeaponWheel." + name);
+    }
+
+    private static string wheelIconFor(string what)
+    {
+        string lower = (what ?? "").ToLowerInvariant();
+        foreach (var (key, result) in s_iconMap)
+        {
+            if (lower.Contains(key))
+            {
+                return result;
+            }
+        }
+        return null;
+    }
+
+    private static bool wheelAnimating()
+    {
+        // A start time that is negative or NaN means no animation is running, so the open flag
+        // decides.
+        if (!(g_wheelAnimT0 >= 0.0))
+        {
+            return g_wheelOpen;
+        }
+        return true;
+    }
+
+    private static void wheelKeep(nint g, float alpha)
+    {
+        if (!(g == IntPtr.Zero))
+        {
+            // The handle and alpha are recorded so they can be reapplied. A zero handle is
+            // ignored.
+            g_wheelKeep.Add((keep(g), alpha));
+            graphicColor(g, 1f, 1f, 1f, alpha);
+        }
+    }
+
+    private static void navRebuildSoon()
+    {
+        // Many calls within 0.4 s give a single navUpdate. The flag is cleared before updating, so
+        // a request made during the update schedules another one.
+        if (!g_navRebuild)
+        {
+            g_navRebuild = true;
+            after(0.4, delegate
+            {
+                g_navRebuild = false;
+                if (g_ready)
+                {
+                    navUpdate();
+                }
+            });
+        }
+    }
+
+    internal static void logRay(string from, string dir)
+    {
+        Vec3 origin = vecOf(from);
+        Vec3 direction = vecOf(dir);
+        float len = MathF.Sqrt(direction.x * direction.x + direction.y * direction.y + direction.z * direction.z);
+        // A near-zero direction logs nothing. The direction is normalised so the 60 limit is a
+        // distance in metres. The invariant culture keeps '.' as the decimal mark.
+        if (!(len < 0.0001f))
+        {
+            direction = new Vec3(direction.x / len, direction.y / len, direction.z / len);
+            if (!rayHit(origin, direction, 60f, out var hit))
+            {
+                ld_log("ray: no hit");
+                return;
+            }
+            ld_log(FormattableString.Invariant($"ray: hit at ({hit.x:F2}, {hit.y:F2}, {hit.z:F2}), {MathF.Sqrt((hit.x - origin.x) * (hit.x - origin.x) + (hit.y - origin.y) * (hit.y - origin.y) + (hit.z - origin.z) * (hit.z - origin.z)):F2} m"));
+        }
+    }
+
+    private static nint noiseTexture(double r, double g, double b, double amount, int seed)
+    {
+        return textureFromPNG(drawPNG(256, 256, delegate(object context)
+        {
+            using CanvasGraphics cG = new CanvasGraphics(context, 256f);
+            cG.SetFill(r, g, b, 1.0);
+            cG.FillRect(0.0, 0.0, 256.0, 256.0);
+            // A fixed seed gives the same pattern for the same arguments.
+            Drand48 rng = new Drand48(seed);
+            for (int i = 0; i < 2600; i++)
+            {
+                // The same jitter is applied to all three channels, so a dot is lighter or darker
+                // without changing hue. Each channel is clamped to [0, 1].
+                double jitter = (rng.Next() - 0.5) * 2.0 * amount;
+                double dotSize = 1.0 + rng.Next() * 3.0;
+                cG.SetFill(Math.Min(1.0, Math.Max(0.0, r + jitter)), Math.Min(1.0, Math.Max(0.0, g + jitter)), Math.Min(1.0, Math.Max(0.0, b + jitter)), 0.7);
+                double xc = rng.Next() * 256.0;
+                double yc = rng.Next() * 256.0;
+                cG.FillEllipse(xc, yc, dotSize, dotSize);
+            }
+            for (int j = 0; j < T_STRING; j++)
+            {
+                double blotch = 20.0 + rng.Next() * 60.0;
+                cG.SetFill(r * 0.8, g * 0.8, b * 0.8, 0.08);
+                double xc2 = rng.Next() * 256.0;
+                double yc2 = rng.Next() * 256.0;
+                cG.FillEllipse(xc2, yc2, blotch, blotch * 0.7);
+            }
+        }));
+    }
+
+    private static nint ceilingTexture()
+    {
+        return textureFromPNG(drawPNG(256, 256, delegate(object context)
+        {
+            using CanvasGraphics cG = new CanvasGraphics(context, 256f);
+            cG.SetFill(0.93, 0.93, 0.91, 1.0);
+            cG.FillRect(0.0, 0.0, 256.0, 256.0);
+            Drand48 rng = new Drand48(HashShift);
+            for (int i = 0; i < 3000; i++)
+            {
+                double jitter = (rng.Next() - 0.5) * 0.05;
+                cG.SetFill(0.93 + jitter, 0.93 + jitter, 0.91 + jitter, 0.8);
+                double ellipseX = rng.Next() * 256.0;
+                double ellipseY = rng.Next() * 256.0;
+                cG.FillEllipse(ellipseX, ellipseY, 1.5, 1.5);
+            }
+            cG.SetFill(0.62, 0.62, 0.6, 1.0);
+            // Lines at 0, 64, 128 and 192 make a tile that repeats with a 64 px grid.
+            for (int j = 0; j < 256; j += 64)
+            {
+                cG.FillRect(j, 0.0, 3.0, 256.0);
+                cG.FillRect(0.0, j, 256.0, 3.0);
+            }
+        }));
+    }
+
+    private static nint brushedTexture(double r, double g, double b)
+    {
+        return textureFromPNG(drawPNG(256, 64, delegate(object context)
+        {
+            using CanvasGraphics cG = new CanvasGraphics(context, 64f);
+            cG.SetFill(r, g, b, 1.0);
+            cG.FillRect(0.0, 0.0, 256.0, 64.0);
+            // The fixed seed makes every call draw the same streak layout. Only the colour
+            // differs.
+            Drand48 rng = new Drand48(5);
+            for (int i = 0; i < 90; i++)
+            {
+                double lineY = rng.Next() * 64.0;
+                double shade = 0.85 + rng.Next() * 0.3;
+                cG.SetStroke(Math.Min(1.0, r * shade + 0.03), Math.Min(1.0, g * shade + 0.03), Math.Min(1.0, b * shade + 0.03), 0.5);
+                cG.SetLineWidth(0.5 + rng.Next());
+                cG.StrokeLine(0.0, lineY, 256.0, lineY + (rng.Next() - 0.5) * 2.0);
+            }
+            for (int j = 0; j < 6; j++)
+            {
+                double sx = rng.Next() * 256.0;
+                double sy = rng.Next() * 64.0;
+                cG.SetStroke(Math.Min(1.0, r + 0.25), Math.Min(1.0, g + 0.25), Math.Min(1.0, b + 0.25), 0.4);
+                cG.SetLineWidth(0.7);
+                double x = sx + 10.0 + rng.Next() * 20.0;
+                double y = sy + (rng.Next() - 0.5) * 8.0;
+                cG.StrokeLine(sx, sy, x, y);
+            }
+        }));
+    }
+
+    private static double wallNow()
+    {
+        // Seconds since a fixed UTC epoch that is not the Unix epoch. Compare these only with
+        // other wallNow values.
+        return (DateTime.UtcNow - new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+    }
+
+    /// <summary>
+    /// A missing or non-value node gives 0, true gives 1 and false gives 0. Strings are parsed with
+    /// the invariant culture, and unparsable text gives 0. The typed fallbacks cover nodes built
+    /// from CLR values rather than parsed.
+    /// </summary>
+    private static double JsonNumber(JsonNode n)
+    {
+        if (!(n is JsonValue jsonValue))
+        {
+            return 0.0;
+        }
+        if (jsonValue.TryGetValue<JsonElement>(out var element))
+        {
+            double result;
+            return element.ValueKind switch
+            {
+                JsonValueKind.Number => element.GetDouble(),
+                JsonValueKind.True => 1.0,
+                JsonValueKind.String => (!double.TryParse(element.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out result)) ? 0.0 : result,
+                _ => 0.0,
+            };
+        }
+        if (jsonValue.TryGetValue<double>(out var dbl))
+        {
+            return dbl;
+        }
+        if (jsonValue.TryGetValue<float>(out var flt))
+        {
+            return flt;
+        }
+        if (jsonValue.TryGetValue<int>(out var i32))
+        {
+            return i32;
+        }
+        if (jsonValue.TryGetValue<long>(out var i64))
+        {
+            return i64;
+        }
+        if (jsonValue.TryGetValue<bool>(out var flag))
+        {
+            return flag ? 1 : 0;
+        }
+        if (jsonValue.TryGetValue<string>(out var str))
+        {
+            return (!double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)) ? 0.0 : parsed;
+        }
+        return 0.0;
+    }
+
+    private static JsonNode jnget(JsonNode n, string key)
+    {
+        // A missing key and an explicit JSON null both give null.
+        if (n is not JsonObject jsonObject || !jsonObject.TryGetPropertyValue(key, out var value))
+        {
+            return null;
+        }
+        return value;
+    }
+
+    private static string JsonString(JsonNode n)
+    {
+        if (n is not JsonValue jsonValue)
+        {
+            return null;
+        }
+        // Numbers and booleans are not converted; they give null.
+        if (!jsonValue.TryGetValue<string>(out var value))
+        {
+            return null;
+        }
+        return value;
+    }
+
+    private static string boardPath()
+    {
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "evronia");
+        try
+        {
+            // A failure here is ignored. The path is still returned, so a later read or write
+            // reports the problem.
+            Directory.CreateDirectory(folder);
+        }
+        catch
+        {
+        }
+        return Path.Combine(folder, "supermarket-board.json");
+    }
+
+    private static JsonObject readJsonObject(string path)
+    {
+        try
+        {
+            // Any read or parse error, or a top level that is not an object, gives null.
+            return JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+}
