@@ -54,7 +54,7 @@ public static partial class GameBridge
 
     private static void boardSave() => writeJsonObject(boardPath(), boardData());
 
-    private static List<(string, double, string)> boardTop(string side, int n)
+    private static List<(string name, double score, string pic)> boardTop(string side, int n)
     {
         // As a peer (role 2), the list received from the host is shown instead of the local
         // buckets.
@@ -92,7 +92,7 @@ public static partial class GameBridge
         var left = align switch { 0 => x, 1 => x - tw * k / 2, _ => x - tw * k };
         var shape = textImg(s, kFont, true, size * k, 2);
         if (shape == null) return;
-        using var brush = new SolidBrush(Color.FromArgb(ColorToArgb(r, g, b, 1)));
+        using var brush = new SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(r, g, b, 1)));
         paintText(ctx.g, new TextShape { img = shape, posX = left, posY = y }, brush, 0);
     }
 
@@ -373,7 +373,7 @@ public static partial class GameBridge
         double layer = 1 - Math.Pow(1 - alpha, gamma);
         var state = g.Save();
         g.TranslateTransform((float)dx, (float)dy);
-        using (var brush = new SolidBrush(Color.FromArgb(ColorToArgb(0, 0, 0, layer))))
+        using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(0, 0, 0, layer))))
         {
             // Widest pen first. With bold 0 and blur 10, widths go 16, 12.8, 9.6, 6.4, 3.2.
             for (var i = 5; i >= 1; i--)
@@ -387,7 +387,7 @@ public static partial class GameBridge
         g.Restore(state);
     }
 
-    private static Color rainbow(double h)
+    private static System.Drawing.Color rainbow(double h)
     {
         // Channels are clamped to 0..1 and then lifted into .18..1, so no channel is fully dark.
         static double soft(double v) => 0.18 + 0.82 * Math.Max(0, Math.Min(1, v));
@@ -397,7 +397,7 @@ public static partial class GameBridge
         var r = Math.Abs(h * 6 - 3) - 1;
         var gg = 2 - Math.Abs(h * 6 - 2);
         var b = 2 - Math.Abs(h * 6 - 4);
-        return Color.FromArgb(ColorToArgb(soft(r), soft(gg), soft(b), 1));
+        return System.Drawing.Color.FromArgb(ColorToArgb(soft(r), soft(gg), soft(b), 1));
     }
 
     private static byte[] toastTextPNG(string title, string name)
@@ -418,7 +418,7 @@ public static partial class GameBridge
             using var ctx = new CanvasGraphics(o, H * 10);
             using var bigShape = toastPath(big, bigSize, x, bigY, maxW);
             using var smallShape = toastPath(small, smallSize, x, smallY, maxW);
-            using var brush = new SolidBrush(Color.FromArgb(ColorToArgb(.03, .03, .04, .95)));
+            using var brush = new SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(.03, .03, .04, .95)));
             for (var i = 0; i < 10; i++)
             {
                 var state = ctx.g.Save();
@@ -505,7 +505,7 @@ public static partial class GameBridge
             using var word = logoPath(kEvroniaWord, sc, ox, oy);
             softShadow(ctx.g, mark, 0, 0, -2, 6, .70);
             softShadow(ctx.g, word, 0, 0, -2, 6, .70);
-            using var brush = new SolidBrush(Color.FromArgb(ColorToArgb(.133, .773, .373, 1)));
+            using var brush = new SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(.133, .773, .373, 1)));
             ctx.g.FillPath(brush, mark);
             ctx.SetFill(1, 1, 1, 1);
             ctx.g.FillPath(ctx.FillBrush, word);

@@ -211,7 +211,7 @@ namespace VelleLix
         }
 
         // Fills a circle with a gradient from its center (locs[0]) out to its rim (locs[last]).
-        static void radialGradient(CanvasGraphics ctx, double cx, double cy, double r, Color[] cols, float[] locs)
+        static void radialGradient(CanvasGraphics ctx, double cx, double cy, double r, System.Drawing.Color[] cols, float[] locs)
         {
             using (var path = new GraphicsPath())
             {
@@ -271,9 +271,9 @@ namespace VelleLix
                             clip.AddPolygon(wedge);
                             x.g.SetClip(clip, CombineMode.Intersect);
                         }
-                        var wcols = new[] { Color.FromArgb(ColorToArgb(hr * 0.62, hg * 0.62, hb * 0.62, 1)),
-                                            Color.FromArgb(ColorToArgb(hr, hg, hb, 1)),
-                                            Color.FromArgb(ColorToArgb(Math.Min(1, hr * 1.12 + 0.05), Math.Min(1, hg * 1.12 + 0.05), Math.Min(1, hb * 1.12 + 0.05), 1)) };
+                        var wcols = new[] { System.Drawing.Color.FromArgb(ColorToArgb(hr * 0.62, hg * 0.62, hb * 0.62, 1)),
+                                            System.Drawing.Color.FromArgb(ColorToArgb(hr, hg, hb, 1)),
+                                            System.Drawing.Color.FromArgb(ColorToArgb(Math.Min(1, hr * 1.12 + 0.05), Math.Min(1, hg * 1.12 + 0.05), Math.Min(1, hb * 1.12 + 0.05), 1)) };
                         radialGradient(x, cx, cy, R - 26, wcols, new[] { 0f, .55f, 1f });
                         // The seed depends on the wedge index, so each wedge gets its own dot
                         // pattern, and the same seed repeats it.
@@ -298,7 +298,7 @@ namespace VelleLix
                         x.g.SetClip(clip, CombineMode.Intersect);
                     }
                     radialGradient(x, cx - 220, cy + 260, 620,
-                        new[] { Color.FromArgb(ColorToArgb(1, .97, .9, .22)), Color.FromArgb(ColorToArgb(1, .97, .9, 0)) }, new[] { 0f, 1f });
+                        new[] { System.Drawing.Color.FromArgb(ColorToArgb(1, .97, .9, .22)), System.Drawing.Color.FromArgb(ColorToArgb(1, .97, .9, 0)) }, new[] { 0f, 1f });
                     x.g.Restore(save2);
 
                     // spokes from the center to each rim bulb, wide and dark first, thin and light last

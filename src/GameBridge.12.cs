@@ -523,7 +523,7 @@ namespace VelleLix
 
         sealed partial class BkPiece
         {
-            public nint Transform;
+            public nint Transform2;
             public nint raw;
             public bool hidden;
         }

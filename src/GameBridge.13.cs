@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -20,6 +21,83 @@ namespace VelleLix
     {
         private sealed partial class BkPiece
         {
+        }
+        /// <summary>
+        /// The engine's Vector3, Vector2, Quaternion and Color, laid out as the engine lays them out
+        /// (sequential floats), since they are unboxed from engine values.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Vec3
+        {
+            public float x, y, z;
+            public Vec3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        }
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Vec2
+        {
+            public float x, y;
+            public Vec2(float x, float y) { this.x = x; this.y = y; }
+        }
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Quat
+        {
+            public float x, y, z, w;
+            public Quat(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        }
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Color
+        {
+            public float r, g, b, a;
+            public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        }
+        private enum Arrest { None, Approach, Pickup, Ride, Drop, Cell, WalkBack }
+        private struct HosePoint { public Vec3 p; public float flat; }
+        private struct LcgState { public ulong x48; }
+        private struct LayoutRect { public float x, y, w, h; }
+        private struct ToastItem { public string name, title; }
+        private struct GlbContext
+        {
+            public JsonElement j, accessors, views, nodes, meshes;
+            public byte[] b;
+            public int binStart;
+            public List<GlbPart> parts;
+        }
+        /// <summary>One flame, spark, ember, smoke, steam, drop or mist particle of the fire pools.</summary>
+        private struct FxParticle
+        {
+            public int kind;
+            public float seed, life, s0, s1, rot, spin, alpha;
+            public Vec3 p, v;
+        }
+        /// <summary>A spray ring of the hose's jet.</summary>
+        private sealed class Ring { }
+        /// <summary>One object of a scene walk: nodes are in pre-order, end is one past the subtree.</summary>
+        private struct LDNode { public IntPtr go; public int end; }
+        /// <summary>The DirectWrite, Direct2D and WIC factories, made once by dwReady.</summary>
+        internal static class DirectWriteState
+        {
+            public static bool tried, ok;
+            public static IntPtr dwrite, d2d, wic;
+        }
+        /// <summary>
+        /// The state of one every() run: tick gets the seconds since start, every interval, until
+        /// duration has passed; then done runs once and no tick follows.
+        /// </summary>
+        private sealed class RepeatingTask
+        {
+            public double interval, duration, start;
+            public Action<double> tick;
+            public Action done;
+
+            // Each run reschedules itself through after(), so the interval counts from when the
+            // tick ran; a late drain delays the ticks and never runs two to catch up.
+            public void RunTimer()
+            {
+                double t = now() - start;
+                if (t >= duration) { done?.Invoke(); return; }
+                try { tick(t); } catch (Exception e) { ld_log("error: " + e.Message); }
+                after(interval, RunTimer);
+            }
         }
         private sealed class Flame
         {
@@ -46,7 +124,7 @@ namespace VelleLix
             public double seen;
             public List<Vec3> pts = new List<Vec3>();
         }
-        private sealed class GlbPart { public float[] pos, nrm, uv; public int[] idx; public float[] color = { 1, 1, 1, 1 }; public byte[] image; }
+        private sealed class GlbPart { public float[] pos, nrm, uv; public int[] idx; public float[] color = { 1, 1, 1, 1 }; public byte[] image; public string type; }
         private sealed class HoseView
         {
             public IntPtr tubeGo, tubeMesh;
@@ -72,6 +150,7 @@ namespace VelleLix
         }
         private sealed class Knock
         {
+            public int id;
             public IntPtr cust, transform, agent, anim;
             public RagState rag;
             public Vec3 pin;
@@ -232,8 +311,8 @@ namespace VelleLix
                 g.ScaleTransform(1f, -1f);
             }
 
-            public void SetFill(double r, double gg, double b, double a) => fill.Color = System.Drawing.Color.FromArgb(ColorToArgb(r, gg, b, a));
-            public void SetStroke(double r, double gg, double b, double a) => stroke.Color = System.Drawing.Color.FromArgb(ColorToArgb(r, gg, b, a));
+            public void SetFill(double r, double gg, double b, double a = 1) => fill.Color = System.Drawing.Color.FromArgb(ColorToArgb(r, gg, b, a));
+            public void SetStroke(double r, double gg, double b, double a = 1) => stroke.Color = System.Drawing.Color.FromArgb(ColorToArgb(r, gg, b, a));
             public void SetLineWidth(double w) => stroke.Width = (float)w;
             public System.Drawing.SolidBrush FillBrush => fill;
             public System.Drawing.Color StrokeColor => stroke.Color;

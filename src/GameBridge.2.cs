@@ -145,7 +145,7 @@ public static partial class GameBridge {
   }
 
   // Zusatzfelder an einen Eintrag anhängen (cam, Zielpunkt, Jail-Sitz …); drop entfernt ein Feld.
-  static JsonElement withExtras(JsonElement e, Dictionary<string,object> extra, string drop) {
+  static JsonElement withExtras(JsonElement e, Dictionary<string,object> extra, string drop = null) {
     var o=JsonNode.Parse(e.GetRawText()).AsObject();
     // Drop runs first, so an extra with the same key puts it back. Values of other types are
     // skipped silently.

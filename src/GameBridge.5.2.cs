@@ -420,32 +420,5 @@ public static partial class GameBridge {
     }
   }
 
-  // Drawing context over a Graphics with a y-up coordinate system.
-  sealed partial class CanvasContext : IDisposable {
-    public readonly Graphics Graphics;
-    readonly SolidBrush fill = new SolidBrush(Color.Black);
-    readonly Pen stroke = new Pen(Color.Black, 1f);
-
-    public CanvasContext(object o, float height) {
-      Graphics = (Graphics)o;
-      Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-      // Moving down by height and then flipping y puts y = 0 at the bottom. height must match the
-      // image height or drawing shifts.
-      Graphics.TranslateTransform(0f, height);
-      Graphics.ScaleTransform(1f, -1f);
-    }
-
-    public void SetFill(double r, double gg, double b, double a) {
-      fill.Color = Color.FromArgb(ArgbFromComponents(r, gg, b, a));
-    }
-
-    public void SetStroke(double r, double gg, double b, double a) {
-      stroke.Color = Color.FromArgb(ArgbFromComponents(r, gg, b, a));
-    }
-
-    public void SetLineWidth(double w) {
-      stroke.Width = (float)w;
-    }
-  }
 }
 }

@@ -19,6 +19,34 @@ namespace VelleLix;
 
 public static partial class GameBridge
 {
+    // Drawing context over a Graphics with a y-up coordinate system.
+    sealed partial class CanvasContext : IDisposable {
+        public readonly Graphics Graphics;
+        readonly SolidBrush fill = new SolidBrush(System.Drawing.Color.Black);
+        readonly Pen stroke = new Pen(System.Drawing.Color.Black, 1f);
+
+        public CanvasContext(object o, float height) {
+            Graphics = (Graphics)o;
+            Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            // Moving down by height and then flipping y puts y = 0 at the bottom. height must match the
+            // image height or drawing shifts.
+            Graphics.TranslateTransform(0f, height);
+            Graphics.ScaleTransform(1f, -1f);
+        }
+
+        public void SetFill(double r, double gg, double b, double a) {
+            fill.Color = System.Drawing.Color.FromArgb(ColorToArgb(r, gg, b, a));
+        }
+
+        public void SetStroke(double r, double gg, double b, double a) {
+            stroke.Color = System.Drawing.Color.FromArgb(ColorToArgb(r, gg, b, a));
+        }
+
+        public void SetLineWidth(double w) {
+            stroke.Width = (float)w;
+        }
+    }
+
     private sealed partial class CanvasContext : IDisposable
     {
         public SolidBrush FillBrush
@@ -26,7 +54,7 @@ public static partial class GameBridge
             get { return fill; }
         }
 
-        public Color StrokeColor
+        public System.Drawing.Color StrokeColor
         {
             get { return stroke.Color; }
         }
@@ -63,43 +91,6 @@ public static partial class GameBridge
         {
             fill.Dispose();
             stroke.Dispose();
-        }
-    }
-
-    private sealed class Toast
-    {
-        public nint Root;
-        public nint AvatarObject;
-        public nint TextObject;
-        public nint AvatarTexture;
-        public nint TextTexture;
-        public float PosY;
-        public float VelocityY;
-        public float scale;
-        public float VelocityScale;
-        public double born;
-        public double life;
-        public int slot;
-        public bool leaving;
-        public double leftAt;
-        public float PosX;
-        public string url = "";
-        public string name = "";
-    }
-
-    private struct FRect
-    {
-        public float U0;
-        public float U1;
-        public float V0;
-        public float V1;
-
-        public FRect(float u0, float u1, float v0, float v1)
-        {
-            U0 = u0;
-            U1 = u1;
-            V0 = v0;
-            V1 = v1;
         }
     }
 
@@ -199,7 +190,7 @@ public static partial class GameBridge
 
         internal void DrawOpenSign(object o)
         {
-            using (CanvasContext canvas = new CanvasContext(o, 128f))
+            using (CanvasGraphics canvas = new CanvasGraphics(o, 128f))
             {
                 canvas.SetFill(0.07, 0.08, 0.09, 1d);
                 canvas.FillRect(0d, 0d, 512d, 128d);
@@ -240,6 +231,18 @@ public static partial class GameBridge
         {
             return jstr(f, "key");
         }
+    }
+
+    private static string jstr(JsonElement def, string key)
+    {
+        return def.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    }
+
+    private static bool jhas(JsonElement def, string key) { return def.TryGetProperty(key, out var v) && v.ValueKind != JsonValueKind.Null; }
+
+    private static double jnum(JsonElement def, string key)
+    {
+        return def.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
     }
 
     private sealed class TempEntry
@@ -952,11 +955,11 @@ public static partial class GameBridge
 
     private struct StoreFrame
     {
-        public Vec3 Up;
-        public Vec3 Forward;
-        public Vec3 Right;
+        public Vec3 a;
+        public Vec3 f;
+        public Vec3 r;
         public float floorY;
-        public Quat Rotation;
+        public Quat q;
     }
 
     /// <summary>
@@ -981,9 +984,9 @@ public static partial class GameBridge
     private struct WallFrame
     {
         public float face;
-        public int CountU;
-        public int CountV;
-        public int TileU;
-        public int TileV;
+        public int nu;
+        public int nv;
+        public int tu;
+        public int tv;
     }
 }

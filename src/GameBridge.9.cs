@@ -27,7 +27,7 @@ public static partial class GameBridge
             return;
         }
         ld_log("support: sending the log");
-        new Thread(delegate
+        new Thread(delegate ()
         {
             try
             {
@@ -106,7 +106,7 @@ public static partial class GameBridge
         {
             // The result is ignored. CoCreateInstance below needs COM initialised on this thread
             // (0 is COINIT_MULTITHREADED), and a thread that is already initialised is fine.
-            CoInitializeEx(IntPtr.Zero, 0u);
+            CoInitializeEx(IntPtr.Zero, 0);
             if (DWriteCreateFactory(0, ref IID_IDWriteFactory, out GameBridge.DirectWriteState.dwrite) < 0)
             {
                 return false;
@@ -115,7 +115,7 @@ public static partial class GameBridge
             {
                 return false;
             }
-            if (CoCreateInstance(ref CLSID_WICImagingFactory, IntPtr.Zero, 1u, ref IID_IWICImagingFactory, out GameBridge.DirectWriteState.wic) < 0)
+            if (CoCreateInstance(ref CLSID_WICImagingFactory, IntPtr.Zero, 1, ref IID_IWICImagingFactory, out GameBridge.DirectWriteState.wic) < 0)
             {
                 return false;
             }
@@ -652,7 +652,7 @@ public static partial class GameBridge
         {
             if (s_drawThread == null)
             {
-                s_drawThread = new Thread(delegate
+                s_drawThread = new Thread(delegate ()
                 {
                     foreach (Action item in s_drawJobs.GetConsumingEnumerable())
                     {
@@ -684,9 +684,9 @@ public static partial class GameBridge
             // A strong GC handle keeps the customer alive until the draw thread reaches the job;
             // the raw pointer alone would not. A zero customer schedules nothing.
             loader.custH = Il2CppApi.il2cpp_gchandle_new(customer, false);
-            loader.DisplayName = name ?? "";
+            loader.ViewerName = name ?? "";
             loader.AvatarUrl = avatar ?? "";
-            onDrawThread(loader.LoadViewerTag);
+            onDrawThread(loader.LoadAndPostTag);
         }
     }
 
