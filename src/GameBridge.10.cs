@@ -222,6 +222,18 @@ public static partial class GameBridge
         after(1, () => { if (g_ready) boardRefresh(); });
     }
 
+    // Redraws the board from the current ranking: the picture is drawn on the draw thread and
+    // put up by boardRefreshDrawn. As host, the ranking also goes out to the other players.
+    private static void boardRefresh()
+    {
+        // Cleared first, so a change from here on schedules the next refresh.
+        g_boardDirty = false;
+        coopPublishBoard();
+        var job = new BoardRefresh { help = boardTop("help", 5), nerv = boardTop("nerv", 5) };
+        job.pics = boardPicsFor(job.help, job.nerv);
+        onDrawThread(job.RefreshBoard);
+    }
+
     private static void boardPicture(string url)
     {
         // Only https URLs are fetched.
@@ -292,6 +304,25 @@ public static partial class GameBridge
         var v = JsonString(entry, key);
         if (string.IsNullOrEmpty(v)) v = JsonString(entry, "en");
         return string.IsNullOrEmpty(v) ? de : v;
+    }
+
+    // The language the game's own localisation has selected, as its locale code ("de", "pt-BR",
+    // "zh-Hans"); null when there is none to read.
+    private static string gameLanguage()
+    {
+        if (!s_localizationTried)
+        {
+            s_localizationTried = true;
+            s_localizationK = klassOf("Unity.Localization.dll", "UnityEngine.Localization.Settings", "LocalizationSettings");
+            s_localeK = klassOf("Unity.Localization.dll", "UnityEngine.Localization", "Locale");
+        }
+        if (s_localizationK == IntPtr.Zero || s_localeK == IntPtr.Zero) return null;
+        var locale = call(s_localizationK, IntPtr.Zero, "get_SelectedLocale", 0, null);
+        // The boxed LocaleIdentifier starts with its code string.
+        var id = locale == IntPtr.Zero ? IntPtr.Zero : call(s_localeK, locale, "get_Identifier", 0, null);
+        g_failed = false;
+        var code = id == IntPtr.Zero ? IntPtr.Zero : Unbox<nint>(id);
+        return code == IntPtr.Zero ? null : il2str(code);
     }
 
     private static void followGameLanguage()
@@ -467,6 +498,23 @@ public static partial class GameBridge
         });
     }
 
+    // Hands a texture's handle to the pool for its size, where textureFromPNG takes it for the
+    // next picture of that size, and clears it; past four of one size the texture is destroyed.
+    private static void texPoolPut(ref nint h)
+    {
+        var tex = live(h);
+        if (tex == IntPtr.Zero) { freeHandle(ref h, false); return; }
+        var k = texture2DClass();
+        var w = call(k, tex, "get_width", 0, null); var hh = call(k, tex, "get_height", 0, null);
+        g_failed = false;
+        if (w == IntPtr.Zero || hh == IntPtr.Zero) { freeHandle(ref h, true); return; }
+        var key = (Unbox<int>(w), Unbox<int>(hh));
+        if (!g_texPool.TryGetValue(key, out var pool)) g_texPool[key] = pool = new List<nint>();
+        if (pool.Count >= 4) { freeHandle(ref h, true); return; }
+        pool.Add(h);
+        h = IntPtr.Zero;
+    }
+
     private static void toastFree(Toast t)
     {
         texPoolPut(ref t.avTex); texPoolPut(ref t.txTex);
@@ -532,6 +580,104 @@ public static partial class GameBridge
                 if (g_ready) showBannerDrawn(title, line, seconds, url, pic, avPNG, txPNG, textW);
             });
         });
+    }
+
+    // The toast on a canvas of its own at the top left: the round avatar, and the text as its child
+    // beside it, so the two move and scale as one. Toasts stack downward; from the fifth on, the
+    // oldest makes room.
+    private static unsafe void showBannerDrawn(string title, string line, float seconds, string url, byte[] pic,
+                                               byte[] avPNG, byte[] txPNG, float textW)
+    {
+        if (avPNG == null || txPNG == null) return;
+        var root = screenCanvas("evronia-toast", 32100);
+        if (root == IntPtr.Zero) return;
+        // Toasts outlive a scene change; the bankruptcy flood clears them itself.
+        call(ClassHandles.Object, IntPtr.Zero, "DontDestroyOnLoad", 1, "UnityEngine.Object", root);
+        var t = new Toast
+        {
+            gameObject = keep(root), born = now(), life = seconds, scale = .6f, posX = kToastOut,
+            name = line.Length > 0 ? line : title,
+            // Without the picture yet, toastTick watches for its download.
+            url = pic == null || pic.Length == 0 ? url ?? "" : ""
+        };
+        var av = overlayOn(goTransform(root), "avatar", new Vec2(kToastH, kToastH));
+        var tx = av == IntPtr.Zero ? IntPtr.Zero : overlayOn(transformOf(av), "text", new Vec2(textW, kToastH));
+        var avTex = textureFromPNG(avPNG); t.avTex = keep(avTex);
+        var txTex = textureFromPNG(txPNG); t.txTex = keep(txTex);
+        if (tx == IntPtr.Zero || avTex == IntPtr.Zero || txTex == IntPtr.Zero) { toastFree(t); return; }
+        t.avatarImage = keep(av); t.textImage = keep(tx);
+        call(rawImageClass(), av, "set_texture", 1, "UnityEngine.Texture", avTex);
+        call(rawImageClass(), tx, "set_texture", 1, "UnityEngine.Texture", txTex);
+        // The text picture is 930 px (620 here) wide; only textW of it shows, one of its ten frames at a time.
+        var uv = new Rect4 { x = 0, y = 0, w = textW / kToastTextW, h = 1f / kToastFrames };
+        call(rawImageClass(), tx, "set_uvRect", 1, "UnityEngine.Rect", (IntPtr)(&uv));
+        var at = new Vec2(kToastH / 2 + textW / 2, 0);
+        call(ClassHandles.RectTransform, transformOf(tx), "set_anchoredPosition", 1, "UnityEngine.Vector2", (IntPtr)(&at));
+        var corner = new Vec2(0, 1);
+        call(ClassHandles.RectTransform, transformOf(av), "set_anchorMin", 1, "UnityEngine.Vector2", (IntPtr)(&corner));
+        call(ClassHandles.RectTransform, transformOf(av), "set_anchorMax", 1, "UnityEngine.Vector2", (IntPtr)(&corner));
+        g_failed = false;
+        var staying = g_toasts.Where(o => !o.leaving).ToList();
+        if (staying.Count >= 4) { staying[0].leaving = true; staying[0].leftAt = now(); }
+        t.slot = Math.Min(staying.Count, 3);
+        t.posY = toastSlotY(t.slot);
+        g_toasts.Add(t);
+        if (!g_toastTicking) { g_toastTicking = true; toastTick(); }
+    }
+
+    // Off screen to the left, past the widest toast.
+    const float kToastOut = -(kToastH + kToastTextW + 40);
+
+    // The centre height of the avatar in a slot, from the top edge down.
+    private static float toastSlotY(int slot) => -(24 + kToastH / 2 + slot * (kToastH + kToastGap));
+
+    // Every frame while toasts are up: the text cycles its frames ten times a second; each toast slides
+    // in from the left, springs to its slot and to full size, slides back out when its time is up and is
+    // freed once out of sight.
+    private static unsafe void toastTick()
+    {
+        const float dt = .016f;
+        var t0 = now();
+        int slot = 0;
+        for (var i = 0; i < g_toasts.Count; i++)
+        {
+            var t = g_toasts[i];
+            var av = live(t.avatarImage);
+            var tx = live(t.textImage);
+            if (!t.leaving && t0 - t.born >= t.life) { t.leaving = true; t.leftAt = t0; }
+            if (av == IntPtr.Zero || tx == IntPtr.Zero || t.leaving && t0 - t.leftAt >= .4)
+            {
+                toastFree(t); g_toasts.RemoveAt(i--); continue;
+            }
+            if (!t.leaving) t.slot = slot++;
+            // Stiff, lightly damped springs: a short overshoot, settled within half a second.
+            t.velocityY += ((toastSlotY(t.slot) - t.posY) * 180f - t.velocityY * 24f) * dt; t.posY += t.velocityY * dt;
+            t.velocityScale += ((1f - t.scale) * 260f - t.velocityScale * 16f) * dt; t.scale += t.velocityScale * dt;
+            // In over .35 s easing out, out over .4 s easing in.
+            var k = t.leaving ? (float)Math.Min(1, (t0 - t.leftAt) / .4) : 1f - (float)Math.Min(1, (t0 - t.born) / .35);
+            t.posX = 24 + (kToastOut - 24) * k * k;
+            var at = new Vec2(t.posX + kToastH / 2, t.posY);
+            var s = new Vec3(t.scale, t.scale, 1);
+            var avT = transformOf(av);
+            call(ClassHandles.RectTransform, avT, "set_anchoredPosition", 1, "UnityEngine.Vector2", (IntPtr)(&at));
+            call(ClassHandles.Transform, avT, "set_localScale", 1, "UnityEngine.Vector3", (IntPtr)(&s));
+            var r = call(rawImageClass(), tx, "get_uvRect", 0, null);
+            if (r != IntPtr.Zero)
+            {
+                var uv = Unbox<Rect4>(r);
+                uv.y = (int)((t0 - t.born) * 10) % kToastFrames / (float)kToastFrames;
+                call(rawImageClass(), tx, "set_uvRect", 1, "UnityEngine.Rect", (IntPtr)(&uv));
+            }
+            g_failed = false;
+            // The picture arrived after the toast was drawn: the avatar is drawn again with it.
+            if (t.url.Length > 0 && g_boardPics != null && g_boardPics.TryGetValue(t.url, out var pic) && pic.Length > 0)
+            {
+                t.url = "";
+                onDrawThread(new ToastAvatarLoader { Picture = pic, ViewerName = t.name, toast = t }.LoadAndPostAvatar);
+            }
+        }
+        if (g_toasts.Count == 0) { g_toastTicking = false; return; }
+        after(dt, toastTick);
     }
 
     // ---------------- ranking board ------------------------------------

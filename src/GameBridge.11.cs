@@ -138,6 +138,48 @@ namespace VelleLix
 
         static void closeMessagesFor(double seconds) => every(1.0, seconds, _ => call(objectsOf("MessageAppManager"), "CloseMessage"), null);
 
+        // While the player is in the stair tower or the room upstairs, the store's own ceiling over
+        // the stairwell (g_roofColliders, from upperFloor) lets them through: collisions between
+        // the player and those pieces are ignored, and made again once they leave. Runs every
+        // 0.1 s while g_roofTick holds; a run after it is cleared makes the listed pieces solid again.
+        static unsafe void roofTick()
+        {
+            nint player = live(g_playerT);
+            if (player == IntPtr.Zero && g_roofTick)
+            {
+                // Looked up without gameCall, which would log every miss ten times a second.
+                nint fpc = instanceOf(gameClass("FirstPersonController"));
+                player = fpc != IntPtr.Zero ? transformOf(fpc) : IntPtr.Zero;
+                if (player != IntPtr.Zero) g_playerT = keep(player);
+            }
+            bool inside = false;
+            if (g_roofTick && player != IntPtr.Zero)
+            {
+                frameCoords(in g_roofFrame, posOf(player), out float u, out float v);
+                inside = (u >= g_towerRect.u0 && u <= g_towerRect.u1 && v >= g_towerRect.v0 && v <= g_towerRect.v1)
+                      || (u >= g_roomRect.u0 && u <= g_roomRect.u1 && v >= g_roomRect.v0 && v <= g_roomRect.v1);
+            }
+            nint me = live(g_playerCol);
+            if (me == IntPtr.Zero && player != IntPtr.Zero)
+            {
+                me = componentOf(call(ClassHandles.Component, player, "get_gameObject", 0, null), colliderK());
+                if (me != IntPtr.Zero) g_playerCol = keep(me);
+            }
+            if (inside != g_roofIgnored && me != IntPtr.Zero)
+            {
+                bool ignore = inside;
+                foreach (nint h in g_roofColliders)
+                {
+                    nint c = live(h);
+                    if (c != IntPtr.Zero)
+                        call(physicsK(), IntPtr.Zero, "IgnoreCollision", 3, "UnityEngine.Collider,UnityEngine.Collider,System.Boolean", me, c, (IntPtr)(&ignore));
+                }
+                g_roofIgnored = inside;
+            }
+            g_failed = false;
+            if (g_roofTick) after(0.1, Callbacks.Instance.RoofTickIfReady);
+        }
+
         // --- upstairs: place every display standing on the upper level again.
         static int placeUpstairsDisplays()
         {
@@ -159,6 +201,56 @@ namespace VelleLix
             }
             ld_log($"floor: {n} display(s) upstairs placed again");
             return n;
+        }
+
+        // A furniture's prefab, from the game's FurnitureSO of that id; zero when there is none.
+        static IntPtr furniturePrefab(int id)
+        {
+            var so = LookupFirst("IDManager", "FurnitureSO", id.ToString());
+            g_failed = false;
+            return so == IntPtr.Zero ? IntPtr.Zero : fieldValue(so, Il2CppNative.il2cpp_object_get_class(so), "FurniturePrefab", IntPtr.Zero);
+        }
+
+        // Every furniture id whose prefab is a Display, with the footprint of the prefab's box
+        // collider: width (local x), depth (local z), then the collider centre's offsets along the
+        // front (z) and the side (x), which spawnDisplay takes back out.
+        static Dictionary<int, float[]> displaySizes()
+        {
+            var sizes = new Dictionary<int, float[]>();
+            var disp = gameClass("Display");
+            var boxK = klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "BoxCollider");
+            // Ids run as in logFurnitures.
+            for (int id = 1; id <= 120; id++)
+            {
+                var prefab = furniturePrefab(id);
+                if (componentOf(prefab, disp) == IntPtr.Zero) continue;
+                var box = componentOf(prefab, boxK);
+                var size = box == IntPtr.Zero ? IntPtr.Zero : call(boxK, box, "get_size", 0, null);
+                var centre = box == IntPtr.Zero ? IntPtr.Zero : call(boxK, box, "get_center", 0, null);
+                g_failed = false;
+                if (size == IntPtr.Zero || centre == IntPtr.Zero) continue;
+                Vec3 s = Unbox<Vec3>(size), c = Unbox<Vec3>(centre);
+                sizes[id] = new[] { s.x, s.z, c.z, c.x };
+            }
+            return sizes;
+        }
+
+        // A new display of that furniture id with its front toward `facing`, put so the centre of
+        // its collider lands on `at` (offsets as displaySizes gives them). It waits in
+        // g_pendingDisplays until settlePendingDisplays has held it in place.
+        static unsafe IntPtr spawnDisplay(int id, Vec3 at, Vec3 facing, float offFront, float offSide)
+        {
+            var prefab = furniturePrefab(id);
+            if (prefab == IntPtr.Zero) return IntPtr.Zero;
+            var q = YawRotation(facing);
+            var off = qrot(q, new Vec3(offSide, 0, offFront));
+            var p = new Vec3(at.x - off.x, at.y, at.z - off.z);
+            var go = call(ClassHandles.Object, IntPtr.Zero, "Instantiate", 3, "UnityEngine.Object,UnityEngine.Vector3,UnityEngine.Quaternion",
+                          prefab, (IntPtr)(&p), (IntPtr)(&q));
+            g_failed = false;
+            if (go == IntPtr.Zero) return IntPtr.Zero;
+            (g_pendingDisplays ??= new List<(nint, Vec3, Quat)>()).Add((keep(go), p, q));
+            return go;
         }
 
         static int furnishUpstairs()
@@ -294,7 +386,7 @@ namespace VelleLix
                     var save2 = x.g.Save();
                     using (var clip = new GraphicsPath())
                     {
-                        clip.AddEllipse(26, 26, 2 * R - 52, 2 * R - 52);
+                        clip.AddEllipse(26f, 26f, (float)(2 * R - 52), (float)(2 * R - 52));
                         x.g.SetClip(clip, CombineMode.Intersect);
                     }
                     radialGradient(x, cx - 220, cy + 260, 620,

@@ -70,7 +70,12 @@ namespace VelleLix
             public Vec3 p, v;
         }
         /// <summary>A spray ring of the hose's jet.</summary>
-        private sealed class Ring { }
+        private sealed class Ring
+        {
+            public Vec3 at;
+            public double born;
+            public float size;
+        }
         /// <summary>One object of a scene walk: nodes are in pre-order, end is one past the subtree.</summary>
         private struct LDNode { public IntPtr go; public int end; }
         /// <summary>The DirectWrite, Direct2D and WIC factories, made once by dwReady.</summary>

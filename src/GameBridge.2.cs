@@ -60,6 +60,20 @@ public static partial class GameBridge {
 
   // --- Koop-Modus: gemeinsamer Strom über die Lobby-Eigenschaften eines Streams ---
   static nint photonK() { return gameClass("Photon.Pun.PhotonNetwork"); }
+  // A Photon call. Outside a network room these fail as a matter of course, so they leave no
+  // failure behind; zero means no answer.
+  static nint photonCall(nint klass, nint obj, string method, int argc, string sig, nint[] args = null) {
+    if (klass == IntPtr.Zero) return IntPtr.Zero;
+    nint r = call(klass, obj, method, argc, sig, args ?? Array.Empty<nint>());
+    g_failed = false;
+    return r;
+  }
+  // Actor number of a Photon player; 0 without one.
+  static int photonActor(nint player) {
+    if (player == IntPtr.Zero) return 0;
+    nint n = photonCall(Il2CppNative.il2cpp_object_get_class(player), player, "get_ActorNumber", 0, null);
+    return n == IntPtr.Zero ? 0 : Unbox<int>(n);
+  }
   static int coopMyActor() {
     nint me = photonCall(photonK(), IntPtr.Zero, "get_LocalPlayer", 0, null);
     return photonActor(me);
@@ -72,12 +86,22 @@ public static partial class GameBridge {
     nint ht = gameClass("ExitGames.Client.Photon.Hashtable");
     nint target = photonCall(photonK(), IntPtr.Zero, room ? "get_CurrentRoom" : "get_LocalPlayer", 0, null);
     if (ht == IntPtr.Zero || target == IntPtr.Zero) return;
-    nint props = Il2CppApi.il2cpp_object_new(ht);
+    nint props = Il2CppNative.il2cpp_object_new(ht);
     if (props == IntPtr.Zero) return;
     photonCall(ht, props, ".ctor", 0, null);
     // A fresh Hashtable holds just this one key, so only that property is sent.
     photonCall(ht, props, "set_Item", 2, "System.Object,System.Object", new nint[]{ ToIl2CppString(key), ToIl2CppString(json) });
-    photonCall(Il2CppApi.il2cpp_object_get_class(target), target, "SetCustomProperties", 3, null, new nint[]{ props, IntPtr.Zero, IntPtr.Zero });
+    photonCall(Il2CppNative.il2cpp_object_get_class(target), target, "SetCustomProperties", 3, null, new nint[]{ props, IntPtr.Zero, IntPtr.Zero });
+  }
+  // One text of a room's or a player's custom properties; null when it is not set.
+  static string coopGetString(nint target, string key) {
+    if (target == IntPtr.Zero) return null;
+    nint props = photonCall(Il2CppNative.il2cpp_object_get_class(target), target, "get_CustomProperties", 0, null);
+    if (props == IntPtr.Zero) return null;
+    nint v = photonCall(Il2CppNative.il2cpp_object_get_class(props), props, "get_Item", 1, "System.Object", new nint[]{ ToIl2CppString(key) });
+    // Only strings are ours; anything else under the key is not read.
+    if (v == IntPtr.Zero || className(Il2CppNative.il2cpp_object_get_class(v)) != "String") return null;
+    return il2str(v);
   }
   // Den Chart des Evronias in die Lobby legen: {"help":[[name,score,pic],…],"nerv":[…]}.
   // Nur der Anlauf-Spieler veröffentlicht.
@@ -178,6 +202,26 @@ public static partial class GameBridge {
     // Without a parsable point, fall back to the sender's avatar position. This is never done for
     // "tt", so a teleport with no target shows only one effect.
     return key != "tt" && avatarPos(coopInt(e, "o"), out pos);
+  }
+  // Where a player's avatar stands: the character whose PhotonView the actor owns.
+  static bool avatarPos(int actor, out Vec3 pos) {
+    pos = default;
+    if (actor == 0) return false;
+    if (actor == coopMyActor()) { pos = playerPos(); return true; }
+    nint pvK = gameClass("Photon.Pun.PhotonView");
+    nint ccK = klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "CharacterController");
+    if (pvK == IntPtr.Zero) return false;
+    foreach (var pv in objectsOf("Photon.Pun.PhotonView")) {
+      nint owner = photonCall(pvK, pv, "get_OwnerActorNr", 0, null);
+      if (owner == IntPtr.Zero || Unbox<int>(owner) != actor) continue;
+      // Boxes and carts carry the owner's view too; only the character has a controller.
+      nint go = call(ClassHandles.Component, pv, "get_gameObject", 0, null, Array.Empty<nint>());
+      if (componentOf(go, ccK) == IntPtr.Zero) continue;
+      pos = posOf(pv); g_failed = false;
+      return true;
+    }
+    g_failed = false;
+    return false;
   }
 
   // Eine persönliche Aktion eines Mitspielers zeigen.
@@ -293,6 +337,110 @@ public static partial class GameBridge {
     g_coopStarted = true;
     coopTick();
   }
+  // The co-op beat, four times a second: the role in the room (master client: host 1, else
+  // guest 2), the guests' requests on the host, the host's published actions, board and fires on
+  // a guest, and everyone's hoses and knockdowns. What stands in the room when it is first seen
+  // counts as seen and is not played again.
+  static void coopTick() {
+    after(0.25, coopTick);
+    if (!g_ready) return;
+    nint room = photonCall(photonK(), IntPtr.Zero, "get_CurrentRoom", 0, null);
+    if (room == IntPtr.Zero) {
+      if (g_coopRoleNow == 0) return;
+      ld_log("coop: left the room");
+      foreach (var a in g_coopSynced) { hose(a, null); jailCopyRemove(a); }
+      g_coopSynced.Clear(); g_coopRoleNow = 0; g_coopRoomSynced = false; g_knockSynced = false;
+      return;
+    }
+    nint master = photonCall(photonK(), IntPtr.Zero, "get_IsMasterClient", 0, null);
+    int role = master != IntPtr.Zero && Unbox<byte>(master) != 0 ? 1 : 2;
+    if (role != g_coopRoleNow) {
+      ld_log($"coop: {(role == 1 ? "host" : "guest")} as player {coopMyActor()}");
+      g_coopRoleNow = role; g_coopRoomSynced = false; g_knockSynced = false; g_coopSynced.Clear();
+    }
+    var here = new HashSet<int>();
+    foreach (var p in arrayObjects(photonCall(photonK(), IntPtr.Zero, "get_PlayerListOthers", 0, null))) {
+      int actor = photonActor(p);
+      if (actor == 0) continue;
+      here.Add(actor);
+      // A player seen for the first time gets the host's fires and board again.
+      if (g_coopSynced.Add(actor)) { ld_log($"coop: player {actor} is here"); if (role == 1) { g_firePubJson = null; coopPublishBoard(); } }
+      hose(actor, coopGetString(p, "ldhose"));
+      if (role == 1) foreach (var e in entries(coopGetString(p, "ldq"))) play(e, true);
+    }
+    foreach (var a in g_coopSynced.Where(x => !here.Contains(x)).ToList()) {
+      ld_log($"coop: player {a} left"); g_coopSynced.Remove(a); hose(a, null); jailCopyRemove(a);
+    }
+    if (role == 2) {
+      foreach (var e in entries(coopGetString(room, "ldfx"))) play(e, false);
+      coopReadBoard(room);
+      readFires();
+    }
+    knocks(coopGetString(room, "ldknock"));
+    g_coopRoomSynced = true;
+
+    List<JsonElement> entries(string json) {
+      var l = new List<JsonElement>();
+      if (string.IsNullOrEmpty(json)) return l;
+      try { using var d = JsonDocument.Parse(json); if (d.RootElement.ValueKind == JsonValueKind.Array) foreach (var e in d.RootElement.EnumerateArray()) l.Add(e.Clone()); }
+      catch { }
+      return l;
+    }
+    // One entry: a request on the host, a published action on a guest.
+    void play(JsonElement e, bool request) {
+      string id = JsonString(e, "id");
+      if (id == null || !g_coopSeen.Add(id) || !g_coopRoomSynced) return;
+      bool personal = coopFlag(e, "p");
+      // Someone else's personal action is only shown here; the host passes it on to the room.
+      if (personal && !(coopFlag(e, "do") && coopInt(e, "o") == coopMyActor())) {
+        coopShowPersonal(e); coopNoticeOnly(e);
+        if (request) coopPublish(e);
+        return;
+      }
+      // Shared actions of the host run as effects only on a guest, with the host's camera and
+      // wheel pick; the host runs a guest's request for real and publishes it.
+      string cam = g_coopCam, wheel = g_wheelForced; bool fx = g_fxOnly;
+      g_coopCam = JsonString(e, "cam");
+      g_wheelForced = JsonString(e, "wp") ?? wheel;
+      g_fxOnly = !request && !personal;
+      try { runAction(coopMsg(e)); }
+      finally { g_coopCam = cam; g_wheelForced = wheel; g_fxOnly = fx; }
+    }
+    // Another player's hose ("ldhose" of that player); null takes it away.
+    void hose(int actor, string json) {
+      HoseState h = null;
+      try {
+        if (json != null) {
+          using var d = JsonDocument.Parse(json); var r = d.RootElement;
+          if (coopFlag(r, "a")) {
+            h = g_remoteHoses.TryGetValue(actor, out var had) ? had : new HoseState();
+            h.attached = true; h.spray = coopFlag(r, "s"); h.dropped = coopFlag(r, "l");
+            h.hand = vread(r.GetProperty("h")); h.dir = vread(r.GetProperty("d")); h.feet = vread(r.GetProperty("f"));
+            h.pts.Clear(); foreach (var q in r.GetProperty("p").EnumerateArray()) h.pts.Add(vread(q));
+            h.seen = now();
+          }
+        }
+      } catch { return; }
+      if (h == null) { if (g_remoteHoses.Remove(actor)) dropHoseView(actor); return; }
+      if (g_remoteHoses.TryAdd(actor, h)) startFireTick();
+    }
+    // Knockdowns of the other players ("ldknock"): the same customer, found by its view, falls here too.
+    void knocks(string json) {
+      foreach (var k in entries(json)) {
+        string id = JsonString(k, "id");
+        if (id == null || !g_knockSeen.Add(id) || !g_knockSynced) continue;
+        int view = coopInt(k, "v");
+        if (view == 0 || !k.TryGetProperty("d", out var d)) continue;
+        foreach (var c in customersNow()) {
+          if (viewIdOf(call(ClassHandles.Component, c, "get_gameObject", 0, null, Array.Empty<nint>())) != view) continue;
+          g_coopReplay = true;
+          try { knockOver(c, vread(d)); } finally { g_coopReplay = false; }
+          break;
+        }
+      }
+      g_knockSynced = true;
+    }
+  }
 
   // Nur die Meldung einer Aktion zeigen.
   static void coopNoticeOnly(JsonElement e) {
@@ -312,11 +460,13 @@ public static partial class GameBridge {
     string valueAs = JsonString(def,"valueAs") ?? "";
     double amount = (g_actionValue > 0 && JsonHasValue(def,"amount")) ? g_actionValue : JsonNumber(def,"amount");
     amount *= count;
+    // Text of the action (its arg, call arguments, notice): {amount}, {count} and {name} stand for this event's values.
+    string tk(string t) => t?.Replace("{amount}", fmt(amount)).Replace("{count}", count.ToString()).Replace("{name}", name ?? "");
     // Bedingung: nur ausführen, wenn eine Spiel-Property eines Wertes passt.
     if (def.TryGetProperty("when",out var wh) && wh.ValueKind==JsonValueKind.Array && wh.GetArrayLength()==3) {
       if (!gameCallEx(new[]{ jtext(wh[0]), jtext(wh[1]) }, out nint v) || v == IntPtr.Zero) return false;   // Ziel noch nicht erreichbar
-      nint wt = Il2CppApi.il2cpp_class_get_type(Il2CppApi.il2cpp_object_get_class(v));
-      string have = fmtValue(wt, (void*)Il2CppApi.il2cpp_object_unbox(v));
+      nint wt = Il2CppNative.il2cpp_class_get_type(Il2CppNative.il2cpp_object_get_class(v));
+      string have = fmtValue(wt, (void*)Il2CppNative.il2cpp_object_unbox(v));
       // A value mismatch counts as done (true), not as a failure. Only an unreachable target
       // returns false.
       if (have != jtext(wh[2])) { ld_log($"skipped: {jtext(wh[0])}.{jtext(wh[1])} is {have}"); return true; }
@@ -359,7 +509,7 @@ public static partial class GameBridge {
       foreach (var c in calls.EnumerateArray()) {
         // A failing call returns at once. Calls that already ran in this or earlier passes are not
         // undone.
-        if (c.ValueKind==JsonValueKind.Array && !gameCall(c.EnumerateArray().Select(tk).ToList()))
+        if (c.ValueKind==JsonValueKind.Array && !gameCall(c.EnumerateArray().Select(p => tk(jtext(p))).ToList()))
           return false;
       }
     }

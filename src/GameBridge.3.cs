@@ -44,6 +44,12 @@ static bool tornado(double seconds){
     ld_log("tornado");
     return true;
 }
+// child i of a transform: its new local position and scale
+static unsafe void moveColl(IntPtr tr,int i,Vec3 pos,Vec3 scale){
+    IntPtr c=call(ClassHandles.Transform,tr,"GetChild",1,"System.Int32",(IntPtr)(&i)); if(c==(IntPtr)0)return;
+    call(ClassHandles.Transform,c,"set_localPosition",1,"UnityEngine.Vector3",(IntPtr)(&pos));
+    call(ClassHandles.Transform,c,"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&scale));
+}
 
 // anomaly: a violet veil at the edges of the screen, clear in the middle
 static byte[] anomalyVeilPNG(){ return drawPNG(480,270,g=>{
@@ -147,6 +153,12 @@ static byte[] blackHoleStreaksPNG(){ return drawPNG(512,512,g=>{
     }
 }); }
 
+// a flat colour that ignores the scene's light
+static unsafe IntPtr unlitMaterial(Color c){
+    IntPtr m=shaderMaterial("Universal Render Pipeline/Unlit","Unlit/Color"); if(m==(IntPtr)0)return IntPtr.Zero;
+    call(ClassHandles.Material,m,"set_color",1,"UnityEngine.Color",(IntPtr)(&c)); return m;
+}
+
 static IntPtr componentOf(IntPtr go,IntPtr klass){
     if(go==(IntPtr)0||klass==(IntPtr)0)return IntPtr.Zero;
     g_failed=false;
@@ -179,6 +191,123 @@ static bool blackHole(double seconds){
         });
     });
     return true;
+}
+
+// The hole opens: a world-space canvas of four layers (glow, stars, ring, streaks) turned to the camera.
+// Unless it only shows (fx), loose bodies within 6 m are pulled in, and the shelves within 7 m give up
+// their products, which come loose and are swallowed. After `seconds` it lets go and shrinks away.
+static unsafe void blackHoleOpen(Vec3 at,double seconds,byte[] glow,byte[] stars,byte[] ring,byte[] streaks,bool fx){
+    IntPtr go=effectRoot("evronia-blackhole",at); if(go==(IntPtr)0){ g_blackHole=false; return; }
+    var st=new LooseProductSpawner{ Position=at, fx=fx, physK=physicsK(), colK=colliderK(),
+        seen=new HashSet<nint>(), pulled=new List<BhThing>(), slots=new List<nint>(), slotK=gameClass("DisplaySlot"),
+        looseQueue=new Queue<ValueTuple<int,Vec3>>(), texH=new List<nint>(), imgT=new nint[4], imgRaw=new nint[4], closeAt=seconds, lastScan=-1 };
+    IntPtr canvas=addComponent(go,ClassHandles.Canvas), tr=goTransform(go);
+    int worldSpace=2; var px=new Vec3(0.006f,0.006f,0.006f);           // 1 px = 6 mm: a 512 px layer is about 3 m across
+    call(ClassHandles.Canvas,canvas,"set_renderMode",1,"UnityEngine.RenderMode",(IntPtr)(&worldSpace));
+    call(ClassHandles.Transform,tr,"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&px));
+    byte[][] png={glow,stars,ring,streaks}; float[] size={620,512,512,560};   // drawn in this order, the streaks on top
+    for(int i=0;i<4;i++){
+        IntPtr tex=textureFromPNG(png[i]); st.texH.Add(keep(tex));
+        IntPtr raw=overlayOn(tr,"layer"+i,new Vec2(size[i],size[i]));
+        call(rawImageClass(),raw,"set_texture",1,"UnityEngine.Texture",tex);
+        st.imgRaw[i]=keep(raw); st.imgT[i]=keep(transformOf(raw));
+    }
+    st.rootH=keep(go); g_failed=false;
+    if(!fx) foreach(IntPtr s in objectsOf("DisplaySlot")) if(VecLength(SubtractVec(posOf(s),at))<7f) st.slots.Add(keep(s));
+    g_failed=false;
+    // the last 0.6 s after closing are the shrink
+    every(0.02,seconds+0.6,t=>blackHoleStep(st,t),()=>blackHoleClose(st));
+    ld_log($"black hole for {seconds:0} s, {st.slots.Count} shelf slot(s) in reach");
+}
+
+// one frame of the hole
+static unsafe void blackHoleStep(LooseProductSpawner st,double t){
+    st.tNow=t; st.lastTick=t;
+    IntPtr root=live(st.rootH); if(root==(IntPtr)0)return;
+    // opens over 0.6 s with a small overshoot, shrinks over the 0.6 s after closeAt
+    float size=easeBack((float)(t/0.6))*(float)Math.Clamp(1-(t-st.closeAt)/0.6,0,1);
+    IntPtr cam=call(ClassHandles.Camera,IntPtr.Zero,"get_main",0,null);
+    IntPtr rot=cam!=(IntPtr)0?call(ClassHandles.Transform,transformOf(cam),"get_rotation",0,null):IntPtr.Zero;
+    if(rot!=(IntPtr)0){ Quat q=Unbox<Quat>(rot); call(ClassHandles.Transform,goTransform(root),"set_rotation",1,"UnityEngine.Quaternion",(IntPtr)(&q)); }
+    for(int i=0;i<4;i++){
+        IntPtr rt=live(st.imgT[i]); if(rt==(IntPtr)0)continue;
+        // the glow breathes, the stars turn slowly, ring and streaks spin against each other (rad/s)
+        float a=(float)t*(i==0?0f:i==1?0.3f:i==2?-1.2f:2.4f)*0.5f, k=size*(i==0?1f+0.08f*MathF.Sin((float)t*3f):1f);
+        var q=new Quat(0,0,MathF.Sin(a),MathF.Cos(a)); var sc=new Vec3(k,k,1);
+        call(ClassHandles.Transform,rt,"set_localRotation",1,"UnityEngine.Quaternion",(IntPtr)(&q));
+        call(ClassHandles.Transform,rt,"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&sc));
+    }
+    g_failed=false;
+    if(st.fx)return;                                                  // only shows: the host does the pulling
+    if(t>=st.closeAt){                                                // let go once: what is left falls again
+        if(st.dropped)return; st.dropped=true;
+        foreach(var b in st.pulled){ IntPtr rb=live(b.RigidBody); if(b.eatAt>=0||!b.started||rb==(IntPtr)0)continue; bool grav=true; call(ClassHandles.Rigidbody,rb,"set_useGravity",1,"System.Boolean",(IntPtr)(&grav)); }
+        g_failed=false; return;
+    }
+    if(t-st.lastScan>=0.25){                                          // every 0.25 s: new loose bodies within 6 m join
+        st.lastScan=t; Vec3 c=st.Position; float r=6f;
+        IntPtr found=call(st.physK,IntPtr.Zero,"OverlapSphere",2,"UnityEngine.Vector3,System.Single",(IntPtr)(&c),(IntPtr)(&r));
+        foreach(IntPtr col in arrayObjects(found)){
+            IntPtr rb=col!=(IntPtr)0?call(st.colK,col,"get_attachedRigidbody",0,null):IntPtr.Zero;
+            // each body joins once; kinematic ones (people, fixed things) stay put
+            if(rb==(IntPtr)0||!st.seen.Add(rb))continue;
+            IntPtr kin=call(ClassHandles.Rigidbody,rb,"get_isKinematic",0,null); if(kin==(IntPtr)0||Unbox<bool>(kin))continue;
+            IntPtr obj=call(ClassHandles.Component,rb,"get_gameObject",0,null);
+            string nm=il2str(call(ClassHandles.Object,obj,"get_name",0,null));
+            int pid=0; bool product=nm.StartsWith("evronia-loose-")&&int.TryParse(nm.Substring(14),out pid);
+            st.pulled.Add(new BhThing{ GameObject=keep(obj), RigidBody=keep(rb), StartPos=posOf(rb), product=product, pid=pid, startAt=t+rnd(40)/100.0 });
+        }
+        g_failed=false;
+    }
+    if(st.slots.Count>0 && st.taken<24 && t-st.lastTake>=0.35){      // a product off a shelf every 0.35 s, 24 at most
+        st.lastTake=t; IntPtr slot=live(st.slots[rnd(st.slots.Count)]);
+        IntPtr has=slot!=(IntPtr)0?call(st.slotK,slot,"get_HasProduct",0,null):IntPtr.Zero;
+        IntPtr id=has!=(IntPtr)0&&Unbox<bool>(has)?call(st.slotK,slot,"get_ProductID",0,null):IntPtr.Zero;
+        IntPtr prod=id!=(IntPtr)0?call(st.slotK,slot,"TakeProductFromDisplay",0,null):IntPtr.Zero;
+        if(prod!=(IntPtr)0){ st.looseQueue.Enqueue((Unbox<int>(id),posOf(prod))); unityDestroy(call(ClassHandles.Component,prod,"get_gameObject",0,null)); st.taken++; }
+        g_failed=false;
+    }
+    st.SpawnLooseBatch(2);
+    foreach(var b in st.pulled){
+        if(b.eatAt>=0||t<b.startAt)continue;
+        IntPtr rb=live(b.RigidBody); if(rb==(IntPtr)0){ b.eatAt=t; continue; }       // gone by other means
+        if(!b.started){ b.started=true; bool grav=false; call(ClassHandles.Rigidbody,rb,"set_useGravity",1,"System.Boolean",(IntPtr)(&grav)); }
+        Vec3 d=SubtractVec(st.Position,posOf(rb)); float dist=VecLength(d);
+        if(b.product&&dist<0.5f){ b.eatAt=t; st.eaten++; unityDestroy(live(b.GameObject)); continue; }   // swallowed
+        // toward the middle, faster the closer it gets (14 m/s at most), swirling about the vertical
+        Vec3 n=ScaleVec(d,1f/Math.Max(dist,0.01f)); float speed=Math.Min(14f,1.5f+8f/Math.Max(dist,0.3f));
+        Vec3 v=AddVec(ScaleVec(n,speed),ScaleVec(new Vec3(-n.z,0,n.x),speed*0.45f));
+        call(ClassHandles.Rigidbody,rb,"set_velocity",1,"UnityEngine.Vector3",(IntPtr)(&v));
+    }
+    g_failed=false;
+}
+
+// the hole is gone: its handles are freed, its objects and textures destroyed, and the next one may open
+static void blackHoleClose(LooseProductSpawner st){
+    foreach(var b in st.pulled){ freeHandle(ref b.GameObject,false); freeHandle(ref b.RigidBody,false); }
+    for(int i=0;i<st.slots.Count;i++){ nint h=st.slots[i]; freeHandle(ref h,false); }
+    for(int i=0;i<4;i++){ freeHandle(ref st.imgT[i],false); freeHandle(ref st.imgRaw[i],false); }
+    for(int i=0;i<st.texH.Count;i++){ nint h=st.texH[i]; freeHandle(ref h,true); }
+    freeHandle(ref st.rootH,true);
+    g_failed=false; g_blackHole=false;
+    ld_log($"black hole closed: {st.eaten} swallowed, {st.taken} taken off the shelves");
+}
+
+// A product off a shelf comes loose: a copy of its model with a body of its own, named so that the
+// hole's next scan takes it for a product to swallow.
+static unsafe void blackHoleSpawnLoose(int index,Vec3 spot){
+    IntPtr so=LookupFirst("IDManager","ProductSO",index.ToString());
+    IntPtr model=so!=(IntPtr)0?call(Il2CppNative.il2cpp_object_get_class(so),so,"get_ProductPrefab",0,null):IntPtr.Zero;
+    if(model==(IntPtr)0){ g_failed=false; if(!s_looseLogged){ s_looseLogged=true; ld_log($"black hole: product {index} has no model to come loose"); } return; }
+    var q=new Quat(0,0,0,1);
+    IntPtr copy=call(ClassHandles.Object,IntPtr.Zero,"Instantiate",3,"UnityEngine.Object,UnityEngine.Vector3,UnityEngine.Quaternion",model,(IntPtr)(&spot),(IntPtr)(&q));
+    if(copy==(IntPtr)0)return;
+    IntPtr go=Il2CppNative.il2cpp_object_get_class(copy)==ClassHandles.GameObject?copy:call(ClassHandles.Component,copy,"get_gameObject",0,null);
+    call(ClassHandles.Object,go,"set_name",1,"System.String",ToIl2CppString($"evronia-loose-{index}"));
+    IntPtr rb=componentOf(go,ClassHandles.Rigidbody); if(rb==(IntPtr)0)rb=addComponent(go,ClassHandles.Rigidbody);
+    bool kin=false; var hop=new Vec3(frand(-0.5f,0.5f),1.5f,frand(-0.5f,0.5f));   // a small hop off the shelf
+    call(ClassHandles.Rigidbody,rb,"set_isKinematic",1,"System.Boolean",(IntPtr)(&kin));
+    call(ClassHandles.Rigidbody,rb,"set_velocity",1,"UnityEngine.Vector3",(IntPtr)(&hop));
 }
 
 // bankruptcy: a red stamp with the given word
@@ -296,10 +425,71 @@ static void bankruptShow(string name,byte[] pic,double resetAt,double hardEnd,Fu
         post(()=>{ if(g_ready)bankruptShowDrawn(png,steps.Length,resetAt,hardEnd,ready,reset); });   // shown on the game thread
     });
 }
+// The pictures become pieces of a canvas of its own, drawn at twice the size they show at on the 1920 × 1080
+// canvas; later pieces lie on top. BankruptShow.Animate poses them every frame until the show is over.
+static unsafe void bankruptShowDrawn(System.Collections.Generic.List<byte[]> png,int nSteps,double resetAt,double hardEnd,Func<bool> ready,Action reset){
+    IntPtr root=screenCanvas("evronia-bankrupt",32700);
+    // Without a screen the reset still runs; the bankruptcy is the point.
+    if(root==(IntPtr)0){ ld_log("bankrupt: no screen"); bankruptRunReset(reset); return; }
+    // The root outlives the reset's scene change; the show ends only once the store is back.
+    call(ClassHandles.Object,IntPtr.Zero,"DontDestroyOnLoad",1,"UnityEngine.Object",root); g_failed=false;
+    var show=new BankruptShow{ rootH=keep(root), texs=new System.Collections.Generic.List<nint>(), gStep=new BkPiece[nSteps], nSteps=nSteps,
+        reset=reset, ready=ready, start=now(), total=hardEnd, resetAt=resetAt, gone=-1, welcome=-1, lastLook=-1 };
+    IntPtr rt=goTransform(root);
+    // full: stretched over the whole screen, whatever its shape
+    BkPiece piece(int i,string name,Vec2 size,bool full){
+        IntPtr tex=png[i]==null?IntPtr.Zero:textureFromPNG(png[i]); if(tex==(IntPtr)0){ g_failed=false; return null; }
+        show.texs.Add(keep(tex));
+        IntPtr raw=overlayOn(rt,name,size); if(raw==(IntPtr)0)return null;
+        call(rawImageClass(),raw,"set_texture",1,"UnityEngine.Texture",tex);
+        IntPtr t=transformOf(raw);
+        if(full){ Vec2 lo=new Vec2(0,0), hi=new Vec2(1,1), none=new Vec2(0,0);
+            call(ClassHandles.RectTransform,t,"set_anchorMin",1,"UnityEngine.Vector2",(IntPtr)(&lo));
+            call(ClassHandles.RectTransform,t,"set_anchorMax",1,"UnityEngine.Vector2",(IntPtr)(&hi));
+            call(ClassHandles.RectTransform,t,"set_sizeDelta",1,"UnityEngine.Vector2",(IntPtr)(&none)); }
+        g_failed=false;
+        var p=new BkPiece{ Transform2=keep(t), raw=keep(raw) };
+        bkPose(p,new Vec2(0,0),1,0,0);                              // hidden until its time comes
+        return p;
+    }
+    // png: vignette, stamp, card, liquid, title, empty bar, full bar, the steps, the swatch
+    show.VignettePiece=piece(0,"vignette",default,true);
+    show.gStamp=piece(1,"stamp",new Vec2(700,220),false);
+    // The liquid is far taller than the screen: from y 1700 it starts out of sight, at y -400 its solid part covers it.
+    show.gLiquid=piece(3,"liquid",new Vec2(2600,2000),false);
+    show.gSolid=piece(7+nSteps,"solid",default,true);
+    show.gCard=piece(2,"card",new Vec2(560,170),false);
+    show.gTitle=piece(4,"title",new Vec2(520,48),false);
+    show.gTrack=piece(5,"track",new Vec2(440,8),false);
+    show.gFill=piece(6,"fill",new Vec2(0,8),false);
+    for(int i=0;i<nSteps;i++) show.gStep[i]=piece(7+i,"step"+i,new Vec2(520,36),false);
+    ld_log("bankrupt show");
+    show.Animate();
+}
 /// <summary>
 /// A failing reset is logged, not rethrown, and g_failed is cleared either way.
 /// </summary>
 static void bankruptRunReset(Action reset){ try{ reset(); } catch(Exception e){ ld_log("bankrupt: reset: "+e.Message); } g_failed=false; }
+// After the reset the fresh store may come up with its pause menu open and phone messages showing: both
+// are shut so the show fades out onto the plain store. True when the menu was open.
+static unsafe bool bankruptCloseWindows(){
+    IntPtr menu=findRootUncached("Escape Menu");                      // Find sees only an open (active) menu
+    bool off=false, closed=menu!=(IntPtr)0;
+    if(closed) call(ClassHandles.GameObject,menu,"SetActive",1,"System.Boolean",(IntPtr)(&off));
+    call(objectsOf("MessageAppManager"),"CloseMessage");
+    g_failed=false;
+    if(closed) ld_log("bankrupt: closed the menu over the new store");
+    return closed;
+}
+// the show fades: the game runs again and the mouse steers the view again
+static unsafe void bankruptUnpause(){
+    float run=1f; int locked=1; bool shown=false;                      // CursorLockMode.Locked
+    IntPtr cursor=klassOf("UnityEngine.CoreModule.dll","UnityEngine","Cursor");
+    call(klassOf("UnityEngine.CoreModule.dll","UnityEngine","Time"),IntPtr.Zero,"set_timeScale",1,"System.Single",(IntPtr)(&run));
+    call(cursor,IntPtr.Zero,"set_lockState",1,"UnityEngine.CursorLockMode",(IntPtr)(&locked));
+    call(cursor,IntPtr.Zero,"set_visible",1,"System.Boolean",(IntPtr)(&shown));
+    g_failed=false; ld_log("bankrupt: game resumed");
+}
 
 // big heads: heads grow for a while; a later call moves the end instead of starting a second timer.
 static bool bigHeads(double seconds){
@@ -313,6 +503,18 @@ static bool bigHeads(double seconds){
     check();
     ld_log("big heads");
     return true;
+}
+// every person's head bone at the given size (1 is normal); people who came since get theirs on the next call
+static unsafe void setHeads(float scale){
+    var s=new Vec3(scale,scale,scale);
+    foreach(IntPtr person in customersNow()){
+        IntPtr go=call(ClassHandles.Component,person,"get_gameObject",0,null); g_failed=false; if(go==(IntPtr)0)continue;
+        foreach(IntPtr anim in compsDeep(go,animatorK())){
+            var bones=findBones(anim); if(bones==null||bones[2]==(IntPtr)0)continue;   // 2 is the head
+            call(ClassHandles.Transform,bones[2],"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&s));
+        }
+        g_failed=false;
+    }
 }
 
 // ---------- teleport ----------
@@ -344,11 +546,39 @@ static bool teleport(){
     }
     g_failed=false; ld_log("teleport: no open street spot found"); return false;
 }
+// a flash where a player appears or leaves: a bright column and a ring on the floor, shrinking away in 0.7 s
+static void teleportFx(Vec3 at){
+    string name=$"evronia-teleport-{++g_teleportFxCount}";            // each flash its own root, so two can overlap
+    IntPtr go=effectRoot(name,at); if(go==(IntPtr)0)return;
+    IntPtr tr=goTransform(go);
+    IntPtr glow=unlitMaterial(new Color(0.55f,0.9f,1f,1f)), core=unlitMaterial(new Color(1f,1f,1f,1f));
+    primitive(2,tr,new Vec3(0,1.1f,0),new Vec3(0.9f,1.1f,0.9f),glow,false);
+    primitive(2,tr,new Vec3(0,1.15f,0),new Vec3(0.35f,1.15f,0.35f),core,false);
+    primitive(2,tr,new Vec3(0,0.02f,0),new Vec3(1.6f,0.01f,1.6f),glow,false);
+    nint h=keep(tr); g_failed=false;
+    every(0.03,0.7,t=>{
+        IntPtr r=live(h); if(r==(IntPtr)0)return;
+        float k=1f-(float)(t/0.7), w=2f-k;                               // the column thins and sinks, the ring spreads
+        moveColl(r,0,new Vec3(0,1.1f*k,0),new Vec3(0.9f*k,1.1f*k,0.9f*k));
+        moveColl(r,1,new Vec3(0,1.15f*k,0),new Vec3(0.35f*k,1.15f*k,0.35f*k));
+        moveColl(r,2,new Vec3(0,0.02f,0),new Vec3(1.6f*w,0.01f,1.6f*w));
+        g_failed=false;
+    },()=>{ freeHandle(ref h,false); destroyNamed(name); });
+}
 
 /// <summary>
 /// Bumping the serial voids any pending release timer.
 /// </summary>
 static void releaseJail(){ g_jailSerial++; destroyNamed("evronia-jail"); }
+// the cage itself, under a root's transform: four sides of bars, each with its invisible wall, and a roof plate
+static void buildCage(IntPtr tr){
+    if(live(g_matBars)==(IntPtr)0){ freeHandle(ref g_matBars,false); g_matBars=keep(metalMaterial(new Color(0.22f,0.22f,0.24f,1f),0.8f,0.45f,IntPtr.Zero)); }
+    // 1.6 m square and 2.3 m high; jailCopy steps a player out who stands within 0.9 m of the centre.
+    const float r=0.8f,h=2.3f;
+    barRow(tr,-r,r,-r,h,true); barRow(tr,-r,r,r,h,true);
+    barRowZ(tr,-r,r,-r,h); barRowZ(tr,-r,r,r,h);
+    primitive(3,tr,new Vec3(0,h+0.03f,0),new Vec3(2*r+0.1f,0.06f,2*r+0.1f),live(g_matBars),true);
+}
 static bool SpawnJail(double seconds){            // a cage around the player, removed when the time runs out
     Vec3 at=playerPos();
     IntPtr go=effectRoot("evronia-jail",at); if(go==(IntPtr)0)return false;
@@ -385,6 +615,39 @@ static void jailCopy(int actor,Vec3 pos,double seconds){
     // the newest timer removes it.
     after(seconds,()=>{ if(g_jailCopySerial.TryGetValue(actor,out int cur)&&cur==serial)jailCopyRemove(actor); });
     ld_log($"coop: cage of player {actor} for {seconds:0} s");
+}
+
+// ---- roots of our effects, and the player ----
+// The player's feet: the first-person controller's own position. NaN when there is no player.
+static Vec3 playerPos(){
+    IntPtr p=LookupFirst("=FirstPersonController.get_transform","get_position"); g_failed=false;
+    return p==(IntPtr)0?new Vec3(float.NaN,float.NaN,float.NaN):Unbox<Vec3>(p);
+}
+// A fresh root object for an effect, standing at the given point; an older root of the same name goes first.
+static unsafe IntPtr effectRoot(string name,Vec3 at){
+    destroyNamed(name);
+    IntPtr go=newGameObject(name); if(go==(IntPtr)0)return IntPtr.Zero;
+    call(ClassHandles.Transform,goTransform(go),"set_position",1,"UnityEngine.Vector3",(IntPtr)(&at));
+    return go;
+}
+// Every active object of that name goes. Each is switched off first: Destroy only takes effect at the
+// frame's end, and Find no longer sees an inactive object, so the loop moves on to the next one.
+static unsafe void destroyNamed(string name){
+    bool off=false;
+    for(IntPtr go;(go=findRootUncached(name))!=(IntPtr)0;){
+        call(ClassHandles.GameObject,go,"SetActive",1,"System.Boolean",(IntPtr)(&off));
+        if(g_failed){ g_failed=false; break; }
+        unityDestroy(go);
+    }
+    g_failed=false;
+}
+static void unityDestroy(IntPtr o){ if(o!=(IntPtr)0) call(ClassHandles.Object,IntPtr.Zero,"Destroy",1,"UnityEngine.Object",o); }
+// local position, rotation and scale of an object in one go
+static unsafe void place(IntPtr go,Vec3 p,Quat q,Vec3 s){
+    IntPtr t=goTransform(go); if(t==(IntPtr)0)return;
+    call(ClassHandles.Transform,t,"set_localPosition",1,"UnityEngine.Vector3",(IntPtr)(&p));
+    call(ClassHandles.Transform,t,"set_localRotation",1,"UnityEngine.Quaternion",(IntPtr)(&q));
+    call(ClassHandles.Transform,t,"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&s));
 }
 
 // Download a preview picture of the targeted/random viewer. The host relays the URL

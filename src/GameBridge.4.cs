@@ -135,6 +135,17 @@ public static partial class GameBridge
         }
         startFireTick();
     }
+    // A fire's own objects go: its root with the light, its sound and any
+    // flame quads.
+    static void removeFireVisual(FireSpot f)
+    {
+        foreach (var fl in f.flames) dropHandle(ref fl.gameObject);
+        f.flames.Clear();
+        dropHandle(ref f.snd);
+        dropHandle(ref f.light);
+        dropHandle(ref f.root);
+        g_failed = false;
+    }
     // Every product display with its position; the scan is reused for 20
     // seconds.
     static List<(long obj, Vec3 p)> displays()
@@ -145,6 +156,24 @@ public static partial class GameBridge
         g_displays = objectsOf("Display").Select(d => (obj: (long)instanceId(d), p: posOf(d))).ToList();
         g_failed = false;
         return g_displays;
+    }
+    // A product on a shelf near a point breaks: the nearest slot (on the flat) that holds one
+    // gives it up, and it is destroyed. False when no stocked slot lies within the radius.
+    static bool breakProductNear(Vec3 p, float radius)
+    {
+        var slotK = gameClass("DisplaySlot");
+        IntPtr best = IntPtr.Zero; float bestD = radius;
+        foreach (var s in objectsOf("DisplaySlot"))
+        {
+            var has = call(slotK, s, "get_HasProduct", 0, null);
+            if (has == IntPtr.Zero || !Unbox<bool>(has)) continue;
+            float d = FlatDistance(posOf(s), p);
+            if (d < bestD) { bestD = d; best = s; }
+        }
+        var product = best != IntPtr.Zero ? call(slotK, best, "TakeProductFromDisplay", 0, null) : IntPtr.Zero;
+        if (product != IntPtr.Zero) unityDestroy(call(ClassHandles.Component, product, "get_gameObject", 0, null));
+        g_failed = false;
+        return product != IntPtr.Zero;
     }
     // A point put down on the floor below it when there is one close under it.
     static Vec3 groundAt(Vec3 p)
@@ -381,6 +410,14 @@ public static partial class GameBridge
             ld_log($"water: the game stopped at {after:0.00}, money set to {want:0.00} (water debts)");
         }
     }
+    // The player's money as MoneyManager holds it; ok is false when it could not be read.
+    static float moneyNow(out bool ok)
+    {
+        var m = LookupFirst("MoneyManager", "get_Money");
+        g_failed = false;
+        ok = m != IntPtr.Zero;
+        return ok ? Unbox<float>(m) : 0f;
+    }
     static string money2(double v) => moneyText(v, true);
     // One timer: fireTickOn is true while a tick is scheduled.
     static void startFireTick()
@@ -408,6 +445,354 @@ public static partial class GameBridge
             }
         }
     }
+    // One frame of everything fire-related: the hydrant and the hose on their
+    // keys, the water and what it hits, the fires growing, burning and
+    // spreading, the particles, the knocked-over customers, the room
+    // properties in co-op and the HUD. The next frame is asked for while
+    // anything is left.
+    static unsafe void fireTickBody()
+    {
+        double t = now();
+        // The first frame counts as 16 ms; a stall counts as at most 0.1 s.
+        double dt = g_fireLast > 0 ? Math.Clamp(t - g_fireLast, 0, 0.1) : 0.016;
+        float fdt = (float)dt;
+        g_fireLast = t;
+        // Out of the store scene everything goes.
+        if (!g_ready)
+        {
+            fireReset();
+            dropHandle(ref g_hydrant);
+            g_fireTickOn = false; g_fireLast = 0;
+            return;
+        }
+        bool view = originView(out var eye, out var fw);
+        if (view) g_camPos = eye;
+        g_playerAt = playerPos();
+        g_failed = false;
+        var h = g_hose;
+
+        // The hydrant stands in front of the store while fires burn or the hose is out. A failed
+        // search is tried again after 5 s.
+        if ((g_fires.Count > 0 || h.attached) && live(g_hydrant) == IntPtr.Zero && t >= g_hydrantNextTry)
+        {
+            g_hydrantNextTry = t + 5;
+            if (hydrantSpot(out var at, out var hf))
+            {
+                var root = effectRoot("evronia-hydrant", at);
+                if (root != IntPtr.Zero)
+                {
+                    g_hydrant = keep(root); g_hydrantPos = at; g_hydrantFwd = hf;
+                    // Upright around its own axis, facing the street; the outlet points along
+                    // g_hydrantOutDir in its own space.
+                    turn(root, 0f, MathF.Atan2(hf.x, hf.z) * 180f / MathF.PI, 0f);
+                    var tr = goTransform(root);
+                    float w = g_hydrantSize.x, ht = g_hydrantSize.y;
+                    var red = metalMaterial(new Color(0.72f, 0.07f, 0.05f, 1f), 0.4f, 0.55f, IntPtr.Zero);
+                    primitive(2, tr, MakeVec(0f, 0.04f, 0f), MakeVec(w * 1.15f, 0.04f, w * 1.15f), red, false);
+                    primitive(2, tr, MakeVec(0f, ht * 0.42f, 0f), MakeVec(w * 0.8f, ht * 0.42f, w * 0.8f), red, true);
+                    primitive(0, tr, MakeVec(0f, ht * 0.84f, 0f), MakeVec(w * 0.86f, w * 0.6f, w * 0.86f), red, false);
+                    primitive(2, tr, MakeVec(0f, ht * 0.97f, 0f), MakeVec(w * 0.25f, ht * 0.04f, w * 0.25f), red, false);
+                    var stub = ScaleVec(g_hydrantOutDir, w * 0.45f);
+                    turn(primitive(2, tr, MakeVec(stub.x, ht * 0.6f, stub.z), MakeVec(w * 0.36f, w * 0.2f, w * 0.36f), red, false), 90f, 0f, 0f);
+                    // The hose couples at the end of the outlet.
+                    var od = AddVec(ScaleVec(hf, g_hydrantOutDir.z), ScaleVec(rightOf(hf), g_hydrantOutDir.x));
+                    g_hydrantOutlet = AddVec(at, AddVec(ScaleVec(od, w * 0.65f), MakeVec(0f, ht * 0.6f, 0f)));
+                    ld_log("hydrant: set up");
+                }
+                g_failed = false;
+            }
+        }
+        if (g_fires.Count == 0 && !h.attached && g_hydrant != IntPtr.Zero) { dropHandle(ref g_hydrant); g_hydrantNextTry = 0; }
+
+        // Keys count only while the game's window has the focus (the key state is Windows'): F
+        // takes the hose at the hydrant and hangs it back, R puts it down and picks it up again,
+        // the left mouse button sprays.
+        bool focus = false;
+        if (OperatingSystem.IsWindows())
+        {
+            var win = GetForegroundWindow();
+            focus = win != IntPtr.Zero && GetWindowThreadProcessId(win, out uint pid) != 0 && pid == (uint)Environment.ProcessId;
+        }
+        bool kF = focus && (GetAsyncKeyState(0x46) & 0x8000) != 0;
+        bool kR = focus && (GetAsyncKeyState(0x52) & 0x8000) != 0;
+        bool kM = focus && (GetAsyncKeyState(0x01) & 0x8000) != 0;
+        bool nearHydrant = live(g_hydrant) != IntPtr.Zero && FlatDistance(g_playerAt, g_hydrantPos) < 2.2f;
+        if (kF && !s_fWas && nearHydrant)
+        {
+            h.attached = !h.attached;
+            h.spray = h.dropped = false;
+            h.pts.Clear();
+            if (!h.attached) dropHoseView(0);
+            ld_log(h.attached ? "hose: taken" : "hose: back on the hydrant");
+        }
+        if (kR && !s_rWas && h.attached)
+        {
+            // Picking it up again needs the nozzle within 2 m.
+            if (!h.dropped) h.dropped = true;
+            else if (g_hoseViews.TryGetValue(0, out var hv) && FlatDistance(g_playerAt, hv.nozzleAt) < 2f) h.dropped = false;
+        }
+        s_fWas = kF; s_rWas = kR; s_mWas = kM;
+        h.spray = h.attached && !h.dropped && kM;
+        stopGameInput(h.attached && !h.dropped);
+
+        // The hose in hand follows the player; its water works on the fires.
+        foreach (var f in g_fires) f.sprayed = false;
+        if (h.attached)
+        {
+            if (!h.dropped)
+            {
+                h.feet = g_playerAt;
+                // Held low on the right, pointing where the player looks.
+                if (view)
+                {
+                    h.hand = AddVec(eye, AddVec(ScaleVec(fw, 0.45f), AddVec(ScaleVec(NormalizeVec(rightOf(fw)), 0.22f), MakeVec(0f, -0.38f, 0f))));
+                    h.dir = fw;
+                }
+                hoseFollow(h.feet);
+            }
+            applyWater(h, dt);
+        }
+        // The host puts the fires out for everyone, so the other players' water works here too;
+        // each player pays for their own.
+        if (g_coopRoleNow == 1)
+            foreach (var rh in g_remoteHoses.Values)
+            {
+                double own = g_chargeAcc;
+                applyWater(rh, dt);
+                g_chargeAcc = own;
+            }
+        // The water is paid once a second: litres at kPricePerLitre.
+        if (t >= g_nextCharge)
+        {
+            g_nextCharge = t + 1;
+            if (g_chargeAcc > 0)
+            {
+                double litres = g_chargeAcc;
+                g_chargeAcc = 0;
+                g_litres += litres; g_cost += litres * kPricePerLitre;
+                waterCharge(litres * kPricePerLitre);
+            }
+        }
+
+        // The fires: unsprayed ones grow, out or burnt out ones go with smoke. Only the host
+        // changes the store: a fire burns a product near it every 4 s, and one at full strength
+        // for 20 s starts another close by.
+        bool host = g_coopRoleNow != 2;
+        var lightK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Light");
+        for (int i = g_fires.Count - 1; i >= 0; i--)
+        {
+            var f = g_fires[i];
+            if (!f.sprayed) f.intensity = Math.Min(1f, f.intensity + kGrowRate * fdt);
+            if (f.intensity < 1f) f.fullSince = -1;
+            else if (f.fullSince < 0) f.fullSince = t;
+            if (f.intensity <= 0f || t - f.born > kFireMaxLife)
+            {
+                ld_log(f.intensity <= 0f ? $"fire {f.id}: out" : $"fire {f.id}: burnt out");
+                fireOut(f, false);
+                g_fires.RemoveAt(i);
+                continue;
+            }
+            if (host && f.intensity > 0.3f && t >= f.nextBurn)
+            {
+                f.nextBurn = t + 4;
+                if (breakProductNear(f.pos, 0.8f + f.intensity)) ld_log($"fire {f.id}: a product burned");
+                g_failed = false;
+            }
+            if (host && f.fullSince >= 0 && t - f.fullSince > 20)
+            {
+                f.fullSince = t;
+                float a = frnd(0, 6.28f), d = frnd(1.2f, 2.2f);
+                spawnFire(groundAt(MakeVec(f.pos.x + MathF.Cos(a) * d, f.pos.y, f.pos.z + MathF.Sin(a) * d)), 0.45f);
+            }
+            // The fire's root carries its light, which flickers with its strength.
+            if (live(f.root) == IntPtr.Zero)
+            {
+                var root = effectRoot("evronia-fire-" + f.id, f.pos);
+                if (root != IntPtr.Zero)
+                {
+                    f.root = keep(root);
+                    pointLight(goTransform(root), MakeVec(0f, 0.7f, 0f), new Color(1f, 0.55f, 0.2f, 1f), 2f, 7f);
+                    var lights = compsDeep(root, lightK);
+                    if (lights.Count > 0) f.light = keep(lights[0]);
+                }
+                g_failed = false;
+            }
+            var light = live(f.light);
+            if (light != IntPtr.Zero)
+            {
+                float li = f.intensity * (1.6f + 1.4f * fxNoise((float)t * 7f, i * 13.1f, 5));
+                call(lightK, light, "set_intensity", 1, "System.Single", (IntPtr)(&li));
+                g_failed = false;
+            }
+            fireParticles(f, dt);
+        }
+        if (g_coopRoleNow == 1 && (t >= g_fireNextPub || g_fires.Count == 0)) { g_fireNextPub = t + 0.5; publishFires(); }
+        if (g_coopRoleNow != 0 && (t >= g_hoseNextPub || !h.attached)) { g_hoseNextPub = t + 0.1; publishHose(); }
+
+        // Hoses, knocked-over customers, particles.
+        if (h.attached) drawHose(0, h, t, dt);
+        foreach (var rh in g_remoteHoses) drawHose(rh.Key, rh.Value, t, dt);
+        if (g_knocks.Count > 0) tickKnocks();
+        fxStep(g_fxA, ref g_fxAN, fdt);
+        fxStep(g_fxS, ref g_fxSN, fdt);
+        if (view)
+        {
+            fxDraw("evronia-fx-flames", true, ref g_fxAGo, ref g_fxAMesh, ref g_fxAMat, g_fxA, g_fxAN, fw);
+            fxDraw("evronia-fx-smoke", false, ref g_fxSGo, ref g_fxSMesh, ref g_fxSMat, g_fxS, g_fxSN, fw);
+        }
+        // The pooled billboards move (drops fall), face the camera, grow and fade.
+        for (int i = g_parts.Count - 1; i >= 0; i--)
+        {
+            var q = g_parts[i];
+            double age = t - q.born;
+            var go = live(q.gameObject);
+            if (age >= q.life || go == IntPtr.Zero) { partDone(q); g_parts.RemoveAt(i); continue; }
+            if (q.kind == kDrop) q.velocity.y -= 9.8f * fdt;
+            q.position = AddVec(q.position, ScaleVec(q.velocity, fdt));
+            float k = (float)(age / q.life), sz = q.size * (1f + k);
+            place(go, q.position, lookRot(SubtractVec(q.position, g_camPos), MakeVec(0f, 1f, 0f)), MakeVec(sz, sz, sz));
+            matColor(live(q.raw), new Color(q.red, q.green, q.blue, q.alpha * (1f - k)));
+        }
+
+        // The HUD: the fire, what the keys do here, and the water so far.
+        string text = null;
+        if (g_fires.Count > 0 || h.attached)
+        {
+            var lines = new List<string>();
+            if (g_fires.Count > 0) lines.Add("🔥 " + Localize("Feuer im Laden!", "Fire in the store!"));
+            if (!h.attached)
+                lines.Add(live(g_hydrant) == IntPtr.Zero ? Localize("Der Hydrant wird aufgestellt …", "The hydrant is being set up …")
+                    : nearHydrant ? "[F] " + Localize("Schlauch nehmen", "Take the hose")
+                    : Localize("Der Schlauch hängt am Hydranten vor dem Laden.", "The hose hangs on the hydrant in front of the store."));
+            else if (h.dropped) lines.Add("[R] " + Localize("Schlauch aufheben", "Pick up the hose"));
+            else lines.Add("[" + Localize("Maus", "Mouse") + "] " + Localize("Spritzen", "Spray") + " · [R] " + Localize("Ablegen", "Put down")
+                + (nearHydrant ? " · [F] " + Localize("Zurückhängen", "Hang back") : ""));
+            if (g_litres > 0) lines.Add($"💧 {g_litres:0} L · {money2(g_cost)}");
+            text = string.Join("\n", lines);
+        }
+        hudThrottled(t, text);
+
+        if (g_fires.Count > 0 || h.attached || g_fxAN > 0 || g_fxSN > 0 || g_parts.Count > 0 || g_knocks.Count > 0 || g_remoteHoses.Count > 0)
+        {
+            after(0, fireTick);
+            return;
+        }
+        // Nothing is left: the tick stops, and the HUD, the hydrant, the meshes and the views go.
+        g_fireTickOn = false; g_fireLast = 0;
+        g_litres = g_cost = 0;
+        if (g_hudText != null) hud(null);
+        dropHandle(ref g_hydrant);
+        dropHandle(ref g_fxAGo); dropHandle(ref g_fxAMesh);
+        dropHandle(ref g_fxSGo); dropHandle(ref g_fxSMesh);
+        foreach (var v in g_hoseViews.Keys.ToList()) dropHoseView(v);
+
+        // Particles age and move by kind; a dead one takes the last one's place.
+        static void fxStep(FxParticle[] a, ref int n, float d)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                ref var p = ref a[i];
+                p.life -= d;
+                if (p.life <= 0) { a[i] = a[--n]; i--; continue; }
+                // Drops fall, glowing embers arc down, sparks stay put, the rest slows as it rises.
+                if (p.kind == FX_DROP) p.v.y -= 9.8f * d;
+                else if (p.kind == FX_EMBER) p.v.y -= 1.5f * d;
+                else if (p.kind != FX_GLOW) p.v = ScaleVec(p.v, 1f - Math.Min(1f, 0.8f * d));
+                p.p = AddVec(p.p, ScaleVec(p.v, d));
+                // Sizes ease from s0 towards s1: flames shrink, smoke and steam swell.
+                p.s0 += (p.s1 - p.s0) * Math.Min(1f, (p.kind == FX_FLAME ? 2.2f : 0.7f) * d);
+                p.rot += p.spin * d;
+            }
+        }
+    }
+    // One particle pool as camera-facing quads in one mesh: flames, sparks and
+    // embers additive on the flame sheet (4 × 4 tiles, the last a round glow),
+    // smoke, steam, drops and mist blended on the smoke sheet (2 × 2, the
+    // second a soft round puff). Tiles count from the top row.
+    static unsafe void fxDraw(string name, bool add, ref IntPtr go, ref IntPtr mesh, ref IntPtr mat, FxParticle[] ps, int n, Vec3 fw)
+    {
+        if (n == 0 && live(go) == IntPtr.Zero) return;
+        if (live(mat) == IntPtr.Zero)
+        {
+            if (add && live(g_flameSheet) == IntPtr.Zero) g_flameSheet = keep(textureFromPNG(rawPixels(512, 512, DelegateCache.Instance.SampleFlameTexture)));
+            if (!add && live(g_smokeSheet) == IntPtr.Zero) g_smokeSheet = keep(textureFromPNG(rawPixels(256, 256, DelegateCache.Instance.SampleSoftBlob)));
+            var m0 = fxMaterial(add, live(add ? g_flameSheet : g_smokeSheet));
+            if (m0 == IntPtr.Zero) return;
+            mat = keep(m0);
+        }
+        if (!meshObject(name, live(mat), false, ref go, ref mesh)) return;
+        var m = live(mesh);
+        var meshK = s_meshK != IntPtr.Zero ? s_meshK : (s_meshK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Mesh"));
+        call(meshK, m, "Clear", 0, null);
+        g_failed = false;
+        if (n == 0) return;
+        if (s_v3K == IntPtr.Zero) s_v3K = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Vector3");
+        if (s_v2K == IntPtr.Zero) s_v2K = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Vector2");
+        if (s_colK == IntPtr.Zero) s_colK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Color");
+        if (s_intK == IntPtr.Zero) s_intK = klassOf("mscorlib.dll", "System", "Int32");
+        IntPtr va = Il2CppNative.il2cpp_array_new(s_v3K, (nuint)(4 * n)), ua = Il2CppNative.il2cpp_array_new(s_v2K, (nuint)(4 * n));
+        IntPtr ca = Il2CppNative.il2cpp_array_new(s_colK, (nuint)(4 * n)), ta = Il2CppNative.il2cpp_array_new(s_intK, (nuint)(6 * n));
+        if (va == IntPtr.Zero || ua == IntPtr.Zero || ca == IntPtr.Zero || ta == IntPtr.Zero) return;
+        var pv = (Vec3*)arrayData(va); var pu = (Vec2*)arrayData(ua); var pc = (Color*)arrayData(ca); var pt = (int*)arrayData(ta);
+        Vec3 right = NormalizeVec(cross(MakeVec(0f, 1f, 0f), fw)), up = cross(fw, right);
+        int per = add ? 4 : 2;
+        float ts = 1f / per;
+        for (int i = 0; i < n; i++)
+        {
+            var p = ps[i];
+            float s = p.s0 * 0.5f, c = MathF.Cos(p.rot) * s, sn = MathF.Sin(p.rot) * s;
+            Vec3 a = AddVec(ScaleVec(right, c), ScaleVec(up, sn)), b = AddVec(ScaleVec(right, -sn), ScaleVec(up, c));
+            // A flame stands on its point; everything else is centred on it.
+            Vec3 o = p.kind == FX_FLAME ? AddVec(p.p, ScaleVec(up, s * 0.8f)) : p.p;
+            pv[4 * i] = SubtractVec(SubtractVec(o, a), b); pv[4 * i + 1] = SubtractVec(AddVec(o, a), b);
+            pv[4 * i + 2] = AddVec(AddVec(o, a), b); pv[4 * i + 3] = AddVec(SubtractVec(o, a), b);
+            // The last 0.35 s fade out; smoke, steam and mist fade over longer.
+            float fade = Math.Min(1f, p.life / 0.35f);
+            int tile; Color col;
+            switch (p.kind)
+            {
+                case FX_FLAME: tile = (int)(p.seed * 15f); col = new Color(1f, 0.7f + 0.25f * p.seed, 0.45f, fade); break;
+                case FX_GLOW: tile = 15; col = new Color(1f, 0.55f, 0.2f, 0.7f * fade); break;
+                case FX_EMBER: tile = 15; col = p.spin > 0 ? new Color(1f, 0.5f, 0.15f, fade) : new Color(0.12f, 0.07f, 0.04f, 0.6f * fade); break;
+                case FX_SMOKE: tile = p.seed < 0.34f ? 0 : p.seed < 0.67f ? 2 : 3; col = new Color(0.16f, 0.15f, 0.14f, 0.55f * Math.Min(1f, p.life / 1.2f)); break;
+                case FX_STEAM: tile = 1; col = new Color(0.92f, 0.93f, 0.95f, 0.4f * Math.Min(1f, p.life / 0.8f)); break;
+                case FX_DROP: tile = 1; col = new Color(0.8f, 0.88f, 1f, 0.8f * fade); break;
+                default: tile = 1; col = new Color(0.9f, 0.95f, 1f, p.alpha * Math.Min(1f, p.life / 0.6f)); break;
+            }
+            float u0 = tile % per * ts, v0 = (per - 1 - tile / per) * ts;
+            pu[4 * i] = new Vec2(u0, v0); pu[4 * i + 1] = new Vec2(u0 + ts, v0);
+            pu[4 * i + 2] = new Vec2(u0 + ts, v0 + ts); pu[4 * i + 3] = new Vec2(u0, v0 + ts);
+            for (int j = 0; j < 4; j++) pc[4 * i + j] = col;
+            pt[6 * i] = 4 * i; pt[6 * i + 1] = 4 * i + 2; pt[6 * i + 2] = 4 * i + 1;
+            pt[6 * i + 3] = 4 * i; pt[6 * i + 4] = 4 * i + 3; pt[6 * i + 5] = 4 * i + 2;
+        }
+        call(meshK, m, "set_vertices", 1, "UnityEngine.Vector3[]", va);
+        call(meshK, m, "set_uv", 1, "UnityEngine.Vector2[]", ua);
+        call(meshK, m, "set_colors", 1, "UnityEngine.Color[]", ca);
+        call(meshK, m, "set_triangles", 1, "System.Int32[]", ta);
+        call(meshK, m, "RecalculateBounds", 0, null);
+        g_failed = false;
+    }
+    // A particle material on the sheet: additive or blended, tinted by the
+    // vertex colours; Sprites/Default where the particle shaders are missing.
+    static IntPtr fxMaterial(bool add, IntPtr tex)
+    {
+        var m = add ? shaderMaterial("Legacy Shaders/Particles/Additive", "Mobile/Particles/Additive", "Sprites/Default")
+                    : shaderMaterial("Legacy Shaders/Particles/Alpha Blended", "Mobile/Particles/Alpha Blended", "Sprites/Default");
+        if (m != IntPtr.Zero && tex != IntPtr.Zero) call(ClassHandles.Material, m, "set_mainTexture", 1, "UnityEngine.Texture", tex);
+        g_failed = false;
+        return m;
+    }
+    // A particle material's colour, for either shader it may have: the
+    // particle shaders double their _TintColor, Sprites/Default takes _Color.
+    static unsafe void matColor(IntPtr mat, Color c)
+    {
+        if (mat == IntPtr.Zero) return;
+        var half = new Color(c.r * 0.5f, c.g * 0.5f, c.b * 0.5f, c.a * 0.5f);
+        call(ClassHandles.Material, mat, "SetColor", 2, "System.String,UnityEngine.Color", ToIl2CppString("_TintColor"), (IntPtr)(&half));
+        call(ClassHandles.Material, mat, "SetColor", 2, "System.String,UnityEngine.Color", ToIl2CppString("_Color"), (IntPtr)(&c));
+        g_failed = false;
+    }
     // HUD text changes at most four times a second.
     static void hudThrottled(double t, string text)
     {
@@ -416,6 +801,40 @@ public static partial class GameBridge
         if (t < g_hudNext && g_hudText != null) return;
         g_hudNext = t + 0.25;
         hud(text);
+    }
+    // The fire and hose hint card at the bottom centre of the screen, on a
+    // canvas of its own; null or empty takes it away.
+    static unsafe void hud(string text)
+    {
+        g_hudText = text;
+        if (string.IsNullOrEmpty(text))
+        {
+            // The card's texture goes with it; the root takes the rest.
+            overlaySet(live(g_hudRaw), null);
+            freeHandle(ref g_hudRaw, false); freeHandle(ref g_hudRoot, true);
+            return;
+        }
+        var png = hintPNG(text, out int w, out int h);
+        if (png == null) return;
+        var root = live(g_hudRoot);
+        if (root == IntPtr.Zero)
+        {
+            // Gone with a scene change, or never made.
+            freeHandle(ref g_hudRaw, false); freeHandle(ref g_hudRoot, true);
+            root = screenCanvas("evronia-hud", 32000);
+            if (root == IntPtr.Zero) return;
+            g_hudRoot = keep(root);
+        }
+        // The card is drawn at twice the size it is shown at, and sits 48 px
+        // above the bottom of the 1080-high canvas.
+        var size = new Vec2(w / 2f, h / 2f);
+        var raw = overlayOn(goTransform(root), "card", size);
+        if (raw == IntPtr.Zero) return;
+        if (g_hudRaw == IntPtr.Zero) g_hudRaw = keep(raw);
+        var at = new Vec2(0f, -540f + 48f + size.y / 2f);
+        call(ClassHandles.RectTransform, transformOf(raw), "set_anchoredPosition", 1, "UnityEngine.Vector2", (IntPtr)(&at));
+        overlaySet(raw, png);
+        g_failed = false;
     }
     static void sfxSafe(string name) { }
     // ---- fire visuals -------------------------------------------------
@@ -437,6 +856,28 @@ public static partial class GameBridge
         stopGameInput(false);
         hud(null); g_hudText = null;
         g_wet.Clear();
+    }
+    // While the hose is held, the game's own interaction (its PlayerInteraction
+    // behaviour) is switched off, so the hose's keys do not also pick up or use
+    // things; false puts back the state it had.
+    static unsafe void stopGameInput(bool stop)
+    {
+        if (stop == g_stoppedGame) return;
+        var k = gameClass("PlayerInteraction");
+        var pi = k == IntPtr.Zero ? IntPtr.Zero : instanceOf(k);
+        g_failed = false;
+        // Without the behaviour there is nothing to stop, and nothing to put back later.
+        if (pi == IntPtr.Zero) { g_stoppedGame = false; return; }
+        var behaviour = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Behaviour");
+        if (stop)
+        {
+            var was = call(behaviour, pi, "get_enabled", 0, null);
+            g_stoppedWas = was != IntPtr.Zero && Unbox<bool>(was);
+        }
+        bool on = !stop && g_stoppedWas;
+        call(behaviour, pi, "set_enabled", 1, "System.Boolean", (IntPtr)(&on));
+        g_stoppedGame = stop;
+        g_failed = false;
     }
     // ---- the fire, drawn -----------------------------------------------
     // Integer hash onto [0, 1].
@@ -588,6 +1029,8 @@ public static partial class GameBridge
         dropHandle(ref g_fxSGo); dropHandle(ref g_fxSMesh);
         dropHandle(ref g_fxBGo); dropHandle(ref g_fxBMesh);
     }
+    // Frees a handle and destroys what it held.
+    static void dropHandle(ref nint h) => freeHandle(ref h, true);
     // One text drawn into an overlay that fits its own rectangle: a PNG of
     // the rect's size with the wrapped lines centred.
     static void textPicture(IntPtr tmp, string text, uint rgba, float sizeK)
@@ -620,6 +1063,87 @@ public static partial class GameBridge
         });
         overlaySet(overlayOn(t, "ld-txt", new Vec2(rect.w, rect.h)), png);
     }
+    // A RectTransform's own rectangle, in its local space around the pivot.
+    static LayoutRect rtRect(IntPtr t)
+    {
+        var r = call(ClassHandles.RectTransform, t, "get_rect", 0, null);
+        g_failed = false;
+        // The engine's Rect is x, y, width and height, laid out as LayoutRect.
+        return r == IntPtr.Zero ? default : Unbox<LayoutRect>(r);
+    }
+    static float tmpSize(IntPtr tmp)
+    {
+        var r = call(ClassHandles.TMPText, tmp, "get_fontSize", 0, null);
+        g_failed = false;
+        return r == IntPtr.Zero ? 0f : Unbox<float>(r);
+    }
+    static IntPtr graphicClass() => s_graphicK != IntPtr.Zero ? s_graphicK : (s_graphicK = klassOf("UnityEngine.UI.dll", "UnityEngine.UI", "Graphic"));
+    static IntPtr rawImageClass() => s_rawImageK != IntPtr.Zero ? s_rawImageK : (s_rawImageK = klassOf("UnityEngine.UI.dll", "UnityEngine.UI", "RawImage"));
+    // A game graphic switched off; it keeps its text and colour, it only no
+    // longer draws.
+    static unsafe void hideGraphic(IntPtr g)
+    {
+        bool off = false;
+        call(klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Behaviour"), g, "set_enabled", 1, "System.Boolean", (IntPtr)(&off));
+        g_failed = false;
+    }
+    // Our picture over a UI rectangle: a RawImage child of t with the given
+    // name, centred on t's rect and size wide, made once and reused after.
+    static unsafe IntPtr overlayOn(IntPtr t, string name, Vec2 size)
+    {
+        if (t == IntPtr.Zero) return IntPtr.Zero;
+        var child = call(ClassHandles.Transform, t, "Find", 1, "System.String", ToIl2CppString(name));
+        g_failed = false;
+        IntPtr raw;
+        if (child != IntPtr.Zero) raw = call(ClassHandles.Component, child, "GetComponent", 1, "System.Type", typeOf(rawImageClass()));
+        else
+        {
+            var go = newGameObject(name);
+            if (go == IntPtr.Zero) return IntPtr.Zero;
+            // The RawImage brings its RectTransform, so the transform is read after it.
+            raw = addComponent(go, rawImageClass());
+            child = goTransform(go);
+            bool stay = false, hit = false;
+            call(ClassHandles.Transform, child, "SetParent", 2, "UnityEngine.Transform,System.Boolean", t, (IntPtr)(&stay));
+            // Clicks go through to the game's own UI.
+            call(graphicClass(), raw, "set_raycastTarget", 1, "System.Boolean", (IntPtr)(&hit));
+        }
+        if (raw == IntPtr.Zero) { g_failed = false; return IntPtr.Zero; }
+        call(ClassHandles.RectTransform, child, "set_sizeDelta", 1, "UnityEngine.Vector2", (IntPtr)(&size));
+        g_failed = false;
+        return raw;
+    }
+    // A PNG into an overlay; the texture it showed before is destroyed. A
+    // null PNG only takes the old one away.
+    static void overlaySet(IntPtr raw, byte[] png)
+    {
+        if (raw == IntPtr.Zero) return;
+        var tex = png != null ? textureFromPNG(png) : IntPtr.Zero;
+        if (png != null && tex == IntPtr.Zero) { g_failed = false; return; }
+        var old = call(rawImageClass(), raw, "get_texture", 0, null);
+        call(rawImageClass(), raw, "set_texture", 1, "UnityEngine.Texture", tex);
+        if (old != IntPtr.Zero && old != tex) unityDestroy(old);
+        g_failed = false;
+    }
+    // A screen-space canvas of our own over the game's UI, laid out on a
+    // 1920 × 1080 reference and scaled to the screen's height.
+    static unsafe IntPtr screenCanvas(string name, int order)
+    {
+        g_failed = false;
+        var go = newGameObject(name);
+        if (go == IntPtr.Zero) return IntPtr.Zero;
+        var canvas = addComponent(go, ClassHandles.Canvas);
+        int overlay = 0;
+        call(ClassHandles.Canvas, canvas, "set_renderMode", 1, "UnityEngine.RenderMode", (IntPtr)(&overlay));
+        call(ClassHandles.Canvas, canvas, "set_sortingOrder", 1, "System.Int32", (IntPtr)(&order));
+        var scaler = addComponent(go, ClassHandles.CanvasScaler);
+        int withScreen = 1; var reference = new Vec2(1920f, 1080f); float byHeight = 1f;
+        call(ClassHandles.CanvasScaler, scaler, "set_uiScaleMode", 1, null, (IntPtr)(&withScreen));
+        call(ClassHandles.CanvasScaler, scaler, "set_referenceResolution", 1, "UnityEngine.Vector2", (IntPtr)(&reference));
+        call(ClassHandles.CanvasScaler, scaler, "set_matchWidthOrHeight", 1, "System.Single", (IntPtr)(&byHeight));
+        g_failed = false;
+        return go;
+    }
     // ---- the HUD over the game's own ----------------------------------
     // The wheel's center label, redrawn as our own text when it changes.
     static void wheelCenterTick()
@@ -632,16 +1156,23 @@ public static partial class GameBridge
         // The label is redrawn only when its text changes.
         if (s == g_wheelCenterText) return;
         g_wheelCenterText = s;
-        ourText(lbl, s, uint.MaxValue, 1f);
+        textPicture(lbl, s, uint.MaxValue, 1f);
+    }
+    // Whether an object is shown: active itself and in all its parents.
+    static bool goActive(IntPtr go)
+    {
+        var r = call(ClassHandles.GameObject, go, "get_activeInHierarchy", 0, null);
+        g_failed = false;
+        return r != IntPtr.Zero && Unbox<bool>(r);
     }
     static void hideDirtPanel()
     {
         foreach (var p in new[] { "Ingame Canvas/Ditiness BG", "Ingame Canvas/Dirtiness Indicator" })
         {
-            var r = uiFind(p);
+            var r = findRootUncached(p);
             // A missing panel is skipped.
             if (r == IntPtr.Zero) continue;
-            foreach (var g in componentsBelow(r, graphicClass())) hideGraphic(g);
+            foreach (var g in compsDeep(r, graphicClass())) hideGraphic(g);
         }
     }
     // ---- glTF binary models ---------------------------------------------

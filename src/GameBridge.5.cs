@@ -119,6 +119,11 @@ public static partial class GameBridge
         return (uint)((h ^ (int)((uint)h >> 16)) & 0xFFFFFF) / 16777215f;
     }
 
+    // Sets a float property of a material, such as "_Metallic".
+    static unsafe void matFloat(nint m, string name, float v) {
+        call(ClassHandles.Material, m, "SetFloat", 2, "System.String,System.Single", ToIl2CppString(name), (IntPtr)(&v));
+    }
+
     static nint metalMaterial(Color c, float metallic, float smooth, nint tex) {
         nint m = litMaterial(c, tex, 1f);
         matFloat(m, "_Metallic", metallic);
@@ -409,6 +414,131 @@ public static partial class GameBridge
             null, new Color(1f, 1f, 1f, 1f));
     }
 
+    // An object of our own that draws one mesh: MeshFilter, MeshRenderer with mat, and a fresh
+    // dynamic Mesh, kept as two handles. Both are made again when either is gone; false when that
+    // fails.
+    static unsafe bool meshObject(string name, nint mat, bool shadows, ref nint goH, ref nint meshH) {
+        if (live(goH) != IntPtr.Zero && live(meshH) != IntPtr.Zero) return true;
+        dropHandle(ref goH);
+        dropHandle(ref meshH);
+        if (s_meshK == IntPtr.Zero) {
+            s_meshK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Mesh");
+            s_mfK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "MeshFilter");
+            s_mrK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "MeshRenderer");
+        }
+        nint go = newGameObject(name);
+        if (go == IntPtr.Zero) return false;
+        nint mesh = Il2CppNative.il2cpp_object_new(s_meshK);
+        call(s_meshK, mesh, ".ctor", 0, null);
+        // Marked dynamic, since its vertices are written again as the scene moves.
+        call(s_meshK, mesh, "MarkDynamic", 0, null);
+        call(s_mfK, addComponent(go, s_mfK), "set_sharedMesh", 1, "UnityEngine.Mesh", mesh);
+        nint mr = addComponent(go, s_mrK);
+        call(ClassHandles.Renderer, mr, "set_sharedMaterial", 1, "UnityEngine.Material", mat);
+        // ShadowCastingMode 0 is Off, 1 is On.
+        int cast = shadows ? 1 : 0;
+        call(ClassHandles.Renderer, mr, "set_shadowCastingMode", 1, "UnityEngine.Rendering.ShadowCastingMode", (IntPtr)(&cast));
+        goH = keep(go);
+        meshH = keep(mesh);
+        if (!g_failed) return true;
+        dropHandle(ref goH);
+        dropHandle(ref meshH);
+        return false;
+    }
+
+    // A runtime array of the element class holding these values, as mesh properties take them.
+    static unsafe nint il2Array<T>(nint klass, T[] data) where T : unmanaged {
+        nint arr = Il2CppNative.il2cpp_array_new(klass, (nuint)data.Length);
+        long bytes = (long)data.Length * sizeof(T);
+        fixed (T* src = data) Buffer.MemoryCopy(src, arrayData(arr), bytes, bytes);
+        return arr;
+    }
+
+    // Fills a mesh with a tube through the first n points: an ellipse of `sides` faces at each
+    // point, rx(i) across (level) and ry(i) up, v running uvPerMetre per metre of length; each
+    // ring is tinted colorAt(i), or color without it.
+    static unsafe void tubeMesh(nint mesh, Vec3[] pts, int n, int sides, float uvPerMetre,
+                                Func<int, float> rx, Func<int, float> ry, Func<int, Color> colorAt, Color color) {
+        if (mesh == IntPtr.Zero) return;
+        // Cleared first, so triangles never point past a shorter vertex list.
+        call(s_meshK, mesh, "Clear", 0, null);
+        if (n < 2) return;
+        if (s_v3K == IntPtr.Zero) {
+            s_v3K = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Vector3");
+            s_v2K = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Vector2");
+            s_colK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Color");
+            s_intK = klassOf("mscorlib.dll", "System", "Int32");
+        }
+        // The seam's vertex stands twice, at u = 0 and u = 1.
+        int ring = sides + 1;
+        var vert = new Vec3[n * ring];
+        var nrm = new Vec3[n * ring];
+        var uv = new Vec2[n * ring];
+        var col = new Color[n * ring];
+        var tri = new int[(n - 1) * sides * 6];
+        float v = 0f;
+        for (int i = 0; i < n; i++) {
+            if (i > 0) v += VecLength(SubtractVec(pts[i], pts[i - 1])) * uvPerMetre;
+            // The tangent runs between the neighbours; side lies level across it, up completes the frame.
+            Vec3 t = NormalizeVec(SubtractVec(pts[Math.Min(i + 1, n - 1)], pts[Math.Max(i - 1, 0)]));
+            Vec3 side = cross(MakeVec(0f, 1f, 0f), t);
+            side = VecLength(side) < 1e-4f ? MakeVec(1f, 0f, 0f) : NormalizeVec(side);
+            Vec3 up = cross(t, side);
+            float a = rx(i), b = ry(i);
+            Color c = colorAt != null ? colorAt(i) : color;
+            for (int j = 0; j <= sides; j++) {
+                float ang = j * 2f * MathF.PI / sides, cs = MathF.Cos(ang), sn = MathF.Sin(ang);
+                int k = i * ring + j;
+                vert[k] = AddVec(pts[i], AddVec(ScaleVec(side, cs * a), ScaleVec(up, sn * b)));
+                // An ellipse's normal is (cos / a, sin / b), here scaled by a·b.
+                nrm[k] = NormalizeVec(AddVec(ScaleVec(side, cs * b), ScaleVec(up, sn * a)));
+                uv[k] = new Vec2((float)j / sides, v);
+                col[k] = c;
+            }
+        }
+        int q = 0;
+        for (int i = 0; i < n - 1; i++) {
+            for (int j = 0; j < sides; j++) {
+                // Wound so the faces look outward.
+                int p0 = i * ring + j, p1 = p0 + 1, p2 = p0 + ring, p3 = p2 + 1;
+                tri[q++] = p0; tri[q++] = p1; tri[q++] = p2;
+                tri[q++] = p1; tri[q++] = p3; tri[q++] = p2;
+            }
+        }
+        call(s_meshK, mesh, "set_vertices", 1, "UnityEngine.Vector3[]", il2Array(s_v3K, vert));
+        call(s_meshK, mesh, "set_normals", 1, "UnityEngine.Vector3[]", il2Array(s_v3K, nrm));
+        call(s_meshK, mesh, "set_uv", 1, "UnityEngine.Vector2[]", il2Array(s_v2K, uv));
+        call(s_meshK, mesh, "set_colors", 1, "UnityEngine.Color[]", il2Array(s_colK, col));
+        call(s_meshK, mesh, "set_triangles", 1, "System.Int32[]", il2Array(s_intK, tri));
+    }
+
+    // The hose, nozzle and water materials with their textures, made again whenever one is gone
+    // (a new scene destroys them).
+    static void ensureMats() {
+        if (live(g_hoseMat) != IntPtr.Zero && live(g_aluMat) != IntPtr.Zero && live(g_couplingMat) != IntPtr.Zero
+            && live(g_rubberMat) != IntPtr.Zero && live(g_leverMat) != IntPtr.Zero) return;
+        dropHandle(ref g_hoseMat); dropHandle(ref g_aluMat); dropHandle(ref g_couplingMat); dropHandle(ref g_rubberMat);
+        dropHandle(ref g_leverMat); dropHandle(ref g_hoseTex); dropHandle(ref g_hoseNrm); dropHandle(ref g_metalTex);
+        dropHandle(ref g_jetTex); dropHandle(ref g_ringTex);
+        // The weave's normal map comes packed as Unity keeps normals, x in alpha and y in green.
+        g_hoseNrm = keep(textureFromPNG(rawPixels(128, 128, DelegateCache.Instance.SampleNormalMap)));
+        g_hoseTex = keep(noiseTexture(0.72, 0.09, 0.07, 0.08, 17));
+        g_metalTex = keep(brushedTexture(0.78, 0.79, 0.81));
+        g_ringTex = keep(textureFromPNG(rawPixels(128, 128, DelegateCache.Instance.SampleSpotlight)));
+        g_jetTex = keep(textureFromPNG(drawPNG(32, 32, DelegateCache.Instance.DrawGlowDot)));
+        nint hose = litMaterial(new Color(1f, 1f, 1f, 1f), live(g_hoseTex), 1f);
+        call(ClassHandles.Material, hose, "SetTexture", 2, "System.String,UnityEngine.Texture", ToIl2CppString("_BumpMap"), live(g_hoseNrm));
+        call(ClassHandles.Material, hose, "EnableKeyword", 1, "System.String", ToIl2CppString("_NORMALMAP"));
+        matFloat(hose, "_Smoothness", 0.2f);
+        g_hoseMat = keep(hose);
+        g_aluMat = keep(metalMaterial(new Color(0.80f, 0.81f, 0.83f, 1f), 0.9f, 0.6f, live(g_metalTex)));
+        g_couplingMat = keep(metalMaterial(new Color(0.78f, 0.60f, 0.26f, 1f), 1f, 0.55f, live(g_metalTex)));
+        g_rubberMat = keep(metalMaterial(new Color(0.07f, 0.07f, 0.07f, 1f), 0f, 0.25f, IntPtr.Zero));
+        g_leverMat = keep(metalMaterial(new Color(0.72f, 0.08f, 0.06f, 1f), 0.3f, 0.5f, IntPtr.Zero));
+        // A missing shader or texture leaves its handle zero and is tried again next time.
+        g_failed = false;
+    }
+
     // Ballistic water jet in fixed steps until it hits something or runs out of points.
     static int jetArcFine(Vec3 from, Vec3 dir, Vec3[] pts, out Vec3 hit, out bool ok) {
         int n = 0;
@@ -474,6 +604,241 @@ public static partial class GameBridge
             drawNozzle(v, h.hand, dir, false);
         }
         drawWater(v, h, g_camPos, t, dt);
+        g_failed = false;
+    }
+
+    // The hose's centre line: out of the outlet and down along the floor
+    // through the corners to the tail, then up to the hand; once put down, on
+    // along a rope that settles to the floor instead. The floor part is laid
+    // again only when the outlet, a corner or the tail moved.
+    static List<HosePoint> hosePath(HoseView v, HoseState h, Vec3 tail) {
+        Vec3 outlet = h.pts.Count > 0 ? h.pts[0] : g_hydrantOutlet;
+        if (v.cache == null || v.cacheN != h.pts.Count || VecLength(SubtractVec(v.cacheLast, tail)) > 0.04f
+            || VecLength(SubtractVec(v.cacheHyd, outlet)) > 0.01f) {
+            List<HosePoint> d = new List<HosePoint>();
+            // Straight out of the coupling towards the first corner, then down and along.
+            Vec3 first = h.pts.Count > 1 ? h.pts[1] : tail;
+            pushHp(d, outlet, 0f);
+            pushHp(d, AddVec(outlet, ScaleVec(flatn(SubtractVec(first, outlet)), 0.15f)), 0f);
+            for (int i = 1; i < h.pts.Count; i++)
+                bendAt(d, h.pts[i - 1], h.pts[i], i + 1 < h.pts.Count ? h.pts[i + 1] : tail);
+            LayHoseTo(d, tail, 0.15f);
+            smoothFloor(d, 2, h.feet);
+            v.cache = d;
+            v.cacheN = h.pts.Count;
+            v.cacheLast = tail;
+            v.cacheHyd = outlet;
+        }
+        List<HosePoint> path = new List<HosePoint>(v.cache);
+        if (!h.dropped) {
+            v.ropeOn = false;
+            // Up to the grip in a hanging curve that leaves the floor flat and comes into the
+            // nozzle from behind.
+            Vec3 a = path[path.Count - 1].p;
+            Vec3 dir = NormalizeVec(h.dir);
+            Vec3 grip = SubtractVec(h.hand, ScaleVec(dir, 0.1f));
+            Vec3 c = MakeVec(grip.x - dir.x * 0.5f, a.y, grip.z - dir.z * 0.5f);
+            v.riseN = v.rise.Length;
+            for (int i = 0; i < v.riseN; i++) {
+                float s = (i + 1f) / v.riseN, u = 1f - s;
+                v.rise[i] = AddVec(AddVec(ScaleVec(a, u * u), ScaleVec(c, 2f * u * s)), ScaleVec(grip, s * s));
+                pushHp(path, v.rise[i], 0f);
+            }
+            return path;
+        }
+        // Put down, the last stretch is a rope from where the hose left the floor to the nozzle: it
+        // falls onto the floor with its segments kept at length, and rests once it has lain still
+        // for 60 frames.
+        if (!v.ropeOn) {
+            v.ropeOn = true;
+            v.ropeCalm = 0;
+            v.ropeN = v.rope.Length;
+            v.ropeFrom = v.ropeTail = tail;
+            v.ropeSeg = (VecLength(SubtractVec(h.hand, tail)) + 0.3f) / (v.ropeN - 1);
+            for (int i = 0; i < v.ropeN; i++) v.rope[i] = v.ropePrev[i] = lerp(tail, h.hand, i / (v.ropeN - 1f));
+        }
+        if (v.ropeCalm < 60) {
+            float dt2 = v.dt * v.dt, moved = 0f;
+            float[] floor = new float[v.ropeN];
+            for (int i = 1; i < v.ropeN; i++) {
+                Vec3 vel = ScaleVec(SubtractVec(v.rope[i], v.ropePrev[i]), 0.96f);
+                v.ropePrev[i] = v.rope[i];
+                v.rope[i] = AddVec(AddVec(v.rope[i], vel), MakeVec(0f, -9.8f * dt2, 0f));
+                floor[i] = groundY(v.rope[i], v.rope[i].y) + kHoseR;
+            }
+            for (int it = 0; it < 8; it++) {
+                // The first point is pinned; elsewhere both ends of a segment take half.
+                v.rope[0] = v.ropeFrom;
+                for (int i = 1; i < v.ropeN; i++) {
+                    Vec3 dd = SubtractVec(v.rope[i], v.rope[i - 1]);
+                    float l = VecLength(dd);
+                    if (l < 1e-5f) continue;
+                    Vec3 c = ScaleVec(dd, (l - v.ropeSeg) / l);
+                    if (i == 1) { v.rope[i] = SubtractVec(v.rope[i], c); continue; }
+                    c = ScaleVec(c, 0.5f);
+                    v.rope[i - 1] = AddVec(v.rope[i - 1], c);
+                    v.rope[i] = SubtractVec(v.rope[i], c);
+                }
+                for (int i = 1; i < v.ropeN; i++) if (v.rope[i].y < floor[i]) v.rope[i].y = floor[i];
+            }
+            for (int i = 1; i < v.ropeN; i++) moved += VecLength(SubtractVec(v.rope[i], v.ropePrev[i]));
+            v.ropeCalm = moved < 0.002f ? v.ropeCalm + 1 : 0;
+        }
+        v.ropeTail = v.rope[0];
+        for (int i = 1; i < v.ropeN; i++) pushHp(path, v.rope[i], 0f);
+        v.nozzleAt = v.rope[v.ropeN - 1];
+        v.nozzleDir = NormalizeVec(SubtractVec(v.rope[v.ropeN - 1], v.rope[v.ropeN - 2]));
+        return path;
+    }
+
+    // The nozzle: coupling, grip with its lever, barrel and tip along dir,
+    // made on first use. Put down, it shows a glow ring to find it by while
+    // the player is near.
+    static void drawNozzle(HoseView v, Vec3 at, Vec3 dir, bool lying) {
+        nint root = live(v.nozzleRoot);
+        if (root == IntPtr.Zero) {
+            root = newGameObject("evronia-nozzle");
+            if (root == IntPtr.Zero) return;
+            v.nozzleRoot = keep(root);
+            nint t = goTransform(root);
+            // The cylinders stand along y; each is turned onto the nozzle's z.
+            nint[] made = {
+                primitive(2, t, MakeVec(0f, 0f, -0.08f), MakeVec(0.055f, 0.02f, 0.055f), live(g_couplingMat), false),
+                primitive(2, t, MakeVec(0f, 0f, 0f), MakeVec(0.05f, 0.07f, 0.05f), live(g_rubberMat), false),
+                primitive(2, t, MakeVec(0f, 0f, 0.14f), MakeVec(0.04f, 0.08f, 0.04f), live(g_aluMat), false),
+                primitive(2, t, MakeVec(0f, 0f, 0.25f), MakeVec(0.03f, 0.02f, 0.03f), live(g_couplingMat), false),
+            };
+            for (int i = 0; i < made.Length; i++) {
+                turn(made[i], 90f, 0f, 0f);
+                v.parts[i] = keep(made[i]);
+            }
+            v.parts[made.Length] = keep(primitive(3, t, MakeVec(0f, 0.045f, 0.02f), MakeVec(0.018f, 0.012f, 0.09f), live(g_leverMat), false));
+            v.nozzleOl = keep(primitive(2, t, MakeVec(0f, -0.03f, 0.08f), MakeVec(0.36f, 0.004f, 0.36f), Glow(0.55f, 0.8f, 1f), false));
+            g_failed = false;
+        }
+        place(root, at, lookRot(dir, MakeVec(0f, 1f, 0f)), MakeVec(1f, 1f, 1f));
+        showGo(live(v.nozzleOl), lying && FlatDistance(g_playerAt, at) < 2.5f);
+    }
+
+    // The water: the jet from the nozzle as a core and a spray sleeve along
+    // its arc, drops shed along it, splashes, mist and spreading rings where it
+    // lands. Without spray the jet is hidden and the rings run out. The local
+    // hose's jet also knocks customers over.
+    static void drawWater(HoseView v, HoseState h, Vec3 cam, double t, double dt) {
+        bool on = h.spray && !h.dropped;
+        Vec3[] arc = new Vec3[kJetPts];
+        int n = 0;
+        Vec3 hit = default;
+        bool ok = false;
+        if (on) {
+            Vec3 dir = NormalizeVec(h.dir);
+            n = jetArcFine(AddVec(h.hand, ScaleVec(dir, 0.3f)), dir, arc, out hit, out ok);
+            h.hit = hit;
+            h.hitOk = ok;
+            if (h == g_hose) knockCheck(arc, n);
+        }
+        for (int k = 0; k < 2; k++) {
+            if (live(v.jetMat[k]) == IntPtr.Zero) {
+                nint jm = fxMaterial(false, live(g_jetTex));
+                if (jm == IntPtr.Zero) continue;
+                matColor(jm, k == 0 ? new Color(0.75f, 0.88f, 1f, 0.85f) : new Color(0.9f, 0.95f, 1f, 0.3f));
+                v.jetMat[k] = keep(jm);
+            }
+            if (!meshObject(k == 0 ? "evronia-jet" : "evronia-jet-spray", live(v.jetMat[k]), false, ref v.jetGo[k], ref v.jetMesh[k])) continue;
+            showGo(live(v.jetGo[k]), on && n > 1);
+            if (!on || n < 2) continue;
+            // The core widens from 1.2 to 3 cm along the arc, the spray around it from 2.5 to 9 cm.
+            float r0 = k == 0 ? 0.012f : 0.025f, r1 = k == 0 ? 0.03f : 0.09f;
+            int last = n - 1;
+            Func<int, float> rad = i => r0 + (r1 - r0) * i / last;
+            tubeMesh(live(v.jetMesh[k]), arc, n, kJetSides, 1f, rad, rad, null, new Color(1f, 1f, 1f, 1f));
+        }
+        if (!on) v.dropAcc = v.splashAcc = v.mistAcc = 0;
+        // Drops, splashes and mist only within 40 m of the camera.
+        else if (n > 1 && VecLength(SubtractVec(hit, cam)) < 40f) {
+            v.dropAcc += dt * 60;
+            while (v.dropAcc >= 1) {
+                v.dropAcc -= 1;
+                int i = 1 + s_wr.Next(n - 1);
+                Vec3 along = ScaleVec(SubtractVec(arc[i], arc[i - 1]), 0.6f / 0.035f);
+                fxDrop(arc[i], AddVec(along, MakeVec(frnd(-.6f, .6f), frnd(-.3f, .5f), frnd(-.6f, .6f))), frnd(.015f, .03f), frnd(.3f, .7f));
+            }
+            if (ok) {
+                v.splashAcc += dt * 40;
+                while (v.splashAcc >= 1) {
+                    v.splashAcc -= 1;
+                    fxDrop(hit, MakeVec(frnd(-1.5f, 1.5f), frnd(1f, 2.6f), frnd(-1.5f, 1.5f)), frnd(.02f, .04f), frnd(.3f, .6f));
+                }
+                v.mistAcc += dt * 10;
+                while (v.mistAcc >= 1) {
+                    v.mistAcc -= 1;
+                    fxMist(AddVec(hit, MakeVec(0f, 0.05f, 0f)), MakeVec(frnd(-.3f, .3f), frnd(.2f, .5f), frnd(-.3f, .3f)), frnd(.25f, .45f), frnd(.8f, 1.4f), .35f);
+                }
+                // A ring every 0.12 s, in a free slot or else the oldest one's.
+                if (t >= v.nextRing) {
+                    v.nextRing = t + 0.12;
+                    int slot = 0;
+                    for (int i = 0; i < kRingPool; i++) {
+                        if (v.rings[i] == null) { slot = i; break; }
+                        if (v.rings[i].born < v.rings[slot].born) slot = i;
+                    }
+                    v.rings[slot] = new Ring { at = hit, born = t, size = 0.35f + 0.25f * (float)s_wr.NextDouble() };
+                }
+            }
+        }
+        // The rings spread and fade over 0.6 s, lying flat where the water hit.
+        for (int i = 0; i < kRingPool; i++) {
+            Ring r = v.rings[i];
+            if (r == null) continue;
+            var (rg, rm) = v.ringImg[i];
+            if (live(rg) == IntPtr.Zero) {
+                freeHandle(ref rg, false); freeHandle(ref rm, true);
+                nint parent = live(v.tubeGo), mat = fxMaterial(false, live(g_ringTex));
+                nint quad = parent == IntPtr.Zero || mat == IntPtr.Zero ? IntPtr.Zero : primitive(5, goTransform(parent), r.at, MakeVec(1f, 1f, 1f), mat, false);
+                g_failed = false;
+                v.ringImg[i] = (keep(quad), keep(mat));
+                if (quad == IntPtr.Zero) { v.rings[i] = null; continue; }
+                (rg, rm) = v.ringImg[i];
+            }
+            float age = (float)(t - r.born);
+            if (age > 0.6f) { showGo(live(rg), false); v.rings[i] = null; continue; }
+            float sz = r.size * (0.4f + 2.2f * age);
+            showGo(live(rg), true);
+            place(live(rg), AddVec(r.at, MakeVec(0f, 0.01f, 0f)), new Quat(0.7071f, 0f, 0f, 0.7071f), MakeVec(sz, sz, 1f));
+            matColor(live(rm), new Color(0.85f, 0.93f, 1f, 0.7f * (1f - age / 0.6f)));
+        }
+    }
+
+    // Everything a hose view made is destroyed, and the view forgotten.
+    static void dropHoseView(int actor) {
+        if (!g_hoseViews.TryGetValue(actor, out HoseView v)) return;
+        g_hoseViews.Remove(actor);
+        for (int i = 0; i < v.ringImg.Length; i++) {
+            var (rg, rm) = v.ringImg[i];
+            dropHandle(ref rg);
+            dropHandle(ref rm);
+            v.ringImg[i] = default;
+            v.rings[i] = null;
+        }
+        for (int k = 0; k < 2; k++) {
+            dropHandle(ref v.jetGo[k]);
+            dropHandle(ref v.jetMesh[k]);
+            dropHandle(ref v.jetMat[k]);
+        }
+        for (int i = 0; i < v.parts.Length; i++) dropHandle(ref v.parts[i]);
+        dropHandle(ref v.nozzleOl);
+        dropHandle(ref v.nozzleRoot);
+        dropHandle(ref v.tipGo);
+        dropHandle(ref v.tipMesh);
+        dropHandle(ref v.tubeGo);
+        dropHandle(ref v.tubeMesh);
+        g_failed = false;
+    }
+
+    // An object shown or hidden; zero is left alone.
+    static unsafe void showGo(nint go, bool on) {
+        if (go == IntPtr.Zero) return;
+        call(ClassHandles.GameObject, go, "SetActive", 1, "System.Boolean", (IntPtr)(&on));
         g_failed = false;
     }
 
@@ -585,6 +950,18 @@ public static partial class GameBridge
         if (lang.StartsWith("en")) return $"{(h + HourWrap) % 12 + 1:00}:{m:00} {(h < 12 ? "AM" : "PM")}";
         if (lang.StartsWith("de")) return $"{h:00}:{m:00} Uhr";
         return $"{h:00}:{m:00}";
+    }
+
+    // The ints of a List<int> or int[] field of a game class's object; empty when it cannot be read.
+    static int[] listInts(string cls, string field) {
+        IntPtr k = gameClass(cls), o = instanceOf(k);
+        IntPtr list = fieldValue(o, k, field, IntPtr.Zero);
+        if (list == IntPtr.Zero) return Array.Empty<int>();
+        IntPtr lk = Il2CppNative.il2cpp_object_get_class(list);
+        if (className(lk).EndsWith("[]")) return intArrayField(o, k, field);
+        // A List<int> keeps its values in the first _size slots of its _items array.
+        int[] items = intArrayField(list, lk, "_items");
+        return items[..Math.Min(items.Length, fieldValue(list, lk, "_size", 0))];
     }
 
     // Head count and total wage of the hired staff, refreshed every 2 s.

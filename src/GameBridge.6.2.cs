@@ -293,6 +293,71 @@ public static partial class GameBridge
         public nint colK;
     }
 
+    /// <summary>
+    /// The tornado's state: where it stands, whether it only shows (Flag, no push), and the
+    /// physics classes it pushes with.
+    /// </summary>
+    private sealed class HandleSet
+    {
+        public bool Flag;
+        public nint physK;
+        public nint colK;
+        public Vec3 Origin;
+
+        /// <summary>
+        /// One step of the vortex: the slabs circle and rise, and unless it only shows, loose
+        /// bodies near its middle are flung up and around.
+        /// </summary>
+        internal unsafe void tick(double t)
+        {
+            nint root = findRootUncached("evronia-tornado");
+            if (root == IntPtr.Zero)
+            {
+                return;
+            }
+            nint tr = goTransform(root);
+            double yaw = t * 5d;
+            for (int i = 0; i < 12; i++)
+            {
+                double a = yaw + i * 1.1;
+                // The slabs keep rising at 0.35 per second for the whole run.
+                float lift = (float)(0.25 + i * 0.28 + t * 0.35), rad = (float)(0.12 + i * 0.035), w = 0.25f + i * 0.13f;
+                moveColl(tr, i, new Vec3((float)Math.Cos(a) * rad, lift, (float)Math.Sin(a) * rad),
+                    new Vec3(w + (float)Math.Sin(0.7 * i + t * 4d) * 0.05f, 0.08f, w + (float)Math.Sin(0.3 * i + t * 4d) * 0.05f));
+            }
+            g_failed = false;
+            if (Flag)
+            {
+                return;
+            }
+            Vec3 pt = new Vec3(Origin.x + (float)Math.Cos(yaw) * 0.3f, Origin.y + 1.2f, Origin.z + (float)Math.Sin(yaw) * 0.3f);
+            float radius = 2f;
+            // A fresh 8-slot buffer, so at most eight colliders are pushed per step; the unused
+            // slots stay null.
+            nint found = Il2CppNative.il2cpp_array_new(colK, 8);
+            call(physK, IntPtr.Zero, "OverlapSphereNonAlloc", 3, "UnityEngine.Vector3,System.Single,UnityEngine.Collider[]", (IntPtr)(&pt), (IntPtr)(&radius), found);
+            foreach (nint col in arrayObjects(found))
+            {
+                if (col == IntPtr.Zero)
+                {
+                    break;
+                }
+                nint rb = call(colK, col, "get_attachedRigidbody", 0, null);
+                nint kinematic = rb != IntPtr.Zero ? call(ClassHandles.Rigidbody, rb, "get_isKinematic", 0, null) : IntPtr.Zero;
+                // No body, a failed call or a kinematic body: nothing to throw.
+                if (kinematic == IntPtr.Zero || Unbox<bool>(kinematic))
+                {
+                    continue;
+                }
+                // Roughly along the spin (yaw + 90°), up to 3 of sideways jitter and a fixed 8
+                // upward.
+                Vec3 v = new Vec3((float)(Math.Cos(yaw + 1.57) * 4 + rnd(300) / 100.0), 8f, (float)(Math.Sin(yaw + 1.57) * 4 + rnd(300) / 100.0));
+                call(ClassHandles.Rigidbody, rb, "set_velocity", 1, "UnityEngine.Vector3", (IntPtr)(&v));
+            }
+            g_failed = false;
+        }
+    }
+
     private sealed class LooseProductSpawner
     {
         public nint RigidbodyHandle;
@@ -338,6 +403,58 @@ public static partial class GameBridge
                 g_failed = false;
             }
         }
+    }
+
+    /// <summary>
+    /// Frees a GC handle and clears it; with destroy, the engine object it kept is destroyed first.
+    /// </summary>
+    private static void freeHandle(ref nint h, bool destroy)
+    {
+        if (h == IntPtr.Zero)
+        {
+            return;
+        }
+        nint o = Il2CppNative.il2cpp_gchandle_get_target(h);
+        if (destroy && unityAlive(o))
+        {
+            unityDestroy(o);
+        }
+        Il2CppNative.il2cpp_gchandle_free(h);
+        h = IntPtr.Zero;
+    }
+
+    /// <summary>
+    /// Whether an engine object still has its native side; a destroyed one keeps its managed shell
+    /// with m_CachedPtr cleared. Without that field there is no telling, and it counts as alive.
+    /// </summary>
+    private static unsafe bool unityAlive(nint o)
+    {
+        if (o == IntPtr.Zero)
+        {
+            return false;
+        }
+        if (s_cachedPtrField == IntPtr.Zero && ClassHandles.Object != IntPtr.Zero)
+        {
+            s_cachedPtrField = Il2CppNative.il2cpp_class_get_field_from_name(ClassHandles.Object, "m_CachedPtr");
+        }
+        if (s_cachedPtrField == IntPtr.Zero)
+        {
+            return true;
+        }
+        nint native = IntPtr.Zero;
+        Il2CppNative.il2cpp_field_get_value(o, s_cachedPtrField, &native);
+        return native != IntPtr.Zero;
+    }
+
+    /// <summary>
+    /// Whether the store is there again: its name sign and the player can both be reached.
+    /// </summary>
+    private static bool inStore()
+    {
+        nint sign = LookupFirst("=%__Project__.Scripts.Managers.CustomizationManager.m_ShopNameText.get_transform", "get_position");
+        nint player = sign == IntPtr.Zero ? IntPtr.Zero : LookupFirst("=FirstPersonController.get_transform", "get_position");
+        g_failed = false;
+        return player != IntPtr.Zero;
     }
 
     private sealed class BankruptShow
@@ -531,6 +648,63 @@ public static partial class GameBridge
         }
     }
 
+    /// <summary>
+    /// One piece of the bankruptcy screen: its place on the 1920 × 1080 canvas, its scale, its turn
+    /// in degrees and its opacity. A missing piece is skipped.
+    /// </summary>
+    private static unsafe void bkPose(BkPiece p, Vec2 pos, float scale, float turn, float alpha)
+    {
+        nint t = p == null ? IntPtr.Zero : live(p.Transform2);
+        if (!bkShown(p, t, alpha))
+        {
+            return;
+        }
+        Vec3 s = new Vec3(scale, scale, 1f);
+        Vec3 e = new Vec3(0f, 0f, turn);
+        call(ClassHandles.RectTransform, t, "set_anchoredPosition", 1, "UnityEngine.Vector2", (nint)(&pos));
+        call(ClassHandles.Transform, t, "set_localScale", 1, "UnityEngine.Vector3", (nint)(&s));
+        call(ClassHandles.Transform, t, "set_localEulerAngles", 1, "UnityEngine.Vector3", (nint)(&e));
+        graphicColor(live(p.raw), 1f, 1f, 1f, alpha);
+        g_failed = false;
+    }
+
+    /// <summary>
+    /// Like bkPose, but the piece is sized instead of scaled; the progress bar's fill grows this way.
+    /// </summary>
+    private static unsafe void bkSize(BkPiece p, Vec2 pos, Vec2 size, float alpha)
+    {
+        nint t = p == null ? IntPtr.Zero : live(p.Transform2);
+        if (!bkShown(p, t, alpha))
+        {
+            return;
+        }
+        call(ClassHandles.RectTransform, t, "set_anchoredPosition", 1, "UnityEngine.Vector2", (nint)(&pos));
+        call(ClassHandles.RectTransform, t, "set_sizeDelta", 1, "UnityEngine.Vector2", (nint)(&size));
+        graphicColor(live(p.raw), 1f, 1f, 1f, alpha);
+        g_failed = false;
+    }
+
+    /// <summary>
+    /// A piece at zero opacity is switched off, so it costs nothing to draw, and on again when it
+    /// shows; true while it shows. The switch is only made when the state changes.
+    /// </summary>
+    private static unsafe bool bkShown(BkPiece p, nint t, float alpha)
+    {
+        if (t == IntPtr.Zero)
+        {
+            return false;
+        }
+        bool on = alpha > 0f;
+        if (on == p.hidden)
+        {
+            p.hidden = !on;
+            nint go = call(ClassHandles.Component, t, "get_gameObject", 0, null);
+            call(ClassHandles.GameObject, go, "SetActive", 1, "System.Boolean", (nint)(&on));
+            g_failed = false;
+        }
+        return on;
+    }
+
     private sealed class JailReleaser
     {
         public int serial;
@@ -612,6 +786,69 @@ public static partial class GameBridge
         }
     }
 
+    /// <summary>
+    /// The downloaded avatar laid on the lid of the box named labelName, as a square quad just
+    /// above its top. Nothing when the box has gone meanwhile.
+    /// </summary>
+    private static void putPictureOnBox(string labelName, byte[] data, float lidW, float lidD, float top)
+    {
+        nint go = findRootUncached(labelName);
+        nint tex = go == IntPtr.Zero ? IntPtr.Zero : textureFromPNG(data);
+        if (tex == IntPtr.Zero)
+        {
+            g_failed = false;
+            return;
+        }
+        // Square on the lid's shorter side, so the picture is not stretched.
+        float side = Math.Min(lidW, lidD) * 0.9f;
+        nint quad = primitive(5, goTransform(go), MakeVec(0f, top + 0.003f, 0f), MakeVec(side, side, 1f),
+                              litMaterial(new Color(1f, 1f, 1f, 1f), tex, 1f), false);
+        // A quad faces -Z; 90 degrees about X lays it face up.
+        turn(quad, 90f, 0f, 0f);
+        g_failed = false;
+    }
+
+    /// <summary>
+    /// A co-op peer's copy of a custom box, found by its PhotonView id, is labelled as customBox
+    /// labels the original: its name, the text on its front, the avatar on its lid. A box not there
+    /// yet is looked for again every half second while tries last.
+    /// </summary>
+    private static unsafe void labelNetworkBox(int view, string name, string avatar, int tries)
+    {
+        nint pvK = gameClass("Photon.Pun.PhotonView");
+        nint pv = call(pvK, IntPtr.Zero, "Find", 1, "System.Int32", (IntPtr)(&view));
+        nint go = pv == IntPtr.Zero ? IntPtr.Zero : call(ClassHandles.Component, pv, "get_gameObject", 0, null);
+        g_failed = false;
+        if (go == IntPtr.Zero)
+        {
+            if (tries > 0)
+                after(0.5, new NetworkBoxLabel { view = view, name = name, avatar = avatar, tries = tries }.RetryLabel);
+            else
+                ld_log($"coop: box {view} not found to label");
+            return;
+        }
+        string label = "evronia-box-" + (++g_boxSerial);
+        call(ClassHandles.Object, go, "set_name", 1, "System.String", ToIl2CppString(label));
+        Vec3 at = tpos(goTransform(go));
+        // Lid size and height from the box's renderer, with customBox's middle-sized fallback.
+        float lidW = 0.5f, lidD = 0.4f, top = 0.35f, front = 0.2f;
+        nint r = call(ClassHandles.GameObject, go, "GetComponentInChildren", 1, "System.Type", typeOf(ClassHandles.Renderer));
+        if (r != IntPtr.Zero && boundsOf(ClassHandles.Renderer, r, out Vec3 c, out Vec3 e))
+        {
+            lidW = 2f * e.x;
+            lidD = 2f * e.z;
+            top = c.y + e.y - at.y;
+            front = e.z;
+        }
+        g_failed = false;
+        PlaceSign(goTransform(go), MakeVec(0f, top * 0.5f, -front - 0.01f), 0f, lidW * 0.9f, top * 0.45f, name,
+            litMaterial(new Color(0.96f, 0.94f, 0.88f, 1f), IntPtr.Zero, 1f), new Color(0.08f, 0.08f, 0.08f, 1f), 90f);
+        if (!string.IsNullOrEmpty(avatar))
+            onDrawThread(new CustomBoxLoader { avatar = avatar, labelName = label, LidWidth = lidW, LidDepth = lidD, top = top }.LoadPictureOntoBox);
+        g_failed = false;
+        ld_log($"coop: box {view} labelled");
+    }
+
     private sealed class PendingHandles
     {
         public int round;
@@ -625,6 +862,48 @@ public static partial class GameBridge
             {
                 Il2CppNative.il2cpp_gchandle_free(entry.Item1);
             }
+            done?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// Newly spawned displays left to settle: each round puts them back where they were placed,
+    /// then their handles are freed and `done` runs.
+    /// </summary>
+    private sealed class PendingDisplayBatch
+    {
+        public int round;
+        public List<ValueTuple<nint, Vec3, Quat>> pending;
+        public Action done;
+
+        internal unsafe void Step(double t)
+        {
+            round++;
+            foreach (ValueTuple<nint, Vec3, Quat> entry in pending)
+            {
+                nint o = live(entry.Item1);
+                if (o == IntPtr.Zero)
+                {
+                    continue;
+                }
+                // A display may be held as its object or as one of its components.
+                nint tr = Il2CppNative.il2cpp_object_get_class(o) == ClassHandles.GameObject ? goTransform(o) : transformOf(o);
+                Vec3 p = entry.Item2;
+                Quat q = entry.Item3;
+                call(ClassHandles.Transform, tr, "SetPositionAndRotation", 2, "UnityEngine.Vector3,UnityEngine.Quaternion", (IntPtr)(&p), (IntPtr)(&q));
+                // One display that will not move must not stop the others.
+                g_failed = false;
+            }
+        }
+
+        internal void ReleasePending()
+        {
+            // Every handle is freed before `done` runs, as in PendingHandles.
+            foreach (ValueTuple<nint, Vec3, Quat> entry in pending)
+            {
+                Il2CppNative.il2cpp_gchandle_free(entry.Item1);
+            }
+            ld_log($"floor: {pending.Count} display(s) settled in {round} round(s)");
             done?.Invoke();
         }
     }
@@ -710,6 +989,46 @@ public static partial class GameBridge
     {
         public byte[] png;
         public ViewerTagLoader Loader;
+
+        /// <summary>
+        /// On the main thread: the tag sheet goes onto a world-space canvas of its own, 600 × 150
+        /// units at 2 mm each (1.2 m wide). viewerTagsTick keeps it over the customer, turned to the
+        /// camera, and steps its frames. The loader's handle on the customer becomes the tag's.
+        /// </summary>
+        internal unsafe void jr()
+        {
+            nint custH = Loader.custH;
+            nint tex = g_ready && png != null && unityAlive(Il2CppNative.il2cpp_gchandle_get_target(custH)) ? textureFromPNG(png) : IntPtr.Zero;
+            nint root = tex == IntPtr.Zero ? IntPtr.Zero : screenCanvas("evronia-tag-" + ++g_viewerTagSerial, 0);
+            nint canvas = componentOf(root, ClassHandles.Canvas);
+            nint rt = root == IntPtr.Zero ? IntPtr.Zero : goTransform(root);
+            nint raw = rt == IntPtr.Zero ? IntPtr.Zero : overlayOn(rt, "tag", new Vec2(600f, 150f));
+            if (raw == IntPtr.Zero || canvas == IntPtr.Zero)
+            {
+                unityDestroy(root);
+                unityDestroy(tex);
+                Il2CppNative.il2cpp_gchandle_free(custH);
+                g_failed = false;
+                return;
+            }
+            // 2 is RenderMode.WorldSpace.
+            int worldSpace = 2;
+            Vec2 size = new Vec2(600f, 150f);
+            Vec3 scale = new Vec3(0.002f, 0.002f, 0.002f);
+            Rect4 uv = new Rect4 { x = 0f, y = 1f - 1f / kTagFrames, w = 1f, h = 1f / kTagFrames };
+            call(ClassHandles.Canvas, canvas, "set_renderMode", 1, "UnityEngine.RenderMode", (nint)(&worldSpace));
+            call(ClassHandles.RectTransform, rt, "set_sizeDelta", 1, "UnityEngine.Vector2", (nint)(&size));
+            call(ClassHandles.Transform, rt, "set_localScale", 1, "UnityEngine.Vector3", (nint)(&scale));
+            call(rawImageClass(), raw, "set_texture", 1, "UnityEngine.Texture", tex);
+            call(rawImageClass(), raw, "set_uvRect", 1, "UnityEngine.Rect", (nint)(&uv));
+            g_failed = false;
+            g_viewerTags.Add(new ViewerTag { Tag = keep(root), Customer = custH, Start = now(), Raw = keep(raw), Tex = keep(tex) });
+            if (!g_viewerTagTick)
+            {
+                g_viewerTagTick = true;
+                viewerTagsTick();
+            }
+        }
     }
 
     private sealed class ViewerSpawner
@@ -763,6 +1082,70 @@ public static partial class GameBridge
         }
     }
 
+    /// <summary>
+    /// The new board picture replaces the old one, whose texture is destroyed. Without a stand (at
+    /// first, or after a scene change took it) one is put up at boardSpot: a 2.4 × 1.8 m face on a
+    /// dark panel between two posts, 0.24 m before the wall it faces away from.
+    /// </summary>
+    private static void boardRefreshDrawn(byte[] png)
+    {
+        nint tex = textureFromPNG(png);
+        if (tex == IntPtr.Zero)
+        {
+            g_failed = false;
+            return;
+        }
+        nint mat = live(g_boardMat);
+        if (mat == IntPtr.Zero || findRootUncached("evronia-board") == IntPtr.Zero)
+        {
+            freeHandle(ref g_boardMat, true);
+            mat = boardStand(tex);
+            if (mat == IntPtr.Zero)
+            {
+                unityDestroy(tex);
+                g_failed = false;
+                return;
+            }
+            g_boardMat = keep(mat);
+        }
+        call(ClassHandles.Material, mat, "set_mainTexture", 1, "UnityEngine.Texture", tex);
+        freeHandle(ref g_boardTex, true);
+        g_boardTex = keep(tex);
+        g_failed = false;
+    }
+
+    /// <summary>
+    /// Puts up the board stand with its face showing tex; gives the face's material, or zero when
+    /// there is no spot.
+    /// </summary>
+    private static nint boardStand(nint tex)
+    {
+        if (!boardSpot(out Vec3 at, out Vec3 fwd))
+        {
+            ld_log("board: no free spot");
+            return IntPtr.Zero;
+        }
+        nint root = effectRoot("evronia-board", at);
+        if (root == IntPtr.Zero)
+        {
+            return IntPtr.Zero;
+        }
+        // +Z turns to fwd, so the quad's face (-Z) looks back into the store.
+        place(root, at, YawRotation(fwd), MakeVec(1f, 1f, 1f));
+        nint rt = goTransform(root);
+        nint dark = litMaterial(new Color(0.07f, 0.08f, 0.085f, 1f), IntPtr.Zero, 1f);
+        for (int side = -1; side <= 1; side += 2)
+        {
+            primitive(3, rt, MakeVec(side * 1.25f, 1.3f, -0.04f), MakeVec(0.08f, 2.6f, 0.08f), dark, true);
+        }
+        primitive(3, rt, MakeVec(0f, 1.75f, -0.04f), MakeVec(2.48f, 1.88f, 0.04f), dark, true);
+        nint face = litMaterial(new Color(1f, 1f, 1f, 1f), tex, 1f);
+        primitive(5, rt, MakeVec(0f, 1.75f, -0.065f), MakeVec(2.4f, 1.8f, 1f), face, false);
+        g_failed = false;
+        ld_log("board: put up");
+        return face;
+    }
+
     private sealed class ToastAvatarLoader
     {
         public byte[] Picture;
@@ -782,6 +1165,28 @@ public static partial class GameBridge
     {
         public byte[] png;
         public ToastAvatarLoader Loader;
+
+        /// <summary>
+        /// On the main thread: the new avatar replaces the toast's old one, unless the toast is
+        /// gone meanwhile. The old texture goes back to the pool.
+        /// </summary>
+        internal void kj()
+        {
+            Toast toast = Loader.toast;
+            nint raw = g_toasts.Contains(toast) ? live(toast.avatarImage) : IntPtr.Zero;
+            if (raw == IntPtr.Zero || png == null)
+            {
+                return;
+            }
+            nint tex = textureFromPNG(png);
+            if (tex != IntPtr.Zero)
+            {
+                call(rawImageClass(), raw, "set_texture", 1, "UnityEngine.Texture", tex);
+                texPoolPut(ref toast.avTex);
+                toast.avTex = keep(tex);
+            }
+            g_failed = false;
+        }
     }
 
     private sealed class NetSession
@@ -831,6 +1236,15 @@ public static partial class GameBridge
             }
             timedOut = true;
             kv();
+        }
+
+        // The room has settled after the co-op reset, or waiting for it timed out: the actions
+        // held meanwhile run now.
+        void kv()
+        {
+            finished = true;
+            ld_log(timedOut ? "bankrupt-mp: the room did not settle in time" : "bankrupt-mp: the room has settled");
+            coopResetFinish();
         }
     }
 
@@ -883,6 +1297,57 @@ public static partial class GameBridge
                 lc("timed out");
             }
         }
+
+        /// <summary>
+        /// One look, every 0.25 s, while the player finds back into the room after the co-op reset.
+        /// Out of it, a rejoin of the room is asked for every 10 s, five times at most; back in it
+        /// with the store loaded, the wait ends after 2 s more and the held actions run.
+        /// </summary>
+        internal void ld(double t)
+        {
+            if (finished)
+            {
+                return;
+            }
+            nint room = photonCall(photonK(), IntPtr.Zero, "get_CurrentRoom", 0, null);
+            if (room == IntPtr.Zero || !inStore())
+            {
+                tNew = -1d;
+                if (t - tStage < 10d)
+                {
+                    return;
+                }
+                tStage = t;
+                if (++rejoin > 5)
+                {
+                    lc("no way back into the room");
+                    return;
+                }
+                g_coopRejoinAsked = true;
+                nint name = Il2CppNative.il2cpp_gchandle_get_target(Waiter.NameHandle);
+                photonCall(photonK(), IntPtr.Zero, "RejoinRoom", 1, "System.String", new nint[] { name });
+                ld_log($"bankrupt-mp: rejoin asked ({rejoin})");
+                return;
+            }
+            if (tNew < 0d)
+            {
+                tNew = t;
+                ld_log("bankrupt-mp: back in the room");
+            }
+            if (t - tNew >= 2d)
+            {
+                finished = true;
+                coopResetFinish();
+            }
+        }
+
+        // The way back failed: it is reported, and the held actions run all the same.
+        void lc(string why)
+        {
+            finished = true;
+            coopResetFailed(why);
+            coopResetFinish();
+        }
     }
 
     private sealed partial class CatalogAction
@@ -896,6 +1361,12 @@ public static partial class GameBridge
         internal string ReadName(JsonElement p)
         {
             return lg(jtext(p));
+        }
+
+        // A catalog text with this action's values put in: {amount}, {count} and {name}.
+        string lg(string t)
+        {
+            return t?.Replace("{amount}", fmt(amount)).Replace("{count}", count.ToString()).Replace("{name}", name ?? "");
         }
     }
 

@@ -36,6 +36,17 @@ namespace VelleLix
             // Min and Abs keep w and h non-negative when the transform mirrors or turns an axis.
             return new LayoutRect { x = Math.Min(a.x, c.x), y = Math.Min(a.y, c.y), w = Math.Abs(c.x - a.x), h = Math.Abs(c.y - a.y) };
         }
+        // A point from the transform's local space into the world, and back; NaN when the call fails.
+        private static unsafe Vec3 tPoint(IntPtr t, Vec3 p) {
+            var r = call(ClassHandles.Transform, t, "TransformPoint", 1, "UnityEngine.Vector3", (IntPtr)(&p));
+            g_failed = false;
+            return r == IntPtr.Zero ? new Vec3(float.NaN, float.NaN, float.NaN) : Unbox<Vec3>(r);
+        }
+        private static unsafe Vec3 tInv(IntPtr t, Vec3 p) {
+            var r = call(ClassHandles.Transform, t, "InverseTransformPoint", 1, "UnityEngine.Vector3", (IntPtr)(&p));
+            g_failed = false;
+            return r == IntPtr.Zero ? new Vec3(float.NaN, float.NaN, float.NaN) : Unbox<Vec3>(r);
+        }
         /// <summary>
         /// Nodes are in pre-order, and end is one past the subtree. anc &lt; 0 means no ancestor,
         /// giving false.
@@ -48,6 +59,21 @@ namespace VelleLix
         }
         private static string tmpText(IntPtr tmp) {
             return Regex.Replace(textOf(tmp), "<[^>]+>", "").Trim();
+        }
+        /// <summary>
+        /// The name of any engine object; a component answers with its object's name. "null" when
+        /// there is none.
+        /// </summary>
+        private static string goName(IntPtr o) {
+            var s = call(ClassHandles.Object, o, "get_name", 0, null);
+            g_failed = false;
+            return il2str(s);
+        }
+        // A TextMeshPro field's text as the game set it, tags included; empty when there is none.
+        private static string textOf(IntPtr tmp) {
+            var s = call(ClassHandles.TMPText, tmp, "get_text", 0, null);
+            g_failed = false;
+            return s == IntPtr.Zero ? "" : il2str(s);
         }
 private static byte[] hintPNG(string text, out int outW, out int outH) {
             var chips = new List<(string, string)>();
@@ -130,6 +156,13 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                             a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
                             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
         }
+        // The network id of an object's PhotonView, the same on every machine; 0 without one.
+        private static int viewIdOf(IntPtr go) {
+            IntPtr pvK = gameClass("Photon.Pun.PhotonView");
+            IntPtr pv = componentOf(go, pvK);
+            IntPtr id = pv == IntPtr.Zero ? IntPtr.Zero : photonCall(pvK, pv, "get_ViewID", 0, null);
+            return id == IntPtr.Zero ? 0 : Unbox<int>(id);
+        }
         private static void knockPublish(IntPtr go, Vec3 pos, Vec3 dir, bool female, int scream) {
             string id = coopNewId();
             g_knockOut.Add("{\"id\":\"" + id + "\",\"v\":" + viewIdOf(go) + ",\"p\":" + vjson(pos)
@@ -175,6 +208,121 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             foreach (var k in g_knocks) k.t0 = -1e9;
             if (g_knocks.Count > 0) tickKnocks();
         }
+        /// <summary>
+        /// Knocks a customer over along the push: walking, animation and the customer's own script
+        /// stop, and the figure falls as a ragdoll when its bones are found, or else tips over stiffly
+        /// about its feet. At most 8 lie at once. In co-op the knockdown goes to the others, unless it
+        /// came from them.
+        /// </summary>
+        private static void knockOver(IntPtr cust, Vec3 push) {
+            int id = instanceId(cust);
+            if (g_knocks.Count >= 8 || g_knocks.Exists(k => k.id == id)) return;
+            IntPtr go = call(ClassHandles.Component, cust, "get_gameObject", 0, null, Array.Empty<nint>());
+            IntPtr tr = call(ClassHandles.Component, cust, "get_transform", 0, null, Array.Empty<nint>());
+            g_failed = false;
+            if (go == IntPtr.Zero || tr == IntPtr.Zero) return;
+            // A push straight down has no direction on the floor; the figure then falls backwards.
+            Vec3 dir = MathF.Abs(push.x) + MathF.Abs(push.z) > 1e-4f ? flatn(push) : ScaleVec(flatn(tForward(tr)), -1);
+            var k = new Knock { id = id, cust = keep(cust), transform = keep(tr), t0 = now(), last = now(), dir = dir, pos = tpos(tr), rotation = rotOf(tr) };
+            k.pin = k.pos;
+            // Turning about up × dir tips the top of the figure towards dir.
+            k.axis = NormalizeVec(cross(MakeVec(0, 1, 0), dir));
+            IntPtr agent = componentOf(go, klassOf("UnityEngine.AIModule.dll", "UnityEngine.AI", "NavMeshAgent"));
+            var anims = compsDeep(go, animatorK());
+            IntPtr anim = anims.Count > 0 ? anims[0] : IntPtr.Zero;
+            if (agent != IntPtr.Zero) k.agent = keep(agent);
+            if (anim != IntPtr.Zero) k.anim = keep(anim);
+            k.agentWas[0] = behaviourOn(agent, false); k.agentWas[1] = behaviourOn(anim, false); k.agentWas[2] = behaviourOn(cust, false);
+            IntPtr[] bones = anim != IntPtr.Zero ? findBones(anim) : null;
+            if (bones != null) {
+                var r = new RagState { floor = k.pos.y, len = new float[kEdges.GetLength(0)] };
+                for (int i = 0; i < RagPointCount; i++) {
+                    r.bones[i] = keep(bones[i]); r.points[i] = tpos(bones[i]); r.stand[i] = rotOf(bones[i]);
+                    // The push is 3 m/s at the head and less towards the feet, so the figure tips as it
+                    // goes; the previous points sit one 60th of a second behind.
+                    r.prevPoints[i] = SubtractVec(r.points[i], ScaleVec(dir, 3f / 60f * Math.Clamp(r.points[i].y - k.pos.y, 0.2f, 1.8f) / 1.8f));
+                }
+                for (int e = 0; e < r.len.Length; e++) r.len[e] = VecLength(SubtractVec(r.points[kEdges[e, 1]], r.points[kEdges[e, 0]]));
+                r.hipsStand = r.points[0]; r.hipsRot0 = r.stand[0];
+                r.up0 = SubtractVec(r.points[1], r.points[0]); r.side0 = SubtractVec(r.points[12], r.points[9]);
+                k.rag = r;
+            }
+            g_knocks.Add(k);
+            if (g_coopRoleNow != 0 && !g_coopReplay) knockPublish(go, k.pos, dir, isFemaleFigure(goName(go)), -1);
+            startFireTick();
+        }
+        /// <summary>
+        /// Moves every knocked-over customer on: falling and lying for 4 s, getting up in the next
+        /// second, then on their way as before, with 6 s before they can be knocked over again. One
+        /// whose object is gone is let go.
+        /// </summary>
+        private static void tickKnocks() {
+            double t = now();
+            for (int i = g_knocks.Count - 1; i >= 0; i--) {
+                var k = g_knocks[i];
+                float dt = (float)Math.Clamp(t - k.last, 0, 0.05); k.last = t;
+                double age = t - k.t0;
+                IntPtr tr = live(k.transform);
+                if (tr == IntPtr.Zero || age >= 5) { end(k, tr); g_knocks.RemoveAt(i); continue; }
+                // Up again smoothly over the last second.
+                float up = age < 4 ? 0 : (float)(age - 4); up = up * up * (3 - 2 * up);
+                if (k.rag != null) {
+                    var r = k.rag;
+                    IntPtr hips = live(r.bones[0]);
+                    if (!r.up) {
+                        // The hips follow the ragdoll's hips, turned as its trunk turned; the limbs
+                        // come along as the hips' children.
+                        ragStep(r, dt);
+                        r.hipsLie = r.points[0];
+                        r.lie[0] = QuatMultiply(qFrame(r.up0, r.side0, SubtractVec(r.points[1], r.points[0]), SubtractVec(r.points[12], r.points[9])), r.hipsRot0);
+                        r.up = age >= 4;
+                    }
+                    poseAt(hips, lerp(r.hipsLie, r.hipsStand, up), qslerp(r.lie[0], r.hipsRot0, up));
+                } else {
+                    // Tipping about the feet: down in half a second, sliding 35 cm along the push.
+                    float down = age < 4 ? (float)Math.Min(1, age * age / 0.25) : 1 - up;
+                    float half = down * 0.75f, sn = MathF.Sin(half);
+                    k.slide = 0.35f * down;
+                    k.lieSpot = AddVec(k.pin, ScaleVec(k.dir, k.slide));
+                    poseAt(tr, k.lieSpot, QuatMultiply(new Quat(k.axis.x * sn, k.axis.y * sn, k.axis.z * sn, MathF.Cos(half)), k.rotation));
+                }
+            }
+            // Standing as before and walking again; the handles are let go, the objects stay.
+            static void end(Knock k, IntPtr tr) {
+                if (k.rag != null) poseAt(live(k.rag.bones[0]), k.rag.hipsStand, k.rag.hipsRot0);
+                else if (tr != IntPtr.Zero) poseAt(tr, k.pin, k.rotation);
+                behaviourOn(live(k.agent), k.agentWas[0]); behaviourOn(live(k.anim), k.agentWas[1]); behaviourOn(live(k.cust), k.agentWas[2]);
+                g_knockCool[k.id] = now() + 6;
+                if (k.rag != null) for (int b = 0; b < RagPointCount; b++) freeHandle(ref k.rag.bones[b], false);
+                freeHandle(ref k.agent, false); freeHandle(ref k.anim, false); freeHandle(ref k.cust, false); freeHandle(ref k.transform, false);
+                g_failed = false;
+            }
+        }
+        // Switches a behaviour (agent, animator, script) and tells whether it was on; zero is left alone.
+        private static unsafe bool behaviourOn(IntPtr comp, bool on) {
+            if (comp == IntPtr.Zero) return false;
+            IntPtr was = call(behaviourClass(), comp, "get_enabled", 0, null);
+            call(behaviourClass(), comp, "set_enabled", 1, "System.Boolean", (IntPtr)(&on));
+            g_failed = false;
+            return was != IntPtr.Zero && Unbox<byte>(was) != 0;
+        }
+        private static Quat rotOf(IntPtr t) {
+            IntPtr q = call(ClassHandles.Transform, t, "get_rotation", 0, null);
+            g_failed = false;
+            return q == IntPtr.Zero ? new Quat(0, 0, 0, 1) : Unbox<Quat>(q);
+        }
+        private static Vec3 tForward(IntPtr t) {
+            IntPtr f = call(ClassHandles.Transform, t, "get_forward", 0, null);
+            g_failed = false;
+            return f == IntPtr.Zero ? MakeVec(0, 0, 1) : Unbox<Vec3>(f);
+        }
+        // A transform's world position and rotation.
+        private static unsafe void poseAt(IntPtr t, Vec3 p, Quat q) {
+            if (t == IntPtr.Zero) return;
+            call(ClassHandles.Transform, t, "set_position", 1, "UnityEngine.Vector3", (IntPtr)(&p));
+            call(ClassHandles.Transform, t, "set_rotation", 1, "UnityEngine.Quaternion", (IntPtr)(&q));
+            g_failed = false;
+        }
         private static int pictureOf(int kind) {
             switch (kind) { case 1: return 1; case 0: return 0; default: return 2; }
         }
@@ -182,6 +330,78 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
         private static void partsReset() {
             foreach (var q in g_parts) partDone(q);
             g_parts.Clear(); Array.Clear(g_partCount, 0, g_partCount.Length);
+        }
+        /// <summary>
+        /// One billboard particle of the older pooled kind: a quad with the kind's picture (smoke
+        /// puff, water drop or glow), taken from the picture's pool when one is free. Past the kind's
+        /// cap nothing is made. The fire tick moves, turns and fades it.
+        /// </summary>
+        private static void emit(int kind, Vec3 p, Vec3 v, float size, double life, float r, float g, float b, float a) {
+            if (g_partCount[kind] >= kPartCap[kind]) return;
+            var pool = g_partPool[pictureOf(kind)];
+            (IntPtr go, IntPtr mat) slot = (IntPtr.Zero, IntPtr.Zero);
+            while (pool.Count > 0 && slot.go == IntPtr.Zero) {
+                slot = pool[pool.Count - 1]; pool.RemoveAt(pool.Count - 1);
+                // A quad that went with its scene is let go.
+                if (live(slot.go) == IntPtr.Zero) { freeHandle(ref slot.go, false); freeHandle(ref slot.mat, false); }
+            }
+            if (slot.go == IntPtr.Zero) {
+                if (live(g_partRoot) == IntPtr.Zero) g_partRoot = keep(newGameObject("evronia-parts"));
+                IntPtr tex = pictureOf(kind) == 0 ? texOf(ref g_puffTex, 128, DelegateCache.Instance.DrawSmokeBlobs)
+                           : pictureOf(kind) == 1 ? texOf(ref g_dropTex, 32, DelegateCache.Instance.DrawGlowDot)
+                           : texOf(ref g_glowTex, 64, DelegateCache.Instance.DrawHaloRings);
+                IntPtr mat = fxMaterial(kind >= kFlame, tex);
+                IntPtr go = primitive(5, goTransform(live(g_partRoot)), p, MakeVec(size, size, size), mat, false);
+                g_failed = false;
+                if (go == IntPtr.Zero) return;
+                slot = (keep(go), keep(mat));
+            }
+            showGo(live(slot.go), true);
+            g_parts.Add(new Part { gameObject = slot.go, raw = slot.mat, position = p, velocity = v, born = now(), life = life, size = size,
+                                   red = r, green = g, blue = b, alpha = a, seed = (float)s_fx.NextDouble(), kind = kind });
+            g_partCount[kind]++;
+            startFireTick();
+            static IntPtr texOf(ref IntPtr h, int px, Action<object> draw) {
+                if (live(h) == IntPtr.Zero) h = keep(textureFromPNG(drawPNG(px, px, draw)));
+                return live(h);
+            }
+        }
+        // A particle's quad goes back to its picture's pool, hidden.
+        private static void partDone(Part q) {
+            g_partCount[q.kind] = Math.Max(0, g_partCount[q.kind] - 1);
+            showGo(live(q.gameObject), false);
+            g_partPool[pictureOf(q.kind)].Add((q.gameObject, q.raw));
+            q.gameObject = q.raw = IntPtr.Zero;
+        }
+        // The game's per-frame update is EventSystem.Update: every scene with a UI has one, the
+        // main menu as well as the store, so onUpdate runs from the first menu frame on.
+        public static void installHook() {
+            classHandles();
+            IntPtr m = findMethod(klassOf("UnityEngine.UI.dll", "UnityEngine.EventSystems", "EventSystem"), "Update", 0, null);
+            if (m == IntPtr.Zero) { ld_log("hook: EventSystem.Update not found"); return; }
+            // A MethodInfo starts with its method pointer. g_hook keeps the delegate alive while
+            // the game calls it.
+            g_hook = onUpdate;
+            g_detour = BepInEx.Unity.IL2CPP.Hook.INativeDetour.CreateAndApply(System.Runtime.InteropServices.Marshal.ReadIntPtr(m), g_hook, out g_orig);
+            ld_log("hook: on EventSystem.Update");
+        }
+        // The engine classes that calls name through ClassHandles; a class the game lacks stays zero.
+        static void classHandles() {
+            const string core = "UnityEngine.CoreModule.dll";
+            ClassHandles.Object = klassOf(core, "UnityEngine", "Object");
+            ClassHandles.GameObject = klassOf(core, "UnityEngine", "GameObject");
+            ClassHandles.Component = klassOf(core, "UnityEngine", "Component");
+            ClassHandles.Transform = klassOf(core, "UnityEngine", "Transform");
+            ClassHandles.RectTransform = klassOf(core, "UnityEngine", "RectTransform");
+            ClassHandles.Camera = klassOf(core, "UnityEngine", "Camera");
+            ClassHandles.Renderer = klassOf(core, "UnityEngine", "Renderer");
+            ClassHandles.Material = klassOf(core, "UnityEngine", "Material");
+            ClassHandles.Rigidbody = klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "Rigidbody");
+            ClassHandles.Canvas = klassOf("UnityEngine.UIModule.dll", "UnityEngine", "Canvas");
+            ClassHandles.CanvasScaler = klassOf("UnityEngine.UI.dll", "UnityEngine.UI", "CanvasScaler");
+            ClassHandles.Image = klassOf("UnityEngine.UI.dll", "UnityEngine.UI", "Image");
+            ClassHandles.TMPText = klassOf("Unity.TextMeshPro.dll", "TMPro", "TMP_Text");
+            ClassHandles.TmpUguiHandle = klassOf("Unity.TextMeshPro.dll", "TMPro", "TextMeshProUGUI");
         }
         static void onUpdate(IntPtr self, IntPtr method) {
             // The game's own update always runs first, even on throttled frames.
@@ -193,6 +413,64 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             g_lastTick = now;
             try { if (!g_ready) becomeReady(); drain(); }
             catch (Exception e) { ld_log("tick: " + e.Message); }
+        }
+        // Runs every tick until the store scene is the active scene; then the actions that waited
+        // run and co-op starts.
+        static void becomeReady() {
+            if (activeScenePath() != StoreScenePath) {
+                if (g_autoContinue && !g_gaveUp) autoContinue();
+                return;
+            }
+            g_ready = true;
+            ld_log("ready: store scene loaded");
+            if (g_dump) dumpClasses();
+            startCoop();
+            runPending();
+        }
+        // Scene is a struct holding only its handle; the path is read with the handle through the
+        // static Scene.GetPathInternal. Null when either call fails.
+        static unsafe string activeScenePath() {
+            g_failed = false;
+            IntPtr boxed = call(klassOf("UnityEngine.CoreModule.dll", "UnityEngine.SceneManagement", "SceneManager"), IntPtr.Zero, "GetActiveScene", 0, null);
+            if (g_failed || boxed == IntPtr.Zero) { g_failed = false; return null; }
+            int handle = Unbox<int>(boxed);
+            IntPtr path = call(klassOf("UnityEngine.CoreModule.dll", "UnityEngine.SceneManagement", "Scene"), IntPtr.Zero, "GetPathInternal", 1, "System.Int32", (IntPtr)(&handle));
+            if (g_failed || path == IntPtr.Zero) { g_failed = false; return null; }
+            return il2str(path);
+        }
+        // EVRONIA_AUTO_CONTINUE: phase 0 waits for the main menu's active Continue button and
+        // presses it, phase 1 waits for the store scene. Either phase gives up after 1800 ticks
+        // (about 30 s at 60 frames a second); the player can still continue by hand.
+        static void autoContinue() {
+            g_acTicks++;
+            if (g_acPhase == 0) {
+                foreach (var b in objectsOf("UnityEngine.UI.Button")) {
+                    IntPtr go = call(ClassHandles.Component, b, "get_gameObject", 0, null); g_failed = false;
+                    if (!goActive(go) || goName(go).IndexOf("continue", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    IntPtr onClick = call(klassOf("UnityEngine.UI.dll", "UnityEngine.UI", "Button"), b, "get_onClick", 0, null);
+                    call(klassOf("UnityEngine.CoreModule.dll", "UnityEngine.Events", "UnityEvent"), onClick, "Invoke", 0, null);
+                    if (g_failed) { g_failed = false; continue; }
+                    ld_log("auto-continue: pressed " + goName(go));
+                    g_acPhase = 1; g_acTicks = 0;
+                    return;
+                }
+            }
+            if (g_acTicks < 1800) return;
+            g_gaveUp = true;
+            ld_log(g_acPhase == 0 ? "auto-continue: no Continue button, gave up" : "auto-continue: the store scene did not load, gave up");
+        }
+        // EVRONIA_DUMP: the names of the game's own classes (Assembly-CSharp), once, for finding
+        // catalog targets.
+        static void dumpClasses() {
+            images();
+            if (!s_imageCache.TryGetValue("Assembly-CSharp.dll", out IntPtr img)) return;
+            ulong n = (ulong)Il2CppNative.il2cpp_image_get_class_count(img);
+            ld_log($"dump: {n} classes in Assembly-CSharp.dll");
+            for (ulong c = 0; c < n; c++) {
+                IntPtr k = Il2CppNative.il2cpp_image_get_class(img, (UIntPtr)c);
+                string ns = classNamespace(k);
+                ld_log("dump: " + (ns.Length > 0 ? ns + "." : "") + className(k));
+            }
         }
         public static void startStream() {
             new Thread(streamLoop) { IsBackground = true, Name = "evronia-stream" }.Start();
@@ -329,6 +607,189 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             }
         }
 
+        // --- dev verbs of the local test sender: they log what they find; "set" and "walk" act.
+        /// <summary>Every TextMeshPro text in the scene, tags stripped, with its object's name.</summary>
+        internal static void logTexts() {
+            int n = 0;
+            foreach (var t in objectsOf("TMPro.TMP_Text")) {
+                var s = tmpText(t);
+                if (s.Length == 0) continue;
+                ld_log($"  text '{goName(t)}': {s.Replace('\n', ' ')}"); n++;
+            }
+            ld_log($"texts: {n}");
+        }
+        /// <summary>The game's classes whose full name contains filter (any case), with their image.</summary>
+        internal static void logList(string filter) {
+            int n = 0;
+            foreach (var image in images()) {
+                string file = Il2CppNative.Str(Il2CppNative.il2cpp_image_get_name(image));
+                ulong count = (ulong)Il2CppNative.il2cpp_image_get_class_count(image);
+                for (ulong i = 0; i < count; i++) {
+                    IntPtr k = Il2CppNative.il2cpp_image_get_class(image, (UIntPtr)i);
+                    string ns = classNamespace(k), full = string.IsNullOrEmpty(ns) ? className(k) : ns + "." + className(k);
+                    if (full.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    ld_log($"  class {full} ({file})"); n++;
+                }
+            }
+            ld_log($"list: {n} class(es) with '{filter}'");
+        }
+        /// <summary>The colliders touching a sphere of radius r around a point ("me" or "x,y,z"), with their bounds.</summary>
+        internal static unsafe void logCols(string at, float r) {
+            Vec3 p = (string.IsNullOrEmpty(at) || at == "me") ? playerPos() : vecOf(at);
+            var cols = arrayObjects(call(physicsK(), IntPtr.Zero, "OverlapSphere", 2, "UnityEngine.Vector3,System.Single", (IntPtr)(&p), (IntPtr)(&r)));
+            foreach (var c in cols) {
+                string what = $"  col {className(Il2CppNative.il2cpp_object_get_class(c))} '{goName(c)}'";
+                if (boundsOf(Il2CppNative.il2cpp_object_get_class(c), c, out Vec3 m, out Vec3 e))
+                    what += $" centre ({fixed2(m.x)}, {fixed2(m.y)}, {fixed2(m.z)}) half ({fixed2(e.x)}, {fixed2(e.y)}, {fixed2(e.z)})";
+                ld_log(what);
+            }
+            g_failed = false;
+            ld_log($"cols: {cols.Count} within {fixed2(r)} m");
+        }
+        /// <summary>The object GameObject.Find gives for name and its children down to depth levels, with position and active state.</summary>
+        internal static unsafe void logTree(string name, int depth) {
+            IntPtr go = findRootUncached(name);
+            if (go == IntPtr.Zero) { ld_log($"tree: no object '{name}'"); return; }
+            void branch(IntPtr t, int level) {
+                Vec3 p = tpos(t);
+                IntPtr g = call(ClassHandles.Component, t, "get_gameObject");
+                ld_log($"  {new string(' ', level * 2)}{goName(t)} ({fixed2(p.x)}, {fixed2(p.y)}, {fixed2(p.z)}){(goActive(g) ? "" : " inactive")}");
+                if (level >= depth) return;
+                IntPtr cn = call(ClassHandles.Transform, t, "get_childCount");
+                int count = cn == IntPtr.Zero ? 0 : Unbox<int>(cn);
+                for (int i = 0; i < count; i++) branch(call(ClassHandles.Transform, t, "GetChild", 1, "System.Int32", (IntPtr)(&i)), level + 1);
+            }
+            branch(goTransform(go), 0);
+            g_failed = false;
+        }
+        /// <summary>Up to max objects of a class, with their name and position.</summary>
+        internal static void logObjs(string cls, int max) {
+            var all = objectsOf(cls);
+            for (int i = 0; i < all.Count && i < max; i++) {
+                Vec3 p = posOf(all[i]);
+                ld_log($"  obj {i} '{goName(all[i])}' ({fixed2(p.x)}, {fixed2(p.y)}, {fixed2(p.z)})");
+            }
+            g_failed = false;
+            ld_log($"objs: {all.Count} {cls}");
+        }
+        /// <summary>The nearest point of the navigation mesh within 5 m of a point ("me" or "x,y,z").</summary>
+        internal static unsafe void logNav(string at) {
+            Vec3 p = (string.IsNullOrEmpty(at) || at == "me") ? playerPos() : vecOf(at);
+            // NavMeshHit: position, normal, distance, area mask, hit flag.
+            var hit = stackalloc byte[64]; for (int i = 0; i < 64; i++) hit[i] = 0;
+            float max = 5f; int areas = -1;
+            var r = call(klassOf("UnityEngine.AIModule.dll", "UnityEngine.AI", "NavMesh"), IntPtr.Zero, "SamplePosition", 4,
+                "UnityEngine.Vector3,UnityEngine.AI.NavMeshHit&,System.Single,System.Int32", (IntPtr)(&p), (IntPtr)hit, (IntPtr)(&max), (IntPtr)(&areas));
+            g_failed = false;
+            if (r == IntPtr.Zero || Unbox<byte>(r) == 0) { ld_log("nav: no navigation mesh within 5 m"); return; }
+            Vec3 q = *(Vec3*)hit;
+            ld_log($"nav: mesh at ({fixed2(q.x)}, {fixed2(q.y)}, {fixed2(q.z)}), {fixed2(*(float*)(hit + 24))} m away, area mask {*(int*)(hit + 28)}");
+        }
+        /// <summary>
+        /// Walks the player through its CharacterController along a direction ("x,y,z", level part
+        /// only) at speed m/s for the given seconds, with gravity, then logs where it started and ended.
+        /// </summary>
+        internal static unsafe void devWalk(string dir, float seconds, float speed) {
+            Vec3 d = vecOf(dir); float len = MathF.Sqrt(d.x * d.x + d.z * d.z);
+            IntPtr ccK = klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "CharacterController");
+            IntPtr fpc = instanceOf(gameClass("FirstPersonController"));
+            IntPtr cc = fpc == IntPtr.Zero ? IntPtr.Zero : call(ClassHandles.Component, fpc, "GetComponent", 1, "System.Type", typeOf(ccK));
+            g_failed = false;
+            if (cc == IntPtr.Zero || len < 0.0001f) { ld_log("walk: no character controller or no direction"); return; }
+            var w = new WalkLogger { CharacterHandle = Il2CppNative.il2cpp_gchandle_new(cc, false), ControllerHandle = ccK,
+                Velocity = MakeVec(d.x / len * speed, 0, d.z / len * speed), start = playerPos() };
+            double last = 0;
+            every(0.02, seconds, t => {
+                float dt = (float)(t - last); last = t;
+                // Gravity builds up until a move reports ground below (CollisionFlags.Below is 4).
+                w.VelocityY -= 9.81f * dt;
+                Vec3 step = MakeVec(w.Velocity.x * dt, w.VelocityY * dt, w.Velocity.z * dt);
+                var flags = call(w.ControllerHandle, Il2CppNative.il2cpp_gchandle_get_target(w.CharacterHandle), "Move", 1, "UnityEngine.Vector3", (IntPtr)(&step));
+                g_failed = false;
+                if (flags != IntPtr.Zero && (Unbox<int>(flags) & 4) != 0) w.VelocityY = 0;
+            }, w.LogWalk);
+        }
+        /// <summary>Every object within r of a point ("me" or "x,y,z"), by its transform's position.</summary>
+        internal static void logAt(string at, float r) {
+            Vec3 p = (string.IsNullOrEmpty(at) || at == "me") ? playerPos() : vecOf(at);
+            int n = 0;
+            foreach (var t in objectsOf("UnityEngine.Transform")) {
+                float d = VecLength(SubtractVec(tpos(t), p));
+                if (!(d <= r)) continue;
+                ld_log($"  at '{goName(t)}' {fixed2(d)} m"); n++;
+            }
+            g_failed = false;
+            ld_log($"at: {n} object(s) within {fixed2(r)} m");
+        }
+        /// <summary>The objects of a class within r of the player, nearest first.</summary>
+        internal static void logNear(string cls, float r) {
+            Vec3 me = playerPos();
+            var near = objectsOf(cls).Select(o => (o, d: VecLength(SubtractVec(posOf(o), me)))).Where(x => x.d <= r).OrderBy(x => x.d).ToList();
+            foreach (var (o, d) in near) ld_log($"  near '{goName(o)}' {fixed2(d)} m");
+            g_failed = false;
+            ld_log($"near: {near.Count} {cls} within {fixed2(r)} m");
+        }
+        /// <summary>The methods of a call target (as gameCallEx reads it) and of its parents, with their types.</summary>
+        internal static void logMethods(string spec) {
+            if (!targetOf(spec, out IntPtr k, out _)) { ld_log($"methods: {spec} not found"); return; }
+            foreach (var m in methodsOf(k)) {
+                var ps = new List<string>();
+                for (uint i = 0; i < Il2CppNative.il2cpp_method_get_param_count(m); i++) ps.Add(typeName(Il2CppNative.il2cpp_method_get_param(m, i)));
+                // 0x10 is METHOD_ATTRIBUTE_STATIC.
+                bool isStatic = (Il2CppNative.il2cpp_method_get_flags(m, out _) & 0x10) != 0;
+                ld_log($"  {(isStatic ? "static " : "")}{typeName(Il2CppNative.il2cpp_method_get_return_type(m))} {methodName(m)}({string.Join(", ", ps)})");
+            }
+            g_failed = false;
+        }
+        /// <summary>
+        /// Writes a field of a call target from text, "set target field value" (a static field in
+        /// place); the value is read as putText reads arguments.
+        /// </summary>
+        internal static unsafe void setField(IList<string> argv) {
+            if (argv.Count < 3) { ld_log("set: target field value"); return; }
+            if (!targetOf(argv[0], out IntPtr k, out IntPtr obj)) { ld_log($"set: {argv[0]} not found"); return; }
+            IntPtr f = Il2CppNative.il2cpp_class_get_field_from_name(k, argv[1]);
+            IntPtr t = f == IntPtr.Zero ? IntPtr.Zero : Il2CppNative.il2cpp_field_get_type(f);
+            if (t == IntPtr.Zero || !readable(t)) { ld_log($"set: no field {argv[1]} that takes text"); return; }
+            string value = string.Join(" ", argv.Skip(2));
+            if ((Il2CppNative.il2cpp_field_get_flags(f) & 0x10) != 0) {
+                void* p = staticSlot(f);
+                if (p == null) { ld_log($"set: {argv[1]} has no storage"); return; }
+                putText(t, value, p);
+            } else {
+                if (obj == IntPtr.Zero) { ld_log($"set: no {argv[0]} in the scene"); return; }
+                // il2cpp_field_set_value takes a value type by address and a reference as the object.
+                Slot s = default;
+                Il2CppNative.il2cpp_field_set_value(obj, f, (void*)putText(t, value, &s));
+            }
+            g_failed = false;
+            ld_log($"set: {argv[0]}.{argv[1]} = {value}");
+        }
+        /// <summary>
+        /// The fields of a call target and of its parents with their types and, where the type reads
+        /// as text, their values; instance values need the target's object.
+        /// </summary>
+        internal static unsafe void logFields(string spec) {
+            if (!targetOf(spec, out IntPtr k, out IntPtr obj)) { ld_log($"fields: {spec} not found"); return; }
+            // Values are read into one buffer, wider than the types readable as text need.
+            var buf = stackalloc byte[256];
+            for (IntPtr c = k; c != IntPtr.Zero; c = Il2CppNative.il2cpp_class_get_parent(c)) {
+                IntPtr iter = IntPtr.Zero, f;
+                while ((f = Il2CppNative.il2cpp_class_get_fields(c, ref iter)) != IntPtr.Zero) {
+                    IntPtr t = Il2CppNative.il2cpp_field_get_type(f);
+                    bool isStatic = (Il2CppNative.il2cpp_field_get_flags(f) & 0x10) != 0;
+                    string value = "";
+                    if (readable(t) && (isStatic || obj != IntPtr.Zero)) {
+                        for (int i = 0; i < 256; i++) buf[i] = 0;
+                        if (isStatic) { Il2CppNative.il2cpp_runtime_class_init(c); Il2CppNative.il2cpp_field_static_get_value(f, buf); }
+                        else Il2CppNative.il2cpp_field_get_value(obj, f, buf);
+                        value = " = " + fmtValue(t, buf);
+                    }
+                    ld_log($"  {(isStatic ? "static " : "")}{typeName(t)} {Il2CppNative.Str(Il2CppNative.il2cpp_field_get_name(f))}{value}");
+                }
+            }
+            g_failed = false;
+        }
         private static unsafe int[] intArrayField(IntPtr obj, IntPtr klass, string name) {
             IntPtr a = fieldValue<IntPtr>(obj, klass, name, IntPtr.Zero);
             if (a == IntPtr.Zero) return Array.Empty<int>();
@@ -336,6 +797,30 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             // empty array.
             int n = (int)arrayLength(a); int* p = (int*)arrayData(a);
             var r = new int[n]; for (int i = 0; i < n; i++) r[i] = p[i]; return r;
+        }
+        // The traffic system's lane network: every waypoint of Gley's TrafficWaypointsData with its
+        // links; car marks lanes open to the "Car" vehicle type. Read again only for a new data object.
+        private static Road roads() {
+            var owners = objectsOf("Gley.TrafficSystem.Internal.TrafficWaypointsData");
+            if (owners.Count == 0) return null;
+            if (g_road != null && owners[0] == g_roadOwner) return g_road;
+            IntPtr dk = gameClass("Gley.TrafficSystem.Internal.TrafficWaypointsData");
+            var wps = arrayObjects(call(dk, owners[0], "get_AllTrafficWaypoints", 0, null));
+            g_failed = false;
+            if (wps.Count == 0) return null;
+            int car = fieldValue(IntPtr.Zero, gameClass("Gley.TrafficSystem.VehicleTypes"), "Car", -1);
+            var r = new Road { p = new Vec3[wps.Count], next = new int[wps.Count][], prev = new int[wps.Count][], car = new bool[wps.Count] };
+            for (int i = 0; i < wps.Count; i++) {
+                IntPtr wk = Il2CppNative.il2cpp_object_get_class(wps[i]);
+                r.p[i] = fieldValue(wps[i], wk, "Position", default(Vec3));
+                r.next[i] = intArrayField(wps[i], wk, "Neighbors");
+                r.prev[i] = intArrayField(wps[i], wk, "Prev");
+                // The allowed types are enum values, read as their ints.
+                r.car[i] = Array.IndexOf(intArrayField(wps[i], wk, "AllowedVehicles"), car) >= 0;
+            }
+            g_road = r; g_roadOwner = owners[0];
+            ld_log($"roads: {wps.Count} waypoints");
+            return r;
         }
         internal static void logRoads(string at, float rad) {
             Road r = roads(); if (r == null) { ld_log("roads: none"); return; }
@@ -355,6 +840,13 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
         }
         // Rechts zur Fahrtrichtung: Vorwärts ist (sin yaw, cos yaw)
         private static Vec3 rightOf(Vec3 d) { return MakeVec(d.z, 0, -d.x); }
+        // The store's door: where its name sign stands, with the sign's flat forward, which points
+        // into the store. NaN when the store has no sign.
+        private static Vec3 storeAnchor(out Vec3 fwd) {
+            if (storeFrame(out var s)) { fwd = s.f; return s.a; }
+            fwd = MakeVec(0, 0, 1);
+            return MakeVec(float.NaN, float.NaN, float.NaN);
+        }
         // Haltepunkt vor dem Laden: befahrbarer Wegpunkt nahe am Eingang, dessen rechte Seite zum Laden zeigt
         private static int storeStop(Road r) {
             // Only car waypoints with a successor count. The nearest to front wins if its lane's
@@ -518,6 +1010,28 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             // are ignored.
             eulerRotation(MakeVec(0, c.yaw, 0), out Quat q);
             return AddVec(c.lastP, qrot(q, MakeVec(0.42f, -0.28f, 0.35f)));
+        }
+        // The player's heading in degrees about the up axis; NaN without a player.
+        private static float playerYaw() {
+            var r = LookupFirst("=FirstPersonController.get_transform", "get_eulerAngles");
+            g_failed = false;
+            return r == IntPtr.Zero ? float.NaN : Unbox<Vec3>(r).y;
+        }
+        // Sets the player down at a point, facing yaw degrees about the up axis.
+        private static void putPlayer(Vec3 p, float yaw) {
+            movePlayer(p);
+            gameCall("=FirstPersonController.get_transform", "set_eulerAngles", FormattableString.Invariant($"0,{yaw:G6},0"));
+            g_failed = false;
+        }
+        /// <summary>
+        /// The engine's Quaternion.Euler in degrees: z first, then x, then y, all about fixed axes.
+        /// </summary>
+        private static void eulerRotation(Vec3 e, out Quat q) {
+            const float half = MathF.PI / 360f;
+            var qx = new Quat(MathF.Sin(e.x * half), 0, 0, MathF.Cos(e.x * half));
+            var qy = new Quat(0, MathF.Sin(e.y * half), 0, MathF.Cos(e.y * half));
+            var qz = new Quat(0, 0, MathF.Sin(e.z * half), MathF.Cos(e.z * half));
+            q = QuatMultiply(QuatMultiply(qy, qx), qz);
         }
     }
 }

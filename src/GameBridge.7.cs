@@ -28,6 +28,33 @@ public static partial class GameBridge
         });
     }
 
+    // A black veil over the whole screen at the given opacity, on a canvas above everything else;
+    // 0 takes it away.
+    static void fade(float a)
+    {
+        nint img = live(g_fadeImg);
+        if (a <= 0f)
+        {
+            if (img != IntPtr.Zero)
+                destroyNamed("evronia-fade");
+            freeHandle(ref g_fadeImg, false);
+            return;
+        }
+        if (img == IntPtr.Zero)
+        {
+            freeHandle(ref g_fadeImg, false);
+            nint root = screenCanvas("evronia-fade", 32767);
+            if (root == IntPtr.Zero)
+                return;
+            // Centred and larger than any screen, so it covers every aspect ratio.
+            img = overlayOn(goTransform(root), "veil", new Vec2(20000f, 20000f));
+            if (img == IntPtr.Zero)
+                return;
+            g_fadeImg = keep(img);
+        }
+        graphicColor(img, 0f, 0f, 0f, Math.Min(1f, a));
+    }
+
     /// <summary>
     /// Sizes the card from its text: the wider of the two lines plus 96 px of padding, at least 480
     /// px wide and a fixed 169 px tall after rounding up.
@@ -155,6 +182,47 @@ public static partial class GameBridge
         }
     }
 
+    /// <summary>
+    /// The player's own walking and looking: off takes the FirstPersonController and its
+    /// CharacterController out (kept in g_fpcOff and g_ccOff), on puts exactly those back.
+    /// </summary>
+    static unsafe void playerControls(bool on)
+    {
+        nint behaviour = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Behaviour");
+        nint collider = klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "Collider");
+        bool enabled = on;
+        if (on)
+        {
+            nint fpcOn = live(g_fpcOff), ccOn = live(g_ccOff);
+            if (fpcOn != IntPtr.Zero)
+                call(behaviour, fpcOn, "set_enabled", 1, "System.Boolean", (IntPtr)(&enabled));
+            if (ccOn != IntPtr.Zero)
+                call(collider, ccOn, "set_enabled", 1, "System.Boolean", (IntPtr)(&enabled));
+            freeHandle(ref g_fpcOff, false);
+            freeHandle(ref g_ccOff, false);
+            g_failed = false;
+            return;
+        }
+        // Already off.
+        if (g_fpcOff != IntPtr.Zero)
+            return;
+        nint fpcK = gameClass("FirstPersonController");
+        nint fpc = fpcK == IntPtr.Zero ? IntPtr.Zero : instanceOf(fpcK);
+        g_failed = false;
+        if (fpc == IntPtr.Zero)
+            return;
+        nint cc = componentOf(call(ClassHandles.Component, fpc, "get_gameObject", 0, null),
+                              klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "CharacterController"));
+        call(behaviour, fpc, "set_enabled", 1, "System.Boolean", (IntPtr)(&enabled));
+        g_fpcOff = keep(fpc);
+        if (cc != IntPtr.Zero)
+        {
+            call(collider, cc, "set_enabled", 1, "System.Boolean", (IntPtr)(&enabled));
+            g_ccOff = keep(cc);
+        }
+        g_failed = false;
+    }
+
     static void startWalkBack()
     {
         g_arrest = Arrest.WalkBack;
@@ -200,6 +268,229 @@ public static partial class GameBridge
             return;
         }
         g_policeTick = false;
+    }
+
+    /// <summary>
+    /// One step of everything the police does: the local arrest through its phases, other
+    /// players' arrests and the cars driving off. True while any of them still needs steps.
+    /// </summary>
+    static bool policeStep(double t)
+    {
+        deskOfficerLater();
+        foreach (int actor in new List<int>(g_remoteArrests.Keys))
+            remoteArrestStep(actor, t);
+        for (int i = g_leaving.Count - 1; i >= 0; i--)
+        {
+            // A car that ran out of road is gone.
+            PoliceCar car = g_leaving[i];
+            if (driveCar(car, t))
+                continue;
+            dropCar(ref car);
+            g_leaving.RemoveAt(i);
+        }
+        switch (g_arrest)
+        {
+            case Arrest.Approach:
+                if (!driveCar(g_car, t))
+                {
+                    endArrest(false);
+                    break;
+                }
+                // Stopped at the kerb: the screen goes black and the player sits in the car.
+                if (g_car.v < 0.05f && g_car.s >= g_car.stopAt - 0.1f)
+                {
+                    g_arrest = Arrest.Pickup;
+                    g_phaseAt = t;
+                    blackout(() =>
+                    {
+                        if (g_car == null || g_arrest != Arrest.Pickup)
+                            return;
+                        playerControls(false);
+                        g_seated = true;
+                        g_lookOff = 0f;
+                        g_lookSet = float.NaN;
+                        seatPlayer(g_car);
+                    });
+                    policeHint(Localize("Du bist verhaftet!", "You are under arrest!"));
+                    ld_log("police: picked up");
+                }
+                break;
+            case Arrest.Pickup:
+                driveCar(g_car, t);
+                if (g_seated)
+                    seatPlayer(g_car);
+                // Once the fade is over, the car takes the road to the station.
+                if (t - g_phaseAt >= 1.6)
+                {
+                    g_car.path = g_plan.ride;
+                    g_car.at = new float[g_car.path.Count];
+                    for (int i = 1; i < g_car.path.Count; i++)
+                        g_car.at[i] = g_car.at[i - 1] + FlatDistance(g_car.path[i], g_car.path[i - 1]);
+                    g_car.s = 0f;
+                    g_car.v = 0f;
+                    g_car.stopAt = g_plan.rideStop;
+                    g_arrest = Arrest.Ride;
+                    g_phaseAt = t;
+                    policeHint(Localize("Auf dem Weg zur Wache", "On the way to the station"));
+                }
+                break;
+            case Arrest.Ride:
+                if (!driveCar(g_car, t))
+                {
+                    endArrest(false);
+                    break;
+                }
+                if (g_seated)
+                    seatPlayer(g_car);
+                // At the station: black again, and the player stands in the cell behind a shut door.
+                if (g_car.v < 0.05f && g_car.s >= g_car.stopAt - 0.1f)
+                {
+                    g_arrest = Arrest.Drop;
+                    g_phaseAt = t;
+                    blackout(() =>
+                    {
+                        if (g_arrest != Arrest.Drop)
+                            return;
+                        g_seated = false;
+                        putPlayer(stCellSpot(), ShellYaw(0f));
+                        cellDoor(false, false);
+                        playerControls(true);
+                        g_cellUntil = now() + g_cellSecs;
+                        g_arrest = Arrest.Cell;
+                        policeHint(Localize("In der Zelle", "In the cell") + " · " + fixed0(g_cellSecs) + " s");
+                        ld_log($"police: in the cell for {fixed0(g_cellSecs)} s");
+                    });
+                }
+                break;
+            case Arrest.Drop:
+                driveCar(g_car, t);
+                if (g_seated)
+                    seatPlayer(g_car);
+                break;
+            case Arrest.Cell:
+                // The car is no longer needed.
+                if (g_car != null)
+                {
+                    g_car.stopAt = -1f;
+                    g_leaving.Add(g_car);
+                    g_car = null;
+                }
+                if (t >= g_cellUntil)
+                    endArrest(true);
+                break;
+            case Arrest.WalkBack:
+                // Over once the player is back in the store, or after the walk's time.
+                if (inStore() || t >= g_walkUntil)
+                {
+                    g_arrest = Arrest.None;
+                    policeHint("");
+                    ld_log("police: over");
+                }
+                break;
+        }
+        return g_arrest != Arrest.None || g_leaving.Count > 0 || g_remoteArrests.Count > 0;
+    }
+
+    /// <summary>
+    /// Ends the local arrest and gives the player the controls back. After a served cell stay the
+    /// door opens and the way back to the store begins; otherwise the car drives off and the arrest
+    /// is simply over.
+    /// </summary>
+    static void endArrest(bool served)
+    {
+        if (g_seated)
+        {
+            g_seated = false;
+            playerControls(true);
+        }
+        g_plan = null;
+        if (served)
+        {
+            cellDoor(true, true);
+            startWalkBack();
+            policeHint(Localize("Frei! Zurück in den Laden.", "Free! Back to the store."));
+            ld_log("police: out of the cell");
+            return;
+        }
+        if (g_car != null)
+        {
+            g_car.stopAt = -1f;
+            g_leaving.Add(g_car);
+            g_car = null;
+        }
+        g_arrest = Arrest.None;
+        policeHint("");
+        ld_log("police: arrest ended");
+    }
+
+    /// <summary>
+    /// Drops every police car, local and remote, gives the player the controls back, and clears
+    /// the fade and the hint.
+    /// </summary>
+    static void policeReset()
+    {
+        dropCar(ref g_car);
+        foreach (PoliceCar leaving in g_leaving)
+        {
+            PoliceCar car = leaving;
+            dropCar(ref car);
+        }
+        g_leaving.Clear();
+        foreach (var arrest in g_remoteArrests.Values)
+        {
+            PoliceCar car = arrest.car;
+            dropCar(ref car);
+        }
+        g_remoteArrests.Clear();
+        g_remotePlans.Clear();
+        g_seated = false;
+        playerControls(true);
+        g_arrest = Arrest.None;
+        g_plan = null;
+        fade(0f);
+        policeHint("");
+    }
+
+    /// <summary>
+    /// The police card at the top of the screen: the line under a POLICE title, on a canvas of its
+    /// own. An empty line takes the card away; the same line is not drawn twice.
+    /// </summary>
+    static unsafe void policeHint(string line)
+    {
+        if (line == g_hintText)
+            return;
+        g_hintText = line;
+        if (string.IsNullOrEmpty(line))
+        {
+            overlaySet(live(g_hintRaw), null);
+            freeHandle(ref g_hintRaw, false);
+            freeHandle(ref g_hintRoot, true);
+            return;
+        }
+        byte[] png = policeHintPNG(Localize("POLIZEI", "POLICE"), line, out int w, out int h);
+        if (png == null)
+            return;
+        nint root = live(g_hintRoot);
+        if (root == IntPtr.Zero)
+        {
+            freeHandle(ref g_hintRaw, false);
+            freeHandle(ref g_hintRoot, true);
+            root = screenCanvas("evronia-police-hint", 32100);
+            if (root == IntPtr.Zero)
+                return;
+            g_hintRoot = keep(root);
+        }
+        // Drawn at twice its size, 90 px below the top of the 1080-high canvas.
+        var size = new Vec2(w / 2f, h / 2f);
+        nint raw = overlayOn(goTransform(root), "card", size);
+        if (raw == IntPtr.Zero)
+            return;
+        if (g_hintRaw == IntPtr.Zero)
+            g_hintRaw = keep(raw);
+        var at = new Vec2(0f, 540f - 90f - size.y / 2f);
+        call(ClassHandles.RectTransform, transformOf(raw), "set_anchoredPosition", 1, "UnityEngine.Vector2", (IntPtr)(&at));
+        overlaySet(raw, png);
+        g_failed = false;
     }
 
     static void remoteArrest(int actor, double cellSeconds)
@@ -306,6 +597,60 @@ public static partial class GameBridge
             g_remotePlans[actor] = (plan.Item1, plan.Item2, 4);
     }
 
+    /// <summary>
+    /// The people around: every Customer, street people included as its subclasses. The scan is
+    /// kept as GC handles for 2 s; people gone since then are left out.
+    /// </summary>
+    static List<nint> customersNow()
+    {
+        if (now() - g_custAt > 2d)
+        {
+            g_custAt = now();
+            foreach (nint h in g_custHandles)
+                Il2CppNative.il2cpp_gchandle_free(h);
+            g_custHandles.Clear();
+            foreach (nint c in objectsOf("Customer"))
+                g_custHandles.Add(keep(c));
+            g_failed = false;
+        }
+        var people = new List<nint>();
+        foreach (nint h in g_custHandles)
+        {
+            nint c = live(h);
+            if (c != IntPtr.Zero)
+                people.Add(c);
+        }
+        return people;
+    }
+
+    /// <summary>
+    /// Every component of a class on an object and anywhere below it, inactive ones included.
+    /// </summary>
+    static unsafe List<nint> compsDeep(nint go, nint klass)
+    {
+        if (go == IntPtr.Zero || klass == IntPtr.Zero)
+            return new List<nint>();
+        bool inactive = true;
+        nint arr = call(ClassHandles.GameObject, go, "GetComponentsInChildren", 2, "System.Type,System.Boolean",
+                        typeOf(klass), (IntPtr)(&inactive));
+        g_failed = false;
+        return arrayObjects(arr);
+    }
+
+    // A transform's world position; NaN when it cannot be read.
+    static Vec3 tpos(nint t)
+    {
+        nint r = call(ClassHandles.Transform, t, "get_position", 0, null);
+        g_failed = false;
+        return r == IntPtr.Zero ? MakeVec(float.NaN, float.NaN, float.NaN) : Unbox<Vec3>(r);
+    }
+
+    // A component's world position, through its transform.
+    static Vec3 posOf(nint c)
+    {
+        return tpos(transformOf(c));
+    }
+
     // Picks an adult street person near the player whose model can be copied as an officer.
     static nint driverTemplate()
     {
@@ -317,7 +662,7 @@ public static partial class GameBridge
         foreach (nint person in customersNow())
         {
             // Objects whose class is exactly Customer are skipped.
-            if (className(Il2CppApi.il2cpp_object_get_class(person)) == "Customer")
+            if (className(Il2CppNative.il2cpp_object_get_class(person)) == "Customer")
                 continue;
             nint go = call(ClassHandles.Component, person, "get_gameObject", 0, null, Array.Empty<nint>());
             // The failure flag is cleared after each call; a zero result is handled right here.
@@ -349,6 +694,74 @@ public static partial class GameBridge
         }
         // Returns the gameObject, not the person, or zero when nobody fits.
         return best;
+    }
+
+    /// <summary>
+    /// The 15 bones of a figure in s_boneNames order (hips, chest, head, arms, legs), found by name
+    /// anywhere under the animator; null when one is missing. A figure without them is remembered,
+    /// so it is searched only once.
+    /// </summary>
+    static nint[] findBones(nint animator)
+    {
+        int id = instanceId(animator);
+        if (s_humanKnown.TryGetValue(id, out bool human) && !human)
+            return null;
+        nint go = call(ClassHandles.Component, animator, "get_gameObject", 0, null, Array.Empty<nint>());
+        g_failed = false;
+        // The first transform of a name wins, which is the one nearest the top.
+        var byKey = new Dictionary<string, nint>();
+        foreach (nint t in compsDeep(go, ClassHandles.Transform))
+            byKey.TryAdd(boneKey(goName(t)), t);
+        var bones = new nint[RagPointCount];
+        for (int i = 0; i < RagPointCount; i++)
+        {
+            foreach (string name in s_boneNames[i])
+                if (byKey.TryGetValue(name, out bones[i]))
+                    break;
+            if (bones[i] == IntPtr.Zero)
+            {
+                s_humanKnown[id] = false;
+                ld_log($"bones: '{goName(go)}' has no '{s_boneNames[i][0]}'");
+                return null;
+            }
+        }
+        s_humanKnown[id] = true;
+        return bones;
+    }
+
+    // A GC handle that keeps an object from being collected; zero for none.
+    static nint keep(nint o)
+    {
+        return o == IntPtr.Zero ? IntPtr.Zero : Il2CppNative.il2cpp_gchandle_new(o, false);
+    }
+
+    // The object a handle keeps, or zero once the engine has destroyed it.
+    static nint live(nint h)
+    {
+        if (h == IntPtr.Zero)
+            return IntPtr.Zero;
+        nint o = Il2CppNative.il2cpp_gchandle_get_target(h);
+        return unityAlive(o) ? o : IntPtr.Zero;
+    }
+
+    /// <summary>
+    /// An empty child of parent at a local point, turned yaw degrees about the up axis; its
+    /// transform, to hang other parts on.
+    /// </summary>
+    static unsafe nint holder(nint parent, string name, Vec3 lp, float yaw)
+    {
+        // newGameObject reads g_failed, so an earlier failure must not count against it.
+        g_failed = false;
+        nint go = newGameObject(name);
+        if (go == IntPtr.Zero)
+            return IntPtr.Zero;
+        nint t = goTransform(go);
+        bool stay = false;
+        call(ClassHandles.Transform, t, "SetParent", 2, "UnityEngine.Transform,System.Boolean", parent, (IntPtr)(&stay));
+        eulerRotation(MakeVec(0f, yaw, 0f), out Quat q);
+        place(go, lp, q, MakeVec(1f, 1f, 1f));
+        g_failed = false;
+        return t;
     }
 
     static void addDeskOfficer(nint parent, Vec3 seat, float yaw)
@@ -431,7 +844,7 @@ public static partial class GameBridge
         if (boxed == IntPtr.Zero)
             return false;
         // A boxed Unity Bounds holds its centre and then its extents as six floats.
-        float* f = (float*)Il2CppApi.il2cpp_object_unbox(boxed);
+        float* f = (float*)Il2CppNative.il2cpp_object_unbox(boxed);
         c = MakeVec(f[0], f[1], f[2]);
         e = MakeVec(f[3], f[4], f[5]);
         return true;
@@ -480,6 +893,124 @@ public static partial class GameBridge
                       MakeVec(MathF.Abs(x1 - x0), MathF.Abs(y1 - y0), MathF.Abs(z1 - z0)));
     }
 
+    /// <summary>
+    /// One of the engine's primitives (0 sphere, 1 capsule, 2 cylinder, 3 cube, 5 quad) under a
+    /// parent transform at a local point and scale, drawn with mat; without solid its collider
+    /// goes. Gives the GameObject.
+    /// </summary>
+    static unsafe nint primitive(int kind, nint parent, Vec3 lp, Vec3 ls, nint mat, bool solid)
+    {
+        nint go = call(ClassHandles.GameObject, IntPtr.Zero, "CreatePrimitive", 1, "UnityEngine.PrimitiveType", (IntPtr)(&kind));
+        if (go == IntPtr.Zero)
+            return IntPtr.Zero;
+        bool stay = false;
+        if (parent != IntPtr.Zero)
+            call(ClassHandles.Transform, goTransform(go), "SetParent", 2, "UnityEngine.Transform,System.Boolean", parent, (IntPtr)(&stay));
+        place(go, lp, new Quat(0f, 0f, 0f, 1f), ls);
+        if (mat != IntPtr.Zero)
+            call(ClassHandles.Renderer, componentOf(go, ClassHandles.Renderer), "set_sharedMaterial", 1, "UnityEngine.Material", mat);
+        if (!solid)
+            unityDestroy(componentOf(go, klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "Collider")));
+        return go;
+    }
+
+    // A box collider with nothing to see, so bars and rails block like walls.
+    static unsafe void invisibleWall(nint parent, Vec3 c, Vec3 size)
+    {
+        nint t = holder(parent, "evronia-wall", c, 0f);
+        if (t == IntPtr.Zero)
+            return;
+        call(ClassHandles.Transform, t, "set_localScale", 1, "UnityEngine.Vector3", (IntPtr)(&size));
+        addComponent(call(ClassHandles.Component, t, "get_gameObject", 0, null),
+                     klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "BoxCollider"));
+    }
+
+    // A point light under a parent transform; gives the Light.
+    static unsafe nint pointLight(nint parent, Vec3 lp, Color c, float intensity, float range)
+    {
+        nint lk = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Light");
+        nint t = holder(parent, "evronia-light", lp, 0f);
+        nint l = t == IntPtr.Zero ? IntPtr.Zero : addComponent(call(ClassHandles.Component, t, "get_gameObject", 0, null), lk);
+        if (l == IntPtr.Zero)
+            return IntPtr.Zero;
+        // LightType 2 is Point.
+        int point = 2;
+        call(lk, l, "set_type", 1, "UnityEngine.LightType", (IntPtr)(&point));
+        call(lk, l, "set_color", 1, "UnityEngine.Color", (IntPtr)(&c));
+        call(lk, l, "set_intensity", 1, "System.Single", (IntPtr)(&intensity));
+        call(lk, l, "set_range", 1, "System.Single", (IntPtr)(&range));
+        return l;
+    }
+
+    // A plain lit colour; one material per colour, kept for the whole station.
+    static nint M(float r, float g, float b)
+    {
+        Color c = new Color(r, g, b, 1f);
+        uint key = colKey(c);
+        g_stMats.TryGetValue(key, out nint h);
+        nint m = live(h);
+        if (m != IntPtr.Zero)
+            return m;
+        freeHandle(ref h, false);
+        m = litMaterial(c, IntPtr.Zero, 1f);
+        g_stMats[key] = keep(m);
+        return m;
+    }
+
+    // A colour that lights itself: unlit, so the scene's light does not dim it.
+    static nint Glow(float r, float g, float b)
+    {
+        return unlitMaterial(new Color(r, g, b, 1f));
+    }
+
+    /// <summary>
+    /// A surface's material tiled tu by tv times, shared by every box whose tiling rounds to the
+    /// same tenth.
+    /// </summary>
+    static unsafe nint surfMat(Surf s, float tu, float tv)
+    {
+        string key = $"{s.key}|{MathF.Round(tu, 1)}|{MathF.Round(tv, 1)}";
+        g_stTiled.TryGetValue(key, out nint h);
+        nint m = live(h);
+        if (m != IntPtr.Zero)
+            return m;
+        freeHandle(ref h, false);
+        m = litMaterial(s.tint, live(s.tex), 1f);
+        if (m == IntPtr.Zero)
+            return IntPtr.Zero;
+        Vec2 tiling = new Vec2(tu, tv);
+        call(ClassHandles.Material, m, "set_mainTextureScale", 1, "UnityEngine.Vector2", (IntPtr)(&tiling));
+        matFloat(m, "_Metallic", s.metal);
+        matFloat(m, "_Smoothness", s.gloss);
+        g_stTiled[key] = keep(m);
+        return m;
+    }
+
+    // The clear glass of the desk screen, made once: the lit material switched to alpha blending.
+    static unsafe nint glassMat()
+    {
+        nint m = live(g_stGlassH);
+        if (m != IntPtr.Zero)
+            return m;
+        freeHandle(ref g_stGlassH, false);
+        m = litMaterial(new Color(0.80f, 0.90f, 0.95f, 0.25f), IntPtr.Zero, 1f);
+        if (m == IntPtr.Zero)
+            return IntPtr.Zero;
+        // URP Lit's transparent surface: SrcAlpha (5) over OneMinusSrcAlpha (10), no depth
+        // writes, drawn in the transparent queue.
+        matFloat(m, "_Surface", 1f);
+        matFloat(m, "_Blend", 0f);
+        matFloat(m, "_SrcBlend", 5f);
+        matFloat(m, "_DstBlend", 10f);
+        matFloat(m, "_ZWrite", 0f);
+        matFloat(m, "_Smoothness", 0.9f);
+        call(ClassHandles.Material, m, "EnableKeyword", 1, "System.String", ToIl2CppString("_SURFACE_TYPE_TRANSPARENT"));
+        int queue = 3000;
+        call(ClassHandles.Material, m, "set_renderQueue", 1, "System.Int32", (IntPtr)(&queue));
+        g_stGlassH = keep(m);
+        return m;
+    }
+
     static void PlaceSign(nint parent, Vec3 lp, float yaw, float w, float h, string text, nint plate, Color ink, float maxSize)
     {
         nint it = holder(parent, "sign", lp, yaw);
@@ -487,6 +1018,49 @@ public static partial class GameBridge
             return;
         primitive(3, it, MakeVec(0f, 0f, 0.02f), MakeVec(w, h, 0.04f), plate, false);
         boardText(it, MakeVec(0f, 0f, -0.005f), new Vec2(w * 0.88f, h * 0.78f), text, ink, maxSize);
+    }
+
+    /// <summary>
+    /// One line of text on a quad of size metres, facing -Z like the sign's face: drawn white on
+    /// clear at 128 px per area height, centred, at most maxSize area heights tall and shrunk to
+    /// the width. The material tints it with ink; clear pixels are cut away.
+    /// </summary>
+    static unsafe void boardText(nint parent, Vec3 lp, Vec2 size, string text, Color ink, float maxSize)
+    {
+        const int H = 128;
+        int W = Math.Min(2048, (int)Math.Ceiling(H * size.x / size.y));
+        byte[] png = drawPNG(W, H, o =>
+        {
+            using (CanvasGraphics g = new CanvasGraphics(o, H))
+            {
+                double px = maxSize * H;
+                px *= Math.Min(1d, W * 0.96 / Math.Max(1d, textWidth(text, kFont, true, px)));
+                // 0.36 of the size below the middle puts the capitals' centre on it.
+                cgText(g, text, px, 1d, 1d, 1d, W / 2d, H / 2d - px * 0.36, W, 1);
+            }
+        });
+        nint tex = textureFromPNG(png);
+        if (tex == IntPtr.Zero)
+            return;
+        nint m = litMaterial(ink, tex, 1f);
+        if (m == IntPtr.Zero)
+            return;
+        // Alpha test, which both the URP Lit and the Standard shader know; 2450 is the AlphaTest queue.
+        int queue = 2450;
+        call(ClassHandles.Material, m, "EnableKeyword", 1, "System.String", ToIl2CppString("_ALPHATEST_ON"));
+        call(ClassHandles.Material, m, "set_renderQueue", 1, "System.Int32", (IntPtr)(&queue));
+        matFloat(m, "_AlphaClip", 1f);
+        matFloat(m, "_Cutoff", 0.5f);
+        g_failed = false;
+        primitive(5, parent, lp, MakeVec(size.x, size.y, 1f), m, false);
+    }
+
+    // Sets an object's local rotation from Euler angles in degrees.
+    static unsafe void turn(nint go, float x, float y, float z)
+    {
+        Vec3 e = MakeVec(x, y, z);
+        call(ClassHandles.Transform, goTransform(go), "set_localEulerAngles", 1, "UnityEngine.Vector3", (IntPtr)(&e));
+        g_failed = false;
     }
 
     // Tileable value noise with smoothstep interpolation.

@@ -25,7 +25,7 @@ namespace VelleLix
                 // Axis-aligned overlap of the renderer bounds with the box; touching counts as
                 // inside.
                 if(c.x+e.x<mn.x||c.x-e.x>mx.x||c.y+e.y<mn.y||c.y-e.y>mx.y||c.z+e.z<mn.z||c.z-e.z>mx.z) continue;
-                string nm=compName(m);
+                string nm=goName(m);
                 if(nm=="Cube"||nm=="Cylinder"||nm=="Sphere"||nm=="Capsule"||nm=="Quad"||nm=="text"||nm.StartsWith("evronia")) continue;
                 // Only the first 12 are logged, but all of them are counted.
                 if(n++<12) ld_log($"station: in the cell block: '{nm}' bottom {fixed2(c.y-e.y)} centre ({fixed2(c.x)}, {fixed2(c.z)}) half ({fixed2(e.x)}, {fixed2(e.z)})");
@@ -248,6 +248,37 @@ namespace VelleLix
             catch (Exception e) { ld_log("drawPNG: " + e.GetType().Name + ": " + e.Message); return null; }
         }
 
+        // GDI+ draws on a clear 32-bit ARGB bitmap. Up to 512×512 the result is PNG; bigger
+        // pictures come back raw ("LDRW", RGBA, bottom row first as texture rows run), so the
+        // game thread copies them instead of decoding a large PNG.
+        private static unsafe byte[] renderPNG(int w, int h, Action<object> draw)
+        {
+            using (var bmp=new Bitmap(w,h,System.Drawing.Imaging.PixelFormat.Format32bppArgb)) {
+                using (var g=Graphics.FromImage(bmp)) {
+                    g.Clear(System.Drawing.Color.Transparent);
+                    g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                    draw(g);
+                }
+                if ((long)w*h <= 512*512) {
+                    using (var ms=new MemoryStream()) { bmp.Save(ms,System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); }
+                }
+                var raw=new byte[12L+(long)w*h*4];
+                raw[0]=(byte)'L'; raw[1]=(byte)'D'; raw[2]=(byte)'R'; raw[3]=(byte)'W';
+                BitConverter.TryWriteBytes(new Span<byte>(raw,4,4),w);
+                BitConverter.TryWriteBytes(new Span<byte>(raw,8,4),h);
+                var bd=bmp.LockBits(new Rectangle(0,0,w,h),System.Drawing.Imaging.ImageLockMode.ReadOnly,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                try {
+                    long o=12;
+                    for (int y=h-1;y>=0;y--) {
+                        // GDI+ keeps each pixel as B, G, R, A in memory.
+                        byte* row=(byte*)bd.Scan0+(long)y*bd.Stride;
+                        for (int x=0;x<w;x++,o+=4) { raw[o]=row[x*4+2]; raw[o+1]=row[x*4+1]; raw[o+2]=row[x*4]; raw[o+3]=row[x*4+3]; }
+                    }
+                } finally { bmp.UnlockBits(bd); }
+                return raw;
+            }
+        }
+
         // "LDRW" header, width and height, then w*h*4 bytes of pixels.
         private static bool isRawPixels(byte[] png, out int w, out int h)
         {
@@ -262,6 +293,75 @@ namespace VelleLix
         static nint texture2DClass()
         {
             return klassOf("UnityEngine.CoreModule.dll","UnityEngine","Texture2D");
+        }
+
+        // A Texture2D from PNG bytes (ImageConversion.LoadImage) or from the raw "LDRW" form
+        // (RGBA32, rows from the bottom); with mipmaps unless t_noMips. A PNG of a size the pool
+        // holds reuses a pooled texture. Zero for no data or a failed load.
+        static unsafe nint textureFromPNG(byte[] png)
+        {
+            if (png == null || png.Length == 0) return IntPtr.Zero;
+            nint k = texture2DClass(), tex = IntPtr.Zero;
+            bool raw = isRawPixels(png, out int w, out int h);
+            // A PNG's width and height stand big-endian at bytes 16 and 20, in its IHDR chunk.
+            if (!raw && png.Length > 24 && g_texPool.TryGetValue((png[16]<<24|png[17]<<16|png[18]<<8|png[19], png[20]<<24|png[21]<<16|png[22]<<8|png[23]), out var pool))
+                while (tex == IntPtr.Zero && pool.Count > 0) {
+                    nint ph = pool[pool.Count-1]; pool.RemoveAt(pool.Count-1);
+                    tex = live(ph); freeHandle(ref ph, false);
+                }
+            if (tex == IntPtr.Zero) {
+                // 4 is TextureFormat.RGBA32; LoadImage sizes a PNG's texture itself.
+                int tw = raw ? w : 2, th = raw ? h : 2, fmt = 4; bool mips = !t_noMips;
+                tex = Il2CppNative.il2cpp_object_new(k);
+                call(k, tex, ".ctor", 4, "System.Int32,System.Int32,UnityEngine.TextureFormat,System.Boolean",
+                     (IntPtr)(&tw), (IntPtr)(&th), (IntPtr)(&fmt), (IntPtr)(&mips));
+                if (g_failed) return IntPtr.Zero;
+            }
+            int off = raw ? 12 : 0, len = raw ? w*h*4 : png.Length;
+            nint bytes = Il2CppNative.il2cpp_array_new(klassOf("mscorlib.dll","System","Byte"), (nuint)len);
+            System.Runtime.InteropServices.Marshal.Copy(png, off, (IntPtr)arrayData(bytes), len);
+            if (raw) {
+                call(k, tex, "LoadRawTextureData", 1, "System.Byte[]", bytes);
+                call(k, tex, "Apply", 0, null);
+                if (!g_failed) return tex;
+            } else {
+                nint ok = call(klassOf("UnityEngine.ImageConversionModule.dll","UnityEngine","ImageConversion"), IntPtr.Zero,
+                               "LoadImage", 2, "UnityEngine.Texture2D,System.Byte[]", tex, bytes);
+                if (ok != IntPtr.Zero && Unbox<bool>(ok)) return tex;
+            }
+            ld_log("texture: the picture did not load");
+            unityDestroy(tex);
+            return IntPtr.Zero;
+        }
+
+        // A new material on the first of these shaders the game has; zero, logged once, when none.
+        static nint shaderMaterial(params string[] names)
+        {
+            nint shK = klassOf("UnityEngine.CoreModule.dll","UnityEngine","Shader");
+            foreach (var n in names) {
+                nint sh = call(shK, IntPtr.Zero, "Find", 1, "System.String", ToIl2CppString(n));
+                g_failed = false;
+                if (sh == IntPtr.Zero) continue;
+                nint m = Il2CppNative.il2cpp_object_new(ClassHandles.Material);
+                call(ClassHandles.Material, m, ".ctor", 1, "UnityEngine.Shader", sh);
+                return g_failed ? IntPtr.Zero : m;
+            }
+            if (s_loggedMats.Add(names[0])) ld_log("material: no shader " + string.Join(" / ", names));
+            return IntPtr.Zero;
+        }
+
+        // A lit material of a colour; with a texture, repeated `tiling` times across each face.
+        static unsafe nint litMaterial(Color c, nint tex, float tiling)
+        {
+            nint m = shaderMaterial("Universal Render Pipeline/Lit", "Standard");
+            if (m == IntPtr.Zero) return IntPtr.Zero;
+            call(ClassHandles.Material, m, "set_color", 1, "UnityEngine.Color", (IntPtr)(&c));
+            if (tex != IntPtr.Zero) {
+                var s = new Vec2(tiling, tiling);
+                call(ClassHandles.Material, m, "set_mainTexture", 1, "UnityEngine.Texture", tex);
+                call(ClassHandles.Material, m, "set_mainTextureScale", 1, "UnityEngine.Vector2", (IntPtr)(&s));
+            }
+            return m;
         }
 
         static nint woodTexture()
@@ -339,6 +439,42 @@ namespace VelleLix
             point=*(Vec3*)h; return true;
         }
 
+        /* One static Physics method, looked up once into m and invoked with raw
+           argument pointers: its boxed result, or zero when it is missing or throws. */
+        static unsafe nint physicsQuery(ref nint m, string name, int argc, string sig, void** args) {
+            if (m == IntPtr.Zero) m = findMethod(physicsK(), name, argc, sig);
+            if (m == IntPtr.Zero) { g_failed = true; return IntPtr.Zero; }
+            nint exc = IntPtr.Zero;
+            var r = Il2CppNative.il2cpp_runtime_invoke(m, IntPtr.Zero, args, ref exc);
+            if (exc != IntPtr.Zero) { g_failed = true; return IntPtr.Zero; }
+            return r;
+        }
+
+        // Anything solid on the straight line from a to b; triggers do not count.
+        static unsafe bool lineBlocked(Vec3 a, Vec3 b) {
+            int mask=-1, q=1;
+            var pa = stackalloc void*[4] { &a, &b, &mask, &q };
+            var r = physicsQuery(ref s_linecastM, "Linecast", 4, "UnityEngine.Vector3,UnityEngine.Vector3,System.Int32,UnityEngine.QueryTriggerInteraction", pa);
+            return r!=IntPtr.Zero && Unbox<byte>(r)!=0;
+        }
+
+        static nint colliderK() {
+            if (g_colliderK == IntPtr.Zero)
+                g_colliderK = klassOf("UnityEngine.PhysicsModule.dll","UnityEngine","Collider");
+            return g_colliderK;
+        }
+
+        /* How many solid colliders reach into a box (centre, half size, turn);
+           counting stops at 16. Triggers do not count. */
+        static unsafe int overlapCount(Vec3 c, Vec3 half, Quat rot) {
+            if (colliderK() == IntPtr.Zero) return 0;
+            var buf = Il2CppNative.il2cpp_array_new(colliderK(), 16);
+            int mask=-1, q=1;
+            var pa = stackalloc void*[6] { &c, &half, (void*)buf, &rot, &mask, &q };
+            var r = physicsQuery(ref s_overlapBoxM, "OverlapBoxNonAlloc", 6, "UnityEngine.Vector3,UnityEngine.Vector3,UnityEngine.Collider[],UnityEngine.Quaternion,System.Int32,UnityEngine.QueryTriggerInteraction", pa);
+            return r==IntPtr.Zero ? 0 : Unbox<int>(r);
+        }
+
         static void syncPhysics() {
             // Pushes moved transforms into the physics scene so the next ray casts see them.
             call(physicsK(), IntPtr.Zero, "SyncTransforms", 0, null, Array.Empty<nint>()); g_failed=false;
@@ -369,7 +505,7 @@ namespace VelleLix
                 var t0=new Vec3(s.a.x+s.f.x*3,playerPos().y+kToastPx,s.a.z+s.f.z*3);
                 s.floorY=rayHit(t0,MakeVec(0,-1,0),4,out var o)?o.y:playerPos().y;
             }
-            lookRotation(s.f,out s.q);
+            s.q=YawRotation(s.f);
             return true;
         }
 
@@ -496,6 +632,17 @@ namespace VelleLix
             // The stripe texture repeats once per 0.60 m of rail.
             solidCube(parentT,new Vec3(x,.82f,z-kGrowRate),new Vec3(len,.24f,.025f),
                       litMaterial(new Color(1,1,1,1),stripeTex,len/.60f));
+        }
+
+        // Beacon lamps of one of our sites on or off: every renderer under the root whose object
+        // name starts with the prefix. The lamps stay active, so they are found again to turn on.
+        static unsafe void flashBeacons(string root, string prefix, bool on) {
+            var go = findRootUncached(root); if (go == IntPtr.Zero) return;
+            foreach (var r in compsDeep(go, ClassHandles.Renderer)) {
+                if (il2str(call(ClassHandles.Object, r, "get_name", 0, null)).StartsWith(prefix))
+                    call(ClassHandles.Renderer, r, "set_enabled", 1, "System.Boolean", (IntPtr)(&on));
+            }
+            g_failed = false;
         }
 
         static void movePlayer(Vec3 p) {

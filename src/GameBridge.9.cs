@@ -132,6 +132,106 @@ public static partial class GameBridge
         return GameBridge.DirectWriteState.ok;
     }
 
+    /// <summary>
+    /// IUnknown::Release, vtable entry 2. A zero pointer is skipped.
+    /// </summary>
+    private unsafe static void comRelease(nint obj)
+    {
+        if (obj != IntPtr.Zero)
+        {
+            ((delegate* unmanaged[Stdcall]<nint, uint>)VSlot(obj, 2))(obj);
+        }
+    }
+
+    /// <summary>
+    /// A DirectWrite layout of s on one unwrapped line, or zero. Sizes are DIPs, which are pixels
+    /// at 96 dpi. The caller releases the layout.
+    /// </summary>
+    private unsafe static nint dwLayout(string s, string family, bool bold, float sizePx)
+    {
+        nint dw = GameBridge.DirectWriteState.dwrite;
+        nint format = IntPtr.Zero;
+        nint layout = IntPtr.Zero;
+        fixed (char* fam = family, locale = "en-us")
+        {
+            // IDWriteFactory::CreateTextFormat (15): weight 700 or 400, normal style, normal
+            // stretch (5), the system font collection.
+            if (((delegate* unmanaged[Stdcall]<nint, char*, nint, int, int, int, float, char*, nint*, int>)VSlot(dw, 15))(dw, fam, IntPtr.Zero, bold ? 700 : 400, 0, 5, sizePx, locale, &format) < 0)
+            {
+                return IntPtr.Zero;
+            }
+        }
+        try
+        {
+            // IDWriteTextFormat::SetWordWrapping (5) to DWRITE_WORD_WRAPPING_NO_WRAP.
+            ((delegate* unmanaged[Stdcall]<nint, int, int>)VSlot(format, 5))(format, 1);
+            fixed (char* text = s)
+            {
+                // IDWriteFactory::CreateTextLayout (18) with a box far wider than any text.
+                if (((delegate* unmanaged[Stdcall]<nint, char*, uint, nint, float, float, nint*, int>)VSlot(dw, 18))(dw, text, (uint)s.Length, format, 100000f, 100000f, &layout) < 0)
+                {
+                    return IntPtr.Zero;
+                }
+            }
+            return layout;
+        }
+        finally
+        {
+            comRelease(format);
+        }
+    }
+
+    /// <summary>
+    /// Width of s in pixels, without trailing spaces. DirectWrite measures when it is there, the
+    /// same way dwTextImg lays the text out; otherwise GDI+ measures like gdiTextWidth, on this
+    /// thread's own 1x1 surface in ToastGdi.
+    /// </summary>
+    private unsafe static double textWidth(string s, string family, bool bold, double sizePx)
+    {
+        if (string.IsNullOrEmpty(s))
+        {
+            return 0.0;
+        }
+        if (dwReady())
+        {
+            nint layout = dwLayout(s, family, bold, (float)sizePx);
+            if (layout != IntPtr.Zero)
+            {
+                try
+                {
+                    // IDWriteTextLayout::GetMetrics (60). DWRITE_TEXT_METRICS starts left, top,
+                    // width.
+                    float* metrics = stackalloc float[9];
+                    if (((delegate* unmanaged[Stdcall]<nint, float*, int>)VSlot(layout, 60))(layout, metrics) >= 0)
+                    {
+                        return metrics[2];
+                    }
+                }
+                finally
+                {
+                    comRelease(layout);
+                }
+            }
+        }
+        if (ToastGdi.measure == null)
+        {
+            ToastGdi.measureBmp = new System.Drawing.Bitmap(1, 1);
+            ToastGdi.measure = System.Drawing.Graphics.FromImage(ToastGdi.measureBmp);
+        }
+        System.Drawing.FontFamily fontFamily = gdiFamily(family, bold, out System.Drawing.FontStyle st);
+        try
+        {
+            using System.Drawing.Font font = new System.Drawing.Font(fontFamily, (float)sizePx, st, System.Drawing.GraphicsUnit.Pixel);
+            using System.Drawing.StringFormat stringFormat = (System.Drawing.StringFormat)System.Drawing.StringFormat.GenericTypographic.Clone();
+            stringFormat.FormatFlags |= System.Drawing.StringFormatFlags.LineLimit | System.Drawing.StringFormatFlags.NoClip;
+            return ToastGdi.measure.MeasureString(s, font, System.Drawing.PointF.Empty, stringFormat).Width;
+        }
+        finally
+        {
+            fontFamily?.Dispose();
+        }
+    }
+
     private static double gdiTextWidth(string s, string family, bool bold, double sizePx)
     {
         System.Drawing.FontFamily fontFamily = gdiFamily(family, bold, out System.Drawing.FontStyle st);
@@ -191,6 +291,142 @@ public static partial class GameBridge
             }
         }
         return gdiTextImg(s, family, bold, sizePx, pad);
+    }
+
+    /// <summary>
+    /// DirectWrite lays the text out and Direct2D draws it into a WIC bitmap (premultiplied BGRA),
+    /// twice: once with a clear brush and colour fonts on, which leaves only the colour glyphs
+    /// (emoji), and once in plain white, whose alpha is the mask. Margins match gdiTextImg.
+    /// </summary>
+    private unsafe static TextImg dwTextImg(string s, string family, bool bold, float sizePx, int pad)
+    {
+        nint layout = dwLayout(s, family, bold, sizePx);
+        if (layout == IntPtr.Zero)
+        {
+            return null;
+        }
+        nint bitmap = IntPtr.Zero;
+        nint target = IntPtr.Zero;
+        nint brush = IntPtr.Zero;
+        try
+        {
+            // IDWriteTextLayout::GetMetrics (60): left, top, width, width with trailing spaces,
+            // height, ..., line count.
+            float* metrics = stackalloc float[9];
+            if (((delegate* unmanaged[Stdcall]<nint, float*, int>)VSlot(layout, 60))(layout, metrics) < 0)
+            {
+                return null;
+            }
+            // IDWriteTextLayout::GetLineMetrics (59). Each DWRITE_LINE_METRICS is 24 bytes with the
+            // baseline, measured from the top of the line, at byte 16.
+            uint lineCount = Math.Max(1u, ((uint*)metrics)[8]);
+            byte* lines = stackalloc byte[(int)(lineCount * 24)];
+            uint got;
+            if (((delegate* unmanaged[Stdcall]<nint, byte*, uint, uint*, int>)VSlot(layout, 59))(layout, lines, lineCount, &got) < 0)
+            {
+                return null;
+            }
+            int margin = pad + 2;
+            int imgW = (int)Math.Ceiling(metrics[2]) + 2 * margin;
+            int imgH = (int)Math.Ceiling(metrics[4]) + 2 * margin;
+            nint wic = GameBridge.DirectWriteState.wic;
+            Guid pbgra = GUID_WICPixelFormat32bppPBGRA;
+            // IWICImagingFactory::CreateBitmap (17), WICBitmapCacheOnLoad (2).
+            if (((delegate* unmanaged[Stdcall]<nint, uint, uint, Guid*, int, nint*, int>)VSlot(wic, 17))(wic, (uint)imgW, (uint)imgH, &pbgra, 2, &bitmap) < 0)
+            {
+                return null;
+            }
+            // D2D1_RENDER_TARGET_PROPERTIES: default type, DXGI_FORMAT_B8G8R8A8_UNORM (87),
+            // premultiplied alpha (1), 96 dpi both ways, default usage and feature level.
+            int* props = stackalloc int[7] { 0, 87, 1, 0, 0, 0, 0 };
+            ((float*)props)[3] = 96f;
+            ((float*)props)[4] = 96f;
+            nint d2d = GameBridge.DirectWriteState.d2d;
+            // ID2D1Factory::CreateWicBitmapRenderTarget (13).
+            if (((delegate* unmanaged[Stdcall]<nint, nint, int*, nint*, int>)VSlot(d2d, 13))(d2d, bitmap, props, &target) < 0)
+            {
+                return null;
+            }
+            // ID2D1RenderTarget::SetTextAntialiasMode (34) to grayscale, since ClearType needs an
+            // opaque target.
+            ((delegate* unmanaged[Stdcall]<nint, int, void>)VSlot(target, 34))(target, 2);
+            Color clear = new Color(0f, 0f, 0f, 0f);
+            // ID2D1RenderTarget::CreateSolidColorBrush (8), starting clear.
+            if (((delegate* unmanaged[Stdcall]<nint, Color*, nint, nint*, int>)VSlot(target, 8))(target, &clear, IntPtr.Zero, &brush) < 0)
+            {
+                return null;
+            }
+            TextImg textImg = new TextImg
+            {
+                width = imgW,
+                height = imgH,
+                pad = margin,
+                baseline = (float)margin + *(float*)(lines + 16),
+                advance = metrics[2],
+                mask = new byte[imgW * imgH]
+            };
+            byte[] pixels = new byte[imgW * imgH * 4];
+            for (int pass = 0; pass < 2; pass++)
+            {
+                if (pass == 1)
+                {
+                    Color white = new Color(1f, 1f, 1f, 1f);
+                    // ID2D1SolidColorBrush::SetColor (8).
+                    ((delegate* unmanaged[Stdcall]<nint, Color*, void>)VSlot(brush, 8))(brush, &white);
+                }
+                // BeginDraw (48), Clear (47), DrawTextLayout (28) at the margin, with
+                // D2D1_DRAW_TEXT_OPTIONS_ENABLE_COLOR_FONT (4) on the first pass only, EndDraw (49).
+                ((delegate* unmanaged[Stdcall]<nint, void>)VSlot(target, 48))(target);
+                ((delegate* unmanaged[Stdcall]<nint, Color*, void>)VSlot(target, 47))(target, &clear);
+                ((delegate* unmanaged[Stdcall]<nint, Vec2, nint, nint, int, void>)VSlot(target, 28))(target, new Vec2(margin, margin), layout, brush, pass == 0 ? 4 : 0);
+                if (((delegate* unmanaged[Stdcall]<nint, ulong*, ulong*, int>)VSlot(target, 49))(target, null, null) < 0)
+                {
+                    return null;
+                }
+                fixed (byte* px = pixels)
+                {
+                    // IWICBitmapSource::CopyPixels (7) of the whole bitmap.
+                    if (((delegate* unmanaged[Stdcall]<nint, void*, uint, uint, byte*, int>)VSlot(bitmap, 7))(bitmap, null, (uint)(imgW * 4), (uint)pixels.Length, px) < 0)
+                    {
+                        return null;
+                    }
+                }
+                if (pass == 1)
+                {
+                    for (int i = 0; i < textImg.mask.Length; i++)
+                    {
+                        textImg.mask[i] = pixels[i * 4 + 3];
+                    }
+                    continue;
+                }
+                // The colour pass becomes straight RGBA; a pass with nothing drawn leaves no emoji
+                // layer.
+                byte[] emoji = new byte[pixels.Length];
+                bool any = false;
+                for (int i = 0; i < pixels.Length; i += 4)
+                {
+                    int a = pixels[i + 3];
+                    if (a == 0)
+                    {
+                        continue;
+                    }
+                    any = true;
+                    emoji[i] = (byte)Math.Min(255, pixels[i + 2] * 255 / a);
+                    emoji[i + 1] = (byte)Math.Min(255, pixels[i + 1] * 255 / a);
+                    emoji[i + 2] = (byte)Math.Min(255, pixels[i] * 255 / a);
+                    emoji[i + 3] = (byte)a;
+                }
+                textImg.emoji = any ? emoji : null;
+            }
+            return textImg;
+        }
+        finally
+        {
+            comRelease(brush);
+            comRelease(target);
+            comRelease(bitmap);
+            comRelease(layout);
+        }
     }
 
     private unsafe static TextImg gdiTextImg(string s, string family, bool bold, double sizePx, int pad)
@@ -439,6 +675,36 @@ public static partial class GameBridge
         g.Restore(gstate);
     }
 
+    /// <summary>
+    /// The emoji layer (straight RGBA) as a bitmap of the text image's size. GDI+ keeps 32bppArgb
+    /// as B, G, R, A in memory. The caller owns and disposes the bitmap.
+    /// </summary>
+    private unsafe static System.Drawing.Bitmap emojiBitmap(TextImg t)
+    {
+        System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(t.width, t.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, t.width, t.height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        try
+        {
+            for (int i = 0; i < t.height; i++)
+            {
+                byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                for (int j = 0; j < t.width; j++)
+                {
+                    int k = (i * t.width + j) * 4;
+                    ptr[j * 4] = t.emoji[k + 2];
+                    ptr[j * 4 + 1] = t.emoji[k + 1];
+                    ptr[j * 4 + 2] = t.emoji[k];
+                    ptr[j * 4 + 3] = t.emoji[k + 3];
+                }
+            }
+        }
+        finally
+        {
+            bitmap.UnlockBits(bitmapData);
+        }
+        return bitmap;
+    }
+
     private static void placeDown(System.Drawing.Graphics g, System.Drawing.Image bm, TextImg t, double x, double y)
     {
         g.DrawImage(bm, (float)(x - (double)t.pad), (float)(y - (double)t.baseline), t.width, t.height);
@@ -588,6 +854,89 @@ public static partial class GameBridge
         return data;
     }
 
+    /// <summary>
+    /// WIC decodes the first frame of any format it knows (WebP, HEIF, ...), converts it to 32-bit
+    /// BGRA, and GDI+ encodes that as PNG. Null when WIC cannot read the data.
+    /// </summary>
+    private unsafe static byte[] wicToPng(byte[] data)
+    {
+        nint wic = GameBridge.DirectWriteState.wic;
+        nint stream = IntPtr.Zero;
+        nint decoder = IntPtr.Zero;
+        nint frame = IntPtr.Zero;
+        nint converter = IntPtr.Zero;
+        try
+        {
+            // The stream reads the pinned array in place, so it stays pinned until the pixels are
+            // copied.
+            fixed (byte* src = data)
+            {
+                // IWICImagingFactory::CreateStream (14), IWICStream::InitializeFromMemory (16).
+                if (((delegate* unmanaged[Stdcall]<nint, nint*, int>)VSlot(wic, 14))(wic, &stream) < 0)
+                {
+                    return null;
+                }
+                if (((delegate* unmanaged[Stdcall]<nint, byte*, uint, int>)VSlot(stream, 16))(stream, src, (uint)data.Length) < 0)
+                {
+                    return null;
+                }
+                // CreateDecoderFromStream (4) with no preferred vendor and metadata on demand (0),
+                // then IWICBitmapDecoder::GetFrame (13) for frame 0.
+                if (((delegate* unmanaged[Stdcall]<nint, nint, Guid*, int, nint*, int>)VSlot(wic, 4))(wic, stream, null, 0, &decoder) < 0)
+                {
+                    return null;
+                }
+                if (((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)VSlot(decoder, 13))(decoder, 0u, &frame) < 0)
+                {
+                    return null;
+                }
+                // CreateFormatConverter (10), IWICFormatConverter::Initialize (8): no dither, no
+                // palette, custom palette type.
+                if (((delegate* unmanaged[Stdcall]<nint, nint*, int>)VSlot(wic, 10))(wic, &converter) < 0)
+                {
+                    return null;
+                }
+                Guid bgra = GUID_WICPixelFormat32bppBGRA;
+                if (((delegate* unmanaged[Stdcall]<nint, nint, Guid*, int, nint, double, int, int>)VSlot(converter, 8))(converter, frame, &bgra, 0, IntPtr.Zero, 0.0, 0) < 0)
+                {
+                    return null;
+                }
+                // IWICBitmapSource::GetSize (3).
+                uint w;
+                uint h;
+                if (((delegate* unmanaged[Stdcall]<nint, uint*, uint*, int>)VSlot(converter, 3))(converter, &w, &h) < 0 || w == 0 || h == 0)
+                {
+                    return null;
+                }
+                using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap((int)w, (int)h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, (int)w, (int)h), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                try
+                {
+                    // IWICBitmapSource::CopyPixels (7) straight into the GDI+ rows: BGRA is the
+                    // byte order of 32bppArgb.
+                    if (((delegate* unmanaged[Stdcall]<nint, void*, uint, uint, byte*, int>)VSlot(converter, 7))(converter, null, (uint)bitmapData.Stride, (uint)bitmapData.Stride * h, (byte*)bitmapData.Scan0) < 0)
+                    {
+                        return null;
+                    }
+                }
+                finally
+                {
+                    bitmap.UnlockBits(bitmapData);
+                }
+                using MemoryStream memoryStream = new MemoryStream();
+                bitmap.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
+                return memoryStream.ToArray();
+            }
+        }
+        finally
+        {
+            comRelease(converter);
+            comRelease(frame);
+            comRelease(decoder);
+            comRelease(stream);
+        }
+    }
+
     private static bool themeCanvasName(string n)
     {
         // The first two names match as suffixes and the rest must match exactly. A null name
@@ -683,10 +1032,92 @@ public static partial class GameBridge
         {
             // A strong GC handle keeps the customer alive until the draw thread reaches the job;
             // the raw pointer alone would not. A zero customer schedules nothing.
-            loader.custH = Il2CppApi.il2cpp_gchandle_new(customer, false);
+            loader.custH = Il2CppNative.il2cpp_gchandle_new(customer, false);
             loader.ViewerName = name ?? "";
             loader.AvatarUrl = avatar ?? "";
             onDrawThread(loader.LoadAndPostTag);
+        }
+    }
+
+    /// <summary>
+    /// Keeps each viewer's tag over its customer's head and turned to the camera, and steps its
+    /// rainbow through the sheet's kTagFrames frames, ten a second. A tag whose customer (or
+    /// itself) is gone is freed; the tick stops once no tag is left.
+    /// </summary>
+    private static unsafe void viewerTagsTick()
+    {
+        nint cam = call(ClassHandles.Camera, IntPtr.Zero, "get_main", 0, null);
+        nint camRot = cam != IntPtr.Zero ? call(ClassHandles.Transform, transformOf(cam), "get_rotation", 0, null) : IntPtr.Zero;
+        g_failed = false;
+        for (int i = g_viewerTags.Count - 1; i >= 0; i--)
+        {
+            ViewerTag tag = g_viewerTags[i];
+            nint customer = live(tag.Customer);
+            nint tagObj = live(tag.Tag);
+            if (customer == IntPtr.Zero || tagObj == IntPtr.Zero)
+            {
+                texPoolPut(ref tag.Tex);
+                freeHandle(ref tag.Raw, false);
+                freeHandle(ref tag.Customer, false);
+                freeHandle(ref tag.Tag, true);
+                g_viewerTags.RemoveAt(i);
+                continue;
+            }
+            // The tag may be held as its object or as its transform.
+            nint tr = Il2CppNative.il2cpp_object_get_class(tagObj) == ClassHandles.GameObject ? goTransform(tagObj) : transformOf(tagObj);
+            Vec3 above = posOf(customer);
+            above.y += 2.25f;
+            call(ClassHandles.Transform, tr, "set_position", 1, "UnityEngine.Vector3", (IntPtr)(&above));
+            if (camRot != IntPtr.Zero)
+            {
+                Quat q = Unbox<Quat>(camRot);
+                call(ClassHandles.Transform, tr, "set_rotation", 1, "UnityEngine.Quaternion", (IntPtr)(&q));
+            }
+            // Frame 0 is the top 150 px of the sheet, and texture v runs upward from the bottom.
+            int frame = (int)((now() - tag.Start) * 10.0) % kTagFrames;
+            Rect4 uv = new Rect4 { x = 0f, y = 1f - (frame + 1f) / kTagFrames, w = 1f, h = 1f / kTagFrames };
+            nint raw = live(tag.Raw);
+            if (raw != IntPtr.Zero)
+            {
+                call(rawImageClass(), raw, "set_uvRect", 1, "UnityEngine.Rect", (IntPtr)(&uv));
+            }
+            g_failed = false;
+        }
+        if (g_viewerTags.Count == 0)
+        {
+            g_viewerTagTick = false;
+            return;
+        }
+        after(0.05, Callbacks.Instance.ViewerTagsTickIfReady);
+    }
+
+    /// <summary>
+    /// One more customer through the game's CustomerManager; with a viewer name it wears that
+    /// viewer's tag. A spawn that hands back no customer is found as the one not there before.
+    /// </summary>
+    private static void spawnViewerCustomer(string name, string avatar)
+    {
+        nint managerClass = gameClass("CustomerManager");
+        nint manager = instanceOf(managerClass);
+        if (manager == IntPtr.Zero)
+        {
+            return;
+        }
+        HashSet<nint> before = new HashSet<nint>(objectsOf("Customer"));
+        nint customer = call(managerClass, manager, "SpawnCustomer", 0, null);
+        if (g_failed)
+        {
+            g_failed = false;
+            ld_log("viewer customer: the game spawned none");
+            return;
+        }
+        if (customer == IntPtr.Zero)
+        {
+            customer = objectsOf("Customer").Find(c => !before.Contains(c));
+        }
+        if (!string.IsNullOrEmpty(name))
+        {
+            attachViewerTag(customer, name, avatar);
         }
     }
 
@@ -775,6 +1206,14 @@ public static partial class GameBridge
         }
     }
 
+    private static unsafe void graphicColor(nint g, float r, float gr, float b, float a)
+    {
+        // A UI graphic's colour, alpha included.
+        var c = new Color(r, gr, b, a);
+        call(graphicClass(), g, "set_color", 1, "UnityEngine.Color", (IntPtr)(&c));
+        g_failed = false;
+    }
+
     private static void navRebuildSoon()
     {
         // Many calls within 0.4 s give a single navUpdate. The flag is cleared before updating, so
@@ -791,6 +1230,35 @@ public static partial class GameBridge
                 }
             });
         }
+    }
+
+    /// <summary>
+    /// The walkable area is baked again after the store changed shape: each NavMeshSurface
+    /// updates its existing data in the background, or builds it when it has none yet.
+    /// </summary>
+    private static void navUpdate()
+    {
+        nint k = gameClass("Unity.AI.Navigation.NavMeshSurface");
+        int n = 0;
+        foreach (nint surface in objectsOf("Unity.AI.Navigation.NavMeshSurface"))
+        {
+            g_failed = false;
+            nint data = call(k, surface, "get_navMeshData", 0, null);
+            if (data != IntPtr.Zero)
+            {
+                call(k, surface, "UpdateNavMesh", 1, "UnityEngine.AI.NavMeshData", data);
+            }
+            else
+            {
+                call(k, surface, "BuildNavMesh", 0, null);
+            }
+            if (!g_failed)
+            {
+                n++;
+            }
+        }
+        g_failed = false;
+        ld_log($"nav: {n} surface(s) updated");
     }
 
     internal static void logRay(string from, string dir)

@@ -19,6 +19,9 @@ public static partial class GameBridge
     ================================================================
     */
 
+    /// <summary>The stream's own "box" event: count boxes of random products dropped in front of the player.</summary>
+    private static void dropBox(int count) => giftBoxes("ProductSO", count);
+
     private static void runAction(JsonElement msg)
     {
         string action = msg.TryGetProperty("action", out JsonElement aa) && aa.ValueKind == JsonValueKind.String
@@ -159,6 +162,24 @@ public static partial class GameBridge
         string detail = action == "test" ? "" : $"{action} x{count}";
         if (name.Length > 0) { detail = detail.Length > 0 ? detail + " · " + name : name; }
         showBanner("evronia test", detail, 6.0f);
+    }
+
+    /// <summary>
+    /// This machine's view for the other players: the main camera's position and forward as
+    /// "x,y,z,fx,fy,fz" (invariant numbers), or null without a camera.
+    /// </summary>
+    private static string? myCamera()
+    {
+        nint cam = call(ClassHandles.Camera, nint.Zero, "get_main", 0, null);
+        g_failed = false;
+        if (cam == nint.Zero) { return null; }
+        nint t = transformOf(cam);
+        nint fw = call(ClassHandles.Transform, t, "get_forward", 0, null);
+        Vec3 p = tpos(t);
+        g_failed = false;
+        if (fw == nint.Zero || float.IsNaN(p.x)) { return null; }
+        Vec3 f = Unbox<Vec3>(fw);
+        return string.Join(",", new[] { p.x, p.y, p.z, f.x, f.y, f.z }.Select(v => fmt(v)));
     }
 
     public static void enqueueAction(JsonElement msg)
@@ -331,7 +352,7 @@ public static partial class GameBridge
             nint nameObj = call(ClassHandles.Object, o, "get_name", 0, null);
             // Cleared so a failed get_name is not carried into the calls that follow.
             g_failed = false;
-            ld_log($"  furniture {i} {className(Il2CppApi.il2cpp_object_get_class(o))} {il2str(nameObj)}");
+            ld_log($"  furniture {i} {className(Il2CppNative.il2cpp_object_get_class(o))} {il2str(nameObj)}");
         }
     }
 
@@ -352,6 +373,21 @@ public static partial class GameBridge
         return ownStoreSign(name);
     }
 
+    /// <summary>Our own sign with the name where the game's sign stands, 3 m wide, its face to the street</summary>
+    internal static bool ownStoreSign(string name)
+    {
+        if (!storeFrame(out StoreFrame s)) { return false; }
+        nint root = effectRoot("evronia-store-sign", s.a);
+        if (root == nint.Zero) { return false; }
+        // The frame's rotation turns +Z into the store, so the quad's face looks out onto the street.
+        place(root, s.a, s.q, MakeVec(1f, 1f, 1f));
+        signBoard(goTransform(root), MakeVec(0f, 0f, 0f), 3f, 1.125f, signTexture(name, null));
+        bool ok = !g_failed;
+        g_failed = false;
+        ld_log("store name via our own sign");
+        return ok;
+    }
+
     /// <summary>Put a timed setting back where it was: a float is written back, a held object is restored from its GC handle
     /// and the handle freed.</summary>
     internal static unsafe void restoreTemp(string key)
@@ -365,8 +401,8 @@ public static partial class GameBridge
         if (p != null && orig is float v) { *(float*)p = v; }
         else if (p != null && orig is nint h)
         {
-            *(nint*)p = Il2CppApi.il2cpp_gchandle_get_target(h);
-            Il2CppApi.il2cpp_gchandle_free(h);
+            *(nint*)p = Il2CppNative.il2cpp_gchandle_get_target(h);
+            Il2CppNative.il2cpp_gchandle_free(h);
         }
 
         // The entry is dropped even when the slot could not be resolved.
@@ -431,6 +467,31 @@ public static partial class GameBridge
         // loops.
         if (!wasOn) { paymentTick(); }
         return true;
+    }
+
+    /// <summary>
+    /// Once a second while a payment mode is on: every customer is set to pay by card (or in
+    /// cash). When the time is up the mode ends and customers choose for themselves again.
+    /// </summary>
+    private static unsafe void paymentTick()
+    {
+        if (g_payUntil is null) { return; }
+        if (now() >= g_payUntil.Value)
+        {
+            g_payUntil = null;
+            ld_log("payment mode over");
+            return;
+        }
+        // Not ready (a scene change): the tick keeps going and only skips the customers.
+        nint k = g_ready ? gameClass("Customer") : nint.Zero;
+        nint field = k == nint.Zero ? nint.Zero : Il2CppNative.il2cpp_class_get_field_from_name(k, "m_PayWithCard");
+        if (field != nint.Zero)
+        {
+            bool card = g_payCard;
+            foreach (nint c in objectsOf("Customer")) { Il2CppNative.il2cpp_field_set_value(c, field, &card); }
+        }
+        g_failed = false;
+        after(1.0, paymentTick);
     }
 
     /*
@@ -575,11 +636,11 @@ public static partial class GameBridge
     /// </summary>
     public static IntPtr klassOf(string file, string ns, string name) => findClass(file, ns, name);
 
-    public static string className(IntPtr klass) => klass == IntPtr.Zero ? "?" : Il2CppApi.Str(Il2CppApi.il2cpp_class_get_name(klass));
+    public static string className(IntPtr klass) => klass == IntPtr.Zero ? "?" : Il2CppNative.Str(Il2CppNative.il2cpp_class_get_name(klass));
 
-    public static string classNamespace(IntPtr klass) => klass == IntPtr.Zero ? "?" : Il2CppApi.Str(Il2CppApi.il2cpp_class_get_namespace(klass));
+    public static string classNamespace(IntPtr klass) => klass == IntPtr.Zero ? "?" : Il2CppNative.Str(Il2CppNative.il2cpp_class_get_namespace(klass));
 
-    public static string methodName(IntPtr m) => Il2CppApi.Str(Il2CppApi.il2cpp_method_get_name(m));
+    public static string methodName(IntPtr m) => Il2CppNative.Str(Il2CppNative.il2cpp_method_get_name(m));
 
     /// <summary>
     /// Whether a found method's parameter types match a comma-separated signature.
@@ -589,7 +650,7 @@ public static partial class GameBridge
         bool multi = sig.Contains(',');
         var got = new System.Collections.Generic.List<string>();
         // A signature with no comma compares only the first parameter, whatever argc is.
-        for (int p = 0; p < (multi ? argc : 1); p++) { got.Add(typeName(Il2CppApi.il2cpp_method_get_param(m, (uint)p))); }
+        for (int p = 0; p < (multi ? argc : 1); p++) { got.Add(typeName(Il2CppNative.il2cpp_method_get_param(m, (uint)p))); }
         return string.Join(",", got) == sig;
     }
 
@@ -607,11 +668,208 @@ public static partial class GameBridge
         return hit;
     }
 
-    public static IntPtr ToIl2CppString(string s) => Il2CppApi.il2cpp_string_new(s);
+    /// <summary>
+    /// The first method of the class or of a parent with this name and parameter count; a signature,
+    /// when given, must also match (see paramsMatch).
+    /// </summary>
+    public static IntPtr findMethodUncached(IntPtr klass, string name, int argc, string sig)
+    {
+        foreach (IntPtr m in methodsOf(klass))
+        {
+            if (methodName(m) != name || Il2CppNative.il2cpp_method_get_param_count(m) != argc) { continue; }
+            if (string.IsNullOrEmpty(sig) || paramsMatch(m, sig, argc)) { return m; }
+        }
+        // Logged once per key, since findMethod caches the miss.
+        ld_log($"il2cpp: no method {className(klass)}.{name} with {argc} parameter(s) {sig}");
+        return IntPtr.Zero;
+    }
+
+    /// <summary>The methods of a class, then those of each parent in turn.</summary>
+    private static IEnumerable<IntPtr> methodsOf(IntPtr klass)
+    {
+        for (IntPtr k = klass; k != IntPtr.Zero; k = Il2CppNative.il2cpp_class_get_parent(k))
+        {
+            // A fresh iterator per class.
+            IntPtr iter = IntPtr.Zero, m;
+            while ((m = Il2CppNative.il2cpp_class_get_methods(k, ref iter)) != IntPtr.Zero) { yield return m; }
+        }
+    }
+
+    /// <summary>
+    /// Calls a method of klass, found by name, parameter count and signature, on obj (zero for a
+    /// static method). args holds one pointer per parameter: the object itself for a reference type,
+    /// the value's address for a value type. Gives what il2cpp_runtime_invoke returns, a value type
+    /// boxed; a missing method, a missing object or a managed exception sets g_failed and gives zero.
+    /// </summary>
+    public static unsafe IntPtr call(IntPtr klass, IntPtr obj, string name, int argc = 0, string sig = null, params IntPtr[] args)
+    {
+        IntPtr m = findMethod(klass, name, argc, sig);
+        // 0x10 is METHOD_ATTRIBUTE_STATIC: anything else needs an object to run on.
+        if (m == IntPtr.Zero || (obj == IntPtr.Zero && (Il2CppNative.il2cpp_method_get_flags(m, out _) & 0x10) == 0))
+        {
+            g_failed = true;
+            return IntPtr.Zero;
+        }
+        // The override of the object's own class runs, as a managed call would.
+        if (obj != IntPtr.Zero)
+        {
+            IntPtr own = Il2CppNative.il2cpp_object_get_virtual_method(obj, m);
+            if (own != IntPtr.Zero) { m = own; }
+        }
+        IntPtr exc = IntPtr.Zero, ret;
+        fixed (IntPtr* a = args) { ret = Il2CppNative.il2cpp_runtime_invoke(m, obj, (void**)a, ref exc); }
+        if (exc == IntPtr.Zero) { return ret; }
+        g_failed = true;
+        ld_log($"call {className(klass)}.{name}: {il2str(call(Il2CppNative.il2cpp_object_get_class(exc), exc, "get_Message"))}");
+        return IntPtr.Zero;
+    }
+
+    /// <summary>Calls a method without arguments on each object, through the object's own class.</summary>
+    public static void call(List<IntPtr> objs, string name)
+    {
+        foreach (IntPtr o in objs) { call(Il2CppNative.il2cpp_object_get_class(o), o, name); }
+    }
+
+    /// <summary>The System.Type object of a class, as methods taking a Type want it.</summary>
+    public static IntPtr typeOf(IntPtr klass)
+        => klass == IntPtr.Zero ? IntPtr.Zero : Il2CppNative.il2cpp_type_get_object(Il2CppNative.il2cpp_class_get_type(klass));
+
+    /// <summary>A type's full name, such as "System.String" or "UnityEngine.Collider[]".</summary>
+    public static string typeName(IntPtr type)
+    {
+        // The runtime hands out a copy that the caller frees.
+        IntPtr s = Il2CppNative.il2cpp_type_get_name(type);
+        string name = Il2CppNative.Str(s);
+        if (s != IntPtr.Zero) { Il2CppNative.il2cpp_free(s); }
+        return name;
+    }
+
+    public static bool isEnumType(IntPtr type) => Il2CppNative.il2cpp_class_is_enum(Il2CppNative.il2cpp_class_from_type(type));
+
+    /// <summary>The images of all the domain's assemblies, each also recorded in s_imageCache under its file name.</summary>
+    private static unsafe List<IntPtr> images()
+    {
+        var list = new List<IntPtr>();
+        IntPtr* asm = Il2CppNative.il2cpp_domain_get_assemblies(Il2CppNative.il2cpp_domain_get(), out UIntPtr size);
+        for (ulong i = 0; i < (ulong)size; i++)
+        {
+            IntPtr image = Il2CppNative.il2cpp_assembly_get_image(asm[i]);
+            if (image == IntPtr.Zero) { continue; }
+            s_imageCache[Il2CppNative.Str(Il2CppNative.il2cpp_image_get_name(image)) ?? ""] = image;
+            list.Add(image);
+        }
+        return list;
+    }
+
+    /// <summary>A class by its image's file ("UnityEngine.CoreModule.dll"), namespace and name; zero when not there.</summary>
+    public static IntPtr findClass(string file, string ns, string name)
+    {
+        string key = file + ":" + ns + "." + name;
+        if (s_classCache.TryGetValue(key, out IntPtr cached)) { return cached; }
+        if (!s_imageCache.TryGetValue(file, out IntPtr image)) { images(); s_imageCache.TryGetValue(file, out image); }
+        IntPtr k = image == IntPtr.Zero ? IntPtr.Zero : Il2CppNative.il2cpp_class_from_name(image, ns, name);
+        // Misses are cached too: the loaded images do not change.
+        s_classCache[key] = k;
+        return k;
+    }
+
+    /// <summary>A class by "Namespace.Name" (a bare name for the global namespace), looked up in every image.</summary>
+    public static IntPtr gameClass(string name)
+    {
+        if (s_classCache.TryGetValue(name, out IntPtr cached)) { return cached; }
+        int dot = name.LastIndexOf('.');
+        string ns = dot < 0 ? "" : name[..dot], cls = name[(dot + 1)..];
+        IntPtr k = IntPtr.Zero;
+        foreach (IntPtr image in images())
+        {
+            k = Il2CppNative.il2cpp_class_from_name(image, ns, cls);
+            if (k != IntPtr.Zero) { break; }
+        }
+        s_classCache[name] = k;
+        return k;
+    }
+
+    /// <summary>
+    /// The object of a class in the scene (a manager such as MoneyManager), kept in s_instances by
+    /// GC handle while it lives; zero when there is none or the class is no Unity object.
+    /// </summary>
+    public static IntPtr instanceOf(IntPtr klass)
+    {
+        if (klass == IntPtr.Zero || ClassHandles.Object == IntPtr.Zero) { return IntPtr.Zero; }
+        if (s_instances.TryGetValue(klass, out IntPtr h))
+        {
+            IntPtr kept = live(h);
+            if (kept != IntPtr.Zero) { return kept; }
+            freeHandle(ref h, false);
+            s_instances.Remove(klass);
+        }
+        // A static class such as an API has no object to find.
+        if (!Il2CppNative.il2cpp_class_is_assignable_from(ClassHandles.Object, klass)) { return IntPtr.Zero; }
+        IntPtr o = call(ClassHandles.Object, IntPtr.Zero, "FindObjectOfType", 1, "System.Type", typeOf(klass));
+        if (o != IntPtr.Zero) { s_instances[klass] = keep(o); }
+        return o;
+    }
+
+    /// <summary>Every active object of a class in the scene; empty when the class is unknown.</summary>
+    public static List<IntPtr> objectsOf(string name)
+    {
+        IntPtr k = gameClass(name);
+        if (k == IntPtr.Zero) { return new List<IntPtr>(); }
+        return arrayObjects(call(ClassHandles.Object, IntPtr.Zero, "FindObjectsOfType", 1, "System.Type", typeOf(k)));
+    }
+
+    /// <summary>A Unity object's instance id, 0 when it cannot be read.</summary>
+    public static int instanceId(IntPtr obj)
+    {
+        IntPtr id = call(ClassHandles.Object, obj, "GetInstanceID");
+        return id == IntPtr.Zero ? 0 : Unbox<int>(id);
+    }
+
+    /// <summary>
+    /// A field of obj (of class klass, or a parent), read as T; a static field needs no object. The
+    /// fallback when the field or the object is missing.
+    /// </summary>
+    public static unsafe T fieldValue<T>(IntPtr obj, IntPtr klass, string name, T fallback) where T : unmanaged
+    {
+        IntPtr f = klass == IntPtr.Zero ? IntPtr.Zero : Il2CppNative.il2cpp_class_get_field_from_name(klass, name);
+        if (f == IntPtr.Zero) { return fallback; }
+        T v = fallback;
+        // 0x10 is FIELD_ATTRIBUTE_STATIC.
+        if ((Il2CppNative.il2cpp_field_get_flags(f) & 0x10) != 0)
+        {
+            Il2CppNative.il2cpp_runtime_class_init(Il2CppNative.il2cpp_field_get_parent(f));
+            Il2CppNative.il2cpp_field_static_get_value(f, &v);
+        }
+        else if (obj != IntPtr.Zero) { Il2CppNative.il2cpp_field_get_value(obj, f, &v); }
+        return v;
+    }
+
+    /// <summary>A static field of a class given by name ("Namespace.Name"), zero when not there.</summary>
+    public static IntPtr staticField(string cls, string field)
+    {
+        IntPtr k = gameClass(cls);
+        return k == IntPtr.Zero ? IntPtr.Zero : Il2CppNative.il2cpp_class_get_field_from_name(k, field);
+    }
+
+    /// <summary>
+    /// Where a static field's value is stored, to read or write in place: the class's static data plus
+    /// the field's offset. Null for a missing field, an instance field or a constant.
+    /// </summary>
+    public static unsafe void* staticSlot(IntPtr field)
+    {
+        // 0x10 is FIELD_ATTRIBUTE_STATIC, 0x40 FIELD_ATTRIBUTE_LITERAL (no storage).
+        if (field == IntPtr.Zero || (Il2CppNative.il2cpp_field_get_flags(field) & 0x50) != 0x10) { return null; }
+        IntPtr k = Il2CppNative.il2cpp_field_get_parent(field);
+        Il2CppNative.il2cpp_runtime_class_init(k);
+        IntPtr data = Il2CppNative.il2cpp_class_get_static_field_data(k);
+        return data == IntPtr.Zero ? null : (byte*)data + (ulong)Il2CppNative.il2cpp_field_get_offset(field);
+    }
+
+    public static IntPtr ToIl2CppString(string s) => Il2CppNative.il2cpp_string_new(s);
 
     public static unsafe T Unbox<T>(IntPtr boxed) where T : unmanaged
     {
-        return *(T*)(void*)Il2CppApi.il2cpp_object_unbox(boxed);
+        return *(T*)(void*)Il2CppNative.il2cpp_object_unbox(boxed);
     }
 
     /*
@@ -622,7 +880,7 @@ public static partial class GameBridge
     public static IntPtr newGameObject(string name)
     {
         g_rootMisses.Clear();
-        IntPtr go = Il2CppApi.il2cpp_object_new(ClassHandles.GameObject);
+        IntPtr go = Il2CppNative.il2cpp_object_new(ClassHandles.GameObject);
         call(ClassHandles.GameObject, go, ".ctor", 1, "System.String", ToIl2CppString(name));
         // Zero when the constructor call failed.
         return g_failed ? IntPtr.Zero : go;
@@ -639,7 +897,7 @@ public static partial class GameBridge
     {
         // A zero pointer is shown as the text "null".
         if (s == IntPtr.Zero) { return "null"; }
-        return new string(Il2CppApi.il2cpp_string_chars(s), 0, Math.Max(0, Il2CppApi.il2cpp_string_length(s)));
+        return new string(Il2CppNative.il2cpp_string_chars(s), 0, Math.Max(0, Il2CppNative.il2cpp_string_length(s)));
     }
 
     /*
@@ -654,7 +912,7 @@ public static partial class GameBridge
     /// <summary>Whether a type can be passed as text: anything but a value type, plus enums and Vector3.</summary>
     public static bool readable(IntPtr type)
     {
-        if (Il2CppApi.il2cpp_type_get_type(type) != T_VALUETYPE) { return true; } // not a value type at all
+        if (Il2CppNative.il2cpp_type_get_type(type) != T_VALUETYPE) { return true; } // not a value type at all
         if (isEnumType(type)) { return true; }
         return typeName(type) == "UnityEngine.Vector3";
     }
@@ -722,6 +980,44 @@ public static partial class GameBridge
         return fmt(from.x + dir.x * dist) + "," + fmt(from.y - 0.3f) + "," + fmt(from.z + dir.z * dist);
     }
 
+    /// <summary>
+    /// Where the view of an action starts and where it looks: a co-op partner's camera while one of
+    /// its actions runs here (g_coopCam as "x,y,z,fx,fy,fz"), else the main camera. Without a camera
+    /// the player's head and heading stand in and the result is false; without a player the eye is
+    /// NaN as well.
+    /// </summary>
+    public static bool originView(out Vec3 eye, out Vec3 fwd)
+    {
+        string[] c = g_coopCam?.Split(',');
+        if (c is { Length: 6 })
+        {
+            var v = new float[6];
+            bool ok = true;
+            for (int i = 0; i < 6 && ok; i++) { ok = float.TryParse(c[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v[i]) && float.IsFinite(v[i]); }
+            if (ok)
+            {
+                eye = new Vec3(v[0], v[1], v[2]);
+                fwd = NormalizeVec(new Vec3(v[3], v[4], v[5]));
+                return true;
+            }
+        }
+        IntPtr cam = call(ClassHandles.Camera, IntPtr.Zero, "get_main", 0, null);
+        IntPtr f = cam == IntPtr.Zero ? IntPtr.Zero : call(ClassHandles.Transform, transformOf(cam), "get_forward", 0, null);
+        g_failed = false;
+        if (f != IntPtr.Zero)
+        {
+            eye = posOf(cam);
+            fwd = Unbox<Vec3>(f);
+            return true;
+        }
+        Vec3 p = playerPos();
+        float yaw = playerYaw() * MathF.PI / 180f;
+        g_failed = false;
+        eye = float.IsNaN(p.x) ? new Vec3(float.NaN, float.NaN, float.NaN) : new Vec3(p.x, p.y + 1.6f, p.z);
+        fwd = float.IsNaN(yaw) ? new Vec3(0, 0, 1) : new Vec3(MathF.Sin(yaw), 0, MathF.Cos(yaw));
+        return false;
+    }
+
     /// <summary>The floor's height under a point, or a fallback when no floor is hit.</summary>
     public static float floorUnder(Vec3 p, float eyeY)
     {
@@ -737,6 +1033,189 @@ public static partial class GameBridge
     {
         return gameCallEx(argv, out IntPtr raw) ? raw : IntPtr.Zero;
     }
+
+    /// <summary>
+    /// Runs a game call written as text: argv[0] is the target, argv[1] the method, the rest its
+    /// arguments, each read as its parameter's type (see putText). A target is a class
+    /// ("MoneyManager", "Gley.TrafficSystem.API"), called on its object in the scene when it has one;
+    /// "%target.field" is the object the field holds, "=target.method" what that method returns when
+    /// called without arguments. The first method with that name and argument count whose parameters
+    /// can all be given as text is called. The call and its result are logged; false when the target,
+    /// the method or the call fails, and g_failed is then set.
+    /// </summary>
+    public static unsafe bool gameCallEx(IList<string> argv, out IntPtr result)
+    {
+        result = IntPtr.Zero;
+        if (argv.Count < 2) { ld_log("call: a target and a method are needed"); return false; }
+        string what = argv[0] + "." + argv[1];
+        int argc = argv.Count - 2;
+        bool before = g_failed;
+        if (!targetOf(argv[0], out IntPtr klass, out IntPtr obj))
+        {
+            ld_log($"call {what}: {argv[0]} not found");
+            g_failed = true;
+            return false;
+        }
+        IntPtr m = IntPtr.Zero;
+        foreach (IntPtr c in methodsOf(klass))
+        {
+            if (methodName(c) != argv[1] || Il2CppNative.il2cpp_method_get_param_count(c) != argc) { continue; }
+            bool ok = true;
+            for (int i = 0; i < argc && ok; i++) { ok = readable(Il2CppNative.il2cpp_method_get_param(c, (uint)i)); }
+            if (ok) { m = c; break; }
+        }
+        if (m == IntPtr.Zero)
+        {
+            ld_log($"call {what}: no method taking {argc} argument(s) as text");
+            g_failed = true;
+            return false;
+        }
+        var slots = new Slot[argc];
+        var args = new IntPtr[argc];
+        var types = new string[argc];
+        g_failed = false;
+        fixed (Slot* s = slots)
+        {
+            for (int i = 0; i < argc; i++)
+            {
+                IntPtr t = Il2CppNative.il2cpp_method_get_param(m, (uint)i);
+                types[i] = typeName(t);
+                args[i] = putText(t, argv[i + 2], s + i);
+            }
+            // The full signature picks this very overload again.
+            result = call(klass, obj, argv[1], argc, argc == 0 ? null : string.Join(",", types), args);
+        }
+        bool failed = g_failed;
+        g_failed = before || failed;
+        if (failed) { ld_log($"call {what}: failed"); return false; }
+        string shown = "done";
+        if (Il2CppNative.il2cpp_type_get_type(Il2CppNative.il2cpp_method_get_return_type(m)) != T_VOID)
+        {
+            // A value type comes back boxed and is read inside its box; a reference is the object.
+            IntPtr r = result, rk = r == IntPtr.Zero ? IntPtr.Zero : Il2CppNative.il2cpp_object_get_class(r);
+            shown = r == IntPtr.Zero ? "null" : fmtValue(Il2CppNative.il2cpp_class_get_type(rk),
+                Il2CppNative.il2cpp_class_is_assignable_from(gameClass("System.ValueType"), rk) ? (void*)Il2CppNative.il2cpp_object_unbox(r) : &r);
+        }
+        ld_log($"call {what}: {shown}");
+        return true;
+    }
+
+    /// <summary>
+    /// Reads a call target (see gameCallEx) as the class to look its members up in and the object they
+    /// act on, zero for a class without an object in the scene.
+    /// </summary>
+    private static bool targetOf(string spec, out IntPtr klass, out IntPtr obj)
+    {
+        klass = obj = IntPtr.Zero;
+        if (spec.StartsWith("%") || spec.StartsWith("="))
+        {
+            // The member is what follows the last dot: "%A.B.Manager.m_Label", "=Player.get_transform".
+            int dot = spec.LastIndexOf('.');
+            if (dot < 2 || !targetOf(spec[1..dot], out IntPtr k, out IntPtr o)) { return false; }
+            string member = spec[(dot + 1)..];
+            obj = spec[0] == '%' ? fieldValue(o, k, member, IntPtr.Zero) : call(k, o, member);
+            if (obj == IntPtr.Zero) { return false; }
+            klass = Il2CppNative.il2cpp_object_get_class(obj);
+            return true;
+        }
+        klass = gameClass(spec);
+        obj = instanceOf(klass);
+        return klass != IntPtr.Zero;
+    }
+
+    /// <summary>
+    /// Writes text as a value of the type at dest (the exact width of that type) and gives what
+    /// il2cpp_runtime_invoke and il2cpp_field_set_value take for it: dest for a value type, the object
+    /// for a reference. Bools are true/1, enums a constant's name or a number, a Vector3 "x,y,z";
+    /// another reference is a target as gameCallEx reads it, or "null".
+    /// </summary>
+    private static unsafe IntPtr putText(IntPtr type, string text, void* dest)
+    {
+        switch (Il2CppNative.il2cpp_type_get_type(type))
+        {
+            case T_BOOL: *(byte*)dest = (byte)(text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0); return (IntPtr)dest;
+            case T_CHAR: *(char*)dest = text.Length > 0 ? text[0] : '\0'; return (IntPtr)dest;
+            case T_I1: case T_U1: *(byte*)dest = (byte)toInt(text); return (IntPtr)dest;
+            case T_I2: case T_U2: *(short*)dest = (short)toInt(text); return (IntPtr)dest;
+            case T_I4: case T_U4: *(int*)dest = toInt(text); return (IntPtr)dest;
+            case T_I8: case T_I8 + 1: *(long*)dest = (long)argNum(text); return (IntPtr)dest; // I8, U8
+            case T_R4: *(float*)dest = toFloat(text); return (IntPtr)dest;
+            case T_R8: *(double*)dest = argNum(text); return (IntPtr)dest;
+            case T_STRING: { IntPtr s = ToIl2CppString(text); *(IntPtr*)dest = s; return s; }
+        }
+        IntPtr k = Il2CppNative.il2cpp_class_from_type(type);
+        if (Il2CppNative.il2cpp_class_is_enum(k))
+        {
+            // A constant's name becomes its number, written with the width of the enum's value__.
+            IntPtr under = Il2CppNative.il2cpp_field_get_type(Il2CppNative.il2cpp_class_get_field_from_name(k, "value__"));
+            IntPtr named = Il2CppNative.il2cpp_class_get_field_from_name(k, text);
+            if (named != IntPtr.Zero) { Slot v = default; Il2CppNative.il2cpp_field_static_get_value(named, &v); text = fmtValue(under, &v); }
+            return putText(under, text, dest);
+        }
+        if (typeName(type) == "UnityEngine.Vector3") { *(Vec3*)dest = vecOf(text); return (IntPtr)dest; }
+        IntPtr o = text != "null" && targetOf(text, out _, out IntPtr found) ? found : IntPtr.Zero;
+        *(IntPtr*)dest = o;
+        return o;
+    }
+
+    /// <summary>
+    /// A value of an il2cpp type stored at data, as text: bools true/false, numbers invariant, an enum
+    /// by its constant's name, a Vector3 as "x,y,z" (as vecOf reads it), a string as it is, another
+    /// struct by its type name and any other object by its class name.
+    /// </summary>
+    public static unsafe string fmtValue(IntPtr type, void* data)
+    {
+        var inv = CultureInfo.InvariantCulture;
+        switch (Il2CppNative.il2cpp_type_get_type(type))
+        {
+            case T_BOOL: return *(byte*)data != 0 ? "true" : "false";
+            case T_CHAR: return (*(char*)data).ToString();
+            case T_I1: return (*(sbyte*)data).ToString(inv);
+            case T_U1: return (*(byte*)data).ToString(inv);
+            case T_I2: return (*(short*)data).ToString(inv);
+            case T_U2: return (*(ushort*)data).ToString(inv);
+            case T_I4: return (*(int*)data).ToString(inv);
+            case T_U4: return (*(uint*)data).ToString(inv);
+            case T_I8: return (*(long*)data).ToString(inv);
+            case T_I8 + 1: return (*(ulong*)data).ToString(inv); // U8
+            case T_R4: return (*(float*)data).ToString(inv);
+            case T_R8: return (*(double*)data).ToString(inv);
+            case T_STRING: return il2str(*(IntPtr*)data);
+        }
+        IntPtr k = Il2CppNative.il2cpp_class_from_type(type);
+        if (Il2CppNative.il2cpp_class_is_enum(k))
+        {
+            // The constants are the enum's static fields; value__ holds the number.
+            IntPtr under = Il2CppNative.il2cpp_field_get_type(Il2CppNative.il2cpp_class_get_field_from_name(k, "value__"));
+            string number = fmtValue(under, data);
+            IntPtr iter = IntPtr.Zero, f;
+            while ((f = Il2CppNative.il2cpp_class_get_fields(k, ref iter)) != IntPtr.Zero)
+            {
+                if ((Il2CppNative.il2cpp_field_get_flags(f) & 0x10) == 0) { continue; }
+                Slot v = default;
+                Il2CppNative.il2cpp_field_static_get_value(f, &v);
+                if (fmtValue(under, &v) == number) { return Il2CppNative.Str(Il2CppNative.il2cpp_field_get_name(f)); }
+            }
+            return number;
+        }
+        if (Il2CppNative.il2cpp_class_is_assignable_from(gameClass("System.ValueType"), k))
+        {
+            if (typeName(type) != "UnityEngine.Vector3") { return typeName(type); }
+            Vec3 p = *(Vec3*)data;
+            return p.x.ToString(inv) + "," + p.y.ToString(inv) + "," + p.z.ToString(inv);
+        }
+        IntPtr o = *(IntPtr*)data;
+        return o == IntPtr.Zero ? "null" : className(Il2CppNative.il2cpp_object_get_class(o));
+    }
+
+    /// <summary>A game call's bool result (see gameCallEx); false when the call fails.</summary>
+    public static bool getBool(params string[] argv) => gameCallEx(argv, out IntPtr r) && r != IntPtr.Zero && Unbox<bool>(r);
+
+    /// <summary>A game call's int result (see gameCallEx), or the fallback when the call fails.</summary>
+    public static int getInt(string[] argv, int fallback) => gameCallEx(argv, out IntPtr r) && r != IntPtr.Zero ? Unbox<int>(r) : fallback;
+
+    /// <summary>A game call's float result (see gameCallEx), or the fallback when the call fails.</summary>
+    public static float getFloat(string[] argv, float fallback) => gameCallEx(argv, out IntPtr r) && r != IntPtr.Zero ? Unbox<float>(r) : fallback;
 
     /*
     ================================================================

@@ -764,6 +764,713 @@ namespace VelleLix {
         }
 
         /// <summary>
+        /// Ids the game knows for one kind of goods: IDManager.&lt;kind&gt;(id) answers for them. Gaps are
+        /// skipped, as in unlockLicenses.
+        /// </summary>
+        static List<int> knownIds(string kind, int most) {
+            var ids = new List<int>();
+            for (int id = 1; id <= most; id++)
+                if (LookupFirst("IDManager", kind, id.ToString()) != IntPtr.Zero) ids.Add(id);
+            g_failed = false;
+            return ids;
+        }
+
+        /// <summary>
+        /// Multiplies selling prices by factor through the game's PriceManager, rounded to cents and
+        /// never below 0.01. Only products that have a price take part. With all false each call
+        /// draws its own random third of them, at least one. Returns how many prices changed.
+        /// </summary>
+        static unsafe int changePrices(float factor, bool all) {
+            nint mgrK = gameClass("PriceManager"), pricingK = gameClass("Pricing");
+            nint mgr = instanceOf(mgrK);
+            if (!(factor > 0f) || mgr == IntPtr.Zero || pricingK == IntPtr.Zero) return 0;
+            var priced = new List<(int id, float price)>();
+            foreach (int id in knownIds("ProductSO", 400)) {
+                float price = getFloat(new[] { "PriceManager", "SellingPrice", id.ToString() }, 0f);
+                if (price > 0f) priced.Add((id, price));
+            }
+            g_failed = false;
+            var pick = all ? priced : shuffled(priced).Take(Math.Max(1, priced.Count / 3)).ToList();
+            int changed = 0;
+            foreach (var item in pick) {
+                int id = item.id;
+                float to = Math.Max(0.01f, MathF.Round(item.price * factor, 2));
+                // The game takes a new price as a Pricing(productID, price).
+                nint pricing = Il2CppNative.il2cpp_object_new(pricingK);
+                call(pricingK, pricing, ".ctor", 2, "System.Int32,System.Single", (nint)(&id), (nint)(&to));
+                if (!g_failed) call(mgrK, mgr, "PriceSet", 1, null, pricing);
+                if (!g_failed) changed++;
+                g_failed = false;
+            }
+            ld_log($"prices x{fmt(factor)}: {changed} of {priced.Count} changed");
+            return changed;
+        }
+
+        /// <summary>
+        /// Cleans the store through each mess object's own Clean method: garbage, dirt or both. most
+        /// caps the pieces of each kind; 0 cleans them all. Returns the pieces cleaned.
+        /// </summary>
+        static int cleanUp(bool garbage, bool dirt, int most) {
+            int cleaned = 0;
+            foreach (string kind in new[] { garbage ? "Garbage" : null, dirt ? "Dirt" : null }) {
+                if (kind == null) continue;
+                nint k = gameClass(kind);
+                int n = 0;
+                foreach (nint o in objectsOf(kind)) {
+                    if (most > 0 && n >= most) break;
+                    g_failed = false;
+                    call(k, o, "Clean", 0, null);
+                    if (!g_failed) n++;
+                }
+                cleaned += n;
+            }
+            g_failed = false;
+            ld_log($"clean: {cleaned} piece(s)");
+            return cleaned;
+        }
+
+        /// <summary>
+        /// Breaks up to count products, one on each of as many displays, taken in random order.
+        /// </summary>
+        static int destroyProducts(int count) {
+            int broken = 0;
+            foreach (var d in shuffled(displays())) {
+                if (broken >= count) break;
+                if (breakProductNear(d.p, 1.2f)) broken++;
+            }
+            g_failed = false;
+            ld_log($"products destroyed: {broken}");
+            return broken;
+        }
+
+        /// <summary>
+        /// Puts one product into each display slot that has a product and room left, up to most in
+        /// all, through the slot's own SpawnProduct. While g_restockLog is not null each filled slot
+        /// is recorded as its position in centimetres and the product id, so a co-op peer can find
+        /// the same slot. Returns the products placed.
+        /// </summary>
+        static unsafe int restockShelves(int most) {
+            nint slotK = gameClass("DisplaySlot");
+            if (slotK == IntPtr.Zero) return 0;
+            int placed = 0;
+            foreach (nint slot in shuffled(objectsOf("DisplaySlot"))) {
+                if (placed >= most) break;
+                g_failed = false;
+                nint idO = call(slotK, slot, "get_ProductID", 0, null);
+                nint fullO = call(slotK, slot, "get_Full", 0, null);
+                if (idO == IntPtr.Zero || fullO == IntPtr.Zero || Unbox<bool>(fullO)) continue;
+                int pid = Unbox<int>(idO), one = 1;
+                // An empty slot without a label has no product to take.
+                if (pid <= 0) continue;
+                call(slotK, slot, "SpawnProduct", 2, "System.Int32,System.Int32", (nint)(&pid), (nint)(&one));
+                if (g_failed) continue;
+                placed++;
+                if (g_restockLog != null) {
+                    Vec3 p = posOf(slot);
+                    g_restockLog.Add(new[] { (int)MathF.Round(p.x * 100f), (int)MathF.Round(p.y * 100f), (int)MathF.Round(p.z * 100f), pid });
+                }
+            }
+            g_failed = false;
+            if (placed > 0) ld_log($"restock: {placed} product(s)");
+            return placed;
+        }
+
+        /// <summary>
+        /// One of the game's own boxes with the goods of that id, made by its BoxGenerator at a point.
+        /// Zero when the game has no such goods or the spawn fails.
+        /// </summary>
+        static unsafe nint spawnBox(string kind, int id, Vec3 at) {
+            nint item = LookupFirst("IDManager", kind, id.ToString());
+            nint genK = gameClass("BoxGenerator");
+            nint gen = instanceOf(genK);
+            if (item == IntPtr.Zero || gen == IntPtr.Zero) { g_failed = false; return IntPtr.Zero; }
+            var q = new Quat(0f, 0f, 0f, 1f);
+            nint box = call(genK, gen, "SpawnBox", 4, null, item, (nint)(&at), (nint)(&q), IntPtr.Zero);
+            g_failed = false;
+            return box;
+        }
+
+        /// <summary>
+        /// count boxes of random goods of one kind, dropped in a row in front of the player; a seventh
+        /// box starts the row again. Returns the boxes made.
+        /// </summary>
+        static int giftBoxes(string kind, int count) {
+            var ids = knownIds(kind, 200);
+            int made = 0;
+            for (int i = 0; i < count && ids.Count > 0; i++)
+                if (spawnBox(kind, ids[rnd(ids.Count)], vecOf(frontOfCamera(1.4f + 0.5f * (i % 6)))) != IntPtr.Zero) made++;
+            ld_log($"{kind} boxes: {made}");
+            return made;
+        }
+
+        static int floorBoxes(int count) { return giftBoxes("FloorSO", count); }
+
+        static int paintBoxes(int count) { return giftBoxes("PaintSO", count); }
+
+        static int furnitureBoxes(int count) { return giftBoxes("FurnitureSO", count); }
+
+        /// <summary>
+        /// Every box in the world with no products left goes, through PhotonNetwork.Destroy so co-op
+        /// peers lose it too. Returns how many were sent away.
+        /// </summary>
+        static int clearEmptyBoxes() {
+            nint boxK = gameClass("Box");
+            int gone = 0;
+            foreach (nint box in objectsOf("Box")) {
+                g_failed = false;
+                nint has = call(boxK, box, "get_HasProducts", 0, null);
+                if (has == IntPtr.Zero || Unbox<bool>(has)) continue;
+                nint go = call(ClassHandles.Component, box, "get_gameObject", 0, null);
+                if (go == IntPtr.Zero) continue;
+                photonCall(photonK(), IntPtr.Zero, "Destroy", 1, "UnityEngine.GameObject", new[] { go });
+                gone++;
+            }
+            g_failed = false;
+            ld_log($"empty boxes cleared: {gone}");
+            return gone;
+        }
+
+        /// <summary>
+        /// Sets a static game field for a while: {"class", "field", "value", "seconds"}. A float field
+        /// takes the value as a number (true 1, false 0), or written "x2" as a multiple of its own
+        /// value; a reference field is cleared by a null value. The original stays in g_tempOriginal
+        /// until restoreTemp puts it back. A second call on the same field keeps that original and only
+        /// moves the end, which TempEntry checks when its timer fires.
+        /// </summary>
+        static unsafe bool tempStatic(JsonElement def) {
+            string cls = JsonString(def, "class"), name = JsonString(def, "field");
+            if (cls == null || name == null) return false;
+            string key = cls + "|" + name;
+            nint field = staticField(cls, name);
+            void* p = staticSlot(field);
+            if (p == null) { ld_log("temp: " + key + " not found"); return false; }
+            g_tempUntil ??= new Dictionary<string, double>();
+            g_tempOriginal ??= new Dictionary<string, object>();
+            bool fresh = !g_tempOriginal.ContainsKey(key);
+            def.TryGetProperty("value", out JsonElement value);
+            // Il2CppTypeEnum: 14 string, 18 class, 28 object and 29 array are references.
+            int type = Il2CppNative.il2cpp_type_get_type(Il2CppNative.il2cpp_field_get_type(field));
+            if (type == T_R4) {
+                if (fresh) g_tempOriginal[key] = *(float*)p;
+                float orig = (float)g_tempOriginal[key];
+                string s = value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+                *(float*)p = s != null && s.StartsWith("x") ? orig * argFloat(s.Substring(1)) : tempFloat(value);
+            } else if ((type == T_STRING || type == 18 || type == 28 || type == 29) && value.ValueKind == JsonValueKind.Null) {
+                if (fresh) g_tempOriginal[key] = Il2CppNative.il2cpp_gchandle_new(*(nint*)p, false);
+                *(nint*)p = IntPtr.Zero;
+            } else {
+                ld_log("temp: " + key + " cannot take that value");
+                return false;
+            }
+            double seconds = secs(JsonNumber(def, "seconds") > 0d ? JsonNumber(def, "seconds") : 60d);
+            g_tempUntil[key] = now() + seconds;
+            after(seconds, new TempEntry { key = key }.RestoreIfExpired);
+            ld_log($"temp: {key} for {fixed0(seconds)} s");
+            return true;
+        }
+
+        /// <summary>
+        /// Up to n of the game's displays stood on open store floor that scanStore reached, each facing
+        /// the entrance with a clear run in front of it (siteFree) and an aisle kept around it. Room
+        /// is kept around the player and the checkouts. The products go in once the displays have
+        /// settled. Returns how many stand.
+        /// </summary>
+        static int furnishStore(int n) {
+            var sc = scanStore();
+            var sizes = displaySizes();
+            if (sc == null || sizes.Count == 0 || n <= 0) return 0;
+            var s = sc.frame;
+            keepClear(sc, playerPos(), 1.6f);
+            foreach (nint c in objectsOf("Checkout")) keepClear(sc, posOf(c), 2.5f);
+            g_failed = false;
+            var spots = new List<(float u, float v)>();
+            for (int i = 0; i < SCAN_NU; i++)
+                for (int j = 0; j < SCAN_NV; j++)
+                    if (sc.cell[i, j] == C_REACHED) spots.Add((scanU(i), scanV(j)));
+            var kinds = sizes.Keys.ToList();
+            var facing = new Vec3(-s.f.x, 0f, -s.f.z);
+            int placed = 0;
+            foreach (var (u, v) in shuffled(spots)) {
+                if (placed >= n) break;
+                // A size is width along the face and depth, then the offsets spawnDisplay takes back out.
+                int pick = kinds[rnd(kinds.Count)];
+                float w = sizes[pick][0], d = sizes[pick][1];
+                if (!rectIs(sc, u - d / 2f, u + d / 2f, v - w / 2f, v + w / 2f, C_REACHED) || !siteFree(sc, u, v, w, d)) continue;
+                if (spawnDisplay(pick, framePoint(in s, u, v, 0f), facing, sizes[pick][2], sizes[pick][3]) == IntPtr.Zero) break;
+                // The display and the aisle in front of it are taken.
+                rectSet(sc, u - d / 2f - 1.2f, u + d / 2f + 0.3f, v - w / 2f - 0.3f, v + w / 2f + 0.3f, C_USED);
+                placed++;
+            }
+            ld_log($"furnish: {placed} display(s)");
+            if (placed > 0) {
+                settlePendingDisplays(Callbacks.Instance.RestockRounds);
+                navRebuildSoon();
+            }
+            return placed;
+        }
+
+        /// <summary>
+        /// A fenced construction site on open store floor for a while: striped barriers round it, a
+        /// warning sign on the side facing the entrance, two flashing beacons and a stack of planks,
+        /// solid so nobody walks through. A newer site replaces an older one, whose timer then does
+        /// nothing (g_siteSerial).
+        /// </summary>
+        static bool constructionSite(double seconds) {
+            var sc = scanStore();
+            if (sc == null) return false;
+            var s = sc.frame;
+            const float w = 3.2f, d = 2.4f;
+            keepClear(sc, playerPos(), 1.5f);
+            var free = new List<(float u, float v)>();
+            for (float u = 2f; u <= 16f; u += 0.5f)
+                for (float v = -8f; v <= 8f; v += 0.5f)
+                    if (rectIs(sc, u - d / 2f, u + d / 2f, v - w / 2f, v + w / 2f, C_REACHED) && siteFree(sc, u, v, w, d)) free.Add((u, v));
+            if (free.Count == 0) { ld_log("site: no free floor"); return false; }
+            var spot = free[rnd(free.Count)];
+            Vec3 at = framePoint(in s, spot.u, spot.v, 0f);
+            nint root = effectRoot("evronia-site", at);
+            if (root == IntPtr.Zero) return false;
+            // Local x runs along the store's right, z into the store.
+            place(root, at, s.q, MakeVec(1f, 1f, 1f));
+            nint rt = goTransform(root);
+            nint post = litMaterial(new Color(0.92f, 0.92f, 0.9f, 1f), IntPtr.Zero, 1f);
+            nint foot = litMaterial(new Color(0.12f, 0.12f, 0.12f, 1f), IntPtr.Zero, 1f);
+            nint stripes = stripeTexture();
+            barrier(rt, 0f, -d / 2f, w, post, foot, stripes);
+            barrier(rt, 0f, d / 2f, w, post, foot, stripes);
+            for (int side = -1; side <= 1; side += 2) barrier(holder(rt, "side", MakeVec(side * w / 2f, 0f, 0f), 90f), 0f, 0f, d, post, foot, stripes);
+            signBoard(rt, MakeVec(0f, 1.3f, -d / 2f - 0.06f), 1.2f, 0.45f, signTexture(Localize("Baustelle"), Localize("Betreten verboten")));
+            nint amber = unlitMaterial(new Color(1f, 0.55f, 0f, 1f));
+            for (int side = -1; side <= 1; side += 2) {
+                nint beacon = primitive(0, rt, MakeVec(side * (w / 2f - 0.08f), 1.1f, -d / 2f), MakeVec(0.13f, 0.13f, 0.13f), amber, false);
+                // flashBeacons finds them by this name.
+                call(ClassHandles.Object, beacon, "set_name", 1, "System.String", ToIl2CppString("beacon"));
+            }
+            nint wood = litMaterial(new Color(1f, 1f, 1f, 1f), woodTexture(), 1f);
+            for (int k = 0; k < 4; k++) propCube(rt, MakeVec(0.2f, 0.04f + 0.07f * k, 0.3f - 0.05f * k), MakeVec(2.1f, 0.06f, 0.22f), wood);
+            invisibleWall(rt, MakeVec(0f, 1f, 0f), MakeVec(w, 2f, d));
+            g_failed = false;
+            var beacons = new SiteBeacon { serial = ++g_siteSerial };
+            every(0.1, seconds, beacons.FlashSite, beacons.DestroySite);
+            navRebuildSoon();
+            ld_log($"site for {fixed0(seconds)} s");
+            return true;
+        }
+
+        /// <summary>
+        /// The storage is closed for a while: a barrier with a sign and two flashing beacons, and a
+        /// wall nobody passes, across the storage section's front. A newer closing replaces an older
+        /// one (g_storageSerial). Without a bought storage there is nothing to close.
+        /// </summary>
+        static bool storageClosed(double seconds) {
+            if (!getBool("StorageSectionManager", "get_PurcasedStorage")) { ld_log("storage closed: no storage"); return false; }
+            nint posO = LookupFirst("=StorageSectionManager.get_transform", "get_position");
+            nint fwO = LookupFirst("=StorageSectionManager.get_transform", "get_forward");
+            if (posO == IntPtr.Zero || fwO == IntPtr.Zero) return false;
+            Vec3 at = Unbox<Vec3>(posO), fw = Unbox<Vec3>(fwO);
+            at.y = floorUnder(at, at.y + 1.5f);
+            nint root = effectRoot("evronia-storage-closed", at);
+            if (root == IntPtr.Zero) return false;
+            place(root, at, YawRotation(fw), MakeVec(1f, 1f, 1f));
+            nint rt = goTransform(root);
+            const float w = 2.6f;
+            barrier(rt, 0f, 0f, w, litMaterial(new Color(0.92f, 0.92f, 0.9f, 1f), IntPtr.Zero, 1f),
+                litMaterial(new Color(0.12f, 0.12f, 0.12f, 1f), IntPtr.Zero, 1f), stripeTexture());
+            // The sign is shown on both faces, so either side of the storage front can read it.
+            nint tex = signTexture(Localize("Lager geschlossen"), Localize("Bitte später wiederkommen"));
+            signBoard(rt, MakeVec(0f, 1.35f, -0.06f), 1.2f, 0.45f, tex);
+            signBoard(holder(rt, "back", MakeVec(0f, 0f, 0f), 180f), MakeVec(0f, 1.35f, -0.06f), 1.2f, 0.45f, tex);
+            nint amber = unlitMaterial(new Color(1f, 0.55f, 0f, 1f));
+            for (int side = -1; side <= 1; side += 2) {
+                nint beacon = primitive(0, rt, MakeVec(side * (w / 2f - 0.08f), 1.1f, 0f), MakeVec(0.13f, 0.13f, 0.13f), amber, false);
+                call(ClassHandles.Object, beacon, "set_name", 1, "System.String", ToIl2CppString("beacon"));
+            }
+            invisibleWall(rt, MakeVec(0f, 1.5f, 0f), MakeVec(w + 0.6f, 3f, 0.3f));
+            g_failed = false;
+            var beacons = new StorageBeacon { serial = ++g_storageSerial };
+            every(0.1, seconds, beacons.FlashStorage, beacons.DestroyStorage);
+            navRebuildSoon();
+            ld_log($"storage closed for {fixed0(seconds)} s");
+            return true;
+        }
+
+        /// <summary>
+        /// The scene's lights change colour through g_discoPalette every 0.25 s for a while, each a
+        /// step further along it than the one before. Their own colours are kept in g_discoMats by
+        /// instance id and put back at the end. A disco that is already on just goes on.
+        /// </summary>
+        static unsafe bool disco(double seconds) {
+            if (g_discoOn) return true;
+            nint lightK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Light");
+            var lights = objectsOf("UnityEngine.Light").Select(keep).ToList();
+            if (lightK == IntPtr.Zero || lights.Count == 0) return false;
+            g_discoOn = true;
+            g_discoMats ??= new Dictionary<int, Color[]>();
+            int step = 0;
+            every(0.25, seconds, _ => {
+                step++;
+                for (int i = 0; i < lights.Count; i++) {
+                    nint l = live(lights[i]);
+                    if (l == IntPtr.Zero) continue;
+                    int id = instanceId(l);
+                    if (!g_discoMats.ContainsKey(id)) {
+                        nint was = call(lightK, l, "get_color", 0, null);
+                        if (was == IntPtr.Zero) { g_failed = false; continue; }
+                        g_discoMats[id] = new[] { Unbox<Color>(was) };
+                    }
+                    Color c = g_discoPalette[(i + step) % g_discoPalette.Length];
+                    call(lightK, l, "set_color", 1, "UnityEngine.Color", (nint)(&c));
+                }
+                g_failed = false;
+            }, () => {
+                for (int i = 0; i < lights.Count; i++) {
+                    nint l = live(lights[i]);
+                    if (l != IntPtr.Zero && g_discoMats.TryGetValue(instanceId(l), out Color[] own)) {
+                        Color c = own[0];
+                        call(lightK, l, "set_color", 1, "UnityEngine.Color", (nint)(&c));
+                    }
+                    nint h = lights[i];
+                    freeHandle(ref h, false);
+                }
+                g_discoMats.Clear();
+                g_discoOn = false;
+                g_failed = false;
+                ld_log("disco over");
+            });
+            ld_log($"disco for {fixed0(seconds)} s");
+            return true;
+        }
+
+        /// <summary>
+        /// For a while the loose things within 6 m of the player lose their weight, drift up and bob,
+        /// while a violet veil lies over the edges of the screen; at the end their gravity comes back.
+        /// Effects-only clients show the veil alone. One anomaly at a time.
+        /// </summary>
+        static unsafe bool anomaly(double seconds) {
+            if (g_anomaly) return true;
+            Vec3 me = playerPos();
+            if (float.IsNaN(me.x)) return false;
+            g_anomaly = true;
+            var bodies = new List<AnomalyBody>();
+            nint rbK = ClassHandles.Rigidbody;
+            if (!g_fxOnly) {
+                nint colK = klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "Collider");
+                nint found = Il2CppNative.il2cpp_array_new(colK, 64);
+                Vec3 c = MakeVec(me.x, me.y + 1f, me.z);
+                float radius = 6f;
+                call(physicsK(), IntPtr.Zero, "OverlapSphereNonAlloc", 3, "UnityEngine.Vector3,System.Single,UnityEngine.Collider[]", (nint)(&c), (nint)(&radius), found);
+                var seen = new HashSet<nint>();
+                foreach (nint col in arrayObjects(found)) {
+                    // The buffer fills from the front, so the first null ends it.
+                    if (col == IntPtr.Zero) break;
+                    nint rb = call(colK, col, "get_attachedRigidbody", 0, null);
+                    if (rb == IntPtr.Zero || !seen.Add(rb)) continue;
+                    nint kinematic = call(rbK, rb, "get_isKinematic", 0, null);
+                    if (kinematic == IntPtr.Zero || Unbox<bool>(kinematic)) continue;
+                    nint grav = call(rbK, rb, "get_useGravity", 0, null);
+                    bool off = false;
+                    call(rbK, rb, "set_useGravity", 1, "System.Boolean", (nint)(&off));
+                    bodies.Add(new AnomalyBody { Handle = keep(rb), start = posOf(rb), rise = frand(0.5f, 1.6f), phase = frand(0f, 6.28f),
+                        gravity = grav == IntPtr.Zero || Unbox<bool>(grav) });
+                }
+                g_failed = false;
+            }
+            onDrawThread(() => {
+                byte[] png = anomalyVeilPNG();
+                post(() => {
+                    if (!g_ready || !g_anomaly) return;
+                    nint canvas = screenCanvas("evronia-anomaly", 50);
+                    if (canvas != IntPtr.Zero) overlaySet(overlayOn(goTransform(canvas), "veil", new Vec2(1920f, 1080f)), png);
+                });
+            });
+            every(0.05, seconds, t => {
+                foreach (var b in bodies) {
+                    nint rb = live(b.Handle);
+                    if (rb == IntPtr.Zero) continue;
+                    // Up to its height over the first 1.5 s, then a slow bob around it.
+                    float want = b.start.y + b.rise * (float)Math.Min(1d, t / 1.5) + 0.15f * MathF.Sin(b.phase + (float)t * 2.5f);
+                    Vec3 v = MakeVec(0.25f * MathF.Sin(b.phase + (float)t), (want - posOf(rb).y) * 3f, 0.25f * MathF.Cos(b.phase + (float)t));
+                    call(rbK, rb, "set_velocity", 1, "UnityEngine.Vector3", (nint)(&v));
+                }
+                g_failed = false;
+            }, () => {
+                foreach (var b in bodies) {
+                    nint rb = live(b.Handle);
+                    bool on = b.gravity;
+                    if (rb != IntPtr.Zero) call(rbK, rb, "set_useGravity", 1, "System.Boolean", (nint)(&on));
+                    freeHandle(ref b.Handle, false);
+                }
+                destroyNamed("evronia-anomaly");
+                g_anomaly = false;
+                g_failed = false;
+                ld_log("anomaly over");
+            });
+            ld_log($"anomaly: {bodies.Count} thing(s) afloat for {fixed0(seconds)} s");
+            return true;
+        }
+
+        /// <summary>
+        /// The bankruptcy: the stamp-and-flood show plays (bankruptShow) and, once the screen is
+        /// covered, the store is wiped by bankruptWipe. Effects-only clients play the show alone. One
+        /// at a time: g_bankrupting clears once the show's longest run is over.
+        /// </summary>
+        static bool bankruptReset() {
+            if (g_bankrupting) return true;
+            g_bankrupting = true;
+            bool fx = g_fxOnly;
+            const double resetAt = 11.6, hardEnd = 45d;
+            bankruptShow(g_actionName, null, resetAt, hardEnd, null, () => { if (!fx) bankruptWipe(); });
+            after(hardEnd + 1d, Callbacks.Instance.ClearBankrupting);
+            ld_log("bankrupt");
+            return true;
+        }
+
+        /// <summary>
+        /// Starts the store over through the game's own managers: every cashier and restocker fired,
+        /// the level back to the first and the money gone.
+        /// </summary>
+        static void bankruptWipe() {
+            int fired = staff("Cashier", false, 30) + staff("Restocker", false, 30);
+            changeLevel(-1000);
+            float money = getFloat(new[] { "MoneyManager", "get_Money" }, 0f);
+            // A negative transition charges the player, as the hose's water does.
+            if (money > 0f) gameCall("MoneyManager", "MoneyTransition", num(-money), "NONE", "true");
+            g_failed = false;
+            ld_log($"bankrupt: store reset, {fired} fired, {num(Math.Max(0f, money))} gone");
+        }
+
+        /// <summary>
+        /// A box of a random product with the text written on its front, dropped in front of the
+        /// player; the avatar picture goes on its lid once downloaded (CustomBoxLoader). The box is
+        /// named "evronia-box-N" so the picture finds it. Co-op peers get its view id under "bv" and
+        /// the text under "bn" to label their copy.
+        /// </summary>
+        static bool customBox(string text, string avatar) {
+            if (string.IsNullOrEmpty(text)) return false;
+            var ids = knownIds("ProductSO", 400);
+            nint box = ids.Count == 0 ? IntPtr.Zero : spawnBox("ProductSO", ids[rnd(ids.Count)], vecOf(frontOfCamera(1.4f)));
+            // The generator hands back the box itself or its game object.
+            nint go = box == IntPtr.Zero || Il2CppNative.il2cpp_object_get_class(box) == ClassHandles.GameObject ? box
+                : call(ClassHandles.Component, box, "get_gameObject", 0, null);
+            g_failed = false;
+            if (go == IntPtr.Zero) { ld_log("custom box: no box"); return false; }
+            string label = "evronia-box-" + (++g_boxSerial);
+            call(ClassHandles.Object, go, "set_name", 1, "System.String", ToIl2CppString(label));
+            Vec3 at = tpos(goTransform(go));
+            // The lid's size and height come from the box's renderer; a missing one gives a middle-sized box.
+            float lidW = 0.5f, lidD = 0.4f, top = 0.35f, front = 0.2f;
+            nint r = call(ClassHandles.GameObject, go, "GetComponentInChildren", 1, "System.Type", typeOf(ClassHandles.Renderer));
+            if (r != IntPtr.Zero && boundsOf(ClassHandles.Renderer, r, out Vec3 c, out Vec3 e)) {
+                lidW = 2f * e.x; lidD = 2f * e.z; top = c.y + e.y - at.y; front = e.z;
+            }
+            g_failed = false;
+            PlaceSign(goTransform(go), MakeVec(0f, top * 0.5f, -front - 0.01f), 0f, lidW * 0.9f, top * 0.45f, text,
+                litMaterial(new Color(0.96f, 0.94f, 0.88f, 1f), IntPtr.Zero, 1f), new Color(0.08f, 0.08f, 0.08f, 1f), 90f);
+            if (!string.IsNullOrEmpty(avatar))
+                onDrawThread(new CustomBoxLoader { avatar = avatar, labelName = label, LidWidth = lidW, LidDepth = lidD, top = top }.LoadPictureOntoBox);
+            if (g_coopExtra != null) {
+                g_coopExtra["bv"] = viewIdOf(go);
+                g_coopExtra["bn"] = text;
+            }
+            g_failed = false;
+            ld_log("custom box " + label);
+            return true;
+        }
+
+        /// <summary>
+        /// The wheel of fortune. arg holds "fields", each a catalog definition of its own with a
+        /// "label" and a "key" (or an "action" naming a catalog entry). The pick is g_wheelForced
+        /// when that names a key (a dev verb, or the host's pick on a co-op peer), else a weighted
+        /// draw (wheelPick); its key is left in g_wheelLastPick. The wheel is drawn off the game
+        /// thread, stands in front of the player, spins for five seconds onto the pick, and then the
+        /// picked field runs as a catalog action for the viewer.
+        /// </summary>
+        static bool wheelOfFortune(object arg, string name, string avatar) {
+            if (!(arg is JsonElement def) || def.ValueKind != JsonValueKind.Object
+                || !def.TryGetProperty("fields", out JsonElement list) || list.ValueKind != JsonValueKind.Array) return false;
+            var fields = list.EnumerateArray().Where(f => f.ValueKind == JsonValueKind.Object).Select(f => f.Clone()).ToList();
+            if (fields.Count == 0) return false;
+            var keys = fields.Select(Callbacks.Instance.ReadKey).ToList();
+            int pick = g_wheelForced != null ? keys.IndexOf(g_wheelForced) : -1;
+            g_wheelForced = null;
+            if (pick < 0) pick = wheelPick(keys);
+            g_wheelLastPick = keys[pick];
+            if (!originView(out Vec3 eye, out Vec3 fw) && float.IsNaN(eye.x)) return false;
+            var flat = NormalizeVec(new Vec3(fw.x, 0f, fw.z));
+            Vec3 at = MakeVec(eye.x + flat.x * 3f, floorUnder(MakeVec(eye.x + flat.x * 3f, eye.y, eye.z + flat.z * 3f), eye.y), eye.z + flat.z * 3f);
+            JsonElement won = fields[pick];
+            int n = fields.Count;
+            onDrawThread(() => {
+                byte[] png = wheelPNG(fields);
+                post(() => { if (g_ready) wheelSpin(png, at, flat, pick, n, won, name, avatar); });
+            });
+            ld_log($"wheel: {fieldLabel(won, "?")} ({pick + 1} of {n})");
+            return true;
+        }
+
+        /// <summary>
+        /// Shows a drawn wheel standing at a point and facing back along fw, spins it onto wedge pick
+        /// of n, then runs that field. Wedge 0 starts at the top and the wedges go clockwise, so
+        /// turning the disc anticlockwise by (pick + 0.5) wedges brings the middle of the pick under
+        /// the pointer.
+        /// </summary>
+        static unsafe void wheelSpin(byte[] png, Vec3 at, Vec3 fw, int pick, int n, JsonElement won, string name, string avatar) {
+            nint root = effectRoot("evronia-wheel", at);
+            nint tex = textureFromPNG(png);
+            if (root == IntPtr.Zero || tex == IntPtr.Zero) { g_failed = false; return; }
+            place(root, at, YawRotation(fw), MakeVec(1f, 1f, 1f));
+            nint rt = goTransform(root);
+            const float size = 1.6f, hub = 1.5f;
+            nint disc = primitive(5, rt, MakeVec(0f, hub, 0f), MakeVec(size, size, 1f), litMaterial(new Color(1f, 1f, 1f, 1f), tex, 1f), false);
+            primitive(3, rt, MakeVec(0f, hub + size / 2f + 0.02f, -0.03f), MakeVec(0.07f, 0.16f, 0.04f), unlitMaterial(new Color(0.86f, 0.1f, 0.12f, 1f)), false);
+            primitive(2, rt, MakeVec(0f, hub / 2f, 0.05f), MakeVec(0.06f, hub / 2f, 0.06f), litMaterial(new Color(0.36f, 0.22f, 0.12f, 1f), IntPtr.Zero, 1f), false);
+            g_failed = false;
+            const double spin = 5d;
+            float total = 360f * 5f + (pick + 0.5f) * 360f / n;
+            void turn(double t) {
+                // Fast at first, slowing to a stop at total.
+                double k = 1d - Math.Pow(1d - Math.Min(1d, t / spin), 3d);
+                float a = (float)(total * k) * MathF.PI / 360f;
+                place(disc, MakeVec(0f, hub, 0f), new Quat(0f, 0f, MathF.Sin(a), MathF.Cos(a)), MakeVec(size, size, 1f));
+                g_failed = false;
+            }
+            every(0.02, spin, turn, () => {
+                turn(spin);
+                // The pick runs as the viewer who turned the wheel.
+                after(0.6, () => {
+                    var catalog = actionCatalog();
+                    JsonElement run = won;
+                    if (JsonString(won, "action") is string act && catalog != null && catalog.TryGetValue(act, out JsonElement entry)) run = entry;
+                    string prevName = g_actionName, prevAvatar = g_actionAvatar;
+                    g_actionName = name; g_actionAvatar = avatar;
+                    try { if (!runCatalogAction(run, 1, name)) ld_log("wheel: " + fieldLabel(won, "?") + " not done"); }
+                    finally { g_actionName = prevName; g_actionAvatar = prevAvatar; }
+                });
+                after(4d, () => destroyNamed("evronia-wheel"));
+            });
+        }
+
+        /// <summary>
+        /// Builds or takes away an upper floor over the store. Building lays a floor slab at the
+        /// height of the store's ceiling over the floor scanStore reached, with a stairwell along a
+        /// side wall, stairs and railings round the opening, walls and a roof round the new room, and
+        /// a sign at the foot of the stairs. The game's ceiling parts above the stairwell are hidden
+        /// (g_floorHidden) and their colliders switched off (g_roofColliders) while the floor stands;
+        /// the roof tick is started, and the room is kept in supermarket-floor.json, from which
+        /// shelves are then stood upstairs.
+        /// </summary>
+        static unsafe bool upperFloor(bool on) {
+            nint renderK = ClassHandles.Renderer, colK = klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "Collider");
+            if (!on) {
+                destroyNamed("evronia-floor");
+                for (int i = 0; i < g_floorHidden.Count; i++) {
+                    nint h = g_floorHidden[i], r = live(h);
+                    bool shown = true;
+                    if (r != IntPtr.Zero) call(renderK, r, "set_enabled", 1, "System.Boolean", (nint)(&shown));
+                    freeHandle(ref h, false);
+                }
+                for (int i = 0; i < g_roofColliders.Count; i++) {
+                    nint h = g_roofColliders[i], c = live(h);
+                    bool solid = true;
+                    if (c != IntPtr.Zero) call(colK, c, "set_enabled", 1, "System.Boolean", (nint)(&solid));
+                    freeHandle(ref h, false);
+                }
+                g_floorHidden.Clear();
+                g_roofColliders.Clear();
+                g_roofTick = false;
+                if (floorData().Remove("room")) floorSave();
+                g_failed = false;
+                navRebuildSoon();
+                ld_log("floor: removed");
+                return true;
+            }
+            if (findRootUncached("evronia-floor") != IntPtr.Zero) { ld_log("floor: already there"); return true; }
+            var sc = scanStore();
+            if (sc == null) return false;
+            var s = sc.frame;
+            int maxI = -1, loJ = SCAN_NV, hiJ = -1;
+            for (int i = 0; i < SCAN_NU; i++)
+                for (int j = 0; j < SCAN_NV; j++)
+                    if (sc.cell[i, j] == C_REACHED) { maxI = Math.Max(maxI, i); loJ = Math.Min(loJ, j); hiJ = Math.Max(hiJ, j); }
+            var room = new FRect(0.5f, scanU(Math.Max(0, maxI)) + 0.25f, scanV(loJ) - 0.25f, scanV(Math.Max(0, hiJ)) + 0.25f);
+            if (room.u1 - room.u0 < 8f || room.v1 - room.v0 < 6f) { ld_log("floor: the store is too small"); return false; }
+            if (!rayHit(framePoint(in s, (room.u0 + room.u1) / 2f, (room.v0 + room.v1) / 2f, 1f), MakeVec(0f, 1f, 0f), 12f, out Vec3 ceiling)) {
+                ld_log("floor: no ceiling");
+                return false;
+            }
+            float T = ceiling.y - s.floorY, slab = 0.2f, top = T + slab;
+            // The stairs rise kSlope per metre from their foot, toward the back, along a side wall
+            // with open floor in front of their foot; the landing is at least 1.5 m deep.
+            const float stairW = 1.2f;
+            float run = top / kSlope, ua = room.u1 - 1.5f - run, ub = room.u1 - 1.5f;
+            FRect tower = default;
+            bool found = false;
+            for (int side = 0; side < 2 && !found; side++) {
+                float v0 = side == 0 ? room.v0 + 0.1f : room.v1 - 0.1f - stairW;
+                tower = new FRect(ua, ub, v0, v0 + stairW);
+                found = ua > room.u0 + 2f && rectOpen(sc, ua - 1f, ub, v0, v0 + stairW);
+            }
+            if (!found) { ld_log("floor: no room for the stairs"); return false; }
+            var origin = MakeVec(s.a.x, s.floorY, s.a.z);
+            // The game's ceiling over the stairwell: its colliders switched off and its renderers hidden.
+            nint hits = Il2CppNative.il2cpp_array_new(colK, 32);
+            Vec3 cut = framePoint(in s, (tower.u0 + tower.u1) / 2f, (tower.v0 + tower.v1) / 2f, T);
+            Vec3 half = MakeVec(stairW / 2f, 0.6f, run / 2f);
+            Quat rot = s.q;
+            call(physicsK(), IntPtr.Zero, "OverlapBoxNonAlloc", 4, "UnityEngine.Vector3,UnityEngine.Vector3,UnityEngine.Collider[],UnityEngine.Quaternion",
+                (nint)(&cut), (nint)(&half), hits, (nint)(&rot));
+            foreach (nint col in arrayObjects(hits)) {
+                if (col == IntPtr.Zero) break;
+                bool hidden = false;
+                call(colK, col, "set_enabled", 1, "System.Boolean", (nint)(&hidden));
+                g_roofColliders.Add(keep(col));
+                nint r = call(ClassHandles.Component, col, "GetComponent", 1, "System.Type", typeOf(renderK));
+                if (r != IntPtr.Zero) { call(renderK, r, "set_enabled", 1, "System.Boolean", (nint)(&hidden)); g_floorHidden.Add(keep(r)); }
+            }
+            g_failed = false;
+            nint root = effectRoot("evronia-floor", origin);
+            if (root == IntPtr.Zero) return false;
+            // Local x is the store's v, z its u, y the height over the store floor (see fBox).
+            place(root, origin, s.q, MakeVec(1f, 1f, 1f));
+            nint rt = goTransform(root);
+            nint floorMat = litMaterial(new Color(1f, 1f, 1f, 1f), noiseTexture(0.72, 0.7, 0.66, 0.06, 3), 4f);
+            nint wallMat = litMaterial(new Color(1f, 1f, 1f, 1f), noiseTexture(0.9, 0.89, 0.85, 0.03, 7), 3f);
+            nint steel = litMaterial(new Color(0.55f, 0.57f, 0.6f, 1f), IntPtr.Zero, 1f);
+            var pieces = new FRect[16];
+            int np = frMinusAll(room, new[] { tower }, 1, pieces, pieces.Length);
+            for (int i = 0; i < np; i++) fBox(rt, pieces[i], T, top, floorMat, true);
+            // One block per step, each reaching from the floor to its tread.
+            int steps = (int)MathF.Ceiling(top / 0.19f);
+            for (int i = 0; i < steps; i++)
+                fBox(rt, new FRect(ua + run * i / steps, ua + run * (i + 1) / steps, tower.v0, tower.v1), 0f, top * (i + 1) / steps, floorMat, true);
+            // Railings on the open long side and across the drop above the foot of the stairs.
+            bool leftWall = tower.v0 < (room.v0 + room.v1) / 2f;
+            float openV = leftWall ? tower.v1 : tower.v0 - 0.05f;
+            railEdgeEx(rt, new FRect(ua, ub, openV, openV + 0.05f), top, steel, true, true);
+            railEdgeEx(rt, new FRect(ua - 0.05f, ua, tower.v0, tower.v1), top, steel, true, false);
+            // The room upstairs: four walls 2.8 m high and a roof.
+            const float wallH = 2.8f, wt = 0.15f;
+            fBox(rt, new FRect(room.u0, room.u0 + wt, room.v0, room.v1), top, top + wallH, wallMat, true);
+            fBox(rt, new FRect(room.u1 - wt, room.u1, room.v0, room.v1), top, top + wallH, wallMat, true);
+            fBox(rt, new FRect(room.u0, room.u1, room.v0, room.v0 + wt), top, top + wallH, wallMat, true);
+            fBox(rt, new FRect(room.u0, room.u1, room.v1 - wt, room.v1), top, top + wallH, wallMat, true);
+            fBox(rt, room, top + wallH, top + wallH + slab, wallMat, true);
+            pointLight(rt, MakeVec((room.v0 + room.v1) / 2f, top + wallH - 0.3f, (room.u0 + room.u1) / 2f), new Color(1f, 0.96f, 0.9f, 1f), 1.4f, 14f);
+            signBoard(rt, MakeVec((tower.v0 + tower.v1) / 2f, 2.1f, ua - 0.08f), 1f, 0.25f,
+                textureFromPNG(drawPNG(512, 128, Callbacks.Instance.DrawOpenSign)));
+            g_failed = false;
+            var data = floorData();
+            data["room"] = new JsonObject { ["u0"] = room.u0, ["u1"] = room.u1, ["v0"] = room.v0, ["v1"] = room.v1, ["T"] = top };
+            floorSave();
+            g_roomRect = room; g_towerRect = tower; g_roofFrame = s; g_roofLevel = s.floorY + T;
+            if (!g_roofTick) { g_roofTick = true; after(0d, Callbacks.Instance.RoofTickIfReady); }
+            navRebuildSoon();
+            after(2d, Callbacks.Instance.FurnishUpstairsIfReady);
+            ld_log(FormattableString.Invariant($"floor: built at {T:F2} m over {room.u1 - room.u0:F1} x {room.v1 - room.v0:F1} m"));
+            return true;
+        }
+
+        /// <summary>
         /// Rereads and reparses the file on every call, so edits to the catalog take effect the
         /// next time it is loaded. Nothing is cached here.
         /// </summary>
