@@ -426,6 +426,8 @@ public static partial class GameBridge
             s_mfK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "MeshFilter");
             s_mrK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "MeshRenderer");
         }
+        // Only this object's own calls may count as its failure.
+        g_failed = false;
         nint go = newGameObject(name);
         if (go == IntPtr.Zero) return false;
         nint mesh = Il2CppNative.il2cpp_object_new(s_meshK);

@@ -598,6 +598,95 @@ public static partial class GameBridge
     }
 
     /// <summary>
+    /// A police car of our own at the start of a path: a root named name, with its pivot
+    /// kSeatHipY + 0.28 m above the road so the seat offset of seatOf lands at hip height, and a
+    /// body of primitives without colliders. The red and blue lenses and lamps of its light bar
+    /// go into lenses and lamps, red first. Null for a path of fewer than two points.
+    /// </summary>
+    static PoliceCar spawnCar(List<Vec3> path, string name)
+    {
+        if (path == null || path.Count < 2)
+            return null;
+        nint go = newGameObject(name);
+        if (go == IntPtr.Zero)
+            return null;
+        var car = new PoliceCar { root = keep(go), path = path, at = new float[path.Count] };
+        for (int i = 1; i < path.Count; i++)
+            car.at[i] = car.at[i - 1] + FlatDistance(path[i], path[i - 1]);
+        nint t = goTransform(go);
+        float y0 = -(kSeatHipY + 0.28f);
+        nint white = M(0.95f, 0.95f, 0.95f), navy = M(0.05f, 0.07f, 0.14f), tyre = M(0.06f, 0.06f, 0.06f);
+        // Lower body, white doors, tinted cabin and roof, 4.5 m long with the nose at +z.
+        primitive(3, t, MakeVec(0f, y0 + 0.55f, 0f), MakeVec(1.8f, 0.7f, 4.5f), navy, false);
+        primitive(3, t, MakeVec(0f, y0 + 0.6f, -0.1f), MakeVec(1.82f, 0.36f, 2.1f), white, false);
+        primitive(3, t, MakeVec(0f, y0 + 1.175f, -0.2f), MakeVec(1.6f, 0.55f, 2.3f), M(0.08f, 0.10f, 0.13f), false);
+        primitive(3, t, MakeVec(0f, y0 + 1.47f, -0.2f), MakeVec(1.5f, 0.05f, 2.0f), white, false);
+        foreach (float wx in new[] { -0.85f, 0.85f })
+            foreach (float wz in new[] { -1.4f, 1.4f })
+                turn(primitive(2, t, MakeVec(wx, y0 + 0.33f, wz), MakeVec(0.66f, 0.12f, 0.66f), tyre, false), 0f, 0f, kHoseMax);
+        foreach (float hx in new[] { -0.6f, 0.6f })
+            primitive(3, t, MakeVec(hx, y0 + 0.7f, 2.26f), MakeVec(0.35f, 0.12f, 0.03f), Glow(1f, 0.97f, 0.85f), false);
+        // Light bar on the roof.
+        primitive(3, t, MakeVec(0f, y0 + 1.54f, -0.1f), MakeVec(1.1f, 0.1f, 0.25f), navy, false);
+        foreach ((float lx, Color c) in new[] { (-0.3f, new Color(1f, 0.08f, 0.05f, 1f)), (0.3f, new Color(0.1f, 0.3f, 1f, 1f)) })
+        {
+            car.lenses.Add(keep(primitive(3, t, MakeVec(lx, y0 + 1.56f, -0.1f), MakeVec(0.45f, 0.1f, 0.22f), Glow(c.r, c.g, c.b), false)));
+            car.lamps.Add(keep(pointLight(t, MakeVec(lx, y0 + 1.8f, -0.1f), c, 2f, 8f)));
+        }
+        driveCar(car, now());
+        g_failed = false;
+        return car;
+    }
+
+    /// <summary>
+    /// Moves a car on along its path for the time since the last call: up to kCarMax, speeding up
+    /// at kCarAccel and slowing so it halts exactly at stopAt. Released (stopAt below 0), it
+    /// drives on at full speed and is done at the path's end. Faces along the path over the axles,
+    /// kAxleToMid either side, and flashes its beacons in turn. False when the car is gone or done.
+    /// </summary>
+    static unsafe bool driveCar(PoliceCar c, double t)
+    {
+        nint go = c == null ? IntPtr.Zero : live(c.root);
+        if (go == IntPtr.Zero)
+            return false;
+        float end = c.at[c.at.Length - 1];
+        if (c.stopAt < 0f && c.s >= end)
+            return false;
+        // The first call only places the car; later gaps are held to 0.1 s.
+        float dt = c.lastT > 0d ? (float)Math.Clamp(t - c.lastT, 0d, 0.1) : 0f;
+        c.lastT = t;
+        // The fastest speed that can still brake to a halt in the distance left.
+        float left = c.stopAt >= 0f ? Math.Max(0f, Math.Min(c.stopAt, end) - c.s) : float.MaxValue;
+        c.v = Math.Min(Math.Min(c.v + kCarAccel * dt, kCarMax), MathF.Sqrt(2f * kCarBrake * left));
+        c.s = Math.Min(c.s + c.v * dt, c.stopAt >= 0f ? Math.Min(c.stopAt, end) : end);
+        Vec3 mid = pathAt(c, c.s), ahead = pathAt(c, c.s + kAxleToMid), behind = pathAt(c, c.s - kAxleToMid);
+        if (FlatDistance(ahead, behind) > 1e-3f)
+        {
+            c.yaw = MathF.Atan2(ahead.x - behind.x, ahead.z - behind.z) * 180f / MathF.PI;
+            c.yawSet = true;
+        }
+        c.lastP = MakeVec(mid.x, mid.y + kSeatHipY + 0.28f, mid.z);
+        Vec3 p = c.lastP;
+        eulerRotation(MakeVec(0f, c.yaw, 0f), out Quat q);
+        call(ClassHandles.Transform, goTransform(go), "SetPositionAndRotation", 2, "UnityEngine.Vector3,UnityEngine.Quaternion",
+             (IntPtr)(&p), (IntPtr)(&q));
+        // Red and blue take turns four times a second.
+        bool red = (int)(t * 4d) % 2 == 0;
+        nint lightK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Light");
+        for (int i = 0; i < c.lamps.Count; i++)
+        {
+            bool on = (i == 0) == red;
+            nint lamp = live(c.lamps[i]), lens = live(c.lenses[i]);
+            if (lamp != IntPtr.Zero)
+                call(lightK, lamp, "set_enabled", 1, "System.Boolean", (IntPtr)(&on));
+            if (lens != IntPtr.Zero)
+                call(ClassHandles.GameObject, lens, "SetActive", 1, "System.Boolean", (IntPtr)(&on));
+        }
+        g_failed = false;
+        return true;
+    }
+
+    /// <summary>
     /// The people around: every Customer, street people included as its subclasses. The scan is
     /// kept as GC handles for 2 s; people gone since then are left out.
     /// </summary>
@@ -802,6 +891,75 @@ public static partial class GameBridge
     }
 
     /// <summary>
+    /// A copy of a street person (driverTemplate) sitting on a seat holder with the hips at the
+    /// offset in its frame. The copy is made under an inactive parent, so none of its scripts
+    /// wake; scripts, agent, colliders and body are destroyed, then it is bent to sit with its
+    /// animator off: chest up, thighs forward, shins down.
+    /// </summary>
+    static unsafe void addDriver(nint seat, Vec3 offset)
+    {
+        nint template = driverTemplate();
+        nint tmp = seat == IntPtr.Zero || template == IntPtr.Zero ? IntPtr.Zero : newGameObject("evronia-driver-tmp");
+        if (tmp == IntPtr.Zero)
+            return;
+        bool off = false, stay = false;
+        call(ClassHandles.GameObject, tmp, "SetActive", 1, "System.Boolean", (IntPtr)(&off));
+        nint copy = call(ClassHandles.Object, IntPtr.Zero, "Instantiate", 2, "UnityEngine.Object,UnityEngine.Transform",
+                         template, goTransform(tmp));
+        if (copy != IntPtr.Zero)
+        {
+            // Scripts go first, before the agent and body they may require.
+            foreach (nint k in new[] { klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "MonoBehaviour"),
+                                       klassOf("UnityEngine.AIModule.dll", "UnityEngine.AI", "NavMeshAgent"),
+                                       klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "Collider"),
+                                       klassOf("UnityEngine.PhysicsModule.dll", "UnityEngine", "Rigidbody") })
+                foreach (nint comp in compsDeep(copy, k))
+                    call(ClassHandles.Object, IntPtr.Zero, "DestroyImmediate", 1, "UnityEngine.Object", comp);
+            call(ClassHandles.Object, copy, "set_name", 1, "System.String", ToIl2CppString("evronia-officer"));
+            call(ClassHandles.Transform, goTransform(copy), "SetParent", 2, "UnityEngine.Transform,System.Boolean", seat, (IntPtr)(&stay));
+            place(copy, MakeVec(0f, 0f, 0f), new Quat(0f, 0f, 0f, 1f), MakeVec(1f, 1f, 1f));
+            List<nint> animators = compsDeep(copy, animatorK());
+            nint[] bones = animators.Count == 1 ? findBones(animators[0]) : null;
+            if (bones != null)
+            {
+                call(animatorK(), animators[0], "set_enabled", 1, "System.Boolean", (IntPtr)(&off));
+                nint fb = call(ClassHandles.Transform, seat, "get_forward", 0, null);
+                Vec3 fwd = fb == IntPtr.Zero ? MakeVec(0f, 0f, 1f) : Unbox<Vec3>(fb);
+                // Turns a bone so the way to its child points along dir.
+                void aim(nint bone, nint child, Vec3 dir)
+                {
+                    nint rb = call(ClassHandles.Transform, bone, "get_rotation", 0, null);
+                    if (rb == IntPtr.Zero)
+                        return;
+                    Quat q = QuatMultiply(qFromTo(NormalizeVec(SubtractVec(tpos(child), tpos(bone))), dir), Unbox<Quat>(rb));
+                    call(ClassHandles.Transform, bone, "set_rotation", 1, "UnityEngine.Quaternion", (IntPtr)(&q));
+                }
+                aim(bones[1], bones[2], MakeVec(0f, 1f, 0f));
+                // Thigh, knee, foot: 9 to 11 on the left, 12 to 14 on the right.
+                for (int leg = 9; leg <= 12; leg += 3)
+                {
+                    aim(bones[leg], bones[leg + 1], fwd);
+                    aim(bones[leg + 1], bones[leg + 2], MakeVec(0f, -1f, 0f));
+                }
+                // The whole figure moves so its hips come to the seat point.
+                nint sp = call(ClassHandles.Transform, seat, "TransformPoint", 1, "UnityEngine.Vector3", (IntPtr)(&offset));
+                nint ct = goTransform(copy);
+                if (sp != IntPtr.Zero)
+                {
+                    Vec3 p = AddVec(tpos(ct), SubtractVec(Unbox<Vec3>(sp), tpos(bones[0])));
+                    call(ClassHandles.Transform, ct, "set_position", 1, "UnityEngine.Vector3", (IntPtr)(&p));
+                }
+            }
+            else
+            {
+                place(copy, offset, new Quat(0f, 0f, 0f, 1f), MakeVec(1f, 1f, 1f));
+            }
+        }
+        unityDestroy(tmp);
+        g_failed = false;
+    }
+
+    /// <summary>
     /// The rotation turns +Z onto f and +Y onto u with its part along f removed. u must not be
     /// parallel to f.
     /// </summary>
@@ -833,6 +991,89 @@ public static partial class GameBridge
     static Vec3 stCellSpot()
     {
         return stPoint(-7.85f, -3.2f, -1.7f);
+    }
+
+    /// <summary>
+    /// The police station's root transform. Built where kStationHint stands, its front toward the
+    /// nearest car lane and at that lane's height: the shell, lobby and corridor, then the stairs
+    /// and the cell block below. Zero without a road network; a failed try waits 30 s.
+    /// </summary>
+    static unsafe nint stationRoot()
+    {
+        nint go = findRootUncached(kStation);
+        if (go != IntPtr.Zero)
+            return goTransform(go);
+        if (g_stTried > 0d && now() - g_stTried < 30d)
+            return IntPtr.Zero;
+        g_stTried = now();
+        Road r = roads();
+        int lane = -1;
+        for (int i = 0; r != null && i < r.p.Length; i++)
+            if (r.car[i] && (lane < 0 || FlatDistance(r.p[i], kStationHint) < FlatDistance(r.p[lane], kStationHint)))
+                lane = i;
+        if (lane < 0)
+            return IntPtr.Zero;
+        StationOrigin = MakeVec(kStationHint.x, r.p[lane].y, kStationHint.z);
+        StationForward = NormalizeVec(MakeVec(kStationHint.x - r.p[lane].x, 0f, kStationHint.z - r.p[lane].z));
+        // The footprint takes the lobby's bench and desk and a corridor wide enough for the stairs.
+        g_stL = -3.5f;
+        g_stR = 4.1f;
+        g_stD = 4.6f;
+        g_stFound = true;
+        go = newGameObject(kStation);
+        if (go == IntPtr.Zero)
+            return IntPtr.Zero;
+        nint rt = goTransform(go);
+        Vec3 at = StationOrigin;
+        Quat q = YawRotation(StationForward);
+        call(ClassHandles.Transform, rt, "SetPositionAndRotation", 2, "UnityEngine.Vector3,UnityEngine.Quaternion", (IntPtr)(&at), (IntPtr)(&q));
+        stationLooks();
+        buildShell(rt);
+        buildLobby(rt);
+        buildCorridor(rt);
+        buildCellBlock(rt);
+        g_failed = false;
+        ld_log($"station: built at ({fixed0(at.x)}, {fixed0(at.z)})");
+        roomIntruders();
+        return rt;
+    }
+
+    /// <summary>
+    /// Slides the door of the first south cell shut or open; open, it stands in front of the
+    /// cell's own bars. Slowly takes a second over it, otherwise it jumps.
+    /// </summary>
+    static unsafe void cellDoor(bool open, bool slowly)
+    {
+        nint root = stationRoot();
+        nint door = root == IntPtr.Zero ? IntPtr.Zero
+            : call(ClassHandles.Transform, root, "Find", 1, "System.String", ToIl2CppString("cell-block/cell-door"));
+        g_failed = false;
+        if (door == IntPtr.Zero)
+            return;
+        Vec3 to = MakeVec(open ? -8.8f : -7.85f, 0f, kCellSouth + 0.09f);
+        nint cur = call(ClassHandles.Transform, door, "get_localPosition", 0, null);
+        Vec3 from = cur == IntPtr.Zero ? to : Unbox<Vec3>(cur);
+        nint h = keep(door);
+        void slide(double f)
+        {
+            nint d = live(h);
+            if (d == IntPtr.Zero)
+                return;
+            Vec3 p = AddVec(from, ScaleVec(SubtractVec(to, from), (float)f));
+            call(ClassHandles.Transform, d, "set_localPosition", 1, "UnityEngine.Vector3", (IntPtr)(&p));
+            g_failed = false;
+        }
+        if (!slowly)
+        {
+            slide(1d);
+            Il2CppNative.il2cpp_gchandle_free(h);
+            return;
+        }
+        every(0.02, 1d, slide, () =>
+        {
+            slide(1d);
+            Il2CppNative.il2cpp_gchandle_free(h);
+        });
     }
 
     static unsafe bool boundsOf(nint klass, nint comp, out Vec3 c, out Vec3 e)
@@ -957,10 +1198,19 @@ public static partial class GameBridge
         return m;
     }
 
-    // A colour that lights itself: unlit, so the scene's light does not dim it.
+    // A colour that lights itself: unlit, so the scene's light does not dim it. Kept beside M's
+    // materials under the colour's key with alpha 0, which M never uses.
     static nint Glow(float r, float g, float b)
     {
-        return unlitMaterial(new Color(r, g, b, 1f));
+        uint key = colKey(new Color(r, g, b, 0f));
+        g_stMats.TryGetValue(key, out nint h);
+        nint m = live(h);
+        if (m != IntPtr.Zero)
+            return m;
+        freeHandle(ref h, false);
+        m = unlitMaterial(new Color(r, g, b, 1f));
+        g_stMats[key] = keep(m);
+        return m;
     }
 
     /// <summary>
@@ -1291,5 +1541,88 @@ public static partial class GameBridge
         primitive(2, bt, MakeVec(tx, 0.92f, tz - dir * 0.02f), MakeVec(0.22f, 0.005f, kPricePerLitre),
                   M(0.12f, 0.12f, 0.13f), false);
         SurfacedBox(bt, bunk0, 1.45f, back - dir * 0.02f, bunk0 + 0.5f, 1.48f, back - dir * 0.27f, g_sSteelDesk, false);
+    }
+
+    // The station's surfaces, pictures and bar metal, made for each build.
+    static void stationLooks()
+    {
+        Color white = new Color(1f, 1f, 1f, 1f);
+        g_sPaint = MakeSurface("paint", rawPixels(128, 128, DelegateCache.Instance.SampleWallPlaster), white, 0f, 0.1f, 2f);
+        g_sBlock = MakeSurface("block", rawPixels(256, 256, DelegateCache.Instance.SampleBrickTexture), white, 0f, 0.05f, 0.8f);
+        g_sFloorC = MakeSurface("floor", rawPixels(256, 256, DelegateCache.Instance.SampleTileGridTexture), white, 0f, 0.3f, 1.2f);
+        g_sTerrazzo = MakeSurface("terrazzo", rawPixels(256, 256, DelegateCache.Instance.SampleStairTexture), white, 0f, 0.5f, 1.5f);
+        g_sGranite = MakeSurface("granite", rawPixels(256, 256, DelegateCache.Instance.SampleGravelTexture), white, 0.1f, 0.7f, 0.6f);
+        g_sVinyl = MakeSurface("vinyl", rawPixels(256, 256, DelegateCache.Instance.SampleSeatTexture), new Color(0.30f, 0.36f, 0.55f, 1f), 0f, 0.4f, 1f);
+        g_sWool = MakeSurface("wool", rawPixels(256, 256, DelegateCache.Instance.SampleSeatTexture), new Color(0.50f, 0.46f, 0.40f, 1f), 0f, 0.05f, 0.5f);
+        // The metals share one brushed texture; wood and ceiling tiles come as textures already.
+        nint brushed = keep(brushedTexture(0.72, 0.73, 0.75));
+        g_sSteel = MakeSurface("steel", null, white, 0.9f, 0.6f, 1f);
+        g_sSteelDesk = MakeSurface("steeldesk", null, new Color(0.45f, 0.46f, 0.48f, 1f), 0.7f, 0.4f, 1f);
+        g_sLocker = MakeSurface("locker", null, new Color(0.42f, 0.50f, 0.60f, 1f), 0.6f, 0.45f, 1f);
+        g_sSteel.tex = g_sSteelDesk.tex = g_sLocker.tex = brushed;
+        g_sWood = MakeSurface("wood", null, white, 0f, 0.35f, 1.2f);
+        g_sWood.tex = keep(woodTexture());
+        g_sCeiling = MakeSurface("ceiling", null, white, 0f, 0.1f, 2.4f);
+        g_sCeiling.tex = keep(ceilingTexture());
+        g_sNavy = MakeSurface("navy", null, new Color(0.06f, 0.12f, 0.32f, 1f), 0f, 0.3f, 1f);
+        g_stCorkTex = keep(noiseTexture(0.62, 0.45, 0.27, 0.12, 9));
+        g_stPosterTex = keep(textureFromPNG(rawPixels(64, 128, DelegateCache.Instance.SampleSignTexture)));
+        if (live(g_matBars) == IntPtr.Zero)
+        {
+            freeHandle(ref g_matBars, false);
+            g_matBars = keep(metalMaterial(new Color(0.22f, 0.22f, 0.24f, 1f), 0.8f, 0.45f, IntPtr.Zero));
+        }
+    }
+
+    /// <summary>
+    /// Below the corridor: steps down kDown from kStair0 to kStair1 at kSlope, the landing to
+    /// kLand, and the cell block on to RoomMinX, kRoomH high. Four cells of kCellW on each side of
+    /// its aisle from kCellA, each with a barred front and its furniture; the first south cell
+    /// keeps a gap, centred on stCellSpot, for the sliding "cell-door" (cellDoor).
+    /// </summary>
+    static void buildCellBlock(nint rt)
+    {
+        float z0 = RoomBackZ, z1 = InnerFrontZ, h = kRoomH, run = (kStair0 - kStair1) / 15f;
+        for (int i = 0; i < 15; i++)
+            SurfacedBox(rt, kStair0 - (i + 1) * run, -kDown - 0.2f, z0, kStair0 - i * run, -(i + 1) * kDown / 15f, z1, g_sTerrazzo, true);
+        SurfacedBox(rt, kLand, -kDown, z0 - 0.14f, kStair0, 0f, z0, g_sBlock, true);
+        SurfacedBox(rt, kLand, -kDown, z1, kStair0, 0f, z1 + 0.14f, g_sBlock, true);
+        nint bt = holder(rt, "cell-block", MakeVec(0f, -kDown, 0f), 0f);
+        if (bt == IntPtr.Zero)
+            return;
+        SurfacedBox(bt, RoomMinX, -0.2f, kRoomZ0, kStair1, 0f, kRoomZ1, g_sFloorC, true);
+        SurfacedBox(bt, RoomMinX, h, kRoomZ0, InnerLeftX, h + 0.2f, kRoomZ1, g_sCeiling, true);
+        SurfacedBox(bt, RoomMinX - 0.2f, 0f, kRoomZ0, RoomMinX, h, kRoomZ1, g_sBlock, true);
+        SurfacedBox(bt, RoomMinX, 0f, kRoomZ0 - 0.2f, kLand, h, kRoomZ0, g_sBlock, true);
+        SurfacedBox(bt, RoomMinX, 0f, kRoomZ1, kLand, h, kRoomZ1 + 0.2f, g_sBlock, true);
+        // The end wall by the landing, open where the stairs come down.
+        SurfacedBox(bt, kLand, 0f, kRoomZ0, kLand + 0.2f, h, z0 - 0.14f, g_sBlock, true);
+        SurfacedBox(bt, kLand, 0f, z1 + 0.14f, kLand + 0.2f, h, kRoomZ1, g_sBlock, true);
+        for (int k = 0; k < 4; k++)
+        {
+            float xa = kCellA - k * kCellW, xb = xa - kCellW;
+            // South cells have their back wall at kRoomZ0, north cells at kRoomZ1.
+            cellFurniture(bt, xa, xb, kRoomZ0, -1f);
+            cellFurniture(bt, xa, xb, kRoomZ1, 1f);
+            barRow(bt, xb, xa, kCellNorth, h, true);
+            if (k == 0)
+                continue;
+            barRow(bt, xb, xa, kCellSouth, h, true);
+            SurfacedBox(bt, xa - 0.08f, 0f, kRoomZ0, xa + 0.08f, h, kCellSouth, g_sBlock, true);
+            SurfacedBox(bt, xa - 0.08f, 0f, kCellNorth, xa + 0.08f, h, kRoomZ1, g_sBlock, true);
+        }
+        barRow(bt, kCellA - kCellW, -8.3f, kCellSouth, h, true);
+        barRow(bt, -7.4f, kCellA, kCellSouth, h, true);
+        barRowZ(bt, kRoomZ0, kCellSouth, kCellA, h);
+        barRowZ(bt, kCellNorth, kRoomZ1, kCellA, h);
+        nint door = holder(bt, "cell-door", MakeVec(-7.85f, 0f, kCellSouth + 0.09f), 0f);
+        if (door != IntPtr.Zero)
+            barRow(door, -0.45f, 0.45f, 0f, h, true);
+        // Light panels down the aisle.
+        foreach (float lx in new[] { -6.2f, -9.6f, -13.2f })
+        {
+            PrimitiveBox(bt, lx - 0.5f, h - 0.02f, 1.2f, lx + 0.5f, h, 1.8f, Glow(1f, 0.98f, 0.93f), false);
+            pointLight(bt, MakeVec(lx, h - 0.3f, 1.5f), new Color(1f, 0.97f, 0.9f, 1f), 1.2f, 7f);
+        }
     }
 }

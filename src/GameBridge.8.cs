@@ -304,6 +304,8 @@ namespace VelleLix
             nint k = texture2DClass(), tex = IntPtr.Zero;
             bool raw = isRawPixels(png, out int w, out int h);
             // A PNG's width and height stand big-endian at bytes 16 and 20, in its IHDR chunk.
+            // Only this load's own calls may count as its failure.
+            g_failed = false;
             if (!raw && png.Length > 24 && g_texPool.TryGetValue((png[16]<<24|png[17]<<16|png[18]<<8|png[19], png[20]<<24|png[21]<<16|png[22]<<8|png[23]), out var pool))
                 while (tex == IntPtr.Zero && pool.Count > 0) {
                     nint ph = pool[pool.Count-1]; pool.RemoveAt(pool.Count-1);
@@ -317,16 +319,20 @@ namespace VelleLix
                      (IntPtr)(&tw), (IntPtr)(&th), (IntPtr)(&fmt), (IntPtr)(&mips));
                 if (g_failed) return IntPtr.Zero;
             }
-            int off = raw ? 12 : 0, len = raw ? w*h*4 : png.Length;
-            nint bytes = Il2CppNative.il2cpp_array_new(klassOf("mscorlib.dll","System","Byte"), (nuint)len);
-            System.Runtime.InteropServices.Marshal.Copy(png, off, (IntPtr)arrayData(bytes), len);
             if (raw) {
-                call(k, tex, "LoadRawTextureData", 1, "System.Byte[]", bytes);
-                call(k, tex, "Apply", 0, null);
+                // The raw bytes are Color32s as they stand; Apply makes the mipmaps from them.
+                nint px = Il2CppNative.il2cpp_array_new(klassOf("UnityEngine.CoreModule.dll","UnityEngine","Color32"), (nuint)(w*h));
+                System.Runtime.InteropServices.Marshal.Copy(png, 12, (IntPtr)arrayData(px), w*h*4);
+                bool mipsToo = true, noLongerReadable = false;
+                call(k, tex, "SetPixels32", 1, "UnityEngine.Color32[]", px);
+                call(k, tex, "Apply", 2, "System.Boolean,System.Boolean", (IntPtr)(&mipsToo), (IntPtr)(&noLongerReadable));
                 if (!g_failed) return tex;
             } else {
+                nint bytes = Il2CppNative.il2cpp_array_new(klassOf("mscorlib.dll","System","Byte"), (nuint)png.Length);
+                System.Runtime.InteropServices.Marshal.Copy(png, 0, (IntPtr)arrayData(bytes), png.Length);
+                bool markNonReadable = false;
                 nint ok = call(klassOf("UnityEngine.ImageConversionModule.dll","UnityEngine","ImageConversion"), IntPtr.Zero,
-                               "LoadImage", 2, "UnityEngine.Texture2D,System.Byte[]", tex, bytes);
+                               "LoadImage", 3, "UnityEngine.Texture2D,System.Byte[],System.Boolean", tex, bytes, (IntPtr)(&markNonReadable));
                 if (ok != IntPtr.Zero && Unbox<bool>(ok)) return tex;
             }
             ld_log("texture: the picture did not load");
