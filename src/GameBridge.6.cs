@@ -601,7 +601,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                     argv.RemoveAll(a => a.StartsWith("https://"));
                     // The anonymous object is serialized and reparsed to obtain a JsonElement.
                     using (var doc = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize(
-                        new { type, n, ev = string.Join(" ", argv), url = urlArg })))
+                        new { action = type, count = n, name = string.Join(" ", argv), avatar = urlArg })))
                         enqueueAction(doc.RootElement.Clone()); // Clone: das Dokument wird sofort wieder entsorgt
                 }
             }
