@@ -248,10 +248,8 @@ namespace VelleLix
             catch (Exception e) { ld_log("drawPNG: " + e.GetType().Name + ": " + e.Message); return null; }
         }
 
-        // GDI+ draws on a clear 32-bit ARGB bitmap. Up to 512×512 the result is PNG; bigger
-        // pictures come back raw ("LDRW", RGBA, bottom row first as texture rows run), so the
-        // game thread copies them instead of decoding a large PNG.
-        private static unsafe byte[] renderPNG(int w, int h, Action<object> draw)
+        // GDI+ draws on a clear 32-bit ARGB bitmap, saved as PNG.
+        private static byte[] renderPNG(int w, int h, Action<object> draw)
         {
             using (var bmp=new Bitmap(w,h,System.Drawing.Imaging.PixelFormat.Format32bppArgb)) {
                 using (var g=Graphics.FromImage(bmp)) {
@@ -259,23 +257,7 @@ namespace VelleLix
                     g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                     draw(g);
                 }
-                if ((long)w*h <= 512*512) {
-                    using (var ms=new MemoryStream()) { bmp.Save(ms,System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); }
-                }
-                var raw=new byte[12L+(long)w*h*4];
-                raw[0]=(byte)'L'; raw[1]=(byte)'D'; raw[2]=(byte)'R'; raw[3]=(byte)'W';
-                BitConverter.TryWriteBytes(new Span<byte>(raw,4,4),w);
-                BitConverter.TryWriteBytes(new Span<byte>(raw,8,4),h);
-                var bd=bmp.LockBits(new Rectangle(0,0,w,h),System.Drawing.Imaging.ImageLockMode.ReadOnly,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                try {
-                    long o=12;
-                    for (int y=h-1;y>=0;y--) {
-                        // GDI+ keeps each pixel as B, G, R, A in memory.
-                        byte* row=(byte*)bd.Scan0+(long)y*bd.Stride;
-                        for (int x=0;x<w;x++,o+=4) { raw[o]=row[x*4+2]; raw[o+1]=row[x*4+1]; raw[o+2]=row[x*4]; raw[o+3]=row[x*4+3]; }
-                    }
-                } finally { bmp.UnlockBits(bd); }
-                return raw;
+                using (var ms=new MemoryStream()) { bmp.Save(ms,System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); }
             }
         }
 

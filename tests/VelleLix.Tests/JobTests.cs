@@ -137,24 +137,19 @@ public class JobTests
             Assert.Equal((156, 156), (avatar.Width, avatar.Height));
             Assert.Equal(255, ((Bitmap)avatar).GetPixel(78, 78).A);
         }
-        // Past 512×512 pixels a picture comes raw: "LDRW", width, height, then RGBA rows.
-        var text = (byte[])Bridge.Call("toastTextPNG", "evronia test", "Anna");
-        Assert.Equal((930, 1560), raw(text));
+        Assert.Equal((930, 1560), size((byte[])Bridge.Call("toastTextPNG", "evronia test", "Anna")));
         var board = (byte[])Bridge.Call("boardPNGFrom", new List<(string, double, string)> { ("Anna", 3, ""), ("Ben", 1, "") },
                                         new List<(string, double, string)>(), new Dictionary<string, byte[]>());
-        Assert.Equal((1280, 960), raw(board));
-        Assert.Equal(255, board[12 + 3]);
+        Assert.Equal((1280, 960), size(board));
         var args = new object[] { "POLICE", "Anna", 0, 0 };
         using var banner = Image.FromStream(new MemoryStream((byte[])Bridge.Call("policeHintPNG", args)));
         Assert.Equal((480, 169), (banner.Width, banner.Height));
         Assert.Equal((480, 169), ((int)args[2], (int)args[3]));
 
-        static (int, int) raw(byte[] b)
+        static (int, int) size(byte[] png)
         {
-            Assert.Equal("LDRW", Encoding.ASCII.GetString(b, 0, 4));
-            int w = BitConverter.ToInt32(b, 4), h = BitConverter.ToInt32(b, 8);
-            Assert.Equal(12L + 4L * w * h, b.Length);
-            return (w, h);
+            using var img = Image.FromStream(new MemoryStream(png));
+            return (img.Width, img.Height);
         }
     }
 }
