@@ -827,24 +827,7 @@ public static partial class GameBridge
                 ld_log($"coop: box {view} not found to label");
             return;
         }
-        string label = "evronia-box-" + (++g_boxSerial);
-        call(ClassHandles.Object, go, "set_name", 1, "System.String", ToIl2CppString(label));
-        Vec3 at = tpos(goTransform(go));
-        // Lid size and height from the box's renderer, with customBox's middle-sized fallback.
-        float lidW = 0.5f, lidD = 0.4f, top = 0.35f, front = 0.2f;
-        nint r = call(ClassHandles.GameObject, go, "GetComponentInChildren", 1, "System.Type", typeOf(ClassHandles.Renderer));
-        if (r != IntPtr.Zero && boundsOf(ClassHandles.Renderer, r, out Vec3 c, out Vec3 e))
-        {
-            lidW = 2f * e.x;
-            lidD = 2f * e.z;
-            top = c.y + e.y - at.y;
-            front = e.z;
-        }
-        g_failed = false;
-        PlaceSign(goTransform(go), MakeVec(0f, top * 0.5f, -front - 0.01f), 0f, lidW * 0.9f, top * 0.45f, name,
-            litMaterial(new Color(0.96f, 0.94f, 0.88f, 1f), IntPtr.Zero, 1f), new Color(0.08f, 0.08f, 0.08f, 1f), 90f);
-        if (!string.IsNullOrEmpty(avatar))
-            onDrawThread(new CustomBoxLoader { avatar = avatar, labelName = label, LidWidth = lidW, LidDepth = lidD, top = top }.LoadPictureOntoBox);
+        labelBox(go, name, avatar);
         g_failed = false;
         ld_log($"coop: box {view} labelled");
     }

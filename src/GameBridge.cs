@@ -1245,15 +1245,11 @@ namespace VelleLix {
         /// named "evronia-box-N" so the picture finds it. Co-op peers get its view id under "bv" and
         /// the text under "bn" to label their copy.
         /// </summary>
-        static bool customBox(string text, string avatar) {
-            if (string.IsNullOrEmpty(text)) return false;
-            var ids = knownIds("ProductSO", 400);
-            nint box = ids.Count == 0 ? IntPtr.Zero : spawnBox("ProductSO", ids[rnd(ids.Count)], vecOf(frontOfCamera(1.4f)));
-            // The generator hands back the box itself or its game object.
-            nint go = box == IntPtr.Zero || Il2CppNative.il2cpp_object_get_class(box) == ClassHandles.GameObject ? box
-                : call(ClassHandles.Component, box, "get_gameObject", 0, null);
-            g_failed = false;
-            if (go == IntPtr.Zero) { ld_log("custom box: no box"); return false; }
+        /// <summary>
+        /// Names a box "evronia-box-N" and labels it: the text on its front, the avatar (drawn off the
+        /// game thread) on its lid. Returns the name.
+        /// </summary>
+        static string labelBox(nint go, string text, string avatar) {
             string label = "evronia-box-" + (++g_boxSerial);
             call(ClassHandles.Object, go, "set_name", 1, "System.String", ToIl2CppString(label));
             Vec3 at = tpos(goTransform(go));
@@ -1268,6 +1264,19 @@ namespace VelleLix {
                 litMaterial(new Color(0.96f, 0.94f, 0.88f, 1f), IntPtr.Zero, 1f), new Color(0.08f, 0.08f, 0.08f, 1f), 90f);
             if (!string.IsNullOrEmpty(avatar))
                 onDrawThread(new CustomBoxLoader { avatar = avatar, labelName = label, LidWidth = lidW, LidDepth = lidD, top = top }.LoadPictureOntoBox);
+            return label;
+        }
+
+        static bool customBox(string text, string avatar) {
+            if (string.IsNullOrEmpty(text)) return false;
+            var ids = knownIds("ProductSO", 400);
+            nint box = ids.Count == 0 ? IntPtr.Zero : spawnBox("ProductSO", ids[rnd(ids.Count)], vecOf(frontOfCamera(1.4f)));
+            // The generator hands back the box itself or its game object.
+            nint go = box == IntPtr.Zero || Il2CppNative.il2cpp_object_get_class(box) == ClassHandles.GameObject ? box
+                : call(ClassHandles.Component, box, "get_gameObject", 0, null);
+            g_failed = false;
+            if (go == IntPtr.Zero) { ld_log("custom box: no box"); return false; }
+            string label = labelBox(go, text, avatar);
             if (g_coopExtra != null) {
                 g_coopExtra["bv"] = viewIdOf(go);
                 g_coopExtra["bn"] = text;
