@@ -688,7 +688,7 @@ public static partial class GameBridge
     /// A piece at zero opacity is switched off, so it costs nothing to draw, and on again when it
     /// shows; true while it shows. The switch is only made when the state changes.
     /// </summary>
-    private static unsafe bool bkShown(BkPiece p, nint t, float alpha)
+    private static bool bkShown(BkPiece p, nint t, float alpha)
     {
         if (t == IntPtr.Zero)
         {
@@ -698,8 +698,7 @@ public static partial class GameBridge
         if (on == p.hidden)
         {
             p.hidden = !on;
-            nint go = call(ClassHandles.Component, t, "get_gameObject", 0, null);
-            call(ClassHandles.GameObject, go, "SetActive", 1, "System.Boolean", (nint)(&on));
+            showGo(call(ClassHandles.Component, t, "get_gameObject", 0, null), on);
             g_failed = false;
         }
         return on;

@@ -668,8 +668,7 @@ public static partial class GameBridge
         c.lastP = MakeVec(mid.x, mid.y + kSeatHipY + 0.28f, mid.z);
         Vec3 p = c.lastP;
         eulerRotation(MakeVec(0f, c.yaw, 0f), out Quat q);
-        call(ClassHandles.Transform, goTransform(go), "SetPositionAndRotation", 2, "UnityEngine.Vector3,UnityEngine.Quaternion",
-             (IntPtr)(&p), (IntPtr)(&q));
+        poseAt(goTransform(go), p, q);
         // Red and blue take turns four times a second.
         bool red = (int)(t * 4d) % 2 == 0;
         nint lightK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Light");
@@ -679,8 +678,7 @@ public static partial class GameBridge
             nint lamp = live(c.lamps[i]), lens = live(c.lenses[i]);
             if (lamp != IntPtr.Zero)
                 call(lightK, lamp, "set_enabled", 1, "System.Boolean", (IntPtr)(&on));
-            if (lens != IntPtr.Zero)
-                call(ClassHandles.GameObject, lens, "SetActive", 1, "System.Boolean", (IntPtr)(&on));
+            showGo(lens, on);
         }
         g_failed = false;
         return true;
@@ -1026,7 +1024,7 @@ public static partial class GameBridge
         nint rt = goTransform(go);
         Vec3 at = StationOrigin;
         Quat q = YawRotation(StationForward);
-        call(ClassHandles.Transform, rt, "SetPositionAndRotation", 2, "UnityEngine.Vector3,UnityEngine.Quaternion", (IntPtr)(&at), (IntPtr)(&q));
+        poseAt(rt, at, q);
         stationLooks();
         buildShell(rt);
         buildLobby(rt);
