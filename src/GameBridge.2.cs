@@ -433,8 +433,8 @@ public static partial class GameBridge {
         if (view == 0 || !k.TryGetProperty("d", out var d)) continue;
         foreach (var c in customersNow()) {
           if (viewIdOf(call(ClassHandles.Component, c, "get_gameObject", 0, null, Array.Empty<nint>())) != view) continue;
-          g_coopReplay = true;
-          try { knockOver(c, vread(d)); } finally { g_coopReplay = false; }
+          g_coopReplay = true; g_screamForce = coopInt(k, "s");
+          try { knockOver(c, vread(d), coopFlag(k, "f")); } finally { g_coopReplay = false; }
           break;
         }
       }

@@ -21,7 +21,7 @@ public static partial class GameBridge
     static void spawnFire(Vec3 at, float strength)
     {
         // Each flare adds 0.3 and is capped at 1. For example, 0.45 goes to 0.75, then to 1.
-        if (g_fires.Count >= 3)
+        if (g_fires.Count >= kMaxFires)
         {
             foreach (var old in g_fires)
                 old.intensity = Math.Min(1f, old.intensity + 0.3f);
@@ -58,10 +58,10 @@ public static partial class GameBridge
             for (int tries = 0; tries < 60; tries++)
             {
                 float ang = (float)(Random.Shared.NextDouble() * Math.PI * 2);
-                float dist = 2f + (float)Random.Shared.NextDouble() * kToastGap;
+                float dist = 2f + NextRandomFloat(Random.Shared) * kToastGap;
                 // Without the store frame, the candidates lie on a ring around the eye, from 2 m
                 // to 2 + kToastGap m out.
-                var cand = viewKnown ? framePoint(vf, 0.8f + (float)Random.Shared.NextDouble() * 15f, ((float)Random.Shared.NextDouble() - 0.5f) * 20f, 1.6f)
+                var cand = viewKnown ? framePoint(vf, 0.8f + NextRandomFloat(Random.Shared) * 15f, (NextRandomFloat(Random.Shared) - 0.5f) * 20f, 1.6f)
                     : MakeVec(eye.x + MathF.Cos(ang) * dist, eye.y, eye.z + MathF.Sin(ang) * dist);
                 // The ray goes 3 m down from the candidate, and a miss rejects the spot.
                 if (!rayHit(cand, MakeVec(0, -1, 0), 3f, out var ground)) continue;
@@ -126,9 +126,9 @@ public static partial class GameBridge
             double d = s.NextDouble() * 4;
             var at = MakeVec(f.pos.x + (float)(s.NextDouble() - .5) * .8f, f.pos.y + .1f,
                 f.pos.z + (float)(s.NextDouble() - .5) * .8f);
-            float sz = .35f + (float)s.NextDouble() * .45f;
+            float sz = .35f + NextRandomFloat(s) * .45f;
             s.NextDouble();
-            float life = 2.6f + (float)s.NextDouble() * kToastPx;
+            float life = 2.6f + NextRandomFloat(s) * kToastPx;
             // Each puff restarts the tick, so the smoke animates even if the tick stopped
             // meanwhile.
             after(d, () => { fxSmoke(at, false, sz, life); startFireTick(); });
@@ -279,6 +279,8 @@ public static partial class GameBridge
             // Intensity is clamped at 0 and never goes negative.
             f.intensity = Math.Max(0, f.intensity - kPutOutRate * (float)dt);
             f.sprayed = true;
+            // The water hisses on the fire, spaced by nextHiss.
+            if (now() >= f.nextHiss) { f.nextHiss = now() + 0.8; loadSounds(); soundAt(live(g_sndHiss), f.pos, 0.8f); }
             f.fullSince = -1;
         }
         // The display nearest to where the jet lands takes on water; a full
@@ -299,7 +301,7 @@ public static partial class GameBridge
                 // A display not yet in the map starts from 0 litres.
                 g_wet.TryGetValue(wetObj, out float litres);
                 // Water goes in at 9 litres a second of spray.
-                litres += 9f * (float)dt;
+                litres += kFlowLps * (float)dt;
                 // The litres keep building when no product breaks, until the cap below.
                 if (litres >= kWetLitresPerItem && breakProductNear(wetPos, 1.2f))
                 {
@@ -311,7 +313,7 @@ public static partial class GameBridge
             }
         }
         // The charge builds up for every second of spray, whether or not the jet hits anything.
-        g_chargeAcc += 9.0 * dt; // roughly what the game charges per second
+        g_chargeAcc += kFlowLps * dt; // roughly what the game charges per second
     }
     // ---- fires: shared through the room's custom properties -------------
     // The host's fire list stands in the room, so the other player sees it
@@ -488,15 +490,31 @@ public static partial class GameBridge
                     var tr = goTransform(root);
                     float w = g_hydrantSize.x, ht = g_hydrantSize.y;
                     var red = metalMaterial(new Color(0.72f, 0.07f, 0.05f, 1f), 0.4f, 0.55f, IntPtr.Zero);
-                    primitive(2, tr, MakeVec(0f, 0.04f, 0f), MakeVec(w * 1.15f, 0.04f, w * 1.15f), red, false);
-                    primitive(2, tr, MakeVec(0f, ht * 0.42f, 0f), MakeVec(w * 0.8f, ht * 0.42f, w * 0.8f), red, true);
-                    primitive(0, tr, MakeVec(0f, ht * 0.84f, 0f), MakeVec(w * 0.86f, w * 0.6f, w * 0.86f), red, false);
-                    primitive(2, tr, MakeVec(0f, ht * 0.97f, 0f), MakeVec(w * 0.25f, ht * 0.04f, w * 0.25f), red, false);
-                    var stub = ScaleVec(g_hydrantOutDir, w * 0.45f);
-                    turn(primitive(2, tr, MakeVec(stub.x, ht * 0.6f, stub.z), MakeVec(w * 0.36f, w * 0.2f, w * 0.36f), red, false), 90f, 0f, 0f);
+                    // The model beside the DLL, read once, and its outlet; built from primitives
+                    // without it.
+                    if (!g_hydrantTried) { g_hydrantTried = true; g_hydrantModel = readGlb(hydrantModelPath()); }
+                    if (g_hydrantModel != null && glbOutlet(g_hydrantModel, ht, out var tip, out _))
+                    {
+                        hydrantModel(tr, g_hydrantModel, ht, red);
+                        invisibleWall(tr, MakeVec(0f, ht * 0.42f, 0f), MakeVec(w * 0.8f, ht * 0.84f, w * 0.8f));
+                        g_hydrantOutDir = NormalizeVec(MakeVec(tip.x, 0f, tip.z));
+                    }
+                    else
+                    {
+                        primitive(2, tr, MakeVec(0f, 0.04f, 0f), MakeVec(w * 1.15f, 0.04f, w * 1.15f), red, false);
+                        primitive(2, tr, MakeVec(0f, ht * 0.42f, 0f), MakeVec(w * 0.8f, ht * 0.42f, w * 0.8f), red, true);
+                        primitive(0, tr, MakeVec(0f, ht * 0.84f, 0f), MakeVec(w * 0.86f, w * 0.6f, w * 0.86f), red, false);
+                        primitive(2, tr, MakeVec(0f, ht * 0.97f, 0f), MakeVec(w * 0.25f, ht * 0.04f, w * 0.25f), red, false);
+                        var stub = ScaleVec(g_hydrantOutDir, w * 0.45f);
+                        turn(primitive(2, tr, MakeVec(stub.x, ht * 0.6f, stub.z), MakeVec(w * 0.36f, w * 0.2f, w * 0.36f), red, false), 90f, 0f, 0f);
+                        tip = AddVec(ScaleVec(g_hydrantOutDir, w * 0.65f), MakeVec(0f, ht * 0.6f, 0f));
+                    }
+                    // A ring on the ground around it to find it by.
+                    freeHandle(ref g_hydrantOutline, false);
+                    g_hydrantOutline = keep(primitive(2, tr, MakeVec(0f, 0.01f, 0f), MakeVec(w * 2.4f, 0.004f, w * 2.4f), Glow(0.55f, 0.8f, 1f), false));
                     // The hose couples at the end of the outlet.
                     var od = AddVec(ScaleVec(hf, g_hydrantOutDir.z), ScaleVec(rightOf(hf), g_hydrantOutDir.x));
-                    g_hydrantOutlet = AddVec(at, AddVec(ScaleVec(od, w * 0.65f), MakeVec(0f, ht * 0.6f, 0f)));
+                    g_hydrantOutlet = AddVec(at, AddVec(ScaleVec(od, FlatDistance(tip, default)), MakeVec(0f, tip.y, 0f)));
                     ld_log("hydrant: set up");
                 }
                 g_failed = false;
@@ -534,6 +552,21 @@ public static partial class GameBridge
         s_fWas = kF; s_rWas = kR; s_mWas = kM;
         h.spray = h.attached && !h.dropped && kM;
         stopGameInput(h.attached && !h.dropped);
+        showGo(live(g_hydrantOutline), nearHydrant && !h.attached);
+        // The water loop at the nozzle while the hose sprays, eased in and out.
+        g_waterVol = Math.Clamp(g_waterVol + (h.spray ? 4f : -4f) * fdt, 0f, 1f);
+        if (g_waterVol > 0f)
+        {
+            loadSounds();
+            if (live(g_waterGo) == IntPtr.Zero && live(g_sndWater) != IntPtr.Zero)
+            {
+                freeHandle(ref g_waterGo, false);
+                g_waterGo = keep(newGameObject("evronia-water"));
+                g_waterSrc = keep(soundOn(live(g_waterGo), live(g_sndWater), true, 0f));
+            }
+            if (live(g_waterGo) != IntPtr.Zero) place(live(g_waterGo), h.hand, new Quat(0f, 0f, 0f, 1f), MakeVec(1f, 1f, 1f));
+            soundVolume(live(g_waterSrc), g_waterVol);
+        }
 
         // The hose in hand follows the player; its water works on the fires.
         foreach (var f in g_fires) f.sprayed = false;
@@ -614,9 +647,14 @@ public static partial class GameBridge
                     pointLight(goTransform(root), MakeVec(0f, 0.7f, 0f), new Color(1f, 0.55f, 0.2f, 1f), 2f, 7f);
                     var lights = compsDeep(root, lightK);
                     if (lights.Count > 0) f.light = keep(lights[0]);
+                    // Its crackle loops on the root.
+                    loadSounds();
+                    freeHandle(ref f.snd, false);
+                    f.snd = keep(soundOn(root, live(g_sndFire), true, f.intensity));
                 }
                 g_failed = false;
             }
+            soundVolume(live(f.snd), f.intensity);
             var light = live(f.light);
             if (light != IntPtr.Zero)
             {
@@ -682,6 +720,7 @@ public static partial class GameBridge
         g_litres = g_cost = 0;
         if (g_hudText != null) hud(null);
         dropHandle(ref g_hydrant);
+        dropHandle(ref g_waterGo); freeHandle(ref g_waterSrc, false); g_waterVol = 0;
         dropHandle(ref g_fxAGo); dropHandle(ref g_fxAMesh);
         dropHandle(ref g_fxSGo); dropHandle(ref g_fxSMesh);
         foreach (var v in g_hoseViews.Keys.ToList()) dropHoseView(v);
@@ -696,7 +735,7 @@ public static partial class GameBridge
                 if (p.life <= 0) { a[i] = a[--n]; i--; continue; }
                 // Drops fall, glowing embers arc down, sparks stay put, the rest slows as it rises.
                 if (p.kind == FX_DROP) p.v.y -= 9.8f * d;
-                else if (p.kind == FX_EMBER) p.v.y -= 1.5f * d;
+                else if (p.kind == FX_EMBER && p.spin != 0) p.v.y -= 1.5f * d;
                 else if (p.kind != FX_GLOW) p.v = ScaleVec(p.v, 1f - Math.Min(1f, 0.8f * d));
                 p.p = AddVec(p.p, ScaleVec(p.v, d));
                 // Sizes ease from s0 towards s1: flames shrink, smoke and steam swell.
@@ -757,7 +796,7 @@ public static partial class GameBridge
                 case FX_SMOKE: tile = p.seed < 0.34f ? 0 : p.seed < 0.67f ? 2 : 3; col = new Color(0.16f, 0.15f, 0.14f, 0.55f * Math.Min(1f, p.life / 1.2f)); break;
                 case FX_STEAM: tile = 1; col = new Color(0.92f, 0.93f, 0.95f, 0.4f * Math.Min(1f, p.life / 0.8f)); break;
                 case FX_DROP: tile = 1; col = new Color(0.8f, 0.88f, 1f, 0.8f * fade); break;
-                default: tile = 1; col = new Color(0.9f, 0.95f, 1f, p.alpha * Math.Min(1f, p.life / 0.6f)); break;
+                case FX_MIST: default: tile = 1; col = new Color(0.9f, 0.95f, 1f, p.alpha * Math.Min(1f, p.life / 0.6f)); break;
             }
             float u0 = tile % per * ts, v0 = (per - 1 - tile / per) * ts;
             pu[4 * i] = new Vec2(u0, v0); pu[4 * i + 1] = new Vec2(u0 + ts, v0);

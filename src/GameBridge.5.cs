@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 
 namespace VelleLix;
@@ -408,7 +409,7 @@ public static partial class GameBridge
             fl[j] = path[j].flat;
         }
         // At flat = 1 the cross-section is 1.22 × 0.78 of kHoseR; at flat = 0 it is round.
-        tubeMesh(live(v.tubeMesh), pts, pts.Length, 12, 1f,
+        tubeMesh(live(v.tubeMesh), pts, pts.Length, kHoseSides, 1f,
             new Func<int, float>(i => kHoseR * (1f + 0.22f * fl[i])),
             new Func<int, float>(i => kHoseR * (1f - 0.22f * fl[i])),
             null, new Color(1f, 1f, 1f, 1f));
@@ -890,6 +891,136 @@ public static partial class GameBridge
 
     static nint audioSourceClass() {
         return klassOf("UnityEngine.AudioModule.dll", "UnityEngine", "AudioSource");
+    }
+
+    // A clip of the engine's own made from a WAV file; zero when the file is unreadable or the
+    // game has no AudioClip.
+    static unsafe nint clipOf(string path) {
+        float[] s = wavSamples(path, out int rate);
+        nint k = klassOf("UnityEngine.AudioModule.dll", "UnityEngine", "AudioClip"), clip = IntPtr.Zero;
+        if (s != null && k != IntPtr.Zero) {
+            int n = s.Length, mono = 1, at = 0;
+            bool stream = false;
+            clip = call(k, IntPtr.Zero, "Create", 5, "System.String,System.Int32,System.Int32,System.Int32,System.Boolean",
+                ToIl2CppString(Path.GetFileNameWithoutExtension(path)), (IntPtr)(&n), (IntPtr)(&mono), (IntPtr)(&rate), (IntPtr)(&stream));
+            if (clip != IntPtr.Zero) call(k, clip, "SetData", 2, "System.Single[],System.Int32", il2Array(klassOf("mscorlib.dll", "System", "Single"), s), (IntPtr)(&at));
+        }
+        g_failed = false;
+        ld_log($"sound {Path.GetFileName(path)}: " + (s == null ? "unreadable" : clip == IntPtr.Zero ? $"{s.Length} samples, no clip" : "ready"));
+        return keep(clip);
+    }
+
+    static bool s_sndTried;
+    // The fire, water and hiss clips, made once from the files beside the DLL.
+    static void loadSounds() {
+        if (s_sndTried) return;
+        s_sndTried = true;
+        g_sndFire = clipOf(Path.Combine(g_dir ?? "", s_sndNames[0]));
+        g_sndWater = clipOf(Path.Combine(g_dir ?? "", s_sndNames[1]));
+        g_sndHiss = clipOf(Path.Combine(g_dir ?? "", s_sndNames[2]));
+    }
+
+    // The object's sound source (added when it has none) plays the clip, looping or once, at a
+    // volume, heard from where the object stands; gives the source, zero without a clip.
+    static unsafe nint soundOn(nint go, nint clip, bool loop, float vol) {
+        nint k = audioSourceClass(), src = IntPtr.Zero;
+        if (go != IntPtr.Zero && clip != IntPtr.Zero) {
+            src = componentOf(go, k);
+            if (src == IntPtr.Zero) src = addComponent(go, k);
+            float spatial = 1f;
+            call(k, src, "set_clip", 1, "UnityEngine.AudioClip", clip);
+            call(k, src, "set_loop", 1, "System.Boolean", (IntPtr)(&loop));
+            call(k, src, "set_spatialBlend", 1, "System.Single", (IntPtr)(&spatial));
+            soundVolume(src, vol);
+            call(k, src, "Play", 0, null);
+        }
+        g_failed = false;
+        return src;
+    }
+
+    static unsafe void soundVolume(nint src, float vol) {
+        if (src != IntPtr.Zero) call(audioSourceClass(), src, "set_volume", 1, "System.Single", (IntPtr)(&vol));
+        g_failed = false;
+    }
+
+    // A clip played once at a point.
+    static unsafe void soundAt(nint clip, Vec3 at, float vol) {
+        if (clip != IntPtr.Zero)
+            call(audioSourceClass(), IntPtr.Zero, "PlayClipAtPoint", 3, "UnityEngine.AudioClip,UnityEngine.Vector3,System.Single", clip, (IntPtr)(&at), (IntPtr)(&vol));
+        g_failed = false;
+    }
+
+    // The scream clips: every WAV in screams/ beside the DLL in name order, those whose name starts
+    // with f female, the others male; read once.
+    static void loadScreams() {
+        if (s_screamF != null) return;
+        s_screamF = new List<nint>();
+        s_screamM = new List<nint>();
+        string dir = Path.Combine(g_dir ?? "", "screams");
+        if (!Directory.Exists(dir)) return;
+        foreach (string f in Directory.GetFiles(dir, "*.wav").OrderBy(x => x, StringComparer.Ordinal)) {
+            nint c = clipOf(f);
+            if (c != IntPtr.Zero) (char.ToLowerInvariant(Path.GetFileName(f)[0]) == 'f' ? s_screamF : s_screamM).Add(c);
+        }
+    }
+
+    // A knocked-over figure screams where it fell: a clip of its gender, another than that gender's
+    // last, at most one every 1.5 s, on one of the four scream voices that is free. A co-op replay
+    // plays the peer's pick (g_screamForce) and nothing when the peer played none. g_screamPicked
+    // is the clip played, -1 for none.
+    static void scream(Vec3 at, bool female) {
+        g_screamPicked = -1;
+        loadScreams();
+        List<nint> clips = female ? s_screamF : s_screamM;
+        double t = now();
+        if (clips.Count == 0 || (g_coopReplay ? g_screamForce < 0 : t < g_screamNext)) return;
+        int last = female ? s_lastF : s_lastM;
+        int pick = g_coopReplay ? g_screamForce % clips.Count : (int)(NextRandomFloat(s_screamRnd) * clips.Count) % clips.Count;
+        if (!g_coopReplay && pick == last && clips.Count > 1) pick = (pick + 1) % clips.Count;
+        for (int i = 0; i < g_scream.Length; i++) {
+            nint go = live(g_scream[i]);
+            nint src = go == IntPtr.Zero ? IntPtr.Zero : componentOf(go, audioSourceClass());
+            nint busy = src == IntPtr.Zero ? IntPtr.Zero : call(audioSourceClass(), src, "get_isPlaying", 0, null);
+            g_failed = false;
+            if (busy != IntPtr.Zero && Unbox<bool>(busy)) continue;
+            if (go == IntPtr.Zero) {
+                freeHandle(ref g_scream[i], false);
+                go = newGameObject("evronia-scream");
+                g_scream[i] = keep(go);
+            }
+            place(go, at, new Quat(0f, 0f, 0f, 1f), MakeVec(1f, 1f, 1f));
+            if (soundOn(go, live(clips[pick]), false, 1f) == IntPtr.Zero) return;
+            if (female) s_lastF = pick; else s_lastM = pick;
+            g_screamPicked = pick;
+            g_screamNext = t + 1.5;
+            return;
+        }
+    }
+
+    static List<GlbPart> g_hydrantModel;
+    // The hydrant from its model under t, one mesh object a part, centred in x and z, resting on
+    // its lowest point and scaled to `height`, as glbOutlet measures it.
+    static unsafe void hydrantModel(nint t, List<GlbPart> parts, float height, nint mat) {
+        if (s_v3K == IntPtr.Zero) s_v3K = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Vector3");
+        if (s_intK == IntPtr.Zero) s_intK = klassOf("mscorlib.dll", "System", "Int32");
+        float[] Axis(int a) => parts.SelectMany(p => p.pos.Where((_, i) => i % 3 == a)).ToArray();
+        float[] xs = Axis(0), ys = Axis(1), zs = Axis(2);
+        float cx = (xs.Min() + xs.Max()) / 2f, y0 = ys.Min(), cz = (zs.Min() + zs.Max()) / 2f, scale = height / (ys.Max() - y0);
+        bool stay = false;
+        foreach (GlbPart p in parts) {
+            nint go = IntPtr.Zero, mesh = IntPtr.Zero;
+            if (!meshObject("evronia-hydrant-part", mat, true, ref go, ref mesh)) continue;
+            var v = new Vec3[p.pos.Length / 3];
+            for (int i = 0; i < v.Length; i++) v[i] = MakeVec((p.pos[3 * i] - cx) * scale, (p.pos[3 * i + 1] - y0) * scale, (p.pos[3 * i + 2] - cz) * scale);
+            call(ClassHandles.Transform, goTransform(live(go)), "SetParent", 2, "UnityEngine.Transform,System.Boolean", t, (IntPtr)(&stay));
+            call(s_meshK, live(mesh), "set_vertices", 1, "UnityEngine.Vector3[]", il2Array(s_v3K, v));
+            call(s_meshK, live(mesh), "set_triangles", 1, "System.Int32[]", il2Array(s_intK, p.idx));
+            call(s_meshK, live(mesh), "RecalculateNormals", 0, null);
+            call(s_meshK, live(mesh), "RecalculateBounds", 0, null);
+            freeHandle(ref go, false);
+            freeHandle(ref mesh, false);
+        }
+        g_failed = false;
     }
 
     static string uiLang() {

@@ -211,10 +211,10 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
         /// <summary>
         /// Knocks a customer over along the push: walking, animation and the customer's own script
         /// stop, and the figure falls as a ragdoll when its bones are found, or else tips over stiffly
-        /// about its feet. At most 8 lie at once. In co-op the knockdown goes to the others, unless it
-        /// came from them.
+        /// about its feet, screaming. At most 8 lie at once. In co-op the knockdown goes to the others
+        /// with the scream played, unless it came from them; theirs says whether the figure is female.
         /// </summary>
-        private static void knockOver(IntPtr cust, Vec3 push) {
+        private static void knockOver(IntPtr cust, Vec3 push, bool? female = null) {
             int id = instanceId(cust);
             if (g_knocks.Count >= 8 || g_knocks.Exists(k => k.id == id)) return;
             IntPtr go = call(ClassHandles.Component, cust, "get_gameObject", 0, null, Array.Empty<nint>());
@@ -248,7 +248,9 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                 k.rag = r;
             }
             g_knocks.Add(k);
-            if (g_coopRoleNow != 0 && !g_coopReplay) knockPublish(go, k.pos, dir, isFemaleFigure(goName(go)), -1);
+            bool fem = female ?? isFemaleFigure(goName(go));
+            scream(k.pos, fem);
+            if (g_coopRoleNow != 0 && !g_coopReplay) knockPublish(go, k.pos, dir, fem, g_screamPicked);
             startFireTick();
         }
         /// <summary>
