@@ -560,7 +560,7 @@ public static partial class GameBridge
             loadSounds();
             if (live(g_waterGo) == IntPtr.Zero && live(g_sndWater) != IntPtr.Zero)
             {
-                freeHandle(ref g_waterGo, false);
+                freeHandle(ref g_waterGo, false); freeHandle(ref g_waterSrc, false);
                 g_waterGo = keep(newGameObject("evronia-water"));
                 g_waterSrc = keep(soundOn(live(g_waterGo), live(g_sndWater), true, 0f));
             }
