@@ -100,7 +100,8 @@ public static partial class GameBridge {
     if (props == IntPtr.Zero) return null;
     nint v = photonCall(Il2CppNative.il2cpp_object_get_class(props), props, "get_Item", 1, "System.Object", new nint[]{ ToIl2CppString(key) });
     // Only strings are ours; anything else under the key is not read.
-    if (v == IntPtr.Zero || className(Il2CppNative.il2cpp_object_get_class(v)) != "String") return null;
+    if (s_stringK == IntPtr.Zero) s_stringK = Il2CppNative.il2cpp_object_get_class(ToIl2CppString(""));
+    if (v == IntPtr.Zero || Il2CppNative.il2cpp_object_get_class(v) != s_stringK) return null;
     return il2str(v);
   }
   // Den Chart des Evronias in die Lobby legen: {"help":[[name,score,pic],…],"nerv":[…]}.
@@ -398,13 +399,15 @@ public static partial class GameBridge {
         return;
       }
       // Shared actions of the host run as effects only on a guest, with the host's camera and
-      // wheel pick; the host runs a guest's request for real and publishes it.
+      // wheel pick, and then take on what the host's run left; the host replays a guest's request
+      // for real with the guest's camera, and runAction publishes it under the guest's id and origin.
       string cam = g_coopCam, wheel = g_wheelForced; bool fx = g_fxOnly;
       g_coopCam = JsonString(e, "cam");
       g_wheelForced = JsonString(e, "wp") ?? wheel;
       g_fxOnly = !request && !personal;
-      try { runAction(coopMsg(e)); }
-      finally { g_coopCam = cam; g_wheelForced = wheel; g_fxOnly = fx; }
+      if (request) { g_coopReplay = true; g_coopEvent = e; g_coopOrigin = coopInt(e, "o"); }
+      try { runAction(coopMsg(e)); if (!request) coopResults(e); }
+      finally { g_coopCam = cam; g_wheelForced = wheel; g_fxOnly = fx; g_coopReplay = false; g_coopEvent = null; g_coopOrigin = 0; }
     }
     // Another player's hose ("ldhose" of that player); null takes it away.
     void hose(int actor, string json) {
@@ -440,6 +443,48 @@ public static partial class GameBridge {
       }
       g_knockSynced = true;
     }
+  }
+
+  // On a guest, what the host's run of a published action left that an effects-only run cannot
+  // make: the label of the host's custom box ("bv", "bn") and its restock ("rs").
+  static void coopResults(JsonElement e) {
+    int box = coopInt(e, "bv");
+    if (box != 0) labelNetworkBox(box, JsonString(e, "bn") ?? "", g_actionAvatar, 10);
+    if (e.TryGetProperty("rs", out var rs) && rs.ValueKind == JsonValueKind.Array) coopRestock(rs);
+  }
+  // The host's restock, each entry a slot's position in centimetres and its product id: the
+  // nearest slot here within 5 cm gets one product of that id. The slots are looked up again
+  // after 20 s; one not found is reported once.
+  static unsafe void coopRestock(JsonElement rs) {
+    nint slotK = gameClass("DisplaySlot");
+    if (slotK == IntPtr.Zero) return;
+    if (now() - g_slotsAt > 20) {
+      for (int i = 0; i < g_slotHandles.Count; i++) { nint h = g_slotHandles[i]; freeHandle(ref h, false); }
+      g_slotHandles.Clear();
+      foreach (nint s in objectsOf("DisplaySlot")) g_slotHandles.Add(keep(s));
+      g_slotsAt = now();
+    }
+    int placed = 0;
+    foreach (var r in rs.EnumerateArray()) {
+      if (r.ValueKind != JsonValueKind.Array || r.GetArrayLength() != 4 || r.EnumerateArray().Any(v => v.ValueKind != JsonValueKind.Number)) continue;
+      Vec3 at = MakeVec(r[0].GetSingle() / 100f, r[1].GetSingle() / 100f, r[2].GetSingle() / 100f);
+      int pid = (int)r[3].GetDouble(), one = 1;
+      nint slot = IntPtr.Zero; float best = 0.05f;
+      foreach (nint h in g_slotHandles) {
+        nint s = live(h);
+        float d = s == IntPtr.Zero ? 1f : VecLength(SubtractVec(posOf(s), at));
+        if (d < best) { best = d; slot = s; }
+      }
+      if (slot == IntPtr.Zero) {
+        if (!s_slotNetWarned) { s_slotNetWarned = true; ld_log("coop: a slot of the host's restock is not here"); }
+        continue;
+      }
+      g_failed = false;
+      call(slotK, slot, "SpawnProduct", 2, "System.Int32,System.Int32", (nint)(&pid), (nint)(&one));
+      if (!g_failed) placed++;
+      g_failed = false;
+    }
+    if (placed > 0) ld_log($"coop: the host's restock, {placed} product(s)");
   }
 
   // Nur die Meldung einer Aktion zeigen.

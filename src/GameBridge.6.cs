@@ -214,7 +214,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
         /// about its feet. At most 8 lie at once. In co-op the knockdown goes to the others, unless it
         /// came from them.
         /// </summary>
-        private static void knockOver(IntPtr cust, Vec3 push) {
+        private static unsafe void knockOver(IntPtr cust, Vec3 push) {
             int id = instanceId(cust);
             if (g_knocks.Count >= 8 || g_knocks.Exists(k => k.id == id)) return;
             IntPtr go = call(ClassHandles.Component, cust, "get_gameObject", 0, null, Array.Empty<nint>());
@@ -232,7 +232,16 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             IntPtr anim = anims.Count > 0 ? anims[0] : IntPtr.Zero;
             if (agent != IntPtr.Zero) k.agent = keep(agent);
             if (anim != IntPtr.Zero) k.anim = keep(anim);
+            // The animator's state (AnimatorStateInfo: its full path hash, then its normalized time) to go back to.
+            int layer = 0;
+            IntPtr st = anim == IntPtr.Zero ? IntPtr.Zero : call(animatorK(), anim, "GetCurrentAnimatorStateInfo", 1, "System.Int32", (IntPtr)(&layer));
+            if (st != IntPtr.Zero) { int* si = (int*)Il2CppNative.il2cpp_object_unbox(st); k.stateHash = si[2]; k.stateT = ((float*)si)[3]; }
+            g_failed = false;
             k.agentWas[0] = behaviourOn(agent, false); k.agentWas[1] = behaviourOn(anim, false); k.agentWas[2] = behaviourOn(cust, false);
+            // The figure's other scripts that were on stop too while it lies.
+            foreach (IntPtr sc in arrayObjects(call(ClassHandles.GameObject, go, "GetComponents", 1, "System.Type", typeOf(klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "MonoBehaviour")))))
+                if (sc != cust && behaviourOn(sc, false)) k.scripts.Add(keep(sc));
+            g_failed = false;
             IntPtr[] bones = anim != IntPtr.Zero ? findBones(anim) : null;
             if (bones != null) {
                 var r = new RagState { floor = k.pos.y, len = new float[kEdges.GetLength(0)] };
@@ -288,10 +297,16 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                 }
             }
             // Standing as before and walking again; the handles are let go, the objects stay.
-            static void end(Knock k, IntPtr tr) {
+            static unsafe void end(Knock k, IntPtr tr) {
                 if (k.rag != null) poseAt(live(k.rag.bones[0]), k.rag.hipsStand, k.rag.hipsRot0);
                 else if (tr != IntPtr.Zero) poseAt(tr, k.pin, k.rotation);
                 behaviourOn(live(k.agent), k.agentWas[0]); behaviourOn(live(k.anim), k.agentWas[1]); behaviourOn(live(k.cust), k.agentWas[2]);
+                // A re-enabled animator starts over; it goes back to the state it was in.
+                IntPtr anim = k.agentWas[1] ? live(k.anim) : IntPtr.Zero;
+                int hash = k.stateHash, layer = 0; float at = k.stateT;
+                if (anim != IntPtr.Zero && hash != 0) call(animatorK(), anim, "Play", 3, "System.Int32,System.Int32,System.Single", (IntPtr)(&hash), (IntPtr)(&layer), (IntPtr)(&at));
+                for (int s = 0; s < k.scripts.Count; s++) { IntPtr h = k.scripts[s]; behaviourOn(live(h), true); freeHandle(ref h, false); }
+                k.scripts.Clear();
                 g_knockCool[k.id] = now() + 6;
                 if (k.rag != null) for (int b = 0; b < RagPointCount; b++) freeHandle(ref k.rag.bones[b], false);
                 freeHandle(ref k.agent, false); freeHandle(ref k.anim, false); freeHandle(ref k.cust, false); freeHandle(ref k.transform, false);

@@ -118,6 +118,10 @@ public static partial class GameBridge
             // An announced host event collects its extras while it runs
             if (coopRole == 1 && announceEvent && !wheelResult) { g_coopExtra = new Dictionary<string, object?>(); }
 
+            // A guest's request replayed here collects its extras while it runs
+            bool replay = g_coopReplay && g_coopEvent.HasValue;
+            if (replay) { g_coopExtra = new Dictionary<string, object?>(); }
+
             // The wheel records its pick while it runs
             if (wheelResult) { g_wheelLastPick = null; }
 
@@ -146,6 +150,18 @@ public static partial class GameBridge
                 // has already gone out.
                 g_coopExtra = null;
                 coopPublish(withExtras(myEvent(), finalExtras));
+            }
+            // The replayed request goes out under the guest's own id and origin, with what it
+            // collected and its wheel pick
+            if (replay)
+            {
+                var replayed = withExtras(g_coopEvent.Value, g_coopExtra ?? new Dictionary<string, object?>());
+                g_coopExtra = null;
+                if (!wheelResult || g_wheelLastPick != null)
+                {
+                    coopPublish(wheelResult ? withPick(replayed, g_wheelLastPick) : replayed);
+                    ld_log("coop: " + action + " of player " + g_coopOrigin + " run for the room");
+                }
             }
             if (guestEvent.HasValue)
             {

@@ -1309,9 +1309,13 @@ namespace VelleLix {
             Vec3 at = MakeVec(eye.x + flat.x * 3f, floorUnder(MakeVec(eye.x + flat.x * 3f, eye.y, eye.z + flat.z * 3f), eye.y), eye.z + flat.z * 3f);
             JsonElement won = fields[pick];
             int n = fields.Count;
+            // The pick runs in the mode and with the camera the wheel started with: effects only
+            // on a guest, and at the guest's view when the host replays a guest's wheel.
+            bool fx = g_fxOnly;
+            string cam = g_coopCam;
             onDrawThread(() => {
                 byte[] png = wheelPNG(fields);
-                post(() => { if (g_ready) wheelSpin(png, at, flat, pick, n, won, name, avatar); });
+                post(() => { if (g_ready) wheelSpin(png, at, flat, pick, n, won, name, avatar, fx, cam); });
             });
             ld_log($"wheel: {fieldLabel(won, "?")} ({pick + 1} of {n})");
             return true;
@@ -1323,7 +1327,7 @@ namespace VelleLix {
         /// turning the disc anticlockwise by (pick + 0.5) wedges brings the middle of the pick under
         /// the pointer.
         /// </summary>
-        static unsafe void wheelSpin(byte[] png, Vec3 at, Vec3 fw, int pick, int n, JsonElement won, string name, string avatar) {
+        static unsafe void wheelSpin(byte[] png, Vec3 at, Vec3 fw, int pick, int n, JsonElement won, string name, string avatar, bool fx, string cam) {
             nint root = effectRoot("evronia-wheel", at);
             nint tex = textureFromPNG(png);
             if (root == IntPtr.Zero || tex == IntPtr.Zero) { g_failed = false; return; }
@@ -1345,18 +1349,21 @@ namespace VelleLix {
             }
             every(0.02, spin, turn, () => {
                 turn(spin);
-                // The pick runs as the viewer who turned the wheel.
-                after(0.6, () => {
-                    var catalog = actionCatalog();
-                    JsonElement run = won;
-                    if (JsonString(won, "action") is string act && catalog != null && catalog.TryGetValue(act, out JsonElement entry)) run = entry;
-                    string prevName = g_actionName, prevAvatar = g_actionAvatar;
-                    g_actionName = name; g_actionAvatar = avatar;
-                    try { if (!runCatalogAction(run, 1, name)) ld_log("wheel: " + fieldLabel(won, "?") + " not done"); }
-                    finally { g_actionName = prevName; g_actionAvatar = prevAvatar; }
-                });
+                after(0.6, () => wheelRunPick(won, name, avatar, fx, cam));
                 after(4d, () => destroyNamed("evronia-wheel"));
             });
+        }
+
+        /// <summary>The wheel's pick runs as the viewer who turned the wheel, in the mode (fx) and with the camera the wheel started with.</summary>
+        static void wheelRunPick(JsonElement won, string name, string avatar, bool fx, string cam) {
+            var catalog = actionCatalog();
+            JsonElement run = won;
+            if (JsonString(won, "action") is string act && catalog != null && catalog.TryGetValue(act, out JsonElement entry)) run = entry;
+            string prevName = g_actionName, prevAvatar = g_actionAvatar, prevCam = g_coopCam;
+            bool prevFx = g_fxOnly;
+            g_actionName = name; g_actionAvatar = avatar; g_fxOnly = fx; g_coopCam = cam;
+            try { if (!runCatalogAction(run, 1, name)) ld_log("wheel: " + fieldLabel(won, "?") + " not done"); }
+            finally { g_actionName = prevName; g_actionAvatar = prevAvatar; g_fxOnly = prevFx; g_coopCam = prevCam; }
         }
 
         /// <summary>
