@@ -209,7 +209,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             if (g_knocks.Count > 0) tickKnocks();
         }
         /// <summary>
-        /// Knocks a customer over along the push: walking, animation and the customer's own script
+        /// Knocks a customer over along the push: walking, animation and the figure's scripts
         /// stop, and the figure falls as a ragdoll when its bones are found, or else tips over stiffly
         /// about its feet. At most 8 lie at once. In co-op the knockdown goes to the others, unless it
         /// came from them.
