@@ -1175,6 +1175,114 @@ public static partial class GameBridge
             foreach (var g in compsDeep(r, graphicClass())) hideGraphic(g);
         }
     }
+    // The HUD cards at the top left: the money, counting toward a new amount,
+    // the store's cleanliness with its trend and the hired staff with their
+    // wages. Polled four times a second (quietly) and drawn again only when
+    // what they show changes. Once the cleanliness shows, the game's own
+    // dirtiness panel is hidden, again every 2 s.
+    static unsafe void hudCardsTick()
+    {
+        double t = now();
+        if (t < g_hudCardsNext) return;
+        g_hudCardsNext = t + 0.25;
+        g_quietCalls = true;
+        float money; bool ok;
+        int clean;
+        try { money = moneyNow(out ok); staffNow(); clean = cleanNow(t); }
+        finally { g_quietCalls = false; g_failed = false; }
+        // Without the money there is no store to show.
+        if (!ok) return;
+        // The shown amount closes a third of the gap every 0.1 s and snaps
+        // within half a unit.
+        s_shownMoney = s_moneyAt <= 0 ? money : s_shownMoney + (money - s_shownMoney) * (float)Math.Min(1d, (t - s_moneyAt) * 3.3);
+        if (MathF.Abs(money - s_shownMoney) < 0.5f) s_shownMoney = money;
+        s_moneyAt = t;
+        if (clean >= 0 && t >= g_hudHideNext) { g_hudHideNext = t + 2; hideDirtPanel(); }
+        string cash = moneyText(s_shownMoney, true), wages = moneyText(g_staffCost, false);
+        string key = $"{cash}|{g_staffCount}|{wages}|{clean}|{g_cleanTrend}|{uiLang()}";
+        if (key == g_hudCardsKey && live(g_hudCardsRaw) != IntPtr.Zero) return;
+        var png = hudCardsPNG(cash, g_staffCount, wages, clean, g_cleanTrend);
+        if (png == null) return;
+        var root = live(g_hudCardsRoot);
+        if (root == IntPtr.Zero)
+        {
+            // Gone with a scene change, or never made.
+            freeHandle(ref g_hudCardsRaw, false); freeHandle(ref g_hudCardsRoot, true);
+            root = screenCanvas("evronia-hud-cards", 31990);
+            if (root == IntPtr.Zero) return;
+            g_hudCardsRoot = keep(root);
+        }
+        // Drawn at twice the size they are shown at, 24 px in from the corner.
+        var size = new Vec2(kHudCardW / 2f, hudCardsH(clean) / 2f);
+        var raw = overlayOn(goTransform(root), "cards", size);
+        if (raw == IntPtr.Zero) return;
+        if (g_hudCardsRaw == IntPtr.Zero) g_hudCardsRaw = keep(raw);
+        var at = new Vec2(-960f + 24f + size.x / 2f, 540f - 24f - size.y / 2f);
+        call(ClassHandles.RectTransform, transformOf(raw), "set_anchoredPosition", 1, "UnityEngine.Vector2", (IntPtr)(&at));
+        overlaySet(raw, png);
+        g_failed = false;
+        g_hudCardsKey = key;
+        // The first few pictures are logged.
+        if (s_hudSaid < 3) { s_hudSaid++; ld_log("hud cards: " + key); }
+    }
+    const int kHudCardW = 520, kHudCardH = 150, kHudCardGap = 16;
+    static int hudCardsH(int clean) => (clean >= 0 ? 3 : 2) * (kHudCardH + kHudCardGap) - kHudCardGap;
+    // The cards, top down: money, cleanliness (when known, -1 is not) and
+    // staff. The bar is green from 60 % up, amber from 30 %, red below.
+    static byte[] hudCardsPNG(string cash, int staff, string wages, int clean, int trend)
+    {
+        int h = hudCardsH(clean);
+        return drawPNG(kHudCardW, h, o =>
+        {
+            using var ctx = new CanvasGraphics(o, h);
+            double y = h - kHudCardH;
+            hudCard(ctx, 0, y, kHudCardW, kHudCardH, Localize("GELD", "MONEY"), new[] { (cash, 52d, 1d, 1d, 1d) });
+            if (clean >= 0)
+            {
+                y -= kHudCardH + kHudCardGap;
+                string arrow = trend > 0 ? "  ▲" : trend < 0 ? "  ▼" : "";
+                hudCard(ctx, 0, y, kHudCardW, kHudCardH, Localize("SAUBERKEIT", "CLEANLINESS"),
+                        new[] { (clean + " %", 44d, 1d, 1d, 1d), (arrow, 30d, trend > 0 ? 0.13 : 0.94, trend > 0 ? 0.77 : 0.27, trend > 0 ? 0.37 : 0.27) });
+                if (clean >= 60) hudBar(ctx, 260, kHudCardW - 28, y + 40, clean / 100d);
+                else hudBarC(ctx, 260, kHudCardW - 28, y + 40, clean / 100d, clean >= 30 ? 0xF59E0BFFu : 0xEF4444FFu);
+            }
+            y -= kHudCardH + kHudCardGap;
+            hudCard(ctx, 0, y, kHudCardW, kHudCardH, Localize("PERSONAL", "STAFF"),
+                    new[] { (staff.ToString(CultureInfo.InvariantCulture), 44d, 1d, 1d, 1d), ("   " + Localize("Löhne ", "wages ") + wages, 28d, 0.62, 0.64, 0.67) });
+        });
+    }
+    // The store's cleanliness in percent from the game's dirtiness
+    // indicator (its filled image shows the dirt), read once a second; -1
+    // while there is none. The fill is looked for again every 5 s while
+    // missing. g_cleanTrend is the sign of the last change.
+    static int cleanNow(double t)
+    {
+        if (live(g_dirtFill) == IntPtr.Zero && t >= g_dirtFind)
+        {
+            g_dirtFind = t + 5;
+            freeHandle(ref g_dirtFill, false);
+            var panel = findRootUncached("Ingame Canvas/Dirtiness Indicator");
+            // Image.Type.Filled is 3.
+            foreach (var img in compsDeep(panel, ClassHandles.Image))
+            {
+                var type = call(ClassHandles.Image, img, "get_type", 0, null);
+                if (type != IntPtr.Zero && Unbox<int>(type) == 3) { g_dirtFill = keep(img); break; }
+            }
+            g_failed = false;
+            if (g_dirtFill == IntPtr.Zero && s_hudMissing.Add("dirt")) ld_log("hud cards: no dirtiness indicator");
+        }
+        var fill = live(g_dirtFill);
+        if (fill == IntPtr.Zero) { g_cleanWas = -1; return -1; }
+        if (t < g_cleanAt && g_cleanWas >= 0) return g_cleanWas;
+        g_cleanAt = t + 1;
+        var amount = call(ClassHandles.Image, fill, "get_fillAmount", 0, null);
+        g_failed = false;
+        if (amount == IntPtr.Zero) return g_cleanWas;
+        int clean = (int)Math.Round((1f - Math.Clamp(Unbox<float>(amount), 0f, 1f)) * 100f);
+        if (g_cleanWas >= 0 && clean != g_cleanWas) g_cleanTrend = Math.Sign(clean - g_cleanWas);
+        g_cleanWas = clean;
+        return clean;
+    }
     // ---- glTF binary models ---------------------------------------------
     // Every mesh primitive of the default scene with its node transforms
     // applied, converted to Unity's left-handed space.

@@ -411,7 +411,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             // still counts.
             if (now - g_lastTick < 0.004) return;
             g_lastTick = now;
-            try { if (!g_ready) becomeReady(); drain(); }
+            try { if (!g_ready) becomeReady(); drain(); if (g_ready) hudCardsTick(); }
             catch (Exception e) { ld_log("tick: " + e.Message); }
         }
         // Runs every tick until the store scene is the active scene; then the actions that waited

@@ -720,8 +720,14 @@ public static partial class GameBridge
         fixed (IntPtr* a = args) { ret = Il2CppNative.il2cpp_runtime_invoke(m, obj, (void**)a, ref exc); }
         if (exc == IntPtr.Zero) { return ret; }
         g_failed = true;
-        ld_log($"call {className(klass)}.{name}: {il2str(call(Il2CppNative.il2cpp_object_get_class(exc), exc, "get_Message"))}");
+        callLog($"call {className(klass)}.{name}: {il2str(call(Il2CppNative.il2cpp_object_get_class(exc), exc, "get_Message"))}");
         return IntPtr.Zero;
+    }
+
+    /// <summary>A game call's log line; polls that run every few frames (g_quietCalls) go without.</summary>
+    private static void callLog(string line)
+    {
+        if (!g_quietCalls) { ld_log(line); }
     }
 
     /// <summary>Calls a method without arguments on each object, through the object's own class.</summary>
@@ -1046,13 +1052,13 @@ public static partial class GameBridge
     public static unsafe bool gameCallEx(IList<string> argv, out IntPtr result)
     {
         result = IntPtr.Zero;
-        if (argv.Count < 2) { ld_log("call: a target and a method are needed"); return false; }
+        if (argv.Count < 2) { callLog("call: a target and a method are needed"); return false; }
         string what = argv[0] + "." + argv[1];
         int argc = argv.Count - 2;
         bool before = g_failed;
         if (!targetOf(argv[0], out IntPtr klass, out IntPtr obj))
         {
-            ld_log($"call {what}: {argv[0]} not found");
+            callLog($"call {what}: {argv[0]} not found");
             g_failed = true;
             return false;
         }
@@ -1066,7 +1072,7 @@ public static partial class GameBridge
         }
         if (m == IntPtr.Zero)
         {
-            ld_log($"call {what}: no method taking {argc} argument(s) as text");
+            callLog($"call {what}: no method taking {argc} argument(s) as text");
             g_failed = true;
             return false;
         }
@@ -1087,7 +1093,7 @@ public static partial class GameBridge
         }
         bool failed = g_failed;
         g_failed = before || failed;
-        if (failed) { ld_log($"call {what}: failed"); return false; }
+        if (failed) { callLog($"call {what}: failed"); return false; }
         string shown = "done";
         if (Il2CppNative.il2cpp_type_get_type(Il2CppNative.il2cpp_method_get_return_type(m)) != T_VOID)
         {
@@ -1096,7 +1102,7 @@ public static partial class GameBridge
             shown = r == IntPtr.Zero ? "null" : fmtValue(Il2CppNative.il2cpp_class_get_type(rk),
                 Il2CppNative.il2cpp_class_is_assignable_from(gameClass("System.ValueType"), rk) ? (void*)Il2CppNative.il2cpp_object_unbox(r) : &r);
         }
-        ld_log($"call {what}: {shown}");
+        callLog($"call {what}: {shown}");
         return true;
     }
 
