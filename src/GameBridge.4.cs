@@ -1187,10 +1187,10 @@ public static partial class GameBridge
         g_hudCardsNext = t + 0.25;
         g_quietCalls = true;
         float money; bool ok;
-        int clean;
-        try { money = moneyNow(out ok); staffNow(); clean = cleanNow(t); }
-        finally { g_quietCalls = false; g_failed = false; }
+        int clean = -1;
         // Without the money there is no store to show.
+        try { money = moneyNow(out ok); if (ok) { staffNow(); clean = cleanNow(t); } }
+        finally { g_quietCalls = false; g_failed = false; }
         if (!ok) return;
         // The shown amount closes a third of the gap every 0.1 s and snaps
         // within half a unit.
