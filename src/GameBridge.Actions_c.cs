@@ -1046,7 +1046,7 @@ public static partial class GameBridge
     /// ("MoneyManager", "Gley.TrafficSystem.API"), called on its object in the scene when it has one;
     /// "%target.field" is the object the field holds, "=target.method" what that method returns when
     /// called without arguments. The first method with that name and argument count whose parameters
-    /// can all be given as text is called. The call and its result are logged; false when the target,
+    /// can all be given as text is called. The call and its result are logged (callLog); false when the target,
     /// the method or the call fails, and g_failed is then set.
     /// </summary>
     public static unsafe bool gameCallEx(IList<string> argv, out IntPtr result)
