@@ -880,13 +880,9 @@ public static partial class GameBridge
 
         internal void ReleasePending()
         {
-            // Every handle is freed before `done` runs, as in PendingHandles.
-            foreach (ValueTuple<nint, Vec3, Quat> entry in pending)
-            {
-                Il2CppNative.il2cpp_gchandle_free(entry.Item1);
-            }
             ld_log($"floor: {pending.Count} display(s) settled in {round} round(s)");
-            done?.Invoke();
+            // PendingHandles frees every handle, then runs `done`.
+            new PendingHandles { round = round, pending = pending, done = done }.FreeAndFinish();
         }
     }
 

@@ -167,7 +167,7 @@ namespace VelleLix
             for (int i=0;i<SCAN_NU;i++) for (int j=0;j<SCAN_NV;j++) {
                 // Rows run only to the deepest non-empty row, and columns only across the
                 // non-empty span. An empty grid leaves maxI at -1 and prints nothing.
-                if (sc.cell[i,j] == 0) continue; if (i>maxI) maxI=i; if (j<loJ) loJ=j; if (j>hiJ) hiJ=j; }
+                if (sc.cell[i,j] == C_OUT) continue; if (i>maxI) maxI=i; if (j<loJ) loJ=j; if (j>hiJ) hiJ=j; }
             for (int i=0;i<=maxI;i++) {
                 var sb = new StringBuilder(SCAN_NV);
                 // Cell codes 0–5 index " #o.uc"; any larger value would throw here.
@@ -182,7 +182,7 @@ namespace VelleLix
             for (int i=0;i<SCAN_NU;i++) for (int j=0;j<SCAN_NV;j++) {
                 float du = scanU(i)-u, dv=scanV(j)-v;
                 // Only reached cells become protected (5), and openAt still treats 5 as open.
-                if (sc.cell[i,j]==3 && du*du+dv*dv < radius*radius) sc.cell[i,j]=5;
+                if (sc.cell[i,j]==C_REACHED && du*du+dv*dv < radius*radius) sc.cell[i,j]=C_CLEAR;
             }
         }
 
@@ -500,15 +500,15 @@ namespace VelleLix
         /// <summary>
         /// Cells are 0.5 m. For example, i=2 covers u from 1.0 to 1.5, with its centre at 1.25.
         /// </summary>
-        private static float scanU(int i) { return (i + 0.5f)*0.5f; }
+        private static float scanU(int i) { return (i + 0.5f)*SCAN_CELL; }
         /// <summary>
         /// The side index is offset by SCAN_NU. scanCellOf uses the same offset, so the two must
         /// change together.
         /// </summary>
-        private static float scanV(int j) { return (j - SCAN_NU + 0.5f)*0.5f; }
+        private static float scanV(int j) { return (j - SCAN_NU + 0.5f)*SCAN_CELL; }
 
         private static bool scanCellOf(float u, float v, out int i, out int j) {
-            i = (int)MathF.Floor(u / 0.5f); j = (int)MathF.Floor(v / 0.5f) + SCAN_NU;
+            i = (int)MathF.Floor(u / SCAN_CELL); j = (int)MathF.Floor(v / SCAN_CELL) + SCAN_NU;
             return i >= 0 && i < SCAN_NU && j >= 0 && j < SCAN_NV;
         }
 
@@ -526,35 +526,35 @@ namespace VelleLix
                 // find nothing.
                 if(rayHit(top,up,12,out var cap) && rayHit(top,down,1.6f,out var ground)
                    && MathF.Abs(ground.y-s.floorY) <= kStair0) {
-                    sc.cell[i,j] = 1; alcove++;
+                    sc.cell[i,j] = C_INSIDE; alcove++;
                     var pos = framePoint(in s,scanU(i),scanV(j),1.07f);
-                    if(overlapCount(pos, probe, s.q) == 0) { sc.cell[i,j] = 2; huddle++; }
+                    if(overlapCount(pos, probe, s.q) == 0) { sc.cell[i,j] = C_OPEN; huddle++; }
                 }
             }
             // Pick near the middle of the open region, so the first neighbour is into the store rather than into a wall
             int si = -1, sj = -1; float best = 1e9f;
             for (int i = 0; i < SCAN_NU; i++) for (int j = 0; j < SCAN_NV; j++)
-                if (sc.cell[i,j] == 2) { float du = scanU(i) - 2.5f, dv = scanV(j) - 0.97f; float d = du*du+dv*dv; if (d < best) { best = d; si = i; sj = j; } }
+                if (sc.cell[i,j] == C_OPEN) { float du = scanU(i) - 2.5f, dv = scanV(j) - 0.97f; float d = du*du+dv*dv; if (d < best) { best = d; si = i; sj = j; } }
             if (si < 0) { ld_log($"scan: no open floor ({alcove} inside)"); return null; }
             // Each cell is marked 3 before it is queued, so it enters only once and a queue the
             // size of the grid cannot overflow.
-            var queue = new int[SCAN_NU * SCAN_NV]; int h = 0, n = 0; sc.cell[si,sj] = 3; queue[n++] = si * SCAN_NV + sj;
+            var queue = new int[SCAN_NU * SCAN_NV]; int h = 0, n = 0; sc.cell[si,sj] = C_REACHED; queue[n++] = si * SCAN_NV + sj;
             // 4-connected reach over open cells, never through a blocked line
             var off = new int[,] { {1,0},{-1,0},{0,1},{0,-1} };
             while (h < n) {
                 int ci = queue[h] / SCAN_NV, cj = queue[h] % SCAN_NV; h++;
                 for (int k = 0; k < 4; k++) {
                     int i2 = ci + off[k,0], j2 = cj + off[k,1];
-                    if (i2 < 0 || i2 >= SCAN_NU || j2 < 0 || j2 >= SCAN_NV || sc.cell[i2,j2] != 2) continue;
+                    if (i2 < 0 || i2 >= SCAN_NU || j2 < 0 || j2 >= SCAN_NV || sc.cell[i2,j2] != C_OPEN) continue;
                     // A neighbour needs a clear line between cell centres 1 m up, not just an open
                     // status.
                     if (lineBlocked(framePoint(in s,scanU(ci),scanV(cj),1), framePoint(in s,scanU(i2),scanV(j2),1))) continue;
-                    sc.cell[i2,j2] = 3; queue[n++] = i2*SCAN_NV+j2;
+                    sc.cell[i2,j2] = C_REACHED; queue[n++] = i2*SCAN_NV+j2;
                 }
             }
             sc.reached = n;
             int maxI=0, loJ=SCAN_NV, hiJ=0;
-            for (int i=0;i<SCAN_NU;i++) for (int j=0;j<SCAN_NV;j++) if (sc.cell[i,j]==3) { maxI=Math.Max(maxI,i); loJ=Math.Min(loJ,j); hiJ=Math.Max(hiJ,j); }
+            for (int i=0;i<SCAN_NU;i++) for (int j=0;j<SCAN_NV;j++) if (sc.cell[i,j]==C_REACHED) { maxI=Math.Max(maxI,i); loJ=Math.Min(loJ,j); hiJ=Math.Max(hiJ,j); }
             ld_log(FormattableString.Invariant($"scan: {alcove} inside, {huddle} open, {n} reached; floor {s.floorY:F2}, reached depth to {scanU(maxI):F1} m, side {scanV(loJ):F1} … {scanV(hiJ):F1} m"));
             return sc;
         }
@@ -640,7 +640,7 @@ namespace VelleLix
 
         static bool openAt(StoreScan sc, float u, float v) {
             if (!scanCellOf(u,v,out var i,out var j)) return false;
-            byte c = sc.cell[i,j]; return c==3 || c==5;     // reached, protected
+            byte c = sc.cell[i,j]; return c==C_REACHED || c==C_CLEAR;     // reached, protected
         }
 
         static bool rectOpen(StoreScan sc, float u0, float u1, float v0, float v1) {
@@ -660,7 +660,7 @@ namespace VelleLix
                 if (pu<=u1 && (!openAt(sc,pu,v0)||!openAt(sc,pu,v1))) return false;
                 if (pv<=v1 && (!openAt(sc,u0,pv)||!openAt(sc,u1,pv))) return false;
             }
-            return rectOpen(sc, u0-1.0f, u0-0.15f, v0,v1);    // and a clear run in to the plinth
+            return rectOpen(sc, u0-kFace, u0-0.15f, v0,v1);    // and a clear run in to the plinth
         }
 
         static string fileTail(string path, int max) {

@@ -777,8 +777,9 @@ public static partial class GameBridge
     public static IntPtr gameClass(string name)
     {
         if (s_classCache.TryGetValue(name, out IntPtr cached)) { return cached; }
-        int dot = name.LastIndexOf('.');
-        string ns = dot < 0 ? "" : name[..dot], cls = name[(dot + 1)..];
+        // A name without a dot is in the global namespace.
+        List<string>? parts = splitTarget(name);
+        string ns = parts?[0] ?? "", cls = parts?[1] ?? name;
         IntPtr k = IntPtr.Zero;
         foreach (IntPtr image in images())
         {
@@ -1124,10 +1125,11 @@ public static partial class GameBridge
     }
 
     /// <summary>
-    /// Writes text as a value of the type at dest (the exact width of that type) and gives what
-    /// il2cpp_runtime_invoke and il2cpp_field_set_value take for it: dest for a value type, the object
-    /// for a reference. Bools are true/1, enums a constant's name or a number, a Vector3 "x,y,z";
-    /// another reference is a target as gameCallEx reads it, or "null".
+    /// Writes text as a value of the type at dest (the exact width of that type, through Slot's field
+    /// of that type where it has one) and gives what il2cpp_runtime_invoke and il2cpp_field_set_value
+    /// take for it: dest for a value type, the object for a reference. Bools are true/1, enums a
+    /// constant's name or a number, a Vector3 "x,y,z"; another reference is a target as gameCallEx
+    /// reads it, or "null".
     /// </summary>
     private static unsafe IntPtr putText(IntPtr type, string text, void* dest)
     {
@@ -1135,12 +1137,12 @@ public static partial class GameBridge
         {
             case T_BOOL: *(byte*)dest = (byte)(text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0); return (IntPtr)dest;
             case T_CHAR: *(char*)dest = text.Length > 0 ? text[0] : '\0'; return (IntPtr)dest;
-            case T_I1: case T_U1: *(byte*)dest = (byte)toInt(text); return (IntPtr)dest;
+            case T_I1: case T_U1: ((Slot*)dest)->Byte = (byte)toInt(text); return (IntPtr)dest;
             case T_I2: case T_U2: *(short*)dest = (short)toInt(text); return (IntPtr)dest;
-            case T_I4: case T_U4: *(int*)dest = toInt(text); return (IntPtr)dest;
-            case T_I8: case T_I8 + 1: *(long*)dest = (long)argNum(text); return (IntPtr)dest; // I8, U8
-            case T_R4: *(float*)dest = toFloat(text); return (IntPtr)dest;
-            case T_R8: *(double*)dest = argNum(text); return (IntPtr)dest;
+            case T_I4: case T_U4: ((Slot*)dest)->Int = toInt(text); return (IntPtr)dest;
+            case T_I8: case T_I8 + 1: ((Slot*)dest)->Long = (long)argNum(text); return (IntPtr)dest; // I8, U8
+            case T_R4: ((Slot*)dest)->Float = toFloat(text); return (IntPtr)dest;
+            case T_R8: ((Slot*)dest)->Double = argNum(text); return (IntPtr)dest;
             case T_STRING: { IntPtr s = ToIl2CppString(text); *(IntPtr*)dest = s; return s; }
         }
         IntPtr k = Il2CppNative.il2cpp_class_from_type(type);
@@ -1152,7 +1154,7 @@ public static partial class GameBridge
             if (named != IntPtr.Zero) { Slot v = default; Il2CppNative.il2cpp_field_static_get_value(named, &v); text = fmtValue(under, &v); }
             return putText(under, text, dest);
         }
-        if (typeName(type) == "UnityEngine.Vector3") { *(Vec3*)dest = vecOf(text); return (IntPtr)dest; }
+        if (typeName(type) == "UnityEngine.Vector3") { ((Slot*)dest)->Vector = vecOf(text); return (IntPtr)dest; }
         IntPtr o = text != "null" && targetOf(text, out _, out IntPtr found) ? found : IntPtr.Zero;
         *(IntPtr*)dest = o;
         return o;

@@ -1401,7 +1401,8 @@ namespace VelleLix {
             for (int i = 0; i < SCAN_NU; i++)
                 for (int j = 0; j < SCAN_NV; j++)
                     if (sc.cell[i, j] == C_REACHED) { maxI = Math.Max(maxI, i); loJ = Math.Min(loJ, j); hiJ = Math.Max(hiJ, j); }
-            var room = new FRect(0.5f, scanU(Math.Max(0, maxI)) + 0.25f, scanV(loJ) - 0.25f, scanV(Math.Max(0, hiJ)) + 0.25f);
+            // The room reaches half a cell past the centres of the outermost reached cells.
+            var room = new FRect(0.5f, scanU(Math.Max(0, maxI)) + SCAN_CELL / 2f, scanV(loJ) - SCAN_CELL / 2f, scanV(Math.Max(0, hiJ)) + SCAN_CELL / 2f);
             if (room.u1 - room.u0 < 8f || room.v1 - room.v0 < 6f) { ld_log("floor: the store is too small"); return false; }
             if (!rayHit(framePoint(in s, (room.u0 + room.u1) / 2f, (room.v0 + room.v1) / 2f, 1f), MakeVec(0f, 1f, 0f), 12f, out Vec3 ceiling)) {
                 ld_log("floor: no ceiling");
@@ -1415,9 +1416,9 @@ namespace VelleLix {
             FRect tower = default;
             bool found = false;
             for (int side = 0; side < 2 && !found; side++) {
-                float v0 = side == 0 ? room.v0 + 0.1f : room.v1 - 0.1f - stairW;
-                tower = new FRect(ua, ub, v0, v0 + stairW);
-                found = ua > room.u0 + 2f && rectOpen(sc, ua - 1f, ub, v0, v0 + stairW);
+                // 0.1 m to stairW + 0.1 m off the side wall, from ua to ub along it.
+                tower = wRect(new WallFrame { face = side == 0 ? room.v0 : room.v1, nv = side == 0 ? 1 : -1, tu = 1 }, 0.1f, 0.1f + stairW, ua, ub);
+                found = ua > room.u0 + 2f && rectOpen(sc, ua - 1f, ub, tower.v0, tower.v1);
             }
             if (!found) { ld_log("floor: no room for the stairs"); return false; }
             var origin = MakeVec(s.a.x, s.floorY, s.a.z);
@@ -1426,8 +1427,8 @@ namespace VelleLix {
             Vec3 cut = framePoint(in s, (tower.u0 + tower.u1) / 2f, (tower.v0 + tower.v1) / 2f, T);
             Vec3 half = MakeVec(stairW / 2f, 0.6f, run / 2f);
             Quat rot = s.q;
-            call(physicsK(), IntPtr.Zero, "OverlapBoxNonAlloc", 4, "UnityEngine.Vector3,UnityEngine.Vector3,UnityEngine.Collider[],UnityEngine.Quaternion",
-                (nint)(&cut), (nint)(&half), hits, (nint)(&rot));
+            var pa = stackalloc void*[4] { &cut, &half, (void*)hits, &rot };
+            physicsQuery(ref s_roofOverlapM, "OverlapBoxNonAlloc", 4, "UnityEngine.Vector3,UnityEngine.Vector3,UnityEngine.Collider[],UnityEngine.Quaternion", pa);
             foreach (nint col in arrayObjects(hits)) {
                 if (col == IntPtr.Zero) break;
                 bool hidden = false;
@@ -1459,10 +1460,10 @@ namespace VelleLix {
             railEdgeEx(rt, new FRect(ua - 0.05f, ua, tower.v0, tower.v1), top, steel, true, false);
             // The room upstairs: four walls 2.8 m high and a roof.
             const float wallH = 2.8f, wt = 0.15f;
-            fBox(rt, new FRect(room.u0, room.u0 + wt, room.v0, room.v1), top, top + wallH, wallMat, true);
-            fBox(rt, new FRect(room.u1 - wt, room.u1, room.v0, room.v1), top, top + wallH, wallMat, true);
-            fBox(rt, new FRect(room.u0, room.u1, room.v0, room.v0 + wt), top, top + wallH, wallMat, true);
-            fBox(rt, new FRect(room.u0, room.u1, room.v1 - wt, room.v1), top, top + wallH, wallMat, true);
+            fBox(rt, wRect(new WallFrame { face = room.u0, nu = 1, tv = 1 }, 0f, wt, room.v0, room.v1), top, top + wallH, wallMat, true);
+            fBox(rt, wRect(new WallFrame { face = room.u1, nu = -1, tv = 1 }, 0f, wt, room.v0, room.v1), top, top + wallH, wallMat, true);
+            fBox(rt, wRect(new WallFrame { face = room.v0, nv = 1, tu = 1 }, 0f, wt, room.u0, room.u1), top, top + wallH, wallMat, true);
+            fBox(rt, wRect(new WallFrame { face = room.v1, nv = -1, tu = 1 }, 0f, wt, room.u0, room.u1), top, top + wallH, wallMat, true);
             fBox(rt, room, top + wallH, top + wallH + slab, wallMat, true);
             pointLight(rt, MakeVec((room.v0 + room.v1) / 2f, top + wallH - 0.3f, (room.u0 + room.u1) / 2f), new Color(1f, 0.96f, 0.9f, 1f), 1.4f, 14f);
             signBoard(rt, MakeVec((tower.v0 + tower.v1) / 2f, 2.1f, ua - 0.08f), 1f, 0.25f,
