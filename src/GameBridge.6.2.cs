@@ -447,14 +447,43 @@ public static partial class GameBridge
     }
 
     /// <summary>
-    /// Whether the store is there again: its name sign and the player can both be reached.
+    /// Whether the player is in the store: behind its front, in the frame of its name sign as the
+    /// store scan takes it (within the scan's grid), under a roof as the scan counts a cell inside,
+    /// and nearer the sign than the police station. The sign's class (K) and transform (A) and the
+    /// player's class (P) and transform (B) are looked up without gameCall, which would log every
+    /// miss on each look; g_worldInside keeps the last answer, and a change is logged.
     /// </summary>
     private static bool inStore()
     {
-        nint sign = LookupFirst("=%__Project__.Scripts.Managers.CustomizationManager.m_ShopNameText.get_transform", "get_position");
-        nint player = sign == IntPtr.Zero ? IntPtr.Zero : LookupFirst("=FirstPersonController.get_transform", "get_position");
+        if (s_inStoreK == IntPtr.Zero) s_inStoreK = gameClass(kCustomization);
+        if (s_inStoreP == IntPtr.Zero) s_inStoreP = gameClass("FirstPersonController");
+        if (live(s_inStoreA) == IntPtr.Zero)
+        {
+            freeHandle(ref s_inStoreA, false);
+            nint text = fieldValue<nint>(instanceOf(s_inStoreK), s_inStoreK, "m_ShopNameText", IntPtr.Zero);
+            if (text != IntPtr.Zero) s_inStoreA = keep(transformOf(text));
+        }
+        if (live(s_inStoreB) == IntPtr.Zero)
+        {
+            freeHandle(ref s_inStoreB, false);
+            nint fpc = instanceOf(s_inStoreP);
+            if (fpc != IntPtr.Zero) s_inStoreB = keep(transformOf(fpc));
+        }
+        nint sign = live(s_inStoreA), player = live(s_inStoreB);
+        bool inside = false;
+        if (sign != IntPtr.Zero && player != IntPtr.Zero)
+        {
+            Vec3 a = tpos(sign), p = tpos(player), fw = tForward(sign);
+            float m = MathF.Sqrt(fw.x * fw.x + fw.z * fw.z);
+            var frame = new StoreFrame { a = a, f = new Vec3(fw.x / m, 0, fw.z / m), r = new Vec3(fw.z / m, 0, -fw.x / m) };
+            frameCoords(in frame, p, out float u, out float v);
+            inside = m > 0.01f && u > 0f && scanCellOf(u, v, out _, out _) && rayHit(MakeVec(p.x, p.y + 1f, p.z), MakeVec(0, 1, 0), 12f, out _)
+                && (!g_stFound || FlatDistance(p, a) < FlatDistance(p, StationOrigin));
+        }
         g_failed = false;
-        return player != IntPtr.Zero;
+        if ((inside ? 1 : 0) != g_worldInside) ld_log(inside ? "player in the store" : "player out of the store");
+        g_worldInside = inside ? 1 : 0;
+        return inside;
     }
 
     private sealed class BankruptShow
@@ -1220,11 +1249,65 @@ public static partial class GameBridge
             kv();
         }
 
+        /// <summary>
+        /// One look, every 0.25 s, of the host after its co-op reset. Once the store is back here,
+        /// each other player of the session is claimed when its character stands in the store again
+        /// (the host's board and fires then go to it again, as to a newcomer) or gone when it has
+        /// left the room; the room has settled 2 s after the last of them.
+        /// </summary>
+        internal void Look(double t)
+        {
+            if (finished)
+            {
+                return;
+            }
+            if (photonCall(photonK(), IntPtr.Zero, "get_CurrentRoom", 0, null) == IntPtr.Zero
+                || findRootUncached(kOldStore) != IntPtr.Zero || !inStore())
+            {
+                tNew = -1d;
+                return;
+            }
+            if (tNew < 0d)
+            {
+                tNew = t;
+                ld_log("bankrupt-mp: the store is back");
+            }
+            var here = arrayObjects(photonCall(photonK(), IntPtr.Zero, "get_PlayerListOthers", 0, null)).Select(photonActor).ToHashSet();
+            foreach (int actor in Session.others.Where(IsUnclaimed).ToList())
+            {
+                if (!here.Contains(actor))
+                {
+                    gone.Add(actor);
+                    ld_log($"bankrupt-mp: player {actor} is gone");
+                }
+                else if (avatarPos(actor, out _))
+                {
+                    owned.Add(actor);
+                    replays[actor] = replays.GetValueOrDefault(actor) + 1;
+                    g_coopSynced.Remove(actor);
+                    lastReplay = t;
+                    ld_log($"bankrupt-mp: player {actor} is back");
+                }
+            }
+            if (!synced && !Session.others.Any(IsUnclaimed))
+            {
+                synced = true;
+                tSettled = t;
+            }
+            if (synced && t - Math.Max(tSettled, lastReplay) >= 2d)
+            {
+                Session.ready = true;
+                coopMoneyLog("after");
+                kv();
+            }
+        }
+
         // The room has settled after the co-op reset, or waiting for it timed out: the actions
         // held meanwhile run now.
         void kv()
         {
             finished = true;
+            freeHandle(ref Session.NameHandle, false);
             ld_log(timedOut ? "bankrupt-mp: the room did not settle in time" : "bankrupt-mp: the room has settled");
             coopResetFinish();
         }
@@ -1291,8 +1374,15 @@ public static partial class GameBridge
             {
                 return;
             }
+            // While the old store stands, the host's new one has not come yet.
+            loadedHere |= findRootUncached(kOldStore) == IntPtr.Zero;
+            if (!loadedHere)
+            {
+                return;
+            }
             nint room = photonCall(photonK(), IntPtr.Zero, "get_CurrentRoom", 0, null);
-            if (room == IntPtr.Zero || !inStore())
+            bool back = room != IntPtr.Zero && inStore();
+            if (!back)
             {
                 tNew = -1d;
                 if (t - tStage < 10d)
@@ -1319,6 +1409,8 @@ public static partial class GameBridge
             if (t - tNew >= 2d)
             {
                 finished = true;
+                Waiter.ready = true;
+                freeHandle(ref Waiter.NameHandle, false);
                 coopResetFinish();
             }
         }

@@ -1211,18 +1211,60 @@ namespace VelleLix {
 
         /// <summary>
         /// The bankruptcy: the stamp-and-flood show plays (bankruptShow) and, once the screen is
-        /// covered, the store is wiped by bankruptWipe. Effects-only clients play the show alone. One
-        /// at a time: g_bankrupting clears once the show's longest run is over.
+        /// covered, the store is wiped by bankruptWipe and its scene loaded anew; the show ends once
+        /// the player is in the store again. In co-op ("bankrupt-mp") actions are held meanwhile
+        /// (g_coopResetPhase): the host loads the scene for the whole room and waits for the others
+        /// (SyncTracker), a guest plays the show and finds back into the room (JoinWaiter). One at a
+        /// time: g_bankrupting clears once the show's longest run is over or the co-op reset ends.
         /// </summary>
         static bool bankruptReset() {
             if (g_bankrupting) return true;
             g_bankrupting = true;
             bool fx = g_fxOnly;
             const double resetAt = 11.6, hardEnd = 45d;
-            bankruptShow(g_actionName, null, resetAt, hardEnd, null, () => { if (!fx) bankruptWipe(); });
+            // An empty marker in the store as it stands: the new store is there once it is gone.
+            destroyNamed(kOldStore);
+            newGameObject(kOldStore);
+            g_failed = false;
+            nint room = g_coopRoleNow == 0 ? IntPtr.Zero : photonCall(photonK(), IntPtr.Zero, "get_CurrentRoom", 0, null);
+            if (room != IntPtr.Zero) {
+                g_coopResetPhase = 1;
+                nint name = photonCall(Il2CppNative.il2cpp_object_get_class(room), room, "get_Name", 0, null);
+                if (fx) {
+                    var w = new JoinWaiter { NameHandle = keep(name) };
+                    bankruptShow(g_actionName, null, resetAt, hardEnd, w.IsWaiterReady, w.StartWaiting);
+                } else {
+                    var s = new NetSession { NameHandle = keep(name), path = activeScenePath() ?? StoreScenePath,
+                        others = arrayObjects(photonCall(photonK(), IntPtr.Zero, "get_PlayerListOthers", 0, null)).Select(photonActor).Where(a => a != 0).ToList() };
+                    bankruptShow(g_actionName, null, resetAt, hardEnd, s.IsSessionReady, () => coopBankrupt(s));
+                }
+            } else {
+                bankruptShow(g_actionName, null, resetAt, hardEnd, () => findRootUncached(kOldStore) == IntPtr.Zero && inStore(), () => {
+                    if (fx) return;
+                    bankruptWipe();
+                    call(klassOf("UnityEngine.CoreModule.dll", "UnityEngine.SceneManagement", "SceneManager"), IntPtr.Zero, "LoadScene", 1, "System.String", ToIl2CppString(StoreScenePath));
+                    ld_log("bankrupt: the store scene loads anew");
+                });
+            }
             after(hardEnd + 1d, Callbacks.Instance.ClearBankrupting);
             ld_log("bankrupt");
             return true;
+        }
+
+        /// <summary>
+        /// The host's co-op reset, once the screen is covered: the store is wiped and the scene loaded
+        /// for every client of the room (PhotonNetwork.LoadLevel); a SyncTracker then waits, for up to
+        /// 160 s as a guest does, until each of the others is back or gone.
+        /// </summary>
+        const string kOldStore = "evronia-old-store";
+        static void coopBankrupt(NetSession s) {
+            coopMoneyLog("before");
+            bankruptWipe();
+            photonCall(photonK(), IntPtr.Zero, "LoadLevel", 1, "System.String", new nint[] { ToIl2CppString(s.path) });
+            g_coopResetPhase = 2;
+            var k = new SyncTracker { Session = s, owned = new HashSet<int>(), gone = new HashSet<int>(), replays = new Dictionary<int, int>(), tNew = -1d, lastReplay = -1d };
+            every(0.25, 160d, k.Look, k.TimeOut);
+            ld_log($"bankrupt-mp: store loaded anew for the room, {s.others.Count} other player(s)");
         }
 
         /// <summary>
