@@ -1250,10 +1250,11 @@ public static partial class GameBridge
         }
 
         /// <summary>
-        /// One look, every 0.25 s, of the host after its co-op reset. Once the store is back here,
-        /// each other player of the session is claimed when its character stands in the store again
-        /// (the host's board and fires then go to it again, as to a newcomer) or gone when it has
-        /// left the room; the room has settled 2 s after the last of them.
+        /// One look, every 0.25 s, of the host after its co-op reset. Once the store is back here
+        /// (the old store's marker gone, the player in the new one), each other player of the
+        /// session is claimed when its character stands in the store again (the host's board and
+        /// fires then go to it again, as to a newcomer) or gone when it has left the room; the room
+        /// has settled 2 s after the last of them.
         /// </summary>
         internal void Look(double t)
         {
@@ -1283,7 +1284,6 @@ public static partial class GameBridge
                 else if (avatarPos(actor, out _))
                 {
                     owned.Add(actor);
-                    replays[actor] = replays.GetValueOrDefault(actor) + 1;
                     g_coopSynced.Remove(actor);
                     lastReplay = t;
                     ld_log($"bankrupt-mp: player {actor} is back");

@@ -357,6 +357,9 @@ public static partial class GameBridge
                         playerControls(true);
                         g_cellUntil = now() + g_cellSecs;
                         g_arrest = Arrest.Cell;
+                        // Set down once more while the screen is still black, should the
+                        // controller have held its old place.
+                        after(0.35, DelegateCache.Instance.RespawnAtCell);
                         policeHint(Localize("In der Zelle", "In the cell") + " · " + fixed0(g_cellSecs) + " s");
                         ld_log($"police: in the cell for {fixed0(g_cellSecs)} s");
                     });

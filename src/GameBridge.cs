@@ -1215,7 +1215,8 @@ namespace VelleLix {
         /// the player is in the store again. In co-op ("bankrupt-mp") actions are held meanwhile
         /// (g_coopResetPhase): the host loads the scene for the whole room and waits for the others
         /// (SyncTracker), a guest plays the show and finds back into the room (JoinWaiter). One at a
-        /// time: g_bankrupting clears once the show's longest run is over or the co-op reset ends.
+        /// time: g_bankrupting clears once the show's longest run is over, in co-op once the reset
+        /// ends.
         /// </summary>
         static bool bankruptReset() {
             if (g_bankrupting) return true;
@@ -1245,24 +1246,25 @@ namespace VelleLix {
                     call(klassOf("UnityEngine.CoreModule.dll", "UnityEngine.SceneManagement", "SceneManager"), IntPtr.Zero, "LoadScene", 1, "System.String", ToIl2CppString(StoreScenePath));
                     ld_log("bankrupt: the store scene loads anew");
                 });
+                after(hardEnd + 1d, Callbacks.Instance.ClearBankrupting);
             }
-            after(hardEnd + 1d, Callbacks.Instance.ClearBankrupting);
             ld_log("bankrupt");
             return true;
         }
+
+        const string kOldStore = "evronia-old-store";
 
         /// <summary>
         /// The host's co-op reset, once the screen is covered: the store is wiped and the scene loaded
         /// for every client of the room (PhotonNetwork.LoadLevel); a SyncTracker then waits, for up to
         /// 160 s as a guest does, until each of the others is back or gone.
         /// </summary>
-        const string kOldStore = "evronia-old-store";
         static void coopBankrupt(NetSession s) {
             coopMoneyLog("before");
             bankruptWipe();
             photonCall(photonK(), IntPtr.Zero, "LoadLevel", 1, "System.String", new nint[] { ToIl2CppString(s.path) });
             g_coopResetPhase = 2;
-            var k = new SyncTracker { Session = s, owned = new HashSet<int>(), gone = new HashSet<int>(), replays = new Dictionary<int, int>(), tNew = -1d, lastReplay = -1d };
+            var k = new SyncTracker { Session = s, owned = new HashSet<int>(), gone = new HashSet<int>(), tNew = -1d, lastReplay = -1d };
             every(0.25, 160d, k.Look, k.TimeOut);
             ld_log($"bankrupt-mp: store loaded anew for the room, {s.others.Count} other player(s)");
         }
