@@ -100,7 +100,7 @@ namespace VelleLix
             {
                 double t = now() - start;
                 if (t >= duration) { done?.Invoke(); return; }
-                try { tick(t); } catch (Exception e) { ld_log("error: " + e.Message); }
+                tick(t);
                 after(interval, RunTimer);
             }
         }

@@ -88,6 +88,8 @@ public static partial class GameBridge
     public const int T_I4 = 8;
     public const int T_U4 = 9;
     public const int T_I8 = 10;
+    public const int LiquidSeed = 11;
+    public const int RingCount = 12;
     public const int T_STRING = 14;
     public const int T_VALUETYPE = 17;
     private static readonly Dictionary<nint, nint> s_instances;
@@ -286,6 +288,13 @@ public static partial class GameBridge
             return acts.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone());
         }
         catch (Exception e) { ld_log("catalog: " + e.Message); return null; }
+    }
+
+    private static bool jhas(JsonElement def, string key) { return def.TryGetProperty(key, out var v) && v.ValueKind != JsonValueKind.Null; }
+
+    private static double jnum(JsonElement def, string key)
+    {
+        return def.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
     }
 
     // Compare a game value to the catalogue's: whatever the game calls it.

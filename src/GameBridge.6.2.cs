@@ -238,13 +238,6 @@ public static partial class GameBridge
         return def.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
     }
 
-    private static bool jhas(JsonElement def, string key) { return def.TryGetProperty(key, out var v) && v.ValueKind != JsonValueKind.Null; }
-
-    private static double jnum(JsonElement def, string key)
-    {
-        return def.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
-    }
-
     private sealed class TempEntry
     {
         public string key;

@@ -415,9 +415,9 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             catch (Exception e) { ld_log("tick: " + e.Message); }
         }
         // Runs every tick until the store scene is the active scene; then the actions that waited
-        // run and co-op starts.
+        // run and co-op starts. The engine's scene path ends in the scene file's extension.
         static void becomeReady() {
-            if (activeScenePath() != StoreScenePath) {
+            if (activeScenePath() != StoreScenePath + ".unity") {
                 if (g_autoContinue && !g_gaveUp) autoContinue();
                 return;
             }
@@ -425,6 +425,8 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             ld_log("ready: store scene loaded");
             if (g_dump) dumpClasses();
             startCoop();
+            // The game's language now and every 5 s after, so a change in its menu is followed.
+            every(5, double.PositiveInfinity, _ => followGameLanguage(), null);
             runPending();
         }
         // Scene is a struct holding only its handle; the path is read with the handle through the

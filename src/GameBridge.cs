@@ -89,8 +89,6 @@ namespace VelleLix {
         public const int T_VOID = 1, T_BOOL = 2, T_CHAR = 3, T_I1 = 4, T_U1 = 5, T_I2 = 6, T_U2 = 7,
                          T_I4 = 8, T_U4 = 9, T_I8 = 10, HourWrap = 11, T_R4 = 12, HashShift = 13,
                          T_STRING = 14, T_VALUETYPE = 17;
-        public const int LiquidSeed = 11;
-        public const int RingCount = 12;
         public const int T_R8 = 13;
 
         static readonly Dictionary<nint, nint> s_instances = new Dictionary<nint, nint>();
@@ -895,7 +893,7 @@ namespace VelleLix {
         /// box starts the row again. Returns the boxes made.
         /// </summary>
         static int giftBoxes(string kind, int count) {
-            var ids = knownIds(kind, 200);
+            var ids = knownIds(kind, 400);
             int made = 0;
             for (int i = 0; i < count && ids.Count > 0; i++)
                 if (spawnBox(kind, ids[rnd(ids.Count)], vecOf(frontOfCamera(1.4f + 0.5f * (i % 6)))) != IntPtr.Zero) made++;

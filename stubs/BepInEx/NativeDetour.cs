@@ -8,17 +8,15 @@ using System.Runtime.InteropServices;
 
 namespace BepInEx.Unity.IL2CPP.Hook
 {
-    public interface INativeDetour : IDisposable
+    public interface INativeDetour
     {
-        nint Target { get; }
-
         static readonly Dictionary<nint, Delegate> s_applied = new Dictionary<nint, Delegate>();
 
         public static INativeDetour CreateAndApply<T>(nint from, T to, out T original) where T : Delegate
         {
             original = Marshal.GetDelegateForFunctionPointer<T>(from);
             lock (s_applied) s_applied[from] = to;
-            return new Applied(from);
+            return new Applied();
         }
 
         /// <summary>Calls the native function at target the way the game does: through its detour
@@ -30,11 +28,6 @@ namespace BepInEx.Unity.IL2CPP.Hook
             (d ?? Marshal.GetDelegateForFunctionPointer<T>(target)).DynamicInvoke(args);
         }
 
-        sealed class Applied : INativeDetour
-        {
-            public Applied(nint target) { Target = target; }
-            public nint Target { get; }
-            public void Dispose() { lock (s_applied) s_applied.Remove(Target); }
-        }
+        sealed class Applied : INativeDetour { }
     }
 }

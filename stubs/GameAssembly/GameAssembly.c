@@ -1,14 +1,16 @@
 /*
  * Stand-in for the game's il2cpp runtime (GameAssembly): the C source of libGameAssembly.so.
  *
- * It exports every function src/Il2CppNative.cs declares, with the same signatures. It holds no
+ * It exports the functions of src/Il2CppNative.cs that the plug-in and the host call, with the
+ * same signatures. It holds no
  * game classes. What it does for real is what any il2cpp runtime does for any program: strings
  * (UTF-16 inside), objects of its few classes, boxing, arrays, fields, method calls through
  * il2cpp_runtime_invoke and GC handles. Its classes are only the ones the plug-in's own start
  * needs: UnityEngine.EventSystems.EventSystem with its per-frame Update (the method installHook
  * detours; the host calls it every frame) and UnityEngine.SceneManagement's SceneManager and Scene
- * (what becomeReady reads to see the store scene, which is the scene loaded here), plus the
- * corlib classes those use. Every other lookup answers "not found" (zero), as a game without that
+ * (what becomeReady reads to see the store scene, which is the scene loaded here), the selected
+ * locale of Unity's localisation (what followGameLanguage reads; German here), plus the corlib
+ * classes those use. Every other lookup answers "not found" (zero), as a game without that
  * class would. Nothing is ever collected: objects live as long as the process.
  *
  * Built by stubs/GameAssembly/GameAssembly.targets with the machine's C compiler.
@@ -148,7 +150,8 @@ EXPORT int32_t il2cpp_string_length(Il2CppString *str) { return str ? str->lengt
 /* ---- the engine classes the plug-in's start reads ---------------------------------------- */
 /* The store scene is the scene loaded here. */
 #define STORE_SCENE_HANDLE 1
-static const char k_storeScenePath[] = "Assets/- Project -/Scenes/BuildedScenes/Multiplayer";
+/* The engine gives a scene's path with the scene file's extension. */
+static const char k_storeScenePath[] = "Assets/- Project -/Scenes/BuildedScenes/Multiplayer.unity";
 
 typedef struct Scene { int32_t m_Handle; } Scene;
 static Il2CppClass k_scene;
@@ -217,6 +220,58 @@ static FieldInfo f_scene[] = {
 static Il2CppClass k_scene = { "UnityEngine.SceneManagement", "Scene", &k_valuetype, { &k_scene, T_VALUETYPE }, true,
     .instance_size = HDR + sizeof(Scene), .methods = m_scene, .method_count = 1, .fields = f_scene, .field_count = 1 };
 
+/* ---- the game's localisation, which the plug-in follows from the start ------------------- */
+/* The selected language is German. A LocaleIdentifier starts with its code string. */
+typedef struct LocaleIdentifier { Il2CppString *m_Code; void *m_CultureInfo; } LocaleIdentifier;
+static Il2CppClass k_localeid, k_locale, k_localizationsettings;
+
+static Il2CppObject *LocalizationSettings_get_SelectedLocale(const MethodInfo *method)
+{
+    (void)method;
+    static Il2CppObject *selected;
+    pthread_mutex_lock(&g_lock);
+    if (!selected) selected = il2cpp_object_new(&k_locale);
+    pthread_mutex_unlock(&g_lock);
+    return selected;
+}
+
+static LocaleIdentifier Locale_get_Identifier(Il2CppObject *self, const MethodInfo *method)
+{
+    (void)self; (void)method;
+    LocaleIdentifier id = { il2cpp_string_new("de"), NULL };
+    return id;
+}
+
+static Il2CppObject *invoke_object_static(const MethodInfo *m, void *obj, void **args)
+{
+    (void)obj; (void)args;
+    return ((Il2CppObject * (*)(const MethodInfo *)) m->methodPointer)(m);
+}
+
+static Il2CppObject *invoke_localeid_this(const MethodInfo *m, void *obj, void **args)
+{
+    (void)args;
+    LocaleIdentifier id = ((LocaleIdentifier (*)(void *, const MethodInfo *))m->methodPointer)(obj, m);
+    return box(&k_localeid, &id);
+}
+
+static Il2CppClass k_localeid = { "UnityEngine.Localization", "LocaleIdentifier", &k_valuetype, { &k_localeid, T_VALUETYPE }, true,
+    .instance_size = HDR + sizeof(LocaleIdentifier) };
+
+static MethodInfo m_locale[] = {
+    { (void *)Locale_get_Identifier, "get_Identifier", &k_locale, &k_localeid.byval, NULL, 0,
+      M_PUBLIC | M_HIDEBYSIG, 0, invoke_localeid_this },
+};
+static Il2CppClass k_locale = { "UnityEngine.Localization", "Locale", &k_object, { &k_locale, T_CLASS },
+    .instance_size = HDR, .methods = m_locale, .method_count = 1 };
+
+static MethodInfo m_localizationsettings[] = {
+    { (void *)LocalizationSettings_get_SelectedLocale, "get_SelectedLocale", &k_localizationsettings, &k_locale.byval, NULL, 0,
+      M_PUBLIC | M_STATIC | M_HIDEBYSIG, 0, invoke_object_static },
+};
+static Il2CppClass k_localizationsettings = { "UnityEngine.Localization.Settings", "LocalizationSettings", &k_object,
+    { &k_localizationsettings, T_CLASS }, .instance_size = HDR, .methods = m_localizationsettings, .method_count = 1 };
+
 /* ---- domain, assemblies, images ---------------------------------------------------------- */
 static Il2CppClass *const c_corlib[] = { &k_object, &k_valuetype, &k_void, &k_int32, &k_string, &k_type, &k_runtimetype, &k_array };
 static Il2CppClass *const c_core[] = { &k_scenemanager, &k_scene };
@@ -224,10 +279,12 @@ static Il2CppClass *const c_ui[] = { &k_eventsystem };
 static const Il2CppImage i_corlib = { "mscorlib.dll", c_corlib, sizeof c_corlib / sizeof *c_corlib };
 static const Il2CppImage i_core = { "UnityEngine.CoreModule.dll", c_core, sizeof c_core / sizeof *c_core };
 static const Il2CppImage i_ui = { "UnityEngine.UI.dll", c_ui, sizeof c_ui / sizeof *c_ui };
+static Il2CppClass *const c_loc[] = { &k_localizationsettings, &k_locale, &k_localeid };
+static const Il2CppImage i_loc = { "Unity.Localization.dll", c_loc, sizeof c_loc / sizeof *c_loc };
 /* The game's own assembly is there, with none of its classes. */
 static const Il2CppImage i_game = { "Assembly-CSharp.dll", NULL, 0 };
-static const Il2CppAssembly a_corlib = { &i_corlib }, a_core = { &i_core }, a_ui = { &i_ui }, a_game = { &i_game };
-static const Il2CppAssembly *g_assemblies[] = { &a_corlib, &a_core, &a_ui, &a_game };
+static const Il2CppAssembly a_corlib = { &i_corlib }, a_core = { &i_core }, a_ui = { &i_ui }, a_loc = { &i_loc }, a_game = { &i_game };
+static const Il2CppAssembly *g_assemblies[] = { &a_corlib, &a_core, &a_ui, &a_loc, &a_game };
 static Il2CppDomain g_domain = { "IL2CPP Root Domain" };
 
 EXPORT Il2CppDomain *il2cpp_domain_get(void) { return &g_domain; }
@@ -275,9 +332,6 @@ EXPORT FieldInfo *il2cpp_class_get_fields(Il2CppClass *klass, void **iter)
     *iter = f;
     return f;
 }
-
-/* None of its classes has nested types. */
-EXPORT Il2CppClass *il2cpp_class_get_nested_types(Il2CppClass *klass, void **iter) { (void)klass; (void)iter; return NULL; }
 
 EXPORT Il2CppClass *il2cpp_class_get_parent(Il2CppClass *klass) { return klass ? klass->parent : NULL; }
 EXPORT const char *il2cpp_class_get_name(Il2CppClass *klass) { return klass ? klass->name : NULL; }

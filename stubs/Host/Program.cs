@@ -3,8 +3,7 @@
 // Log) and calls Load. Then it plays the game's frame loop at about 60 frames a second: every frame
 // it calls the scene's EventSystem.Update in the il2cpp runtime stand-in (libGameAssembly.so) the
 // way the game does, through INativeDetour.Invoke, so the frame runs the detour that installHook
-// applied. It stops on Ctrl+C, when standard input closes, or after --frames N frames (standard
-// input is not watched then, so it can run with no input at all).
+// applied. It stops on Ctrl+C or when standard input closes.
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -21,20 +20,11 @@ static class Program
 
     const double Fps = 60;
 
-    static int Main(string[] args)
+    static int Main()
     {
-        long frames = -1;
-        for (int i = 0; i < args.Length; i++)
-        {
-            if (args[i] == "--frames" && i + 1 < args.Length && long.TryParse(args[i + 1], out frames) && frames >= 0) { i++; continue; }
-            Console.Error.WriteLine("usage: VelleLix.Host [--frames N]");
-            return 2;
-        }
-
         using var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-        if (frames < 0)
-            new Thread(() => { while (Console.In.ReadLine() is not null) { } stop.Set(); }) { IsBackground = true, Name = "host-stdin" }.Start();
+        new Thread(() => { while (Console.In.ReadLine() is not null) { } stop.Set(); }) { IsBackground = true, Name = "host-stdin" }.Start();
 
         // The mod loader's start
         var plugin = new Plugin();
@@ -51,7 +41,7 @@ static class Program
 
         var clock = Stopwatch.StartNew();
         long n = 0;
-        while (!stop.IsSet && (frames < 0 || n < frames))
+        while (!stop.IsSet)
         {
             INativeDetour.Invoke<UpdateFn>(code, self, update);
             n++;

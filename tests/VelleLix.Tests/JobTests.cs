@@ -5,9 +5,11 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using BepInEx.Unity.IL2CPP.Hook;
 using Xunit;
 
 namespace VelleLix.Tests;
@@ -30,6 +32,36 @@ public class JobTests
         Assert.Equal("/api/games/external/stream?game=shop", stream.Url.PathAndQuery);
     }
 
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    delegate void UpdateFn(nint self, nint method);
+
+    [Fact]
+    public void Frame_ThroughTheDetour_BecomesReadyOnTheStoreScene_RunsTheWaitingAction_FollowsTheGamesLanguage()
+    {
+        Bridge.Load();
+        var pending = (List<JsonElement>)Bridge.Get("g_pending");
+        GameBridge.g_ready = false;
+        pending.Clear();
+        long mark = Bridge.Mark();
+        try
+        {
+            GameBridge.enqueueAction(JsonDocument.Parse("""{"type":"action","action":"test","count":3}""").RootElement);
+            GameBridge.drain();
+            Assert.Single(pending);
+            // One frame of the game, as the host plays it: EventSystem.Update through its detour.
+            nint klass = GameBridge.klassOf("UnityEngine.UI.dll", "UnityEngine.EventSystems", "EventSystem");
+            nint update = GameBridge.findMethod(klass, "Update", 0, null);
+            INativeDetour.Invoke<UpdateFn>(Marshal.ReadIntPtr(update), Il2CppNative.il2cpp_object_new(klass), update);
+            Assert.True(GameBridge.g_ready);
+            Assert.Empty(pending);
+            var log = Bridge.Since(mark);
+            Assert.Contains("ready: store scene loaded", log);
+            Assert.Contains("action test x3", log);
+            Assert.Contains("game language: de", log);
+        }
+        finally { GameBridge.g_ready = false; pending.Clear(); }
+    }
+
     [Fact]
     public void Stream_HandlesHelloLiveActionAndSendLog_OfItsOwnSlugOnly()
     {
@@ -43,10 +75,12 @@ public class JobTests
         s.Send("data: {\"type\":\"live\",\ndata: \"status\":\"on\"}"); // two data lines, one event
         s.Send("""data: {"type":"action","slug":"other","action":"a1"}""");
         s.Send("""data: {"type":"action","slug":"shop","action":"a2","count":2}""");
-        s.Send("""data: {"type":"send_log","slug":"other"}""");
         s.Send("""data: {"type":"send_log","slug":"shop"}""");
-        Assert.True(Bridge.Until(() => Bridge.Since(mark).Contains("support: log sent")));
-        GameBridge.drain();
+        // Once that upload is over, so that its one-at-a-time guard cannot drop the next one.
+        Assert.True(Bridge.Until(() => (int)Bridge.Get("g_logSending") == 0 && Bridge.Since(mark).Contains("support: log sent")));
+        s.Send("""data: {"type":"send_log","slug":"other"}""");
+        s.Send("""data: {"type":"live","status":"off"}""");
+        Assert.True(Bridge.Until(() => Bridge.Since(mark).Contains("evronia: live off")));
         var log = Bridge.Since(mark);
         Assert.Contains("evronia: connected", log);
         Assert.Contains("evronia: live on", log);
@@ -130,17 +164,20 @@ public class JobTests
     }
 
     [Fact]
-    public void Pictures_ToastBoardAndBanner_HaveTheSizesTheirCodeGives()
+    public void Pictures_ToastBoardAndBanner_DrawTheirTextInTheSizesTheirCodeGives()
     {
         using (var avatar = Image.FromStream(new MemoryStream((byte[])Bridge.Call("toastAvatarPNG", null, "Anna"))))
         {
             Assert.Equal((156, 156), (avatar.Width, avatar.Height));
             Assert.Equal(255, ((Bitmap)avatar).GetPixel(78, 78).A);
         }
-        Assert.Equal((930, 1560), size((byte[])Bridge.Call("toastTextPNG", "evronia test", "Anna")));
+        var toast = (byte[])Bridge.Call("toastTextPNG", "evronia test", "Anna");
+        Assert.Equal((930, 1560), size(toast));
+        Assert.True(count(toast, c => c.A > 128) > 10000); // the text alone, on a clear ground
         var board = (byte[])Bridge.Call("boardPNGFrom", new List<(string, double, string)> { ("Anna", 3, ""), ("Ben", 1, "") },
                                         new List<(string, double, string)>(), new Dictionary<string, byte[]>());
         Assert.Equal((1280, 960), size(board));
+        Assert.True(count(board, c => c.R > 220 && c.G > 220 && c.B > 220) > 5000); // the white title and names
         var args = new object[] { "POLICE", "Anna", 0, 0 };
         using var banner = Image.FromStream(new MemoryStream((byte[])Bridge.Call("policeHintPNG", args)));
         Assert.Equal((480, 169), (banner.Width, banner.Height));
@@ -150,6 +187,16 @@ public class JobTests
         {
             using var img = Image.FromStream(new MemoryStream(png));
             return (img.Width, img.Height);
+        }
+
+        static int count(byte[] png, Func<Color, bool> pick)
+        {
+            using var img = new Bitmap(new MemoryStream(png));
+            int n = 0;
+            for (int y = 0; y < img.Height; y += 2)
+                for (int x = 0; x < img.Width; x += 2)
+                    if (pick(img.GetPixel(x, y))) n++;
+            return n * 4;
         }
     }
 }

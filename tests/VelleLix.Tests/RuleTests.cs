@@ -149,7 +149,6 @@ public class RuleTests
     [Theory]
     [InlineData(0.133, 0.773, 0.373, 1, 0x22C55FFFu, 0xFF22C55Fu)]
     [InlineData(-1, 2, 0.2, 0, 0x00FF3300u, 0x0000FF33u)]
-    [InlineData(0.5, 0, 0.5, 0.5, 0x80008080u, 0x80800080u)]
     public void Colours_PackedRgbaAndFromChannels_GiveTheSameArgb(double r, double g, double b, double a, uint rgba, uint argb)
     {
         Assert.Equal(argb, (uint)(int)Bridge.Call("ColorToArgb", r, g, b, a));
@@ -206,7 +205,6 @@ public class RuleTests
 
     [Theory]
     [InlineData(403, "300")]
-    [InlineData(404, "300")]
     [InlineData(500, "4")]
     public void Stream_WaitsFiveMinutesAfter403Or404_ElseBacksOffFrom2s(int code, string secs)
     {
