@@ -1101,7 +1101,7 @@ namespace VelleLix {
             if (g_discoOn) return true;
             nint lightK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Light");
             var lights = objectsOf("UnityEngine.Light").Select(keep).ToList();
-            if (lightK == IntPtr.Zero || lights.Count == 0) return false;
+            if (lightK == IntPtr.Zero || lights.Count == 0) { ld_log("disco: no lights"); return false; }
             g_discoOn = true;
             g_discoMats ??= new Dictionary<int, Color[]>();
             int step = 0;
