@@ -1259,9 +1259,9 @@ public static partial class GameBridge
                     m = Mul16(pm, mx.EnumerateArray().Select(v => v.GetDouble()).ToArray());
                 else
                 {
+                    if (nd.TryGetProperty("translation", out var t)) { var q = t.EnumerateArray().Select(v => v.GetDouble()).ToArray(); m = Mul16(m, new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, q[0], q[1], q[2], 1 }); }
                     if (nd.TryGetProperty("rotation", out var r)) { var q = r.EnumerateArray().Select(v => v.GetDouble()).ToArray(); m = Mul16(m, Quat(q[0], q[1], q[2], q[3])); }
                     if (nd.TryGetProperty("scale", out var s)) { var q = s.EnumerateArray().Select(v => v.GetDouble()).ToArray(); m = Mul16(m, Scale(q[0], q[1], q[2])); }
-                    if (nd.TryGetProperty("translation", out var t)) { var q = t.EnumerateArray().Select(v => v.GetDouble()).ToArray(); m = Mul16(m, new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, q[0], q[1], q[2], 1 }); }
                 }
                 if (nd.TryGetProperty("mesh", out var mi))
                     foreach (var pe in meshes[mi.GetInt32()].GetProperty("primitives").EnumerateArray())
@@ -1272,7 +1272,7 @@ public static partial class GameBridge
                         var entry = new GlbPart
                         {
                             pos = Read(pa.GetInt32(), 3, m),
-                            nrm = at.TryGetProperty("NORMAL", out var na) ? Read(na.GetInt32(), 3, m) : null,
+                            nrm = at.TryGetProperty("NORMAL", out var na) && ReadOut(na.GetInt32(), 3, m, out var nv) != null ? nv : null,
                             idx = pe.TryGetProperty("indices", out var ii) ? ReadIdx(ii.GetInt32()) : Seq(pa.GetInt32()),
                             uv = texc >= 0 ? ReadOut(texc, 2, Ident(), out dummy) : null,
                             // Material name from the file's own materials list.
@@ -1307,7 +1307,7 @@ public static partial class GameBridge
                 float[] pos_ = new float[n * comp]; float[] nrm_ = comp == 3 ? new float[n * 3] : new float[0];
                 for (int i = 0; i < n; i++)
                 {
-                    double x = BitConverter.ToSingle(bin, off + i * stride), y = BitConverter.ToSingle(bin, off + i * stride + 4), z = BitConverter.ToSingle(bin, off + i * stride + 8);
+                    double x = BitConverter.ToSingle(bin, off + i * stride), y = BitConverter.ToSingle(bin, off + i * stride + 4), z = comp == 3 ? BitConverter.ToSingle(bin, off + i * stride + 8) : 0;
                     if (comp == 3)
                     {
                         pos_[i * 3] = (float)(m[0] * x + m[4] * y + m[8] * z + m[12]);
@@ -1327,9 +1327,9 @@ public static partial class GameBridge
                 var av = acc[a]; var bv = views[av.GetProperty("bufferView").GetInt32()];
                 int n = av.GetProperty("count").GetInt32(), ct = av.GetProperty("componentType").GetInt32();
                 int off = binStart + (bv.TryGetProperty("byteOffset", out var bo) ? bo.GetInt32() : 0) + (av.TryGetProperty("byteOffset", out var ao) ? ao.GetInt32() : 0);
-                // Type 5122 reads 2-byte signed values; every other type is read as a single byte.
-                int sz = ct == 5122 ? 2 : 1, stride = bv.TryGetProperty("byteStride", out var sv) ? sv.GetInt32() : sz;
-                var r = new int[n]; for (int i = 0; i < n; i++) r[i] = ct == 5122 ? BitConverter.ToInt16(bin, off + i * stride) : bin[off + i * stride];
+                // Types 5125, 5123 and 5121 are 4-, 2- and 1-byte unsigned values.
+                int sz = ct == 5125 ? 4 : ct == 5123 ? 2 : 1, stride = bv.TryGetProperty("byteStride", out var sv) ? sv.GetInt32() : sz;
+                var r = new int[n]; for (int i = 0; i < n; i++) r[i] = sz == 4 ? (int)BitConverter.ToUInt32(bin, off + i * stride) : sz == 2 ? BitConverter.ToUInt16(bin, off + i * stride) : bin[off + i * stride];
                 return r;
             }
         }

@@ -64,4 +64,30 @@ public class FireTests
         Assert.Equal(0.02f, ((Vec3)pt.GetField("p").GetValue(a.GetValue(0))).y);
         Assert.True(((Vec3)pt.GetField("p").GetValue(a.GetValue(1))).y < 0.02f);
     }
+
+    // glTF's own forms: ushort indices past 255, a node placed as T·R·S, NORMAL as unit directions,
+    // and a two-float TEXCOORD that ends the file.
+    [Fact]
+    public void ReadGlb_UshortIndices_NodeTRS_Normals()
+    {
+        var js = """
+            {"asset":{"version":"2.0"},"scenes":[{"nodes":[0]}],"nodes":[{"mesh":0,"translation":[1,0,0],"rotation":[0,0,0.7071068,0.7071068]}],
+            "meshes":[{"primitives":[{"attributes":{"POSITION":1,"NORMAL":1,"TEXCOORD_0":2},"indices":0}]}],"buffers":[{"byteLength":3092}],
+            "bufferViews":[{"buffer":0,"byteLength":6},{"buffer":0,"byteOffset":8,"byteLength":3084}],"accessors":[{"bufferView":0,"componentType":5123,"count":3,"type":"SCALAR"},
+            {"bufferView":1,"componentType":5126,"count":257,"type":"VEC3","min":[0,0,0],"max":[1,0,0]},{"bufferView":1,"byteOffset":3076,"componentType":5126,"count":1,"type":"VEC2"}]}
+            """;
+        js = js.PadRight(js.Length + 3 & ~3);
+        var ms = new MemoryStream(); var w = new BinaryWriter(ms);
+        foreach (int v in new[] { 0x46546C67, 2, js.Length + 3120, js.Length, 0x4E4F534A }) w.Write(v);
+        w.Write(System.Text.Encoding.ASCII.GetBytes(js)); w.Write(3092); w.Write(0x004E4942);
+        foreach (ushort i in new ushort[] { 0, 1, 256, 0 }) w.Write(i);
+        w.Write(new byte[3072]); w.Write(1f); w.Write(0L);
+        string path = Path.Combine(Bridge.Root, "t.glb");
+        File.WriteAllBytes(path, ms.ToArray());
+        object p = ((System.Collections.IList)Bridge.Call("readGlb", path))[0];
+        float[] F(string n) => ((float[])p.GetType().GetField(n).GetValue(p))[768..].Select(v => MathF.Round(v, 5) + 0f).ToArray();
+        Assert.Equal(new[] { 0, 256, 1 }, (int[])p.GetType().GetField("idx").GetValue(p));
+        Assert.Equal(new[] { 1f, 1f, 0f }, F("pos"));
+        Assert.Equal(new[] { 0f, 1f, 0f }, F("nrm"));
+    }
 }
