@@ -29,6 +29,17 @@ static class Bridge
         catch (TargetInvocationException e) { ExceptionDispatchInfo.Throw(e.InnerException); throw; }
     }
 
+    /// <summary>
+    /// A picture call run on the plug-in's own draw thread, where all its drawing is done, and waited
+    /// for: under libgdiplus, text drawn on two threads at once can corrupt its font cache.
+    /// </summary>
+    public static object Drawn(string name, params object[] args)
+    {
+        var done = new System.Threading.Tasks.TaskCompletionSource<object>();
+        Call("onDrawThread", (Action)(() => { try { done.SetResult(Call(name, args)); } catch (Exception e) { done.SetException(e); } }));
+        return done.Task.GetAwaiter().GetResult();
+    }
+
     static bool fits(ParameterInfo[] ps, object[] args) => ps.Length == args.Length && ps.Zip(args).All(p =>
     {
         var t = p.First.ParameterType.IsByRef ? p.First.ParameterType.GetElementType() : p.First.ParameterType;

@@ -166,20 +166,20 @@ public class JobTests
     [Fact]
     public void Pictures_ToastBoardAndBanner_DrawTheirTextInTheSizesTheirCodeGives()
     {
-        using (var avatar = Image.FromStream(new MemoryStream((byte[])Bridge.Call("toastAvatarPNG", null, "Anna"))))
+        using (var avatar = Image.FromStream(new MemoryStream((byte[])Bridge.Drawn("toastAvatarPNG", null, "Anna"))))
         {
             Assert.Equal((156, 156), (avatar.Width, avatar.Height));
             Assert.Equal(255, ((Bitmap)avatar).GetPixel(78, 78).A);
         }
-        var toast = (byte[])Bridge.Call("toastTextPNG", "evronia test", "Anna");
+        var toast = (byte[])Bridge.Drawn("toastTextPNG", "evronia test", "Anna");
         Assert.Equal((930, 1560), size(toast));
         Assert.True(count(toast, c => c.A > 128) > 10000); // the text alone, on a clear ground
-        var board = (byte[])Bridge.Call("boardPNGFrom", new List<(string, double, string)> { ("Anna", 3, ""), ("Ben", 1, "") },
-                                        new List<(string, double, string)>(), new Dictionary<string, byte[]>());
+        var board = (byte[])Bridge.Drawn("boardPNGFrom", new List<(string, double, string)> { ("Anna", 3, ""), ("Ben", 1, "") },
+                                         new List<(string, double, string)>(), new Dictionary<string, byte[]>());
         Assert.Equal((1280, 960), size(board));
         Assert.True(count(board, c => c.R > 220 && c.G > 220 && c.B > 220) > 5000); // the white title and names
         var args = new object[] { "POLICE", "Anna", 0, 0 };
-        using var banner = Image.FromStream(new MemoryStream((byte[])Bridge.Call("policeHintPNG", args)));
+        using var banner = Image.FromStream(new MemoryStream((byte[])Bridge.Drawn("policeHintPNG", args)));
         Assert.Equal((480, 169), (banner.Width, banner.Height));
         Assert.Equal((480, 169), ((int)args[2], (int)args[3]));
 

@@ -33,6 +33,6 @@ public class PictureTests
         Assert.Contains("call MoneyManager.get_Money: MoneyManager not found", Bridge.Since(mark));
     }
 
-    static byte[] Png(int clean, int trend) => (byte[])Bridge.Call("hudCardsPNG", "1.234,50 €", 3, "450 €", clean, trend);
+    static byte[] Png(int clean, int trend) => (byte[])Bridge.Drawn("hudCardsPNG", "1.234,50 €", 3, "450 €", clean, trend);
     static Bitmap picture(int clean, int trend) => new Bitmap(new MemoryStream(Png(clean, trend)));
 }

@@ -166,7 +166,7 @@ public class RuleTests
     public void Hint_SortsLinesIntoChipsPlainAndGray(string text, int height)
     {
         var args = new object[] { text, 0, 0 };
-        Assert.NotNull(Bridge.Call("hintPNG", args));
+        Assert.NotNull(Bridge.Drawn("hintPNG", args));
         Assert.Equal(height, args[2]);
     }
 
