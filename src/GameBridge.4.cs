@@ -843,7 +843,7 @@ public static partial class GameBridge
     }
     // The fire and hose hint card at the bottom centre of the screen, on a
     // canvas of its own; null or empty takes it away.
-    static unsafe void hud(string text)
+    static void hud(string text)
     {
         g_hudText = text;
         if (string.IsNullOrEmpty(text))
@@ -855,25 +855,32 @@ public static partial class GameBridge
         }
         var png = hintPNG(text, out int w, out int h);
         if (png == null) return;
-        var root = live(g_hudRoot);
-        if (root == IntPtr.Zero)
-        {
-            // Gone with a scene change, or never made.
-            freeHandle(ref g_hudRaw, false); freeHandle(ref g_hudRoot, true);
-            root = screenCanvas("evronia-hud", 32000);
-            if (root == IntPtr.Zero) return;
-            g_hudRoot = keep(root);
-        }
         // The card is drawn at twice the size it is shown at, and sits 48 px
         // above the bottom of the 1080-high canvas.
         var size = new Vec2(w / 2f, h / 2f);
-        var raw = overlayOn(goTransform(root), "card", size);
-        if (raw == IntPtr.Zero) return;
-        if (g_hudRaw == IntPtr.Zero) g_hudRaw = keep(raw);
-        var at = new Vec2(0f, -540f + 48f + size.y / 2f);
+        screenCard(ref g_hudRoot, ref g_hudRaw, "evronia-hud", 32000, "card", size, new Vec2(0f, -540f + 48f + size.y / 2f), png);
+    }
+    // A picture on a screen canvas of its own, shown at size with its centre
+    // at `at`; the canvas is made anew when it went with a scene change.
+    // False when the canvas or the picture could not be made.
+    static unsafe bool screenCard(ref nint rootH, ref nint rawH, string canvas, int order, string name, Vec2 size, Vec2 at, byte[] png)
+    {
+        var root = live(rootH);
+        if (root == IntPtr.Zero)
+        {
+            // Gone with a scene change, or never made.
+            freeHandle(ref rawH, false); freeHandle(ref rootH, true);
+            root = screenCanvas(canvas, order);
+            if (root == IntPtr.Zero) return false;
+            rootH = keep(root);
+        }
+        var raw = overlayOn(goTransform(root), name, size);
+        if (raw == IntPtr.Zero) return false;
+        if (rawH == IntPtr.Zero) rawH = keep(raw);
         call(ClassHandles.RectTransform, transformOf(raw), "set_anchoredPosition", 1, "UnityEngine.Vector2", (IntPtr)(&at));
         overlaySet(raw, png);
         g_failed = false;
+        return true;
     }
     static void sfxSafe(string name) { }
     // ---- fire visuals -------------------------------------------------
@@ -1219,7 +1226,7 @@ public static partial class GameBridge
     // wages. Polled four times a second (quietly) and drawn again only when
     // what they show changes. Once the cleanliness shows, the game's own
     // dirtiness panel is hidden, again every 2 s.
-    static unsafe void hudCardsTick()
+    static void hudCardsTick()
     {
         double t = now();
         if (t < g_hudCardsNext) return;
@@ -1242,24 +1249,10 @@ public static partial class GameBridge
         if (key == g_hudCardsKey && live(g_hudCardsRaw) != IntPtr.Zero) return;
         var png = hudCardsPNG(cash, g_staffCount, wages, clean, g_cleanTrend);
         if (png == null) return;
-        var root = live(g_hudCardsRoot);
-        if (root == IntPtr.Zero)
-        {
-            // Gone with a scene change, or never made.
-            freeHandle(ref g_hudCardsRaw, false); freeHandle(ref g_hudCardsRoot, true);
-            root = screenCanvas("evronia-hud-cards", 31990);
-            if (root == IntPtr.Zero) return;
-            g_hudCardsRoot = keep(root);
-        }
         // Drawn at twice the size they are shown at, 24 px in from the corner.
         var size = new Vec2(kHudCardW / 2f, hudCardsH(clean) / 2f);
-        var raw = overlayOn(goTransform(root), "cards", size);
-        if (raw == IntPtr.Zero) return;
-        if (g_hudCardsRaw == IntPtr.Zero) g_hudCardsRaw = keep(raw);
-        var at = new Vec2(-960f + 24f + size.x / 2f, 540f - 24f - size.y / 2f);
-        call(ClassHandles.RectTransform, transformOf(raw), "set_anchoredPosition", 1, "UnityEngine.Vector2", (IntPtr)(&at));
-        overlaySet(raw, png);
-        g_failed = false;
+        if (!screenCard(ref g_hudCardsRoot, ref g_hudCardsRaw, "evronia-hud-cards", 31990, "cards", size,
+                        new Vec2(-960f + 24f + size.x / 2f, 540f - 24f - size.y / 2f), png)) return;
         g_hudCardsKey = key;
         // The first few pictures are logged.
         if (s_hudSaid < 3) { s_hudSaid++; ld_log("hud cards: " + key); }
