@@ -281,10 +281,11 @@ public static partial class GameBridge
         {
             // A file without an actions object returns null, the same as a read or parse error.
             // Callers must treat null as having no catalogue.
-            if (!JsonDocument.Parse(File.ReadAllText(Path.Combine(g_dir ?? "", "supermarket-actions.json"))).RootElement
+            using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(g_dir ?? "", "supermarket-actions.json")));
+            if (!doc.RootElement
                 .TryGetProperty("actions", out var acts) || acts.ValueKind != JsonValueKind.Object) return null;
-            // Clone detaches each value from the JsonDocument, which is not disposed here, so
-            // entries stay valid after it is collected.
+            // Clone detaches each value from the JsonDocument, which is disposed on return, so
+            // entries stay valid after it.
             return acts.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone());
         }
         catch (Exception e) { ld_log("catalog: " + e.Message); return null; }

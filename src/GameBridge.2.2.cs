@@ -242,7 +242,7 @@ namespace VelleLix
         static void runAction(JsonElement msg)
         {
             string action = msg.TryGetProperty("action", out var pa) && pa.ValueKind == JsonValueKind.String ? pa.GetString()! : "";
-            int count = msg.TryGetProperty("count", out var pc) && pc.ValueKind == JsonValueKind.Number ? pc.GetInt32() : 1;
+            int count = msg.TryGetProperty("count", out var pc) && pc.ValueKind == JsonValueKind.Number && pc.TryGetDouble(out double cd) && double.IsFinite(cd) ? (int)Math.Max(1, Math.Min(20, cd)) : 1;
             // Count is held to 1..20 whatever the message says.
             count = Math.Max(1, Math.Min(20, count));
             string name = cleanName(msg);
@@ -364,9 +364,9 @@ namespace VelleLix
         // Quand le jeu est à l'écran, lance ce qui a été reçu pendant le chargement
         public static void runPending()
         {
-            // The loop works on a copy so the list can be cleared afterwards, once everything has
-            // run.
-            foreach (var msg in g_pending.ToList()) runAction(msg);
+            // The loop works on a copy and each message leaves the list as it starts, so a throw
+            // leaves only those not yet run.
+            foreach (var msg in g_pending.ToList()) { g_pending.RemoveAt(0); runAction(msg); }
             g_pending.Clear();
         }
 
@@ -430,6 +430,7 @@ namespace VelleLix
                         if (w > 0) gameCall("MoneyManager", "MoneyTransition", wage, "NONE", "true");  // embauche payée d'avance, comme l'écran
                         done = kind == "Cashier" ? gameCall("EmployeeManager", "HireCashier", slot, wage, "false")
                                                  : gameCall("EmployeeManager", "HireRestocker", slot, wage);
+                        if (!done && w > 0) gameCall("MoneyManager", "MoneyTransition", FormatG6(-w), "NONE", "true");
                     }
                 }
                 else
@@ -500,10 +501,10 @@ namespace VelleLix
             string[] p = key.Split('|');
             void* s = staticSlot(staticField(p[0], p[1]));
             g_tempOriginal.TryGetValue(key, out object? orig);
-            // The stored gchandle is read back into the slot and then freed, so each handle is
-            // released once.
+            // The stored gchandle is read back into the slot, when it resolves, and then freed, so
+            // each handle is released once.
             if (s != null && orig is float of) *(float*)s = of;
-            else if (s != null && orig is IntPtr h) { *(IntPtr*)s = Il2CppNative.il2cpp_gchandle_get_target(h); Il2CppNative.il2cpp_gchandle_free(h); }
+            else if (orig is IntPtr h) { if (s != null) *(IntPtr*)s = Il2CppNative.il2cpp_gchandle_get_target(h); Il2CppNative.il2cpp_gchandle_free(h); }
             g_tempOriginal.Remove(key); g_tempUntil.Remove(key);
             ld_log("temp: " + key + " restored");
         }

@@ -171,8 +171,12 @@ public static partial class GameBridge
                     lipMinZ = Math.Min(lipMinZ, part.pos[i + 2]);
                     lipMaxZ = Math.Max(lipMaxZ, part.pos[i + 2]);
                 }
-                // The lip's y centre comes from the lip vertices met so far in this same pass, so
-                // vertex order decides which ring vertices fall within 0.08 of it.
+            }
+        }
+        // The ring is found in a second pass, against the lip's y centre from all its vertices.
+        foreach (GlbPart part in parts) {
+            for (int i = 0; i + 2 < part.pos.Length; i += 3) {
+                float dx = part.pos[i] - minX;
                 if (dx > 0.02f && dx < 0.04f && MathF.Abs(part.pos[i + 1] - (lipMinY + lipMaxY) / 2f) < 0.08f) {
                     ringMinZ = Math.Min(ringMinZ, part.pos[i + 2]);
                     ringMaxZ = Math.Max(ringMaxZ, part.pos[i + 2]);
@@ -331,16 +335,17 @@ public static partial class GameBridge
         Vec3 toA = flatn(SubtractVec(a, p));
         Vec3 toB = flatn(SubtractVec(b, p));
         float y = d[d.Count - 1].p.y;
+        bool free = false;
         for (int tries = 0; tries < 3 && cut > 0.05f; tries++, cut *= 0.5f) {
             Vec3 s = AddVec(p, ScaleVec(toA, cut));
             Vec3 e = AddVec(p, ScaleVec(toB, cut));
             // This is the quadratic curve's point at t = 0.5: (s + 2p + e) / 4.
             Vec3 mid = ScaleVec(AddVec(AddVec(s, e), ScaleVec(p, 2f)), 0.25f);
             // Breaking skips the halving, so cut keeps the value that passed.
-            if (hoseFree(s, mid, y) && hoseFree(mid, e, y)) break;
+            if (free = hoseFree(s, mid, y) && hoseFree(mid, e, y)) break;
         }
-        // If the corner is too tight to round, the hose runs straight into p.
-        if (cut <= 0.05f) {
+        // If the corner is too tight to round, or no tried cut is free, the hose runs straight into p.
+        if (!free) {
             LayHoseTo(d, p, 0.15f);
             return;
         }

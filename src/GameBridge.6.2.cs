@@ -593,8 +593,8 @@ public static partial class GameBridge
                 return;
             }
 
-            // The fade goes linearly from 1 at fadeAt to 0 at fadeAt+0.8.
-            float fade = (float)Math.Max(0d, 1d - (t - fadeAt) / 0.8);
+            // The fade is 1 until fadeAt, then goes linearly to 0 at fadeAt+0.8.
+            float fade = (float)Math.Min(1d, Math.Max(0d, 1d - (t - fadeAt) / 0.8));
             // The vignette fades in over the first 0.35 s and is hidden once the screen has been
             // flooded.
             bkPose(VignettePiece, new Vec2(0f, 0f), 1f, 0f, Math.Min(1f, (float)t / 0.35f) * (cleared ? 0f : fade));

@@ -534,11 +534,11 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                                 if (line.Length == 0) { // Satzende
                                     if (data.Length > 0) {
                                         // Only JSON objects reach handleMessage. Parse errors and
-                                        // exceptions thrown inside the handler are swallowed here,
+                                        // exceptions thrown inside the handler are logged here,
                                         // so the connection stays open.
                                         try { using (var doc = System.Text.Json.JsonDocument.Parse(data.ToString()))
                                               if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object) handleMessage(doc.RootElement); }
-                                        catch { }
+                                        catch (Exception e) { ld_log("evronia: event dropped (" + e.GetType().Name + ": " + e.Message + ")"); }
                                         data.Clear();
                                     }
                                 } else if (line.StartsWith("data:")) { data.Append(line.Substring(5).Trim()); if (data.Length > 1 << 20) data.Clear(); }

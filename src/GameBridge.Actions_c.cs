@@ -27,7 +27,7 @@ public static partial class GameBridge
         string action = msg.TryGetProperty("action", out JsonElement aa) && aa.ValueKind == JsonValueKind.String
             ? aa.GetString() : "";
         int count = msg.TryGetProperty("count", out JsonElement cc) && cc.ValueKind == JsonValueKind.Number
-            ? cc.GetInt32() : 1;
+            && cc.TryGetDouble(out double cd) && double.IsFinite(cd) ? (int)Math.Max(1, Math.Min(20, cd)) : 1;
         // Clamped to 1..20: a count of 0 or -3 becomes 1, and 50 becomes 20.
         count = Math.Max(1, Math.Min(20, count));
 
@@ -250,9 +250,9 @@ public static partial class GameBridge
 
     public static void runPending()
     {
-        // The list is iterated as a copy and cleared only after every action has run, so a throw
-        // leaves all of them in place for the next call.
-        foreach (var msg in g_pending.ToList()) { runAction(msg); }
+        // The list is iterated as a copy and each action leaves it as it starts, so a throw
+        // leaves only the actions not yet run for the next call.
+        foreach (var msg in g_pending.ToList()) { g_pending.RemoveAt(0); runAction(msg); }
         g_pending.Clear();
     }
 
@@ -320,6 +320,7 @@ public static partial class GameBridge
                     done = kind == "Cashier"
                         ? gameCall("EmployeeManager", "HireCashier", s, wageText, "false")
                         : gameCall("EmployeeManager", "HireRestocker", s, wageText);
+                    if (!done && wage > 0) { gameCall("MoneyManager", "MoneyTransition", num(-wage), "NONE", "true"); }
                 }
             }
             else
@@ -415,13 +416,13 @@ public static partial class GameBridge
         g_tempOriginal.TryGetValue(key, out object? orig);
 
         if (p != null && orig is float v) { *(float*)p = v; }
-        else if (p != null && orig is nint h)
+        else if (orig is nint h)
         {
-            *(nint*)p = Il2CppNative.il2cpp_gchandle_get_target(h);
+            if (p != null) { *(nint*)p = Il2CppNative.il2cpp_gchandle_get_target(h); }
             Il2CppNative.il2cpp_gchandle_free(h);
         }
 
-        // The entry is dropped even when the slot could not be resolved.
+        // The entry is dropped, and a held object's handle freed, even when the slot could not be resolved.
         g_tempOriginal.Remove(key);
         g_tempUntil.Remove(key);
         ld_log("temp: " + key + " restored");

@@ -1539,13 +1539,14 @@ namespace VelleLix {
                 // process working directory.
                 string path = Path.Combine(g_dir ?? "", "supermarket-actions.json");
                 JsonElement actions;
+                using var doc = JsonDocument.Parse(File.ReadAllText(path));
                 // A file with no "actions" property, or one whose "actions" is not an object,
                 // gives null just as a read or parse failure does. Callers must handle null rather
                 // than an empty catalog.
-                if (!JsonDocument.Parse(File.ReadAllText(path)).RootElement.TryGetProperty("actions", out actions)
+                if (!doc.RootElement.TryGetProperty("actions", out actions)
                     || actions.ValueKind != JsonValueKind.Object) return null;
                 // Each value is cloned so it stays valid apart from the parsed document, which is
-                // not kept. If "actions" contains the same name twice, ToDictionary throws, and
+                // disposed on return. If "actions" contains the same name twice, ToDictionary throws, and
                 // the catch below makes the whole catalog null.
                 return actions.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone());
             } catch (Exception e) {
