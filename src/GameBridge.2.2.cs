@@ -242,9 +242,8 @@ namespace VelleLix
         static void runAction(JsonElement msg)
         {
             string action = msg.TryGetProperty("action", out var pa) && pa.ValueKind == JsonValueKind.String ? pa.GetString()! : "";
-            int count = msg.TryGetProperty("count", out var pc) && pc.ValueKind == JsonValueKind.Number && pc.TryGetDouble(out double cd) && double.IsFinite(cd) ? (int)Math.Max(1, Math.Min(20, cd)) : 1;
             // Count is held to 1..20 whatever the message says.
-            count = Math.Max(1, Math.Min(20, count));
+            int count = msg.TryGetProperty("count", out var pc) && pc.ValueKind == JsonValueKind.Number && pc.TryGetDouble(out double cd) && double.IsFinite(cd) ? (int)Math.Max(1, Math.Min(20, cd)) : 1;
             string name = cleanName(msg);
             g_actionName = name;
             string? av = msg.TryGetProperty("avatar", out var pv) && pv.ValueKind == JsonValueKind.String ? pv.GetString()
@@ -367,7 +366,6 @@ namespace VelleLix
             // The loop works on a copy and each message leaves the list as it starts, so a throw
             // leaves only those not yet run.
             foreach (var msg in g_pending.ToList()) { g_pending.RemoveAt(0); runAction(msg); }
-            g_pending.Clear();
         }
 
         static string fixed2(double d) { return d.ToString("F2", CultureInfo.InvariantCulture); }

@@ -26,10 +26,9 @@ public static partial class GameBridge
     {
         string action = msg.TryGetProperty("action", out JsonElement aa) && aa.ValueKind == JsonValueKind.String
             ? aa.GetString() : "";
+        // Clamped to 1..20: a count of 0 or -3 becomes 1, 2.5 becomes 2, and 50 becomes 20.
         int count = msg.TryGetProperty("count", out JsonElement cc) && cc.ValueKind == JsonValueKind.Number
             && cc.TryGetDouble(out double cd) && double.IsFinite(cd) ? (int)Math.Max(1, Math.Min(20, cd)) : 1;
-        // Clamped to 1..20: a count of 0 or -3 becomes 1, and 50 becomes 20.
-        count = Math.Max(1, Math.Min(20, count));
 
         string name = cleanName(msg);
         // The name, avatar and value are kept in statics so the effects can read them; secs and
@@ -253,7 +252,6 @@ public static partial class GameBridge
         // The list is iterated as a copy and each action leaves it as it starts, so a throw
         // leaves only the actions not yet run for the next call.
         foreach (var msg in g_pending.ToList()) { g_pending.RemoveAt(0); runAction(msg); }
-        g_pending.Clear();
     }
 
     private static string fixed2(double d) => d.ToString("F2", CultureInfo.InvariantCulture);
