@@ -1161,7 +1161,7 @@ public static partial class GameBridge
             case T_I1: case T_U1: ((Slot*)dest)->Byte = (byte)toInt(text); return (IntPtr)dest;
             case T_I2: case T_U2: *(short*)dest = (short)toInt(text); return (IntPtr)dest;
             case T_I4: case T_U4: ((Slot*)dest)->Int = toInt(text); return (IntPtr)dest;
-            case T_I8: case T_I8 + 1: ((Slot*)dest)->Long = (long)argNum(text); return (IntPtr)dest; // I8, U8
+            case T_I8: case T_U8: ((Slot*)dest)->Long = (long)argNum(text); return (IntPtr)dest;
             case T_R4: ((Slot*)dest)->Float = toFloat(text); return (IntPtr)dest;
             case T_R8: ((Slot*)dest)->Double = argNum(text); return (IntPtr)dest;
             case T_STRING: { IntPtr s = ToIl2CppString(text); *(IntPtr*)dest = s; return s; }
@@ -1200,7 +1200,7 @@ public static partial class GameBridge
             case T_I4: return (*(int*)data).ToString(inv);
             case T_U4: return (*(uint*)data).ToString(inv);
             case T_I8: return (*(long*)data).ToString(inv);
-            case T_I8 + 1: return (*(ulong*)data).ToString(inv); // U8
+            case T_U8: return (*(ulong*)data).ToString(inv);
             case T_R4: return (*(float*)data).ToString(inv);
             case T_R8: return (*(double*)data).ToString(inv);
             case T_STRING: return il2str(*(IntPtr*)data);

@@ -933,7 +933,7 @@ public static partial class GameBridge
         {
             // Overflow wraps by design inside unchecked.
             int hv = x * 374761393 + y * 668265263 + s * 982451653;
-            hv = (hv ^ (hv >>> HashShift)) * 1274126177;
+            hv = (hv ^ (hv >>> 13)) * 1274126177;
             // The low 24 bits divided by 2^24 − 1 give a value from 0 to 1, both ends included.
             return (uint)((hv ^ (hv >>> 16)) & 0xFFFFFF) / 16777215f;
         }

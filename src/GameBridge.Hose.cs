@@ -115,7 +115,7 @@ public static partial class GameBridge
 
     static float hash(int x, int y, int seed) {
         int h = x * 374761393 + y * 668265263 + seed * int.MaxValue;
-        h = (h ^ (int)((uint)h >> HashShift)) * 1274126177;
+        h = (h ^ (int)((uint)h >> 13)) * 1274126177;
         // The low 24 bits map onto 0..1 inclusive.
         return (uint)((h ^ (int)((uint)h >> 16)) & 0xFFFFFF) / 16777215f;
     }
@@ -1085,7 +1085,7 @@ public static partial class GameBridge
 
     static string clockText(int h, int m) {
         string lang = uiLang();
-        if (lang.StartsWith("en")) return $"{(h + HourWrap) % 12 + 1:00}:{m:00} {(h < 12 ? "AM" : "PM")}";
+        if (lang.StartsWith("en")) return $"{(h + 11) % 12 + 1:00}:{m:00} {(h < 12 ? "AM" : "PM")}";
         if (lang.StartsWith("de")) return $"{h:00}:{m:00} Uhr";
         return $"{h:00}:{m:00}";
     }

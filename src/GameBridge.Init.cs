@@ -104,12 +104,12 @@ namespace VelleLix
             g_stMats = new Dictionary<uint, nint>();
             g_stTiled = new Dictionary<string, nint>();
             g_stOtherEntrances = new List<(Vec3, Vec3, Vec3, Vec3)>();
-            kBoneFrom = new int[] { 1, 3, 4, 6, 7, 9, 10, 12, HashShift };
-            kBoneTo = new int[] { 2, 4, 5, 7, 8, 10, HourWrap, HashShift, T_STRING };
+            kBoneFrom = new int[] { 1, 3, 4, 6, 7, 9, 10, 12, 13 };
+            kBoneTo = new int[] { 2, 4, 5, 7, 8, 10, 11, 13, 14 };
             kEdges = new int[,]
             {
                 { 0, 1 }, { 1, 2 }, { 1, 3 }, { 3, 4 }, { 4, 5 }, { 1, 6 }, { 6, 7 }, { 7, 8 }, { 0, 9 }, { 9, 10 },
-                { 10, HourWrap }, { 0, 12 }, { 12, HashShift }, { HashShift, T_STRING }, { 3, 6 }, { 9, 12 }, { 3, 9 },
+                { 10, 11 }, { 0, 12 }, { 12, 13 }, { 13, 14 }, { 3, 6 }, { 9, 12 }, { 3, 9 },
                 { 6, 12 }, { 3, 12 }, { 6, 9 }, { 0, 3 }, { 0, 6 }, { 1, 9 }, { 1, 12 }, { 2, 3 }, { 2, 6 }, { 2, 0 }
             };
             // Each row lists lowercase alternative names for one bone, so a name must be lowered
@@ -409,8 +409,8 @@ namespace VelleLix
                         // The matrix is glTF's column-major 16 values: elements 0, 4 and 8 form
                         // the first row, and 12 holds x translation.
                         pp.pos[v * 3] = (float)(world[0] * x + world[4] * y + world[8] * z + world[12]);
-                        pp.pos[v * 3 + 1] = (float)(world[1] * x + world[5] * y + world[9] * z + world[HashShift]);
-                        pp.pos[v * 3 + 2] = (float)(world[2] * x + world[6] * y + world[10] * z + world[T_STRING]);
+                        pp.pos[v * 3 + 1] = (float)(world[1] * x + world[5] * y + world[9] * z + world[13]);
+                        pp.pos[v * 3 + 2] = (float)(world[2] * x + world[6] * y + world[10] * z + world[14]);
                         if (pp.nrm != null)
                         {
                             x = pp.nrm[v * 3]; y = pp.nrm[v * 3 + 1]; z = pp.nrm[v * 3 + 2];

@@ -764,7 +764,7 @@ public static partial class GameBridge
             nint[] bones = animators.Count == 1 ? findBones(animators[0]) : null;
             if (bones == null)
                 continue;
-            float height = tpos(bones[2]).y - MathF.Min(tpos(bones[HourWrap]).y, tpos(bones[T_STRING]).y);
+            float height = tpos(bones[2]).y - MathF.Min(tpos(bones[11]).y, tpos(bones[14]).y);
             string name = il2str(call(ClassHandles.Object, go, "get_name", 0, null, Array.Empty<nint>()));
             g_failed = false;
             // Each name is logged only once.

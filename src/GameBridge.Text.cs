@@ -1300,7 +1300,7 @@ public static partial class GameBridge
                 double yc = rng.Next() * 256.0;
                 cG.FillEllipse(xc, yc, dotSize, dotSize);
             }
-            for (int j = 0; j < T_STRING; j++)
+            for (int j = 0; j < 14; j++)
             {
                 double blotch = 20.0 + rng.Next() * 60.0;
                 cG.SetFill(r * 0.8, g * 0.8, b * 0.8, 0.08);
@@ -1318,7 +1318,7 @@ public static partial class GameBridge
             using CanvasGraphics cG = new CanvasGraphics(context, 256f);
             cG.SetFill(0.93, 0.93, 0.91, 1.0);
             cG.FillRect(0.0, 0.0, 256.0, 256.0);
-            Drand48 rng = new Drand48(HashShift);
+            Drand48 rng = new Drand48(13);
             for (int i = 0; i < 3000; i++)
             {
                 double jitter = (rng.Next() - 0.5) * 0.05;

@@ -473,7 +473,7 @@ namespace VelleLix
                     // Offsetting the noise by the tile index gives every flame tile a different
                     // tongue from the same noise field.
                     float wobble = fxFbm(u * kCarAccel + tile * 1.7f, v * 3f - tile * 0.55f, 7);
-                    float detail = fxFbm(u * 6f + tile, v * 6f - tile * 0.9f, HourWrap);
+                    float detail = fxFbm(u * 6f + tile, v * 6f - tile * 0.9f, 11);
                     float center = 0.5f + (wobble - 0.5f) * 0.32f * rise;
                     // The width narrows toward the top as (1 - rise)^0.6. The added constant keeps
                     // halfWidth above zero at rise = 1, where the division below would otherwise
@@ -622,7 +622,7 @@ namespace VelleLix
 
             internal (float, float, float, float) SampleWallPlaster(int x, int y)
             {
-                float dirt = FractalNoise(x, y, 128, 4, HourWrap, 4) * kSillLift + hash(x, y, 3) * 0.025f;
+                float dirt = FractalNoise(x, y, 128, 4, 11, 4) * kSillLift + hash(x, y, 3) * 0.025f;
                 return ClampedRgba(0.88f - dirt, 0.86f - dirt, 0.8f - dirt);
             }
 

@@ -369,7 +369,7 @@ namespace VelleLix
                         radialGradient(x, cx, cy, R - 26, wcols, new[] { 0f, .55f, 1f });
                         // The seed depends on the wedge index, so each wedge gets its own dot
                         // pattern, and the same seed repeats it.
-                        var hose = new Drand48(HourWrap + i);
+                        var hose = new Drand48(11 + i);
                         for (int j = 0; j < kHoseMaxPts; j++)
                         {
                             // Dot radius ranges from 120 to R - 30. The wedge clip trims any dot

@@ -87,9 +87,8 @@ namespace VelleLix {
 
         // Il2CppTypeEnum values from the metadata headers
         public const int T_VOID = 1, T_BOOL = 2, T_CHAR = 3, T_I1 = 4, T_U1 = 5, T_I2 = 6, T_U2 = 7,
-                         T_I4 = 8, T_U4 = 9, T_I8 = 10, HourWrap = 11, T_R4 = 12, HashShift = 13,
+                         T_I4 = 8, T_U4 = 9, T_I8 = 10, T_U8 = 11, T_R4 = 12, T_R8 = 13,
                          T_STRING = 14, T_VALUETYPE = 17;
-        public const int T_R8 = 13;
 
         static readonly Dictionary<nint, nint> s_instances = new Dictionary<nint, nint>();
         static nint s_playerInstanceK, s_cachedPtrField;
