@@ -191,7 +191,7 @@ namespace VelleLix
                 110.25f, 195.27f, 115.76f, 2f, 195.83f, 121.27f, 194.11f, 127.56f, 189.08f, 130.44f, 1f, 135.99f, 160.8f,
                 1f, 95.23f, 184.67f, 2f, 72.53f, 197.96f, 50.62f, 211.81f, 29.19f, 227f, 1f, 6.49f, 243.08f, 2f, 3.11f,
                 240.57f, 0f, 237.12f, 0f, 232.44f, 1f, 0.1f, 42.59f, 2f, 0.11f, 19.82f, 22.72f, -0.04f, 43.88f, 0f, 1f,
-                134.56f, SignTrimTint, 2f, 160.13f, 0.2f, 183.89f, 10.04f, 204.11f, 25.18f, 2f, 243.77f, 54.89f, 261.37f,
+                134.56f, 0.16f, 2f, 160.13f, 0.2f, 183.89f, 10.04f, 204.11f, 25.18f, 2f, 243.77f, 54.89f, 261.37f,
                 105.69f, 248.76f, 153.79f, 2f, 238.59f, 192.59f, 209.54f, 223.94f, 171.89f, 237.51f, 2f, 160.07f, 241.77f,
                 147.94f, 244.46f, 135.16f, 244.46f, 1f, 36.75f, 244.51f, 1f, 75.94f, 219.74f, 1f, 81.86f, 218.93f, 1f,
                 132.34f, 218.76f, 2f, 183.71f, 218.59f, 228.03f, 173.7f, 226.34f, 119.15f, 2f, 224.79f, 69.3f, 182.42f,
@@ -249,8 +249,8 @@ namespace VelleLix
         internal static double SwayOffset(double x)
         {
             // Two sine waves with periods of about 299 and 110 units of x, so the result stays
-            // between 307 and 353 (330 ± 23). kSpawnGap only shifts the phase of the second wave.
-            return 330 + 14 * Math.Sin(x * 0.021) + 9 * Math.Sin(x * 0.057 + kSpawnGap);
+            // between 307 and 353 (330 ± 23). The 1.3 only shifts the phase of the second wave.
+            return 330 + 14 * Math.Sin(x * 0.021) + 9 * Math.Sin(x * 0.057 + 1.3);
         }
 
         internal static PointF ToPointF(double px, double py)

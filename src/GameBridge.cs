@@ -1457,10 +1457,10 @@ namespace VelleLix {
                 return false;
             }
             float T = ceiling.y - s.floorY, slab = 0.2f, top = T + slab;
-            // The stairs rise kSlope per metre from their foot, toward the back, along a side wall
+            // The stairs rise 0.75 m per metre from their foot, toward the back, along a side wall
             // with open floor in front of their foot; the landing is at least 1.5 m deep.
             const float stairW = 1.2f;
-            float run = top / kSlope, ua = room.u1 - 1.5f - run, ub = room.u1 - 1.5f;
+            float run = top / 0.75f, ua = room.u1 - 1.5f - run, ub = room.u1 - 1.5f;
             FRect tower = default;
             bool found = false;
             for (int side = 0; side < 2 && !found; side++) {
