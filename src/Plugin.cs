@@ -15,7 +15,7 @@ public class Plugin : BasePlugin
         GameBridge.g_dir = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
         GameBridge.loadConfig();
         // The stream is on exactly when a key was loaded; the same test gates startStream below.
-        GameBridge.ld_log($"vellelix {"0.2.0"} (windows), stream {(GameBridge.g_key is not null ? "on" : "off (no key)")}, local test {(GameBridge.g_localTest ? "on" : "off")}");
+        GameBridge.ld_log($"vellelix {GameBridge.Version} (windows), stream {(GameBridge.g_key is not null ? "on" : "off (no key)")}, local test {(GameBridge.g_localTest ? "on" : "off")}");
         // The hook is installed before either network start, so both see it already in place.
         GameBridge.installHook();
         // BepInEx's console window has no consumer; it can come back via a
