@@ -480,24 +480,24 @@ namespace VelleLix
         {
             // With a name, the name is the large first line and the title the smaller second.
             // Without one, the title moves up to the first line and there is no second.
-            var a1 = string.IsNullOrEmpty(a.name) ? a.title : a.name;
-            var a2 = string.IsNullOrEmpty(a.name) ? null : a.title;
-            var width = 906.0;
+            var line1 = string.IsNullOrEmpty(a.name) ? a.title : a.name;
+            var line2 = string.IsNullOrEmpty(a.name) ? null : a.title;
+            var maxW = 906.0;
             var widest = 0.0;
             for (var q = 0; q < 2; q++)
             {
-                var line = q == 0 ? a1 : a2;
+                var line = q == 0 ? line1 : line2;
                 if (string.IsNullOrEmpty(line))
                 {
                     continue;
                 }
                 // The first line is measured at 44 × kToastPx and the second at 30 × kToastPx.
                 // Each is capped at 906, so one very long line cannot push the result further.
-                widest = Math.Max(widest, Math.Min(width, toastMeasure(line, (q == 0 ? 44 : 30) * kToastPx)));
+                widest = Math.Max(widest, Math.Min(maxW, toastMeasure(line, (q == 0 ? 44 : 30) * kToastPx)));
             }
             // Example: widest 600 gives (600 + 8) / 1.5 ≈ 405.3, and the 906 cap gives ≈ 609.3.
             // With both lines empty the result is 8 / 1.5 ≈ 5.3.
-            return (float)((widest + 8) / 1.5);
+            return (float)((widest + 8) / kToastPx);
         }
 
         sealed class AnomalyBody
