@@ -1281,12 +1281,6 @@ namespace VelleLix {
         }
 
         /// <summary>
-        /// A box of a random product with the text written on its front, dropped in front of the
-        /// player; the avatar picture goes on its lid once downloaded (CustomBoxLoader). The box is
-        /// named "evronia-box-N" so the picture finds it. Co-op peers get its view id under "bv" and
-        /// the text under "bn" to label their copy.
-        /// </summary>
-        /// <summary>
         /// Names a box "evronia-box-N" and labels it: the text on its front, the avatar (drawn off the
         /// game thread) on its lid. Returns the name.
         /// </summary>
@@ -1308,6 +1302,12 @@ namespace VelleLix {
             return label;
         }
 
+        /// <summary>
+        /// A box of a random product with the text written on its front, dropped in front of the
+        /// player; the avatar picture goes on its lid once downloaded (CustomBoxLoader). The box is
+        /// named "evronia-box-N" so the picture finds it. Co-op peers get its view id under "bv" and
+        /// the text under "bn" to label their copy.
+        /// </summary>
         static bool customBox(string text, string avatar) {
             if (string.IsNullOrEmpty(text)) return false;
             var ids = knownIds("ProductSO", 400);
