@@ -450,11 +450,11 @@ public static partial class GameBridge
         Vec3 fwd = Unbox<Vec3>(fwdObj);
         Vec3 right = Unbox<Vec3>(rightObj);
 
-        float depth = kCarMax;
+        float depth = 11f;
         // Odd indices go right and even ones go left, moving outward by 8 every two: index 0 gives
-        // -kLookDown, 1 gives +kLookDown, 2 gives -(kLookDown+8).
-        float side = (index % 2 != 0 ? 1f : -1f) * (kLookDown + (index / 2) * 8f);
-        // Set back kCarMax against the sign's forward direction, at height 0.
+        // -40, 1 gives +40, 2 gives -48.
+        float side = (index % 2 != 0 ? 1f : -1f) * (40f + (index / 2) * 8f);
+        // Set back 11 against the sign's forward direction, at height 0.
         return num(center.x - fwd.x * depth + right.x * side) + ",0," + num(center.z - fwd.z * depth + right.z * side);
     }
 

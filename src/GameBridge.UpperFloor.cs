@@ -370,7 +370,7 @@ namespace VelleLix
                         // The seed depends on the wedge index, so each wedge gets its own dot
                         // pattern, and the same seed repeats it.
                         var hose = new Drand48(11 + i);
-                        for (int j = 0; j < kHoseMaxPts; j++)
+                        for (int j = 0; j < 900; j++)
                         {
                             // Dot radius ranges from 120 to R - 30. The wedge clip trims any dot
                             // that strays.
