@@ -106,11 +106,11 @@ namespace VelleLix
         // A railing along the rect's edge: top rod, an invisible wall to hold players back, and posts at most one unit apart.
         static void railEdgeEx(IntPtr rt, FRect r, float T, IntPtr steel, bool postStart, bool postEnd)
         {
-            const float depth = 1f, rod = 0.05f, post = 1f;
+            const float height = 1f, rod = 0.05f, post = 1f;
             // The rod's top sits one unit above T. The posts below stop where the rod begins.
-            fBox(rt, r, T + depth - rod, T + depth, steel, false);
-            invisibleWall(rt, new Vec3((r.v0 + r.v1) / 2f, T + depth / 2f, (r.u0 + r.u1) / 2f),
-                new Vec3(r.v1 - r.v0, depth, r.u1 - r.u0));
+            fBox(rt, r, T + height - rod, T + height, steel, false);
+            invisibleWall(rt, new Vec3((r.v0 + r.v1) / 2f, T + height / 2f, (r.u0 + r.u1) / 2f),
+                new Vec3(r.v1 - r.v0, height, r.u1 - r.u0));
             bool across = r.u1 - r.u0 > r.v1 - r.v0;
             float len = across ? r.u1 - r.u0 : r.v1 - r.v0;
             // The step is taken over len - rod, so the last post ends flush with the edge.
@@ -124,7 +124,7 @@ namespace VelleLix
                 var pr = across
                     ? new FRect(r.u0 + off, r.u0 + off + rod, r.v0, r.v1)
                     : new FRect(r.u0, r.u1, r.v0 + off, r.v0 + off + rod);
-                fBox(rt, pr, T, T + depth - rod, steel, false);
+                fBox(rt, pr, T, T + height - rod, steel, false);
             }
         }
 
@@ -269,7 +269,7 @@ namespace VelleLix
             {
                 // With only one size, both pairs reuse it.
                 int pick = picked[n % picked.Count];
-                float size = sizes[pick][0], ex = sizes[pick][1], hy = sizes[pick][2], top = sizes[pick][3];
+                float size = sizes[pick][0], ex = sizes[pick][1], offFront = sizes[pick][2], offSide = sizes[pick][3];
                 // A 1.8 margin is kept at the start edge and 1.6 at the far edge, with 0.1 between
                 // pairs.
                 if (u + size > upper.u1 - 1.6f) break;
@@ -278,8 +278,8 @@ namespace VelleLix
                 // The two halves stand back to back across the middle line and face opposite ways.
                 var a = framePoint(in s, u + size / 2f, cv - ex / 2f, floorY);
                 var b = framePoint(in s, u + size / 2f, cv + ex / 2f, floorY);
-                if (spawnDisplay(pick, a, facing, hy, top) == IntPtr.Zero) break;
-                spawnDisplay(pick, b, against, hy, top);
+                if (spawnDisplay(pick, a, facing, offFront, offSide) == IntPtr.Zero) break;
+                spawnDisplay(pick, b, against, offFront, offSide);
                 placed++; u += size + 0.1f;
             }
             ld_log($"floor: {placed} pair(s) of shelves upstairs");
@@ -369,14 +369,14 @@ namespace VelleLix
                         radialGradient(x, cx, cy, R - 26, wcols, new[] { 0f, .55f, 1f });
                         // The seed depends on the wedge index, so each wedge gets its own dot
                         // pattern, and the same seed repeats it.
-                        var hose = new Drand48(11 + i);
+                        var rng = new Drand48(11 + i);
                         for (int j = 0; j < 900; j++)
                         {
                             // Dot radius ranges from 120 to R - 30. The wedge clip trims any dot
                             // that strays.
-                            double r = 120 + hose.Next() * (R - 150);
-                            double a = a1 + hose.Next() * seg;
-                            int tone = hose.Next() < 0.5 ? 0 : 1;
+                            double r = 120 + rng.Next() * (R - 150);
+                            double a = a1 + rng.Next() * seg;
+                            int tone = rng.Next() < 0.5 ? 0 : 1;
                             x.SetFill(tone, tone, tone, 0.035);
                             x.FillEllipse(cx + r * Math.Cos(a), cy + r * Math.Sin(a), 3, 3);
                         }
