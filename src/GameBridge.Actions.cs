@@ -125,9 +125,9 @@ public static partial class GameBridge
             if (wheelResult) { g_wheelLastPick = null; }
 
             // The event's sign, from the message or else the catalogue, counts on the board
-            string? hostSign = msg.TryGetProperty("sign", out JsonElement hsv) && hsv.ValueKind == JsonValueKind.String
+            string? sign = msg.TryGetProperty("sign", out JsonElement hsv) && hsv.ValueKind == JsonValueKind.String
                 ? hsv.GetString() : JsonString(entry, "sign");
-            if (hostSign is not null) { boardCount(hostSign, name, g_actionAvatar, count); }
+            if (sign is not null) { boardCount(sign, name, g_actionAvatar, count); }
 
             // The host's camera is swapped in only for this run and put back in a finally block,
             // so an action that throws still leaves the prior camera in place; floorUnder treats a
