@@ -58,9 +58,9 @@ public static partial class GameBridge
             for (int tries = 0; tries < 60; tries++)
             {
                 float ang = (float)(Random.Shared.NextDouble() * Math.PI * 2);
-                float dist = 2f + NextRandomFloat(Random.Shared) * kToastGap;
+                float dist = 2f + NextRandomFloat(Random.Shared) * 10f;
                 // Without the store frame, the candidates lie on a ring around the eye, from 2 m
-                // to 2 + kToastGap m out.
+                // to 12 m out.
                 var cand = viewKnown ? framePoint(vf, 0.8f + NextRandomFloat(Random.Shared) * 15f, (NextRandomFloat(Random.Shared) - 0.5f) * 20f, 1.6f)
                     : MakeVec(eye.x + MathF.Cos(ang) * dist, eye.y, eye.z + MathF.Sin(ang) * dist);
                 // The ray goes 3 m down from the candidate, and a miss rejects the spot.
@@ -80,8 +80,8 @@ public static partial class GameBridge
                     var fc = MakeVec(ground.x, ground.y + 0.5f, ground.z);
                     if (overlapCount(fc, MakeVec(0.45f, 0.4f, 0.45f), new Quat(0, 0, 0, 1)) != 0) continue;
                     float toPlayer = FlatDistance(ground, eye);
-                    // The spot must have no existing fire within kToastPx on the flat.
-                    if (!g_fires.Any(f => FlatDistance(f.pos, ground) < kToastPx))
+                    // The spot must have no existing fire within 1.5 m on the flat.
+                    if (!g_fires.Any(f => FlatDistance(f.pos, ground) < 1.5f))
                     {
                         g_failed = false;
                         spawnFire(MakeVec(ground.x, ground.y + 0.02f, ground.z), 0.45f);
@@ -94,7 +94,7 @@ public static partial class GameBridge
         }
         // Next to a product display near the player, away from other fires.
         var spots = displays().Select(x => x.p).Where(p => FlatDistance(p, eye) < 14f && MathF.Abs(p.y - eye.y) < 3f
-            && !g_fires.Any(f => FlatDistance(f.pos, p) < kToastPx)).ToList();
+            && !g_fires.Any(f => FlatDistance(f.pos, p) < 1.5f)).ToList();
         if (spots.Count > 0)
         {
             // In front of the player when anything is ahead, otherwise any.
@@ -128,7 +128,7 @@ public static partial class GameBridge
                 f.pos.z + (float)(s.NextDouble() - .5) * .8f);
             float sz = .35f + NextRandomFloat(s) * .45f;
             s.NextDouble();
-            float life = 2.6f + NextRandomFloat(s) * kToastPx;
+            float life = 2.6f + NextRandomFloat(s) * 1.5f;
             // Each puff restarts the tick, so the smoke animates even if the tick stopped
             // meanwhile.
             after(d, () => { fxSmoke(at, false, sz, life); startFireTick(); });
@@ -243,7 +243,7 @@ public static partial class GameBridge
         hit = from; ok = false;
         for (int s = 0; s < 18; s++)
         {
-            var q = AddVec(p, ScaleVec(v, kSillLift));
+            var q = AddVec(p, ScaleVec(v, 0.06f));
             // Each step lowers the vertical speed by 9.8 × 0.06 = 0.588.
             v = AddVec(v, MakeVec(0f, -9.8f * 0.06f, 0f));
             // The extra 2 cm lets a surface right at the end of a step still count as a hit.
@@ -274,7 +274,7 @@ public static partial class GameBridge
             bool direct = ok && FlatDistance(hit, f.pos) < r && hit.y - f.pos.y < 2.8f;
             if (!direct)
                 foreach (var p in jet)
-                    if (FlatDistance(p, f.pos) < r * 0.8f && p.y - f.pos.y < kDeskX && p.y >= f.pos.y - 0.2f) { direct = true; break; }
+                    if (FlatDistance(p, f.pos) < r * 0.8f && p.y - f.pos.y < 2.2f && p.y >= f.pos.y - 0.2f) { direct = true; break; }
             if (!direct) continue;
             // Intensity is clamped at 0 and never goes negative.
             f.intensity = Math.Max(0, f.intensity - kPutOutRate * (float)dt);
@@ -309,7 +309,7 @@ public static partial class GameBridge
                     litres -= kWetLitresPerItem;
                     ld_log("water: a soaked product broke");
                 }
-                g_wet[wetObj] = Math.Min(litres, kHoseMax);
+                g_wet[wetObj] = Math.Min(litres, 90f);
             }
         }
         // The charge builds up for every second of spray, whether or not the jet hits anything.
@@ -959,7 +959,7 @@ public static partial class GameBridge
         // Four octaves with amplitudes 0.5, 0.25, 0.125 and 0.0625 give a sum of at most 0.9375.
         for (int o = 0; o < 4; o++)
         {
-            sum += amp * fxNoise(x, y, s + o * T_VALUETYPE);
+            sum += amp * fxNoise(x, y, s + o * 17);
             x *= 2.03f; y *= 2.03f; amp *= .5f;
         }
         return sum;
@@ -984,9 +984,9 @@ public static partial class GameBridge
         if (i < 0) return;
         ref var fx = ref g_fxS[i];
         fx.p = p; fx.v = MakeVec(frnd(-.12f, .12f), frnd(.35f, .7f), frnd(-.12f, .12f));
-        // A puff grows from half its size towards kDeskX times its size.
-        fx.life = life; fx.s0 = size * .5f; fx.s1 = size * kDeskX;
-        fx.rot = frnd(0, 6.28f); fx.spin = frnd(kCellSouth, .4f);
+        // A puff grows from half its size towards 2.2 times its size.
+        fx.life = life; fx.s0 = size * .5f; fx.s1 = size * 2.2f;
+        fx.rot = frnd(0, 6.28f); fx.spin = frnd(-.4f, .4f);
     }
     // A water drop.
     static void fxDrop(Vec3 p, Vec3 v, float size, float life)
@@ -1025,12 +1025,12 @@ public static partial class GameBridge
                 // The square root spreads the flames evenly over the disc's area.
                 float ang = frnd(0, 6.28f), rad = r * MathF.Sqrt(frnd(0, 1));
                 fx.p = MakeVec(f.pos.x + MathF.Cos(ang) * rad, f.pos.y + 0.02f, f.pos.z + MathF.Sin(ang) * rad);
-                fx.v = MakeVec(frnd(-.12f, .12f), frnd(.6f, kAxleToMid) * (.6f + .5f * s), frnd(-.12f, .12f));
+                fx.v = MakeVec(frnd(-.12f, .12f), frnd(.6f, 1.4f) * (.6f + .5f * s), frnd(-.12f, .12f));
                 fx.life = frnd(.5f, 1.1f) * (.7f + .4f * s);
                 float sz = frnd(.2f, .5f) * (.7f + .7f * s);
                 // A flame is 1.25× its size at the centre and 0.65× at the edge.
                 fx.s0 = sz * (1.25f - .6f * rad / Math.Max(.01f, r)); // smaller towards the edge
-                fx.s1 = fx.s0 * 0.35f; fx.rot = frnd(-.25f, kStair0); fx.spin = frnd(-.6f, .6f);
+                fx.s1 = fx.s0 * 0.35f; fx.rot = frnd(-.25f, .25f); fx.spin = frnd(-.6f, .6f);
             }
             f.sparkAcc += dt * (2.5 + 6 * s);
             while (f.sparkAcc >= 1)
@@ -1039,8 +1039,8 @@ public static partial class GameBridge
                 int i = fxNew(1);
                 if (i < 0) break;
                 ref var fx = ref g_fxA[i];
-                fx.p = MakeVec(f.pos.x + frnd(-.15f, kPricePerLitre), f.pos.y + .12f + kPricePerLitre * s, f.pos.z + frnd(-.15f, kPricePerLitre));
-                fx.life = frnd(.5f, .8f); fx.s0 = .7f + 1.1f * s; fx.s1 = fx.s0 * kDoor0;
+                fx.p = MakeVec(f.pos.x + frnd(-.15f, .15f), f.pos.y + .12f + .15f * s, f.pos.z + frnd(-.15f, .15f));
+                fx.life = frnd(.5f, .8f); fx.s0 = .7f + 1.1f * s; fx.s1 = fx.s0 * 1.15f;
             }
         }
         f.emberAcc += dt * (3 + 16 * s);
@@ -1053,9 +1053,9 @@ public static partial class GameBridge
             // At s = 0.45, about 68% of embers glow.
             bool glow = s_fx.NextDouble() < .5 + .4 * s; // an ember that lights, or a char spot on the ground
             fx.p = MakeVec(f.pos.x + frnd(-r, r), f.pos.y + (glow ? frnd(.1f, .5f) * (.4f + s) : .02f), f.pos.z + frnd(-r, r));
-            fx.v = glow ? MakeVec(frnd(-.5f, .5f), frnd(.8f, kDeskX) * (.5f + s), frnd(-.5f, .5f)) : MakeVec(0, 0, 0);
+            fx.v = glow ? MakeVec(frnd(-.5f, .5f), frnd(.8f, 2.2f) * (.5f + s), frnd(-.5f, .5f)) : MakeVec(0, 0, 0);
             fx.life = glow ? frnd(.8f, 1.8f) : frnd(1.2f, 2.5f);
-            fx.s0 = fx.s1 = glow ? frnd(.018f, .035f) : frnd(kGrowRate, kSillLift); fx.spin = glow ? 1 : 0;
+            fx.s0 = fx.s1 = glow ? frnd(.018f, .035f) : frnd(.03f, .06f); fx.spin = glow ? 1 : 0;
         }
         // For example, at s = 0.45 an unsprayed fire puffs every 0.37 s and a sprayed one every
         // 0.06 s.
