@@ -178,7 +178,7 @@ static bool blackHole(double seconds){
     // This is set before drawing starts, so a request arriving meanwhile is turned away. Each
     // failure path below clears it again.
     g_blackHole=true;
-    var at=new Vec3(o.x+v.x*kCarBrake,o.y+0.2f,o.z+v.z*kCarBrake);
+    var at=new Vec3(o.x+v.x*4.5f,o.y+0.2f,o.z+v.z*4.5f);
     onDrawThread(()=>{
         byte[] png=blackHoleStarsPNG();
         byte[] ring=blackHoleRingPNG();
@@ -326,7 +326,7 @@ static byte[] bankruptStampPNG(string word){ return drawPNG(1400,440,g=>{
         // edges are not half erased.
         k.g.CompositingMode=CompositingMode.SourceCopy; k.g.SmoothingMode=SmoothingMode.None;
         using(var dot=new SolidBrush(System.Drawing.Color.FromArgb(0,219,26,31))){   // #db1a1f at alpha 0
-            for(int i=0;i<kHoseMaxPts;i++){
+            for(int i=0;i<900;i++){
                 double r=1.5+rnd.Next()*7, x=rnd.Next()*1400, y=rnd.Next()*440, rx=r, ry=r*(0.6+rnd.Next()*0.8);
                 k.g.FillEllipse(dot,(float)x,(float)y,(float)rx,(float)ry);
             }
@@ -340,14 +340,14 @@ static GraphicsPath bkRoundRect(double x,double y,double w,double h,double r){ v
     p.AddArc(fx,fy,d,d,180,90); p.AddArc(fx+fw-d,fy,d,d,270,90); p.AddArc(fx+fw-d,fy+fh-d,d,d,0,90); p.AddArc(fx,fy+fh-d,d,d,90,90); p.CloseFigure(); return p; }
 
 // ---- dark red vignette the bankruptcy lays over whatever is on screen ----
-static byte[] bankruptVignettePNG(){ return drawPNG(kFxAddMax,270,g=>{
+static byte[] bankruptVignettePNG(){ return drawPNG(480,270,g=>{
     using(var k=new CanvasGraphics(g,270)){
         // Radius 300 about (240,135). Corner (0,0) lies at about 0.92 of that radius, inside the
         // path.
         using var p=new GraphicsPath(); p.AddEllipse(-60,-165,600,600);
         using(var b=new PathGradientBrush(p){CenterPoint=new PointF(240,135)}){
             b.CenterColor=System.Drawing.Color.FromArgb(ColorToArgb(0.30,0,0.02,0.55)); b.SurroundColors=new[]{System.Drawing.Color.FromArgb(ColorToArgb(0.05,0,0,0.96))};
-            k.g.FillRectangle(b,0,0,kFxAddMax,270);
+            k.g.FillRectangle(b,0,0,480,270);
         }
     }
 }); }
@@ -381,7 +381,7 @@ static byte[] bankruptCardPNG(){ return drawPNG(1120,340,g=>{
 }); }
 
 // dark liquid: a wavy edge with drops hanging from it and a small highlight on each
-static byte[] bankruptLiquidPNG(){ return drawPNG(1000,kHoseMaxPts,g=>{
+static byte[] bankruptLiquidPNG(){ return drawPNG(1000,900,g=>{
     using(var k=new CanvasGraphics(g,900)){
         k.SetFill(.02,.025,.022,1);
         var pts=new System.Collections.Generic.List<PointF> // outline: bottom corners, then the wavy edge
@@ -601,9 +601,9 @@ static void jailCopy(int actor,Vec3 pos,double seconds){
     if(dist<0.9f && MathF.Abs(here.y-pos.y)<2.4f){                    // standing inside the other player's cage: step out of it
         // Right at the centre there is no direction to push along, so +X is used.
         if(dist<0.05f){ dx=1f; dz=0f; dist=1f; }
-        // The player lands kAxleToMid from the cage centre along the flat line through their
+        // The player lands 1.4 m from the cage centre along the flat line through their
         // position, keeping their height.
-        gameCall(new[]{"=FirstPersonController.get_transform","set_position",$"{fmt(pos.x+dx/dist*kAxleToMid)},{fmt(here.y)},{fmt(pos.z+dz/dist*kAxleToMid)}"});
+        gameCall(new[]{"=FirstPersonController.get_transform","set_position",$"{fmt(pos.x+dx/dist*1.4f)},{fmt(here.y)},{fmt(pos.z+dz/dist*1.4f)}"});
         g_failed=false; ld_log($"coop: stepped out of player {actor}'s cage");
     }
     IntPtr parent=effectRoot($"evronia-jail-{actor}",pos);
