@@ -968,7 +968,7 @@ public static partial class GameBridge
     {
         // Kinds 0–2 use the additive pool and all others use the smoke pool. A full pool returns
         // -1 and the particle is dropped.
-        bool add = kind <= 2; // flame, spark, ember
+        bool add = kind <= FX_EMBER; // flame, spark, ember
         if (add ? g_fxAN >= kFxAddMax : g_fxSN >= kFxSmokeMax) return -1;
         int i = add ? g_fxAN++ : g_fxSN++;
         // A fresh struct clears every field left over from the slot's last use.
@@ -980,7 +980,7 @@ public static partial class GameBridge
     // A puff of smoke or steam that grows and drifts up.
     static void fxSmoke(Vec3 p, bool steam, float size, float life)
     {
-        int i = fxNew(steam ? 4 : 3);
+        int i = fxNew(steam ? FX_STEAM : FX_SMOKE);
         if (i < 0) return;
         ref var fx = ref g_fxS[i];
         fx.p = p; fx.v = MakeVec(frnd(-.12f, .12f), frnd(.35f, .7f), frnd(-.12f, .12f));
@@ -991,7 +991,7 @@ public static partial class GameBridge
     // A water drop.
     static void fxDrop(Vec3 p, Vec3 v, float size, float life)
     {
-        int i = fxNew(5);
+        int i = fxNew(FX_DROP);
         if (i < 0) return;
         ref var fx = ref g_fxS[i];
         fx.p = p; fx.v = v; fx.life = life; fx.s0 = fx.s1 = size;
@@ -999,7 +999,7 @@ public static partial class GameBridge
     // A pale mist puff with its own alpha.
     static void fxMist(Vec3 p, Vec3 v, float size, float life, float alpha)
     {
-        int i = fxNew(6);
+        int i = fxNew(FX_MIST);
         if (i < 0) return;
         ref var fx = ref g_fxS[i];
         fx.p = p; fx.v = v; fx.life = life; fx.s0 = size * 0.6f; fx.s1 = size * 2f;
@@ -1018,7 +1018,7 @@ public static partial class GameBridge
             while (f.flameAcc >= 1)
             {
                 f.flameAcc -= 1;
-                int i = fxNew(0);
+                int i = fxNew(FX_FLAME);
                 // With the pool full, the rest of the accumulator waits for the next tick.
                 if (i < 0) break;
                 ref var fx = ref g_fxA[i];
@@ -1036,7 +1036,7 @@ public static partial class GameBridge
             while (f.sparkAcc >= 1)
             {
                 f.sparkAcc -= 1;
-                int i = fxNew(1);
+                int i = fxNew(FX_GLOW);
                 if (i < 0) break;
                 ref var fx = ref g_fxA[i];
                 fx.p = MakeVec(f.pos.x + frnd(-.15f, .15f), f.pos.y + .12f + .15f * s, f.pos.z + frnd(-.15f, .15f));
@@ -1047,7 +1047,7 @@ public static partial class GameBridge
         while (f.emberAcc >= 1)
         {
             f.emberAcc -= 1;
-            int i = fxNew(2);
+            int i = fxNew(FX_EMBER);
             if (i < 0) break;
             ref var fx = ref g_fxA[i];
             // At s = 0.45, about 68% of embers glow.
