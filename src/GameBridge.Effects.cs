@@ -662,13 +662,13 @@ static byte[] downloadPicture(string url,out int status){
     // checks.
     using var response=g_pictureHttp.Send(request,HttpCompletionOption.ResponseHeadersRead);
     status=(int)response.StatusCode; if(response.StatusCode!=HttpStatusCode.OK){ ld_log($"picture failed: HTTP {status}"); return null; }
-    // 3<<20 is 3,145,728 bytes. A declared length over that is refused before reading.
-    if(response.Content.Headers.ContentLength is long length && length>3<<20)return null;
+    // kMaxPicture is 3,145,728 bytes. A declared length over that is refused before reading.
+    if(response.Content.Headers.ContentLength is long length && length>kMaxPicture)return null;
     using var source=response.Content.ReadAsStream();
     using var raw=new MemoryStream(); var buffer=new byte[81920]; int count;
     // Content-Length may be absent, so the count is also checked while reading. Reading stops at
     // most one 80 KB chunk past the limit.
-    while((count=source.Read(buffer,0,buffer.Length))>0){ raw.Write(buffer,0,count); if(raw.Length>3<<20)return null; }
+    while((count=source.Read(buffer,0,buffer.Length))>0){ raw.Write(buffer,0,count); if(raw.Length>kMaxPicture)return null; }
     // An empty body yields null like the other failures.
     return raw.Length==0?null:readablePicture(raw.ToArray());
 }
