@@ -48,10 +48,10 @@ public static partial class GameBridge
         {
             bool viewKnown = storeFrame(out var vf);
             var viewFloor = viewKnown ? framePoint(vf, 4f, 0f, 0f) : eye;
-            var viewBase = objectsOf("Checkout");
+            var checkouts = objectsOf("Checkout");
             // A Checkout object, when there is one, replaces the view base for the sight test
             // below.
-            if (viewBase.Count > 0) viewFloor = posOf(viewBase[0]);
+            if (checkouts.Count > 0) viewFloor = posOf(checkouts[0]);
             g_failed = false;
             float fireFloorY = viewKnown ? vf.floorY : floorUnder(eye, eye.y);
             // After 60 failed tries, the fire falls through to the display placement below.
@@ -364,12 +364,12 @@ public static partial class GameBridge
                 seen.Add(id);
                 // An entry's own intensity travels with it; entries without
                 // the field count as put out.
-                float igS = el.TryGetProperty("i", out var igE) ? igE.GetSingle() : 0f;
+                float intensity = el.TryGetProperty("i", out var ie) ? ie.GetSingle() : 0f;
                 var f = g_fires.Find(x => x.id == id);
                 // An entry with no "p" throws, and the catch ends the whole read.
-                if (f == null) { f = new FireSpot { id = id, pos = vread(el.GetProperty("p")), intensity = igS, born = now() };
+                if (f == null) { f = new FireSpot { id = id, pos = vread(el.GetProperty("p")), intensity = intensity, born = now() };
                     g_fires.Add(f); startFireTick(); }
-                else f.intensity = igS; // the fresh entry wins - the fire was changed elsewhere
+                else f.intensity = intensity; // the fresh entry wins - the fire was changed elsewhere
             }
         }
         catch { return; }
