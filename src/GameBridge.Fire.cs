@@ -1369,13 +1369,12 @@ public static partial class GameBridge
                     {
                         if (!pe.TryGetProperty("attributes", out var at) || !at.TryGetProperty("POSITION", out var pa)) continue;
                         var texc = at.TryGetProperty("TEXCOORD_0", out var ta) ? ta.GetInt32() : -1;
-                        float[] dummy;
                         var entry = new GlbPart
                         {
                             pos = Read(pa.GetInt32(), 3, m),
                             nrm = at.TryGetProperty("NORMAL", out var na) && ReadOut(na.GetInt32(), 3, m, out var nv) != null ? nv : null,
                             idx = pe.TryGetProperty("indices", out var ii) ? ReadIdx(ii.GetInt32()) : Seq(pa.GetInt32()),
-                            uv = texc >= 0 ? ReadOut(texc, 2, Ident(), out dummy) : null,
+                            uv = texc >= 0 ? ReadOut(texc, 2, Ident(), out _) : null,
                             // Material name from the file's own materials list.
                             type = pe.TryGetProperty("material", out var mi2) && j.TryGetProperty("materials", out var ms)
                                 && ms[mi2.GetInt32()].TryGetProperty("name", out var mn) ? (mn.GetString() ?? "").ToLowerInvariant() : ""
@@ -1420,7 +1419,7 @@ public static partial class GameBridge
                     else { pos_[i * 2] = (float)x; pos_[i * 2 + 1] = (float)y; }
                 }
                 o = comp == 2 ? pos_ : nrm_;
-                return comp == 3 ? pos_ : pos_;
+                return pos_;
             }
             int[] Seq(int a) { int n = acc[a].GetProperty("count").GetInt32(); var r = new int[n]; for (int i = 0; i < n; i++) r[i] = i; return r; }
             int[] ReadIdx(int a)
