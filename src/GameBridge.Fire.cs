@@ -48,19 +48,19 @@ public static partial class GameBridge
         {
             bool viewKnown = storeFrame(out var vf);
             var viewFloor = viewKnown ? framePoint(vf, 4f, 0f, 0f) : eye;
-            var viewBase = objectsOf("Checkout");
+            var checkouts = objectsOf("Checkout");
             // A Checkout object, when there is one, replaces the view base for the sight test
             // below.
-            if (viewBase.Count > 0) viewFloor = posOf(viewBase[0]);
+            if (checkouts.Count > 0) viewFloor = posOf(checkouts[0]);
             g_failed = false;
             float fireFloorY = viewKnown ? vf.floorY : floorUnder(eye, eye.y);
             // After 60 failed tries, the fire falls through to the display placement below.
             for (int tries = 0; tries < 60; tries++)
             {
                 float ang = (float)(Random.Shared.NextDouble() * Math.PI * 2);
-                float dist = 2f + NextRandomFloat(Random.Shared) * kToastGap;
+                float dist = 2f + NextRandomFloat(Random.Shared) * 10f;
                 // Without the store frame, the candidates lie on a ring around the eye, from 2 m
-                // to 2 + kToastGap m out.
+                // to 12 m out.
                 var cand = viewKnown ? framePoint(vf, 0.8f + NextRandomFloat(Random.Shared) * 15f, (NextRandomFloat(Random.Shared) - 0.5f) * 20f, 1.6f)
                     : MakeVec(eye.x + MathF.Cos(ang) * dist, eye.y, eye.z + MathF.Sin(ang) * dist);
                 // The ray goes 3 m down from the candidate, and a miss rejects the spot.
@@ -80,8 +80,8 @@ public static partial class GameBridge
                     var fc = MakeVec(ground.x, ground.y + 0.5f, ground.z);
                     if (overlapCount(fc, MakeVec(0.45f, 0.4f, 0.45f), new Quat(0, 0, 0, 1)) != 0) continue;
                     float toPlayer = FlatDistance(ground, eye);
-                    // The spot must have no existing fire within kToastPx on the flat.
-                    if (!g_fires.Any(f => FlatDistance(f.pos, ground) < kToastPx))
+                    // The spot must have no existing fire within 1.5 m on the flat.
+                    if (!g_fires.Any(f => FlatDistance(f.pos, ground) < 1.5f))
                     {
                         g_failed = false;
                         spawnFire(MakeVec(ground.x, ground.y + 0.02f, ground.z), 0.45f);
@@ -94,7 +94,7 @@ public static partial class GameBridge
         }
         // Next to a product display near the player, away from other fires.
         var spots = displays().Select(x => x.p).Where(p => FlatDistance(p, eye) < 14f && MathF.Abs(p.y - eye.y) < 3f
-            && !g_fires.Any(f => FlatDistance(f.pos, p) < kToastPx)).ToList();
+            && !g_fires.Any(f => FlatDistance(f.pos, p) < 1.5f)).ToList();
         if (spots.Count > 0)
         {
             // In front of the player when anything is ahead, otherwise any.
@@ -128,7 +128,7 @@ public static partial class GameBridge
                 f.pos.z + (float)(s.NextDouble() - .5) * .8f);
             float sz = .35f + NextRandomFloat(s) * .45f;
             s.NextDouble();
-            float life = 2.6f + NextRandomFloat(s) * kToastPx;
+            float life = 2.6f + NextRandomFloat(s) * 1.5f;
             // Each puff restarts the tick, so the smoke animates even if the tick stopped
             // meanwhile.
             after(d, () => { fxSmoke(at, false, sz, life); startFireTick(); });
@@ -243,7 +243,7 @@ public static partial class GameBridge
         hit = from; ok = false;
         for (int s = 0; s < 18; s++)
         {
-            var q = AddVec(p, ScaleVec(v, kSillLift));
+            var q = AddVec(p, ScaleVec(v, 0.06f));
             // Each step lowers the vertical speed by 9.8 × 0.06 = 0.588.
             v = AddVec(v, MakeVec(0f, -9.8f * 0.06f, 0f));
             // The extra 2 cm lets a surface right at the end of a step still count as a hit.
@@ -274,7 +274,7 @@ public static partial class GameBridge
             bool direct = ok && FlatDistance(hit, f.pos) < r && hit.y - f.pos.y < 2.8f;
             if (!direct)
                 foreach (var p in jet)
-                    if (FlatDistance(p, f.pos) < r * 0.8f && p.y - f.pos.y < kDeskX && p.y >= f.pos.y - 0.2f) { direct = true; break; }
+                    if (FlatDistance(p, f.pos) < r * 0.8f && p.y - f.pos.y < 2.2f && p.y >= f.pos.y - 0.2f) { direct = true; break; }
             if (!direct) continue;
             // Intensity is clamped at 0 and never goes negative.
             f.intensity = Math.Max(0, f.intensity - kPutOutRate * (float)dt);
@@ -309,7 +309,7 @@ public static partial class GameBridge
                     litres -= kWetLitresPerItem;
                     ld_log("water: a soaked product broke");
                 }
-                g_wet[wetObj] = Math.Min(litres, kHoseMax);
+                g_wet[wetObj] = Math.Min(litres, 90f);
             }
         }
         // The charge builds up for every second of spray, whether or not the jet hits anything.
@@ -364,12 +364,12 @@ public static partial class GameBridge
                 seen.Add(id);
                 // An entry's own intensity travels with it; entries without
                 // the field count as put out.
-                float igS = el.TryGetProperty("i", out var igE) ? igE.GetSingle() : 0f;
+                float intensity = el.TryGetProperty("i", out var ie) ? ie.GetSingle() : 0f;
                 var f = g_fires.Find(x => x.id == id);
                 // An entry with no "p" throws, and the catch ends the whole read.
-                if (f == null) { f = new FireSpot { id = id, pos = vread(el.GetProperty("p")), intensity = igS, born = now() };
+                if (f == null) { f = new FireSpot { id = id, pos = vread(el.GetProperty("p")), intensity = intensity, born = now() };
                     g_fires.Add(f); startFireTick(); }
-                else f.intensity = igS; // the fresh entry wins - the fire was changed elsewhere
+                else f.intensity = intensity; // the fresh entry wins - the fire was changed elsewhere
             }
         }
         catch { return; }
@@ -959,7 +959,7 @@ public static partial class GameBridge
         // Four octaves with amplitudes 0.5, 0.25, 0.125 and 0.0625 give a sum of at most 0.9375.
         for (int o = 0; o < 4; o++)
         {
-            sum += amp * fxNoise(x, y, s + o * T_VALUETYPE);
+            sum += amp * fxNoise(x, y, s + o * 17);
             x *= 2.03f; y *= 2.03f; amp *= .5f;
         }
         return sum;
@@ -968,7 +968,7 @@ public static partial class GameBridge
     {
         // Kinds 0–2 use the additive pool and all others use the smoke pool. A full pool returns
         // -1 and the particle is dropped.
-        bool add = kind <= 2; // flame, spark, ember
+        bool add = kind <= FX_EMBER; // flame, spark, ember
         if (add ? g_fxAN >= kFxAddMax : g_fxSN >= kFxSmokeMax) return -1;
         int i = add ? g_fxAN++ : g_fxSN++;
         // A fresh struct clears every field left over from the slot's last use.
@@ -980,18 +980,18 @@ public static partial class GameBridge
     // A puff of smoke or steam that grows and drifts up.
     static void fxSmoke(Vec3 p, bool steam, float size, float life)
     {
-        int i = fxNew(steam ? 4 : 3);
+        int i = fxNew(steam ? FX_STEAM : FX_SMOKE);
         if (i < 0) return;
         ref var fx = ref g_fxS[i];
         fx.p = p; fx.v = MakeVec(frnd(-.12f, .12f), frnd(.35f, .7f), frnd(-.12f, .12f));
-        // A puff grows from half its size towards kDeskX times its size.
-        fx.life = life; fx.s0 = size * .5f; fx.s1 = size * kDeskX;
-        fx.rot = frnd(0, 6.28f); fx.spin = frnd(kCellSouth, .4f);
+        // A puff grows from half its size towards 2.2 times its size.
+        fx.life = life; fx.s0 = size * .5f; fx.s1 = size * 2.2f;
+        fx.rot = frnd(0, 6.28f); fx.spin = frnd(-.4f, .4f);
     }
     // A water drop.
     static void fxDrop(Vec3 p, Vec3 v, float size, float life)
     {
-        int i = fxNew(5);
+        int i = fxNew(FX_DROP);
         if (i < 0) return;
         ref var fx = ref g_fxS[i];
         fx.p = p; fx.v = v; fx.life = life; fx.s0 = fx.s1 = size;
@@ -999,7 +999,7 @@ public static partial class GameBridge
     // A pale mist puff with its own alpha.
     static void fxMist(Vec3 p, Vec3 v, float size, float life, float alpha)
     {
-        int i = fxNew(6);
+        int i = fxNew(FX_MIST);
         if (i < 0) return;
         ref var fx = ref g_fxS[i];
         fx.p = p; fx.v = v; fx.life = life; fx.s0 = size * 0.6f; fx.s1 = size * 2f;
@@ -1018,44 +1018,44 @@ public static partial class GameBridge
             while (f.flameAcc >= 1)
             {
                 f.flameAcc -= 1;
-                int i = fxNew(0);
+                int i = fxNew(FX_FLAME);
                 // With the pool full, the rest of the accumulator waits for the next tick.
                 if (i < 0) break;
                 ref var fx = ref g_fxA[i];
                 // The square root spreads the flames evenly over the disc's area.
                 float ang = frnd(0, 6.28f), rad = r * MathF.Sqrt(frnd(0, 1));
                 fx.p = MakeVec(f.pos.x + MathF.Cos(ang) * rad, f.pos.y + 0.02f, f.pos.z + MathF.Sin(ang) * rad);
-                fx.v = MakeVec(frnd(-.12f, .12f), frnd(.6f, kAxleToMid) * (.6f + .5f * s), frnd(-.12f, .12f));
+                fx.v = MakeVec(frnd(-.12f, .12f), frnd(.6f, 1.4f) * (.6f + .5f * s), frnd(-.12f, .12f));
                 fx.life = frnd(.5f, 1.1f) * (.7f + .4f * s);
                 float sz = frnd(.2f, .5f) * (.7f + .7f * s);
                 // A flame is 1.25× its size at the centre and 0.65× at the edge.
                 fx.s0 = sz * (1.25f - .6f * rad / Math.Max(.01f, r)); // smaller towards the edge
-                fx.s1 = fx.s0 * 0.35f; fx.rot = frnd(-.25f, kStair0); fx.spin = frnd(-.6f, .6f);
+                fx.s1 = fx.s0 * 0.35f; fx.rot = frnd(-.25f, .25f); fx.spin = frnd(-.6f, .6f);
             }
             f.sparkAcc += dt * (2.5 + 6 * s);
             while (f.sparkAcc >= 1)
             {
                 f.sparkAcc -= 1;
-                int i = fxNew(1);
+                int i = fxNew(FX_GLOW);
                 if (i < 0) break;
                 ref var fx = ref g_fxA[i];
-                fx.p = MakeVec(f.pos.x + frnd(-.15f, kPricePerLitre), f.pos.y + .12f + kPricePerLitre * s, f.pos.z + frnd(-.15f, kPricePerLitre));
-                fx.life = frnd(.5f, .8f); fx.s0 = .7f + 1.1f * s; fx.s1 = fx.s0 * kDoor0;
+                fx.p = MakeVec(f.pos.x + frnd(-.15f, .15f), f.pos.y + .12f + .15f * s, f.pos.z + frnd(-.15f, .15f));
+                fx.life = frnd(.5f, .8f); fx.s0 = .7f + 1.1f * s; fx.s1 = fx.s0 * 1.15f;
             }
         }
         f.emberAcc += dt * (3 + 16 * s);
         while (f.emberAcc >= 1)
         {
             f.emberAcc -= 1;
-            int i = fxNew(2);
+            int i = fxNew(FX_EMBER);
             if (i < 0) break;
             ref var fx = ref g_fxA[i];
             // At s = 0.45, about 68% of embers glow.
             bool glow = s_fx.NextDouble() < .5 + .4 * s; // an ember that lights, or a char spot on the ground
             fx.p = MakeVec(f.pos.x + frnd(-r, r), f.pos.y + (glow ? frnd(.1f, .5f) * (.4f + s) : .02f), f.pos.z + frnd(-r, r));
-            fx.v = glow ? MakeVec(frnd(-.5f, .5f), frnd(.8f, kDeskX) * (.5f + s), frnd(-.5f, .5f)) : MakeVec(0, 0, 0);
+            fx.v = glow ? MakeVec(frnd(-.5f, .5f), frnd(.8f, 2.2f) * (.5f + s), frnd(-.5f, .5f)) : MakeVec(0, 0, 0);
             fx.life = glow ? frnd(.8f, 1.8f) : frnd(1.2f, 2.5f);
-            fx.s0 = fx.s1 = glow ? frnd(.018f, .035f) : frnd(kGrowRate, kSillLift); fx.spin = glow ? 1 : 0;
+            fx.s0 = fx.s1 = glow ? frnd(.018f, .035f) : frnd(.03f, .06f); fx.spin = glow ? 1 : 0;
         }
         // For example, at s = 0.45 an unsprayed fire puffs every 0.37 s and a sprayed one every
         // 0.06 s.
@@ -1369,13 +1369,12 @@ public static partial class GameBridge
                     {
                         if (!pe.TryGetProperty("attributes", out var at) || !at.TryGetProperty("POSITION", out var pa)) continue;
                         var texc = at.TryGetProperty("TEXCOORD_0", out var ta) ? ta.GetInt32() : -1;
-                        float[] dummy;
                         var entry = new GlbPart
                         {
                             pos = Read(pa.GetInt32(), 3, m),
                             nrm = at.TryGetProperty("NORMAL", out var na) && ReadOut(na.GetInt32(), 3, m, out var nv) != null ? nv : null,
                             idx = pe.TryGetProperty("indices", out var ii) ? ReadIdx(ii.GetInt32()) : Seq(pa.GetInt32()),
-                            uv = texc >= 0 ? ReadOut(texc, 2, Ident(), out dummy) : null,
+                            uv = texc >= 0 ? ReadOut(texc, 2, Ident(), out _) : null,
                             // Material name from the file's own materials list.
                             type = pe.TryGetProperty("material", out var mi2) && j.TryGetProperty("materials", out var ms)
                                 && ms[mi2.GetInt32()].TryGetProperty("name", out var mn) ? (mn.GetString() ?? "").ToLowerInvariant() : ""
@@ -1420,7 +1419,7 @@ public static partial class GameBridge
                     else { pos_[i * 2] = (float)x; pos_[i * 2 + 1] = (float)y; }
                 }
                 o = comp == 2 ? pos_ : nrm_;
-                return comp == 3 ? pos_ : pos_;
+                return pos_;
             }
             int[] Seq(int a) { int n = acc[a].GetProperty("count").GetInt32(); var r = new int[n]; for (int i = 0; i < n; i++) r[i] = i; return r; }
             int[] ReadIdx(int a)
