@@ -379,9 +379,9 @@ namespace VelleLix
                     float left = cell * 128;
                     var layers = new (float width, float height, System.Drawing.Color core, System.Drawing.Color edge)[]
                     {
-                        (0.92f, kFrontRow, System.Drawing.Color.FromArgb(235, 255, 120, 20), System.Drawing.Color.FromArgb(0, 200, 30, 0)),
+                        (0.92f, 0.95f, System.Drawing.Color.FromArgb(235, 255, 120, 20), System.Drawing.Color.FromArgb(0, 200, 30, 0)),
                         (0.66f, 0.78f, System.Drawing.Color.FromArgb(245, 255, 190, 40), System.Drawing.Color.FromArgb(0, 255, 90, 0)),
-                        (0.36f, kSeatHipY, System.Drawing.Color.FromArgb(255, 255, 250, 210), System.Drawing.Color.FromArgb(0, 255, 200, 60)),
+                        (0.36f, 0.52f, System.Drawing.Color.FromArgb(255, 255, 250, 210), System.Drawing.Color.FromArgb(0, 255, 200, 60)),
                     };
                     // Layers go widest and darkest first, so the narrower, brighter cores land on
                     // top.
@@ -403,8 +403,8 @@ namespace VelleLix
                         {
                             // Two Bézier halves meet at the base point and at the swayed tip,
                             // closing into a teardrop.
-                            path.AddBezier(cx, baseY, cx - half * kDoor0, baseY - 6f, cx - half * 0.9f + bulge, midY, cx + sway, tipY);
-                            path.AddBezier(cx + sway, tipY, cx + half * 0.9f + bulge, midY, cx + half * kDoor0, baseY - 6f, cx, baseY);
+                            path.AddBezier(cx, baseY, cx - half * 1.15f, baseY - 6f, cx - half * 0.9f + bulge, midY, cx + sway, tipY);
+                            path.AddBezier(cx + sway, tipY, cx + half * 0.9f + bulge, midY, cx + half * 1.15f, baseY - 6f, cx, baseY);
                             path.CloseFigure();
                             // The gradient centre sits 28 % of the way from the base toward the
                             // tip, so the hottest colour is low in the tongue.
@@ -460,10 +460,10 @@ namespace VelleLix
                 float v = (y % 128 + 0.5f) / 128f;
                 float value;
                 // This one tile index holds a round radial glow instead of a flame tongue.
-                if (tile == RagPointCount)
+                if (tile == 15)
                 {
                     float dist = MathF.Sqrt((u - 0.5f) * (u - 0.5f) + (v - 0.5f) * (v - 0.5f)) * 2f;
-                    value = MathF.Pow(Math.Max(0f, 1f - dist), kDeskX);
+                    value = MathF.Pow(Math.Max(0f, 1f - dist), 2.2f);
                 }
                 else
                 {
@@ -472,13 +472,13 @@ namespace VelleLix
                     float rise = Math.Clamp((v - 0.04f) / 0.92f, 0f, 1f);
                     // Offsetting the noise by the tile index gives every flame tile a different
                     // tongue from the same noise field.
-                    float wobble = fxFbm(u * kCarAccel + tile * 1.7f, v * 3f - tile * 0.55f, 7);
+                    float wobble = fxFbm(u * 3.2f + tile * 1.7f, v * 3f - tile * 0.55f, 7);
                     float detail = fxFbm(u * 6f + tile, v * 6f - tile * 0.9f, 11);
                     float center = 0.5f + (wobble - 0.5f) * 0.32f * rise;
                     // The width narrows toward the top as (1 - rise)^0.6. The added constant keeps
                     // halfWidth above zero at rise = 1, where the division below would otherwise
                     // divide by zero.
-                    float halfWidth = 0.44f * MathF.Pow(1f - rise, 0.6f) * (0.8f + 0.4f * detail) + kGrowRate;
+                    float halfWidth = 0.44f * MathF.Pow(1f - rise, 0.6f) * (0.8f + 0.4f * detail) + 0.03f;
                     float body = Math.Max(0f, 1f - MathF.Abs(u - center) / halfWidth);
                     // Fades the tongue in over the bottom 12 % of the tile.
                     float baseFade = Math.Min(1f, v / 0.12f);
@@ -537,7 +537,7 @@ namespace VelleLix
 
             internal (float, float, float, float) SampleSillTexture(int x, int y)
             {
-                float shade = 0.82f + (hash(x / 40, y, 5) - 0.5f) * 0.18f + (hash(x / 7, y, 6) - 0.5f) * kSillLift;
+                float shade = 0.82f + (hash(x / 40, y, 5) - 0.5f) * 0.18f + (hash(x / 7, y, 6) - 0.5f) * 0.06f;
                 return (shade, shade, shade, 1f);
             }
 
@@ -549,7 +549,7 @@ namespace VelleLix
                 float dy = (y - 63.5f) / 64f;
                 float dist = MathF.Sqrt(dx * dx + dy * dy);
                 // A Gaussian ring peaks at dist 0.72 with width 0.07.
-                float ring = MathF.Exp(-MathF.Pow((dist - 0.72f) / 0.07f, 2f)) * kSlope;
+                float ring = MathF.Exp(-MathF.Pow((dist - 0.72f) / 0.07f, 2f)) * 0.75f;
                 float inner = dist < 0.72f ? 0.1f : 0f;
                 // Fades linearly from 0.85 to 0.98 and is zero beyond. For example, dist 0.915
                 // keeps half.
@@ -615,14 +615,14 @@ namespace VelleLix
             internal (float, float, float, float) SampleTileFloor(int x, int y)
             {
                 // Diagonal stripes run 2 px dark, then 2 px light.
-                float stripe = (x + y) % 4 < 2 ? kSillLift : 0f;
+                float stripe = (x + y) % 4 < 2 ? 0.06f : 0f;
                 float shade = 0.9f - stripe - hash(x, y, 7) * 0.08f;
                 return (shade, shade, shade, 1f);
             }
 
             internal (float, float, float, float) SampleWallPlaster(int x, int y)
             {
-                float dirt = FractalNoise(x, y, 128, 4, 11, 4) * kSillLift + hash(x, y, 3) * 0.025f;
+                float dirt = FractalNoise(x, y, 128, 4, 11, 4) * 0.06f + hash(x, y, 3) * 0.025f;
                 return ClampedRgba(0.88f - dirt, 0.86f - dirt, 0.8f - dirt);
             }
 
@@ -637,7 +637,7 @@ namespace VelleLix
                 bool mortar = inRow < 5 || col < 5;
                 float dirt = FractalNoise(x, y, 256, 8, 5, 4) * 0.1f + hash(x, y, 9) * 0.05f;
                 // Rare dark specks come in 2 x 2 px blocks.
-                float speck = hash(x / 2, y / 2, T_VALUETYPE) > 0.985f ? 0.12f : 0f;
+                float speck = hash(x / 2, y / 2, 17) > 0.985f ? 0.12f : 0f;
                 if (mortar)
                     return ClampedRgba(0.58f - dirt * 0.5f, 0.58f - dirt * 0.5f, 0.55f - dirt * 0.5f);
                 // A 3 px band just past the mortar is darkened to suggest a bevel.
@@ -649,7 +649,7 @@ namespace VelleLix
             {
                 float noise = FractalNoise(x, y, 256, 3, 21, 5);
                 float spot = hash(x, y, 4) > 0.993f ? 0.18f : 0f;
-                float shade = kSeatHipY + (noise - 0.5f) * 0.18f - spot;
+                float shade = 0.52f + (noise - 0.5f) * 0.18f - spot;
                 return ClampedRgba(shade, shade * 0.99f, shade * 0.96f);
             }
 
@@ -663,11 +663,11 @@ namespace VelleLix
                 // so the bands are exclusive: above 0.94, 0.9 to 0.94, and 0.885 to 0.9.
                 float pebble = hash(x / 3, y / 3, 43);
                 if (pebble > 0.94f)
-                    return ClampedRgba(kStair0, kStair0, 0.26f);
+                    return ClampedRgba(0.25f, 0.25f, 0.26f);
                 if (pebble > 0.9f)
                     return ClampedRgba(0.55f, 0.56f, 0.57f);
                 if (pebble > 0.885f)
-                    return ClampedRgba(0.6f, 0.38f, kStair0);
+                    return ClampedRgba(0.6f, 0.38f, 0.25f);
                 return ClampedRgba(0.86f - grain, 0.83f - grain, 0.76f - grain);
             }
 
@@ -697,16 +697,16 @@ namespace VelleLix
                 // is dark tarmac.
                 if (noise > 0.68f)
                     return ClampedRgba(0.48f - grit, 0.49f - grit, 0.5f - grit);
-                if (noise < kStair0)
+                if (noise < 0.25f)
                     return ClampedRgba(0.3f, 0.2f, 0.14f);
-                return ClampedRgba(0.2f - grit, 0.22f - grit, kStair0 - grit);
+                return ClampedRgba(0.2f - grit, 0.22f - grit, 0.25f - grit);
             }
 
             internal (float, float, float, float) SampleWindowTexture(int x, int y)
             {
                 // Panes are 32 px with a 2 px frame along their low x and low y edges.
                 bool frame = x % 32 < 2 || y % 32 < 2;
-                float noise = FractalNoise(x, y, 128, 4, 81, 4) * kSillLift;
+                float noise = FractalNoise(x, y, 128, 4, 81, 4) * 0.06f;
                 if (!frame)
                     return ClampedRgba(0.32f - noise, 0.4f - noise, 0.48f - noise);
                 return ClampedRgba(0.2f, 0.26f, 0.33f);
@@ -715,7 +715,7 @@ namespace VelleLix
             internal (float, float, float, float) SampleCheckerTexture(int x, int y)
             {
                 // Uses a 2 x 2 px checker plus grit and noise.
-                float dark = ((x / 2 + y / 2) % 2 == 0 ? kGrowRate : 0f) + hash(x, y, 91) * 0.07f + FractalNoise(x, y, 128, 6, 92, 4) * 0.08f;
+                float dark = ((x / 2 + y / 2) % 2 == 0 ? 0.03f : 0f) + hash(x, y, 91) * 0.07f + FractalNoise(x, y, 128, 6, 92, 4) * 0.08f;
                 return ClampedRgba(0.45f - dark, 0.44f - dark, 0.42f - dark);
             }
 
@@ -726,13 +726,13 @@ namespace VelleLix
                 float grit = hash(x, y, 101) * 0.08f;
                 if (!grout)
                     return ClampedRgba(0.88f - grit, 0.88f - grit, 0.86f - grit);
-                return ClampedRgba(kFrontRow, kFrontRow, kFrontRow);
+                return ClampedRgba(0.95f, 0.95f, 0.95f);
             }
 
             internal (float, float, float, float) SampleWaterTexture(int x, int y)
             {
                 float ripple = FractalNoise(x, y, 64, 4, 111, 4) * 0.04f;
-                return ClampedRgba(0.1f - ripple, SignTrimTint - ripple, 0.3f - ripple);
+                return ClampedRgba(0.1f - ripple, 0.16f - ripple, 0.3f - ripple);
             }
 
             internal (float, float, float, float) SampleSignTexture(int x, int y)
@@ -743,7 +743,7 @@ namespace VelleLix
                 float grit = hash(x, y, 121) * 0.04f;
                 if (!stripe)
                     return ClampedRgba(0.42f - grit, 0.48f - grit, 0.55f - grit);
-                return ClampedRgba(kPricePerLitre, 0.17f, 0.2f);
+                return ClampedRgba(0.15f, 0.17f, 0.2f);
             }
         }
     }
