@@ -13,7 +13,7 @@ namespace VelleLix
            cell block box. */
         private static void roomIntruders()
         {
-            var lo = stPoint(RoomMinX,-3.3f,-3.0f); var hi = stPoint(kLand,-0.45000005f,6f);
+            var lo = stPoint(RoomMinX,-kDown,kRoomZ0); var hi = stPoint(kLand,kRoomH-kDown,kRoomZ1);
             // stPoint may return the corners in either order, so the box is rebuilt axis by axis.
             var mn = MakeVec(MathF.Min(lo.x,hi.x),MathF.Min(lo.y,hi.y),MathF.Min(lo.z,hi.z));
             var mx = MakeVec(MathF.Max(lo.x,hi.x),MathF.Max(lo.y,hi.y),MathF.Max(lo.z,hi.z));
@@ -490,7 +490,7 @@ namespace VelleLix
             else {
                 // Without displays, a ray is cast 4 m down from 3 m in front of the sign; on a
                 // miss the player's height is used.
-                var t0=new Vec3(s.a.x+s.f.x*3,playerPos().y+kToastPx,s.a.z+s.f.z*3);
+                var t0=new Vec3(s.a.x+s.f.x*3,playerPos().y+1.5f,s.a.z+s.f.z*3);
                 s.floorY=rayHit(t0,MakeVec(0,-1,0),4,out var o)?o.y:playerPos().y;
             }
             s.q=YawRotation(s.f);
@@ -517,15 +517,15 @@ namespace VelleLix
             if (!storeFrame(out sc.frame)) return null;
             var s = sc.frame;
             var up = new Vec3(0,1,0); var down = new Vec3(0,-1,0);
-            var probe = new Vec3(kStair0,0.93f,kStair0);
+            var probe = new Vec3(0.25f,0.93f,0.25f);
             int alcove = 0, huddle = 0;
             for (int i = 0; i < SCAN_NU; i++) for (int j = 0; j < SCAN_NV; j++) {
                 var top = framePoint(in s, scanU(i), scanV(j), 1f);
                 // Status 1 needs a hit overhead within 12 m and ground within 1.6 m below, at most
-                // kStair0 from the floor height. Status 2 also needs the box check at 1.07 m to
+                // 0.25 m from the floor height. Status 2 also needs the box check at 1.07 m to
                 // find nothing.
                 if(rayHit(top,up,12,out var cap) && rayHit(top,down,1.6f,out var ground)
-                   && MathF.Abs(ground.y-s.floorY) <= kStair0) {
+                   && MathF.Abs(ground.y-s.floorY) <= 0.25f) {
                     sc.cell[i,j] = C_INSIDE; alcove++;
                     var pos = framePoint(in s,scanU(i),scanV(j),1.07f);
                     if(overlapCount(pos, probe, s.q) == 0) { sc.cell[i,j] = C_OPEN; huddle++; }
@@ -615,10 +615,10 @@ namespace VelleLix
             for(int s=-1;s<=1;s+=2) {
                 var px=x+s*(len/2f-.08f);
                 solidCube(parentT,new Vec3(px,.50f,z),new Vec3(.050f,1,.050f),postMat);
-                solidCube(parentT,new Vec3(px,kGrowRate,z),new Vec3(.12f,kSillLift,.50f),footMat);
+                solidCube(parentT,new Vec3(px,0.03f,z),new Vec3(.12f,0.06f,.50f),footMat);
             }
             // The stripe texture repeats once per 0.60 m of rail.
-            solidCube(parentT,new Vec3(x,.82f,z-kGrowRate),new Vec3(len,.24f,.025f),
+            solidCube(parentT,new Vec3(x,.82f,z-0.03f),new Vec3(len,.24f,.025f),
                       litMaterial(new Color(1,1,1,1),stripeTex,len/.60f));
         }
 
@@ -645,17 +645,17 @@ namespace VelleLix
 
         static bool rectOpen(StoreScan sc, float u0, float u1, float v0, float v1) {
             // The 1e-3 slack keeps the far edge in despite float drift.
-            for (float u=u0; u<=u1+1e-3f; u+=kStair0)
-                for (float v=v0; v<=v1+1e-3f; v+=kStair0)
+            for (float u=u0; u<=u1+1e-3f; u+=0.25f)
+                for (float v=v0; v<=v1+1e-3f; v+=0.25f)
                     if (!openAt(sc,u,v)) return false;
             return true;
         }
 
         static bool siteFree(StoreScan sc, float u, float v, float w, float d) {
             float u0=u-d/2, u1=u+d/2, v0=v-w/2, v1=v+w/2;
-            // The step keeps samples along the longer side no more than kStair0 apart; both pairs
+            // The step keeps samples along the longer side no more than 0.25 m apart; both pairs
             // of sides are walked together.
-            for (float f=0; f<=1.0001f; f+=kStair0/MathF.Max(w,d)) {
+            for (float f=0; f<=1.0001f; f+=0.25f/MathF.Max(w,d)) {
                 float pu=u0+(u1-u0)*f, pv=v0+(v1-v0)*f;
                 if (pu<=u1 && (!openAt(sc,pu,v0)||!openAt(sc,pu,v1))) return false;
                 if (pv<=v1 && (!openAt(sc,u0,pv)||!openAt(sc,u1,pv))) return false;
