@@ -139,8 +139,8 @@ namespace VelleLix
             public readonly IntPtr[] jetGo = new IntPtr[2];
             public readonly IntPtr[] jetMesh = new IntPtr[2];
             public readonly IntPtr[] jetMat = new IntPtr[2];
-            public readonly Ring[] rings = new Ring[6];
-            public readonly (IntPtr, IntPtr)[] ringImg = new (IntPtr, IntPtr)[6];
+            public readonly Ring[] rings = new Ring[kRingPool];
+            public readonly (IntPtr, IntPtr)[] ringImg = new (IntPtr, IntPtr)[kRingPool];
             public readonly Vec3[] rope = new Vec3[20], ropePrev = new Vec3[20];
             public readonly Vec3[] rise = new Vec3[20];
             public Vec3 ropeTail, ropeFrom, nozzleAt, nozzleDir;
@@ -219,17 +219,17 @@ namespace VelleLix
             public Quat hipsRot0;
             public float floor;
             public bool up;
-            public readonly IntPtr[] bones = new IntPtr[15];
-            public readonly Vec3[] points = new Vec3[15];
-            public readonly Vec3[] prevPoints = new Vec3[15];
-            public readonly Quat[] stand = new Quat[15];
-            public readonly Quat[] lie = new Quat[15];
+            public readonly IntPtr[] bones = new IntPtr[RagPointCount];
+            public readonly Vec3[] points = new Vec3[RagPointCount];
+            public readonly Vec3[] prevPoints = new Vec3[RagPointCount];
+            public readonly Quat[] stand = new Quat[RagPointCount];
+            public readonly Quat[] lie = new Quat[RagPointCount];
         }
         private sealed class StoreScan
         {
             public StoreFrame frame;
             public int reached;
-            public readonly byte[,] cell = new byte[80, 160];
+            public readonly byte[,] cell = new byte[SCAN_NU, SCAN_NV];
         }
         private sealed class TextImg
         {
