@@ -518,7 +518,7 @@ namespace VelleLix
             var s = sc.frame;
             var up = new Vec3(0,1,0); var down = new Vec3(0,-1,0);
             var probe = new Vec3(0.25f,0.93f,0.25f);
-            int alcove = 0, huddle = 0;
+            int inside = 0, open = 0;
             for (int i = 0; i < SCAN_NU; i++) for (int j = 0; j < SCAN_NV; j++) {
                 var top = framePoint(in s, scanU(i), scanV(j), 1f);
                 // Status 1 needs a hit overhead within 12 m and ground within 1.6 m below, at most
@@ -526,16 +526,16 @@ namespace VelleLix
                 // find nothing.
                 if(rayHit(top,up,12,out var cap) && rayHit(top,down,1.6f,out var ground)
                    && MathF.Abs(ground.y-s.floorY) <= 0.25f) {
-                    sc.cell[i,j] = C_INSIDE; alcove++;
+                    sc.cell[i,j] = C_INSIDE; inside++;
                     var pos = framePoint(in s,scanU(i),scanV(j),1.07f);
-                    if(overlapCount(pos, probe, s.q) == 0) { sc.cell[i,j] = C_OPEN; huddle++; }
+                    if(overlapCount(pos, probe, s.q) == 0) { sc.cell[i,j] = C_OPEN; open++; }
                 }
             }
             // Pick near the middle of the open region, so the first neighbour is into the store rather than into a wall
             int si = -1, sj = -1; float best = 1e9f;
             for (int i = 0; i < SCAN_NU; i++) for (int j = 0; j < SCAN_NV; j++)
                 if (sc.cell[i,j] == C_OPEN) { float du = scanU(i) - 2.5f, dv = scanV(j) - 0.97f; float d = du*du+dv*dv; if (d < best) { best = d; si = i; sj = j; } }
-            if (si < 0) { ld_log($"scan: no open floor ({alcove} inside)"); return null; }
+            if (si < 0) { ld_log($"scan: no open floor ({inside} inside)"); return null; }
             // Each cell is marked 3 before it is queued, so it enters only once and a queue the
             // size of the grid cannot overflow.
             var queue = new int[SCAN_NU * SCAN_NV]; int h = 0, n = 0; sc.cell[si,sj] = C_REACHED; queue[n++] = si * SCAN_NV + sj;
@@ -555,7 +555,7 @@ namespace VelleLix
             sc.reached = n;
             int maxI=0, loJ=SCAN_NV, hiJ=0;
             for (int i=0;i<SCAN_NU;i++) for (int j=0;j<SCAN_NV;j++) if (sc.cell[i,j]==C_REACHED) { maxI=Math.Max(maxI,i); loJ=Math.Min(loJ,j); hiJ=Math.Max(hiJ,j); }
-            ld_log(FormattableString.Invariant($"scan: {alcove} inside, {huddle} open, {n} reached; floor {s.floorY:F2}, reached depth to {scanU(maxI):F1} m, side {scanV(loJ):F1} … {scanV(hiJ):F1} m"));
+            ld_log(FormattableString.Invariant($"scan: {inside} inside, {open} open, {n} reached; floor {s.floorY:F2}, reached depth to {scanU(maxI):F1} m, side {scanV(loJ):F1} … {scanV(hiJ):F1} m"));
             return sc;
         }
 
