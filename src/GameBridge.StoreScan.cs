@@ -635,7 +635,7 @@ namespace VelleLix
 
         static void movePlayer(Vec3 p) {
             gameCall(new[]{"=FirstPersonController.get_transform","set_position",
-                     FormattableString.Invariant($"{(float)p.x:G6},{(float)p.y:G6},{(float)p.z:G6}")});
+                     FormattableString.Invariant($"{p.x:G6},{p.y:G6},{p.z:G6}")});
         }
 
         static bool openAt(StoreScan sc, float u, float v) {
