@@ -532,7 +532,7 @@ public static partial class GameBridge
         g_hoseNrm = keep(textureFromPNG(rawPixels(128, 128, DelegateCache.Instance.SampleNormalMap)));
         g_hoseTex = keep(noiseTexture(0.72, 0.09, 0.07, 0.08, 17));
         g_metalTex = keep(brushedTexture(0.78, 0.79, 0.81));
-        g_ringTex = keep(textureFromPNG(rawPixels(128, 128, DelegateCache.Instance.SampleSpotlight)));
+        g_ringTex = keep(textureFromPNG(rawPixels(128, 128, DelegateCache.Instance.SampleSplashRing)));
         g_jetTex = keep(textureFromPNG(drawPNG(32, 32, DelegateCache.Instance.DrawGlowDot)));
         nint hose = litMaterial(new Color(1f, 1f, 1f, 1f), live(g_hoseTex), 1f);
         call(ClassHandles.Material, hose, "SetTexture", 2, "System.String,UnityEngine.Texture", ToIl2CppString("_BumpMap"), live(g_hoseNrm));

@@ -541,7 +541,7 @@ namespace VelleLix
                 return (shade, shade, shade, 1f);
             }
 
-            internal (float, float, float, float) SampleSpotlight(int x, int y)
+            internal (float, float, float, float) SampleSplashRing(int x, int y)
             {
                 // Centring on 63.5 over a 64 px half-width makes dist 1 the edge of a 128 px
                 // square's inscribed circle.
