@@ -728,8 +728,8 @@ public static partial class GameBridge
             for (var ri = 0; ri < rs.Length; ri++)
                 for (var ci = 0; ci < cs.Length; ci++)
                 {
-                    if (!rayHit(framePoint(f, rs[ri], cs[ci], 4), new Vec3(0, -1, 0), kToastGap, out var hit)) continue;
-                    if (Math.Abs(hit.y - f.floorY) > kToastPx) continue;                        // solid floor only, never a shelf
+                    if (!rayHit(framePoint(f, rs[ri], cs[ci], 4), new Vec3(0, -1, 0), 10f, out var hit)) continue;
+                    if (Math.Abs(hit.y - f.floorY) > 1.5f) continue;                            // solid floor only, never a shelf
                     if (mode == 0 && rayHit(new Vec3(hit.x, hit.y + 0.4f, hit.z), new Vec3(0, 1, 0), 8, out _))
                         continue;                                                               // overhanging ceiling
                     // Move the stand up to 0.24 m before the nearest wall ahead.
@@ -748,7 +748,7 @@ public static partial class GameBridge
                     if (gapBest < 4) hit = new Vec3(hit.x + f.f.x * (gapBest - 0.24f), hit.y, hit.z + f.f.z * (gapBest - 0.24f));
                     // The stand's volume is checked after the move. Any overlap rejects the
                     // candidate.
-                    if (overlapCount(new Vec3(hit.x - f.f.x * .1f, hit.y + 1.75f, hit.z - f.f.z * .1f), new Vec3(kToastPx, 1.35f, .12f), f.q) != 0)
+                    if (overlapCount(new Vec3(hit.x - f.f.x * .1f, hit.y + 1.75f, hit.z - f.f.z * .1f), new Vec3(1.5f, 1.35f, .12f), f.q) != 0)
                         continue;
                     at = hit; fwd = f.f;
                     return true;
