@@ -365,7 +365,7 @@ public static partial class GameBridge
         return f;
     }
 
-    private static (string name, bool rounded) toastFace()
+    private static (string name, bool bold) toastFace()
     {
         var fam = toastFont(out var style);
         return style != FontStyle.Regular ? (fam.Name, true) : (fam.Name, false);
@@ -374,14 +374,14 @@ public static partial class GameBridge
     private static double toastMeasure(string s, double size)
     {
         if (string.IsNullOrEmpty(s)) return 0;
-        var (face, rounded) = toastFace();
-        return textWidth(s, face, rounded, size);
+        var (face, bold) = toastFace();
+        return textWidth(s, face, bold, size);
     }
 
     private static TextShape toastPath(string s, double size, double x, double y, double maxW)
     {
-        var (face, rounded) = toastFace();
-        return textShape(s, face, rounded, size, x, y, maxW, 24);
+        var (face, bold) = toastFace();
+        return textShape(s, face, bold, size, x, y, maxW, 24);
     }
 
     private static void toastLine(CanvasGraphics ctx, string s, double size, double x, double y, double maxW, double bold)
@@ -389,8 +389,8 @@ public static partial class GameBridge
         using var shape = toastPath(s, size, x, y, maxW);
         if (shape.Empty) return;
         if (bold <= 0) { paintText(ctx.g, shape, ctx.FillBrush, 0); return; }
-        using var pen = new SolidBrush(ctx.StrokeColor);
-        paintText(ctx.g, shape, pen, bold);
+        using var brush = new SolidBrush(ctx.StrokeColor);
+        paintText(ctx.g, shape, brush, bold);
     }
 
     // Soft shadow: the path is filled and stroked five times in translucent
