@@ -981,7 +981,7 @@ public static partial class GameBridge
             // The PNG is built on this thread, and the result is handed to the main loop through
             // post.
             state.png = viewerTagPNG(ViewerName, picture);
-            post(state.jr);
+            post(state.ShowTag);
         }
     }
 
@@ -995,7 +995,7 @@ public static partial class GameBridge
         /// units at 2 mm each (1.2 m wide). viewerTagsTick keeps it over the customer, turned to the
         /// camera, and steps its frames. The loader's handle on the customer becomes the tag's.
         /// </summary>
-        internal unsafe void jr()
+        internal unsafe void ShowTag()
         {
             nint custH = Loader.custH;
             nint tex = g_ready && png != null && unityAlive(Il2CppNative.il2cpp_gchandle_get_target(custH)) ? textureFromPNG(png) : IntPtr.Zero;
@@ -1157,7 +1157,7 @@ public static partial class GameBridge
             ToastAvatarState state = new ToastAvatarState();
             state.Loader = this;
             state.png = toastAvatarPNG(Picture, ViewerName);
-            post(state.kj);
+            post(state.ShowAvatar);
         }
     }
 
@@ -1170,7 +1170,7 @@ public static partial class GameBridge
         /// On the main thread: the new avatar replaces the toast's old one, unless the toast is
         /// gone meanwhile. The old texture goes back to the pool.
         /// </summary>
-        internal void kj()
+        internal void ShowAvatar()
         {
             Toast toast = Loader.toast;
             nint raw = g_toasts.Contains(toast) ? live(toast.avatarImage) : IntPtr.Zero;
@@ -1235,7 +1235,7 @@ public static partial class GameBridge
                 return;
             }
             timedOut = true;
-            kv();
+            Finish();
         }
 
         /// <summary>
@@ -1287,13 +1287,13 @@ public static partial class GameBridge
             {
                 Session.ready = true;
                 coopMoneyLog("after");
-                kv();
+                Finish();
             }
         }
 
         // The room has settled after the co-op reset, or waiting for it timed out: the actions
         // held meanwhile run now.
-        void kv()
+        void Finish()
         {
             finished = true;
             freeHandle(ref Session.NameHandle, false);
@@ -1328,7 +1328,7 @@ public static partial class GameBridge
             state.tries = 0;
             // Polls every 0.25 s for up to 160 s, which is about 640 checks. OnTimeout reports
             // only if the wait did not finish.
-            every(0.25, 160d, state.ld, state.OnTimeout);
+            every(0.25, 160d, state.Look, state.OnTimeout);
         }
     }
 
@@ -1348,7 +1348,7 @@ public static partial class GameBridge
         {
             if (!finished)
             {
-                lc("timed out");
+                Fail("timed out");
             }
         }
 
@@ -1357,7 +1357,7 @@ public static partial class GameBridge
         /// Out of it, a rejoin of the room is asked for every 10 s, five times at most; back in it
         /// with the store loaded, the wait ends after 2 s more and the held actions run.
         /// </summary>
-        internal void ld(double t)
+        internal void Look(double t)
         {
             if (finished)
             {
@@ -1381,7 +1381,7 @@ public static partial class GameBridge
                 tStage = t;
                 if (++rejoin > 5)
                 {
-                    lc("no way back into the room");
+                    Fail("no way back into the room");
                     return;
                 }
                 g_coopRejoinAsked = true;
@@ -1405,7 +1405,7 @@ public static partial class GameBridge
         }
 
         // The way back failed: it is reported, and the held actions run all the same.
-        void lc(string why)
+        void Fail(string why)
         {
             finished = true;
             coopResetFailed(why);
@@ -1423,11 +1423,11 @@ public static partial class GameBridge
 
         internal string ReadName(JsonElement p)
         {
-            return lg(jtext(p));
+            return FillIn(jtext(p));
         }
 
         // A catalog text with this action's values put in: {amount}, {count} and {name}.
-        string lg(string t)
+        string FillIn(string t)
         {
             return t?.Replace("{amount}", fmt(amount)).Replace("{count}", count.ToString()).Replace("{name}", name ?? "");
         }
