@@ -444,13 +444,13 @@ public static partial class GameBridge
         var x = 8.0;
         var maxW = W - 24;
         // The image is ten frames of H pixels each stacked vertically, 1560 in total.
-        return drawPNG(W, H * 10, o =>
+        return drawPNG(W, H * kToastFrames, o =>
         {
-            using var ctx = new CanvasGraphics(o, H * 10);
+            using var ctx = new CanvasGraphics(o, H * kToastFrames);
             using var bigShape = toastPath(big, bigSize, x, bigY, maxW);
             using var smallShape = toastPath(small, smallSize, x, smallY, maxW);
             using var brush = new SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(.03, .03, .04, .95)));
-            for (var i = 0; i < 10; i++)
+            for (var i = 0; i < kToastFrames; i++)
             {
                 var state = ctx.g.Save();
                 ctx.g.TranslateTransform(0, i * H);
