@@ -365,7 +365,7 @@ public static partial class GameBridge
         return f;
     }
 
-    private static (string name, bool rounded) toastFace()
+    private static (string name, bool bold) toastFace()
     {
         var fam = toastFont(out var style);
         return style != FontStyle.Regular ? (fam.Name, true) : (fam.Name, false);
@@ -374,14 +374,14 @@ public static partial class GameBridge
     private static double toastMeasure(string s, double size)
     {
         if (string.IsNullOrEmpty(s)) return 0;
-        var (face, rounded) = toastFace();
-        return textWidth(s, face, rounded, size);
+        var (face, bold) = toastFace();
+        return textWidth(s, face, bold, size);
     }
 
     private static TextShape toastPath(string s, double size, double x, double y, double maxW)
     {
-        var (face, rounded) = toastFace();
-        return textShape(s, face, rounded, size, x, y, maxW, 24);
+        var (face, bold) = toastFace();
+        return textShape(s, face, bold, size, x, y, maxW, 24);
     }
 
     private static void toastLine(CanvasGraphics ctx, string s, double size, double x, double y, double maxW, double bold)
@@ -389,8 +389,8 @@ public static partial class GameBridge
         using var shape = toastPath(s, size, x, y, maxW);
         if (shape.Empty) return;
         if (bold <= 0) { paintText(ctx.g, shape, ctx.FillBrush, 0); return; }
-        using var pen = new SolidBrush(ctx.StrokeColor);
-        paintText(ctx.g, shape, pen, bold);
+        using var brush = new SolidBrush(ctx.StrokeColor);
+        paintText(ctx.g, shape, brush, bold);
     }
 
     // Soft shadow: the path is filled and stroked five times in translucent
@@ -444,13 +444,13 @@ public static partial class GameBridge
         var x = 8.0;
         var maxW = W - 24;
         // The image is ten frames of H pixels each stacked vertically, 1560 in total.
-        return drawPNG(W, H * 10, o =>
+        return drawPNG(W, H * kToastFrames, o =>
         {
-            using var ctx = new CanvasGraphics(o, H * 10);
+            using var ctx = new CanvasGraphics(o, H * kToastFrames);
             using var bigShape = toastPath(big, bigSize, x, bigY, maxW);
             using var smallShape = toastPath(small, smallSize, x, smallY, maxW);
             using var brush = new SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(.03, .03, .04, .95)));
-            for (var i = 0; i < 10; i++)
+            for (var i = 0; i < kToastFrames; i++)
             {
                 var state = ctx.g.Save();
                 ctx.g.TranslateTransform(0, i * H);
@@ -728,8 +728,8 @@ public static partial class GameBridge
             for (var ri = 0; ri < rs.Length; ri++)
                 for (var ci = 0; ci < cs.Length; ci++)
                 {
-                    if (!rayHit(framePoint(f, rs[ri], cs[ci], 4), new Vec3(0, -1, 0), kToastGap, out var hit)) continue;
-                    if (Math.Abs(hit.y - f.floorY) > kToastPx) continue;                        // solid floor only, never a shelf
+                    if (!rayHit(framePoint(f, rs[ri], cs[ci], 4), new Vec3(0, -1, 0), 10f, out var hit)) continue;
+                    if (Math.Abs(hit.y - f.floorY) > 1.5f) continue;                            // solid floor only, never a shelf
                     if (mode == 0 && rayHit(new Vec3(hit.x, hit.y + 0.4f, hit.z), new Vec3(0, 1, 0), 8, out _))
                         continue;                                                               // overhanging ceiling
                     // Move the stand up to 0.24 m before the nearest wall ahead.
@@ -748,7 +748,7 @@ public static partial class GameBridge
                     if (gapBest < 4) hit = new Vec3(hit.x + f.f.x * (gapBest - 0.24f), hit.y, hit.z + f.f.z * (gapBest - 0.24f));
                     // The stand's volume is checked after the move. Any overlap rejects the
                     // candidate.
-                    if (overlapCount(new Vec3(hit.x - f.f.x * .1f, hit.y + 1.75f, hit.z - f.f.z * .1f), new Vec3(kToastPx, 1.35f, .12f), f.q) != 0)
+                    if (overlapCount(new Vec3(hit.x - f.f.x * .1f, hit.y + 1.75f, hit.z - f.f.z * .1f), new Vec3(1.5f, 1.35f, .12f), f.q) != 0)
                         continue;
                     at = hit; fwd = f.f;
                     return true;
