@@ -227,7 +227,7 @@ public static partial class GameBridge
     {
         g_arrest = Arrest.WalkBack;
         // The car is handed to g_leaving and g_car is cleared, so the arrest no longer owns it.
-        g_walkUntil = now() + kFireMaxLife;
+        g_walkUntil = now() + 300.0;
         if (g_car != null)
         {
             g_car.stopAt = -1f;
@@ -626,7 +626,7 @@ public static partial class GameBridge
         primitive(3, t, MakeVec(0f, y0 + 1.47f, -0.2f), MakeVec(1.5f, 0.05f, 2.0f), white, false);
         foreach (float wx in new[] { -0.85f, 0.85f })
             foreach (float wz in new[] { -1.4f, 1.4f })
-                turn(primitive(2, t, MakeVec(wx, y0 + 0.33f, wz), MakeVec(0.66f, 0.12f, 0.66f), tyre, false), 0f, 0f, kHoseMax);
+                turn(primitive(2, t, MakeVec(wx, y0 + 0.33f, wz), MakeVec(0.66f, 0.12f, 0.66f), tyre, false), 0f, 0f, 90f);
         foreach (float hx in new[] { -0.6f, 0.6f })
             primitive(3, t, MakeVec(hx, y0 + 0.7f, 2.26f), MakeVec(0.35f, 0.12f, 0.03f), Glow(1f, 0.97f, 0.85f), false);
         // Light bar on the roof.
@@ -1374,37 +1374,37 @@ public static partial class GameBridge
         SurfacedBox(rt, InnerLeftX, 0f, InnerFrontZ, InnerRightX, kFloorH, z1, g_sPaint, true);
         SurfacedBox(rt, InnerLeftX, -0.2f, -0.14f, InnerRightX, 0.02f, RoomBackZ, g_sTerrazzo, true);
         SurfacedBox(rt, kStair0, -0.2f, RoomBackZ, InnerRightX, 0.02f, InnerFrontZ, g_sTerrazzo, true);
-        SurfacedBox(rt, InnerLeftX, 2.97f, SignTrimTint, InnerRightX, kFloorH, InnerFrontZ, g_sCeiling, false);
+        SurfacedBox(rt, InnerLeftX, 2.97f, 0.16f, InnerRightX, kFloorH, InnerFrontZ, g_sCeiling, false);
         // Ceiling light panels.
         foreach ((float cx, float cz) in new[] { (-2.4f, 1.2f), (0f, 1.2f), (2.6f, 1.2f),
-                                                 (-1.6f, 3.1f), (kDeskX, 3.1f) })
+                                                 (-1.6f, 3.1f), (2.2f, 3.1f) })
         {
             PrimitiveBox(rt, cx - 0.30f, 2.95f, cz - 0.30f, cx + 0.30f, 2.97f, cz + 0.30f,
                 Glow(1f, 0.98f, 0.93f), false);
         }
-        pointLight(rt, MakeVec(-2.0f, 2.7f, 1.2f), new Color(1f, kFrontRow, 0.87f, 1f), 1.3f, 7f);
-        pointLight(rt, MakeVec(2.4f,  2.7f, 1.2f), new Color(1f, kFrontRow, 0.87f, 1f), 1.3f, 7f);
-        pointLight(rt, MakeVec(1.6f,  2.7f, 3.1f), new Color(kFrontRow, 0.97f, 1f, 1f), 1.0f, 6f);
+        pointLight(rt, MakeVec(-2.0f, 2.7f, 1.2f), new Color(1f, 0.95f, 0.87f, 1f), 1.3f, 7f);
+        pointLight(rt, MakeVec(2.4f,  2.7f, 1.2f), new Color(1f, 0.95f, 0.87f, 1f), 1.3f, 7f);
+        pointLight(rt, MakeVec(1.6f,  2.7f, 3.1f), new Color(0.95f, 0.97f, 1f, 1f), 1.0f, 6f);
         // Partition between the lobby and the corridor, with its doorway.
         SurfacedBox(rt, InnerLeftX, 0f, kPartZ, kDoor0, kFloorH, RoomBackZ, g_sPaint, true);
         SurfacedBox(rt, kDoor1, 0f, kPartZ, InnerRightX, kFloorH, RoomBackZ, g_sPaint, true);
-        SurfacedBox(rt, kDoor0, kDeskX, kPartZ, kDoor1, kFloorH, RoomBackZ, g_sPaint, true);
+        SurfacedBox(rt, kDoor0, 2.2f, kPartZ, kDoor1, kFloorH, RoomBackZ, g_sPaint, true);
         nint bark = M(0.12f, 0.12f, 0.13f);
-        PrimitiveBox(rt, 1.10f, 0f, 2.27f, kDoor0, 2.25f, RoomBackZ + kGrowRate, bark, false);
-        PrimitiveBox(rt, kDoor1, 0f, 2.27f, 2.10f, 2.25f, RoomBackZ + kGrowRate, bark, false);
-        PrimitiveBox(rt, 1.10f, kDeskX, 2.27f, 2.10f, 2.25f, RoomBackZ + kGrowRate, bark, false);
+        PrimitiveBox(rt, 1.10f, 0f, 2.27f, kDoor0, 2.25f, RoomBackZ + 0.03f, bark, false);
+        PrimitiveBox(rt, kDoor1, 0f, 2.27f, 2.10f, 2.25f, RoomBackZ + 0.03f, bark, false);
+        PrimitiveBox(rt, 1.10f, 2.2f, 2.27f, 2.10f, 2.25f, RoomBackZ + 0.03f, bark, false);
         SurfacedBox(rt, 2.10f, 0.02f, RoomBackZ, 2.98f, 2.18f, RoomBackZ + 0.05f, g_sLocker, false);
         PlaceSign(rt, MakeVec(1.60f, 2.5f, 2.27f), 0f, 0.90f, 0.22f, "CELLS", g_matStNavy(),
              new Color(1f, 1f, 1f, 1f), 1.2f);
-        SurfacedBox(rt, InnerLeftX, 0.02f, SignTrimTint, InnerLeftX + 0.02f, 1.0f, kPartZ, g_sNavy, false);
+        SurfacedBox(rt, InnerLeftX, 0.02f, 0.16f, InnerLeftX + 0.02f, 1.0f, kPartZ, g_sNavy, false);
         SurfacedBox(rt, InnerLeftX, 0.02f, 2.28f, 1.1f, 1.0f, kPartZ, g_sNavy, false);
-        PrimitiveBox(rt, InnerLeftX, 1.0f, SignTrimTint, InnerLeftX + kGrowRate, 1.05f, kPartZ, M(0.72f, 0.70f, 0.62f), false);
+        PrimitiveBox(rt, InnerLeftX, 1.0f, 0.16f, InnerLeftX + 0.03f, 1.05f, kPartZ, M(0.72f, 0.70f, 0.62f), false);
         PrimitiveBox(rt, InnerLeftX, 1.0f, 2.27f, 1.1f, 1.05f, kPartZ, M(0.72f, 0.70f, 0.62f), false);
         PrimitiveBox(rt, InnerLeftX, 0.02f, RoomBackZ, InnerLeftX + 0.02f, 0.12f, InnerFrontZ, M(0.20f, 0.20f, 0.22f), false);
     }
 
     // The navy used on police signage.
-    static nint g_matStNavy() { return M(kSillLift, 0.12f, 0.32f); }
+    static nint g_matStNavy() { return M(0.06f, 0.12f, 0.32f); }
 
     static void buildLobby(nint rt)
     {
@@ -1419,46 +1419,46 @@ public static partial class GameBridge
         for (int i = 0; i < 3; i++)
         {
             // Three posts spread evenly from z 0.56.
-            float mz = 0.56f + i * (zn - SignTrimTint - 0.5f) / 2f;
+            float mz = 0.56f + i * (zn - 0.16f - 0.5f) / 2f;
             SurfacedBox(rt, 2.4f, 1.1f, mz - 0.02f, 2.44f, 1.85f, mz + 0.02f, g_sSteel, false);
         }
         PrimitiveBox(rt, 2.41f, 1.12f, 0.56f, 2.43f, 1.83f, zn - 0.1f, glassMat(), false);
         SurfacedBox(rt, 2.4f, 1.81f, 0.56f, 2.44f, 1.85f, zn - 0.1f, g_sSteel, false);
         // Back desk with a monitor.
-        SurfacedBox(rt, 2.7f, 0.72f, 0.66f, kCarAccel, 0.76f, zn - 0.1f, g_sWood, false);
-        float mcz = (SignTrimTint + zn) / 2f;
-        PrimitiveBox(rt, 2.75f, 0.76f, mcz - kPricePerLitre, kRoomH, 0.78f, mcz + kPricePerLitre, bark, false);
-        PrimitiveBox(rt, 2.78f, 0.78f, mcz - kGrowRate, 2.82f, 0.98f, mcz + kGrowRate, bark, false);
+        SurfacedBox(rt, 2.7f, 0.72f, 0.66f, 3.2f, 0.76f, zn - 0.1f, g_sWood, false);
+        float mcz = (0.16f + zn) / 2f;
+        PrimitiveBox(rt, 2.75f, 0.76f, mcz - 0.15f, 2.85f, 0.78f, mcz + 0.15f, bark, false);
+        PrimitiveBox(rt, 2.78f, 0.78f, mcz - 0.03f, 2.82f, 0.98f, mcz + 0.03f, bark, false);
         PrimitiveBox(rt, 2.72f, 0.96f, mcz - 0.3f, 2.78f, 1.28f, mcz + 0.3f, bark, false);
         PrimitiveBox(rt, 2.78f, 0.98f, mcz - 0.28f, 2.785f, 1.26f, mcz + 0.28f, Glow(0.35f, 0.55f, 0.80f), false);
-        PrimitiveBox(rt, 2.86f, 0.76f, mcz - kStair0, 3f, 0.78f, mcz + 0.2f, M(0.20f, 0.20f, 0.22f), false);
-        PrimitiveBox(rt, 2.9f, 0.76f, zn - 0.45f, 3.1f, 0.84f, zn - kStair0, bark, false);
-        PrimitiveBox(rt, 2.14f, 1.1f, 0.76f, 2.4f, 1.11f, 1.11f, M(0.97f, 0.97f, kFrontRow), false);
-        primitive(2, rt, MakeVec(2.25f, 1.13f, zn - 0.35f), MakeVec(0.09f, kGrowRate, 0.09f),
+        PrimitiveBox(rt, 2.86f, 0.76f, mcz - 0.25f, 3f, 0.78f, mcz + 0.2f, M(0.20f, 0.20f, 0.22f), false);
+        PrimitiveBox(rt, 2.9f, 0.76f, zn - 0.45f, 3.1f, 0.84f, zn - 0.25f, bark, false);
+        PrimitiveBox(rt, 2.14f, 1.1f, 0.76f, 2.4f, 1.11f, 1.11f, M(0.97f, 0.97f, 0.95f), false);
+        primitive(2, rt, MakeVec(2.25f, 1.13f, zn - 0.35f), MakeVec(0.09f, 0.03f, 0.09f),
                   M(0.85f, 0.68f, 0.20f), false);
         // Officer's chair.
-        primitive(2, rt, MakeVec(3.55f, 0.22f, mcz), MakeVec(kSillLift, 0.22f, kSillLift), bark, false);
-        PrimitiveBox(rt, 3.33f, 0.44f, mcz - 0.22f, 3.77f, kSeatHipY, mcz + 0.22f, M(kPricePerLitre, kPricePerLitre, 0.17f), false);
-        PrimitiveBox(rt, 3.73f, kSeatHipY, mcz - 0.22f, 3.8f, 1.05f, mcz + 0.22f, M(kPricePerLitre, kPricePerLitre, 0.17f), false);
-        PlaceSign(rt, MakeVec(2.15f, 2.45f, (SignTrimTint + zn) / 2f), kHoseMax, kToastPx, 0.30f,
-             "FRONT DESK", g_matStNavy(), new Color(1f, 1f, 1f, 1f), kToastPx);
+        primitive(2, rt, MakeVec(3.55f, 0.22f, mcz), MakeVec(0.06f, 0.22f, 0.06f), bark, false);
+        PrimitiveBox(rt, 3.33f, 0.44f, mcz - 0.22f, 3.77f, 0.52f, mcz + 0.22f, M(0.15f, 0.15f, 0.17f), false);
+        PrimitiveBox(rt, 3.73f, 0.52f, mcz - 0.22f, 3.8f, 1.05f, mcz + 0.22f, M(0.15f, 0.15f, 0.17f), false);
+        PlaceSign(rt, MakeVec(2.15f, 2.45f, (0.16f + zn) / 2f), 90f, 1.5f, 0.30f,
+             "FRONT DESK", g_matStNavy(), new Color(1f, 1f, 1f, 1f), 1.5f);
 
         // Waiting bench.
         float bx = InnerLeftX + 0.3f;
         SurfacedBox(rt, bx - 0.22f, 0.42f, 0.7f, bx + 0.22f, 0.47f, 2f, g_sWood, true);
-        SurfacedBox(rt, InnerLeftX + kGrowRate, 0.5f, 0.7f, InnerLeftX + 0.08f, kFrontRow, 2f, g_sWood, false);
+        SurfacedBox(rt, InnerLeftX + 0.03f, 0.5f, 0.7f, InnerLeftX + 0.08f, 0.95f, 2f, g_sWood, false);
         foreach (float lz in new[] { 0.8f, 1.35f, 1.9f })
-            SurfacedBox(rt, bx - 0.18f, 0f, lz - kGrowRate, bx + 0.18f, 0.42f, lz + kGrowRate, g_sSteelDesk, false);
+            SurfacedBox(rt, bx - 0.18f, 0f, lz - 0.03f, bx + 0.18f, 0.42f, lz + 0.03f, g_sSteelDesk, false);
         // Potted plant.
         primitive(2, rt, MakeVec(InnerLeftX + 0.3f, 0.22f, 0.46f), MakeVec(0.38f, 0.22f, 0.38f),
-                  M(kStair0, kStair0, 0.27f), true);
-        foreach ((float dx, float y, float dz, float s) in new[] { (0f, kSlope, 0f, 0.55f), (0.12f, 1f, 0.05f, 0.4f),
-                                                                   (-0.08f, kDoor0, -0.06f, 0.35f) })
+                  M(0.25f, 0.25f, 0.27f), true);
+        foreach ((float dx, float y, float dz, float s) in new[] { (0f, 0.75f, 0f, 0.55f), (0.12f, 1f, 0.05f, 0.4f),
+                                                                   (-0.08f, 1.15f, -0.06f, 0.35f) })
             primitive(0, rt, MakeVec(InnerLeftX + 0.3f + dx, y, 0.46f + dz), MakeVec(s, s * 1.2f, s),
-                      M(SignTrimTint, 0.42f, 0.18f), false);
+                      M(0.16f, 0.42f, 0.18f), false);
 
         // Cork board with posters.
-        PrimitiveBox(rt, -3f, kDoor0, zn - 0.04f, -1.3f, kDoor1, zn,
+        PrimitiveBox(rt, -3f, 1.15f, zn - 0.04f, -1.3f, 2.05f, zn,
             litMaterial(new Color(1f, 1f, 1f, 1f), live(g_stCorkTex), 3f), false);
         PrimitiveBox(rt, -3.03f, 1.12f, zn - 0.05f, -1.27f, 2.08f, zn - 0.035f, M(0.4f, 0.28f, 0.17f), false);
         nint poster = litMaterial(new Color(1f, 1f, 1f, 1f), live(g_stPosterTex), 1f);
@@ -1466,16 +1466,16 @@ public static partial class GameBridge
             primitive(5, rt, MakeVec(px, 1.6f, zn - 0.065f), MakeVec(0.34f, 0.47f, 1f), poster, false);
 
         // Water cooler.
-        SurfacedBox(rt, -0.95f, 0f, zn - 0.38f, -0.63f, kFrontRow, zn - kSillLift, g_sPaint, true);
-        primitive(2, rt, MakeVec(-0.79f, kDoor0, zn - 0.22f), MakeVec(0.24f, 0.2f, 0.24f),
+        SurfacedBox(rt, -0.95f, 0f, zn - 0.38f, -0.63f, 0.95f, zn - 0.06f, g_sPaint, true);
+        primitive(2, rt, MakeVec(-0.79f, 1.15f, zn - 0.22f), MakeVec(0.24f, 0.2f, 0.24f),
                   M(0.35f, 0.60f, 0.90f), false);
         // Wall clock.
         turn(primitive(2, rt, MakeVec(0f, 2.75f, 0.2f), MakeVec(0.34f, 0.015f, 0.34f),
-                       M(0.97f, 0.97f, kFrontRow), false), kHoseMax, 0f, 0f);
+                       M(0.97f, 0.97f, 0.95f), false), 90f, 0f, 0f);
         PrimitiveBox(rt, -0.01f, 2.75f, 0.22f, 0.01f, 2.87f, 0.23f, bark, false);
         PrimitiveBox(rt, 0f, 2.74f, 0.22f, 0.09f, 2.76f, 0.23f, bark, false);
         // Bin.
-        primitive(2, rt, MakeVec(-0.45f, 0.2f, zn - kStair0), MakeVec(0.3f, 0.2f, 0.3f),
+        primitive(2, rt, MakeVec(-0.45f, 0.2f, zn - 0.25f), MakeVec(0.3f, 0.2f, 0.3f),
                   M(0.3f, 0.32f, 0.35f), false);
         addDeskOfficer(rt, MakeVec(3.45f, 0.5f, mcz), -90f);
     }
@@ -1486,7 +1486,7 @@ public static partial class GameBridge
         // Row of lockers along the corridor wall.
         for (int i = 0; i < 6; i++)
         {
-            float lx = kDeskX + i * 0.5f;
+            float lx = 2.2f + i * 0.5f;
             // Stops before a locker would pass the inner right wall, so fewer than 6 may be
             // placed.
             if (lx + 0.48f > InnerRightX)
@@ -1496,12 +1496,12 @@ public static partial class GameBridge
             SurfacedBox(rt, lx + 0.38f, 0.9f, InnerFrontZ - 0.47f, lx + 0.41f, 1.05f, InnerFrontZ - 0.45f, g_sSteel, false);
         }
         float midZ = (RoomBackZ + InnerFrontZ) / 2f;
-        primitive(2, rt, MakeVec(InnerRightX - 0.12f, kSlope, midZ), MakeVec(kPricePerLitre, kStair0, kPricePerLitre),
-                  M(kSlope, 0.08f, kSillLift), false);
+        primitive(2, rt, MakeVec(InnerRightX - 0.12f, 0.75f, midZ), MakeVec(0.15f, 0.25f, 0.15f),
+                  M(0.75f, 0.08f, 0.06f), false);
         PrimitiveBox(rt, InnerRightX - 0.05f, 0.9f, midZ - 0.05f, InnerRightX, 1.1f, midZ + 0.05f, bark, false);
-        PlaceSign(rt, MakeVec(1.6f, 2.45f, RoomBackZ + kGrowRate), 180f, 1.2f, 0.2f, "STAFF ONLY",
-             M(kSlope, 0.1f, 0.08f), new Color(1f, 1f, 1f, 1f), 1f);
-        PlaceSign(rt, MakeVec(-0.35f, kPartZ, InnerFrontZ - kGrowRate), 180f, 0.9f, 0.22f, "B1  CELLS",
+        PlaceSign(rt, MakeVec(1.6f, 2.45f, RoomBackZ + 0.03f), 180f, 1.2f, 0.2f, "STAFF ONLY",
+             M(0.75f, 0.1f, 0.08f), new Color(1f, 1f, 1f, 1f), 1f);
+        PlaceSign(rt, MakeVec(-0.35f, 2.3f, InnerFrontZ - 0.03f), 180f, 0.9f, 0.22f, "B1  CELLS",
              g_matStNavy(), new Color(1f, 1f, 1f, 1f), 1.2f);
     }
 
@@ -1514,32 +1514,32 @@ public static partial class GameBridge
         float hi = Math.Max(xa, xb);
         float bunkZ = back - dir * 0.42f;
         float bunk0 = hi - 1.85f;
-        float bunk1 = hi - kPricePerLitre;
+        float bunk1 = hi - 0.15f;
         SurfacedBox(bt, bunk0, 0.4f, bunkZ - 0.38f, bunk1, 0.44f, bunkZ + 0.38f, g_sSteelDesk, true);
         PrimitiveBox(bt, bunk0, 0.36f, bunkZ - dir * 0.37f - 0.02f, bunk1, 0.44f, bunkZ - dir * 0.37f + 0.02f,
             live(g_matBars), false);
         foreach (float lx in new[] { bunk0 + 0.2f, bunk1 - 0.2f })
         {
-            SurfacedBox(bt, lx - 0.02f, 0.08f, back - dir * kGrowRate - 0.02f, lx + 0.02f, 0.4f,
-                 back - dir * kGrowRate + 0.02f, g_sSteelDesk, false);
+            SurfacedBox(bt, lx - 0.02f, 0.08f, back - dir * 0.03f - 0.02f, lx + 0.02f, 0.4f,
+                 back - dir * 0.03f + 0.02f, g_sSteelDesk, false);
             SurfacedBox(bt, lx - 0.02f, 0.38f, MathF.Min(back, bunkZ), lx + 0.02f, 0.4f, MathF.Max(back, bunkZ),
                  g_sSteelDesk, false);
         }
-        SurfacedBox(bt, bunk0 + kGrowRate, 0.44f, bunkZ - 0.35f, bunk1 - kGrowRate, kSeatHipY, bunkZ + 0.35f, g_sVinyl, false);
-        primitive(1, bt, MakeVec(hi - 0.42f, 0.58f, bunkZ), MakeVec(0.24f, 0.28f, kSeatHipY), surfMat(g_sWool, 1f, 1f), false);
+        SurfacedBox(bt, bunk0 + 0.03f, 0.44f, bunkZ - 0.35f, bunk1 - 0.03f, 0.52f, bunkZ + 0.35f, g_sVinyl, false);
+        primitive(1, bt, MakeVec(hi - 0.42f, 0.58f, bunkZ), MakeVec(0.24f, 0.28f, 0.52f), surfMat(g_sWool, 1f, 1f), false);
         turn(primitive(1, bt, MakeVec(hi - 0.42f, 0.565f, bunkZ), MakeVec(0.14f, 0.24f, 0.5f),
-                       M(0.88f, 0.88f, 0.86f), false), 0f, 0f, kHoseMax);
-        SurfacedBox(bt, bunk0 + 0.12f, kSeatHipY, bunkZ - 0.3f, bunk0 + 0.55f, 0.6f, bunkZ + 0.3f, g_sWool, false);
+                       M(0.88f, 0.88f, 0.86f), false), 0f, 0f, 90f);
+        SurfacedBox(bt, bunk0 + 0.12f, 0.52f, bunkZ - 0.3f, bunk0 + 0.55f, 0.6f, bunkZ + 0.3f, g_sWool, false);
 
         float tx = lo + 0.35f;
         float tz = back - dir * 0.3f;
-        SurfacedBox(bt, tx - kStair0, 0f, back - dir * 0.02f - 0.2f * (dir > 0f ? 1 : 0), tx + kStair0, 1.05f,
+        SurfacedBox(bt, tx - 0.25f, 0f, back - dir * 0.02f - 0.2f * (dir > 0f ? 1 : 0), tx + 0.25f, 1.05f,
              back - dir * 0.22f, g_sSteel, true);
-        primitive(2, bt, MakeVec(tx, 0.38f, tz - dir * 0.18f), MakeVec(0.4f, kGrowRate, 0.42f), surfMat(g_sSteel, 1f, 1f), false);
+        primitive(2, bt, MakeVec(tx, 0.38f, tz - dir * 0.18f), MakeVec(0.4f, 0.03f, 0.42f), surfMat(g_sSteel, 1f, 1f), false);
         primitive(2, bt, MakeVec(tx, 0.19f, tz - dir * 0.18f), MakeVec(0.3f, 0.19f, 0.32f), surfMat(g_sSteel, 1f, 1f), true);
         primitive(2, bt, MakeVec(tx, 0.4f, tz - dir * 0.18f), MakeVec(0.3f, 0.005f, 0.32f), M(0.1f, 0.1f, 0.1f), false);
         primitive(2, bt, MakeVec(tx, 0.9f, tz - dir * 0.02f), MakeVec(0.3f, 0.04f, 0.22f), surfMat(g_sSteel, 1f, 1f), false);
-        primitive(2, bt, MakeVec(tx, 0.92f, tz - dir * 0.02f), MakeVec(0.22f, 0.005f, kPricePerLitre),
+        primitive(2, bt, MakeVec(tx, 0.92f, tz - dir * 0.02f), MakeVec(0.22f, 0.005f, 0.15f),
                   M(0.12f, 0.12f, 0.13f), false);
         SurfacedBox(bt, bunk0, 1.45f, back - dir * 0.02f, bunk0 + 0.5f, 1.48f, back - dir * 0.27f, g_sSteelDesk, false);
     }
