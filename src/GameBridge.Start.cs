@@ -515,7 +515,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                         if (code != 200) {
                             ld_log($"evronia: HTTP {code}");
                             // Schlüssel abgelehnt oder Quelle weg: erst nach fünf Minuten wieder versuchen
-                            back = code == 403 || code == 404 ? kFireMaxLife : Math.Min(back * 2, 60);
+                            back = code == 403 || code == 404 ? 300.0 : Math.Min(back * 2, 60);
                         } else {
                         back = 2.0;
                         using (var s = resp.Content.ReadAsStream())
@@ -584,7 +584,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                         if (!g_ready) return;
                         switch (cmd) {
                         case "texts": logTexts(); break;
-                        case "roads": if (argv2.Count == 0) logRoads("me", kLookDown); else logRoads(argv2[0], argv2.Count > 1 ? toFloat(argv2[1]) : kLookDown); break;
+                        case "roads": if (argv2.Count == 0) logRoads("me", 40f); else logRoads(argv2[0], argv2.Count > 1 ? toFloat(argv2[1]) : 40f); break;
                         case "furnitures": logFurnitures(); break;
                         case "scan": logScan(); break;
         case "replace": placeUpstairsDisplays(); break;
@@ -594,7 +594,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                             if (argv2.Count == 0) break;
                             switch (cmd) {
                             case "list": logList(argv2[0]); break;
-                            case "roads": logRoads(argv2[0], argv2.Count > 1 ? toFloat(argv2[1]) : kLookDown); break;
+                            case "roads": logRoads(argv2[0], argv2.Count > 1 ? toFloat(argv2[1]) : 40f); break;
                             case "cols": logCols(argv2[0], argv2.Count > 1 ? toFloat(argv2[1]) : 0.5f); break;
                             case "tree": logTree(argv2[0], argv2.Count > 1 ? (int)toFloat(argv2[1]) : 2); break;
                             case "tp": putPlayer(vecOf(argv2[0]), argv2.Count > 1 ? toFloat(argv2[1]) : 0f); break;
@@ -872,7 +872,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             // right vector has a dot with fwd of at least 0.7. The result is -1 unless that
             // waypoint is within 20 m.
             Vec3 door = storeAnchor(out Vec3 fwd);
-            Vec3 front = MakeVec(door.x - fwd.x * kCarMax, door.y, door.z - fwd.z * kCarMax);
+            Vec3 front = MakeVec(door.x - fwd.x * 11f, door.y, door.z - fwd.z * 11f);
             int best = -1; float bestD = 1e9f;
             for (int i = 0; i < r.p.Length; i++) {
                 if (!r.car[i] || r.next[i].Length == 0) continue;
@@ -945,7 +945,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
         }
         /// <summary>
         /// Goal candidates are car waypoints with a successor, sorted by distance to
-        /// stPoint(0,0,-3). At most the 8 nearest are tried, and only those under kHoseMax. The
+        /// stPoint(0,0,-3). At most the 8 nearest are tried, and only those under 90 m. The
         /// first reachable one wins.
         /// </summary>
         private static Plan makePlan() {
@@ -958,7 +958,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             var goals = new List<(float, int)>();
             for (int i = 0; i < r.p.Length; i++) if (r.car[i] && r.next[i].Length > 0) goals.Add((FlatDistance(r.p[i], door), i));
             goals.Sort((a, b) => a.Item1.CompareTo(b.Item1));
-            for (int k = 0; k < goals.Count && k < 8 && goals[k].Item1 < kHoseMax; k++) {
+            for (int k = 0; k < goals.Count && k < 8 && goals[k].Item1 < 90f; k++) {
                 List<Vec3> ride = rideTo(r, stop, goals[k].Item2, out float len);
                 if (ride == null) continue;
                 ld_log($"police: station stop {fixed0(goals[k].Item1)} m from its door, ride {fixed0(len)} m");
@@ -976,10 +976,10 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             // 8, so 9 bars 0.125 apart. The bars are not solid, and only the invisible wall
             // blocks.
             int n = Math.Max(2, (int)MathF.Round((x1 - x0) / 0.12f));
-            for (int i = 0; i <= n; i++) primitive(2, parent, MakeVec(x0 + (x1 - x0) * i / n, h / 2, z), MakeVec(kGrowRate, h / 2, kGrowRate), live(g_matBars), false);
-            cube(parent, MakeVec((x0 + x1) / 2, h - 0.05f, z), MakeVec(x1 - x0 + kSillLift, 0.1f, 0.07f), g_matBars, false);
-            cube(parent, MakeVec((x0 + x1) / 2, 0.05f, z), MakeVec(x1 - x0 + kSillLift, 0.1f, 0.07f), g_matBars, false);
-            foreach (float f in new[] { 0.36f, 0.68f }) cube(parent, MakeVec((x0 + x1) / 2, h * f, z), MakeVec(x1 - x0 + 0.04f, kSillLift, 0.075f), g_matBars, false);
+            for (int i = 0; i <= n; i++) primitive(2, parent, MakeVec(x0 + (x1 - x0) * i / n, h / 2, z), MakeVec(0.03f, h / 2, 0.03f), live(g_matBars), false);
+            cube(parent, MakeVec((x0 + x1) / 2, h - 0.05f, z), MakeVec(x1 - x0 + 0.06f, 0.1f, 0.07f), g_matBars, false);
+            cube(parent, MakeVec((x0 + x1) / 2, 0.05f, z), MakeVec(x1 - x0 + 0.06f, 0.1f, 0.07f), g_matBars, false);
+            foreach (float f in new[] { 0.36f, 0.68f }) cube(parent, MakeVec((x0 + x1) / 2, h * f, z), MakeVec(x1 - x0 + 0.04f, 0.06f, 0.075f), g_matBars, false);
             if (wall) invisibleWall(parent, MakeVec((x0 + x1) / 2, h / 2, z), MakeVec(x1 - x0, h, 0.08f));
         }
         // Gitter längs
@@ -987,8 +987,8 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             // Example: 2.1 m gives 15 intervals and 16 bars. This row always gets a wall.
             int n = Math.Max(2, (int)MathF.Round((z1 - z0) / 0.14f));
             for (int i = 0; i <= n; i++) primitive(2, parent, MakeVec(x, h / 2, z0 + (z1 - z0) * i / n), MakeVec(0.035f, h / 2, 0.035f), live(g_matBars), false);
-            cube(parent, MakeVec(x, h - 0.04f, (z0 + z1) / 2), MakeVec(0.08f, 0.08f, z1 - z0 + kSillLift), g_matBars, false);
-            cube(parent, MakeVec(x, h * 0.55f, (z0 + z1) / 2), MakeVec(kSillLift, 0.05f, z1 - z0 + kSillLift), g_matBars, false);
+            cube(parent, MakeVec(x, h - 0.04f, (z0 + z1) / 2), MakeVec(0.08f, 0.08f, z1 - z0 + 0.06f), g_matBars, false);
+            cube(parent, MakeVec(x, h * 0.55f, (z0 + z1) / 2), MakeVec(0.06f, 0.05f, z1 - z0 + 0.06f), g_matBars, false);
             invisibleWall(parent, MakeVec(x, h / 2, (z0 + z1) / 2), MakeVec(0.08f, h, z1 - z0));
         }
         // Punkt auf dem Pfad nach s Metern, zwischen zwei Wegpunkten linear
