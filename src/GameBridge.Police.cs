@@ -1389,12 +1389,12 @@ public static partial class GameBridge
         SurfacedBox(rt, InnerLeftX, 0f, kPartZ, kDoor0, kFloorH, RoomBackZ, g_sPaint, true);
         SurfacedBox(rt, kDoor1, 0f, kPartZ, InnerRightX, kFloorH, RoomBackZ, g_sPaint, true);
         SurfacedBox(rt, kDoor0, 2.2f, kPartZ, kDoor1, kFloorH, RoomBackZ, g_sPaint, true);
-        nint bark = M(0.12f, 0.12f, 0.13f);
-        PrimitiveBox(rt, 1.10f, 0f, 2.27f, kDoor0, 2.25f, RoomBackZ + 0.03f, bark, false);
-        PrimitiveBox(rt, kDoor1, 0f, 2.27f, 2.10f, 2.25f, RoomBackZ + 0.03f, bark, false);
-        PrimitiveBox(rt, 1.10f, 2.2f, 2.27f, 2.10f, 2.25f, RoomBackZ + 0.03f, bark, false);
+        nint dark = M(0.12f, 0.12f, 0.13f);
+        PrimitiveBox(rt, 1.10f, 0f, 2.27f, kDoor0, 2.25f, RoomBackZ + 0.03f, dark, false);
+        PrimitiveBox(rt, kDoor1, 0f, 2.27f, 2.10f, 2.25f, RoomBackZ + 0.03f, dark, false);
+        PrimitiveBox(rt, 1.10f, 2.2f, 2.27f, 2.10f, 2.25f, RoomBackZ + 0.03f, dark, false);
         SurfacedBox(rt, 2.10f, 0.02f, RoomBackZ, 2.98f, 2.18f, RoomBackZ + 0.05f, g_sLocker, false);
-        PlaceSign(rt, MakeVec(1.60f, 2.5f, 2.27f), 0f, 0.90f, 0.22f, "CELLS", g_matStNavy(),
+        PlaceSign(rt, MakeVec(1.60f, 2.5f, 2.27f), 0f, 0.90f, 0.22f, "CELLS", navyMat(),
              new Color(1f, 1f, 1f, 1f), 1.2f);
         SurfacedBox(rt, InnerLeftX, 0.02f, 0.16f, InnerLeftX + 0.02f, 1.0f, kPartZ, g_sNavy, false);
         SurfacedBox(rt, InnerLeftX, 0.02f, 2.28f, 1.1f, 1.0f, kPartZ, g_sNavy, false);
@@ -1404,11 +1404,11 @@ public static partial class GameBridge
     }
 
     // The navy used on police signage.
-    static nint g_matStNavy() { return M(0.06f, 0.12f, 0.32f); }
+    static nint navyMat() { return M(0.06f, 0.12f, 0.32f); }
 
     static void buildLobby(nint rt)
     {
-        nint bark = M(0.12f, 0.12f, 0.13f);
+        nint dark = M(0.12f, 0.12f, 0.13f);
         float zn = kPartZ;
 
         // Front desk with its granite top.
@@ -1427,21 +1427,21 @@ public static partial class GameBridge
         // Back desk with a monitor.
         SurfacedBox(rt, 2.7f, 0.72f, 0.66f, 3.2f, 0.76f, zn - 0.1f, g_sWood, false);
         float mcz = (0.16f + zn) / 2f;
-        PrimitiveBox(rt, 2.75f, 0.76f, mcz - 0.15f, 2.85f, 0.78f, mcz + 0.15f, bark, false);
-        PrimitiveBox(rt, 2.78f, 0.78f, mcz - 0.03f, 2.82f, 0.98f, mcz + 0.03f, bark, false);
-        PrimitiveBox(rt, 2.72f, 0.96f, mcz - 0.3f, 2.78f, 1.28f, mcz + 0.3f, bark, false);
+        PrimitiveBox(rt, 2.75f, 0.76f, mcz - 0.15f, 2.85f, 0.78f, mcz + 0.15f, dark, false);
+        PrimitiveBox(rt, 2.78f, 0.78f, mcz - 0.03f, 2.82f, 0.98f, mcz + 0.03f, dark, false);
+        PrimitiveBox(rt, 2.72f, 0.96f, mcz - 0.3f, 2.78f, 1.28f, mcz + 0.3f, dark, false);
         PrimitiveBox(rt, 2.78f, 0.98f, mcz - 0.28f, 2.785f, 1.26f, mcz + 0.28f, Glow(0.35f, 0.55f, 0.80f), false);
         PrimitiveBox(rt, 2.86f, 0.76f, mcz - 0.25f, 3f, 0.78f, mcz + 0.2f, M(0.20f, 0.20f, 0.22f), false);
-        PrimitiveBox(rt, 2.9f, 0.76f, zn - 0.45f, 3.1f, 0.84f, zn - 0.25f, bark, false);
+        PrimitiveBox(rt, 2.9f, 0.76f, zn - 0.45f, 3.1f, 0.84f, zn - 0.25f, dark, false);
         PrimitiveBox(rt, 2.14f, 1.1f, 0.76f, 2.4f, 1.11f, 1.11f, M(0.97f, 0.97f, 0.95f), false);
         primitive(2, rt, MakeVec(2.25f, 1.13f, zn - 0.35f), MakeVec(0.09f, 0.03f, 0.09f),
                   M(0.85f, 0.68f, 0.20f), false);
         // Officer's chair.
-        primitive(2, rt, MakeVec(3.55f, 0.22f, mcz), MakeVec(0.06f, 0.22f, 0.06f), bark, false);
+        primitive(2, rt, MakeVec(3.55f, 0.22f, mcz), MakeVec(0.06f, 0.22f, 0.06f), dark, false);
         PrimitiveBox(rt, 3.33f, 0.44f, mcz - 0.22f, 3.77f, 0.52f, mcz + 0.22f, M(0.15f, 0.15f, 0.17f), false);
         PrimitiveBox(rt, 3.73f, 0.52f, mcz - 0.22f, 3.8f, 1.05f, mcz + 0.22f, M(0.15f, 0.15f, 0.17f), false);
         PlaceSign(rt, MakeVec(2.15f, 2.45f, (0.16f + zn) / 2f), 90f, 1.5f, 0.30f,
-             "FRONT DESK", g_matStNavy(), new Color(1f, 1f, 1f, 1f), 1.5f);
+             "FRONT DESK", navyMat(), new Color(1f, 1f, 1f, 1f), 1.5f);
 
         // Waiting bench.
         float bx = InnerLeftX + 0.3f;
@@ -1472,8 +1472,8 @@ public static partial class GameBridge
         // Wall clock.
         turn(primitive(2, rt, MakeVec(0f, 2.75f, 0.2f), MakeVec(0.34f, 0.015f, 0.34f),
                        M(0.97f, 0.97f, 0.95f), false), 90f, 0f, 0f);
-        PrimitiveBox(rt, -0.01f, 2.75f, 0.22f, 0.01f, 2.87f, 0.23f, bark, false);
-        PrimitiveBox(rt, 0f, 2.74f, 0.22f, 0.09f, 2.76f, 0.23f, bark, false);
+        PrimitiveBox(rt, -0.01f, 2.75f, 0.22f, 0.01f, 2.87f, 0.23f, dark, false);
+        PrimitiveBox(rt, 0f, 2.74f, 0.22f, 0.09f, 2.76f, 0.23f, dark, false);
         // Bin.
         primitive(2, rt, MakeVec(-0.45f, 0.2f, zn - 0.25f), MakeVec(0.3f, 0.2f, 0.3f),
                   M(0.3f, 0.32f, 0.35f), false);
@@ -1482,7 +1482,7 @@ public static partial class GameBridge
 
     static void buildCorridor(nint rt)
     {
-        nint bark = M(0.12f, 0.12f, 0.13f);
+        nint dark = M(0.12f, 0.12f, 0.13f);
         // Row of lockers along the corridor wall.
         for (int i = 0; i < 6; i++)
         {
@@ -1492,17 +1492,17 @@ public static partial class GameBridge
             if (lx + 0.48f > InnerRightX)
                 break;
             SurfacedBox(rt, lx, 0.02f, InnerFrontZ - 0.45f, lx + 0.48f, 1.9f, InnerFrontZ, g_sLocker, true);
-            PrimitiveBox(rt, lx + 0.47f, 0.02f, InnerFrontZ - 0.45f, lx + 0.49f, 1.9f, InnerFrontZ, bark, false);
+            PrimitiveBox(rt, lx + 0.47f, 0.02f, InnerFrontZ - 0.45f, lx + 0.49f, 1.9f, InnerFrontZ, dark, false);
             SurfacedBox(rt, lx + 0.38f, 0.9f, InnerFrontZ - 0.47f, lx + 0.41f, 1.05f, InnerFrontZ - 0.45f, g_sSteel, false);
         }
         float midZ = (RoomBackZ + InnerFrontZ) / 2f;
         primitive(2, rt, MakeVec(InnerRightX - 0.12f, 0.75f, midZ), MakeVec(0.15f, 0.25f, 0.15f),
                   M(0.75f, 0.08f, 0.06f), false);
-        PrimitiveBox(rt, InnerRightX - 0.05f, 0.9f, midZ - 0.05f, InnerRightX, 1.1f, midZ + 0.05f, bark, false);
+        PrimitiveBox(rt, InnerRightX - 0.05f, 0.9f, midZ - 0.05f, InnerRightX, 1.1f, midZ + 0.05f, dark, false);
         PlaceSign(rt, MakeVec(1.6f, 2.45f, RoomBackZ + 0.03f), 180f, 1.2f, 0.2f, "STAFF ONLY",
              M(0.75f, 0.1f, 0.08f), new Color(1f, 1f, 1f, 1f), 1f);
         PlaceSign(rt, MakeVec(-0.35f, 2.3f, InnerFrontZ - 0.03f), 180f, 0.9f, 0.22f, "B1  CELLS",
-             g_matStNavy(), new Color(1f, 1f, 1f, 1f), 1.2f);
+             navyMat(), new Color(1f, 1f, 1f, 1f), 1.2f);
     }
 
     // Bunk, toilet, basin and shelf for one cell; dir is the direction away from its back wall.
