@@ -669,9 +669,8 @@ public static partial class GameBridge
             c.yawSet = true;
         }
         c.lastP = MakeVec(mid.x, mid.y + kSeatHipY + 0.28f, mid.z);
-        Vec3 p = c.lastP;
         eulerRotation(MakeVec(0f, c.yaw, 0f), out Quat q);
-        poseAt(goTransform(go), p, q);
+        poseAt(goTransform(go), c.lastP, q);
         // Red and blue take turns four times a second.
         bool red = (int)(t * 4d) % 2 == 0;
         nint lightK = klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "Light");

@@ -31,8 +31,8 @@ namespace VelleLix
         // der Knoten lebt in seinem eigenen Eltern-Raum: zwei Ecken durch die Matrix bringen, Achsenhülle bilden
         private static LayoutRect rectIn(IntPtr t, IntPtr reff) {
             var b = rtRect(t);
-            Vec3 a = tInv(reff, tPoint(t, new Vec3((float)b.x, (float)b.y, 0)));
-            Vec3 c = tInv(reff, tPoint(t, new Vec3((float)(b.x + b.w), (float)(b.y + b.h), 0)));
+            Vec3 a = tInv(reff, tPoint(t, new Vec3(b.x, b.y, 0)));
+            Vec3 c = tInv(reff, tPoint(t, new Vec3(b.x + b.w, b.y + b.h, 0)));
             // Min and Abs keep w and h non-negative when the transform mirrors or turns an axis.
             return new LayoutRect { x = Math.Min(a.x, c.x), y = Math.Min(a.y, c.y), w = Math.Abs(c.x - a.x), h = Math.Abs(c.y - a.y) };
         }
@@ -146,7 +146,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                         }
                         yy -= 24;
                     }
-                    foreach (var s in gray) { yy -= 22 * 2; ldText(ctx, s, true, 32, unchecked((uint)0xA3A3A3FF), imgW / 2.0, yy + 8, 1, imgW - 88); }
+                    foreach (var s in gray) { yy -= 22 * 2; ldText(ctx, s, true, 32, 0xA3A3A3FF, imgW / 2.0, yy + 8, 1, imgW - 88); }
                 }
             });
         }
