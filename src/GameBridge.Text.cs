@@ -812,7 +812,7 @@ public static partial class GameBridge
     {
         if (d != null && d.Length > 8)
         {
-            if (d[0] != 137 || d[1] != SCAN_NU || d[2] != 78 || d[3] != 71)
+            if (d[0] != 137 || d[1] != 80 || d[2] != 78 || d[3] != 71)
             {
                 if (d[0] != byte.MaxValue || d[1] != 216)
                 {
