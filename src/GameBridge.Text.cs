@@ -60,7 +60,7 @@ public static partial class GameBridge
                     Content = new StringContent(stringBuilder.ToString(), Encoding.UTF8, "text/plain")
                 };
                 httpRequestMessage.Headers.TryAddWithoutValidation("Authorization", "Bearer " + g_key);
-                httpRequestMessage.Headers.TryAddWithoutValidation("User-Agent", "evronia-supermarket-bridge/0.2.0 (windows)");
+                httpRequestMessage.Headers.TryAddWithoutValidation("User-Agent", "evronia-supermarket-bridge/" + Version + " (windows)");
                 // Send does not throw on non-success codes, so the status is logged whatever it
                 // is. Only the exception type name is logged on failure.
                 using (HttpResponseMessage httpResponseMessage = httpClient.Send(httpRequestMessage))
@@ -971,7 +971,7 @@ public static partial class GameBridge
             using System.Drawing.Drawing2D.GraphicsPath graphicsPath = new System.Drawing.Drawing2D.GraphicsPath();
             graphicsPath.AddEllipse((float)avatarX, 15f, 120f, 120f);
             using System.Drawing.SolidBrush solidBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(0.03, 0.03, 0.04, 0.95)));
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < kTagFrames; i++)
             {
                 System.Drawing.Drawing2D.GraphicsState gstate = cG.g.Save();
                 cG.g.TranslateTransform(0f, (float)(i * 150));
@@ -984,7 +984,7 @@ public static partial class GameBridge
                 paintText(cG.g, textShape, solidBrush, 7.0);
                 cG.g.FillPath(solidBrush, graphicsPath);
                 cgAvatar(cG, pic, name, avatarX, 15.0, 120.0, 120.0);
-                rainbowFill(cG.g, textShape, 7.0, 0.0, 600.0, 480.0, (double)i / 10.0);
+                rainbowFill(cG.g, textShape, 7.0, 0.0, 600.0, 480.0, (double)i / kTagFrames);
                 cG.g.Restore(gstate);
             }
         });
