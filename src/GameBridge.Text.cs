@@ -473,7 +473,7 @@ public static partial class GameBridge
                 for (int i = 0; i < imgH; i++)
                 {
                     // Rows are addressed through Stride, which can be wider than imgW * 4.
-                    byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                    byte* ptr = (byte*)(bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
                     for (int j = 0; j < imgW; j++)
                     {
                         // Only the alpha byte of each 32-bit pixel is kept. The fill is white, so
@@ -642,7 +642,7 @@ public static partial class GameBridge
         {
             for (int i = 0; i < H; i++)
             {
-                byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                byte* ptr = (byte*)(bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
                 for (int j = 0; j < W; j++)
                 {
                     int cov = cover[i * W + j];
@@ -687,7 +687,7 @@ public static partial class GameBridge
         {
             for (int i = 0; i < t.height; i++)
             {
-                byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                byte* ptr = (byte*)(bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
                 for (int j = 0; j < t.width; j++)
                 {
                     int k = (i * t.width + j) * 4;
@@ -792,10 +792,9 @@ public static partial class GameBridge
         {
             return false;
         }
-        string text = s;
-        for (int i = 0; i < text.Length; i++)
+        for (int i = 0; i < s.Length; i++)
         {
-            char c = text[i];
+            char c = s[i];
             if (c < '\u0250' || (c >= 'Ͱ' && c <= 'ӿ') || (c >= '‐' && c <= '‧'))
             {
                 continue;
