@@ -60,7 +60,7 @@ public static partial class GameBridge
                     Content = new StringContent(stringBuilder.ToString(), Encoding.UTF8, "text/plain")
                 };
                 httpRequestMessage.Headers.TryAddWithoutValidation("Authorization", "Bearer " + g_key);
-                httpRequestMessage.Headers.TryAddWithoutValidation("User-Agent", "evronia-supermarket-bridge/0.2.0 (windows)");
+                httpRequestMessage.Headers.TryAddWithoutValidation("User-Agent", "evronia-supermarket-bridge/" + Version + " (windows)");
                 // Send does not throw on non-success codes, so the status is logged whatever it
                 // is. Only the exception type name is logged on failure.
                 using (HttpResponseMessage httpResponseMessage = httpClient.Send(httpRequestMessage))
@@ -473,7 +473,7 @@ public static partial class GameBridge
                 for (int i = 0; i < imgH; i++)
                 {
                     // Rows are addressed through Stride, which can be wider than imgW * 4.
-                    byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                    byte* ptr = (byte*)(bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
                     for (int j = 0; j < imgW; j++)
                     {
                         // Only the alpha byte of each 32-bit pixel is kept. The fill is white, so
@@ -642,7 +642,7 @@ public static partial class GameBridge
         {
             for (int i = 0; i < H; i++)
             {
-                byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                byte* ptr = (byte*)(bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
                 for (int j = 0; j < W; j++)
                 {
                     int cov = cover[i * W + j];
@@ -687,7 +687,7 @@ public static partial class GameBridge
         {
             for (int i = 0; i < t.height; i++)
             {
-                byte* ptr = (byte*)((nint)bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
+                byte* ptr = (byte*)(bitmapData.Scan0 + (nint)((long)i * (long)bitmapData.Stride));
                 for (int j = 0; j < t.width; j++)
                 {
                     int k = (i * t.width + j) * 4;
@@ -792,10 +792,9 @@ public static partial class GameBridge
         {
             return false;
         }
-        string text = s;
-        for (int i = 0; i < text.Length; i++)
+        for (int i = 0; i < s.Length; i++)
         {
-            char c = text[i];
+            char c = s[i];
             if (c < '\u0250' || (c >= 'Ͱ' && c <= 'ӿ') || (c >= '‐' && c <= '‧'))
             {
                 continue;
@@ -812,7 +811,7 @@ public static partial class GameBridge
     {
         if (d != null && d.Length > 8)
         {
-            if (d[0] != 137 || d[1] != SCAN_NU || d[2] != 78 || d[3] != 71)
+            if (d[0] != 137 || d[1] != 80 || d[2] != 78 || d[3] != 71)
             {
                 if (d[0] != byte.MaxValue || d[1] != 216)
                 {
@@ -971,7 +970,7 @@ public static partial class GameBridge
             using System.Drawing.Drawing2D.GraphicsPath graphicsPath = new System.Drawing.Drawing2D.GraphicsPath();
             graphicsPath.AddEllipse((float)avatarX, 15f, 120f, 120f);
             using System.Drawing.SolidBrush solidBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(ColorToArgb(0.03, 0.03, 0.04, 0.95)));
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < kTagFrames; i++)
             {
                 System.Drawing.Drawing2D.GraphicsState gstate = cG.g.Save();
                 cG.g.TranslateTransform(0f, (float)(i * 150));
@@ -984,7 +983,7 @@ public static partial class GameBridge
                 paintText(cG.g, textShape, solidBrush, 7.0);
                 cG.g.FillPath(solidBrush, graphicsPath);
                 cgAvatar(cG, pic, name, avatarX, 15.0, 120.0, 120.0);
-                rainbowFill(cG.g, textShape, 7.0, 0.0, 600.0, 480.0, (double)i / 10.0);
+                rainbowFill(cG.g, textShape, 7.0, 0.0, 600.0, 480.0, (double)i / kTagFrames);
                 cG.g.Restore(gstate);
             }
         });
