@@ -518,12 +518,12 @@ public static partial class GameBridge {
     }
     if (g_fxOnly) {
       // Folger-Rolle: nur die sichtbaren Effekte ausführen.
-      var parts = JsonString(def,"builtin");
+      var fxBuiltin = JsonString(def,"builtin");
       // Only builtins in CoopVisual run on this side. The notice is shown either way.
-      if (parts != null && Array.IndexOf(CoopVisual,parts) >= 0) {
+      if (fxBuiltin != null && Array.IndexOf(CoopVisual,fxBuiltin) >= 0) {
         object farg=null;
         if (def.TryGetProperty("arg",out var fa)) farg = fa.ValueKind==JsonValueKind.String? fa.GetString() : fa.ValueKind==JsonValueKind.Number? fa.GetDouble() : fa.Clone();
-        runBuiltin(parts, count, farg);
+        runBuiltin(fxBuiltin, count, farg);
       }
       var cn=JsonString(def,"notice");
       if (!string.IsNullOrEmpty(cn)) { var fv=tk(Localize(cn)); if(fv.Length>0) showBanner(fv, name, 3f); }

@@ -21,7 +21,7 @@ public static partial class GameBridge {
 // ---- tornado ----
 static bool tornado(double seconds){
     // g_fxOnly is read once here, so the tornado keeps the mode it started with.
-    var st=new HandleSet{ Flag=g_fxOnly };
+    var st=new TornadoState{ fxOnly=g_fxOnly };
     originView(out var o,out var v);        // the vortex stands in front of the player
     if(float.IsNaN(o.x))return false;
     var c=new Vec3(o.x+v.x*3,0,o.z+v.z*3); c.y=floorUnder(c,o.y);
@@ -45,7 +45,7 @@ static bool tornado(double seconds){
     return true;
 }
 // child i of a transform: its new local position and scale
-static unsafe void moveColl(IntPtr tr,int i,Vec3 pos,Vec3 scale){
+static unsafe void moveChild(IntPtr tr,int i,Vec3 pos,Vec3 scale){
     IntPtr c=call(ClassHandles.Transform,tr,"GetChild",1,"System.Int32",(IntPtr)(&i)); if(c==(IntPtr)0)return;
     call(ClassHandles.Transform,c,"set_localPosition",1,"UnityEngine.Vector3",(IntPtr)(&pos));
     call(ClassHandles.Transform,c,"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&scale));
@@ -198,7 +198,7 @@ static bool blackHole(double seconds){
 // their products, which come loose and are swallowed. After `seconds` it lets go and shrinks away.
 static unsafe void blackHoleOpen(Vec3 at,double seconds,byte[] glow,byte[] stars,byte[] ring,byte[] streaks,bool fx){
     IntPtr go=effectRoot("evronia-blackhole",at); if(go==(IntPtr)0){ g_blackHole=false; return; }
-    var st=new LooseProductSpawner{ Position=at, fx=fx, physK=physicsK(), colK=colliderK(),
+    var st=new BlackHoleState{ Position=at, fx=fx, physK=physicsK(), colK=colliderK(),
         seen=new HashSet<nint>(), pulled=new List<BhThing>(), slots=new List<nint>(), slotK=gameClass("DisplaySlot"),
         looseQueue=new Queue<ValueTuple<int,Vec3>>(), texH=new List<nint>(), imgT=new nint[4], imgRaw=new nint[4], closeAt=seconds, lastScan=-1 };
     IntPtr canvas=addComponent(go,ClassHandles.Canvas), tr=goTransform(go);
@@ -221,7 +221,7 @@ static unsafe void blackHoleOpen(Vec3 at,double seconds,byte[] glow,byte[] stars
 }
 
 // one frame of the hole
-static unsafe void blackHoleStep(LooseProductSpawner st,double t){
+static unsafe void blackHoleStep(BlackHoleState st,double t){
     st.tNow=t; st.lastTick=t;
     IntPtr root=live(st.rootH); if(root==(IntPtr)0)return;
     // opens over 0.6 s with a small overshoot, shrinks over the 0.6 s after closeAt
@@ -283,7 +283,7 @@ static unsafe void blackHoleStep(LooseProductSpawner st,double t){
 }
 
 // the hole is gone: its handles are freed, its objects and textures destroyed, and the next one may open
-static void blackHoleClose(LooseProductSpawner st){
+static void blackHoleClose(BlackHoleState st){
     foreach(var b in st.pulled){ freeHandle(ref b.GameObject,false); freeHandle(ref b.RigidBody,false); }
     for(int i=0;i<st.slots.Count;i++){ nint h=st.slots[i]; freeHandle(ref h,false); }
     for(int i=0;i<4;i++){ freeHandle(ref st.imgT[i],false); freeHandle(ref st.imgRaw[i],false); }
@@ -448,12 +448,12 @@ static unsafe void bankruptShowDrawn(System.Collections.Generic.List<byte[]> png
             call(ClassHandles.RectTransform,t,"set_anchorMax",1,"UnityEngine.Vector2",(IntPtr)(&hi));
             call(ClassHandles.RectTransform,t,"set_sizeDelta",1,"UnityEngine.Vector2",(IntPtr)(&none)); }
         g_failed=false;
-        var p=new BkPiece{ Transform2=keep(t), raw=keep(raw) };
+        var p=new BkPiece{ transform=keep(t), raw=keep(raw) };
         bkPose(p,new Vec2(0,0),1,0,0);                              // hidden until its time comes
         return p;
     }
     // png: vignette, stamp, card, liquid, title, empty bar, full bar, the steps, the swatch
-    show.VignettePiece=piece(0,"vignette",default,true);
+    show.gVignette=piece(0,"vignette",default,true);
     show.gStamp=piece(1,"stamp",new Vec2(700,220),false);
     // The liquid is far taller than the screen: from y 1700 it starts out of sight, at y -400 its solid part covers it.
     show.gLiquid=piece(3,"liquid",new Vec2(2600,2000),false);
@@ -559,9 +559,9 @@ static void teleportFx(Vec3 at){
     every(0.03,0.7,t=>{
         IntPtr r=live(h); if(r==(IntPtr)0)return;
         float k=1f-(float)(t/0.7), w=2f-k;                               // the column thins and sinks, the ring spreads
-        moveColl(r,0,new Vec3(0,1.1f*k,0),new Vec3(0.9f*k,1.1f*k,0.9f*k));
-        moveColl(r,1,new Vec3(0,1.15f*k,0),new Vec3(0.35f*k,1.15f*k,0.35f*k));
-        moveColl(r,2,new Vec3(0,0.02f,0),new Vec3(1.6f*w,0.01f,1.6f*w));
+        moveChild(r,0,new Vec3(0,1.1f*k,0),new Vec3(0.9f*k,1.1f*k,0.9f*k));
+        moveChild(r,1,new Vec3(0,1.15f*k,0),new Vec3(0.35f*k,1.15f*k,0.35f*k));
+        moveChild(r,2,new Vec3(0,0.02f,0),new Vec3(1.6f*w,0.01f,1.6f*w));
         g_failed=false;
     },()=>{ freeHandle(ref h,false); destroyNamed(name); });
 }

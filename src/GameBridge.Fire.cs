@@ -689,7 +689,7 @@ public static partial class GameBridge
             q.position = AddVec(q.position, ScaleVec(q.velocity, fdt));
             float k = (float)(age / q.life), sz = q.size * (1f + k);
             place(go, q.position, lookRot(SubtractVec(q.position, g_camPos), MakeVec(0f, 1f, 0f)), MakeVec(sz, sz, sz));
-            matColor(live(q.raw), new Color(q.red, q.green, q.blue, q.alpha * (1f - k)));
+            matColor(live(q.mat), new Color(q.red, q.green, q.blue, q.alpha * (1f - k)));
         }
 
         // The HUD: the fire, what the keys do here, and the water so far.

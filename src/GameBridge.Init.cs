@@ -476,7 +476,7 @@ namespace VelleLix
 
         // a toast needs enough width for the message, scaled with its text size
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static float MeasureToastHeight(ref ToastItem a)
+        static float MeasureToastWidth(ref ToastItem a)
         {
             // With a name, the name is the large first line and the title the smaller second.
             // Without one, the title moves up to the first line and there is no second.
@@ -523,7 +523,7 @@ namespace VelleLix
 
         sealed partial class BkPiece
         {
-            public nint Transform2;
+            public nint transform;
             public nint raw;
             public bool hidden;
         }

@@ -287,12 +287,12 @@ public static partial class GameBridge
     }
 
     /// <summary>
-    /// The tornado's state: where it stands, whether it only shows (Flag, no push), and the
+    /// The tornado's state: where it stands, whether it only shows (fxOnly, no push), and the
     /// physics classes it pushes with.
     /// </summary>
-    private sealed class HandleSet
+    private sealed class TornadoState
     {
-        public bool Flag;
+        public bool fxOnly;
         public nint physK;
         public nint colK;
         public Vec3 Origin;
@@ -315,11 +315,11 @@ public static partial class GameBridge
                 double a = yaw + i * 1.1;
                 // The slabs keep rising at 0.35 per second for the whole run.
                 float lift = (float)(0.25 + i * 0.28 + t * 0.35), rad = (float)(0.12 + i * 0.035), w = 0.25f + i * 0.13f;
-                moveColl(tr, i, new Vec3((float)Math.Cos(a) * rad, lift, (float)Math.Sin(a) * rad),
+                moveChild(tr, i, new Vec3((float)Math.Cos(a) * rad, lift, (float)Math.Sin(a) * rad),
                     new Vec3(w + (float)Math.Sin(0.7 * i + t * 4d) * 0.05f, 0.08f, w + (float)Math.Sin(0.3 * i + t * 4d) * 0.05f));
             }
             g_failed = false;
-            if (Flag)
+            if (fxOnly)
             {
                 return;
             }
@@ -351,7 +351,7 @@ public static partial class GameBridge
         }
     }
 
-    private sealed class LooseProductSpawner
+    private sealed class BlackHoleState
     {
         public nint RigidbodyHandle;
         public Vec3 Position;
@@ -483,7 +483,7 @@ public static partial class GameBridge
     {
         public nint rootH;
         public BkPiece[] gStep;
-        public BkPiece VignettePiece;
+        public BkPiece gVignette;
         public BkPiece gStamp;
         public BkPiece gLiquid;
         public BkPiece gSolid;
@@ -511,13 +511,13 @@ public static partial class GameBridge
             freeHandle(ref rootH, true);
             // The pieces are chained into one sequence so the null check covers every optional
             // piece.
-            IEnumerable<BkPiece> pieces = gStep.Append(VignettePiece).Append(gStamp).Append(gLiquid).Append(gSolid)
+            IEnumerable<BkPiece> pieces = gStep.Append(gVignette).Append(gStamp).Append(gLiquid).Append(gSolid)
                 .Append(gCard).Append(gTitle).Append(gTrack).Append(gFill);
             foreach (BkPiece piece in pieces)
             {
                 if (piece != null)
                 {
-                    Il2CppNative.il2cpp_gchandle_free(piece.Transform2);
+                    Il2CppNative.il2cpp_gchandle_free(piece.transform);
                     Il2CppNative.il2cpp_gchandle_free(piece.raw);
                 }
             }
@@ -597,7 +597,7 @@ public static partial class GameBridge
             float fade = (float)Math.Min(1d, Math.Max(0d, 1d - (t - fadeAt) / 0.8));
             // The vignette fades in over the first 0.35 s and is hidden once the screen has been
             // flooded.
-            bkPose(VignettePiece, new Vec2(0f, 0f), 1f, 0f, Math.Min(1f, (float)t / 0.35f) * (cleared ? 0f : fade));
+            bkPose(gVignette, new Vec2(0f, 0f), 1f, 0f, Math.Min(1f, (float)t / 0.35f) * (cleared ? 0f : fade));
 
             // The stamp starts at t=0.15 and its scale animates over 0.32 s. Its opacity reaches 1
             // halfway through that time.
@@ -676,7 +676,7 @@ public static partial class GameBridge
     /// </summary>
     private static unsafe void bkPose(BkPiece p, Vec2 pos, float scale, float turn, float alpha)
     {
-        nint t = p == null ? IntPtr.Zero : live(p.Transform2);
+        nint t = p == null ? IntPtr.Zero : live(p.transform);
         if (!bkShown(p, t, alpha))
         {
             return;
@@ -695,7 +695,7 @@ public static partial class GameBridge
     /// </summary>
     private static unsafe void bkSize(BkPiece p, Vec2 pos, Vec2 size, float alpha)
     {
-        nint t = p == null ? IntPtr.Zero : live(p.Transform2);
+        nint t = p == null ? IntPtr.Zero : live(p.transform);
         if (!bkShown(p, t, alpha))
         {
             return;
@@ -1048,7 +1048,7 @@ public static partial class GameBridge
         public nint CharacterHandle;
         public float VelocityY;
         public Vec3 Velocity;
-        public nint ControllerHandle;
+        public nint ControllerClass;
         public Vec3 start;
 
         internal void LogWalk()

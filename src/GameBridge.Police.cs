@@ -1551,7 +1551,7 @@ public static partial class GameBridge
         g_sBlock = MakeSurface("block", rawPixels(256, 256, DelegateCache.Instance.SampleBrickTexture), white, 0f, 0.05f, 0.8f);
         g_sFloorC = MakeSurface("floor", rawPixels(256, 256, DelegateCache.Instance.SampleTileGridTexture), white, 0f, 0.3f, 1.2f);
         g_sTerrazzo = MakeSurface("terrazzo", rawPixels(256, 256, DelegateCache.Instance.SampleStairTexture), white, 0f, 0.5f, 1.5f);
-        g_sGranite = MakeSurface("granite", rawPixels(256, 256, DelegateCache.Instance.SampleGravelTexture), white, 0.1f, 0.7f, 0.6f);
+        g_sGranite = MakeSurface("granite", rawPixels(256, 256, DelegateCache.Instance.SampleGraniteTexture), white, 0.1f, 0.7f, 0.6f);
         g_sVinyl = MakeSurface("vinyl", rawPixels(256, 256, DelegateCache.Instance.SampleSeatTexture), new Color(0.30f, 0.36f, 0.55f, 1f), 0f, 0.4f, 1f);
         g_sWool = MakeSurface("wool", rawPixels(256, 256, DelegateCache.Instance.SampleSeatTexture), new Color(0.50f, 0.46f, 0.40f, 1f), 0f, 0.05f, 0.5f);
         // The metals share one brushed texture; wood and ceiling tiles come as textures already.
@@ -1566,7 +1566,7 @@ public static partial class GameBridge
         g_sCeiling.tex = keep(ceilingTexture());
         g_sNavy = MakeSurface("navy", null, new Color(0.06f, 0.12f, 0.32f, 1f), 0f, 0.3f, 1f);
         g_stCorkTex = keep(noiseTexture(0.62, 0.45, 0.27, 0.12, 9));
-        g_stPosterTex = keep(textureFromPNG(rawPixels(64, 128, DelegateCache.Instance.SampleSignTexture)));
+        g_stPosterTex = keep(textureFromPNG(rawPixels(64, 128, DelegateCache.Instance.SamplePosterTexture)));
         if (live(g_matBars) == IntPtr.Zero)
         {
             freeHandle(ref g_matBars, false);

@@ -237,7 +237,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             IntPtr st = anim == IntPtr.Zero ? IntPtr.Zero : call(animatorK(), anim, "GetCurrentAnimatorStateInfo", 1, "System.Int32", (IntPtr)(&layer));
             if (st != IntPtr.Zero) { int* si = (int*)Il2CppNative.il2cpp_object_unbox(st); k.stateHash = si[2]; k.stateT = ((float*)si)[3]; }
             g_failed = false;
-            k.agentWas[0] = behaviourOn(agent, false); k.agentWas[1] = behaviourOn(anim, false); k.agentWas[2] = behaviourOn(cust, false);
+            k.wasOn[0] = behaviourOn(agent, false); k.wasOn[1] = behaviourOn(anim, false); k.wasOn[2] = behaviourOn(cust, false);
             // The figure's other scripts that were on stop too while it lies.
             foreach (IntPtr sc in arrayObjects(call(ClassHandles.GameObject, go, "GetComponents", 1, "System.Type", typeOf(klassOf("UnityEngine.CoreModule.dll", "UnityEngine", "MonoBehaviour")))))
                 if (sc != cust && behaviourOn(sc, false)) k.scripts.Add(keep(sc));
@@ -302,9 +302,9 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             static unsafe void end(Knock k, IntPtr tr) {
                 if (k.rag != null) poseAt(live(k.rag.bones[0]), k.rag.hipsStand, k.rag.hipsRot0);
                 else if (tr != IntPtr.Zero) poseAt(tr, k.pin, k.rotation);
-                behaviourOn(live(k.agent), k.agentWas[0]); behaviourOn(live(k.anim), k.agentWas[1]); behaviourOn(live(k.cust), k.agentWas[2]);
+                behaviourOn(live(k.agent), k.wasOn[0]); behaviourOn(live(k.anim), k.wasOn[1]); behaviourOn(live(k.cust), k.wasOn[2]);
                 // A re-enabled animator starts over; it goes back to the state it was in.
-                IntPtr anim = k.agentWas[1] ? live(k.anim) : IntPtr.Zero;
+                IntPtr anim = k.wasOn[1] ? live(k.anim) : IntPtr.Zero;
                 int hash = k.stateHash, layer = 0; float at = k.stateT;
                 if (anim != IntPtr.Zero && hash != 0) call(animatorK(), anim, "Play", 3, "System.Int32,System.Int32,System.Single", (IntPtr)(&hash), (IntPtr)(&layer), (IntPtr)(&at));
                 for (int s = 0; s < k.scripts.Count; s++) { IntPtr h = k.scripts[s]; behaviourOn(live(h), true); freeHandle(ref h, false); }
@@ -374,7 +374,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                 slot = (keep(go), keep(mat));
             }
             showGo(live(slot.go), true);
-            g_parts.Add(new Part { gameObject = slot.go, raw = slot.mat, position = p, velocity = v, born = now(), life = life, size = size,
+            g_parts.Add(new Part { gameObject = slot.go, mat = slot.mat, position = p, velocity = v, born = now(), life = life, size = size,
                                    red = r, green = g, blue = b, alpha = a, seed = (float)s_fx.NextDouble(), kind = kind });
             g_partCount[kind]++;
             startFireTick();
@@ -387,8 +387,8 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
         private static void partDone(Part q) {
             g_partCount[q.kind] = Math.Max(0, g_partCount[q.kind] - 1);
             showGo(live(q.gameObject), false);
-            g_partPool[pictureOf(q.kind)].Add((q.gameObject, q.raw));
-            q.gameObject = q.raw = IntPtr.Zero;
+            g_partPool[pictureOf(q.kind)].Add((q.gameObject, q.mat));
+            q.gameObject = q.mat = IntPtr.Zero;
         }
         // The game's per-frame update is EventSystem.Update: every scene with a UI has one, the
         // main menu as well as the store, so onUpdate runs from the first menu frame on.
@@ -715,7 +715,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
             IntPtr cc = fpc == IntPtr.Zero ? IntPtr.Zero : call(ClassHandles.Component, fpc, "GetComponent", 1, "System.Type", typeOf(ccK));
             g_failed = false;
             if (cc == IntPtr.Zero || len < 0.0001f) { ld_log("walk: no character controller or no direction"); return; }
-            var w = new WalkLogger { CharacterHandle = Il2CppNative.il2cpp_gchandle_new(cc, false), ControllerHandle = ccK,
+            var w = new WalkLogger { CharacterHandle = Il2CppNative.il2cpp_gchandle_new(cc, false), ControllerClass = ccK,
                 Velocity = MakeVec(d.x / len * speed, 0, d.z / len * speed), start = playerPos() };
             double last = 0;
             every(0.02, seconds, t => {
@@ -723,7 +723,7 @@ private static byte[] hintPNG(string text, out int outW, out int outH) {
                 // Gravity builds up until a move reports ground below (CollisionFlags.Below is 4).
                 w.VelocityY -= 9.81f * dt;
                 Vec3 step = MakeVec(w.Velocity.x * dt, w.VelocityY * dt, w.Velocity.z * dt);
-                var flags = call(w.ControllerHandle, Il2CppNative.il2cpp_gchandle_get_target(w.CharacterHandle), "Move", 1, "UnityEngine.Vector3", (IntPtr)(&step));
+                var flags = call(w.ControllerClass, Il2CppNative.il2cpp_gchandle_get_target(w.CharacterHandle), "Move", 1, "UnityEngine.Vector3", (IntPtr)(&step));
                 g_failed = false;
                 if (flags != IntPtr.Zero && (Unbox<int>(flags) & 4) != 0) w.VelocityY = 0;
             }, w.LogWalk);

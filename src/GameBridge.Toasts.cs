@@ -472,7 +472,7 @@ public static partial class GameBridge
     private static float toastTextWidth(string title, string name)
     {
         var box = new ToastItem { name = name, title = title };
-        try { return MeasureToastHeight(ref box); }
+        try { return MeasureToastWidth(ref box); }
         catch (Exception e)
         {
             ld_log("toast width: " + e.GetType().Name + ": " + e.Message);

@@ -162,7 +162,7 @@ namespace VelleLix
             public readonly List<IntPtr> scripts = new List<IntPtr>();
             public double last;
             public Vec3 lieSpot;
-            public readonly bool[] agentWas = new bool[3];
+            public readonly bool[] wasOn = new bool[3];
             public int stateHash;
             public float stateT;
             public double t0;
@@ -172,7 +172,7 @@ namespace VelleLix
         }
         private sealed class Part
         {
-            public IntPtr gameObject, raw;
+            public IntPtr gameObject, mat;
             public Vec3 position, velocity;
             public double born, life;
             public float size, red, green, blue, alpha;
@@ -671,7 +671,7 @@ namespace VelleLix
                 return ClampedRgba(0.86f - grain, 0.83f - grain, 0.76f - grain);
             }
 
-            internal (float, float, float, float) SampleGravelTexture(int x, int y)
+            internal (float, float, float, float) SampleGraniteTexture(int x, int y)
             {
                 float stone = hash(x, y, 51);
                 float noise = FractalNoise(x, y, 256, 6, 53, 4) * 0.08f;
@@ -735,7 +735,7 @@ namespace VelleLix
                 return ClampedRgba(0.1f - ripple, 0.16f - ripple, 0.3f - ripple);
             }
 
-            internal (float, float, float, float) SampleSignTexture(int x, int y)
+            internal (float, float, float, float) SamplePosterTexture(int x, int y)
             {
                 // Stripes sit in rows 101 to 119, alternating 2 px on and 2 px off, between
                 // columns 13 and 51.

@@ -225,7 +225,7 @@ namespace VelleLix {
         static nint g_hintRaw;
         static string g_hintText;
 
-        static readonly Dictionary<int, (PoliceCar car, double age, int gen)> g_remoteArrests =
+        static readonly Dictionary<int, (PoliceCar car, double waitUntil, int serial)> g_remoteArrests =
             new Dictionary<int, (PoliceCar, double, int)>();
 
         const float kCarMax = 11f, kCarAccel = 3.2f, kCarBrake = 4.5f;
@@ -255,8 +255,8 @@ namespace VelleLix {
         static readonly List<PoliceCar> g_leaving = new List<PoliceCar>();
         static bool g_policeTick;
 
-        static readonly Dictionary<int, (Plan plan, double age, int gen)> g_remotePlans =
-            new Dictionary<int, (Plan plan, double age, int gen)>();
+        static readonly Dictionary<int, (Plan plan, double cellSecs, int stage)> g_remotePlans =
+            new Dictionary<int, (Plan plan, double cellSecs, int stage)>();
         static readonly HashSet<string> s_driverLogged = new HashSet<string>();
 
         static nint g_deskSeat;
