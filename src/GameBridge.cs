@@ -109,13 +109,9 @@ namespace VelleLix {
         static bool g_discoWasOn;
         static bool g_discoOn;
         /// <summary>
-        /// Eight fully opaque colours.
+        /// Five fully opaque colours, set in the static constructor.
         /// </summary>
-        static readonly Color[] g_discoPalette = {
-            new Color(1f, 0.1f, 0.55f, 1f), new Color(1f, 0.85f, 0f, 1f),
-            new Color(0.2f, 1f, 0.1f, 1f), new Color(0f, 0.8f, 1f, 1f),
-            new Color(0.7f, 0.1f, 1f, 1f), new Color(1f, 0.35f, 0f, 1f),
-            new Color(0.05f, 0.9f, 0.8f, 1f), new Color(1f, 0.05f, 0.05f, 1f) };
+        static readonly Color[] g_discoPalette;
 
         static bool g_anomaly;
         static bool g_blackHole;
@@ -137,10 +133,9 @@ namespace VelleLix {
         /// </summary>
         const int kMaxPicture = 3145728;
         /// <summary>
-        /// Shared by all picture downloads. A request slower than eight seconds is cancelled by
-        /// HttpClient with a TaskCanceledException.
+        /// Shared by all picture downloads; the static constructor makes it.
         /// </summary>
-        static readonly HttpClient g_pictureHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
+        static readonly HttpClient g_pictureHttp;
         static readonly Uri s_tiktokReferer = new Uri("https://www.tiktok.com/");
 
         static List<LDNode> g_walk;
@@ -174,7 +169,7 @@ namespace VelleLix {
         /// Indexed by the kSmoke..kSpark constants above, so the order of entries must match those
         /// values.
         /// </summary>
-        static readonly int[] kPartCap = { 180, 160, 96, 96 };
+        static readonly int[] kPartCap;
 
         static readonly List<Part> g_parts = new List<Part>();
         /// <summary>
@@ -192,24 +187,7 @@ namespace VelleLix {
         static bool g_gaveUp;
         static int g_acTicks;
         static int g_acPhase;
-        static readonly string[] DevCommands = {
-            "/supermarket_level 60", "/supermarket_level -5",
-            "/supermarket_hire 1", "/supermarket_fire 1", "/supermarket_hire_power 1",
-            "/supermarket_prices_all 1", "/supermarket_prices_all -0.10", "/supermarket_prices_all 0.25",
-            "/supermarket_license all", "/supermarket_restock",
-            "/supermarket_clean", "/supermarket_clean dirt", "/supermarket_clean garbage",
-            "/supermarket_destroy_product 3",
-            "/supermarket_temp rate_mult x2.0 60",
-            "/supermarket_wheel", "/supermarket_wheel double_level",
-            "/supermarket_cars 5", "/supermarket_card_only 60", "/supermarket_store_upgrade 1",
-            "/supermarket_all_licenses", "/supermarket_furnish 20",
-            "/supermarket_closed_storage 60", "/supermarket_disco 30", "/supermarket_raincloud 20",
-            "/supermarket_anomaly 8", "/supermarket_blackhole 10", "/supermarket_bankrupt",
-            "/supermarket_big_head 30", "/supermarket_teleport", "/supermarket_jail 120", "/supermarket_police 120", "/supermarket_cancel_jail",
-            "/supermarket_floor_box", "/supermarket_paint 4", "/supermarket_furniture_box 2",
-            "/supermarket_clear_boxes", "/supermarket_custom_text hello",
-            "/supermarket_customer 3", "/supermarket_customer_rush 12",
-        };
+        static readonly string[] DevCommands;
         static Road g_road;
         static nint g_roadOwner;
         static Arrest g_arrest;
