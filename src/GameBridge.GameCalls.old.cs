@@ -255,13 +255,13 @@ public static partial class GameBridge
         var palette = new[] { new Color(1f, .85f, .2f, 1), new Color(1f, .5f, .05f, 1), new Color(.9f, .15f, .05f, 1) };
         var mats = new IntPtr[palette.Length];
         for (int i = 0; i < palette.Length; i++) mats[i] = unlitMaterial(palette[i]);
-        // Eighteen children cycle through the three palette colours, and moveColl addresses them
+        // Eighteen children cycle through the three palette colours, and moveChild addresses them
         // by index later.
         for (int i = 0; i < 18; i++) primitive(3, trK, new Vec3(0, 0, 0), new Vec3(0.2f, 0.2f, 0.2f), mats[i % 3], false);
         pointLight(trK, new Vec3(0, .6f, 0), new Color(1f, .55f, .15f, 1), 4f, 6f);
         // Every 0.06 s each flame moves within ±0.2 horizontally and 0..0.31 up, with a scale of
         // 0.15..1.34.
-        every(.06, seconds, _ => { for (int i = 0; i < 18; i++) { var s = 0.15f + (float)RandomInt(120) / 100; moveColl(trK, i, new Vec3(((float)RandomInt(40) - 20) / 100, (float)RandomInt(32) / 100, ((float)RandomInt(40) - 20) / 100), new Vec3(s, s, s)); } }, null);
+        every(.06, seconds, _ => { for (int i = 0; i < 18; i++) { var s = 0.15f + (float)RandomInt(120) / 100; moveChild(trK, i, new Vec3(((float)RandomInt(40) - 20) / 100, (float)RandomInt(32) / 100, ((float)RandomInt(40) - 20) / 100), new Vec3(s, s, s)); } }, null);
         ld_log("fire");
         return true;
     }
@@ -296,7 +296,7 @@ public static partial class GameBridge
                 // Rings keep rising at 0.35 per second for the whole duration.
                 var lift = 0.25 + i * 0.28 + t * .35;
                 var rad = .12 + i * .035;
-                moveColl(trK, i, new Vec3((float)(Math.Cos(a) * rad), (float)lift, (float)(Math.Sin(a) * rad)), new Vec3(
+                moveChild(trK, i, new Vec3((float)(Math.Cos(a) * rad), (float)lift, (float)(Math.Sin(a) * rad)), new Vec3(
                     0.25f + i * 0.13f + (float)(Math.Sin(.7 * i + t * 4) * .05), 0.08f, 0.25f + i * 0.13f + (float)(Math.Sin(.3 * i + t * 4) * .05)));
             }
             if (fx) return; // FX-only: no physics push.

@@ -387,7 +387,7 @@ public static partial class GameBridge {
   }
 
   sealed class BkPiece {
-    public IntPtr Transform2;
+    public IntPtr transform;
     public IntPtr raw;
     public bool hidden;
   }
