@@ -199,7 +199,7 @@ static bool blackHole(double seconds){
 static unsafe void blackHoleOpen(Vec3 at,double seconds,byte[] glow,byte[] stars,byte[] ring,byte[] streaks,bool fx){
     IntPtr go=effectRoot("evronia-blackhole",at); if(go==(IntPtr)0){ g_blackHole=false; return; }
     var st=new BlackHoleState{ Position=at, fx=fx, physK=physicsK(), colK=colliderK(),
-        seen=new HashSet<nint>(), pulled=new List<BhThing>(), slots=new List<nint>(), slotK=gameClass("DisplaySlot"),
+        seen=new HashSet<nint>(), pulled=new List<BlackHoleBody>(), slots=new List<nint>(), slotK=gameClass("DisplaySlot"),
         looseQueue=new Queue<ValueTuple<int,Vec3>>(), texH=new List<nint>(), imgT=new nint[4], imgRaw=new nint[4], closeAt=seconds, lastScan=-1 };
     IntPtr canvas=addComponent(go,ClassHandles.Canvas), tr=goTransform(go);
     int worldSpace=2; var px=new Vec3(0.006f,0.006f,0.006f);           // 1 px = 6 mm: a 512 px layer is about 3 m across
@@ -255,7 +255,7 @@ static unsafe void blackHoleStep(BlackHoleState st,double t){
             IntPtr obj=call(ClassHandles.Component,rb,"get_gameObject",0,null);
             string nm=il2str(call(ClassHandles.Object,obj,"get_name",0,null));
             int pid=0; bool product=nm.StartsWith("evronia-loose-")&&int.TryParse(nm.Substring(14),out pid);
-            st.pulled.Add(new BhThing{ GameObject=keep(obj), RigidBody=keep(rb), StartPos=posOf(rb), product=product, pid=pid, startAt=t+rnd(40)/100.0 });
+            st.pulled.Add(new BlackHoleBody{ GameObject=keep(obj), RigidBody=keep(rb), StartPos=posOf(rb), product=product, pid=pid, startAt=t+rnd(40)/100.0 });
         }
         g_failed=false;
     }

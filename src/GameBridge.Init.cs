@@ -509,7 +509,7 @@ namespace VelleLix
             public bool gravity;
         }
 
-        sealed class BhThing
+        sealed class BlackHoleBody
         {
             public nint GameObject;
             public nint RigidBody;

@@ -358,7 +358,7 @@ public static partial class GameBridge
         public nint physK;
         public nint colK;
         public HashSet<nint> seen;
-        public List<BhThing> pulled;
+        public List<BlackHoleBody> pulled;
         public double tNow;
         public double lastScan;
         public List<nint> slots;

@@ -375,7 +375,7 @@ public static partial class GameBridge {
     public bool gravity;
   }
 
-  sealed class BhThing {
+  sealed class BlackHoleBody {
     public IntPtr GameObject2;
     public IntPtr Body;
     public Vec3 StartPos;
