@@ -25,7 +25,7 @@ static bool tornado(double seconds){
     originView(out var o,out var v);        // the vortex stands in front of the player
     if(float.IsNaN(o.x))return false;
     var c=new Vec3(o.x+v.x*3,0,o.z+v.z*3); c.y=floorUnder(c,o.y);
-    IntPtr go=effectRoot("evronia-tornado",c); if(go==(IntPtr)0)return false;
+    IntPtr go=effectRoot("evronia-tornado",c); if(go==IntPtr.Zero)return false;
     IntPtr tr=goTransform(go);
     // a column of slabs that widens toward the top, in two alternating greys
     IntPtr dust=unlitMaterial(new Color(0.55f,0.58f,0.62f,1f));
@@ -46,7 +46,7 @@ static bool tornado(double seconds){
 }
 // child i of a transform: its new local position and scale
 static unsafe void moveChild(IntPtr tr,int i,Vec3 pos,Vec3 scale){
-    IntPtr c=call(ClassHandles.Transform,tr,"GetChild",1,"System.Int32",(IntPtr)(&i)); if(c==(IntPtr)0)return;
+    IntPtr c=call(ClassHandles.Transform,tr,"GetChild",1,"System.Int32",(IntPtr)(&i)); if(c==IntPtr.Zero)return;
     call(ClassHandles.Transform,c,"set_localPosition",1,"UnityEngine.Vector3",(IntPtr)(&pos));
     call(ClassHandles.Transform,c,"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&scale));
 }
@@ -155,12 +155,12 @@ static byte[] blackHoleStreaksPNG(){ return drawPNG(512,512,g=>{
 
 // a flat colour that ignores the scene's light
 static unsafe IntPtr unlitMaterial(Color c){
-    IntPtr m=shaderMaterial("Universal Render Pipeline/Unlit","Unlit/Color"); if(m==(IntPtr)0)return IntPtr.Zero;
+    IntPtr m=shaderMaterial("Universal Render Pipeline/Unlit","Unlit/Color"); if(m==IntPtr.Zero)return IntPtr.Zero;
     call(ClassHandles.Material,m,"set_color",1,"UnityEngine.Color",(IntPtr)(&c)); return m;
 }
 
 static IntPtr componentOf(IntPtr go,IntPtr klass){
-    if(go==(IntPtr)0||klass==(IntPtr)0)return IntPtr.Zero;
+    if(go==IntPtr.Zero||klass==IntPtr.Zero)return IntPtr.Zero;
     g_failed=false;
     // g_failed is cleared on both sides of the call, so a missing component returns zero without
     // marking the effect failed.
@@ -197,7 +197,7 @@ static bool blackHole(double seconds){
 // Unless it only shows (fx), loose bodies within 6 m are pulled in, and the shelves within 7 m give up
 // their products, which come loose and are swallowed. After `seconds` it lets go and shrinks away.
 static unsafe void blackHoleOpen(Vec3 at,double seconds,byte[] glow,byte[] stars,byte[] ring,byte[] streaks,bool fx){
-    IntPtr go=effectRoot("evronia-blackhole",at); if(go==(IntPtr)0){ g_blackHole=false; return; }
+    IntPtr go=effectRoot("evronia-blackhole",at); if(go==IntPtr.Zero){ g_blackHole=false; return; }
     var st=new BlackHoleState{ Position=at, fx=fx, physK=physicsK(), colK=colliderK(),
         seen=new HashSet<nint>(), pulled=new List<BlackHoleBody>(), slots=new List<nint>(), slotK=gameClass("DisplaySlot"),
         looseQueue=new Queue<ValueTuple<int,Vec3>>(), texH=new List<nint>(), imgT=new nint[4], imgRaw=new nint[4], closeAt=seconds, lastScan=-1 };
@@ -223,14 +223,14 @@ static unsafe void blackHoleOpen(Vec3 at,double seconds,byte[] glow,byte[] stars
 // one frame of the hole
 static unsafe void blackHoleStep(BlackHoleState st,double t){
     st.tNow=t; st.lastTick=t;
-    IntPtr root=live(st.rootH); if(root==(IntPtr)0)return;
+    IntPtr root=live(st.rootH); if(root==IntPtr.Zero)return;
     // opens over 0.6 s with a small overshoot, shrinks over the 0.6 s after closeAt
     float size=easeBack((float)(t/0.6))*(float)Math.Clamp(1-(t-st.closeAt)/0.6,0,1);
     IntPtr cam=call(ClassHandles.Camera,IntPtr.Zero,"get_main",0,null);
-    IntPtr rot=cam!=(IntPtr)0?call(ClassHandles.Transform,transformOf(cam),"get_rotation",0,null):IntPtr.Zero;
-    if(rot!=(IntPtr)0){ Quat q=Unbox<Quat>(rot); call(ClassHandles.Transform,goTransform(root),"set_rotation",1,"UnityEngine.Quaternion",(IntPtr)(&q)); }
+    IntPtr rot=cam!=IntPtr.Zero?call(ClassHandles.Transform,transformOf(cam),"get_rotation",0,null):IntPtr.Zero;
+    if(rot!=IntPtr.Zero){ Quat q=Unbox<Quat>(rot); call(ClassHandles.Transform,goTransform(root),"set_rotation",1,"UnityEngine.Quaternion",(IntPtr)(&q)); }
     for(int i=0;i<4;i++){
-        IntPtr rt=live(st.imgT[i]); if(rt==(IntPtr)0)continue;
+        IntPtr rt=live(st.imgT[i]); if(rt==IntPtr.Zero)continue;
         // the glow breathes, the stars turn slowly, ring and streaks spin against each other (rad/s)
         float a=(float)t*(i==0?0f:i==1?0.3f:i==2?-1.2f:2.4f)*0.5f, k=size*(i==0?1f+0.08f*MathF.Sin((float)t*3f):1f);
         var q=new Quat(0,0,MathF.Sin(a),MathF.Cos(a)); var sc=new Vec3(k,k,1);
@@ -241,17 +241,17 @@ static unsafe void blackHoleStep(BlackHoleState st,double t){
     if(st.fx)return;                                                  // only shows: the host does the pulling
     if(t>=st.closeAt){                                                // let go once: what is left falls again
         if(st.dropped)return; st.dropped=true;
-        foreach(var b in st.pulled){ IntPtr rb=live(b.RigidBody); if(b.eatAt>=0||!b.started||rb==(IntPtr)0)continue; bool grav=true; call(ClassHandles.Rigidbody,rb,"set_useGravity",1,"System.Boolean",(IntPtr)(&grav)); }
+        foreach(var b in st.pulled){ IntPtr rb=live(b.RigidBody); if(b.eatAt>=0||!b.started||rb==IntPtr.Zero)continue; bool grav=true; call(ClassHandles.Rigidbody,rb,"set_useGravity",1,"System.Boolean",(IntPtr)(&grav)); }
         g_failed=false; return;
     }
     if(t-st.lastScan>=0.25){                                          // every 0.25 s: new loose bodies within 6 m join
         st.lastScan=t; Vec3 c=st.Position; float r=6f;
         IntPtr found=call(st.physK,IntPtr.Zero,"OverlapSphere",2,"UnityEngine.Vector3,System.Single",(IntPtr)(&c),(IntPtr)(&r));
         foreach(IntPtr col in arrayObjects(found)){
-            IntPtr rb=col!=(IntPtr)0?call(st.colK,col,"get_attachedRigidbody",0,null):IntPtr.Zero;
+            IntPtr rb=col!=IntPtr.Zero?call(st.colK,col,"get_attachedRigidbody",0,null):IntPtr.Zero;
             // each body joins once; kinematic ones (people, fixed things) stay put
-            if(rb==(IntPtr)0||!st.seen.Add(rb))continue;
-            IntPtr kin=call(ClassHandles.Rigidbody,rb,"get_isKinematic",0,null); if(kin==(IntPtr)0||Unbox<bool>(kin))continue;
+            if(rb==IntPtr.Zero||!st.seen.Add(rb))continue;
+            IntPtr kin=call(ClassHandles.Rigidbody,rb,"get_isKinematic",0,null); if(kin==IntPtr.Zero||Unbox<bool>(kin))continue;
             IntPtr obj=call(ClassHandles.Component,rb,"get_gameObject",0,null);
             string nm=il2str(call(ClassHandles.Object,obj,"get_name",0,null));
             int pid=0; bool product=nm.StartsWith("evronia-loose-")&&int.TryParse(nm.Substring(14),out pid);
@@ -261,16 +261,16 @@ static unsafe void blackHoleStep(BlackHoleState st,double t){
     }
     if(st.slots.Count>0 && st.taken<24 && t-st.lastTake>=0.35){      // a product off a shelf every 0.35 s, 24 at most
         st.lastTake=t; IntPtr slot=live(st.slots[rnd(st.slots.Count)]);
-        IntPtr has=slot!=(IntPtr)0?call(st.slotK,slot,"get_HasProduct",0,null):IntPtr.Zero;
-        IntPtr id=has!=(IntPtr)0&&Unbox<bool>(has)?call(st.slotK,slot,"get_ProductID",0,null):IntPtr.Zero;
-        IntPtr prod=id!=(IntPtr)0?call(st.slotK,slot,"TakeProductFromDisplay",0,null):IntPtr.Zero;
-        if(prod!=(IntPtr)0){ st.looseQueue.Enqueue((Unbox<int>(id),posOf(prod))); unityDestroy(call(ClassHandles.Component,prod,"get_gameObject",0,null)); st.taken++; }
+        IntPtr has=slot!=IntPtr.Zero?call(st.slotK,slot,"get_HasProduct",0,null):IntPtr.Zero;
+        IntPtr id=has!=IntPtr.Zero&&Unbox<bool>(has)?call(st.slotK,slot,"get_ProductID",0,null):IntPtr.Zero;
+        IntPtr prod=id!=IntPtr.Zero?call(st.slotK,slot,"TakeProductFromDisplay",0,null):IntPtr.Zero;
+        if(prod!=IntPtr.Zero){ st.looseQueue.Enqueue((Unbox<int>(id),posOf(prod))); unityDestroy(call(ClassHandles.Component,prod,"get_gameObject",0,null)); st.taken++; }
         g_failed=false;
     }
     st.SpawnLooseBatch(2);
     foreach(var b in st.pulled){
         if(b.eatAt>=0||t<b.startAt)continue;
-        IntPtr rb=live(b.RigidBody); if(rb==(IntPtr)0){ b.eatAt=t; continue; }       // gone by other means
+        IntPtr rb=live(b.RigidBody); if(rb==IntPtr.Zero){ b.eatAt=t; continue; }       // gone by other means
         if(!b.started){ b.started=true; bool grav=false; call(ClassHandles.Rigidbody,rb,"set_useGravity",1,"System.Boolean",(IntPtr)(&grav)); }
         Vec3 d=SubtractVec(st.Position,posOf(rb)); float dist=VecLength(d);
         if(b.product&&dist<0.5f){ b.eatAt=t; st.eaten++; unityDestroy(live(b.GameObject)); continue; }   // swallowed
@@ -297,14 +297,14 @@ static void blackHoleClose(BlackHoleState st){
 // hole's next scan takes it for a product to swallow.
 static unsafe void blackHoleSpawnLoose(int index,Vec3 spot){
     IntPtr so=LookupFirst("IDManager","ProductSO",index.ToString());
-    IntPtr model=so!=(IntPtr)0?call(Il2CppNative.il2cpp_object_get_class(so),so,"get_ProductPrefab",0,null):IntPtr.Zero;
-    if(model==(IntPtr)0){ g_failed=false; if(!s_looseLogged){ s_looseLogged=true; ld_log($"black hole: product {index} has no model to come loose"); } return; }
+    IntPtr model=so!=IntPtr.Zero?call(Il2CppNative.il2cpp_object_get_class(so),so,"get_ProductPrefab",0,null):IntPtr.Zero;
+    if(model==IntPtr.Zero){ g_failed=false; if(!s_looseLogged){ s_looseLogged=true; ld_log($"black hole: product {index} has no model to come loose"); } return; }
     var q=new Quat(0,0,0,1);
     IntPtr copy=call(ClassHandles.Object,IntPtr.Zero,"Instantiate",3,"UnityEngine.Object,UnityEngine.Vector3,UnityEngine.Quaternion",model,(IntPtr)(&spot),(IntPtr)(&q));
-    if(copy==(IntPtr)0)return;
+    if(copy==IntPtr.Zero)return;
     IntPtr go=Il2CppNative.il2cpp_object_get_class(copy)==ClassHandles.GameObject?copy:call(ClassHandles.Component,copy,"get_gameObject",0,null);
     call(ClassHandles.Object,go,"set_name",1,"System.String",ToIl2CppString($"evronia-loose-{index}"));
-    IntPtr rb=componentOf(go,ClassHandles.Rigidbody); if(rb==(IntPtr)0)rb=addComponent(go,ClassHandles.Rigidbody);
+    IntPtr rb=componentOf(go,ClassHandles.Rigidbody); if(rb==IntPtr.Zero)rb=addComponent(go,ClassHandles.Rigidbody);
     bool kin=false; var hop=new Vec3(frand(-0.5f,0.5f),1.5f,frand(-0.5f,0.5f));   // a small hop off the shelf
     call(ClassHandles.Rigidbody,rb,"set_isKinematic",1,"System.Boolean",(IntPtr)(&kin));
     call(ClassHandles.Rigidbody,rb,"set_velocity",1,"UnityEngine.Vector3",(IntPtr)(&hop));
@@ -430,7 +430,7 @@ static void bankruptShow(string name,byte[] pic,double resetAt,double hardEnd,Fu
 static unsafe void bankruptShowDrawn(System.Collections.Generic.List<byte[]> png,int nSteps,double resetAt,double hardEnd,Func<bool> ready,Action reset){
     IntPtr root=screenCanvas("evronia-bankrupt",32700);
     // Without a screen the reset still runs; the bankruptcy is the point.
-    if(root==(IntPtr)0){ ld_log("bankrupt: no screen"); bankruptRunReset(reset); return; }
+    if(root==IntPtr.Zero){ ld_log("bankrupt: no screen"); bankruptRunReset(reset); return; }
     // The root outlives the reset's scene change; the show ends only once the store is back.
     call(ClassHandles.Object,IntPtr.Zero,"DontDestroyOnLoad",1,"UnityEngine.Object",root); g_failed=false;
     var show=new BankruptShow{ rootH=keep(root), texs=new System.Collections.Generic.List<nint>(), gStep=new BkPiece[nSteps], nSteps=nSteps,
@@ -438,9 +438,9 @@ static unsafe void bankruptShowDrawn(System.Collections.Generic.List<byte[]> png
     IntPtr rt=goTransform(root);
     // full: stretched over the whole screen, whatever its shape
     BkPiece piece(int i,string name,Vec2 size,bool full){
-        IntPtr tex=png[i]==null?IntPtr.Zero:textureFromPNG(png[i]); if(tex==(IntPtr)0){ g_failed=false; return null; }
+        IntPtr tex=png[i]==null?IntPtr.Zero:textureFromPNG(png[i]); if(tex==IntPtr.Zero){ g_failed=false; return null; }
         show.texs.Add(keep(tex));
-        IntPtr raw=overlayOn(rt,name,size); if(raw==(IntPtr)0)return null;
+        IntPtr raw=overlayOn(rt,name,size); if(raw==IntPtr.Zero)return null;
         call(rawImageClass(),raw,"set_texture",1,"UnityEngine.Texture",tex);
         IntPtr t=transformOf(raw);
         if(full){ Vec2 lo=new Vec2(0,0), hi=new Vec2(1,1), none=new Vec2(0,0);
@@ -474,7 +474,7 @@ static void bankruptRunReset(Action reset){ try{ reset(); } catch(Exception e){ 
 // are shut so the show fades out onto the plain store. True when the menu was open.
 static unsafe bool bankruptCloseWindows(){
     IntPtr menu=findRootUncached("Escape Menu");                      // Find sees only an open (active) menu
-    bool off=false, closed=menu!=(IntPtr)0;
+    bool off=false, closed=menu!=IntPtr.Zero;
     if(closed) call(ClassHandles.GameObject,menu,"SetActive",1,"System.Boolean",(IntPtr)(&off));
     call(objectsOf("MessageAppManager"),"CloseMessage");
     g_failed=false;
@@ -508,9 +508,9 @@ static bool bigHeads(double seconds){
 static unsafe void setHeads(float scale){
     var s=new Vec3(scale,scale,scale);
     foreach(IntPtr person in customersNow()){
-        IntPtr go=call(ClassHandles.Component,person,"get_gameObject",0,null); g_failed=false; if(go==(IntPtr)0)continue;
+        IntPtr go=call(ClassHandles.Component,person,"get_gameObject",0,null); g_failed=false; if(go==IntPtr.Zero)continue;
         foreach(IntPtr anim in compsDeep(go,animatorK())){
-            var bones=findBones(anim); if(bones==null||bones[2]==(IntPtr)0)continue;   // 2 is the head
+            var bones=findBones(anim); if(bones==null||bones[2]==IntPtr.Zero)continue;   // 2 is the head
             call(ClassHandles.Transform,bones[2],"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&s));
         }
         g_failed=false;
@@ -520,7 +520,7 @@ static unsafe void setHeads(float scale){
 // ---------- teleport ----------
 static bool teleport(){
     IntPtr posP=LookupFirst(new[]{"=%__Project__.Scripts.Managers.CustomizationManager.m_ShopNameText.get_transform","get_position"});   // the shop's name sign
-    if(posP==(IntPtr)0)return false; Vec3 sign=Unbox<Vec3>(posP); Vec3 from=playerPos();
+    if(posP==IntPtr.Zero)return false; Vec3 sign=Unbox<Vec3>(posP); Vec3 from=playerPos();
     // candidates in rings around the sign, tried in random order, first open street spot wins
     var spots=new List<Vec3>();
     // Four rings at radii 50, 65, 80 and 95 with 16 angles each give 64 candidates at the player's
@@ -549,7 +549,7 @@ static bool teleport(){
 // a flash where a player appears or leaves: a bright column and a ring on the floor, shrinking away in 0.7 s
 static void teleportFx(Vec3 at){
     string name=$"evronia-teleport-{++g_teleportFxCount}";            // each flash its own root, so two can overlap
-    IntPtr go=effectRoot(name,at); if(go==(IntPtr)0)return;
+    IntPtr go=effectRoot(name,at); if(go==IntPtr.Zero)return;
     IntPtr tr=goTransform(go);
     IntPtr glow=unlitMaterial(new Color(0.55f,0.9f,1f,1f)), core=unlitMaterial(new Color(1f,1f,1f,1f));
     primitive(2,tr,new Vec3(0,1.1f,0),new Vec3(0.9f,1.1f,0.9f),glow,false);
@@ -557,7 +557,7 @@ static void teleportFx(Vec3 at){
     primitive(2,tr,new Vec3(0,0.02f,0),new Vec3(1.6f,0.01f,1.6f),glow,false);
     nint h=keep(tr); g_failed=false;
     every(0.03,0.7,t=>{
-        IntPtr r=live(h); if(r==(IntPtr)0)return;
+        IntPtr r=live(h); if(r==IntPtr.Zero)return;
         float k=1f-(float)(t/0.7), w=2f-k;                               // the column thins and sinks, the ring spreads
         moveChild(r,0,new Vec3(0,1.1f*k,0),new Vec3(0.9f*k,1.1f*k,0.9f*k));
         moveChild(r,1,new Vec3(0,1.15f*k,0),new Vec3(0.35f*k,1.15f*k,0.35f*k));
@@ -572,7 +572,7 @@ static void teleportFx(Vec3 at){
 static void releaseJail(){ g_jailSerial++; destroyNamed("evronia-jail"); }
 // the cage itself, under a root's transform: four sides of bars, each with its invisible wall, and a roof plate
 static void buildCage(IntPtr tr){
-    if(live(g_matBars)==(IntPtr)0){ freeHandle(ref g_matBars,false); g_matBars=keep(metalMaterial(new Color(0.22f,0.22f,0.24f,1f),0.8f,0.45f,IntPtr.Zero)); }
+    if(live(g_matBars)==IntPtr.Zero){ freeHandle(ref g_matBars,false); g_matBars=keep(metalMaterial(new Color(0.22f,0.22f,0.24f,1f),0.8f,0.45f,IntPtr.Zero)); }
     // 1.6 m square and 2.3 m high; jailCopy steps a player out who stands within 0.9 m of the centre.
     const float r=0.8f,h=2.3f;
     barRow(tr,-r,r,-r,h,true); barRow(tr,-r,r,r,h,true);
@@ -581,7 +581,7 @@ static void buildCage(IntPtr tr){
 }
 static bool SpawnJail(double seconds){            // a cage around the player, removed when the time runs out
     Vec3 at=playerPos();
-    IntPtr go=effectRoot("evronia-jail",at); if(go==(IntPtr)0)return false;
+    IntPtr go=effectRoot("evronia-jail",at); if(go==IntPtr.Zero)return false;
     buildCage(goTransform(go));
     if(g_coopExtra!=null){                                          // co-op: the host places the same cage
         var inv=CultureInfo.InvariantCulture;
@@ -607,7 +607,7 @@ static void jailCopy(int actor,Vec3 pos,double seconds){
         g_failed=false; ld_log($"coop: stepped out of player {actor}'s cage");
     }
     IntPtr parent=effectRoot($"evronia-jail-{actor}",pos);
-    if(parent==(IntPtr)0)return;
+    if(parent==IntPtr.Zero)return;
     buildCage(goTransform(parent));
     g_failed=false;                                                // a failed cage part must not fail the effect
     int serial=++g_jailCopyCounter; g_jailCopySerial[actor]=serial;
@@ -621,12 +621,12 @@ static void jailCopy(int actor,Vec3 pos,double seconds){
 // The player's feet: the first-person controller's own position. NaN when there is no player.
 static Vec3 playerPos(){
     IntPtr p=LookupFirst("=FirstPersonController.get_transform","get_position"); g_failed=false;
-    return p==(IntPtr)0?new Vec3(float.NaN,float.NaN,float.NaN):Unbox<Vec3>(p);
+    return p==IntPtr.Zero?new Vec3(float.NaN,float.NaN,float.NaN):Unbox<Vec3>(p);
 }
 // A fresh root object for an effect, standing at the given point; an older root of the same name goes first.
 static unsafe IntPtr effectRoot(string name,Vec3 at){
     destroyNamed(name);
-    IntPtr go=newGameObject(name); if(go==(IntPtr)0)return IntPtr.Zero;
+    IntPtr go=newGameObject(name); if(go==IntPtr.Zero)return IntPtr.Zero;
     call(ClassHandles.Transform,goTransform(go),"set_position",1,"UnityEngine.Vector3",(IntPtr)(&at));
     return go;
 }
@@ -634,17 +634,17 @@ static unsafe IntPtr effectRoot(string name,Vec3 at){
 // frame's end, and Find no longer sees an inactive object, so the loop moves on to the next one.
 static unsafe void destroyNamed(string name){
     bool off=false;
-    for(IntPtr go;(go=findRootUncached(name))!=(IntPtr)0;){
+    for(IntPtr go;(go=findRootUncached(name))!=IntPtr.Zero;){
         call(ClassHandles.GameObject,go,"SetActive",1,"System.Boolean",(IntPtr)(&off));
         if(g_failed){ g_failed=false; break; }
         unityDestroy(go);
     }
     g_failed=false;
 }
-static void unityDestroy(IntPtr o){ if(o!=(IntPtr)0) call(ClassHandles.Object,IntPtr.Zero,"Destroy",1,"UnityEngine.Object",o); }
+static void unityDestroy(IntPtr o){ if(o!=IntPtr.Zero) call(ClassHandles.Object,IntPtr.Zero,"Destroy",1,"UnityEngine.Object",o); }
 // local position, rotation and scale of an object in one go
 static unsafe void place(IntPtr go,Vec3 p,Quat q,Vec3 s){
-    IntPtr t=goTransform(go); if(t==(IntPtr)0)return;
+    IntPtr t=goTransform(go); if(t==IntPtr.Zero)return;
     call(ClassHandles.Transform,t,"set_localPosition",1,"UnityEngine.Vector3",(IntPtr)(&p));
     call(ClassHandles.Transform,t,"set_localRotation",1,"UnityEngine.Quaternion",(IntPtr)(&q));
     call(ClassHandles.Transform,t,"set_localScale",1,"UnityEngine.Vector3",(IntPtr)(&s));
