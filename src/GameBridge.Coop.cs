@@ -506,7 +506,7 @@ public static partial class GameBridge {
     double amount = (g_actionValue > 0 && JsonHasValue(def,"amount")) ? g_actionValue : JsonNumber(def,"amount");
     amount *= count;
     // Text of the action (its arg, call arguments, notice): {amount}, {count} and {name} stand for this event's values.
-    string tk(string t) => t?.Replace("{amount}", fmt(amount)).Replace("{count}", count.ToString()).Replace("{name}", name ?? "");
+    string fillIn(string t) => t?.Replace("{amount}", fmt(amount)).Replace("{count}", count.ToString()).Replace("{name}", name ?? "");
     // Bedingung: nur ausführen, wenn eine Spiel-Property eines Wertes passt.
     if (def.TryGetProperty("when",out var wh) && wh.ValueKind==JsonValueKind.Array && wh.GetArrayLength()==3) {
       if (!gameCallEx(new[]{ jtext(wh[0]), jtext(wh[1]) }, out nint v) || v == IntPtr.Zero) return false;   // Ziel noch nicht erreichbar
@@ -526,13 +526,13 @@ public static partial class GameBridge {
         runBuiltin(fxBuiltin, count, farg);
       }
       var cn=JsonString(def,"notice");
-      if (!string.IsNullOrEmpty(cn)) { var fv=tk(Localize(cn)); if(fv.Length>0) showBanner(fv, name, 3f); }
+      if (!string.IsNullOrEmpty(cn)) { var fv=fillIn(Localize(cn)); if(fv.Length>0) showBanner(fv, name, 3f); }
       return true;
     }
     string builtin = JsonString(def,"builtin");
     if (builtin != null) {
       object arg = null;
-      if (def.TryGetProperty("arg",out var a)) arg = a.ValueKind==JsonValueKind.String? tk(a.GetString()) : a.ValueKind==JsonValueKind.Number? a.GetDouble() : a.Clone();
+      if (def.TryGetProperty("arg",out var a)) arg = a.ValueKind==JsonValueKind.String? fillIn(a.GetString()) : a.ValueKind==JsonValueKind.Number? a.GetDouble() : a.Clone();
       // value: a multiplier for percentUp/percentDown/steps actions, replaces arg
       if (g_actionValue>0 && valueAs=="percentUp") arg = 1.0 + g_actionValue/100.0;
       // Examples: value 25 gives 0.75; value 150 would go negative, so it is floored to 0.01.
@@ -541,7 +541,7 @@ public static partial class GameBridge {
       if (g_actionValue>0 && valueAs=="steps") arg = (double)((argNum(arg)<0?-1:1) * (int)g_actionValue);
       if (!runBuiltin(builtin, count, arg)) return false;
       string nt = JsonString(def,"notice");
-      if (!string.IsNullOrEmpty(nt)) showBanner(tk(Localize(nt)), name, 3f);
+      if (!string.IsNullOrEmpty(nt)) showBanner(fillIn(Localize(nt)), name, 3f);
       return true;
     }
     // times: the number comes from the request, not per action — base × 1..50
@@ -554,12 +554,12 @@ public static partial class GameBridge {
       foreach (var c in calls.EnumerateArray()) {
         // A failing call returns at once. Calls that already ran in this or earlier passes are not
         // undone.
-        if (c.ValueKind==JsonValueKind.Array && !gameCall(c.EnumerateArray().Select(p => tk(jtext(p))).ToList()))
+        if (c.ValueKind==JsonValueKind.Array && !gameCall(c.EnumerateArray().Select(p => fillIn(jtext(p))).ToList()))
           return false;
       }
     }
     string note = JsonString(def,"notice");
-    if (!string.IsNullOrEmpty(note)) showBanner(tk(Localize(note)), name, 3f);
+    if (!string.IsNullOrEmpty(note)) showBanner(fillIn(Localize(note)), name, 3f);
     return true;
   }
 
